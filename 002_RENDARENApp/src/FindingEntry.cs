@@ -1,0 +1,7 @@
+using RENDAREN.Contracts;
+
+namespace RENDAREN.App;
+
+sealed record FindingEntry(string Module, DiagnosticFinding Finding, IReadOnlyList<string> Problems) {
+    public bool CanOfferRepair => Problems.Count == 0 && Finding.CanOfferRepair;
+}

@@ -1,0 +1,7 @@
+using RENDAREN.UI.WinForms;
+
+namespace RENDAREN.App;
+
+public partial class MainForm : RendarenChromeForm
+{
+}

@@ -1,0 +1,3 @@
+namespace RENDAREN.ExternalTools;
+
+public sealed record ExternalToolInstallProgress(string Stage, long Completed, long? Total);

@@ -1,0 +1,8 @@
+namespace RENDAREN.Core;
+
+using RENDAREN.Server.Protocol;
+
+public sealed record SavedServerConnection(string Id, string Code, string? TargetServer = null, string? AgentId = null)
+{
+    public string Server => TargetServer ?? JoinCode.Decode(Code)?.ServerUrl ?? "";
+}

@@ -1,0 +1,3 @@
+namespace RENDAREN.Bluetooth;
+
+public sealed record BluetoothFinding(FindingLevel Level, string Text);

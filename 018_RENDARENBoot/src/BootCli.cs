@@ -1,0 +1,17 @@
+using RENDAREN.Cli;
+
+namespace RENDAREN.Boot;
+
+internal static partial class BootCli {
+	public static int Run(string[] args) {
+		return new CliApplication {
+			Tool = "RENDAREN.Boot",
+			ModuleId = "rendaren.boot",
+			Commands = [
+				new CliCommand("store", Strings.Cli_Store, Store) {
+					Timeout = TimeSpan.FromMinutes(1)
+				}
+			]
+		}.Run(args);
+	}
+}

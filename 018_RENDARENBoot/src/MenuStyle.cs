@@ -1,0 +1,9 @@
+namespace RENDAREN.Boot;
+
+/// <summary>The boot menu's presentation.</summary>
+public enum MenuStyle
+{
+    Standard,
+    Legacy,
+    Firmware
+}

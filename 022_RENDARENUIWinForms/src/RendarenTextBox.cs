@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+using RENDAREN.Theming;
+
+namespace RENDAREN.UI.WinForms;
+
+public class RendarenTextBox : TextBox
+{
+}

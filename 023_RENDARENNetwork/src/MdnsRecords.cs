@@ -1,0 +1,80 @@
+using System.Buffers.Binary;
+using System.IO;
+using System.Text;
+
+namespace RENDAREN.Network;
+
+internal sealed class MdnsRecords {
+  private static readonly UTF8Encoding Utf8 = new(false, true);
+  private readonly List<Record> records = [];
+  private IEnumerable<Record> Live(DateTimeOffset now) => records.Where(r => r.Expires > now);
+  internal IEnumerable<(string Name, ushort Type)> Questions(DateTimeOffset now) {
+    foreach (var ptr in Live(now).Where(r => r.Type == 12)) {
+      if (ptr.Name.Equals("_services._dns-sd._udp.local.", StringComparison.OrdinalIgnoreCase)) {
+        if (IsType(ptr.Value)) {
+          yield return (ptr.Value, 12);
+        }
+      } else if (IsType(ptr.Name) && ptr.Value.EndsWith("." + ptr.Name, StringComparison.OrdinalIgnoreCase)) {
+        yield return (ptr.Value, 33);
+        yield return (ptr.Value, 16);
+      }
+    }
+    foreach (var srv in Live(now).Where(r => r.Type == 33 && r.Host?.EndsWith(".local.", StringComparison.OrdinalIgnoreCase) == true)) {
+      yield return (srv.Host!, 1);
+      yield return (srv.Host!, 28);
+    }
+  }
+  internal IReadOnlyList<MdnsService> Services(string adapter, DateTimeOffset now) {
+    var live = Live(now).ToArray();
+    return live.Where(r => r.Type == 12 && IsType(r.Name) && r.Value.EndsWith("." + r.Name, StringComparison.OrdinalIgnoreCase))
+      .SelectMany(ptr => live
+        .Where(r => r.Type == 33 && r.Name.Equals(ptr.Value, StringComparison.OrdinalIgnoreCase) && r.Port > 0 && r.Host?.EndsWith(".local.", StringComparison.OrdinalIgnoreCase) == true)
+        .Select(srv => new MdnsService(adapter, Uri.UnescapeDataString(ptr.Value[..^(ptr.Name.Length + 1)]), ptr.Name, srv.Host!, srv.Port,
+          live.Where(r => r.Type is 1 or 28 && r.Name.Equals(srv.Host, StringComparison.OrdinalIgnoreCase)).Select(r => r.Value).Distinct().ToArray(),
+          live.Where(r => r.Type == 16 && r.Name.Equals(ptr.Value, StringComparison.OrdinalIgnoreCase)).SelectMany(r => r.Value.Split('\n')).ToArray()))) // RFC 1035 <character-string>
+      .Distinct().ToArray();
+  }
+  // RFC 6763 service type: _service._proto under .local.
+  private static bool IsType(string name) {
+    var labels = name.ToLowerInvariant().Split('.');
+    return labels is [{ Length: > 0 } app, "_tcp" or "_udp", "local", ""] && app[0] == '_';
+  }
+  private static string Name(byte[] packet, ref int position) {
+    int start = position, jump = -1, length = 0;
+    List<string> labels = [];
+    HashSet<int> seen = [];
+    while (true) {
+      if (start >= packet.Length || !seen.Add(start) || seen.Count > 128) {
+        throw new InvalidDataException();
+      }
+      int length_or_pointer = packet[start++];
+      if ((length_or_pointer & 0xC0) == 0xC0) { // RFC 1035: compression
+        if (start >= packet.Length) {
+          throw new InvalidDataException();
+        }
+        var pointer = ((length_or_pointer & 0x3F) << 8) | packet[start++];
+        // RFC 1035: compression pointers are always backward; requiring this
+        // makes forward/self cycles impossible.
+        if (pointer >= start - 2) {
+          throw new InvalidDataException();
+        }
+        jump = jump < 0 ? start : jump;
+        start = pointer;
+        continue;
+      }
+      if (length_or_pointer == 0) { // root
+        break;
+      }
+      if (length_or_pointer > 63 || start + length_or_pointer > packet.Length || (length += length_or_pointer + 1) > 254) {
+        throw new InvalidDataException(); // RFC 1035 label/name length limits
+      }
+      // RFC 6763: instance names may legitimately contain dots.
+      labels.Add(Uri.EscapeDataString(Utf8.GetString(packet, start, length_or_pointer)).Replace(".", "%2E")); // RFC 1034 labels
+      start += length_or_pointer;
+    }
+    position = jump < 0 ? start : jump; // caller continues after first pointer
+    return string.Join('.', labels) + ".";
+  }
+
+  private sealed record Record(string Name, ushort Type, string Value, string Host, int Port, DateTimeOffset Expires, bool Flush);
+}

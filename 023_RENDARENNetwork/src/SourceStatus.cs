@@ -1,0 +1,3 @@
+namespace RENDAREN.Network;
+
+public sealed record SourceStatus(string Id, string Title, SourceState State, string Detail, double? Fraction = null);

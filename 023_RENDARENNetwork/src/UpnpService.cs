@@ -1,0 +1,3 @@
+namespace RENDAREN.Network;
+
+public sealed record UpnpService(string Type, Uri Control);

@@ -1,0 +1,9 @@
+namespace RENDAREN.Crash;
+
+public enum ModuleEvidence
+{
+    ExceptionAddress,
+    InstructionPointer,
+    StackAddress,
+    Loaded,
+}

@@ -1,0 +1,30 @@
+/*
+ * Owns a ControlPanelNavigation for its lifetime. Construction requires OLE on the calling thread,
+ * CreateView returns a borderless child form filling its parent, and Dispose releases the
+ * navigation.
+ */
+using RENDAREN.Windows.Interop;
+
+namespace RENDAREN.Windows;
+
+public sealed class EmbeddedControlPanel : IDisposable
+{
+    private readonly ControlPanelNavigation navigation;
+
+    public EmbeddedControlPanel()
+    {
+        Application.OleRequired();
+        navigation = new();
+    }
+
+    public MainForm CreateView(string? address = null) => new()
+    {
+        TopLevel = false,
+        FormBorderStyle = FormBorderStyle.None,
+        Dock = DockStyle.Fill,
+        InitialAddress = address,
+        DeveloperTools = false,
+    };
+
+    public void Dispose() => navigation.Dispose();
+}

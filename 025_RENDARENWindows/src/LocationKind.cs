@@ -1,0 +1,8 @@
+namespace RENDAREN.Windows;
+
+internal enum LocationKind
+{
+  List,
+  Namespace,
+  Cpl
+}

@@ -1,0 +1,9 @@
+namespace RENDAREN.Windows.Startup;
+
+public enum SignatureState
+{
+  Unknown,
+  Signed,
+  NotEmbedded,
+  Invalid
+}

@@ -1,0 +1,8 @@
+namespace RENDAREN.Windows.Startup;
+
+public enum StartupChange
+{
+  Enable,
+  Disable,
+  Remove
+}

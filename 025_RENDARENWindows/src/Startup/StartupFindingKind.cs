@@ -1,0 +1,12 @@
+namespace RENDAREN.Windows.Startup;
+
+public enum StartupFindingKind
+{
+  MissingFile,
+  Orphan,
+  DuplicateCommand,
+  Signature,
+  UnknownState,
+  Added,
+  Reenabled
+}

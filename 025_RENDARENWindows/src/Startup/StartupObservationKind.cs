@@ -1,0 +1,9 @@
+namespace RENDAREN.Windows.Startup;
+
+public enum StartupObservationKind
+{
+  Added,
+  Removed,
+  State,
+  Command
+}

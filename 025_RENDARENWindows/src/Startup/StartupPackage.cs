@@ -1,0 +1,8 @@
+namespace RENDAREN.Windows.Startup;
+
+public sealed record StartupPackage(
+ string FamilyName,
+ string DisplayName,
+ string Publisher,
+ string ManifestPath,
+ string InstallPath);

@@ -1,0 +1,10 @@
+namespace RENDAREN.Windows.Startup;
+
+public enum StartupRuntimeState
+{
+  Running,
+  AppRunning,
+  OtherSession,
+  NotRunning,
+  Unknown
+}

@@ -1,0 +1,7 @@
+namespace RENDAREN.Windows.Startup;
+
+public enum StartupScope
+{
+  User,
+  Machine
+}

@@ -1,0 +1,9 @@
+namespace RENDAREN.Windows.Startup;
+
+public enum StartupSourceKind
+{
+  Run,
+  Run32,
+  StartupFolder,
+  PackagedTask
+}

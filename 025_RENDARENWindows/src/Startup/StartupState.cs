@@ -1,0 +1,11 @@
+namespace RENDAREN.Windows.Startup;
+
+public enum StartupState
+{
+  Enabled,
+  Disabled,
+  ApprovalWithoutItem,
+  PolicyEnabled,
+  PolicyDisabled,
+  Unknown
+}

@@ -1,0 +1,4 @@
+namespace RENDAREN.Management
+{
+    public readonly record struct ManagementSession(int Id, long SignIn);
+}

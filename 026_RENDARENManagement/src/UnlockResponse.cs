@@ -1,0 +1,5 @@
+namespace RENDAREN.Management;
+
+public sealed record UnlockResult(UnlockOutcome Outcome, ManagementStatus Status);
+
+public sealed record ImportResult(ImportOutcome Outcome, ManagementStatus Status);

@@ -1,0 +1,3 @@
+namespace RENDAREN.Server.Protocol;
+
+public sealed record KeyRotation(string PublicKey);

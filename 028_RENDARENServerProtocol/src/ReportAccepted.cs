@@ -1,0 +1,6 @@
+namespace RENDAREN.Server.Protocol;
+
+public sealed record ReportAccepted(
+    string ReportId,
+    bool Duplicate,
+    AgentPolicy Policy);

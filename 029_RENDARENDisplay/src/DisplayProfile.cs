@@ -1,0 +1,2 @@
+namespace RENDAREN.Display;
+public sealed record DisplayProfile(int SchemaVersion, DateTimeOffset ExportedAt, string Origin, bool RemoteSession, IReadOnlyList<ProfileMonitor> Monitors);

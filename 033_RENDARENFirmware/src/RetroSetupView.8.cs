@@ -1,0 +1,7 @@
+using RENDAREN.UI.WinForms;
+
+namespace RENDAREN.Firmware;
+
+public sealed partial class RetroSetupView : UserControl, IPaletteAware
+{
+}

@@ -1,0 +1,3 @@
+namespace RENDAREN.Firmware;
+
+internal sealed record SetupNavigationFrame(SetupPresentationForm Form, int SelectedIndex);

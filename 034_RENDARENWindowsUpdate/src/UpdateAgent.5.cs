@@ -1,0 +1,5 @@
+#pragma warning disable CS1591
+namespace RENDAREN.WindowsUpdate;
+public static partial class UpdateAgent
+{
+}

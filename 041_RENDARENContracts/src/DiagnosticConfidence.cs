@@ -1,0 +1,7 @@
+namespace RENDAREN.Contracts;
+
+public enum DiagnosticConfidence
+{
+    Suspected,
+    Confirmed
+}

@@ -1,0 +1,9 @@
+namespace RENDAREN.Contracts;
+
+public enum DiagnosticFindingState
+{
+    Unknown,
+    Active,
+    Resolved,
+    Suppressed
+}

@@ -1,0 +1,10 @@
+namespace RENDAREN.Contracts;
+
+public enum DiagnosticRepairEligibility
+{
+    Unknown,
+    Unavailable,
+    RequiresConfirmation,
+    Eligible,
+    Blocked
+}

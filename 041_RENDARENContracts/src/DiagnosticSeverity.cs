@@ -1,0 +1,8 @@
+namespace RENDAREN.Contracts;
+
+public enum DiagnosticSeverity
+{
+    Information,
+    Warning,
+    Error
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace RENDAREN.Contracts;
+
+public interface IRendarenCloseRequestedView
+{
+    event EventHandler CloseRequested;
+}

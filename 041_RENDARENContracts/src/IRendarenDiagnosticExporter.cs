@@ -1,0 +1,6 @@
+namespace RENDAREN.Contracts;
+
+public interface IRendarenDiagnosticExporter
+{
+    bool ExportDiagnostic(string path);
+}

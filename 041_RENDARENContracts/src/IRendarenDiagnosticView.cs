@@ -1,0 +1,6 @@
+namespace RENDAREN.Contracts;
+
+public interface IRendarenDiagnosticView
+{
+    void LoadDiagnostic(string path, string source);
+}

@@ -1,0 +1,6 @@
+namespace RENDAREN.Contracts;
+
+public interface IRendarenNavigableView
+{
+    RendarenNavigationResult Navigate(RendarenNavigationRequest request);
+}

@@ -1,0 +1,3 @@
+namespace RENDAREN.Contracts;
+
+public sealed record ModuleDescriptor(string Id, string Name, Version Version);

@@ -1,0 +1,3 @@
+namespace RENDAREN.Contracts;
+
+public sealed record RendarenNavigationRequest(string ToolId, string? Route = null, RendarenObjectReference? Target = null);

@@ -1,0 +1,9 @@
+namespace RENDAREN.Contracts;
+
+public enum RendarenNavigationStatus
+{
+    Opened,
+    TargetNotFound,
+    ToolUnavailable,
+    UnsupportedTarget
+}

@@ -1,0 +1,5 @@
+namespace RENDAREN.Contracts;
+
+public sealed record RendarenObjectRelation(
+    string Kind,
+    RendarenObjectReference Target);
