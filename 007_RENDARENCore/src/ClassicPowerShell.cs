@@ -6,7 +6,7 @@ namespace RENDAREN.Core
         Shell,
         Applet,
         Network,
-        External,
+        Executable,
         SystemInformation,
         Admin,
         Crash,
@@ -14,7 +14,12 @@ namespace RENDAREN.Core
         WinGet,
         Settings,
         Module,
-        ManagedApplication
+        ManagedApplication,
+        Folder, RendarenControl, Wizard, InterfaceDialect, DeviceWorkspace, ModuleSnapIn, Diagnostic,
+        // The App's names for the catalog kinds: MmcModule owns Console/Device, WindowsModule Builtin/External.
+        Console = Mmc, ManagementConsole = Mmc, MmcSnapIn = Mmc, ConsoleSnapIn = Mmc,
+        Device = ManagedApplication, Application = ManagedApplication,
+        External = Shell, Command = Shell, Builtin = Applet, ControlPanel = Applet, SettingsUri = Settings
     }
 
     public enum ToolPurpose

@@ -20,7 +20,7 @@ public static class ServerConnection
     [SupportedOSPlatform("windows")]
     public static async Task<ServerConnectionResponse> AskAsync(string operation, string? code, CancellationToken stop)
     {
-        await using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
+        using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
 
         using var connect = CancellationTokenSource.CreateLinkedTokenSource(stop);
         connect.CancelAfter(TimeSpan.FromSeconds(3));

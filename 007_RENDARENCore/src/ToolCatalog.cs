@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using RENDAREN.Core.Properties;
 
 namespace RENDAREN.Core;
 
@@ -37,7 +36,7 @@ public static class ToolCatalog
         Mmc("routing", "network", "rrasmgmt.msc", "virtualization", "RRAS VPN routing NAT", Strings.Prerequisite_RsatRemoteAccess),
         Mmc("server-backup", "system", "wbadmin.msc", "storage-backup", "backup restore server", Strings.Prerequisite_ServerBackup),
         Mmc("deployment", "administration", "WdsMgmt.msc", "virtualization", "WDS PXE deployment images", Strings.Prerequisite_Wds),
-        Mmc("rd-licensing", "administration", "licmgr.exe", "virtualization", "RDS CAL terminal server", Strings.Prerequisite_RdLicensing, ToolKind.External),
+        Mmc("rd-licensing", "administration", "licmgr.exe", "virtualization", "RDS CAL terminal server", Strings.Prerequisite_RdLicensing, ToolKind.Executable),
         Page("bitlocker", "security", "D9EF8727-CAC2-4E60-809E-86F80A666C91", "policies-security", "encryption recovery key TPM"),
         Page("credentials", "users", "1206F5F1-0569-412C-8FEC-3204630DFB70", "accounts-access", "credential vault password"),
         Page("user-accounts", "users", "60632754-C523-4B62-B45C-4172DA012619", "accounts-access", "account login"),
@@ -138,7 +137,7 @@ public static class ToolCatalog
         => Tool(id, category, "⚙", ToolKind.Settings, uri, group, keywords);
 
     private static ToolEntry Exe(string id, string category, string file, string group, string keywords, string arguments = "", string prerequisite = "")
-        => Tool(id, category, "⚙", ToolKind.External, file, group, keywords, prerequisite, arguments);
+        => Tool(id, category, "⚙", ToolKind.Executable, file, group, keywords, prerequisite, arguments);
 
     private static ToolEntry DescribeBaseTool(ToolEntry tool)
     {
@@ -194,7 +193,7 @@ public static class ToolCatalog
         {
             ToolKind.Network or ToolKind.Admin or ToolKind.Crash => ToolPurpose.Check,
             ToolKind.SystemInformation => ToolPurpose.Information,
-            ToolKind.Mmc or ToolKind.External or ToolKind.WindowsUpdate or ToolKind.WinGet or ToolKind.Module => ToolPurpose.Manage,
+            ToolKind.Mmc or ToolKind.Executable or ToolKind.WindowsUpdate or ToolKind.WinGet or ToolKind.Module => ToolPurpose.Manage,
             _ => ToolPurpose.Settings,
         },
     };
@@ -208,7 +207,7 @@ public static class ToolCatalog
     };
 
     public static bool Matches(ToolEntry tool, string search) => search
-        .Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        .Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(word => word.Trim())
         .All(word => $"{tool.Name} {tool.Description} {DisplayName(tool.Category)} {DisplayName(tool.Group)} {tool.Keywords} {tool.Target} {tool.Prerequisite} {PurposeLabel(PurposeOf(tool))}"
             .Contains(word, StringComparison.CurrentCultureIgnoreCase));
 

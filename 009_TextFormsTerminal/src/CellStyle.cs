@@ -3,7 +3,7 @@ namespace TextForms.Terminal;
 /// <summary>
 /// 描画修飾を表します。
 /// </summary>
-public readonly record struct CellStyle
+public record struct CellStyle
 {
 	/// <summary>
 	/// CellStyle を初期化します。
@@ -21,17 +21,17 @@ public readonly record struct CellStyle
 	/// <summary>
 	/// CellStyle を取得します。
 	/// </summary>
-	public TerminalColor Foreground { get; init; }
+	public TerminalColor Foreground { get; set; }
 
 	/// <summary>
 	/// CellStyle を取得します。
 	/// </summary>
-	public TerminalColor Background { get; init; }
+	public TerminalColor Background { get; set; }
 
 	/// <summary>
 	/// CellStyle を取得します。
 	/// </summary>
-	public TextAttributes Attributes { get; init; }
+	public TextAttributes Attributes { get; set; }
 
 	/// <summary>
 	/// 各要素へ分解します。

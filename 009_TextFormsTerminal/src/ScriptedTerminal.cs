@@ -36,6 +36,8 @@ public sealed class ScriptedTerminal : ITerminal
     /// <inheritdoc />
     public void Write(string data) { Output.Append(data); }
     /// <inheritdoc />
+    public bool RequestBell() { if (Capabilities.Bell != true) return false; Write("\a"); return true; }
+    /// <inheritdoc />
     public bool TryReadInput(TimeSpan timeout, [NotNullWhen(true)] out InputEvent? input)
     {
         if (_input.TryDequeue(out input)) { _emptyReads = 0; return true; }
@@ -46,7 +48,7 @@ public sealed class ScriptedTerminal : ITerminal
     public ScriptedTerminal Enqueue(InputEvent input) { _input.Enqueue(input); _emptyReads = 0; return this; }
     /// <summary>Queues a key event with optional modifiers.</summary>
     /// <param name="key">The logical key.</param><param name="modifiers">The modifiers.</param>
-    public ScriptedTerminal Press(ConsoleKey key, ConsoleModifiers modifiers = ConsoleModifiers.None) =>
+    public ScriptedTerminal Press(ConsoleKey key, ConsoleModifiers modifiers = 0) =>
         Enqueue(new KeyInputEvent(key, key switch
         {
             >= ConsoleKey.A and <= ConsoleKey.Z when modifiers.HasFlag(ConsoleModifiers.Control) => (char)(key - ConsoleKey.A + 1),
@@ -60,7 +62,7 @@ public sealed class ScriptedTerminal : ITerminal
             _ => default
         }, modifiers));
     /// <summary>Queues a button-1 press and release sequence.</summary><param name="x">Zero-based column.</param><param name="y">Zero-based row.</param>
-    public ScriptedTerminal Click(int x, int y) => Enqueue(new MouseInputEvent(new(x, y), MouseAction.Down, MouseButton.Left)).Enqueue(new MouseInputEvent(new(x, y), MouseAction.Up, MouseButton.Left));
+    public ScriptedTerminal Click(int x, int y) => Enqueue(new MouseInputEvent(new(x, y), MouseAction.Press, MouseButton.Left)).Enqueue(new MouseInputEvent(new(x, y), MouseAction.Release, MouseButton.Left));
     /// <summary>Queues printable text as individual key events.</summary><param name="text">Text to type.</param>
     public ScriptedTerminal Type(string text)
     {
@@ -70,7 +72,7 @@ public sealed class ScriptedTerminal : ITerminal
             >= 'A' and <= 'Z' => ConsoleKey.A + character - 'A',
             >= '0' and <= '9' => ConsoleKey.D0 + character - '0',
             ' ' => ConsoleKey.Spacebar,
-            _ => ConsoleKey.None
+            _ => (ConsoleKey)0
         }, character, char.IsUpper(character) ? ConsoleModifiers.Shift : default));
         return this;
     }

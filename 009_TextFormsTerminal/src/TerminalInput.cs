@@ -13,11 +13,11 @@ public enum BoxStyle {
 /// <summary>Mouse action categories reported by a terminal.</summary>
 public enum MouseAction { 
     /// <summary>A button was pressed.</summary>
-    Down, 
+    Press, 
     /// <summary>A button was released.</summary>
-    Up, 
+    Release, 
     /// <summary>The pointer moved while reporting was enabled.</summary>
-    Move, 
+    Drag, 
     /// <summary>The wheel moved.</summary>
     Wheel }
 /// <summary>Mouse buttons reported by a terminal.</summary>

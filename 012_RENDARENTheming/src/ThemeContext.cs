@@ -4,6 +4,12 @@ namespace RENDAREN.Theming
 {
     public sealed class ThemeContext
     {
+        public ThemeContext(ThemePalette current)
+        {
+            ArgumentNullException.ThrowIfNull(current);
+            Current = current;
+        }
+
         public ThemePalette Current { get; private set; } = ThemePalette.Light;
 
         public event EventHandler? Changed;

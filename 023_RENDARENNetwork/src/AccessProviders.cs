@@ -73,7 +73,7 @@ internal static class OpnSenseAccess
         devices.Add(new DiscoveredDevice(
             Source, address,
             Name: system is { } info ? JsonFields.Str(info, "name") : null,
-            Model: Source, Version: system is { } v ? JsonFields.Str(v, "versions") ?? JsonFields.Str(v, "version") : null,
+            Model: Source, Firmware: system is { } v ? JsonFields.Str(v, "versions") ?? JsonFields.Str(v, "version") : null,
             Serial: null, Mac: own,
             Kind: TopologyKind.Gateway, Manufacturer: "Deciso"));
 
@@ -91,7 +91,7 @@ internal static class OpnSenseAccess
                 Source,
                 JsonFields.Str(row, "ip"),
                 Name: lease.ValueKind == JsonValueKind.Object ? JsonFields.Str(lease, "hostname", "client-hostname") : JsonFields.Str(row, "hostname"),
-                Model: null, Version: null, Serial: null,
+                Model: null, Firmware: null, Serial: null,
                 Mac: NetworkTopology.FormatMac(mac),
                 Manufacturer: JsonFields.Str(row, "manufacturer"),
                 Uplink: new DiscoveredUplink(own ?? address, port, 0, false, null, null, null, false)));
@@ -106,7 +106,7 @@ internal static class OpnSenseAccess
             devices.Add(new DiscoveredDevice(
                 Source, JsonFields.Str(lease, "address"),
                 Name: JsonFields.Str(lease, "hostname", "client-hostname"),
-                Model: null, Version: null, Serial: null,
+                Model: null, Firmware: null, Serial: null,
                 Mac: NetworkTopology.FormatMac(mac),
                 Uplink: new DiscoveredUplink(own ?? address, JsonFields.Str(lease, "if_descr", "if"), 0, false, null, null, null, false)));
         }
@@ -162,7 +162,7 @@ internal static class FortiGateAccess
             Source, address,
             Name: JsonFields.Str(status, "results.hostname"),
             Model: JsonFields.Str(status, "results.model_number") is { } number ? "FortiGate " + number : JsonFields.Str(status, "results.model", "results.model_name"),
-            Version: JsonFields.Str(status, "version") is { } ver ? "FortiOS " + ver + (JsonFields.Str(status, "build") is { } b ? " build " + b : "") : null,
+            Firmware: JsonFields.Str(status, "version") is { } ver ? "FortiOS " + ver + (JsonFields.Str(status, "build") is { } b ? " build " + b : "") : null,
             Serial: JsonFields.Str(status, "serial"),
             Kind: TopologyKind.Gateway, Manufacturer: "Fortinet"));
 
@@ -183,7 +183,7 @@ internal static class FortiGateAccess
                 Source, ip,
                 Name: JsonFields.Str(sw, "switch-id", "name"),
                 Model: JsonFields.Str(sw, "model", "type") ?? "FortiSwitch",
-                Version: JsonFields.Str(sw, "os_version"), Serial: JsonFields.Str(sw, "serial"),
+                Firmware: JsonFields.Str(sw, "os_version"), Serial: JsonFields.Str(sw, "serial"),
                 Kind: TopologyKind.Switch, Manufacturer: "Fortinet",
                 Uplink: new DiscoveredUplink(address, JsonFields.Str(sw, "fgt_peer_intf_name"), 0,
                                              false, null, null, null, true)));
@@ -201,7 +201,7 @@ internal static class FortiGateAccess
                 Source, ip,
                 Name: JsonFields.Str(ap, "name", "wtp_id"),
                 Model: JsonFields.Str(ap, "wtp_profile", "model") ?? "FortiAP",
-                Version: JsonFields.Str(ap, "os_version"), Serial: JsonFields.Str(ap, "serial"),
+                Firmware: JsonFields.Str(ap, "os_version"), Serial: JsonFields.Str(ap, "serial"),
                 Mac: JsonFields.Str(ap, "board_mac"),
                 Kind: TopologyKind.AccessPoint,
                 Manufacturer: "Fortinet",
@@ -221,7 +221,7 @@ internal static class FortiGateAccess
                 Source,
                 JsonFields.Str(wifi, "ip"),
                 JsonFields.Str(wifi, "host", "hostname"),
-                Model: null, Version: null, Serial: null,
+                Model: null, Firmware: null, Serial: null,
                 Mac: NetworkTopology.FormatMac(mac),
                 Uplink: new DiscoveredUplink(
                     ip, JsonFields.Str(wifi, "radio_type", "band"),
@@ -249,7 +249,7 @@ internal static class FortiGateAccess
                 Source,
                 JsonFields.Str(det, "ipv4_address", "ip"),
                 JsonFields.Str(det, "hostname", "host"),
-                Model: null, Version: null, Serial: null,
+                Model: null, Firmware: null, Serial: null,
                 Mac: NetworkTopology.FormatMac(mac),
                 Manufacturer: JsonFields.Str(det, "hardware_vendor"),
                 Facts: JsonFields.Str(det, "os_name") is { } os

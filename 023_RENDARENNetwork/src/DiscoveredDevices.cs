@@ -21,7 +21,8 @@ public sealed record DiscoveredUplink(
     bool Confirmed = true,
     string? RemotePort = null,
     int? Channel = null,
-    bool Neighbor = false);
+    bool Neighbor = false,
+    bool PortActive = false);
 
 /// <summary>A device as seen by one discovery source.</summary>
 public sealed record DiscoveredDevice(

@@ -23,7 +23,7 @@ public enum LinkCapabilities
 
 public enum LinkProtocol { Lldp, Cdp, Fdp, Edp, Sonmp }
 
-public enum NeighborState { Unreachable, Incomplete, Probe, Delay, Stale, Reachable, Permanent }
+public enum NeighborState { Unreachable, Incomplete, Probe, Delay, Stale, Reachable, Permanent, Connected, Unknown, Failed }
 
 public enum SignalBand { Good, Fair, Weak, Unknown }
 
@@ -36,7 +36,7 @@ public enum SnmpPrivacy { None, Aes128, Aes256, Des }
 /// </summary>
 public enum SnmpVersion { V2c, V3, V1 }
 
-public enum SourceState { Waiting, Running, Done, Skipped, Failed }
+public enum SourceState { Waiting, Running, Done, Skipped, Failed, Success }
 
 public enum TopologyKind
 {
@@ -56,6 +56,8 @@ public enum TopologyKind
     VirtualMachine,
     Ups,
     Pdu,
+    Unknown,
+    Root,
 }
 
 public enum TopologyLevel { Normal, Notice, Problem }

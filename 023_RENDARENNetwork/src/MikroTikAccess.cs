@@ -120,7 +120,7 @@ internal static class MikroTikAccess
                 if (Get(r, "ap") == "true") continue;
                 var id = DiscoveredDevices.Mac(Get(r, "mac-address"));
                 if (id == null || !found.Add(id)) continue;
-                result.Add(new DiscoveredDevice(Source, AddressOf(id), HostName(id), mac: NetworkTopology.FormatMac(id), uplink: new DiscoveredUplink(mac ?? address,
+                result.Add(new DiscoveredDevice(Source, AddressOf(id), HostName(id), Mac: NetworkTopology.FormatMac(id), Uplink: new DiscoveredUplink(mac ?? address,
                     KnownPort(Get(r, "interface")), Rate(Get(r, "tx-rate")) ?? 0, true, Number(Get(r, rssiName) ?? Get(r, "signal")), Get(r, "ssid"))));
             }
         foreach (var host in Table("/interface/bridge/host"))
@@ -131,13 +131,13 @@ internal static class MikroTikAccess
             var port = KnownPort(Get(host, "on-interface") ?? Get(host, "interface"));
             if (port == null || usedPorts.Contains(port)) continue;
             found.Add(id);
-            result.Add(new DiscoveredDevice(Source, AddressOf(id), HostName(id), mac: NetworkTopology.FormatMac(id), uplink: new DiscoveredUplink(mac ?? address, port)));
+            result.Add(new DiscoveredDevice(Source, AddressOf(id), HostName(id), Mac: NetworkTopology.FormatMac(id), Uplink: new DiscoveredUplink(mac ?? address, port)));
         }
         foreach (var (id, neighbor) in neighborById)
         {
             if (!found.Add(id)) continue;
-            result.Add(new DiscoveredDevice(Source, Get(neighbor, "address"), HostName(id), mac: NetworkTopology.FormatMac(id),
-                uplink: new DiscoveredUplink(mac ?? address, KnownPort(Get(neighbor, "interface")), 0, false, null, null, null, false)));
+            result.Add(new DiscoveredDevice(Source, Get(neighbor, "address"), HostName(id), Mac: NetworkTopology.FormatMac(id),
+                Uplink: new DiscoveredUplink(mac ?? address, KnownPort(Get(neighbor, "interface")), 0, false, null, null, null, false)));
         }
         return result;
     }

@@ -104,7 +104,7 @@ internal static class OmadaAccess
             result.Add(new DiscoveredDevice(Source, JsonFields.Str(d, "ip"),
                 JsonFields.Str(d, "name"), JsonFields.Str(d, "showModel", "model"),
                 JsonFields.Str(d, "firmwareVersion", "version"), JsonFields.Str(d, "sn", "serialNumber"), JsonFields.Str(d, "mac"),
-                Kind: Kind(JsonFields.Str(d, "type")), Vendor: "TP-Link", Facts: facts,
+                Kind: Kind(JsonFields.Str(d, "type")), Manufacturer: "TP-Link", Facts: facts,
                 Uplink: uplink is null ? null : new DiscoveredUplink(uplink,
                     port is > 0 ? "Port " + port : null, 0, JsonFields.Bool(d, "wirelessLinked") ?? false, PortActive: true)));
         }

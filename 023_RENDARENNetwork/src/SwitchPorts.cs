@@ -39,7 +39,7 @@ public static class SwitchPorts
 
     public static IReadOnlyList<SwitchPort> For(TopologyNode node, TopologyNode parent, bool virtualPorts = false)
     {
-        if (node.Source is not SnmpDevice d || node.Kind is not (TopologyKind.Switch or TopologyKind.Ap or TopologyKind.Router))
+        if (node.Source is not SnmpDevice d || node.Kind is not (TopologyKind.Switch or TopologyKind.AccessPoint or TopologyKind.Gateway))
             return Array.Empty<SwitchPort>();
 
         // Who's attached where: children come in already matched to ports and segments to their

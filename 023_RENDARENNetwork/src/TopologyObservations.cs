@@ -138,7 +138,7 @@ public static class TopologyObservations
     public static IEnumerable<TopologyObservation> Upnp(IEnumerable<UpnpDevice> devices, DateTimeOffset now) =>
         devices.Select(device => Make("device", "app", "upnp", "suspected", new ObservationScope(),
             new ObservedEndpoint(false, Name: device.Name, Addresses: [device.Address],
-                Serial: device.Serial, Model: device.Model, Manufacturer: device.Manufacturer),
+                Serial: device.Serial, Model: device.Model, Vendor: device.Manufacturer),
             null, device.DeviceType ?? "UPnP", now));
 
     private static string Key(ObservedEndpoint? end) =>

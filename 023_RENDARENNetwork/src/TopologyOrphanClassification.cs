@@ -2,7 +2,7 @@ using RENDAREN.Network.Onvif;
 
 namespace RENDAREN.Network;
 
-public sealed record TopologyLink(string Port, long SpeedMbps, bool Wireless, int? Signal, string Detail, TopologyLevel Level = TopologyLevel.Normal, string? Note = null, bool Inferred = false, string? RemotePort = null);
+public sealed record TopologyLink(string? Port = null, long SpeedMbps = 0, bool Wireless = false, int? Signal = null, string? Detail = null, TopologyLevel Level = TopologyLevel.Normal, string? Note = null, bool Inferred = false, string? RemotePort = null);
 public sealed record TopologyConnection(string Parent, TopologyLink Uplink);
 
 public sealed class TopologyNode

@@ -55,7 +55,7 @@ public static partial class WsDiscovery
     private static string[] Words(XElement? element) =>
         element?.Value.Split([' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries) ?? [];
 
-    public static IReadOnlyList<WsdMatch> ParseMatches(string xml, IReadOnlySet<string> sent)
+    public static IReadOnlyList<WsdMatch> ParseMatches(string xml, ISet<string> sent)
     {
         if (Load(xml) is not { } document)
             return Array.Empty<WsdMatch>();
@@ -120,7 +120,7 @@ public static partial class WsDiscovery
         IReadOnlyList<NetworkAdapterInfo> adapters, TimeSpan listen, CancellationToken token)
     {
         var networks = DiscoveryProtocols.Networks(adapters)
-            .GroupBy(n => n.LocalAddress).Select(g => g.First()).Take(16).ToArray();
+            .GroupBy(n => n.Address).Select(g => g.First()).Take(16).ToArray();
         if (networks.Length == 0)
             return Array.Empty<DiscoveredDevice>();
 

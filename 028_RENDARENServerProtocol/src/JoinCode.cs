@@ -25,7 +25,7 @@ public static class JoinCode
     }
 
     /// <summary>Server base URL, pinned fingerprint, enrolment token — or null.</summary>
-    public static (string Server, string Fingerprint, string Token)? Decode(string? text)
+    public static (string Endpoint, string Pin, string Token)? Decode(string? text)
     {
         if (text is null || !text.Trim().StartsWith(Prefix, StringComparison.Ordinal)) return null;
         string b64 = text.Trim()[Prefix.Length..].Replace('-', '+').Replace('_', '/');

@@ -52,7 +52,7 @@ public sealed class DisplayTelemetrySession : IDisposable, IAsyncDisposable
 
                 if (provider is null && initializationError is null)
                 {
-                    try { provider = new LibreHardwareMonitorProvider(includeElevatedLocalSensors: true); }
+                    try { provider = new LibreHardwareMonitorProvider(gpuOnly: true); }
                     catch (Exception ex) { initializationError = ex.Message; }
                 }
                 token.ThrowIfCancellationRequested();

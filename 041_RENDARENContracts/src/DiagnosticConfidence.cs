@@ -3,5 +3,6 @@ namespace RENDAREN.Contracts;
 public enum DiagnosticConfidence
 {
     Suspected,
-    Confirmed
+    Confirmed,
+    Unknown
 }

@@ -22,7 +22,7 @@ public sealed record DiagnosticFinding(
     public DateTimeOffset? LastChecked { get; init; }
     public DateTimeOffset? ResolvedAt { get; init; }
     public DiagnosticConfidence RepairConfidence { get; init; }
-    public DiagnosticRepairEligibility RepairEligibility { get; init; }
+    public DiagnosticRepairEligibility RepairEligibility { get; set; }
 
     public bool CanOfferRepair =>
         State == DiagnosticFindingState.Active

@@ -5,5 +5,8 @@ public enum DiagnosticFindingState
     Unknown,
     Active,
     Resolved,
-    Suppressed
+    Suppressed,
+    Open,
+    Closed,
+    Current
 }

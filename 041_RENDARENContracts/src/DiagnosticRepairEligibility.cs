@@ -6,5 +6,8 @@ public enum DiagnosticRepairEligibility
     Unavailable,
     RequiresConfirmation,
     Eligible,
-    Blocked
+    Blocked,
+    NotEligible,
+    Guided,
+    Offline
 }

@@ -8,11 +8,7 @@ public interface IRendarenModule : IDisposable
 
     IReadOnlyList<ModuleTool> Tools { get; }
 
-    IReadOnlyList<ModuleCategory> Categories => Array.Empty<ModuleCategory>();
-
     void Initialize(ModuleContext context);
 
     IRendarenView CreateView(string toolId);
-
-    void ApplyTheme(ThemePalette palette) { }
 }

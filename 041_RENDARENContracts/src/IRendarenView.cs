@@ -8,6 +8,4 @@ public interface IRendarenView : IDisposable
     Control Content { get; }
 
     bool CanClose();
-
-    void ApplyTheme(ThemePalette palette) { }
 }

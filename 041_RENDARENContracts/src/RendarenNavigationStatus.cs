@@ -5,5 +5,13 @@ public enum RendarenNavigationStatus
     Opened,
     TargetNotFound,
     ToolUnavailable,
-    UnsupportedTarget
+    UnsupportedTarget,
+    ToolNotFound,
+    UnsupportedLocation,
+    InvalidTarget,
+    Unavailable,
+    Unsupported,
+    NotFound,
+    Refused,
+    UnsupportedRoute
 }
