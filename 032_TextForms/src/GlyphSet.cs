@@ -32,12 +32,12 @@ public sealed class GlyphSet
         ScrollThumb = '■',
     };
 
-    public BoxStyle WindowBorder { get; set; } = BoxStyle.Modern;
-    public BoxStyle DialogBorder { get; set; } = BoxStyle.Modern;
-    public BoxStyle ButtonBorder { get; set; } = BoxStyle.Modern;
+    public BoxStyle WindowBorder { get; set; } = BoxStyle.Rounded;
+    public BoxStyle DialogBorder { get; set; } = BoxStyle.Rounded;
+    public BoxStyle ButtonBorder { get; set; } = BoxStyle.Rounded;
     public BoxStyle FieldBorder { get; set; }
-    public BoxStyle DefaultButtonBorder { get; set; } = BoxStyle.DoubleModern;
-    public BoxStyle GroupBorder { get; set; } = BoxStyle.Modern;
+    public BoxStyle DefaultButtonBorder { get; set; } = BoxStyle.Heavy;
+    public BoxStyle GroupBorder { get; set; } = BoxStyle.Rounded;
 
     public char ControlBox { get; set; } = '≡';
     public char Minimize { get; set; } = '▁';

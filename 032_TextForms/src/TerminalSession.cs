@@ -251,7 +251,7 @@ public sealed class TerminalSession : IDisposable
 		VerifyAccess();
 		RunPendingWork();
 		InputEvent input = null!;
-		while (!_exitRequested && _terminal.TryReadInput(TimeSpan.Zero, ref input))
+		while (!_exitRequested && _terminal.TryReadInput(TimeSpan.Zero, out input))
 		{
 			ProcessInput(input);
 			RunPendingWork();
@@ -317,7 +317,7 @@ public sealed class TerminalSession : IDisposable
 	internal static TerminalSession? FindFor(Control? control)
 	{
 		// Fast path when no session exists at all.
-		if (Volatile.Read(in s_sessionCount) == 0)
+		if (Volatile.Read(ref s_sessionCount) == 0)
 		{
 			return null;
 		}
@@ -394,9 +394,9 @@ public sealed class TerminalSession : IDisposable
 		return ReferenceEquals(_focused, target);
 	}
 
-	internal Task<object?> Post(Func<object?> work, bool rethrowOnUiThread)
+	internal Task<object?> Post(Func<object?> work, bool queued)
 	{
-		var item = new PostedWork(work, rethrowOnUiThread);
+		var item = new PostedWork(work, queued);
 		_posted.Enqueue(item);
 		if (_disposed)
 		{
@@ -483,7 +483,7 @@ public sealed class TerminalSession : IDisposable
 		while (!_exitRequested && keepRunning())
 		{
 			Render();
-			if (_terminal.TryReadInput(_options.IdleInterval, ref input))
+			if (_terminal.TryReadInput(_options.IdleInterval, out input))
 			{
 				ProcessInput(input);
 			}
@@ -993,7 +993,7 @@ public sealed class TerminalSession : IDisposable
 		}
 		var window = _windows[^1];
 		var hit = FindControlAt(window, position).GetValueOrDefault();
-		var shouldClick = ReferenceEquals(hit.Control, control) && control.Enabled && control is not ScrollBar;
+		var shouldClick = ReferenceEquals(hit.Control, control) && control.Enabled && control is not System.Windows.Forms.ScrollBar;
 		var args = shouldClick
 			? CreateMouseArgs(window, hit, position)
 			: new MouseEventArgs(MouseButtons.Left, 1, -1, -1, 0);

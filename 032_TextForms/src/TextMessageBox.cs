@@ -37,7 +37,7 @@ internal static class TextMessageBox
             SizeF cellScale)
         {
             AutoScaleMode = AutoScaleMode.None;
-            var metrics = CellMetrics.Create(this, cellScale);
+            var metrics = CellMetrics.Create(this, cellScale, false);
             DialogResult[] results = GetResults(buttons);
             _hasCancel = Array.IndexOf(results, DialogResult.Cancel) >= 0;
             _onlyResult = results.Length == 1 ? results[0] : DialogResult.None;
@@ -64,7 +64,7 @@ internal static class TextMessageBox
             {
                 MessageBoxDefaultButton.Button2 => 1,
                 MessageBoxDefaultButton.Button3 => 2,
-                MessageBoxDefaultButton.Button4 => 3,
+                var button when button == MessageBoxDefaultButton.Button4 => 3,
                 _ => 0,
             });
             for (int i = 0; i < results.Length; i++)
@@ -108,7 +108,7 @@ internal static class TextMessageBox
             MessageBoxButtons.YesNoCancel => [DialogResult.Yes, DialogResult.No, DialogResult.Cancel],
             MessageBoxButtons.YesNo => [DialogResult.Yes, DialogResult.No],
             MessageBoxButtons.RetryCancel => [DialogResult.Retry, DialogResult.Cancel],
-            MessageBoxButtons.CancelTryContinue => [DialogResult.Cancel, DialogResult.TryAgain, DialogResult.Continue],
+            var other when other == MessageBoxButtons.CancelTryContinue => [DialogResult.Cancel, DialogResult.TryAgain, DialogResult.Continue],
             _ => [DialogResult.OK],
         };
 
@@ -124,8 +124,8 @@ internal static class TextMessageBox
                 DialogResult.Abort => de ? "&Abbrechen" : "&Abort",
                 DialogResult.Retry => de ? "&Wiederholen" : "&Retry",
                 DialogResult.Ignore => de ? "&Ignorieren" : "&Ignore",
-                DialogResult.TryAgain => de ? "&Wiederholen" : "&Try Again",
-                DialogResult.Continue => de ? "W&eiter" : "&Continue",
+                var tryAgain when tryAgain == DialogResult.TryAgain => de ? "&Wiederholen" : "&Try Again",
+                var next when next == DialogResult.Continue => de ? "W&eiter" : "&Continue",
                 _ => result.ToString(),
             };
         }

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace TextForms.Interop;
@@ -16,235 +14,240 @@ internal static class ControlAccess
 {
     private static readonly Lazy<FieldInfo> s_trackBarValue = new(() =>
         typeof(TrackBar).GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
-            .Single(f => f.FieldType == typeof(int) && f.Name.TrimStart('_') == "value"));
-    private static readonly Lazy<Action<Control, bool>> s_setVisible = new(() => BuildStateSetter("Visible"));
-    private static readonly Lazy<Action<Control, bool>> s_setModal = new(() => BuildStateSetter("Modal"));
+            .Single(f => f.FieldType == typeof(int) && f.Name.TrimStart('_') is "value" or "position"));
+    private static readonly Lazy<Action<Control, bool>> s_setVisible = new(() => BuildStateSetter(typeof(Control), "is_visible"));
+    private static readonly Lazy<Action<Control, bool>> s_setModal = new(() => BuildStateSetter(typeof(Form), "is_modal"));
 
     // --- ApplicationContext internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnMainFormClosed")]
-    public static extern void OnContextMainFormClosed(ApplicationContext context, object? sender, EventArgs e);
+    public static void OnContextMainFormClosed(ApplicationContext context, object? sender, EventArgs e) =>
+        Bind<Action<ApplicationContext, object?, EventArgs>>("OnMainFormClosed")(context, sender, e);
 
     // --- ScrollBar internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnScroll")]
-    public static extern void OnScroll(ScrollBar bar, ScrollEventArgs e);
+    public static void OnScroll(ScrollBar bar, ScrollEventArgs e) =>
+        Bind<Action<ScrollBar, ScrollEventArgs>>("OnScroll")(bar, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnScroll")]
-    public static extern void OnScroll(TrackBar track, EventArgs e);
+    public static void OnScroll(TrackBar track, EventArgs e) =>
+        Bind<Action<TrackBar, EventArgs>>("OnScroll")(track, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnValueChanged")]
-    public static extern void OnValueChanged(TrackBar track, EventArgs e);
+    public static void OnValueChanged(TrackBar track, EventArgs e) =>
+        Bind<Action<TrackBar, EventArgs>>("OnValueChanged")(track, e);
 
     // --- DataGridView internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "CancelEdit")]
-    public static extern bool CancelEdit(DataGridView grid, bool endEdit);
+    public static bool CancelEdit(DataGridView grid, bool endEdit) => grid.CancelEdit() && (!endEdit || grid.EndEdit());
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnCellClick")]
-    public static extern void OnCellClick(DataGridView grid, DataGridViewCellEventArgs e);
+    public static void OnCellClick(DataGridView grid, DataGridViewCellEventArgs e) =>
+        Bind<Action<DataGridView, DataGridViewCellEventArgs>>("OnCellClick")(grid, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnCellContentClick")]
-    public static extern void OnCellContentClick(DataGridView grid, DataGridViewCellEventArgs e);
+    public static void OnCellContentClick(DataGridView grid, DataGridViewCellEventArgs e) =>
+        Bind<Action<DataGridView, DataGridViewCellEventArgs>>("OnCellContentClick")(grid, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnColumnHeaderMouseClick")]
-    public static extern void OnColumnHeaderMouseClick(DataGridView grid, DataGridViewCellMouseEventArgs e);
+    public static void OnColumnHeaderMouseClick(DataGridView grid, DataGridViewCellMouseEventArgs e) =>
+        Bind<Action<DataGridView, DataGridViewCellMouseEventArgs>>("OnColumnHeaderMouseClick")(grid, e);
 
     // --- ToolStripDropDown internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnOpening")]
-    public static extern void OnOpening(ToolStripDropDown menu, System.ComponentModel.CancelEventArgs e);
+    public static void OnOpening(ToolStripDropDown menu, System.ComponentModel.CancelEventArgs e) =>
+        Bind<Action<ToolStripDropDown, System.ComponentModel.CancelEventArgs>>("OnOpening")(menu, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnOpened")]
-    public static extern void OnOpened(ToolStripDropDown menu, EventArgs e);
+    public static void OnOpened(ToolStripDropDown menu, EventArgs e) =>
+        Bind<Action<ToolStripDropDown, EventArgs>>("OnOpened")(menu, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnClosing")]
-    public static extern void OnClosing(ToolStripDropDown menu, ToolStripDropDownClosingEventArgs e);
+    public static void OnClosing(ToolStripDropDown menu, ToolStripDropDownClosingEventArgs e) =>
+        Bind<Action<ToolStripDropDown, ToolStripDropDownClosingEventArgs>>("OnClosing")(menu, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnClosed")]
-    public static extern void OnClosed(ToolStripDropDown menu, ToolStripDropDownClosedEventArgs e);
+    public static void OnClosed(ToolStripDropDown menu, ToolStripDropDownClosedEventArgs e) =>
+        Bind<Action<ToolStripDropDown, ToolStripDropDownClosedEventArgs>>("OnClosed")(menu, e);
 
     // --- DateTimePicker internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDropDown")]
-    public static extern void OnDropDown(DateTimePicker picker, EventArgs e);
+    public static void OnDropDown(DateTimePicker picker, EventArgs e) =>
+        Bind<Action<DateTimePicker, EventArgs>>("OnDropDown")(picker, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnCloseUp")]
-    public static extern void OnCloseUp(DateTimePicker picker, EventArgs e);
+    public static void OnCloseUp(DateTimePicker picker, EventArgs e) =>
+        Bind<Action<DateTimePicker, EventArgs>>("OnCloseUp")(picker, e);
 
     // --- MonthCalendar internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDateSelected")]
-    public static extern void OnDateSelected(MonthCalendar calendar, DateRangeEventArgs e);
+    public static void OnDateSelected(MonthCalendar calendar, DateRangeEventArgs e) =>
+        Bind<Action<MonthCalendar, DateRangeEventArgs>>("OnDateSelected")(calendar, e);
 
     // --- Control internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnClick")]
-    public static extern void OnClick(Control control, EventArgs e);
+    public static void OnClick(Control control, EventArgs e) =>
+        Bind<Action<Control, EventArgs>>("OnClick")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnKeyDown")]
-    public static extern void OnKeyDown(Control control, KeyEventArgs e);
+    public static void OnKeyDown(Control control, KeyEventArgs e) =>
+        Bind<Action<Control, KeyEventArgs>>("OnKeyDown")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnKeyPress")]
-    public static extern void OnKeyPress(Control control, KeyPressEventArgs e);
+    public static void OnKeyPress(Control control, KeyPressEventArgs e) =>
+        Bind<Action<Control, KeyPressEventArgs>>("OnKeyPress")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnKeyUp")]
-    public static extern void OnKeyUp(Control control, KeyEventArgs e);
+    public static void OnKeyUp(Control control, KeyEventArgs e) =>
+        Bind<Action<Control, KeyEventArgs>>("OnKeyUp")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnGotFocus")]
-    public static extern void OnGotFocus(Control control, EventArgs e);
+    public static void OnGotFocus(Control control, EventArgs e) =>
+        Bind<Action<Control, EventArgs>>("OnGotFocus")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnLostFocus")]
-    public static extern void OnLostFocus(Control control, EventArgs e);
+    public static void OnLostFocus(Control control, EventArgs e) =>
+        Bind<Action<Control, EventArgs>>("OnLostFocus")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnVisibleChanged")]
-    public static extern void OnVisibleChanged(Control control, EventArgs e);
+    public static void OnVisibleChanged(Control control, EventArgs e) =>
+        Bind<Action<Control, EventArgs>>("OnVisibleChanged")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnMouseDown")]
-    public static extern void OnMouseDown(Control control, MouseEventArgs e);
+    public static void OnMouseDown(Control control, MouseEventArgs e) =>
+        Bind<Action<Control, MouseEventArgs>>("OnMouseDown")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnMouseClick")]
-    public static extern void OnMouseClick(Control control, MouseEventArgs e);
+    public static void OnMouseClick(Control control, MouseEventArgs e) =>
+        Bind<Action<Control, MouseEventArgs>>("OnMouseClick")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnMouseUp")]
-    public static extern void OnMouseUp(Control control, MouseEventArgs e);
+    public static void OnMouseUp(Control control, MouseEventArgs e) =>
+        Bind<Action<Control, MouseEventArgs>>("OnMouseUp")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "UpdateBounds")]
-    public static extern void UpdateBounds(Control control, int x, int y, int width, int height, int clientWidth, int clientHeight);
+    public static void UpdateBounds(Control control, int x, int y, int width, int height, int clientWidth, int clientHeight) =>
+        Bind<Action<Control, int, int, int, int, int, int>>("UpdateBounds")(control, x, y, width, height, clientWidth, clientHeight);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDoubleClick")]
-    public static extern void OnDoubleClick(Control control, EventArgs e);
+    public static void OnDoubleClick(Control control, EventArgs e) =>
+        Bind<Action<Control, EventArgs>>("OnDoubleClick")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnMouseDoubleClick")]
-    public static extern void OnMouseDoubleClick(Control control, MouseEventArgs e);
+    public static void OnMouseDoubleClick(Control control, MouseEventArgs e) =>
+        Bind<Action<Control, MouseEventArgs>>("OnMouseDoubleClick")(control, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "ProcessCmdKey")]
-    public static extern bool ProcessCmdKey(Control control, ref Message msg, Keys keyData);
+    public static bool ProcessCmdKey(Control control, ref Message msg, Keys keyData) => Bind<CmdKey>("ProcessCmdKey")(control, ref msg, keyData);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "IsInputKey")]
-    public static extern bool IsInputKey(Control control, Keys keyData);
+    public static bool IsInputKey(Control control, Keys keyData) =>
+        Bind<Func<Control, Keys, bool>>("IsInputKey")(control, keyData);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "IsInputChar")]
-    public static extern bool IsInputChar(Control control, char charCode);
+    public static bool IsInputChar(Control control, char charCode) =>
+        Bind<Func<Control, char, bool>>("IsInputChar")(control, charCode);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "ProcessDialogKey")]
-    public static extern bool ProcessDialogKey(Control control, Keys keyData);
+    public static bool ProcessDialogKey(Control control, Keys keyData) =>
+        Bind<Func<Control, Keys, bool>>("ProcessDialogKey")(control, keyData);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "ProcessDialogChar")]
-    public static extern bool ProcessDialogChar(Control control, char charCode);
+    public static bool ProcessDialogChar(Control control, char charCode) =>
+        Bind<Func<Control, char, bool>>("ProcessDialogChar")(control, charCode);
 
     // --- Form internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnLoad")]
-    public static extern void OnLoad(Form form, EventArgs e);
+    public static void OnLoad(Form form, EventArgs e) =>
+        Bind<Action<Form, EventArgs>>("OnLoad")(form, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnShown")]
-    public static extern void OnShown(Form form, EventArgs e);
+    public static void OnShown(Form form, EventArgs e) =>
+        Bind<Action<Form, EventArgs>>("OnShown")(form, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnActivated")]
-    public static extern void OnActivated(Form form, EventArgs e);
+    public static void OnActivated(Form form, EventArgs e) =>
+        Bind<Action<Form, EventArgs>>("OnActivated")(form, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDeactivate")]
-    public static extern void OnDeactivate(Form form, EventArgs e);
+    public static void OnDeactivate(Form form, EventArgs e) =>
+        Bind<Action<Form, EventArgs>>("OnDeactivate")(form, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnClosing")]
-    public static extern void OnClosing(Form form, System.ComponentModel.CancelEventArgs e);
+    public static void OnClosing(Form form, System.ComponentModel.CancelEventArgs e) =>
+        Bind<Action<Form, System.ComponentModel.CancelEventArgs>>("OnClosing")(form, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnFormClosing")]
-    public static extern void OnFormClosing(Form form, FormClosingEventArgs e);
+    public static void OnFormClosing(Form form, FormClosingEventArgs e) =>
+        Bind<Action<Form, FormClosingEventArgs>>("OnFormClosing")(form, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnClosed")]
-    public static extern void OnClosed(Form form, EventArgs e);
+    public static void OnClosed(Form form, EventArgs e) =>
+        Bind<Action<Form, EventArgs>>("OnClosed")(form, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnFormClosed")]
-    public static extern void OnFormClosed(Form form, FormClosedEventArgs e);
+    public static void OnFormClosed(Form form, FormClosedEventArgs e) =>
+        Bind<Action<Form, FormClosedEventArgs>>("OnFormClosed")(form, e);
 
     // --- ButtonBase internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "get_IsDefault")]
-    public static extern bool IsDefault(ButtonBase button);
+    public static bool IsDefault(ButtonBase button) =>
+        Bind<Func<ButtonBase, bool>>("get_IsDefault")(button);
 
 
     // --- ComboBox internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDropDown")]
-    public static extern void OnDropDown(ComboBox comboBox, EventArgs e);
+    public static void OnDropDown(ComboBox comboBox, EventArgs e) =>
+        Bind<Action<ComboBox, EventArgs>>("OnDropDown")(comboBox, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDropDownClosed")]
-    public static extern void OnDropDownClosed(ComboBox comboBox, EventArgs e);
+    public static void OnDropDownClosed(ComboBox comboBox, EventArgs e) =>
+        Bind<Action<ComboBox, EventArgs>>("OnDropDownClosed")(comboBox, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnSelectionChangeCommitted")]
-    public static extern void OnSelectionChangeCommitted(ComboBox comboBox, EventArgs e);
+    public static void OnSelectionChangeCommitted(ComboBox comboBox, EventArgs e) =>
+        Bind<Action<ComboBox, EventArgs>>("OnSelectionChangeCommitted")(comboBox, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnTextUpdate")]
-    public static extern void OnTextUpdate(ComboBox comboBox, EventArgs e);
+    public static void OnTextUpdate(ComboBox comboBox, EventArgs e) =>
+        Bind<Action<ComboBox, EventArgs>>("OnTextUpdate")(comboBox, e);
 
-    // TabControl keeps its selection in a raw field; writing through this ref
+    // TabControl keeps its selection in a raw field; writing it
     // bypasses the public SelectedIndex setter.
 
-    [UnsafeAccessor(UnsafeAccessorKind.Field, Name = "_selectedIndex")]
-    public static extern ref int SelectedIndex(TabControl tabControl);
+    public static int SelectedIndex(TabControl tabControl) => (int)Field(typeof(TabControl), "selected_index").GetValue(tabControl)!;
+
+    public static void SetSelectedIndex(TabControl tabControl, int value) => Field(typeof(TabControl), "selected_index").SetValue(tabControl, value);
 
     // TabControl's protected *Changing / *Changed virtuals.
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDeselecting")]
-    public static extern void OnDeselecting(TabControl tabControl, TabControlCancelEventArgs e);
+    public static void OnDeselecting(TabControl tabControl, TabControlCancelEventArgs e) =>
+        Bind<Action<TabControl, TabControlCancelEventArgs>>("OnDeselecting")(tabControl, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDeselected")]
-    public static extern void OnDeselected(TabControl tabControl, TabControlEventArgs e);
+    public static void OnDeselected(TabControl tabControl, TabControlEventArgs e) =>
+        Bind<Action<TabControl, TabControlEventArgs>>("OnDeselected")(tabControl, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnSelecting")]
-    public static extern void OnSelecting(TabControl tabControl, TabControlCancelEventArgs e);
+    public static void OnSelecting(TabControl tabControl, TabControlCancelEventArgs e) =>
+        Bind<Action<TabControl, TabControlCancelEventArgs>>("OnSelecting")(tabControl, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnSelected")]
-    public static extern void OnSelected(TabControl tabControl, TabControlEventArgs e);
+    public static void OnSelected(TabControl tabControl, TabControlEventArgs e) =>
+        Bind<Action<TabControl, TabControlEventArgs>>("OnSelected")(tabControl, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnSelectedIndexChanged")]
-    public static extern void OnSelectedIndexChanged(TabControl tabControl, EventArgs e);
+    public static void OnSelectedIndexChanged(TabControl tabControl, EventArgs e) =>
+        Bind<Action<TabControl, EventArgs>>("OnSelectedIndexChanged")(tabControl, e);
 
     // --- ToolStripDropDownItem internal members ---
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDropDownShow")]
-    public static extern void OnDropDownShow(ToolStripDropDownItem item, EventArgs e);
+    public static void OnDropDownShow(ToolStripDropDownItem item, EventArgs e) =>
+        Bind<Action<ToolStripDropDownItem, EventArgs>>("OnDropDownShow")(item, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDropDownOpened")]
-    public static extern void OnDropDownOpened(ToolStripDropDownItem item, EventArgs e);
+    public static void OnDropDownOpened(ToolStripDropDownItem item, EventArgs e) =>
+        Bind<Action<ToolStripDropDownItem, EventArgs>>("OnDropDownOpened")(item, e);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnDropDownClosed")]
-    public static extern void OnDropDownClosed(ToolStripDropDownItem item, EventArgs e);
+    public static void OnDropDownClosed(ToolStripDropDownItem item, EventArgs e) =>
+        Bind<Action<ToolStripDropDownItem, EventArgs>>("OnDropDownClosed")(item, e);
 
     /// <summary>
-    /// Direct reference to the field behind <see cref="TextBox.PasswordChar"/>.
+    /// The field behind <see cref="TextBox.PasswordChar"/>.
     /// </summary>
-    [UnsafeAccessor(UnsafeAccessorKind.Field, Name = "_passwordChar")]
-    public static extern ref char PasswordChar(TextBox textBox);
+    public static char PasswordChar(TextBox textBox) => (char)Field(typeof(TextBoxBase), "password_char").GetValue(textBox)!;
     // --- Dynamically-bound members ---
     //
     // TrackBar's value field is resolved by reflection and set directly.
     public static void SetTrackBarValue(TrackBar track, int value) =>
         s_trackBarValue.Value.SetValue(track, value);
-    // Visible and Modal are flags of the non-public Control.States enum.
+    // Visible and Modal are the non-public fields Control.is_visible and Form.is_modal (Mono).
     public static void SetVisibleState(Control control, bool value) => s_setVisible.Value(control, value);
 
     public static void SetModalState(Form form, bool value) => s_setModal.Value(form, value);
 
-    private static Action<Control, bool> BuildStateSetter(string flagName)
+    private static Action<Control, bool> BuildStateSetter(Type owner, string fieldName)
     {
-        Type? states = typeof(Control).GetNestedType("States", BindingFlags.NonPublic);
-        MethodInfo? setState = states is null ? null
-            : typeof(Control).GetMethod("SetState", BindingFlags.NonPublic | BindingFlags.Instance, [states, typeof(bool)]);
-        object? flag;
-        if (states is null || setState is null || !Enum.TryParse(states, flagName, out flag))
-        {
-            throw new PlatformNotSupportedException(
-                $"This version of Windows Forms ({typeof(Control).Assembly.GetName().Version}) is not supported by " +
-                $"TextForms: the internal control state '{flagName}' was not found.");
-        }
-
-        ParameterExpression control = System.Linq.Expressions.Expression.Parameter(typeof(Control));
-        ParameterExpression value = System.Linq.Expressions.Expression.Parameter(typeof(bool));
-        return System.Linq.Expressions.Expression.Lambda<Action<Control, bool>>(
-            System.Linq.Expressions.Expression.Call(control, setState,
-                System.Linq.Expressions.Expression.Constant(flag, states), value), control, value).Compile();
+        FieldInfo field = owner.GetField(fieldName, BindingFlags.Instance | BindingFlags.NonPublic)
+            ?? throw NotSupported(fieldName);
+        return (control, value) => field.SetValue(control, value);
     }
+
+    // Open-instance delegates to the named non-public methods; the delegate's first parameter is the owner type.
+    private delegate bool CmdKey(Control control, ref Message msg, Keys keyData);
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<(Type, string), Delegate> s_bound = new();
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<(Type, string), object> s_fields = new();
+
+    private static T Bind<T>(string name) where T : Delegate => (T)s_bound.GetOrAdd((typeof(T), name), key =>
+    {
+        Type[] parameters = [.. typeof(T).GetMethod("Invoke")!.GetParameters().Select(p => p.ParameterType)];
+        MethodInfo method = parameters[0].GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+            null, parameters.Skip(1).ToArray(), null) ?? throw NotSupported(name);
+        return Delegate.CreateDelegate(typeof(T), method);
+    });
+
+    private static FieldInfo Field(Type owner, string name) => (FieldInfo)s_fields.GetOrAdd((owner, name), key =>
+        owner.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic) ?? throw NotSupported(name));
+
+    private static PlatformNotSupportedException NotSupported(string member) => new(
+        $"This version of Windows Forms ({typeof(Control).Assembly.GetName().Version}) is not supported by " +
+        $"TextForms: the internal member '{member}' was not found.");
 }

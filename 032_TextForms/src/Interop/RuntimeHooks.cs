@@ -26,19 +26,20 @@ internal static class RuntimeHooks
             Patch(harmony, Method(typeof(Form), "ShowDialog", typeof(IWin32Window)), nameof(FormShowDialog));
             Patch(harmony, Method(typeof(Form), "Close"), nameof(FormClose));
             Patch(harmony, Method(typeof(Form), "Activate"), nameof(FormActivate));
+            Patch(harmony, Method(typeof(Form), "ProcessDialogKey", typeof(Keys)), nameof(FormProcessDialogKey));
             Patch(harmony, Getter(typeof(Form), nameof(Form.ActiveForm)), nameof(FormActiveForm));
             Patch(harmony, Method(typeof(CommonDialog), "ShowDialog", typeof(IWin32Window)), nameof(CommonDialogShowDialog));
-            foreach (var method in typeof(MessageBox).GetMethods(Declared)
-                .Where(m => m.Name == "ShowCore"))
-                Patch(harmony, method, nameof(MessageBoxShowCore));
+            // Mono's MessageBox.Show overloads all run a nested MessageBoxForm.
+            Patch(harmony, Method(typeof(MessageBox).GetNestedType("MessageBoxForm", Declared)!, "RunDialog"), nameof(MessageBoxFormRunDialog));
             Patch(harmony, Method(typeof(Control), nameof(Control.Focus)), nameof(ControlFocus));
             Patch(harmony, Getter(typeof(Control), nameof(Control.Focused)), nameof(ControlFocused));
             Patch(harmony, Getter(typeof(Control), nameof(Control.ContainsFocus)), nameof(ControlContainsFocus));
             Patch(harmony, Getter(typeof(Control), nameof(Control.ModifierKeys)), nameof(ControlModifierKeys));
             Patch(harmony, Getter(typeof(Control), nameof(Control.MouseButtons)), nameof(ControlMouseButtons));
             Patch(harmony, Getter(typeof(Control), nameof(Control.InvokeRequired)), nameof(ControlInvokeRequired));
-            Patch(harmony, Method(typeof(Control), "MarshaledInvoke", typeof(Control), typeof(Delegate),
-                typeof(object[]), typeof(bool)), nameof(ControlMarshaledInvoke));
+            // Mono's Invoke and BeginInvoke marshal through BeginInvokeInternal and EndInvoke.
+            Patch(harmony, Method(typeof(Control), "BeginInvokeInternal", typeof(Delegate), typeof(object[]), typeof(Control)),
+                nameof(ControlBeginInvokeInternal));
             Patch(harmony, Method(typeof(Control), nameof(Control.EndInvoke), typeof(IAsyncResult)), nameof(ControlEndInvoke));
             Patch(harmony, Method(typeof(Application), nameof(Application.Exit),
                 typeof(System.ComponentModel.CancelEventArgs)), nameof(ApplicationExit));
@@ -108,6 +109,16 @@ internal static class RuntimeHooks
         return false;
     }
 
+    // Mono's Form finds the focused button for Enter through the native focus, which the terminal does not set.
+    private static bool FormProcessDialogKey(Form __instance, Keys keyData, ref bool __result)
+    {
+        if (keyData != Keys.Enter || TerminalSession.FindFor(__instance) is not { } session ||
+            session.FocusedControl is not Button button || button.FindForm() != __instance) return true;
+        button.PerformClick();
+        __result = true;
+        return false;
+    }
+
     private static bool FormActiveForm(ref Form? __result)
     {
         if (TerminalSession.Current is not { } session) return true;
@@ -122,6 +133,10 @@ internal static class RuntimeHooks
         __result = TextMessageBox.Show(session, text, caption, buttons, defaultButton);
         return false;
     }
+
+    private static bool MessageBoxFormRunDialog(Form __instance, string ___msgbox_text, MessageBoxButtons ___msgbox_buttons,
+        MessageBoxDefaultButton ___msgbox_default, ref DialogResult __result) =>
+        MessageBoxShowCore(___msgbox_text, __instance.Text, ___msgbox_buttons, ___msgbox_default, ref __result);
 
     private static bool ControlFocus(Control __instance, ref bool __result)
     {
@@ -176,6 +191,13 @@ internal static class RuntimeHooks
         else
             __result = session.Post(work, queued: true);
         return false;
+    }
+
+    private static bool ControlBeginInvokeInternal(Control __instance, Delegate method, object[] args, ref IAsyncResult __result)
+    {
+        object? result = null;
+        if (!ControlMarshaledInvoke(__instance, method, args, false, ref result)) { __result = (IAsyncResult)result!; return false; }
+        return true;
     }
 
     private static bool ControlEndInvoke(IAsyncResult asyncResult, ref object? __result)

@@ -65,7 +65,7 @@ internal sealed class ButtonPresenter : ControlPresenter
             }
 
             MnemonicText blockedText = MnemonicText.Parse(button.Text, button.UseMnemonic);
-            CellStyle blockedTextStyle = context.IsFocused(button) ? style with { Attributes = style.Attributes | TextAttributes.Reverse } : style;
+            CellStyle blockedTextStyle = context.IsFocused(button) ? style with { Attributes = style.Attributes | TextAttributes.Inverse } : style;
             // Text goes one column inside on each side, and one row inside top and bottom only
             // when framed. A disabled button passes its own foreground as the mnemonic colour, so
             // the highlight disappears.
@@ -92,7 +92,7 @@ internal sealed class ButtonPresenter : ControlPresenter
         }
 
         MnemonicText text = MnemonicText.Parse(button.Text, button.UseMnemonic);
-        CellStyle textStyle = !context.IsFocused(button) ? style : style with { Attributes = style.Attributes | TextAttributes.Reverse };
+        CellStyle textStyle = !context.IsFocused(button) ? style : style with { Attributes = style.Attributes | TextAttributes.Inverse };
         int contentWidth = Math.Max(0, canvas.Size.Width - 2);
         // Centres the text between the side borders. For example, width 12 with "OK" gives
         // contentWidth 10 and left 1+4 = 5. Text longer than the space starts at column 1.

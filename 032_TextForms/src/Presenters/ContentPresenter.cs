@@ -23,7 +23,7 @@ internal sealed class ContentPresenter : ControlPresenter
 
         if (context.IsFocused(control))
         {
-            style = style with { Attributes = style.Attributes | TextAttributes.Reverse };
+            style = style with { Attributes = style.Attributes | TextAttributes.Inverse };
         }
 
         // At least 1 so that every pass through the loop uses up some text.

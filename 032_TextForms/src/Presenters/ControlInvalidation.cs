@@ -9,7 +9,7 @@ using System.Windows.Forms;
 internal static class ControlInvalidation
 {
     private sealed class Revision { public int Value; }
-    private static readonly ConditionalWeakTable<Control, Revision> revisions = [];
+    private static readonly ConditionalWeakTable<Control, Revision> revisions = new();
 
     internal static void Touch(Control control) => revisions.GetOrCreateValue(control).Value++;
     internal static int Version(Control control) => revisions.GetOrCreateValue(control).Value;

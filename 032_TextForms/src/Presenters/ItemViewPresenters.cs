@@ -13,7 +13,7 @@ internal sealed class ListViewPresenter : ControlPresenter
         public int LastFocused = -1;
     }
 
-    private readonly ConditionalWeakTable<ListView, ViewState> _states = [];
+    private readonly ConditionalWeakTable<ListView, ViewState> _states = new();
 
     private static Rectangle RowsArea(ListView list, Size size)
     {
@@ -230,7 +230,7 @@ internal sealed class MonthCalendarPresenter : ControlPresenter
         public DateTime Focus;
     }
 
-    private readonly ConditionalWeakTable<MonthCalendar, CalendarState> _states = [];
+    private readonly ConditionalWeakTable<MonthCalendar, CalendarState> _states = new();
 
     private CalendarState State(MonthCalendar calendar)
     {
@@ -310,7 +310,7 @@ internal sealed class MonthCalendarPresenter : ControlPresenter
                 var date = state.Month.AddDays(row * 7 - offset);
                 area.DrawText(0, row + 2,
                     formats.Calendar.GetWeekOfYear(date, formats.CalendarWeekRule,
-                        FirstDay(calendar)).ToString("00", System.Globalization.CultureInfo.InvariantCulture).AsSpan());
+                        FirstDay(calendar)).ToString("00", System.Globalization.CultureInfo.InvariantCulture).AsSpan(), style);
             }
 
         for (var day = 1; day <= days; day++)
@@ -328,7 +328,7 @@ internal sealed class MonthCalendarPresenter : ControlPresenter
             if (calendar.BoldedDates.Any(d => d.Date == date) ||
                 calendar.AnnuallyBoldedDates.Any(d => d.Month == date.Month && d.Day == date.Day) ||
                 calendar.MonthlyBoldedDates.Any(d => d.Day == date.Day))
-                selected = selected with { Attributes = selected.Attributes | TextAttributes.Bright };
+                selected = selected with { Attributes = selected.Attributes | TextAttributes.Bold };
             area.DrawText(week + index % 7 * cellWidth + (cellWidth - 2) / 2, y,
                 day.ToString("00", System.Globalization.CultureInfo.InvariantCulture).AsSpan(), selected);
         }

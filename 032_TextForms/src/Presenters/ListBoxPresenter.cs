@@ -21,7 +21,7 @@ internal class ListBoxPresenter : ControlPresenter
         public int Rows = 1;
     }
 
-    private readonly ConditionalWeakTable<ListBox, ListState> _states = [];
+    private readonly ConditionalWeakTable<ListBox, ListState> _states = new();
 
     public override void Paint(Control control, Canvas canvas, PaintContext context)
     {

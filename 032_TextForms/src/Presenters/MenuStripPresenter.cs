@@ -22,7 +22,7 @@ internal sealed class MenuStripPresenter : ControlPresenter
 		public ToolStripItem? Open;
 	}
 
-	private static readonly ConditionalWeakTable<ToolStrip, MenuState> s_states = [];
+	private static readonly ConditionalWeakTable<ToolStrip, MenuState> s_states = new();
 	private static readonly KeysConverter s_keysConverter = new();
 
 	public override void Paint(Control control, Canvas canvas, PaintContext context)
@@ -39,7 +39,7 @@ internal sealed class MenuStripPresenter : ControlPresenter
 				: normal with { Foreground = context.Theme.DisabledText };
 			canvas.Fill(new Rectangle(x, 0, width, 1), ' ', style);
 			// The title's mnemonic gets its own colour; on the open tab that is the control background.
-			MnemonicText mnemonic = MnemonicText.Parse(item.Text, bottom: true);
+			MnemonicText mnemonic = MnemonicText.Parse(item.Text, useMnemonic: true);
 			TerminalColor mark = !item.Enabled || !menu.Enabled ? style.Foreground :
 				item == open ? context.Theme.ControlBackground : context.Theme.MenuMnemonicText;
 			mnemonic.Draw(canvas, x + 1, 0, width - 2, style, mark);
@@ -140,7 +140,7 @@ internal sealed class MenuStripPresenter : ControlPresenter
 		if (dropped.Length == 0)
 			return false;
 		PopupList list = new(Array.ConvertAll(dropped, ToPopupItem), anchor, placement: placement,
-			showBorder: true, showCheckColumn: Array.Exists(dropped, item =>
+			useMnemonics: true, checkColumn: Array.Exists(dropped, item =>
 				item is ToolStripMenuItem { Checked: true } or ToolStripMenuItem { CheckOnClick: true }));
 		if (level == 0)
 			s_states.GetOrCreateValue(menu).Open = topLevel;

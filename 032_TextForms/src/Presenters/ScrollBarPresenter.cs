@@ -32,7 +32,7 @@ internal static class ScrollBar
 /// <c>ConditionalWeakTable</c> so it does not extend the bar's lifetime.</summary>
 internal sealed class ScrollBarPresenter : ControlPresenter
 {
-    private readonly ConditionalWeakTable<System.Windows.Forms.ScrollBar, State> _states = [];
+    private readonly ConditionalWeakTable<System.Windows.Forms.ScrollBar, State> _states = new();
 
     private static bool Horizontal(System.Windows.Forms.ScrollBar bar) => bar is HScrollBar;
 

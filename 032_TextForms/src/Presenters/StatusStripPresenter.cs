@@ -39,7 +39,7 @@ internal sealed class StatusStripPresenter : ControlPresenter
 					continue;
 			}
 			// A caption, without its mnemonic marker
-			MnemonicText mnemonic = MnemonicText.Parse(item.Text, bottom: false);
+			MnemonicText mnemonic = MnemonicText.Parse(item.Text, useMnemonic: false);
 			string text = mnemonic.Text;
 			if (text.Length > width - 2)
 				text = text[..Math.Max(0, width - 2)];

@@ -25,9 +25,9 @@ public class TabControlPresenter : ControlPresenter
             return;
 
         // A selection out of range falls back to the first page
-        ref int selection = ref ControlAccess.SelectedIndex(tabs);
+        int selection = ControlAccess.SelectedIndex(tabs);
         if (selection < 0 || selection >= count)
-            selection = 0;
+            ControlAccess.SetSelectedIndex(tabs, 0);
 
         Rectangle page = GetCellBounds(tabs, metrics);
         Rectangle bounds = new Rectangle(
@@ -149,15 +149,14 @@ public class TabControlPresenter : ControlPresenter
     /// </summary>
     public static bool Select(TabControl tabs, int index)
     {
-        ref int target = ref ControlAccess.SelectedIndex(tabs);
-        int current = target;
+        int current = ControlAccess.SelectedIndex(tabs);
         int pages = tabs.TabCount;
         if (index == current)
             return true;
 
         if (index < 0 || index >= pages)
         {
-            target = Math.Max(-1, index);
+            ControlAccess.SetSelectedIndex(tabs, Math.Max(-1, index));
             return true;
         }
 
@@ -190,13 +189,13 @@ public class TabControlPresenter : ControlPresenter
 
         TabPage page = tabs.TabPages[index];
 
-        target = index;
+        ControlAccess.SetSelectedIndex(tabs, index);
 
         TabControlCancelEventArgs selecting = new TabControlCancelEventArgs(page, index, false, TabControlAction.Selecting);
         ControlAccess.OnSelecting(tabs, selecting);
         if (selecting.Cancel)
         {
-            target = current;
+            ControlAccess.SetSelectedIndex(tabs, current);
             return false;
         }
 

@@ -43,6 +43,6 @@ internal static class ToolStripLayout
     {
         ToolStripSeparator => 1,
         ToolStripProgressBar => ProgressBarWidth,
-        _ => MnemonicText.Parse(item.Text, alwaysComplete: item is not ToolStripStatusLabel).Text.Length + 2,
+        _ => MnemonicText.Parse(item.Text, useMnemonic: item is not ToolStripStatusLabel).Text.Length + 2,
     };
 }

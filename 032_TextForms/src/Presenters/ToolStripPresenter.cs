@@ -22,7 +22,7 @@ internal sealed class ToolStripPresenter : ControlPresenter
 		public int Selected;
 	}
 
-	private readonly ConditionalWeakTable<ToolStrip, StripState> _states = [];
+	private readonly ConditionalWeakTable<ToolStrip, StripState> _states = new();
 
 	private static string Caption(ToolStripItem item)
 	{
@@ -67,7 +67,7 @@ internal sealed class ToolStripPresenter : ControlPresenter
 			(ToolStripItem item, int x, int width) = items[i];
 			CellStyle style = item.Enabled ? normal : normal with { Foreground = context.Theme.DisabledText };
 			if (context.IsFocused(strip) && selected == i)
-				style = style with { Attributes = style.Attributes | TextAttributes.Inverted };
+				style = style with { Attributes = style.Attributes | TextAttributes.Inverse };
 			if (item is ToolStripSeparator)
 			{
 				canvas.Set(x, 0, '│', style);
