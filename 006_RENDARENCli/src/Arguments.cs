@@ -2,7 +2,18 @@ using System.Globalization;
 
 namespace RENDAREN.Cli;
 
-public sealed record CliOption(string Name, string Summary, bool TakesValue = false, bool Repeatable = false);
+public sealed record CliOption(string Name, string Summary, bool TakesValue = false, bool Repeatable = false)
+{
+    // The named forms the tool parts write; a nullable parameter only keeps each signature apart
+    // from the primary one. Repeats is a value that may be given again.
+    public CliOption(string name, string summary, bool takesValue, bool? required)
+        : this(name, summary, takesValue) => Required = required == true;
+
+    public CliOption(string name, string summary, bool? Repeats, bool Required)
+        : this(name, summary, Repeats == true, Repeats == true) => this.Required = Required;
+
+    public bool Required { get; init; }
+}
 
 public sealed class CliArguments
 {
@@ -67,7 +78,11 @@ public sealed class CliArguments
     }
 }
 
-public sealed record CliSource(string Name, CliEvidence State, string? Detail = null);
+public sealed record CliSource(string Name, CliEvidence State, string? Detail = null)
+{
+    /// <summary>A source read in full, or only in part when it carries a warning.</summary>
+    public CliSource(string name, string? warning) : this(name, warning is null ? CliEvidence.Verified : CliEvidence.Partial, warning) { }
+}
 public sealed record CliFinding(
     string Id,
     string Title,

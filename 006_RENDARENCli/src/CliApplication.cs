@@ -330,7 +330,7 @@ public sealed partial class CliApplication
         using var _ = RendarenOverride.Allow("output.overwrite", destination);
         if (RendarenExecution.Interaction.Ask(
                 new UserPrompt(string.Format(Strings.Output_Exists, destination),
-                    buttons: PromptButtons.YesNo)) != PromptAnswer.Yes)
+                    Buttons: PromptButtons.YesNo)) != PromptAnswer.Yes)
         {
             throw new CliException(6, "cancelled", Strings.Run_Cancelled);
         }

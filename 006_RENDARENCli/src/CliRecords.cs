@@ -10,6 +10,20 @@ public enum CliEvidence {
   Skipped = 5,
   Stale = 6,
   Failed = 7,
+  Present = 8,
+  Incomplete = 9,
+  // The words the tool parts use for the same states.
+  Verified = Confirmed,
+  Live = Confirmed,
+  Observed = Confirmed,
+  Collected = Confirmed,
+  Native = Confirmed,
+  Succeeded = Confirmed,
+  Local = Present,
+  Partial = Incomplete,
+  Missing = Unavailable,
+  AccessDenied = PermissionDenied,
+  NotApplicable = Skipped,
 }
 
 /// <summary>Коды завершения процесса.</summary>

@@ -40,7 +40,7 @@ public sealed class CliStreams
         var borrowed = OperatingSystem.IsWindows()
             && (!HasHandle(StdOutput) || !HasHandle(StdError))
             && AttachConsole(AttachParentProcess);
-        if (!Console.IsOutputRedirected || !Console.IsErrorRedirected) Console.OutputEncoding = Encoding.Unicode;
+        if (!Console.IsOutputRedirected || !Console.IsErrorRedirected) Console.OutputEncoding = OperatingSystem.IsWindows() ? Encoding.Unicode : new UTF8Encoding(false);
         var output = Console.IsOutputRedirected ? Utf8(Console.OpenStandardOutput()) : Console.Out;
         var error = Console.IsErrorRedirected ? Utf8(Console.OpenStandardError()) : Console.Error;
         var input = borrowed && !Console.IsInputRedirected ? new CliInput(TextReader.Null, CliInputKind.None)

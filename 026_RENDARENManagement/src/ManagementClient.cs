@@ -94,14 +94,14 @@ namespace RENDAREN.Management
 
         /// <summary>
         /// The policy's view of what is and is not allowed - the cached answer while it is still
-        /// fresh, when "refresh" is false.
+        /// fresh, when "forceRefresh" is false.
         /// </summary>
-        public static ManagementStatus Status(bool refresh = false)
+        public static ManagementStatus Status(bool forceRefresh = false)
         {
             if (!IsManaged)
                 return ManagementStatus.NotManaged;
             lock (gate)
-                if (!refresh && cached != null &&
+                if (!forceRefresh && cached != null &&
                     Environment.TickCount64 - cachedAt <
                         (cached.Unavailable ? CacheTimeWithoutService : CacheTime).TotalMilliseconds)
                     return cached;
@@ -171,7 +171,8 @@ namespace RENDAREN.Management
             // Any of these means no usable answer from the service.
             try { return Exchange(request); }
             catch (Exception ex) when (ex is IOException or TimeoutException or OperationCanceledException
-                or UnauthorizedAccessException or InvalidDataException or JsonException or AggregateException)
+                or UnauthorizedAccessException or InvalidDataException or JsonException or AggregateException
+                or PlatformNotSupportedException) // the pipe's owner cannot be checked (Mono)
             {
                 return null;
             }

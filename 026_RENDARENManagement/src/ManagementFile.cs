@@ -98,6 +98,34 @@ public static class ManagementFile
         }
     }
 
+    /// <summary>Checks a policy file: a certificate from a known vendor that holds at <paramref name="now"/>,
+    /// the issuer's ECDSA signature over the payload, and sealed secrets within bounds.</summary>
+    public static ManagementFileError Verify(byte[] file, IReadOnlyDictionary<string, string> vendorKeys, DateTimeOffset now, out VerifiedManagementFile? verified)
+    {
+        verified = null;
+        try
+        {
+            var env = JsonSerializer.Deserialize<Envelope>(file, ManagementProtocol.Json);
+            if (env is null || env.Schema != 1 || !string.Equals(env.Algorithm, Algorithm, StringComparison.OrdinalIgnoreCase)
+                || env.Certificate is null) return ManagementFileError.Invalid;
+            if (ReadCertificate(env.Certificate, vendorKeys) is not { } certificate) return ManagementFileError.UntrustedCertificate;
+            if (now < certificate.NotBeforeUtc || now >= certificate.ExpiresAtUtc) return ManagementFileError.CertificateExpired;
+            var payload = Convert.FromBase64String(env.Payload);
+            using var ecdsa = BouncyECDsa.Create();
+            ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(certificate.PublicKey), out _);
+            if (!ecdsa.VerifyData(payload, Convert.FromBase64String(env.Signature), HashAlgorithmName.SHA256)) return ManagementFileError.Invalid;
+            var policy = JsonSerializer.Deserialize<ManagementPolicy>(payload, ManagementProtocol.Json);
+            if (policy is null || policy.Schema != 1 || !policy.Release && (policy.Secrets is null || !ValidSealedSecrets(policy.Secrets)))
+                return ManagementFileError.Invalid;
+            verified = new(policy, certificate);
+            return ManagementFileError.None;
+        }
+        catch (Exception e) when (e is JsonException or FormatException or CryptographicException or ArgumentException)
+        {
+            return ManagementFileError.Invalid;
+        }
+    }
+
     /// <summary>The envelope: publisher-certificate reference, policy JSON, and its ECDSA signature.</summary>
     private sealed record Envelope(int Schema, string Algorithm, string Certificate, string Payload, string Signature);
     private sealed record VendorEnvelope(int Schema, string KeyId, string Algorithm, string Payload, string Signature);
@@ -113,7 +141,7 @@ public static class ManagementFile
         // These exact bytes are signed and then carried as Base64, so a verifier checks them
         // without re-serializing.
         var payload = JsonSerializer.SerializeToUtf8Bytes(sealedPolicy, ManagementProtocol.Json);
-        using var ecdsa = ECDsa.Create();
+        using var ecdsa = BouncyECDsa.Create();
         // The curve comes from the imported PKCS#8 key.
         ecdsa.ImportPkcs8PrivateKey(signingKeyPkcs8, out _);
         return JsonSerializer.SerializeToUtf8Bytes(
@@ -127,7 +155,7 @@ public static class ManagementFile
     /// </summary>
     public static (byte[] Key, string PublicKey) CreateSigningKey()
     {
-        using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var ecdsa = BouncyECDsa.Create(ECCurve.NamedCurves.nistP256);
         return (ecdsa.ExportPkcs8PrivateKey(), Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo()));
     }
 

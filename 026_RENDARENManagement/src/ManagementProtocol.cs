@@ -22,6 +22,7 @@ public static class ManagementProtocol
 {
     public const string PipeName = "RENDAREN.Management";
     public const int Version = 1;
+    public const int StateSchema = 1;
 
     /// <summary>
     /// Web defaults give camelCase names and case-insensitive matching; enums travel as their

@@ -14,7 +14,13 @@ public enum UnlockOutcome
     WrongCode,
     RateLimited,
     NotManaged,
-    ServiceUnavailable
+    ServiceUnavailable,
+    // Names the callers use for the same answers.
+    Applied = Unlocked,
+    Removed = Unlocked,
+    Throttled = RateLimited,
+    NotNecessary = NotManaged,
+    NoService = ServiceUnavailable
 }
 
 public enum ImportOutcome
@@ -30,7 +36,9 @@ public enum ImportOutcome
     WrongPassword,
     AdministratorRequired,
     ServiceUnavailable,
-    NotStored
+    NotStored,
+    Applied = Imported,
+    AlreadyApplied = Released
 }
 
 /// <summary>
@@ -47,5 +55,6 @@ public enum ManagementFileError
 public enum ManagementIssuerKind
 {
     Systemhaus,
-    Enterprise
+    Enterprise,
+    Untrusted
 }
