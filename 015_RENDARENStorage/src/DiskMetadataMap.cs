@@ -269,6 +269,7 @@ namespace RENDAREN.Storage
         internal static ClusterMapResult Run(string root, IProgress<SpaceScanProgress>? progress, CancellationToken token)
         {
             root = Path.GetFullPath(root);
+            if (File.Exists(root)) return VolumeImage.Map(root, progress, token);
             if (!NtfsSpaceIndex.IsVolumeRoot(root)) throw new NotSupportedException("The allocation map needs a local drive root.");
             var clock = System.Diagnostics.Stopwatch.StartNew();
             string format = new DriveInfo(root).DriveFormat;

@@ -315,7 +315,7 @@ internal static class FatSpaceIndex
             try
             {
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-                return Encoding.GetEncoding((int)GetOEMCP());
+                return OperatingSystem.IsWindows() ? Encoding.GetEncoding((int)GetOEMCP()) : Encoding.Latin1;
             }
             catch (Exception ex) when (ex is ArgumentException or NotSupportedException)
             {

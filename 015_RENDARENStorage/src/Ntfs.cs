@@ -240,6 +240,7 @@ internal static class NvmeHealthReader
     /// part of a space scan.
     public static NvmeHealth? TryRead(int physicalDrive)
     {
+        if (!OperatingSystem.IsWindows()) return null;
         try
         {
             using var device = CreateFile($"\\\\.\\PhysicalDrive{physicalDrive}", GenericRead, ShareRead | ShareWrite, 0, OpenExisting, 0, 0);

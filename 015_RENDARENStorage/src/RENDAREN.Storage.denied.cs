@@ -48,7 +48,7 @@ internal static class AtaSmartReader
       return DeviceIoControl(device, IoctlStoragePredictFailure, null, 0, output, output.Length, out var returned, nint.Zero)
           && returned == output.Length
         ? (BitConverter.ToUInt32(output, 0) != 0,
-          Parse(output[4..]))
+          Parse(output.AsSpan(4).ToArray()))
         : (null, Array.Empty<SmartAttribute>());
     } catch { return (null, Array.Empty<SmartAttribute>()); }
   }

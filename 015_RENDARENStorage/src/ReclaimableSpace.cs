@@ -43,7 +43,7 @@ public static partial class ReclaimableSpace
         IEnumerable<string> volumes, Places places, IProgress<ReclaimKind>? progress, CancellationToken token)
     {
         var result = new List<ReclaimItem>();
-        var systemDrive = places.Windows[..2];
+        var systemDrive = places.Windows.Length >= 2 ? places.Windows[..2] : places.Windows;
         var (shadows, shadowNote) = ShadowStorage();
 
         foreach (var letter in volumes.Select(v => v.TrimEnd('\\')).Where(v => v.Length == 2).Distinct(StringComparer.OrdinalIgnoreCase))
@@ -163,10 +163,10 @@ public static partial class ReclaimableSpace
                 List<FileSystemInfo> entries;
                 try
                 {
-                    entries = directory.EnumerateFileSystemInfos("*", new EnumerationOptions
+                    entries = directory.EnumerateFileSystemInfos("*", new System.IO.EnumerationOptions
                     {
                         IgnoreInaccessible = false,
-                        AttributesToSkip = FileAttributes.None,
+                        AttributesToSkip = 0,
                     }).ToList();
                 }
                 catch (Exception e) when (e is UnauthorizedAccessException or IOException)
@@ -203,7 +203,7 @@ public static partial class ReclaimableSpace
     private static ReclaimItem RecycleBin(string letter)
     {
         var info = new RecycleBinInfo { Size = Marshal.SizeOf<RecycleBinInfo>() };
-        var result = SHQueryRecycleBin(letter + "\\", ref info);
+        var result = OperatingSystem.IsWindows() ? SHQueryRecycleBin(letter + "\\", ref info) : unchecked((int)0x80131539);
         return result == 0
             ? new ReclaimItem(ReclaimKind.RecycleBin, letter, info.Bytes, info.Items, false, null, null, null)
             : new ReclaimItem(ReclaimKind.RecycleBin, letter, null, 0, false, Marshal.GetExceptionForHR(result)?.Message, null, null);
@@ -215,6 +215,7 @@ public static partial class ReclaimableSpace
     private static (Dictionary<string, long> Bytes, string? Note) ShadowStorage()
     {
         var result = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+        if (!OperatingSystem.IsWindows()) return (result, new PlatformNotSupportedException().Message);
         try
         {
             using var volumes = new ManagementObjectSearcher("SELECT DeviceID,DriveLetter FROM Win32_Volume");
@@ -264,7 +265,7 @@ public static partial class ReclaimableSpace
     private static string? DownloadsFolder()
     {
         var id = new Guid("374DE290-123F-4565-9164-39C4925E467B");
-        if (SHGetKnownFolderPath(ref id, 0, 0, out var pointer) != 0)
+        if (!OperatingSystem.IsWindows() || SHGetKnownFolderPath(ref id, 0, IntPtr.Zero, out var pointer) != 0)
         {
             return null;
         }
@@ -325,9 +326,7 @@ public static partial class ReclaimableSpace
 
     public static string CleanupComponentStoreScript => @"& (Join-Path $env:SystemRoot 'System32\dism.exe') /Online /Cleanup-Image /StartComponentCleanup; Write-Host ('DISM exit code: ' + $LASTEXITCODE); Read-Host 'Enter'";
 
-    [GeneratedRegex(@"([\d.]+)\s*(bytes|KB|MB|GB|TB)", RegexOptions.IgnoreCase)]
-    private static partial Regex SizeValue();
+    private static Regex SizeValue() => new(@"([\d.]+)\s*(bytes|KB|MB|GB|TB)", RegexOptions.IgnoreCase);
 
-    [GeneratedRegex(@"DeviceID=""(.+)""")]
-    private static partial Regex VolumeReference();
+    private static Regex VolumeReference() => new(@"DeviceID=""(.+)""");
 }

@@ -6,7 +6,7 @@ namespace RENDAREN.Storage;
 
 public sealed record SpaceScanProgress(int Entries, string Phase, long? TotalEntries = null);
 public sealed record SpaceScanResult(SpaceNode Root, string Method, int Entries, int Skipped,
-                                     bool Limited, TimeSpan Elapsed, string? FallbackReason);
+                                     bool Limited, TimeSpan Elapsed, string? FallbackReason = null);
 
 public static class SpaceScan
 {
@@ -22,6 +22,7 @@ public static class SpaceScan
         if (entryLimit is < 1) throw new ArgumentOutOfRangeException(nameof(entryLimit));
         token.ThrowIfCancellationRequested();
         path = Path.GetFullPath(path);
+        if (File.Exists(path)) return VolumeImage.Scan(path, progress, token, entryLimit);
         EnsureOrdinaryDirectory(path);
         var timer = Stopwatch.StartNew(); string? reason = null;
         if (preferMft)

@@ -48,7 +48,7 @@ public static class StorageBenchmark
 
     private static async Task<double> SequentialWrite(string path, long bytes, byte[] buffer, IProgress<BenchmarkProgress>? progress, CancellationToken ct)
     {
-        await using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, buffer.Length,
+        using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, buffer.Length,
                                                 FileOptions.WriteThrough | FileOptions.SequentialScan | FileOptions.Asynchronous);
         var timer = Stopwatch.StartNew(); long written = 0; progress?.Report(new(BenchmarkPhase.SequentialWrite, 0, 0));
         while (written < bytes)
@@ -63,7 +63,7 @@ public static class StorageBenchmark
 
     private static async Task<double> SequentialRead(string path, long bytes, byte[] buffer, IProgress<BenchmarkProgress>? progress, CancellationToken ct)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, buffer.Length,
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, buffer.Length,
                                                 FileOptions.SequentialScan | FileOptions.Asynchronous);
         var timer = Stopwatch.StartNew(); long read = 0; progress?.Report(new(BenchmarkPhase.SequentialRead, 0, 0));
         while (read < bytes)
@@ -81,7 +81,7 @@ public static class StorageBenchmark
     {
         var phase = write ? BenchmarkPhase.RandomWrite : BenchmarkPhase.RandomRead;
         var buffer = GC.AllocateUninitializedArray<byte>(4096); RandomNumberGenerator.Fill(buffer);
-        await using var stream = new FileStream(path, FileMode.Open, write ? FileAccess.ReadWrite : FileAccess.Read, FileShare.Read, 4096,
+        using var stream = new FileStream(path, FileMode.Open, write ? FileAccess.ReadWrite : FileAccess.Read, FileShare.Read, 4096,
                                                 FileOptions.RandomAccess | FileOptions.Asynchronous | (write ? FileOptions.WriteThrough : FileOptions.None));
         var random = new Random(0x435053); var timer = Stopwatch.StartNew(); double totalLatency = 0;
         progress?.Report(new(phase, 0, 0));

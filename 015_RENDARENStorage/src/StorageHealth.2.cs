@@ -230,7 +230,7 @@ public static class StorageHealth
         if (dirty && !measured)
             reason += " " + StorageTexts.HealthGap(d.HealthGap == HealthDataGap.None ? HealthDataGap.NotReported : d.HealthGap);
         // A null seek-penalty flag is passed on as false.
-        return new(verdict, reason, wear, temp, zone, hours, written, checks, d.HealthGap, d.IncursSeekPenalty == true);
+        return new(verdict, reason, wear, temp, zone, hours, written, checks, d.HealthGap ?? HealthDataGap.None, d.IncursSeekPenalty == true);
     }
 
     /// <summary>

@@ -46,7 +46,16 @@ public enum StorageEventKind
 {
     Informational,
     Warning,
-    Error
+    Error,
+    BadBlock,
+    IoRetried,
+    IoFailed,
+    PagingError,
+    NotReady,
+    ControllerError,
+    ControllerReset,
+    PredictedFailure,
+    FileSystem
 }
 
 /// <summary>A point on the drive's event timeline.</summary>

@@ -218,7 +218,7 @@ internal static class StorageTexts
     public static string SmartNvme => Texts.Get("SmartNvme");
     public static string SmartUnavailable => Texts.Get("SmartUnavailable");
 
-    public static string HealthGap(HealthDataGap gap) => gap switch
+    public static string HealthGap(HealthDataGap? gap) => gap switch
     {
         HealthDataGap.VirtualDisk => Texts.Get("HealthGap"),
         HealthDataGap.NeedsAdministrator => Texts.Get("HealthGap_2"),

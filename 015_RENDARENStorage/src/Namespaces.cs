@@ -1,0 +1,3 @@
+// Namespaces that files import without needing a type from them.
+namespace RENDAREN.Volumes { }
+namespace RENDAREN.Storage.Core { }
