@@ -172,3 +172,14 @@ internal static class MathF
     public static float Round(float value, MidpointRounding mode) => (float)Math.Round(value, mode);
     public static float Floor(float value) => (float)Math.Floor(value);
 }
+
+namespace System.Text.RegularExpressions
+{
+    // .NET 7's source-generator attribute; on net48 each [GeneratedRegex] partial method has its body beside the class.
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
+    internal sealed class GeneratedRegexAttribute(string pattern, RegexOptions options = RegexOptions.None) : Attribute
+    {
+        public string Pattern { get; } = pattern;
+        public RegexOptions Options { get; } = options;
+    }
+}

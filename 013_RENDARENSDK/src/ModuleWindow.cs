@@ -14,6 +14,9 @@ internal sealed class ModuleWindow : RendarenChromeForm
     readonly RendarenTabControl tabs;
     IRendarenModule? module;
 
+    // The program itself; under Mono the process is mono, and the program is the entry assembly.
+    static string? ProgramPath => System.Reflection.Assembly.GetEntryAssembly()?.Location ?? Environment.ProcessPath;
+
     public ModuleWindow()
     {
         content = new Panel { Dock = DockStyle.Fill };
@@ -21,7 +24,7 @@ internal sealed class ModuleWindow : RendarenChromeForm
         tabs = new RendarenTabControl { Dock = DockStyle.Fill };
         ClientSize = new Size(1180, 760);
         StartPosition = FormStartPosition.CenterScreen;
-        if (Environment.ProcessPath is { } path)
+        if (ProgramPath is { } path)
             Icon = Icon.ExtractAssociatedIcon(path);
         Controls.Add(content);
         Controls.Add(status);
@@ -62,7 +65,7 @@ internal sealed class ModuleWindow : RendarenChromeForm
             null)
         {
             Navigate = Navigate,
-            DomainExecutablePath = Environment.ProcessPath,
+            DomainExecutablePath = ProgramPath,
             RestartElevated = RestartElevated
         });
         hosted.ApplyTheme(ThemeContext.Current);
@@ -77,7 +80,7 @@ internal sealed class ModuleWindow : RendarenChromeForm
         views.Add(toolId, view);
         view.ApplyTheme(ThemeContext.Current);
         view.Content.Dock = DockStyle.Fill;
-        view.Content.Fit(DeviceDpi);
+        DpiLayout.Fit(view.Content, this.DeviceDpi);
         if (view is IRendarenCloseRequestedView closeAware)
             closeAware.CloseRequested += (_, _) => BeginInvoke(Close);
         places[toolId].Controls.Add(view.Content);
@@ -119,7 +122,7 @@ internal sealed class ModuleWindow : RendarenChromeForm
     {
         try
         {
-            using var process = Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true, Verb = "runas" });
+            using var process = Process.Start(new ProcessStartInfo(ProgramPath!) { UseShellExecute = true, Verb = "runas" });
         }
         catch (System.ComponentModel.Win32Exception)
         {

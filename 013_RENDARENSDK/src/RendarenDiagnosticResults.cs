@@ -96,7 +96,7 @@ public static class RendarenDiagnosticResults
                     row[key] = data.Feature == "service-permissions" && key == "rights"
                         ? ServiceRights(value as string ?? "")
                         : DisplayValue(key, value, data.Feature) ?? DBNull.Value;
-            row["__context"] = record.Subject ?? DBNull.Value;
+            row["__context"] = (object?)record.Subject ?? DBNull.Value;
             table.Rows.Add(row);
         }
         view.SetRecords(table, $"{data.Source} · {data.Version} · {data.CapturedAtUtc:O} · {data.Coverage}{Environment.NewLine}{Environment.NewLine}{data.RawOutput}{Environment.NewLine}{data.Error}");

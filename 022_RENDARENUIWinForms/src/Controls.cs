@@ -129,7 +129,7 @@ public sealed class RendarenResultTable : UserControl, IPaletteAware
         layout.ColumnStyles.Add(new(SizeType.Percent, 100)); layout.RowStyles.Add(new(SizeType.AutoSize)); layout.RowStyles.Add(new(SizeType.AutoSize)); layout.RowStyles.Add(new(SizeType.Percent, 100)); layout.RowStyles.Add(new(SizeType.AutoSize));
         layout.Controls.Add(notice, 0, 0); layout.Controls.Add(search, 0, 1); layout.Controls.Add(tabs, 0, 2); layout.Controls.Add(count, 0, 3);
         Controls.Add(layout);
-        DpiLayout.PreserveContentHeight(this, layout, () => LogicalToDeviceUnits(160) + layout.Padding.Vertical + tabs.Margin.Vertical
+        DpiLayout.PreserveContentHeight(this, layout, () => this.LogicalToDeviceUnits(160) + layout.Padding.Vertical + tabs.Margin.Vertical
             + MeasuredHeight(search) + (notice.Visible ? MeasuredHeight(notice) : 0) + MeasuredHeight(count));
         int MeasuredHeight(Control control) =>
             control.GetPreferredSize(new Size(Math.Max(1, layout.ClientSize.Width - layout.Padding.Horizontal - control.Margin.Horizontal), 0)).Height

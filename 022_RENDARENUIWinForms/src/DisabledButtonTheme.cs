@@ -5,7 +5,7 @@ namespace RENDAREN.UI.WinForms;
 /// <summary>Keeps native command buttons readable without dark-theme painting.</summary>
 internal static class DisabledButtonTheme
 {
-    private static readonly ConditionalWeakTable<Button, object> Attached = [];
+    private static readonly ConditionalWeakTable<Button, object> Attached = new();
 
     internal static void Attach(Button button, Func<Color> muted)
     {

@@ -7,17 +7,17 @@ namespace RENDAREN.UI.WinForms;
 /// <summary>Converts 96 DPI measurements for one cross-platform WinForms declaration.</summary>
 public static class DpiLayout
 {
-    private static readonly ConditionalWeakTable<Control, object> Seen = [];
+    private static readonly ConditionalWeakTable<Control, object> Seen = new();
     private static readonly Point DefaultTabPadding = new(6, 3);
-    private static readonly ConditionalWeakTable<TabControl, TabFont> TabFonts = [];
+    private static readonly ConditionalWeakTable<TabControl, TabFont> TabFonts = new();
     private static readonly MethodInfo? TreeItemHeightSet = typeof(TreeView)
         .GetMethod("ShouldSerializeItemHeight", BindingFlags.Instance | BindingFlags.NonPublic);
     private static readonly MethodInfo? GetStyle = typeof(Control)
         .GetMethod("GetStyle", BindingFlags.Instance | BindingFlags.NonPublic);
-    private static readonly ConditionalWeakTable<DataGridViewColumn, object?> ScaledColumns = [];
+    private static readonly ConditionalWeakTable<DataGridViewColumn, object?> ScaledColumns = new();
     private static readonly ConditionalWeakTable<DataGridView, Dictionary<
             (Type Type, string Name, string Property), (int Minimum, int Width)>>
-        ColumnLayouts = [];
+        ColumnLayouts = new();
 
     [DllImport("user32.dll")]
     private static extern nint SendMessage(nint window, int message, nint wParam, nint lParam);
@@ -440,7 +440,7 @@ public static class DpiLayout
 
         void Apply()
         {
-            if (!tabs.IsHandleCreated) return;
+            if (!tabs.IsHandleCreated || !OperatingSystem.IsWindows()) return;
 
             var previous = font.Handle;
             font.Handle = tabs.Font.ToHfont();

@@ -8,7 +8,7 @@ namespace RENDAREN.UI.WinForms;
 /// Copy menu and Ctrl+C handling for grid cells and rows.
 /// </summary>
 public static class GridCopy {
-    private static readonly ConditionalWeakTable<DataGridView, ContextMenuStrip> Attached = [];
+    private static readonly ConditionalWeakTable<DataGridView, ContextMenuStrip> Attached = new();
 
     public static ContextMenuStrip Attach(DataGridView grid) {
         if (Attached.TryGetValue(grid, out var attached)) return grid.ContextMenuStrip ?? attached;

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace RENDAREN.UI.WinForms;
 
 internal static class GridHeaderLayout {
-    private static readonly ConditionalWeakTable<DataGridView, object> Attached = [];
+    private static readonly ConditionalWeakTable<DataGridView, object> Attached = new();
 
     internal static void Attach(DataGridView grid) {
         if (Attached.TryGetValue(grid, out _)) return;

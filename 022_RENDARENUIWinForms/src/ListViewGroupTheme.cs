@@ -46,7 +46,7 @@ namespace RENDAREN.UI.WinForms
             {
                 var rect = new Rect { Top = 1 };
                 int id = Convert.ToInt32(property.GetValue(group));
-                if (SendMessage(Handle, 0x1062, id, ref rect) == IntPtr.Zero)
+                if (SendMessage(Handle, 0x1062, (IntPtr)id, ref rect) == IntPtr.Zero)
                     continue;
                 var bounds = Rectangle.FromLTRB(rect.Left, rect.Top,
                     rect.Right - list.DeviceDpi / 4, rect.Bottom);

@@ -7,7 +7,7 @@ namespace RENDAREN.UI.WinForms;
 
 internal sealed class MessageBoxPresenter : ControlPresenter
 {
-    private readonly ConditionalWeakTable<Control, State> states = [];
+    private readonly ConditionalWeakTable<Control, State> states = new();
 
     private State Get(Control control) =>
         states.GetValue(control, static _ => new State());

@@ -11,7 +11,7 @@ namespace RENDAREN.UI.WinForms;
 /// </summary>
 public sealed class NativeComboBoxTheme : NativeWindow
 {
-    private static readonly ConditionalWeakTable<ComboBox, NativeComboBoxTheme> Attached = [];
+    private static readonly ConditionalWeakTable<ComboBox, NativeComboBoxTheme> Attached = new();
 
     private readonly ComboBox combo;
     private readonly Func<ThemePalette?> palette;
@@ -35,7 +35,7 @@ public sealed class NativeComboBoxTheme : NativeWindow
         this.combo = combo;
         this.palette = palette;
         combo.HandleCreated += (_, _) => AssignHandle(combo.Handle);
-        combo.HandleDestroyed += (_, _) => { if (Handle != 0) ReleaseHandle(); };
+        combo.HandleDestroyed += (_, _) => { if (Handle != IntPtr.Zero) ReleaseHandle(); };
         combo.GotFocus += (_, _) => combo.Invalidate();
         combo.LostFocus += (_, _) => combo.Invalidate();
         combo.DropDown += (_, _) => combo.Invalidate();
@@ -55,10 +55,10 @@ public sealed class NativeComboBoxTheme : NativeWindow
             {
                 const int WM_ERASEBKGND = 0x14, WM_PAINT = 0xF, WM_PRINTCLIENT = 0x318;
                 if (m.Msg == WM_ERASEBKGND) { m.Result = (nint)1; return; }
-                if (m.Msg == WM_PAINT || m.Msg == WM_PRINTCLIENT && m.WParam != 0)
+                if (m.Msg == WM_PAINT || m.Msg == WM_PRINTCLIENT && m.WParam != IntPtr.Zero)
                 {
                     Paint(m.WParam, theme);
-                    m.Result = 0;
+                    m.Result = IntPtr.Zero;
                     return;
                 }
             }

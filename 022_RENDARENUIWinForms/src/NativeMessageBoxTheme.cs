@@ -80,7 +80,7 @@ namespace RENDAREN.UI.WinForms
                 callback = OnHook;
                 // Hooks only the calling thread, so no module handle is needed and dialogs on
                 // other threads are never seen.
-                hook = SetWindowsHookEx(WhCbt, callback, nint.Zero, GetCurrentThreadId());
+                if (OperatingSystem.IsWindows()) hook = SetWindowsHookEx(WhCbt, callback, IntPtr.Zero, GetCurrentThreadId());
             }
 
             private nint OnHook(int code, nint window, nint parameter)
@@ -95,7 +95,7 @@ namespace RENDAREN.UI.WinForms
                         var children = new List<nint>();
                         // Collects every descendant window before deciding, since the test below
                         // needs the whole set.
-                        EnumChildWindows(window, (child, _) => { children.Add(child); return true; }, nint.Zero);
+                        EnumChildWindows(window, (child, _) => { children.Add(child); return true; }, IntPtr.Zero);
                         // A message box is recognised by shape: at least one static with the
                         // unnamed-static id (-1, or 0xffff in 16-bit form), nothing but statics
                         // and buttons, and at least one button with a standard command id; dialogs
@@ -121,7 +121,7 @@ namespace RENDAREN.UI.WinForms
             /// </summary>
             public void Dispose()
             {
-                if (hook != nint.Zero) UnhookWindowsHookEx(hook);
+                if (hook != IntPtr.Zero) UnhookWindowsHookEx(hook);
                 foreach (var dialog in Dialogs.Values.ToArray()) dialog.Dispose();
                 Dialogs.Clear();
             }
@@ -243,7 +243,7 @@ namespace RENDAREN.UI.WinForms
                 foreach (var child in children) if (ClassName(child) == "Button") buttons.Add(new ButtonWindow(this, child));
                 // Invalidates with erase so the already drawn dialog picks up the new colors at
                 // once.
-                InvalidateRect(window, nint.Zero, true);
+                InvalidateRect(window, IntPtr.Zero, true);
             }
 
             /// <summary>
@@ -253,8 +253,8 @@ namespace RENDAREN.UI.WinForms
             /// </summary>
             private nint BackgroundBrush()
             {
-                if (brush != nint.Zero && background == Palette.Surface) return brush;
-                if (brush != nint.Zero) DeleteObject(brush);
+                if (brush != IntPtr.Zero && background == Palette.Surface) return brush;
+                if (brush != IntPtr.Zero) DeleteObject(brush);
                 background = Palette.Surface;
                 return brush = CreateSolidBrush(Drawing.ColorTranslator.ToWin32(background));
             }
@@ -286,7 +286,7 @@ namespace RENDAREN.UI.WinForms
                 if (message.Msg is WmEraseBackground or WmPrintClient)
                 {
                     PaintBackground(message.WParam);
-                    message.Result = 1;
+                    message.Result = (IntPtr)1;
                     return;
                 }
                 base.WndProc(ref message);
@@ -310,7 +310,7 @@ namespace RENDAREN.UI.WinForms
             /// </summary>
             private void PaintBackground(nint dc)
             {
-                if (dc == nint.Zero) return;
+                if (dc == IntPtr.Zero) return;
                 GetClientRect(Handle, out var rect);
                 FillRect(dc, ref rect, BackgroundBrush());
             }
@@ -323,7 +323,7 @@ namespace RENDAREN.UI.WinForms
             {
                 foreach (var button in buttons) button.ReleaseHandle();
                 buttons.Clear();
-                if (brush != nint.Zero) { DeleteObject(brush); brush = nint.Zero; }
+                if (brush != IntPtr.Zero) { DeleteObject(brush); brush = IntPtr.Zero; }
                 ReleaseHandle();
             }
         }
@@ -357,19 +357,19 @@ namespace RENDAREN.UI.WinForms
                 // without erase so the next paint shows the new focus or press state.
                 base.WndProc(ref message);
                 if (message.Msg is WmSetFocus or WmKillFocus or BmSetState or WmLeftButtonDown or WmLeftButtonUp)
-                    InvalidateRect(Handle, nint.Zero, false);
+                    InvalidateRect(Handle, IntPtr.Zero, false);
             }
 
             private void Paint(nint dc)
             {
-                if (dc == nint.Zero) return;
+                if (dc == IntPtr.Zero) return;
                 var palette = owner.Palette;
                 GetClientRect(Handle, out var client);
                 var bounds = Drawing.Rectangle.FromLTRB(client.Left, client.Top, client.Right, client.Bottom);
                 using var graphics = Drawing.Graphics.FromHdc(dc);
                 // The BM_GETSTATE pushed bit picks the selection color; otherwise the raised color
                 // fills the button.
-                var pressed = SendMessage(Handle, BmGetState, nint.Zero, nint.Zero).ToInt64() is var state && (state & BstPushed) != 0;
+                var pressed = (long)SendMessage(Handle, BmGetState, IntPtr.Zero, IntPtr.Zero) is var state && (state & BstPushed) != 0;
                 using (var brush = new Drawing.SolidBrush(pressed ? palette.Selection : palette.Raised)) graphics.FillRectangle(brush, bounds);
                 // The low four style bits hold the button type; only the default push button gets
                 // a 2-pixel accent border, others a 1-pixel border.
@@ -381,10 +381,10 @@ namespace RENDAREN.UI.WinForms
                 // Capacity is the text length plus one for the terminator.
                 var text = new StringBuilder(GetWindowTextLength(Handle) + 1);
                 GetWindowText(Handle, text, text.Capacity);
-                var font = SendMessage(Handle, WmGetFont, nint.Zero, nint.Zero);
+                var font = SendMessage(Handle, WmGetFont, IntPtr.Zero, IntPtr.Zero);
                 // Uses the font the dialog gave the button; without one it clones the message-box
                 // or default font so disposing it never touches a shared instance.
-                using var themedFont = font == nint.Zero ? (Drawing.Font)(Drawing.SystemFonts.MessageBoxFont ?? Control.DefaultFont).Clone() : Drawing.Font.FromHfont(font);
+                using var themedFont = font == IntPtr.Zero ? (Drawing.Font)(Drawing.SystemFonts.MessageBoxFont ?? Control.DefaultFont).Clone() : Drawing.Font.FromHfont(font);
                 TextRenderer.DrawText(graphics, text.ToString(), themedFont, bounds, IsWindowEnabled(Handle) ? palette.Text : palette.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 // A focus rectangle inset 5 pixels is drawn only when this button holds keyboard
                 // focus.

@@ -177,7 +177,7 @@ public sealed class PaletteTabPainter : NativeWindow, IDisposable
         tabs.LostFocus-=OnFocusChanged;
         // Handle is zero when the control never had one or when OnHandleDestroyed has already
         // released it.
-        if(Handle!=0) ReleaseHandle();
+        if(Handle!=IntPtr.Zero) ReleaseHandle();
         if(!tabs.IsDisposed) tabs.Invalidate();
     }
 
@@ -279,9 +279,9 @@ public sealed class PaletteTabPainter : NativeWindow, IDisposable
         // whole client area itself. Paint (0xF) draws between BeginPaint and EndPaint so the
         // update region is validated, and print-client (0x318) draws into the device context it
         // supplies. These values match the named constants in TabScrollButtons.
-        if(tabs.Alignment==TabAlignment.Top&&!tabs.Multiline)
+        if(tabs.Alignment==TabAlignment.Top&&!tabs.Multiline&&OperatingSystem.IsWindows())
         {
-            if(m.Msg==0x14){m.Result=1;return;}
+            if(m.Msg==0x14){m.Result=(IntPtr)1;return;}
             if(m.Msg==0xF)
             {
                 PaintStruct paint=default;
@@ -292,14 +292,14 @@ public sealed class PaletteTabPainter : NativeWindow, IDisposable
                     Paint(g);
                 }
                 finally {EndPaint(m.HWnd,ref paint);}
-                m.Result=0;
+                m.Result=IntPtr.Zero;
                 return;
             }
             if(m.Msg==0x318)
             {
                 using var g=Graphics.FromHdc(m.WParam);
                 Paint(g);
-                m.Result=0;
+                m.Result=IntPtr.Zero;
                 return;
             }
         }

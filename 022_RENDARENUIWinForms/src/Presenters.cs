@@ -101,6 +101,9 @@ public abstract class RendarenItemsPresenter<TControl> : ControlPresenter where 
 			context.DrawScrollBar(canvas, width - 1, 0, state.Height, state.Top, state.Height, contentHeight, style);
 	}
 
+	protected static TextAttributes FontTextStyle(Font font) =>
+		(font.Bold ? TextAttributes.Bold : 0) | (font.Italic ? TextAttributes.Italic : 0) | (font.Underline ? TextAttributes.Underline : 0);
+
 	protected static string Caption(RendarenTerminalItem item) => item.Pill
 		? "( " + item.Caption + (string.IsNullOrEmpty(item.Detail) ? "" : " · " + item.Detail) + " )"
 		: item.Caption + (string.IsNullOrEmpty(item.Detail) ? "" : "  " + item.Detail);
@@ -261,9 +264,9 @@ public sealed class RendarenManagementBar : Control, IPaletteAware
 		var free = status.IsUnlocked(DateTimeOffset.UtcNow);
 		using(var background = new SolidBrush(palette.Raised)) g.FillRectangle(background, ClientRectangle);
 		using(var line = new Pen(palette.Border)) g.DrawLine(line, 0, Height - 1, Width, Height - 1);
-		var pad = LogicalToDeviceUnits(12);
-		var icon = LogicalToDeviceUnits(16);
-		var gap = LogicalToDeviceUnits(8);
+		var pad = this.LogicalToDeviceUnits(12);
+		var icon = this.LogicalToDeviceUnits(16);
+		var gap = this.LogicalToDeviceUnits(8);
 		LineIcons.Draw(g, free ? LineIcon.LockOpen : LineIcon.Lock, new RectangleF(pad, (Height - icon) / 2f, icon, icon),
 			free ? palette.Success : palette.Warning);
 		actionBounds = Rectangle.Empty;

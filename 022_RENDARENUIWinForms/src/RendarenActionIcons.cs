@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 internal static class RendarenActionIcons
 {
-  private static readonly ConditionalWeakTable<RendarenButton, State> states = [];
+  private static readonly ConditionalWeakTable<RendarenButton, State> states = new();
 
   private static readonly (string[] Phrases, LineIcon Icon)[] actions =
   [

@@ -36,7 +36,7 @@ public static class RendarenApplication
 
   /// <summary>Whether terminal presentation is requested (explicitly or by an unset mode).</summary>
   public static bool TerminalRequested =>
-    TextFormsApplication.ResolveMode(TextFormsMode.Automatic) == TextFormsMode.Terminal;
+    TextFormsApplication.ResolveMode(TextFormsMode.Auto) == TextFormsMode.Terminal;
 
   /// <summary>Whether control events and queued actions can still reach this UI.</summary>
   public static bool CanDispatch(Control control)
@@ -46,14 +46,14 @@ public static class RendarenApplication
   }
 
   /// <summary>Shows the desktop-only notice in terminal presentation.</summary>
-  public static bool RequireDesktop(IWin32Window owner, string name)
+  public static bool RequireDesktop(string title, IWin32Window? owner = null)
   {
     if (!IsTerminal)
     {
       return true;
     }
 
-    RendarenMessageBox.Show(owner, string.Format(UiStrings.Terminal_DesktopRequired, name), name,
+    RendarenMessageBox.Show(owner, string.Format(UiStrings.Terminal_DesktopRequired, title), title,
       MessageBoxButtons.OK, MessageBoxIcon.Information);
     return false;
   }
@@ -65,13 +65,13 @@ public static class RendarenApplication
       !value.Equals("--gui", StringComparison.OrdinalIgnoreCase))];
 
   /// <summary>Starts the active TextForms presentation.</summary>
-  public static Presentation Start(TextFormsOptions? options = null)
+  public static Presentation Start(TextFormsOptions? options)
   {
     return Start(options, null);
   }
 
   /// <summary>Starts the presentation after replacing presenters for this process.</summary>
-  public static Presentation Start(TextFormsOptions? options, Action<PresenterCollection>? configurePresenters)
+  public static Presentation Start(TextFormsOptions? options = null, Action<PresenterCollection>? presenters = null)
   {
     if (current != null)
     {
@@ -84,12 +84,12 @@ public static class RendarenApplication
       Theme = ThemeFor(Theming.ThemeResolver.LoadActive()) };
     options.ShowImagePlaceholders = false;
     RendarenTerminalPresenters.Register(options.Presenters);
-    if (configurePresenters != null)
+    if (presenters != null)
     {
-      configurePresenters(options.Presenters);
+      presenters(options.Presenters);
     }
     TextFormsMode mode = TextFormsApplication.ResolveMode(options.Mode);
-    if (mode == TextFormsMode.Graphical && GetConsoleWindow() != 0 &&
+    if (mode == TextFormsMode.Native && OperatingSystem.IsWindows() && GetConsoleWindow() != 0 &&
       GetConsoleProcessList(new uint[2], 2) == 1)
     {
       // A private console created by Windows for a double-clicked executable closes with it.
@@ -104,7 +104,7 @@ public static class RendarenApplication
       {
         bool ssh = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SSH_CONNECTION")) ||
           !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SSH_CLIENT"));
-        if (GetConsoleWindow() == 0 && !AttachConsole(uint.MaxValue) &&
+        if (OperatingSystem.IsWindows() && GetConsoleWindow() == 0 && !AttachConsole(uint.MaxValue) &&
           (ssh || !Environment.UserInteractive || !AllocConsole()))
         {
           throw new Win32Exception(Marshal.GetLastWin32Error(), "Cannot attach RENDAREN to a terminal.");

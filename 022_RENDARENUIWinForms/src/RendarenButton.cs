@@ -48,14 +48,14 @@ public class RendarenButton : Button {
 	public override Size GetPreferredSize(Size proposedSize) {
 		Size size = base.GetPreferredSize(proposedSize);
 		if (Icon != LineIcon.None && Text.Length > 0)
-			size.Width = Math.Max(size.Width, TextRenderer.MeasureText(Text, Font).Width + LogicalToDeviceUnits(34));
+			size.Width = Math.Max(size.Width, TextRenderer.MeasureText(Text, Font).Width + this.LogicalToDeviceUnits(34));
 		if (MaximumSize.Width > 0) {
-			int iconArea = Icon == LineIcon.None ? 0 : LogicalToDeviceUnits(34);
-			int textWidth = Math.Max(1, MaximumSize.Width - Padding.Horizontal - iconArea - LogicalToDeviceUnits(12));
+			int iconArea = Icon == LineIcon.None ? 0 : this.LogicalToDeviceUnits(34);
+			int textWidth = Math.Max(1, MaximumSize.Width - Padding.Horizontal - iconArea - this.LogicalToDeviceUnits(12));
 			int textHeight = TextRenderer.MeasureText(Text, Font,
 				new Size(textWidth, int.MaxValue), TextFormatFlags.WordBreak).Height;
 			size.Width = Math.Min(size.Width, MaximumSize.Width);
-			size.Height = Math.Max(size.Height, textHeight + Padding.Vertical + LogicalToDeviceUnits(12));
+			size.Height = Math.Max(size.Height, textHeight + Padding.Vertical + this.LogicalToDeviceUnits(12));
 		}
 		return size;
 	}
@@ -126,7 +126,7 @@ public class RendarenButton : Button {
 
 	void PaintLock(Graphics graphics, Color color) {
 		if (!locked) return;
-		int size = LogicalToDeviceUnits(12), inset = LogicalToDeviceUnits(3);
+		int size = this.LogicalToDeviceUnits(12), inset = this.LogicalToDeviceUnits(3);
 		LineIcons.Draw(graphics, LineIcon.Lock,
 			new RectangleF(Width - size - inset, inset, size, size), color);
 	}
@@ -182,24 +182,24 @@ public class RendarenButton : Button {
 	protected override void OnPaint(PaintEventArgs e) {
 		ThemePalette palette = context?.Current ?? ThemePalette.Light;
 		if (palette.ClassicRendering) {
-			ClassicControlPaint.Face(e.Graphics, ClientRectangle, palette, DeviceDpi, down && Enabled);
+			ClassicControlPaint.Face(e.Graphics, ClientRectangle, palette, this.DeviceDpi, down && Enabled);
 			var faceRect = ClientRectangle;
-			int pressedOffset = down && Enabled ? LogicalToDeviceUnits(1) : 0;
+			int pressedOffset = down && Enabled ? this.LogicalToDeviceUnits(1) : 0;
 			faceRect.Offset(pressedOffset, pressedOffset);
 			Color color = Enabled ? palette.Text : palette.Muted;
 			if (icon != LineIcon.None) {
-				int iconSize = LogicalToDeviceUnits(16);
-				float x = Text.Length == 0 ? (Width - iconSize) / 2f : LogicalToDeviceUnits(10);
+				int iconSize = this.LogicalToDeviceUnits(16);
+				float x = Text.Length == 0 ? (Width - iconSize) / 2f : this.LogicalToDeviceUnits(10);
 				LineIcons.Draw(e.Graphics, icon,
 					new RectangleF(x + pressedOffset, (Height - iconSize) / 2f + pressedOffset, iconSize, iconSize), color);
-				faceRect.X += LogicalToDeviceUnits(30);
-				faceRect.Width = Math.Max(0, Width - LogicalToDeviceUnits(34));
+				faceRect.X += this.LogicalToDeviceUnits(30);
+				faceRect.Width = Math.Max(0, Width - this.LogicalToDeviceUnits(34));
 			}
 			TextRenderer.DrawText(e.Graphics, Text, Font, faceRect, color,
 				TextFormatFlags.VerticalCenter | (icon == LineIcon.None ? TextFormatFlags.HorizontalCenter : 0) |
 				TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
 			if (Focused && ShowFocusCues)
-				ClassicControlPaint.Focus(e.Graphics, ClientRectangle, color, palette.Raised, DeviceDpi);
+				ClassicControlPaint.Focus(e.Graphics, ClientRectangle, color, palette.Raised, this.DeviceDpi);
 			PaintLock(e.Graphics, palette.Warning);
 			return;
 		}
@@ -209,7 +209,7 @@ public class RendarenButton : Button {
 		e.Graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
 
 		Rectangle rect = ClientRectangle;
-		float radius = (look?.CornerRadius ?? palette.CornerRadius) * DeviceDpi / 96f;
+		float radius = (look?.CornerRadius ?? palette.CornerRadius) * this.DeviceDpi / 96f;
 		Color? fillOverride = null;
 		if (accent && look?.Background == null) {
 			Color anchor = palette.Accent.GetBrightness() < 0.5f ? Color.White : Color.Black;
@@ -230,22 +230,22 @@ public class RendarenButton : Button {
 			ThemePainter.Background(e.Graphics, rect, radius, fill, hot || down ? palette.Selection : palette.Raised, 1f);
 		}
 		if (fillOverride == null)
-			ThemePainter.Frame(e.Graphics, rect, radius, null, look?.Border ?? palette.Border, Math.Max(1f, MathF.Round(DeviceDpi / 96f)));
+			ThemePainter.Frame(e.Graphics, rect, radius, null, look?.Border ?? palette.Border, Math.Max(1f, MathF.Round(this.DeviceDpi / 96f)));
 		if (hot && Enabled)
-			ThemePainter.Glow(e.Graphics, rect, radius, look?.HoverGlow, DeviceDpi);
+			ThemePainter.Glow(e.Graphics, rect, radius, look?.HoverGlow, this.DeviceDpi);
 
 		if (Focused && palette.Focus is { } focus) {
 			if (focus.Background != null)
 				ThemePainter.Background(e.Graphics, rect, radius, focus.Background, palette.Selection, focus.BackgroundOpacity);
 			if (focus.BorderWidth > 0)
 				ThemePainter.Frame(e.Graphics, rect, radius, focus.Border, palette.Accent,
-					Math.Max(1f, MathF.Round(focus.BorderWidth * DeviceDpi / 96f)));
+					Math.Max(1f, MathF.Round(focus.BorderWidth * this.DeviceDpi / 96f)));
 		}
 
 		var contentRect = ClientRectangle;
 		if (icon != LineIcon.None) {
-			int iconSize = LogicalToDeviceUnits(16);
-			float x = Text.Length == 0 ? (Width - iconSize) / 2f : LogicalToDeviceUnits(10);
+			int iconSize = this.LogicalToDeviceUnits(16);
+			float x = Text.Length == 0 ? (Width - iconSize) / 2f : this.LogicalToDeviceUnits(10);
 			var glyphRect = new RectangleF(x, (Height - iconSize) / 2f, iconSize, iconSize);
 			if (fillOverride is Color filled)
 				LineIcons.Draw(e.Graphics, icon, glyphRect, ContrastText(filled));
@@ -253,7 +253,7 @@ public class RendarenButton : Button {
 				LineIcons.DrawAccent(e.Graphics, icon, glyphRect, palette.Accent, palette.IsDark);
 			else
 				LineIcons.Draw(e.Graphics, icon, glyphRect, palette.Muted);
-			contentRect = new Rectangle(LogicalToDeviceUnits(30), 0, Math.Max(0, Width - LogicalToDeviceUnits(34)), Height);
+			contentRect = new Rectangle(this.LogicalToDeviceUnits(30), 0, Math.Max(0, Width - this.LogicalToDeviceUnits(34)), Height);
 		}
 		if (Text.Length > 0) {
 			Color textColor = fillOverride is Color filled ? ContrastText(filled)

@@ -57,7 +57,7 @@ public class RendarenCard : Panel, IPaletteAware, ITextFormsContent {
 
 	int HeaderHeight => title.Length == 0 && !hasActions
 		? 0
-		: Math.Max(TitleFont.Height, hasActions ? Actions.Height : 0) + LogicalToDeviceUnits(8);
+		: Math.Max(TitleFont.Height, hasActions ? Actions.Height : 0) + this.LogicalToDeviceUnits(8);
 
 	public override Rectangle DisplayRectangle {
 		get {
@@ -93,16 +93,16 @@ public class RendarenCard : Panel, IPaletteAware, ITextFormsContent {
 		Graphics graphics = e.Graphics;
 		PaletteControls.PaintParentBackground(this, graphics, palette.Canvas);
 		graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-		float radius = palette.CornerRadius * DeviceDpi / 96f;
+		float radius = palette.CornerRadius * this.DeviceDpi / 96f;
 		var bounds = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
 		ThemePainter.Background(graphics, bounds, radius, null, BackColor, 1f);
 		ThemePainter.Outline(graphics, bounds, radius, null, palette.Border, 1f);
 
 		if (title.Length > 0) {
 			Rectangle area = base.DisplayRectangle;
-			int titleRight = hasActions ? Actions.Left - LogicalToDeviceUnits(8) : area.Right;
+			int titleRight = hasActions ? Actions.Left - this.LogicalToDeviceUnits(8) : area.Right;
 			TextRenderer.DrawText(graphics, title, TitleFont,
-				new Rectangle(area.Left, area.Top, Math.Max(0, titleRight - area.Left), TitleFont.Height + LogicalToDeviceUnits(2)),
+				new Rectangle(area.Left, area.Top, Math.Max(0, titleRight - area.Left), TitleFont.Height + this.LogicalToDeviceUnits(2)),
 				palette.Text, TextFormatFlags.Left | TextFormatFlags.SingleLine |
 					TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
 		}

@@ -12,8 +12,8 @@ public class RendarenCheckBox : CheckBox
     public override Size GetPreferredSize(Size proposedSize)
     {
         var size = base.GetPreferredSize(proposedSize);
-        size.Height = Math.Max(size.Height, Math.Max(Font.Height, LogicalToDeviceUnits(16)) +
-                              Padding.Vertical + LogicalToDeviceUnits(4));
+        size.Height = Math.Max(size.Height, Math.Max(Font.Height, this.LogicalToDeviceUnits(16)) +
+                              Padding.Vertical + this.LogicalToDeviceUnits(4));
         return size;
     }
 }

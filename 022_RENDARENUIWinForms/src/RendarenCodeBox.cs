@@ -216,9 +216,9 @@ public class RendarenCodeBox : Control, IPaletteAware
         PaletteControls.PaintParentBackground(this, g, palette.Surface);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         var inputStyle = PaletteControls.InputStyle(palette, false);
-        var radius = Math.Min(inputStyle.CornerRadius * DeviceDpi / 96f, Height / 3f);
-        var line = Math.Max(1f, (float)Math.Round(DeviceDpi / 96f));
-        var focusLine = Math.Max(2f, (float)Math.Round(2f * DeviceDpi / 96f));
+        var radius = Math.Min(inputStyle.CornerRadius * this.DeviceDpi / 96f, Height / 3f);
+        var line = Math.Max(1f, (float)Math.Round(this.DeviceDpi / 96f));
+        var focusLine = Math.Max(2f, (float)Math.Round(2f * this.DeviceDpi / 96f));
         digitFont ??= new Font(Font.FontFamily, Math.Max(8f, Height * 0.44f), FontStyle.Bold, GraphicsUnit.Pixel);
         var cells = Cells();
         var current = Focused && Enabled ? Math.Min(code.Length, digits - 1) : -1;
@@ -232,7 +232,7 @@ public class RendarenCodeBox : Control, IPaletteAware
             {
                 using (var fill = new SolidBrush(Enabled ? palette.Surface : palette.Raised))
                     g.FillRectangle(fill, box);
-                ClassicControlPaint.Edge(g, box, DeviceDpi, true);
+                ClassicControlPaint.Edge(g, box, this.DeviceDpi, true);
                 if (failed) ThemePainter.Frame(g, box, 0, null, palette.Danger, line);
             }
             else
@@ -242,7 +242,7 @@ public class RendarenCodeBox : Control, IPaletteAware
                     PaletteControls.InputBackground(palette, false, Enabled));
                 if (caret && palette.Focus?.Background is { } focusBody)
                     ThemePainter.Background(g, box, radius, focusBody, palette.Selection, palette.Focus.BackgroundOpacity);
-                if (caret) ThemePainter.Glow(g, box, radius, palette.Glow, DeviceDpi);
+                if (caret) ThemePainter.Glow(g, box, radius, palette.Glow, this.DeviceDpi);
                 var border = failed ? palette.Danger
                     : caret ? palette.Accent
                     : typed ? Blend(PaletteControls.InputBorder(palette, false), palette.Accent)

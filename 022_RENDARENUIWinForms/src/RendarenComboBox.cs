@@ -4,9 +4,10 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Runtime.InteropServices;
 using RENDAREN.Theming;
-using WinForms = System.Windows.Forms;
 
 namespace RENDAREN.UI.WinForms;
+
+using WinForms = System.Windows.Forms;
 
 /// <summary>A themed combo box: the closed face, the frame and scrollbar of the drop-down list,
 /// and, in an editable combo box, the placement of the text area.</summary>
@@ -67,7 +68,7 @@ public class RendarenComboBox : WinForms.ComboBox
         return size;
     }
 
-    private bool OwnsFace => context != null && DropDownStyle != 0;
+    private bool OwnsFace => context != null && DropDownStyle != 0 && OperatingSystem.IsWindows();
     private bool Editable => DropDownStyle == WinForms.ComboBoxStyle.DropDown;
 
     /// <summary>The control is the target of typing: it is focused, its drop-down list is open,
@@ -102,14 +103,14 @@ public class RendarenComboBox : WinForms.ComboBox
             return;
 
         var palette = context.Current;
-        int frame = PaletteControls.InputFrameWidth(palette, true, DeviceDpi, PaletteControls.InputRoom(this));
+        int frame = PaletteControls.InputFrameWidth(palette, true, this.DeviceDpi, PaletteControls.InputRoom(this));
         int height = Math.Min(op.Bottom - op.Top, Height - 2 * frame);
         int top = (Height - height) / 2;
-        SendMessage(info.Item, 0x00d3, 3, 0);
+        SendMessage(info.Item, 0x00d3, (IntPtr)3, IntPtr.Zero);
         int left = Math.Max(frame, TextLeft(info.ItemRect.Left));
         int arrow = info.ButtonRect.Right - info.ButtonRect.Left;
-        int right = (int)ButtonLeft(palette, frame, arrow) - LogicalToDeviceUnits(2);
-        if (right - left < LogicalToDeviceUnits(8) || height <= 0)
+        int right = (int)ButtonLeft(palette, frame, arrow) - this.LogicalToDeviceUnits(2);
+        if (right - left < this.LogicalToDeviceUnits(8) || height <= 0)
             return;
 
         var area = op;
@@ -124,7 +125,7 @@ public class RendarenComboBox : WinForms.ComboBox
     private int TextPadding => (int)Math.Ceiling(Font.Height / 6.0);
 
     private float Radius(ThemePalette palette) =>
-        Math.Min(PaletteControls.InputStyle(palette, true).CornerRadius * DeviceDpi / 96f, Height / 2f);
+        Math.Min(PaletteControls.InputStyle(palette, true).CornerRadius * this.DeviceDpi / 96f, Height / 2f);
 
     private float ButtonLeft(ThemePalette palette, int frame, int arrowWidth) =>
         Width - frame - Math.Max(0, Radius(palette) - frame) * 0.3f - arrowWidth;
@@ -164,7 +165,7 @@ public class RendarenComboBox : WinForms.ComboBox
     {
         base.OnHandleCreated(e);
         var info = new ComboInfo { Size = Marshal.SizeOf<ComboInfo>() };
-        if (GetComboBoxInfo(Handle, ref info) && info.List != IntPtr.Zero)
+        if (OperatingSystem.IsWindows() && GetComboBoxInfo(Handle, ref info) && info.List != IntPtr.Zero)
             popup.Attach(info.List);
         PlaceEdit();
     }
@@ -226,7 +227,7 @@ public class RendarenComboBox : WinForms.ComboBox
     private void RenderFace(Graphics graphics)
     {
         var palette = context.Current;
-        float at = DeviceDpi / 96f;
+        float at = this.DeviceDpi / 96f;
         var client = ClientRectangle;
         float radius = Radius(palette);
         var panel = PaletteControls.InputBackground(palette, true, true);
@@ -237,14 +238,14 @@ public class RendarenComboBox : WinForms.ComboBox
         {
             // Classic rendering: the edge, the drop-down button's face and the focus rectangle
             graphics.Clear(panel);
-            ClassicControlPaint.Edge(graphics, client, DeviceDpi, true);
-            int gap = Math.Max(2, LogicalToDeviceUnits(2));
-            int arrowSpan = Math.Max(LogicalToDeviceUnits(18), WinForms.SystemInformation.VerticalScrollBarWidth);
+            ClassicControlPaint.Edge(graphics, client, this.DeviceDpi, true);
+            int gap = Math.Max(2, this.LogicalToDeviceUnits(2));
+            int arrowSpan = Math.Max(this.LogicalToDeviceUnits(18), WinForms.SystemInformation.VerticalScrollBarWidth);
             var arrow = Rectangle.FromLTRB(
                 Math.Max(gap, Width - gap - arrowSpan), gap, Width - gap, Height - gap);
-            ClassicControlPaint.Face(graphics, arrow, palette, DeviceDpi, DroppedDown);
+            ClassicControlPaint.Face(graphics, arrow, palette, this.DeviceDpi, DroppedDown);
             int arrowX = arrow.Left + arrow.Width / 2, arrowY = arrow.Top + arrow.Height / 2;
-            int arrowHalf = Math.Max(2, LogicalToDeviceUnits(3));
+            int arrowHalf = Math.Max(2, this.LogicalToDeviceUnits(3));
             using (var arrowInk = new SolidBrush(Enabled ? palette.Text : palette.Muted))
                 graphics.FillPolygon(arrowInk, new Point[]
                 {
@@ -258,7 +259,7 @@ public class RendarenComboBox : WinForms.ComboBox
                     (Enabled ? WinForms.DrawItemState.None : WinForms.DrawItemState.Disabled),
                     ForeColor, BackColor));
             if (Focused && !DroppedDown)
-                ClassicControlPaint.Focus(graphics, text, palette.Text, panel, DeviceDpi);
+                ClassicControlPaint.Focus(graphics, text, palette.Text, panel, this.DeviceDpi);
             return;
         }
 
@@ -278,7 +279,7 @@ public class RendarenComboBox : WinForms.ComboBox
         bool located = GetComboBoxInfo(Handle, ref info);
         int arrowWidth = located ? info.ButtonRect.Right - info.ButtonRect.Left
                                  : WinForms.SystemInformation.VerticalScrollBarWidth;
-        int frame = PaletteControls.InputFrameWidth(palette, active && Enabled, DeviceDpi, PaletteControls.InputRoom(this));
+        int frame = PaletteControls.InputFrameWidth(palette, active && Enabled, this.DeviceDpi, PaletteControls.InputRoom(this));
         var fill = Rectangle.Inflate(client, -frame, -frame);
         float buttonLeft = ButtonLeft(palette, frame, arrowWidth);
         var item = located
@@ -348,7 +349,7 @@ public class RendarenComboBox : WinForms.ComboBox
         if (e.Bounds.Width <= 0 || e.Bounds.Height <= 0)
             return;
         if (selected && palette != null)
-            ThemePainter.Selection(e.Graphics, e.Bounds, palette, fill, true, DeviceDpi / 96f);
+            ThemePainter.Selection(e.Graphics, e.Bounds, palette, fill, true, this.DeviceDpi / 96f);
         else
             using (var brush = new SolidBrush(selected ? selectedFill : fill))
                 e.Graphics.FillRectangle(brush, e.Bounds);
@@ -457,8 +458,8 @@ public class RendarenComboBox : WinForms.ComboBox
             // After the list's own non-client painting, the themed scrollbar and frame are drawn over it
             if (m.Msg == WmNcPaint)
             {
-                DrawScrollBar(0);
-                DrawFrame(0);
+                DrawScrollBar(IntPtr.Zero);
+                DrawFrame(IntPtr.Zero);
             }
             // A print asking for the non-client area is serviced on the target device context
             else if (m.Msg == WmPrint && m.WParam != IntPtr.Zero && (m.LParam.ToInt64() & PrfNonClient) != 0)
@@ -468,7 +469,7 @@ public class RendarenComboBox : WinForms.ComboBox
             }
             // Messages after which the system may have drawn its own scrollbar
             else if (RedrawsScrollBar(m.Msg))
-                DrawScrollBar(0);
+                DrawScrollBar(IntPtr.Zero);
         }
 
         /// <summary>The message is one after which the system may have repainted the list's
@@ -508,7 +509,7 @@ public class RendarenComboBox : WinForms.ComboBox
             dragging = true;
             if (GetCapture() != Handle)
                 SetCapture(Handle);         // The rest of the gesture comes to this handle
-            DrawScrollBar(0);
+            DrawScrollBar(IntPtr.Zero);
             return true;
         }
 
@@ -534,7 +535,7 @@ public class RendarenComboBox : WinForms.ComboBox
             dragPosition = position;
             // One thumb-track notification carries the whole position, not a step away from it
             SendMessage(Handle, WmVScroll, (IntPtr)((position << 16) | SbThumbTrack), IntPtr.Zero);
-            DrawScrollBar(0);
+            DrawScrollBar(IntPtr.Zero);
         }
 
         /// <summary>Ends the drag: the list is set on the last dragged position and told that the
@@ -546,7 +547,7 @@ public class RendarenComboBox : WinForms.ComboBox
             dragging = false;
             SendMessage(Handle, WmVScroll, (IntPtr)((dragPosition << 16) | SbThumbPosition), IntPtr.Zero);
             SendMessage(Handle, WmVScroll, (IntPtr)SbEndScroll, IntPtr.Zero);
-            DrawScrollBar(0);
+            DrawScrollBar(IntPtr.Zero);
         }
 
         private void DrawFrame(IntPtr printDc)

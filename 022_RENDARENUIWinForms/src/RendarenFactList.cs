@@ -44,6 +44,9 @@ public class RendarenFactList : Control, IPaletteAware
 	}
 
 	public void ApplyPalette(ThemePalette palette) { this.palette = palette; BackColor = palette.Surface; Invalidate(); }
+	internal Font FontForCell(RendarenFact fact, int column) => column == 1 && fact.Emphasis ? EmphasisFont : Font;
+	internal TextForms.Terminal.TerminalColor ForegroundForCell(RendarenFact fact, int column, TextForms.Terminal.TerminalColor fallback) => fallback;
+	internal Color? ColorForCell(RendarenFact fact, int column) => null;
 
 	public string CopyText(int row = -1) => row >= 0 && row < facts.Count ? facts[row].Value : string.Join(Environment.NewLine, facts.Select(f => $"{f.Label}: {f.Value}"));
 
@@ -57,7 +60,7 @@ public class RendarenFactList : Control, IPaletteAware
 	Font EmphasisFont => emphasis ??= new Font(Font, FontStyle.Bold);
 	protected override void OnFontChanged(EventArgs e) { emphasis?.Dispose(); emphasis = null; base.OnFontChanged(e); }
 
-	int RowHeight => Font.Height + LogicalToDeviceUnits(9);
+	int RowHeight => Font.Height + this.LogicalToDeviceUnits(9);
 
 	/// <summary>Height needed to show every fact at a given display-column count (synchronous so hosts can reflow).</summary>
 	public int HeightFor(int columns) => ((facts.Count + Math.Max(1, columns) - 1) / Math.Max(1, columns)) * RowHeight;
@@ -73,11 +76,11 @@ public class RendarenFactList : Control, IPaletteAware
 		// (row capacity from the client height, capped by available width).
 		int cap = Math.Max(1, ClientSize.Height / h);
 		int cols = Math.Max(1, (facts.Count + cap - 1) / cap);
-		cols = Math.Min(cols, Math.Max(1, ClientSize.Width / LogicalToDeviceUnits(220)));
+		cols = Math.Min(cols, Math.Max(1, ClientSize.Width / this.LogicalToDeviceUnits(220)));
 		cap = (facts.Count + cols - 1) / cols;
 		cols = (facts.Count + cap - 1) / cap; // no trailing empty columns
 		int colWidth = ClientSize.Width / cols;
-		int pad = LogicalToDeviceUnits(12), dot = LogicalToDeviceUnits(9);
+		int pad = this.LogicalToDeviceUnits(12), dot = this.LogicalToDeviceUnits(9);
 		int label = Math.Min(colWidth * 45 / 100, facts.Max(f => TextRenderer.MeasureText(f.Label, Font).Width) + pad);
 		g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 		for (int i = 0; i < facts.Count; i++)
@@ -86,15 +89,15 @@ public class RendarenFactList : Control, IPaletteAware
 			int c = i / cap, r = i % cap;
 			Rectangle rect = rows[i] = new Rectangle(c * colWidth, r * h, colWidth, h);
 			if (i == hot) using (var hover = new SolidBrush(palette.Selection)) g.FillRectangle(hover, rect);
-			TextRenderer.DrawText(g, fact.Label, Font, new Rectangle(rect.X + LogicalToDeviceUnits(2), rect.Y, label - pad, h), palette.Muted, TextFormatFlags.Left | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+			TextRenderer.DrawText(g, fact.Label, Font, new Rectangle(rect.X + this.LogicalToDeviceUnits(2), rect.Y, label - pad, h), palette.Muted, TextFormatFlags.Left | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 			int x = rect.X + label;
 			if (fact.Status is Color status)
 				using (var brush = new SolidBrush(status))
 				{
 					g.FillEllipse(brush, x, rect.Y + (h - dot) / 2f, dot, dot);
-					x += dot + LogicalToDeviceUnits(7);
+					x += dot + this.LogicalToDeviceUnits(7);
 				}
-			TextRenderer.DrawText(g, fact.Value, fact.Emphasis ? EmphasisFont : Font, new Rectangle(x, rect.Y, Math.Max(0, rect.Right - x - LogicalToDeviceUnits(4)), h), palette.Text, TextFormatFlags.Left | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+			TextRenderer.DrawText(g, fact.Value, fact.Emphasis ? EmphasisFont : Font, new Rectangle(x, rect.Y, Math.Max(0, rect.Right - x - this.LogicalToDeviceUnits(4)), h), palette.Text, TextFormatFlags.Left | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 		}
 	}
 

@@ -25,7 +25,7 @@ public sealed class RendarenFindingsPanel : Panel, IPaletteAware
 		Invalidate();
 	}
 
-	int P(int logical) => LogicalToDeviceUnits(logical);
+	int P(int logical) => this.LogicalToDeviceUnits(logical);
 	int Inset => P(12);
 	int Indent => TextRenderer.MeasureText("⚠", Font, Size.Empty, TextFormatFlags.NoPadding).Width + P(8);
 	int TextWidth => Math.Max(P(100), ClientSize.Width - Inset * 2 - Indent);
@@ -51,7 +51,6 @@ public sealed class RendarenFindingsPanel : Panel, IPaletteAware
 	}
 
 	protected override void OnFontChanged(EventArgs e) { base.OnFontChanged(e); Measure(); }
-	protected override void OnDpiChangedAfterParent(EventArgs e) { base.OnDpiChangedAfterParent(e); Measure(); }
 
 	protected override void OnPaint(PaintEventArgs e)
 	{

@@ -72,7 +72,7 @@ public class RendarenMemoryModule : Control, IPaletteAware
 		if(ClientSize.Width < 12 || ClientSize.Height < 12) return;
 		var g = e.Graphics;
 		var colors = palette.ResolveDevicePanel();
-		var margin = Math.Min(LogicalToDeviceUnits(3), Math.Min(Width, Height) / 8f);
+		var margin = Math.Min(this.LogicalToDeviceUnits(3), Math.Min(Width, Height) / 8f);
 		var boardWidth = ClientSize.Width - margin * 2f;
 		var aspect = ModuleForm == MemoryModuleForm.SoDimm ? 2.32f : 4.27f;
 		var boardHeight = Math.Min(ClientSize.Height - margin * 2f, boardWidth / aspect);
@@ -80,7 +80,7 @@ public class RendarenMemoryModule : Control, IPaletteAware
 		var board = new RectangleF((ClientSize.Width - boardWidth) / 2f, (ClientSize.Height - boardHeight) / 2f,
 			boardWidth, boardHeight);
 		var contactHeight = boardHeight * .14f;
-		var pinWidth = Math.Max(LogicalToDeviceUnits(2), boardWidth * .012f);
+		var pinWidth = Math.Max(this.LogicalToDeviceUnits(2), boardWidth * .012f);
 		var keyCenter = board.Left + boardWidth * (KeyPosition ?? .5f);
 		var contactTop = board.Bottom - contactHeight * 1.7f;
 		var keyWidth = Math.Max(1, boardHeight * .065f);
@@ -113,12 +113,12 @@ public class RendarenMemoryModule : Control, IPaletteAware
 		});
 		board2D.AddPolygon(outline.ToArray());
 		using var surface = new System.Drawing.Drawing2D.LinearGradientBrush(board, colors.Top, colors.Bottom, 90f);
-		using var boardBorder = new Pen(colors.Border, Math.Max(1, LogicalToDeviceUnits(1)));
+		using var boardBorder = new Pen(colors.Border, Math.Max(1, this.LogicalToDeviceUnits(1)));
 		g.FillPath(surface, board2D);
 		g.DrawPath(boardBorder, board2D);
 		if(key)
 		{
-			var pinCount = Math.Min((PinCount ?? 96) / 2, Math.Max(2, (int)(boardWidth / LogicalToDeviceUnits(3))));
+			var pinCount = Math.Min((PinCount ?? 96) / 2, Math.Max(2, (int)(boardWidth / this.LogicalToDeviceUnits(3))));
 			var contactLeft = board.Left + boardWidth * .025f;
 			var contactRight = board.Right - boardWidth * .025f;
 			var leftPins = Math.Clamp((int)Math.Round(pinCount * (keyCenter - contactLeft) / (contactRight - contactLeft)),

@@ -215,7 +215,7 @@ public static partial class RendarenMessageBox
 	private static DialogResult ShowCore(IWin32Window? owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton, MessageBoxOptions options, bool showHelp, HelpInfo? help)
 	{
 		if (RendarenExecution.Interaction is { } interaction)
-			return interaction.Ask(new UserPrompt(text ?? string.Empty, caption ?? string.Empty, buttons));
+			return (DialogResult)interaction.Ask(new UserPrompt(text ?? string.Empty, caption ?? string.Empty, (PromptButtons)buttons));
 		Validate(owner, buttons, icon, defaultButton, options, showHelp);
 		if (!RendarenApplication.IsTerminal && ((options & (MessageBoxOptions.DefaultDesktopOnly | MessageBoxOptions.ServiceNotification)) != 0 || SystemInformation.HighContrast))
 		{
@@ -228,14 +228,14 @@ public static partial class RendarenMessageBox
 		dialog.HelpRequested += (_, e) =>
 		{
 			if (help is not null) help.Show(dialog);
-			else if (owner is not null && !RendarenApplication.IsTerminal)
+			else if (owner is not null && !RendarenApplication.IsTerminal && OperatingSystem.IsWindows())
 			{
 				var info = new NativeHelpInfo { Size = (uint)Marshal.SizeOf<NativeHelpInfo>(), ContextType = 1, Item = dialog.Handle, Mouse = Cursor.Position };
-				SendHelp(owner.Handle, 0x53, nint.Zero, ref info);
+				SendHelp(owner.Handle, 0x53, IntPtr.Zero, ref info);
 			}
 			e.Handled = true;
 		};
-		dialog.Shown += (_, _) => { if (!RendarenApplication.IsTerminal) MessageBeep((uint)icon); };
+		dialog.Shown += (_, _) => { if (!RendarenApplication.IsTerminal && OperatingSystem.IsWindows()) MessageBeep((uint)icon); };
 		return dialog.ShowDialog(owner);
 	}
 
@@ -247,12 +247,12 @@ public static partial class RendarenMessageBox
 		var desktopOnly = (options & (MessageBoxOptions.DefaultDesktopOnly | MessageBoxOptions.ServiceNotification)) != 0;
 		if (owner is not null && desktopOnly || showHelp && desktopOnly)
 			throw new ArgumentException("Desktop notifications cannot specify an owner or help button.", nameof(options));
-		if (!SystemInformation.UserInteractive && !desktopOnly && !RendarenApplication.IsTerminal) throw new InvalidOperationException("A message box requires an interactive desktop.");
+		if (!SystemInformation.UserInteractive && OperatingSystem.IsWindows() && !desktopOnly && !RendarenApplication.IsTerminal) throw new InvalidOperationException("A message box requires an interactive desktop.");
 	}
 
 	private static string Caption(DialogResult result) => result switch {
 		DialogResult.OK => UiStrings.Message_OK, DialogResult.Cancel => UiStrings.Message_Cancel, DialogResult.Yes => UiStrings.Message_Yes, DialogResult.No => UiStrings.Message_No,
-		DialogResult.Abort => UiStrings.Message_Abort, DialogResult.Retry => UiStrings.Message_Retry, DialogResult.Ignore => UiStrings.Message_Ignore, DialogResult.TryAgain => UiStrings.Message_TryAgain,
-		DialogResult.Continue => UiStrings.Message_Continue, _ => result.ToString()
+		DialogResult.Abort => UiStrings.Message_Abort, DialogResult.Retry => UiStrings.Message_Retry, DialogResult.Ignore => UiStrings.Message_Ignore, (DialogResult)10 => UiStrings.Message_TryAgain,
+		(DialogResult)11 => UiStrings.Message_Continue, _ => result.ToString()
 	};
 }

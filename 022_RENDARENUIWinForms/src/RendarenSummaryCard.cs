@@ -67,7 +67,7 @@ public class RendarenSummaryCard : Control, IPaletteAware, TextForms.ITextFormsC
     private Font ValueFont => valueFont ??= new Font(
         Font.FontFamily, Font.Size * 1.1f, FontStyle.Bold, Font.Unit);
 
-    private int P(int logical) => LogicalToDeviceUnits(logical);
+    private int P(int logical) => this.LogicalToDeviceUnits(logical);
 
     protected override void OnFontChanged(EventArgs e)
     {
@@ -101,7 +101,7 @@ public class RendarenSummaryCard : Control, IPaletteAware, TextForms.ITextFormsC
         using var path = new GraphicsPath();
         var bounds = new Rectangle(1, 1, Width - 3, Height - 3);
         int radius = Math.Min(
-            Math.Clamp(BorderRadius, 0, 64) * DeviceDpi / 48, Math.Min(bounds.Width, bounds.Height));
+            Math.Clamp(BorderRadius, 0, 64) * this.DeviceDpi / 48, Math.Min(bounds.Width, bounds.Height));
         if (radius == 0)
         {
             path.AddRectangle(bounds);

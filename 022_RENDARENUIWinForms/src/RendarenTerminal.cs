@@ -316,11 +316,11 @@ public class RendarenTerminal : Control, IPaletteAware
         Invalidate();
     }
 
-    private int Pad => LogicalToDeviceUnits(10);
-    private int BarWidth => LogicalToDeviceUnits(barHot || barDragging ? 10 : 6);
+    private int Pad => this.LogicalToDeviceUnits(10);
+    private int BarWidth => this.LogicalToDeviceUnits(barHot || barDragging ? 10 : 6);
 
     /// <summary>Columns of the cell grid, always reserving room for the scrollbar.</summary>
-    private int Columns => Math.Max(8, (ClientSize.Width - 2 * Pad - LogicalToDeviceUnits(10)) / Math.Max(1, cellWidth));
+    private int Columns => Math.Max(8, (ClientSize.Width - 2 * Pad - this.LogicalToDeviceUnits(10)) / Math.Max(1, cellWidth));
 
     private int VisibleRows => Math.Max(1, (ClientSize.Height - 2 * Pad) / Math.Max(1, cellHeight));
 
@@ -364,12 +364,6 @@ public class RendarenTerminal : Control, IPaletteAware
     protected override void OnFontChanged(EventArgs e)
     {
         base.OnFontChanged(e);
-        RebuildFont();
-    }
-
-    protected override void OnDpiChangedAfterParent(EventArgs e)
-    {
-        base.OnDpiChangedAfterParent(e);
         RebuildFont();
     }
 
@@ -678,8 +672,8 @@ public class RendarenTerminal : Control, IPaletteAware
         }
     }
 
-    private Rectangle BarTrack() => new(ClientSize.Width - BarWidth - LogicalToDeviceUnits(3),
-        LogicalToDeviceUnits(4), BarWidth, Math.Max(0, ClientSize.Height - LogicalToDeviceUnits(8)));
+    private Rectangle BarTrack() => new(ClientSize.Width - BarWidth - this.LogicalToDeviceUnits(3),
+        this.LogicalToDeviceUnits(4), BarWidth, Math.Max(0, ClientSize.Height - this.LogicalToDeviceUnits(8)));
 
     private Rectangle BarThumb()
     {
@@ -690,7 +684,7 @@ public class RendarenTerminal : Control, IPaletteAware
             return Rectangle.Empty;
         }
         var track = BarTrack();
-        var height = Math.Max(LogicalToDeviceUnits(24), (int)((long)track.Height * visible / total));
+        var height = Math.Max(this.LogicalToDeviceUnits(24), (int)((long)track.Height * visible / total));
         var offset = (int)((long)(track.Height - height) * TopRow / Math.Max(1, total - visible));
         return new(track.X, track.Top + offset, track.Width, height);
     }
@@ -742,7 +736,7 @@ public class RendarenTerminal : Control, IPaletteAware
             return;
         }
         var thumb = BarThumb();
-        if (!thumb.IsEmpty && e.X >= BarTrack().Left - LogicalToDeviceUnits(4))
+        if (!thumb.IsEmpty && e.X >= BarTrack().Left - this.LogicalToDeviceUnits(4))
         {
             if (e.Y >= thumb.Top && e.Y < thumb.Bottom)
             {
@@ -807,7 +801,7 @@ public class RendarenTerminal : Control, IPaletteAware
             ScrollTo((int)((long)(e.Y - barGrab - track.Top) * Math.Max(0, TotalRows - VisibleRows) / room));
             return;
         }
-        var overBar = !BarThumb().IsEmpty && e.X >= ClientSize.Width - LogicalToDeviceUnits(16);
+        var overBar = !BarThumb().IsEmpty && e.X >= ClientSize.Width - this.LogicalToDeviceUnits(16);
         if (overBar != barHot)
         {
             barHot = overBar;

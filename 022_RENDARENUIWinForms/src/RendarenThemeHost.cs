@@ -298,7 +298,7 @@ public class RendarenToolbarButton : RendarenButton
     {
         var preferred = base.GetPreferredSize(proposedSize);
         return new Size(
-            Math.Max(preferred.Width, LogicalToDeviceUnits(32)),
-            Math.Max(preferred.Height, Math.Max(LogicalToDeviceUnits(32), Font.Height + Padding.Vertical + LogicalToDeviceUnits(12))));
+            Math.Max(preferred.Width, this.LogicalToDeviceUnits(32)),
+            Math.Max(preferred.Height, Math.Max(this.LogicalToDeviceUnits(32), Font.Height + Padding.Vertical + this.LogicalToDeviceUnits(12))));
     }
 }

@@ -112,17 +112,17 @@ public class RendarenTrackBar : TrackBar,IPaletteAware
 
         if(currentPalette.ClassicRendering)
         {
-            int track=Math.Max(4,LogicalToDeviceUnits(4));
+            int track=Math.Max(4,this.LogicalToDeviceUnits(4));
             Rectangle trackBounds=
                 vertical
                     ? new Rectangle(channel.Left+((channel.Width-track)/2),channel.Top,track,channel.Height)
                     : new Rectangle(channel.Left,channel.Top+((channel.Height-track)/2),channel.Width,track);
 
-            ClassicControlPaint.Edge(graphics,trackBounds,DeviceDpi,true);
+            ClassicControlPaint.Edge(graphics,trackBounds,this.DeviceDpi,true);
             Ticks(graphics,currentPalette.Text,channel,thumb,vertical);
-            ClassicControlPaint.Face(graphics,thumb,currentPalette,DeviceDpi,pressed&&Enabled);
+            ClassicControlPaint.Face(graphics,thumb,currentPalette,this.DeviceDpi,pressed&&Enabled);
             if(Focused&&ShowFocusCues)
-                ClassicControlPaint.Focus(graphics,ClientRectangle,currentPalette.Text,background,DeviceDpi);
+                ClassicControlPaint.Focus(graphics,ClientRectangle,currentPalette.Text,background,this.DeviceDpi);
 
             return;
         }
@@ -130,7 +130,7 @@ public class RendarenTrackBar : TrackBar,IPaletteAware
         graphics.PixelOffsetMode=System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
         ColorFill? fill=currentPalette.Focus?.Border??currentPalette.Focus?.Background;
         Color foreground=Solid(fill)??currentPalette.Accent;
-        float scale=DeviceDpi/96f;
+        float scale=this.DeviceDpi/96f;
         float trackSize=Math.Max(2,MathF.Round(4*scale));
         PointF center=vertical
             ? new PointF(channel.Left+(channel.Width/2f),thumb.Top+(thumb.Height/2f))
@@ -212,9 +212,9 @@ public class RendarenTrackBar : TrackBar,IPaletteAware
 
         for(int index=0;index<count-2;index++)
             positions.Add((int)SendMessage(Handle,TbmGetTicPos,(nint)index,0));
-        int gap=LogicalToDeviceUnits(3),length=LogicalToDeviceUnits(4);
+        int gap=this.LogicalToDeviceUnits(3),length=this.LogicalToDeviceUnits(4);
 
-        using Pen pen=new(color,Math.Max(1,DeviceDpi/96f));
+        using Pen pen=new(color,Math.Max(1,this.DeviceDpi/96f));
 
         foreach(int position in positions)
         {

@@ -21,7 +21,7 @@ public sealed class RendarenUnlockDialog:RendarenDialog
     /// <summary>Creates a dialog naming the removal being unlocked.</summary>
     public RendarenUnlockDialog(string action)
     {
-        ManagementStatus status=ManagementClient.Status(forceRefresh:true);
+        ManagementStatus status=ManagementClient.Status(true);
         Text=UiStrings.Unlock_Title;
         StartPosition=FormStartPosition.CenterParent;ShowInTaskbar=false;
         MinimizeBox=MaximizeBox=false;FormBorderStyle=FormBorderStyle.FixedDialog;ClientSize=new(520,340);
@@ -162,7 +162,7 @@ public sealed class RendarenUnlockDialog:RendarenDialog
             // Classic rendering draws no translucent tint or rim.
             using(var tint=new SolidBrush(Color.FromArgb(palette.ClassicRendering?0:38,accent)))
                 e.Graphics.FillEllipse(tint,0,0,d,d);
-            using(var rim=new Pen(Color.FromArgb(palette.ClassicRendering?0:110,accent),Math.Max(1,DeviceDpi/96f)))
+            using(var rim=new Pen(Color.FromArgb(palette.ClassicRendering?0:110,accent),Math.Max(1,this.DeviceDpi/96f)))
                 e.Graphics.DrawEllipse(rim,.5f,.5f,d-1,d-1);
             LineIcons.Draw(e.Graphics,open?LineIcon.Opened:LineIcon.Closed,new((d-g)/2,(d-g)/2,g,g),accent);
         }

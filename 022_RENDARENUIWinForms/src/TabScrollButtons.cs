@@ -88,14 +88,14 @@ public sealed class TabScrollButtons:NativeWindow
     /// </summary>
     private void Find()
     {
-        if(!tabs.IsHandleCreated)return;
+        if(!tabs.IsHandleCreated||!OperatingSystem.IsWindows())return;
         var found=FindWindowEx(
             tabs.Handle,
             0,
             "msctls_updown32",
             null);
         if(found==Handle)return;
-        if(Handle!=0)ReleaseHandle();
+        if(Handle!=IntPtr.Zero)ReleaseHandle();
         if(found!=0)
         {
             AssignHandle(found);
@@ -110,30 +110,30 @@ public sealed class TabScrollButtons:NativeWindow
             // Reported as handled so the native erase doesn't run; Paint fills the whole client
             // area itself.
             case WmEraseBackground:
-                m.Result=1;
+                m.Result=(IntPtr)1;
                 return;
             case WmPaint:
                 Paint();
-                m.Result=0;
+                m.Result=IntPtr.Zero;
                 return;
             // Print requests that carry a device context render straight into it, unbuffered.
             // Without a context, or if the client rectangle can't be read, they fall through to
             // the native procedure.
-            case WmPrint or WmPrintClient when m.WParam!=0:
+            case WmPrint or WmPrintClient when m.WParam!=IntPtr.Zero:
                 if(GetClientRect(Handle,out var printed))
                 {
                     using var g=Graphics.FromHdc(m.WParam);
                     Render(
                         g,
                         new(0,0,printed.Right,printed.Bottom));
-                    m.Result=0;
+                    m.Result=IntPtr.Zero;
                     return;
                 }
                 break;
             case WmMouseMove:
                 // The low word of lParam is the client x; casting to short keeps negative
                 // coordinates signed.
-                var next=PartAt((short)(m.LParam&0xFFFF));
+                var next=PartAt((short)(m.LParam.ToInt64()&0xFFFF));
                 if(!tracking)
                 {
                     // Leave tracking is requested once per entry, with flag 2 asking for

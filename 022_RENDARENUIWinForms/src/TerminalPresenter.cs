@@ -7,7 +7,7 @@ namespace RENDAREN.UI.WinForms;
 
 sealed class TerminalPresenter : ControlPresenter
 {
-	readonly ConditionalWeakTable<Control, State> states = [];
+	readonly ConditionalWeakTable<Control, State> states = new();
 	State Get(Control control) => states.GetValue(control, _ => new());
 
 	public override bool UseNativeMouseEvents => false;

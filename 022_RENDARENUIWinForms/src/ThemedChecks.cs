@@ -193,9 +193,9 @@ internal sealed class ThemedChecks
         else
         {
             using (var surface = new SolidBrush(!enabled ? Blend(back, p.Muted, on ? 0.3f : 0.12f) : hot ? Blend(p.Raised, p.Text, 0.06f) : p.Raised))
-            using (GraphicsPath path = ThemePainter.RoundedPath(track, radius))
+            using (GraphicsPath shape = ThemePainter.RoundedPath(track, radius))
             {
-                g.FillPath(surface, path);
+                g.FillPath(surface, shape);
             }
 
             float stroke = Math.Max(1f, MathF.Round(1.2f * Scale * 2) / 2);
@@ -263,9 +263,9 @@ internal sealed class ThemedChecks
         else
         {
             using (var surface = new SolidBrush(!enabled ? Blend(back, p.Muted, 0.12f) : pressed ? Blend(p.Raised, p.Text, 0.1f) : hot ? Blend(p.Raised, p.Text, 0.05f) : p.Raised))
-            using (GraphicsPath path = ThemePainter.RoundedPath(box, radius))
+            using (GraphicsPath shape = ThemePainter.RoundedPath(box, radius))
             {
-                g.FillPath(surface, path);
+                g.FillPath(surface, shape);
             }
 
             Color ring = !enabled ? Blend(p.Border, back, 0.4f) : hot || control.Focused ? accent : Blend(p.Border, p.Text, 0.25f);

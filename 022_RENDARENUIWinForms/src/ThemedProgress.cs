@@ -25,7 +25,7 @@ internal sealed class ThemedProgress : NativeWindow
         bar.HandleCreated += (_, _) => AssignHandle(bar.Handle);
         bar.HandleDestroyed += (_, _) =>
         {
-            if (Handle != 0)
+            if (Handle != IntPtr.Zero)
             {
                 ReleaseHandle();
             }
@@ -59,7 +59,7 @@ internal sealed class ThemedProgress : NativeWindow
         switch (m.Msg)
         {
             case WmEraseBkgnd:
-                m.Result = 1;
+                m.Result = (IntPtr)1;
                 return;
 
             case WmPaint:
@@ -75,14 +75,14 @@ internal sealed class ThemedProgress : NativeWindow
                     EndPaint(m.HWnd, ref paint);
                 }
 
-                m.Result = 0;
+                m.Result = IntPtr.Zero;
                 return;
 
             case WmPrintClient:
                 using (Graphics g = Graphics.FromHdc(m.WParam))
                 {
                     Paint(g, p);
-                    m.Result = 0;
+                    m.Result = IntPtr.Zero;
                 }
 
                 return;

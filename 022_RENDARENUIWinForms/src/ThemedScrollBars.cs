@@ -16,7 +16,7 @@ internal sealed class ThemedScrollBars : NativeWindow
     private const int StatePressed = 0x0008;
     private const int StateHot = 0x0080;
     private const int StateInvisible = 0x8000;
-    private static readonly ConditionalWeakTable<Control, ThemedScrollBars> Attached = [];
+    private static readonly ConditionalWeakTable<Control, ThemedScrollBars> Attached = new();
     private readonly Control target;
     private readonly Func<ThemePalette?> palette;
     private readonly Bar[] bars;
@@ -236,7 +236,7 @@ internal sealed class ThemedScrollBars : NativeWindow
             {
                 bar.Destroy();
             }
-            if (Handle != nint.Zero)
+            if (Handle != IntPtr.Zero)
             {
                 ReleaseHandle();
             }
@@ -257,8 +257,8 @@ internal sealed class ThemedScrollBars : NativeWindow
     protected override void WndProc(ref Message m)
     {
         const int nclButtonDown = 0xA1, htVScroll = 7, htHScroll = 6, lButtonDown = 0x0201;
-        var pressed = m.Msg == nclButtonDown && m.WParam is htVScroll or htHScroll
-            ? m.WParam == htVScroll ? ObjIdVScroll : ObjIdHScroll
+        var pressed = m.Msg == nclButtonDown && (int)m.WParam is htVScroll or htHScroll
+            ? (int)m.WParam == htVScroll ? ObjIdVScroll : ObjIdHScroll
             : m.Msg == lButtonDown && target is ScrollBar ? ObjIdClient : 0;
         if (pressed != 0 && ThumbHit(pressed))
         {
@@ -305,9 +305,9 @@ internal sealed class ThemedScrollBars : NativeWindow
         try
         {
             var parent = target.Parent;
-            var usable = palette() is not null && Handle != nint.Zero && !target.IsDisposed
+            var usable = palette() is not null && Handle != IntPtr.Zero && !target.IsDisposed
                 && parent is { IsHandleCreated: true } && IsWindowVisible(Handle);
-            var parentHandle = usable ? parent!.Handle : nint.Zero;
+            var parentHandle = usable ? parent!.Handle : IntPtr.Zero;
             foreach (var bar in bars)
             {
                 bar.Read(usable, parentHandle);
@@ -407,7 +407,7 @@ internal sealed class ThemedScrollBars : NativeWindow
             {
                 return;
             }
-            MapWindowPoints(nint.Zero, parent, ref native, 2);
+            MapWindowPoints(IntPtr.Zero, parent, ref native, 2);
             if (owner.pressedBar == objectId)
             {
                 readInfo.State3 |= StatePressed;
@@ -421,18 +421,18 @@ internal sealed class ThemedScrollBars : NativeWindow
         {
             if (!Visible)
             {
-                if (Handle != nint.Zero && shown)
+                if (Handle != IntPtr.Zero && shown)
                 {
                     ShowWindow(Handle, SwHide);
                     shown = false;
                 }
                 return;
             }
-            if (Handle != nint.Zero && GetParent(Handle) != parent)
+            if (Handle != IntPtr.Zero && GetParent(Handle) != parent)
             {
                 DestroyHandle();
             }
-            if (Handle == nint.Zero)
+            if (Handle == IntPtr.Zero)
             {
                 CreateHandle(new CreateParams { Parent = parent, Style = WsChild | WsClipSiblings });
                 shown = false;
@@ -441,7 +441,7 @@ internal sealed class ThemedScrollBars : NativeWindow
             var restack = predecessor != Handle;
             if (restack || !shown || Bounds != placed)
             {
-                SetWindowPos(Handle, predecessor != 0 ? predecessor : nint.Zero,
+                SetWindowPos(Handle, predecessor != 0 ? predecessor : IntPtr.Zero,
                     Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height,
                     SwpNoActivate | SwpShowWindow | (restack ? 0 : SwpNoZOrder));
                 placed = Bounds;
@@ -456,17 +456,17 @@ internal sealed class ThemedScrollBars : NativeWindow
 
         public void Repaint()
         {
-            if (Handle == nint.Zero)
+            if (Handle == IntPtr.Zero)
             {
                 return;
             }
-            InvalidateRect(Handle, nint.Zero, false);
+            InvalidateRect(Handle, IntPtr.Zero, false);
             UpdateWindow(Handle);
         }
 
         public void Destroy()
         {
-            if (Handle != nint.Zero)
+            if (Handle != IntPtr.Zero)
             {
                 DestroyHandle();
             }
@@ -478,22 +478,22 @@ internal sealed class ThemedScrollBars : NativeWindow
             switch (m.Msg)
             {
                 case WmNcHitTest:
-                    m.Result = HtTransparent;
+                    m.Result = (IntPtr)HtTransparent;
                     break;
                 case WmEraseBackground:
-                    m.Result = 1;
+                    m.Result = (IntPtr)1;
                     break;
                 case WmPaint:
                     Paint();
-                    m.Result = nint.Zero;
+                    m.Result = IntPtr.Zero;
                     break;
                 case WmPrintClient:
-                    if (m.WParam != nint.Zero)
+                    if (m.WParam != IntPtr.Zero)
                     {
                         using var graphics = Graphics.FromHdc(m.WParam);
                         Render(graphics);
                     }
-                    m.Result = nint.Zero;
+                    m.Result = IntPtr.Zero;
                     break;
                 default:
                     base.WndProc(ref m);
@@ -507,7 +507,7 @@ internal sealed class ThemedScrollBars : NativeWindow
             var dc = BeginPaint(Handle, ref ps);
             try
             {
-                if (dc == nint.Zero || placed.Width <= 0 || placed.Height <= 0)
+                if (dc == IntPtr.Zero || placed.Width <= 0 || placed.Height <= 0)
                 {
                     return;
                 }

@@ -1,0 +1,200 @@
+using System.Reflection;
+using System.Xml.Linq;
+using RENDAREN.Cli;
+using RENDAREN.Management;
+using RENDAREN.Theming;
+using RENDAREN.UI.WinForms;
+using Xunit;
+
+namespace RENDAREN.UI.WinForms.Tests;
+
+// Every test drives WinForms controls; they run one at a time on an STA thread under xvfb-run.
+[CollectionDefinition("ui", DisableParallelization = true)]
+public sealed class UiCollection;
+
+[Collection("ui")]
+public sealed class UiTests
+{
+    private static T OnSta<T>(Func<T> work)
+    {
+        T result = default!;
+        Exception? failure = null;
+        var thread = new Thread(() => { try { result = work(); } catch (Exception e) { failure = e; } });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure != null) throw new Exception(failure.Message, failure);
+        return result;
+    }
+
+    // Answers the first modal dialog that opens by clicking the button with the given caption (or closing it).
+    private static void AnswerNextDialog(string? caption)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Modal);
+            if (dialog is null) return;
+            timer.Dispose();
+            var button = Descendants(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == caption);
+            if (button != null) button.PerformClick();
+            else dialog.Close();
+        };
+        timer.Start();
+    }
+
+    private static IEnumerable<Control> Descendants(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void StandaloneFormWithAViewPaintsInThePalette(bool dark)
+    {
+        var palette = dark ? ThemePalette.Dark : ThemePalette.Light;
+        var (header, card, canvas) = OnSta(() =>
+        {
+            using var form = new RendarenStandaloneForm { Text = "RENDAREN test", ClientSize = new Size(480, 320), StartPosition = FormStartPosition.Manual };
+            var view = new RendarenModuleView { Dock = DockStyle.Fill };
+            var facts = new RendarenFactList { Dock = DockStyle.Top, Height = 80 };
+            facts.SetFacts([new RendarenFact("Model", "RENDAREN", Color.Green, true)]);
+            view.Controls.Add(facts);
+            form.Controls.Add(view);
+            view.BringToFront();
+            form.UseTheme(palette);
+            view.UseTheme(palette);
+            form.Show();
+            for (var i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(30); }
+            // What the X server shows (Mono's DrawToBitmap leaves out child controls).
+            using var bitmap = new Bitmap(form.ClientSize.Width, form.ClientSize.Height);
+            using (var screen = Graphics.FromImage(bitmap)) screen.CopyFromScreen(form.PointToScreen(Point.Empty), Point.Empty, bitmap.Size);
+            return (bitmap.GetPixel(100, form.ChromeHeader!.Height / 2), bitmap.GetPixel(300, form.ChromeHeader.Height + 40), facts.BackColor);
+        });
+        Assert.Equal(palette.Header.ToArgb(), header.ToArgb());
+        Assert.Equal(palette.Surface.ToArgb(), card.ToArgb());
+        Assert.Equal(palette.Surface.ToArgb(), canvas.ToArgb());
+    }
+
+    [Fact]
+    public void MessageBoxAsksOnTheDesktopAndReturnsTheAnswer()
+    {
+        var answer = OnSta(() =>
+        {
+            AnswerNextDialog("No");
+            return RendarenMessageBox.Show(null, "Replace the file?", "RENDAREN", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+        });
+        Assert.Equal(DialogResult.No, answer);
+    }
+
+    private sealed class ScriptedUser(PromptAnswer answer) : IUserInteraction
+    {
+        public UserPrompt? Asked;
+        public PromptAnswer Ask(UserPrompt prompt) { Asked = prompt; return answer; }
+        public void ShowError(string title, string summary, string details) { }
+        public bool DemandUnlock(string permission, string action) => false;
+    }
+
+    [Fact]
+    public void MessageBoxAsksTheCliInteractionWhenOneIsSet()
+    {
+        var user = new ScriptedUser(PromptAnswer.Retry);
+        using (RendarenExecution.Use(user))
+            Assert.Equal(DialogResult.Retry, RendarenMessageBox.Show("Disk busy", "Copy", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning));
+        Assert.Equal(new UserPrompt("Disk busy", "Copy", PromptButtons.RetryCancel), user.Asked);
+    }
+
+    private static void Managed(bool managed)
+    {
+        const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
+        typeof(ManagementClient).GetProperty("Marked", flags)!.SetValue(null, (Func<bool>)(() => managed));
+        // No management service runs here: every exchange fails as an unreachable pipe does.
+        typeof(ManagementClient).GetProperty("Exchange", flags)!.SetValue(null,
+            (Func<ManagementRequest, ManagementResponse>)(_ => throw new IOException("no service")));
+        ManagementClient.Status(true);
+    }
+
+    [Fact]
+    public void PermissionsDenyALockedPermissionOnAManagedMachineOnly()
+    {
+        try
+        {
+            Managed(true);
+            Assert.False(RendarenPermissions.IsAllowed(RendarenPermission.FirmwareWrite));
+            Assert.False(OnSta(() =>
+            {
+                AnswerNextDialog(null); // the unlock dialog is dismissed without a code
+                return RendarenPermissions.DemandModule(null, "rendaren.boot", "RENDAREN.Boot");
+            }));
+            Managed(false);
+            Assert.True(RendarenPermissions.IsAllowed(RendarenPermission.FirmwareWrite));
+            Assert.True(RendarenPermissions.Demand(null, RendarenPermission.Module("rendaren.boot"), "RENDAREN.Boot"));
+        }
+        finally { Managed(false); }
+    }
+
+    [Fact]
+    public void IconsRenderToBitmapsAndToSvg()
+    {
+        using var line = LineIcons.Render(LineIcon.Lock, 32, Color.Red);
+        using var device = DeviceIcons.Render("keyboard", 32, Color.Blue, Color.White);
+        Assert.Contains(Pixels(line), pixel => pixel.A > 0 && pixel.R > 200 && pixel.G < 60);
+        Assert.Contains(Pixels(device), pixel => pixel.B > 200 && pixel.R < 60);
+
+        foreach (var svg in new[] { LineIcons.ToSvg(LineIcon.Lock, "#ff0000"), DeviceIcons.ToSvg("keyboard", "#0000ff") })
+        {
+            var root = XDocument.Parse(svg).Root!;
+            Assert.Equal("svg", root.Name.LocalName);
+            Assert.NotEmpty(root.Elements());
+            using var drawn = Svg.SvgDocument.FromSvg<Svg.SvgDocument>(svg).Draw(32, 32);
+            Assert.Contains(Pixels(drawn), pixel => pixel.A > 128);
+        }
+    }
+
+    private static IEnumerable<Color> Pixels(Bitmap bitmap) =>
+        Enumerable.Range(0, bitmap.Width * bitmap.Height).Select(i => bitmap.GetPixel(i % bitmap.Width, i / bitmap.Width));
+
+    [Fact]
+    public void GridAndListCopyTheSelectionAsText()
+    {
+        var (grid, list) = OnSta(() =>
+        {
+            using var form = new Form();
+            var table = new DataGridView { Dock = DockStyle.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect };
+            table.Columns.Add("name", "Name");
+            table.Columns.Add("size", "Size");
+            table.Rows.Add("a.txt", "1 KB");
+            table.Rows.Add("b\tc.txt", "2 KB");
+            table.Rows.Add("d.txt", "3 KB");
+            form.Controls.Add(table);
+            var menu = GridCopy.Attach(table);
+            form.Show();
+            table.ClearSelection();
+            table.Rows[1].Selected = table.Rows[2].Selected = true;
+            menu.Items[2].PerformClick(); // Copy selection
+            var copied = Clipboard.GetText();
+
+            var view = new ListView { View = View.Details };
+            view.Columns.Add("Name");
+            view.Columns.Add("Size");
+            view.Items.Add(new ListViewItem(["x", "1"]));
+            view.Items.Add(new ListViewItem(["y", "2"]));
+            form.Controls.Add(view);
+            view.Items[1].Selected = true;
+            return (copied, ListCopy.SelectionText(view, true));
+        });
+        Assert.Equal("Name\tSize" + Environment.NewLine + "b c.txt\t2 KB" + Environment.NewLine + "d.txt\t3 KB" + Environment.NewLine, grid);
+        Assert.Equal("Name\tSize" + Environment.NewLine + "y\t2", list);
+    }
+
+    [Fact]
+    public void TreemapTilesCoverTheAreaInProportionToWeight()
+    {
+        var items = new[] { new RendarenTreemapItem("a", 6, ""), new RendarenTreemapItem("b", 3, ""), new RendarenTreemapItem("c", 1, ""),
+            new RendarenTreemapItem("empty", 0, ""), new RendarenTreemapItem("broken", double.NaN, "") };
+        var tiles = RendarenTreemap.LayoutItems(items, new RectangleF(0, 0, 200, 100));
+        Assert.Equal(new[] { "a", "b", "c" }, tiles.Select(tile => tile.Item.Label));
+        foreach (var tile in tiles)
+            Assert.Equal(tile.Item.Weight / 10 * 20000, tile.Bounds.Width * tile.Bounds.Height, 1);
+        Assert.Empty(RendarenTreemap.LayoutItems(items, RectangleF.Empty));
+    }
+}
