@@ -54,6 +54,8 @@ public sealed record FirmwareSetupQuestion(string Type, ushort QuestionId, strin
     public IReadOnlyList<FirmwareSetupDefault> Defaults { get; init; } = [];
     /// <summary>InconsistentIf, NoSubmitIf and WarningIf checks nested in the question.</summary>
     public IReadOnlyList<FirmwareSetupCondition> Validations { get; init; } = [];
+    /// <summary>The name (VarStoreInfo's string) of a name/value varstore question.</summary>
+    public string? NameValueName { get; init; }
 }
 
 public sealed record FirmwareSetupDefault(ushort DefaultId, ulong? Value);

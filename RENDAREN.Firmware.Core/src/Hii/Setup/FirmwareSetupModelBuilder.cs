@@ -38,6 +38,7 @@ public static class FirmwareSetupModelBuilder
         {
             if (question is null) return;
             var q = question.Build(Text, bitDepth >= 0);
+            if (stores.FirstOrDefault(x => x.VarStoreId == q.VarStoreId)?.Kind == FirmwareSetupVarStoreKind.NameValue) q = q with { NameValueName = Text(q.VarStoreInfo) };
             entries[question.EntryIndex] = entries[question.EntryIndex] with { Question = q };
             questions.Add(q);
             question = null;
