@@ -9,6 +9,12 @@ internal static class RendarenNetCompat
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
     }
 
+    extension(System.IO.Pipes.PipeOptions)
+    {
+        // net48 has no such option (its pipes are not limited to the current user); the flag adds nothing there.
+        public static System.IO.Pipes.PipeOptions CurrentUserOnly => System.IO.Pipes.PipeOptions.None;
+    }
+
     extension(float)
     {
         public static bool IsFinite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
@@ -124,6 +130,28 @@ internal static class RendarenNetCompat
             throw new OperationCanceledException(token);
         }
     }
+
+    // .NET 6's symbolic-link target, read with readlink(2); the callers read Linux's /sys (null on Windows).
+    extension(FileSystemInfo info)
+    {
+        public FileSystemInfo? ResolveLinkTarget(bool returnFinalTarget)
+        {
+            if (OperatingSystem.IsWindows()) return null;
+            string? target = null;
+            for (var path = info.FullName; ;)
+            {
+                var buffer = new byte[4096];
+                var length = (int)readlink(path, buffer, buffer.Length);
+                if (length <= 0) break;
+                path = target = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path)!, System.Text.Encoding.UTF8.GetString(buffer, 0, length)));
+                if (!returnFinalTarget) break;
+            }
+            return target is null ? null : Directory.Exists(target) ? new DirectoryInfo(target) : new FileInfo(target);
+        }
+    }
+
+    [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+    static extern nint readlink(string path, byte[] buffer, nint size);
 }
 
 /// <summary>.NET 5's comparer by object identity (internal on net48).</summary>

@@ -126,7 +126,7 @@ static class DeviceTypes
     /// interfaces as well.</summary>
     private static IEnumerable<string> Macs(TopologyNode node) =>
         node.Facts.Where(f => f.Label == DiscoveryStrings.Fact_Mac || f.Label == DiscoveryStrings.Fact_Chassis)
-            .SelectMany(f => f.Value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            .SelectMany(f => f.Value.Split([','], StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0))
             .Concat((node.Source as SnmpDevice)?.OwnMacs ?? []);
 
     /// <summary>

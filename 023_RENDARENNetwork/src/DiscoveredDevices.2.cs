@@ -42,7 +42,7 @@ internal static class DiscoveredDevices
     /// </summary>
     private static IEnumerable<string> Macs(TopologyNode node)
     {
-        IEnumerable<string> labelled = node.Facts.Where(f => MacLabels.Contains(f.Label)).SelectMany(f => f.Value.Split(',', ';', StringSplitOptions.TrimEntries));
+        IEnumerable<string> labelled = node.Facts.Where(f => MacLabels.Contains(f.Label)).SelectMany(f => f.Value.Split(',', ';').Select(s => s.Trim()));
         IEnumerable<string> from = node.Source switch
         {
             NetworkPeer peer => [peer.Mac ?? ""],
@@ -58,7 +58,7 @@ internal static class DiscoveredDevices
     private static readonly HashSet<string> AddressLabels = Labels("Fact_Address", "Fact_Management");
     /// <summary>The addresses a node stands for - its address facts and the addresses of the data it came from.</summary>
     private static IEnumerable<string> Ips(TopologyNode node) =>
-        node.Facts.Where(f => AddressLabels.Contains(f.Label)).SelectMany(f => f.Value.Split(',', ';', StringSplitOptions.TrimEntries))
+        node.Facts.Where(f => AddressLabels.Contains(f.Label)).SelectMany(f => f.Value.Split(',', ';').Select(s => s.Trim()))
             .Concat(node.Source switch
             {
                 SnmpDevice snmp => [snmp.Address],

@@ -24,6 +24,17 @@ public static class DiscoveryProtocols
         new("nsdp", "Netgear NSDP", (a, t) => NsdpDiscovery.SearchAsync(a, TimeSpan.FromSeconds(3), t)),
     ];
 
+    /// <summary>One protocol's search with a receive window of <paramref name="listen"/>.</summary>
+    public static Task<IReadOnlyList<DiscoveredDevice>> ListenAsync(DiscoveryProtocol protocol, IReadOnlyList<NetworkAdapterInfo> adapters,
+        TimeSpan listen, CancellationToken token) => protocol.Id switch
+    {
+        "wsd" => WsDiscovery.SearchAsync(adapters, listen, token),
+        "ubiquiti" => UbiquitiDiscovery.SearchAsync(adapters, listen, token),
+        "mndp" => MndpDiscovery.SearchAsync(adapters, listen, token),
+        "nsdp" => NsdpDiscovery.SearchAsync(adapters, listen, token),
+        _ => protocol.SearchAsync(adapters, token),
+    };
+
     /// <summary>Each connected adapter's local IPv4 address together with its subnet's broadcast address.</summary>
     internal static IEnumerable<(NetworkAdapterInfo Adapter, IPAddress Address, IPAddress Broadcast)> Networks(IReadOnlyList<NetworkAdapterInfo> adapters)
     {

@@ -134,7 +134,7 @@ public static partial class LinkLayerDiscovery
             switch (kind)
             {
                 case 0x0001: id = Text(value); break;
-                case 0x0002: if (value.Length >= 13) for (var p = 9; p + 4 <= value.Length; p += 4) addresses.Add(new IPAddress(value.Slice(p, 4)).ToString()); break;
+                case 0x0002: if (value.Length >= 13) for (var p = 9; p + 4 <= value.Length; p += 4) addresses.Add(new IPAddress(value.Slice(p, 4).ToArray()).ToString()); break;
                 case 0x0003: device = Text(value); break;
                 case 0x0004: capabilitiesText = Text(value); break;
                 case 0x0005: software = Text(value); break;
@@ -209,7 +209,7 @@ public static partial class LinkLayerDiscovery
                     vlans.Add(new LinkVlan(BinaryPrimitives.ReadUInt16BigEndian(value[4..]), Text(value[12..])));
                     if ((value[0] & 0x80) != 0 && value.Slice(8, 4).ContainsAnyExcept((byte)0))
                     {
-                        agents.Add(new IPAddress(value.Slice(8, 4)).ToString());
+                        agents.Add(new IPAddress(value.Slice(8, 4).ToArray()).ToString());
                     }
 
                     break;
@@ -471,11 +471,11 @@ public static partial class LinkLayerDiscovery
             var address = value.Slice(protocolEnd + 2, addressLength);
             if (protocolLength == 1 && protocol[0] == 0xCC && addressLength == 4)
             {
-                result.Add(new IPAddress(address).ToString());
+                result.Add(new IPAddress(address.ToArray()).ToString());
             }
             else if (addressLength == 16)
             {
-                result.Add(new IPAddress(address).ToString());
+                result.Add(new IPAddress(address.ToArray()).ToString());
             }
 
             offset = protocolEnd + 2 + addressLength;
@@ -510,8 +510,8 @@ public static partial class LinkLayerDiscovery
     {
         return family switch
         {
-            1 when value.Length == 4 => new IPAddress(value).ToString(),
-            2 when value.Length == 16 => new IPAddress(value).ToString(),
+            1 when value.Length == 4 => new IPAddress(value.ToArray()).ToString(),
+            2 when value.Length == 16 => new IPAddress(value.ToArray()).ToString(),
             6 when value.Length == 6 => Mac(value),
             _ => null,
         };

@@ -91,8 +91,8 @@ public static class LltdDiscovery
             {
                 case 0x01 when Unicast(value): host = LinkLayerDiscovery.Mac(value); break;
                 case 0x03 when length == 4: medium = BinaryPrimitives.ReadUInt32BigEndian(value); break;
-                case 0x07 when length == 4: addresses.Add(new IPAddress(value).ToString()); break;
-                case 0x08 when length == 16: addresses.Add(new IPAddress(value).ToString()); break;
+                case 0x07 when length == 4: addresses.Add(new IPAddress(value.ToArray()).ToString()); break;
+                case 0x08 when length == 16: addresses.Add(new IPAddress(value.ToArray()).ToString()); break;
                 case 0x0F when length is >= 2 and <= 32 && length % 2 == 0:
                     name = new string(Encoding.Unicode.GetString(value)
                         .Where(c => !char.IsControl(c) && !char.IsSurrogate(c)).ToArray()).Trim();

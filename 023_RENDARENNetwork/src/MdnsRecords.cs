@@ -34,6 +34,69 @@ internal sealed class MdnsRecords {
           live.Where(r => r.Type == 16 && r.Name.Equals(ptr.Value, StringComparison.OrdinalIgnoreCase)).SelectMany(r => r.Value.Split('\n')).ToArray()))) // RFC 1035 <character-string>
       .Distinct().ToArray();
   }
+  /// <summary>Takes the records of one DNS response (RFC 1035/6762): answers, authority and additional
+  /// sections. False for a query, another query's reply or a malformed packet.</summary>
+  internal bool Add(byte[] packet, ushort id, DateTimeOffset now) {
+    if (packet.Length < 12 || (packet[2] & 0x80) == 0) {
+      return false;
+    }
+    var replyId = BinaryPrimitives.ReadUInt16BigEndian(packet);
+    if (replyId != 0 && replyId != id) {
+      return false;
+    }
+    try {
+      var position = 12;
+      for (var q = BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(4)); q > 0; q--) {
+        Name(packet, ref position);
+        position += 4;
+      }
+      var count = BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(6)) + BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(8)) + BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(10));
+      List<Record> found = [];
+      for (var i = 0; i < count; i++) {
+        var name = Name(packet, ref position);
+        if (position + 10 > packet.Length) {
+          throw new InvalidDataException();
+        }
+        var type = BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(position));
+        var flush = (packet[position + 2] & 0x80) != 0;
+        var ttl = BinaryPrimitives.ReadUInt32BigEndian(packet.AsSpan(position + 4));
+        var length = BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(position + 8));
+        var data = position += 10;
+        if ((position += length) > packet.Length) {
+          throw new InvalidDataException();
+        }
+        var expires = now.AddSeconds(Math.Min(ttl, 86400u));
+        switch (type) {
+          case 12:
+            found.Add(new Record(name, type, Name(packet, ref data), null!, 0, expires, flush));
+            break;
+          case 33 when length > 6:
+            var port = BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(data + 4));
+            data += 6;
+            var host = Name(packet, ref data);
+            found.Add(new Record(name, type, host, host, port, expires, flush));
+            break;
+          case 16:
+            List<string> texts = [];
+            for (var at = data; at < position && at + 1 + packet[at] <= position; at += 1 + packet[at]) {
+              texts.Add(Utf8.GetString(packet, at + 1, packet[at]));
+            }
+            found.Add(new Record(name, type, string.Join("\n", texts), null!, 0, expires, flush));
+            break;
+          case 1 when length == 4:
+          case 28 when length == 16:
+            found.Add(new Record(name, type, new System.Net.IPAddress(packet.AsSpan(data, length).ToArray()).ToString(), null!, 0, expires, flush));
+            break;
+        }
+      }
+      // RFC 6762 10.2: a cache-flush record replaces what was known under its name and type.
+      records.RemoveAll(r => found.Any(f => f.Type == r.Type && f.Name.Equals(r.Name, StringComparison.OrdinalIgnoreCase) && (f.Flush || f.Value == r.Value)));
+      records.AddRange(found.Take(Math.Max(0, 4096 - records.Count)));
+      return true;
+    } catch (Exception ex) when (ex is InvalidDataException or ArgumentException or IndexOutOfRangeException or DecoderFallbackException) {
+      return false;
+    }
+  }
   // RFC 6763 service type: _service._proto under .local.
   private static bool IsType(string name) {
     var labels = name.ToLowerInvariant().Split('.');

@@ -76,7 +76,7 @@ internal static class MdnsTopology {
     new(value.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
   private static IEnumerable<string> Addresses(TopologyNode node) => node.Facts
     .Where(f => f.Label == DiscoveryStrings.Fact_Address || f.Label == DiscoveryStrings.Fact_Management)
-    .SelectMany(f => f.Value.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+    .SelectMany(f => f.Value.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0))
     .Select(ip => ip.Split('/')[0])
     .Concat<string>(node.Source switch {
       SnmpDevice snmp => [snmp.Address],            // RFC 1213/2863 management address

@@ -37,9 +37,9 @@ public static class MndpDiscovery
                 case 8: platform = DiscoveryProtocols.Text(value); break;
                 case 10: if (length == 4) uptime = TimeSpan.FromSeconds(BinaryPrimitives.ReadUInt32LittleEndian(value)); break;
                 case 12: board = DiscoveryProtocols.Text(value); break;
-                case 15: if (length == 16) addresses.Add(new IPAddress(value).ToString()); break;
+                case 15: if (length == 16) addresses.Add(new IPAddress(value.ToArray()).ToString()); break;
                 case 16: iface = DiscoveryProtocols.Text(value); break;
-                case 17: if (length == 4) addresses.Add(new IPAddress(value).ToString()); break;
+                case 17: if (length == 4) addresses.Add(new IPAddress(value.ToArray()).ToString()); break;
             }
         }
         if (mac is null || identity is null && board is null) return null;

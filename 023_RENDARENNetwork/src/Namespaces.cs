@@ -1,5 +1,5 @@
 // Namespaces that the files import and that hold nothing they use.
 namespace RENDAREN.Network.Onvif { }
-namespace RENDAREN.Network.Services { }
 namespace RENDAREN.DataProcessing { }
 namespace RENDAREN.Storage { }
+namespace RENDAREN.Network.Discovery { }

@@ -38,7 +38,7 @@ public sealed record NetworkAdapterInfo(
             try { if (n.Supports(NetworkInterfaceComponent.IPv4)) v4 = p.GetIPv4Properties(); }
             catch (NetworkInformationException) { }
             try { if (n.Supports(NetworkInterfaceComponent.IPv6)) v6 = p.GetIPv6Properties(); }
-            catch (NetworkInformationException) { }
+            catch (Exception e) when (e is NetworkInformationException or NotImplementedException) { } // Mono has no IPv6 properties
             byte[] hw = n.GetPhysicalAddress().GetAddressBytes();
             int mtu = 0;
             try { mtu = v4?.Mtu ?? v6?.Mtu ?? 0; } catch (NetworkInformationException) { }
@@ -47,7 +47,7 @@ public sealed record NetworkAdapterInfo(
                 n.Id, n.Name, v4?.Index ?? 0, v6?.Index ?? 0,
                 Connected: up,
                 Dhcp: OperatingSystem.IsWindows() && (v4?.IsDhcpEnabled ?? false),
-                Addresses: [.. p.UnicastAddresses.Select(a => new AdapterAddress(a.Address.ToString(), a.PrefixLength))],
+                Addresses: [.. p.UnicastAddresses.Select(a => new AdapterAddress(a.Address.ToString(), PrefixLength(a)))],
                 Gateways: [.. p.GatewayAddresses.Select(a => a.Address.ToString()).Where(a => a != "0.0.0.0" && a != "::")],
                 DnsServers: [.. p.DnsAddresses.Select(a => a.ToString())],
                 Description: n.Description,
@@ -56,4 +56,15 @@ public sealed record NetworkAdapterInfo(
                 Mac: hw.Length == 6 ? LinkLayerDiscovery.Mac(hw) : null,
                 Mtu: mtu);
         }).ToArray();
+
+    /// <summary>Mono has no PrefixLength: IPv4 takes it from the mask; an IPv6 prefix stays unknown (0).</summary>
+    private static int PrefixLength(UnicastIPAddressInformation address)
+    {
+        try { return address.PrefixLength; }
+        catch (NotImplementedException)
+        {
+            return address.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
+                ? address.IPv4Mask.GetAddressBytes().Sum(b => Convert.ToString(b, 2).Count(c => c == '1')) : 0;
+        }
+    }
 }

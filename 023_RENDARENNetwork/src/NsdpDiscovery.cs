@@ -74,9 +74,9 @@ public static class NsdpDiscovery
                 case Name: name = DiscoveryProtocols.Text(value); break;
                 case MacTlv when length == 6: mac = LinkLayerDiscovery.Mac(value); break;
                 case Location: location = DiscoveryProtocols.Text(value); break;
-                case Ip when length == 4: ip = new IPAddress(value).ToString(); break;
-                case Netmask when length == 4: mask = new IPAddress(value).ToString(); break;
-                case Router when length == 4: gateway = new IPAddress(value).ToString(); break;
+                case Ip when length == 4: ip = new IPAddress(value.ToArray()).ToString(); break;
+                case Netmask when length == 4: mask = new IPAddress(value.ToArray()).ToString(); break;
+                case Router when length == 4: gateway = new IPAddress(value.ToArray()).ToString(); break;
                 case Dhcp when length >= 1: dhcp = value[0] != 0; break;
                 case Firmware: firmware = DiscoveryProtocols.Text(value); break;
                 case PortStatus when length == 3 && value[0] > 0: ports[value[0]] = value[1]; break;

@@ -75,7 +75,7 @@ public sealed class SharpSnmpClient(SnmpCredentials credentials, TimeSpan? timeo
     private CancellationTokenSource Deadline(CancellationToken token, int factor = 1)
     {
         CancellationTokenSource source = CancellationTokenSource.CreateLinkedTokenSource(token);
-        source.CancelAfter(_timeout * factor);
+        source.CancelAfter(TimeSpan.FromTicks(_timeout.Ticks * factor));
         return source;
     }
 

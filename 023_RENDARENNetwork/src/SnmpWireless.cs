@@ -202,13 +202,12 @@ public static class SnmpWireless
         {
             var ap = TextOf(Get(row, 9));
             wlans.Add(new(
-                Name: TextOf(Get(row, 6)), Bssid: MacOf(Get(row, 2)), Ap: ap,
-                Channel: IntOf(Get(row, 4)) is > 0 and var ch ? ch : null,
-                Ccq: IntOf(Get(row, 21)), NoiseDbm: IntOf(Get(row, 8)), Airtime: IntOf(Get(row, 3)),
-                TxRetries: Get(row, 13)?.Number ?? 0, TxRaw: Get(row, 18)?.Number ?? 0,
-                RxPackets: Get(row, 20)?.Number ?? 0,
-                Enabled: Get(row, 22) is not { Number: 2 },
-                Clients: ap != null ? radios.GetValueOrDefault(ap) : null));
+                Ssid: TextOf(Get(row, 6)) ?? "", Bssid: MacOf(Get(row, 2)), Radio: ap ?? "",
+                Channel: IntOf(Get(row, 4)) is > 0 and var ch ? ch : null, TxPower: null,
+                Ccq: IntOf(Get(row, 21)), Utilization: IntOf(Get(row, 3)), RxErrors: 0, TxErrors: 0,
+                TxRetries: Get(row, 13)?.Number ?? 0,
+                Up: Get(row, 22) is not { Number: 2 },
+                Stations: ap != null ? radios.GetValueOrDefault(ap) : null));
         }
 
         return ([.. stations.DistinctBy(s => (s.Mac, s.ApMac, s.ApName))], wlans);

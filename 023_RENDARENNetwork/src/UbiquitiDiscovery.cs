@@ -35,7 +35,7 @@ public static class UbiquitiDiscovery
             switch (type)
             {
                 case 1 when length == 6: mac = LinkLayerDiscovery.Mac(value); break;
-                case 2 when length == 10: addresses.Add(new IPAddress(value[6..]).ToString()); break;
+                case 2 when length == 10: addresses.Add(new IPAddress(value[6..].ToArray()).ToString()); break;
                 case 3: firmware = Text(value); break;
                 case 11: model = Text(value); break;
                 case 12: board = Text(value); break;

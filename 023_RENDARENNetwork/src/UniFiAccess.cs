@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace RENDAREN.Network;
 
 /// <summary>Topology through Ubiquiti's own controller APIs.</summary>
-internal static class UniFiAccess
+internal static partial class UniFiAccess
 {
 	public const string Source = "UniFi";
 

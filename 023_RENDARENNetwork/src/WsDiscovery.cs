@@ -132,8 +132,8 @@ public static partial class WsDiscovery
             deadline.CancelAfter(listen);
             try
             {
-                using UdpClient udp = new(new IPEndPoint(n.LocalAddress, 0));
-                udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, n.LocalAddress.GetAddressBytes());
+                using UdpClient udp = new(new IPEndPoint(n.Address, 0));
+                udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, n.Address.GetAddressBytes());
                 udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
 
                 HashSet<string> sent = new(StringComparer.Ordinal);
