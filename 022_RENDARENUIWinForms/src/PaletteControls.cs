@@ -22,6 +22,7 @@ public static class PaletteControls
         if (root is IPaletteAware aware) aware.ApplyPalette(palette);
         ThemedChecks.Attach(root, Live);
         ThemedChecks.Refresh(root);
+        if (root is FlowLayoutPanel row) RendarenRowAlignment.Apply(row);
         if (OperatingSystem.IsWindows())
         {
             ThemedScrollBars.Attach(root, Live);

@@ -59,10 +59,14 @@ public class RendarenChromeForm : Form
     /// <summary>Replaces the system frame by the themed title bar and starts theming the window.</summary>
     protected void InitializeRendarenChrome()
     {
-        if (ChromeHeader != null) return;
+        if (ChromeHeader != null || RendarenApplication.IsTerminal)
+        {
+            Attach(); // a terminal session draws the window's own title bar
+            return;
+        }
         FormBorderStyle = FormBorderStyle.None;
         var header = new Panel { Dock = DockStyle.Top, Height = 36, Name = "rendarenChromeHeader" };
-        title = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 0, 0, 0), Text = Text, AutoEllipsis = true };
+        title = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 0, 0, 0), Text = Text };
         header.Controls.Add(title);
         foreach (var (icon, action) in new (LineIcon, Action)[]
         {
@@ -71,12 +75,10 @@ public class RendarenChromeForm : Form
             (LineIcon.Close, Close),
         })
         {
-            var button = new RendarenButton { Icon = icon, Dock = DockStyle.Right, Width = 46, TabStop = false, AccessibleName = icon.ToString() };
+            var button = new IconButton { Icon = icon, Dock = DockStyle.Right, Width = 46, TabStop = false, Caption = icon.ToString() };
             button.Click += (_, _) => action();
             header.Controls.Add(button);
-            button.BringToFront();
         }
-        title.BringToFront();
         title.MouseDown += (_, e) => dragFrom = e.Button == MouseButtons.Left ? e.Location : null;
         title.MouseUp += (_, _) => dragFrom = null;
         title.MouseMove += (_, e) =>
@@ -101,6 +103,7 @@ public class RendarenChromeForm : Form
     protected override void OnLoad(EventArgs e)
     {
         if (context == null && RendarenThemeHost.FindContext(Owner) is { } owned) context = owned;
+        DpiLayout.Fit(this, this.DeviceDpi);
         Attach();
         base.OnLoad(e);
     }

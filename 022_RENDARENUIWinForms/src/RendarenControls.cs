@@ -56,24 +56,64 @@ public class RendarenDateTimePicker : DateTimePicker
 {
 }
 
-/// <summary>Click-to-sort column headers with the themed sort arrow.</summary>
+/// <summary>
+/// Click-to-sort column headers with the themed sort arrow. Unbound rows, sortable bound lists (a DataView) and plain
+/// bound lists (a BindingList) all sort; <see cref="SetKey"/> makes a column sort by another property than it shows.
+/// </summary>
 public static class GridSorting
 {
-    private static readonly ConditionalWeakTable<DataGridView, object> Attached = new();
+    private static readonly ConditionalWeakTable<DataGridView, Dictionary<string, string>> Keys = new();
 
     public static void Attach(DataGridView grid)
     {
-        if (Attached.TryGetValue(grid, out _)) return;
-        Attached.Add(grid, grid);
+        if (Keys.TryGetValue(grid, out _)) return;
+        Keys.Add(grid, new Dictionary<string, string>(StringComparer.Ordinal));
         grid.CellPainting += GridSortHeader.Paint;
+        foreach (DataGridViewColumn column in grid.Columns) Programmatic(column);
+        grid.ColumnAdded += (_, e) => Programmatic(e.Column);
         grid.ColumnHeaderMouseClick += (_, e) =>
         {
-            if (e.Button != MouseButtons.Left || e.ColumnIndex < 0) return;
-            var column = grid.Columns[e.ColumnIndex];
-            if (column.SortMode == DataGridViewColumnSortMode.NotSortable) return;
-            var descending = grid.SortedColumn == column && grid.SortOrder == SortOrder.Ascending;
-            grid.Sort(column, descending ? System.ComponentModel.ListSortDirection.Descending : System.ComponentModel.ListSortDirection.Ascending);
+            if (e.Button == MouseButtons.Left && e.ColumnIndex >= 0) Sort(grid, grid.Columns[e.ColumnIndex]);
         };
+    }
+
+    /// <summary>The column showing <paramref name="displayProperty"/> sorts by <paramref name="sortProperty"/>'s value.</summary>
+    public static void SetKey(DataGridView grid, string displayProperty, string sortProperty)
+    {
+        Attach(grid);
+        Keys.GetOrCreateValue(grid)[displayProperty] = sortProperty;
+    }
+
+    private static void Programmatic(DataGridViewColumn column)
+    {
+        if (column.SortMode == DataGridViewColumnSortMode.Automatic) column.SortMode = DataGridViewColumnSortMode.Programmatic;
+    }
+
+    private static void Sort(DataGridView grid, DataGridViewColumn column)
+    {
+        if (column.SortMode == DataGridViewColumnSortMode.NotSortable) return;
+        var ascending = column.HeaderCell.SortGlyphDirection != SortOrder.Ascending;
+        var direction = ascending ? System.ComponentModel.ListSortDirection.Ascending : System.ComponentModel.ListSortDirection.Descending;
+        if (grid.DataSource is null)
+        {
+            grid.Sort(column, direction);
+            return;
+        }
+        var list = ListBindingHelper.GetList(grid.DataSource, grid.DataMember) as System.Collections.IList;
+        var name = Keys.GetOrCreateValue(grid).TryGetValue(column.DataPropertyName, out var key) ? key : column.DataPropertyName;
+        var property = list is null ? null : ListBindingHelper.GetListItemProperties(list).Find(name, false);
+        if (list is null || property is null) return;
+        if (list is System.ComponentModel.IBindingList { SupportsSorting: true } sortable) sortable.ApplySort(property, direction);
+        else
+        {
+            var items = list.Cast<object>().ToList();
+            var ordered = ascending ? items.OrderBy(property.GetValue, Comparer<object?>.Default) : items.OrderByDescending(property.GetValue, Comparer<object?>.Default);
+            var rows = ordered.ToList();
+            list.Clear();
+            foreach (var item in rows) list.Add(item);
+        }
+        foreach (DataGridViewColumn other in grid.Columns) other.HeaderCell.SortGlyphDirection = SortOrder.None;
+        column.HeaderCell.SortGlyphDirection = ascending ? SortOrder.Ascending : SortOrder.Descending;
     }
 }
 
@@ -98,6 +138,10 @@ public static class RendarenPermissions
 public static class RendarenErrorDialog
 {
     public static void Show(IWin32Window? owner, string title, string message, Exception? exception = null) =>
-        RendarenMessageBox.Show(owner, exception is null ? message : message + Environment.NewLine + Environment.NewLine + exception.Message,
+        Show(owner, title, message, exception?.Message);
+
+    /// <summary>Shows <paramref name="message"/>, with <paramref name="details"/> below it when there are any.</summary>
+    public static void Show(IWin32Window? owner, string title, string message, string? details) =>
+        RendarenMessageBox.Show(owner, string.IsNullOrEmpty(details) ? message : message + Environment.NewLine + Environment.NewLine + details,
             title, MessageBoxButtons.OK, MessageBoxIcon.Error);
 }

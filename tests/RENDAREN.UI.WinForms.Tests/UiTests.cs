@@ -4,6 +4,8 @@ using RENDAREN.Cli;
 using RENDAREN.Management;
 using RENDAREN.Theming;
 using RENDAREN.UI.WinForms;
+using TextForms;
+using TextForms.Terminal;
 using Xunit;
 
 namespace RENDAREN.UI.WinForms.Tests;
@@ -84,6 +86,21 @@ public sealed class UiTests
             return RendarenMessageBox.Show(null, "Replace the file?", "RENDAREN", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
         });
         Assert.Equal(DialogResult.No, answer);
+    }
+
+    [Fact]
+    public void MessageBoxAnswersInATerminalSession()
+    {
+        var terminal = new ScriptedTerminal(80, 24);
+        terminal.Press(ConsoleKey.RightArrow).Press(ConsoleKey.Enter); // from Yes to No, then choose it
+        var answer = OnSta(() =>
+        {
+            using var presentation = RendarenApplication.Start(new TextFormsOptions { Mode = TextFormsMode.Terminal, Terminal = terminal });
+            Assert.True(RendarenApplication.IsTerminal);
+            return RendarenMessageBox.Show("Replace the file?", "RENDAREN", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+        });
+        Assert.Equal(DialogResult.No, answer);
+        Assert.Contains("Replace the file?", terminal.Output.ToString());
     }
 
     private sealed class ScriptedUser(PromptAnswer answer) : IUserInteraction
@@ -184,6 +201,28 @@ public sealed class UiTests
         });
         Assert.Equal("Name\tSize" + Environment.NewLine + "b c.txt\t2 KB" + Environment.NewLine + "d.txt\t3 KB" + Environment.NewLine, grid);
         Assert.Equal("Name\tSize" + Environment.NewLine + "y\t2", list);
+    }
+
+    public sealed record Entry(string Time, DateTime OccurredAt);
+
+    [Fact]
+    public void GridSortsABoundListByTheColumnsSortKey()
+    {
+        var order = OnSta(() =>
+        {
+            using var form = new Form();
+            var grid = new DataGridView();
+            form.Controls.Add(grid);
+            GridSorting.SetKey(grid, nameof(Entry.Time), nameof(Entry.OccurredAt));
+            var entries = new System.ComponentModel.BindingList<Entry>([new("9:00", new DateTime(2024, 1, 2, 9, 0, 0)), new("10:00", new DateTime(2024, 1, 2, 10, 0, 0)), new("8:00", new DateTime(2024, 1, 3, 8, 0, 0))]);
+            grid.DataSource = entries;
+            form.Show();
+            var click = typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            var column = grid.Columns[nameof(Entry.Time)]!;
+            click.Invoke(grid, [new DataGridViewCellMouseEventArgs(column.Index, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0))]);
+            return (string.Join(" ", entries.Select(entry => entry.Time)), column.HeaderCell.SortGlyphDirection);
+        });
+        Assert.Equal(("9:00 10:00 8:00", SortOrder.Ascending), order); // by time of occurrence, not by the text shown
     }
 
     [Fact]
