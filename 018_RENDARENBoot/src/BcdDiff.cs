@@ -219,10 +219,10 @@ public sealed class BcdDiff
         => !BcdIds.Equal(entry.Id, Here.CurrentId)
            && !BcdIds.IsWellKnown(entry.Id)
            && entry.Kind is not (
-               BcdObjectKind.WindowsApplication or
+               BcdObjectKind.BootManager or
                BcdObjectKind.FirmwareApplication or
-               BcdObjectKind.MemoryDiagnostic or
-               BcdObjectKind.Loader);
+               BcdObjectKind.MemoryDiagnostics or
+               BcdObjectKind.LegacyLoader);
 
     /// <summary>
     /// The same test decides element rows and whole-entry rows, so what counts as restorable is

@@ -62,7 +62,24 @@ public static class BcdElements
     public const uint BootMenuPolicy = 0x2500_00C2;
     public const uint BootStatusPolicy = 0x2500_00E0;
     public const uint HypervisorLaunchType = 0x2500_00F0;
+    public const uint WinPe = 0x2600_0022;
+
+    // --- Ramdisk options ----------------------------------------------------
+    public const uint RamdiskSdiDevice = 0x3100_0003;
+    public const uint RamdiskSdiPath = 0x3200_0004;
 
     /// <summary>The encoding for <paramref name="type"/>, from bits 24–27.</summary>
     public static Format FormatOf(uint type) => (Format)(type >> 24 & 0xF);
+}
+
+/// <summary>The <see cref="BcdDevice.DeviceType"/> values of the store's device elements.</summary>
+public static class BcdDeviceType
+{
+    public const int Boot = 1;
+    public const int Partition = 2;
+    public const int File = 3;
+    public const int Ramdisk = 4;
+    public const int QualifiedPartition = 6;
+    public const int Locate = 7;
+    public const int LocateEx = 8;
 }

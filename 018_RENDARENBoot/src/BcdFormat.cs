@@ -56,10 +56,10 @@ public static class BcdFormat
     /// <summary>
     ///     The SDI file a ramdisk's options name — its whole path, the partition it is on and its path there.
     /// </summary>
-    public static (string Location, string? Partition, string File)? SdiFile(BcdEntry options)
+    public static (string Path, string? Partition, string File)? SdiFile(BcdEntry options)
     {
-        if (options[BcdElement.RamdiskSdiDevice] is not BcdDevice { DeviceType: BcdDeviceType.Partition, Path: { } partition }
-            || options[BcdElement.RamdiskSdiPath] is not BcdString { Value.Length: > 0 } path)
+        if (options[BcdElements.RamdiskSdiDevice] is not BcdDevice { DeviceType: BcdDeviceType.Partition, Path: { } partition }
+            || options[BcdElements.RamdiskSdiPath] is not BcdString { Value.Length: > 0 } path)
             return null;
         return ($"{partition.TrimEnd('\\')}\\{path.Value.TrimStart('\\')}", partition, path.Value);
     }

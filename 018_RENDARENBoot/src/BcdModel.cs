@@ -40,9 +40,9 @@ public sealed class BcdEntry
 
     public BcdValue? this[uint type] => Elements.TryGetValue(type, out var value) ? value : null;
 
-    public string? Description => (this[BcdTypes.AddDescription] as BcdString)?.Value;
+    public string? Description => (this[BcdElements.Description] as BcdString)?.Value;
 
-    public BcdObjectKind Kind => Type == 0x10100002u && !BcdIds.Equal(Id, BcdIds.BootManager)
+    public BcdObjectKind Kind => Type == 0x10100002u && !BcdIds.Equal(Id, BcdIds.BootMgr)
         ? BcdObjectKind.EfiApplication
         : BcdTypes.KindOf(Type);
 }
@@ -82,19 +82,19 @@ public sealed class BcdSnapshot
 
     public BcdEntry? Find(string? id) => id is null ? null : Entries.FirstOrDefault(e => BcdIds.Equal(e.Id, id));
 
-    public BcdEntry? BootManager => Find(BcdIds.BootManager);
+    public BcdEntry? BootManager => Find(BcdIds.BootMgr);
 
-    public BcdEntry? FirmwareBootManager => Find(BcdIds.FirmwareBootManager);
+    public BcdEntry? FirmwareBootManager => Find(BcdIds.FwBootMgr);
 
-    public string? DefaultId => (BootManager?[BcdTypes.BootMenuDefault] as BcdObjectRef)?.Id;
+    public string? DefaultId => (BootManager?[BcdElements.DefaultObject] as BcdObjectRef)?.Id;
 
-    public IReadOnlyList<string> DisplayOrder => (BootManager?[BcdTypes.BootDisplayOrder] as BcdObjectList)?.Ids ?? Array.Empty<string>();
+    public IReadOnlyList<string> DisplayOrder => (BootManager?[BcdElements.DisplayOrder] as BcdObjectList)?.Ids ?? Array.Empty<string>();
 
-    public IReadOnlyList<string> ToolsOrder => (BootManager?[BcdTypes.BootToolsOrder] as BcdObjectList)?.Ids ?? Array.Empty<string>();
+    public IReadOnlyList<string> ToolsOrder => (BootManager?[BcdElements.ToolsDisplayOrder] as BcdObjectList)?.Ids ?? Array.Empty<string>();
 
-    public IReadOnlyList<string> FirmwareOrder => (FirmwareBootManager?[BcdTypes.BootDisplayOrder] as BcdObjectList)?.Ids ?? Array.Empty<string>();
+    public IReadOnlyList<string> FirmwareOrder => (FirmwareBootManager?[BcdElements.DisplayOrder] as BcdObjectList)?.Ids ?? Array.Empty<string>();
 
-    public ulong? Timeout => (BootManager?[BcdTypes.Timeout] as BcdInteger)?.Value;
+    public ulong? Timeout => (BootManager?[BcdElements.Timeout] as BcdInteger)?.Value;
 
     public BcdSnapshot Clone() => new()
     {
@@ -123,7 +123,7 @@ public sealed class BcdSnapshot
             return direct;
 
         from = null;
-        if (depth > 8 || entry[BcdTypes.InheritedObject] is not BcdObjectList parents)
+        if (depth > 8 || entry[BcdElements.InheritedObjects] is not BcdObjectList parents)
             return null;
 
         foreach (var parent in parents.Ids)

@@ -82,7 +82,7 @@ namespace RENDAREN.Boot
     /// Always targets the boot manager id; if the working set has no such entry, Set throws
     /// KeyNotFoundException.
     /// </summary>
-    public void SetDefault(string id) => Set(BcdIds.BootMgr, BcdElementType.BootMgrDefault, new BcdObjectRef(id));
+    public void SetDefault(string id) => Set(BcdIds.BootMgr, BcdElements.DefaultObject, new BcdObjectRef(id));
 
     /// <summary>The ids in a list-valued element, or nothing.</summary>
     public IReadOnlyList<string> List(string ownerId, uint type) =>
@@ -112,7 +112,7 @@ namespace RENDAREN.Boot
 
     /// <summary>An empty value is valid and means no sequence at all.</summary>
     public void SetBootSequence(string ownerId, string id)
-      => Set(ownerId, BcdElementType.BootMgrBootSequence, id == null ? null : new BcdObjectList(new[] { id }));
+      => Set(ownerId, BcdElements.BootSequence, id == null ? null : new BcdObjectList(new[] { id }));
 
     /// <summary>Why an entry cannot be deleted, or null when it can.</summary>
     public string CannotDelete(BcdEntry entry)
@@ -122,16 +122,16 @@ namespace RENDAREN.Boot
       // Boot manager, device and device-option kinds, and any id with a bcdedit alias, count as
       // system objects.
       var owners = entry.Kind is BcdObjectKind.BootManager or BcdObjectKind.FirmwareBootManager
-                                 or BcdObjectKind.Device or BcdObjectKind.DeviceOptions
+                                 or BcdObjectKind.DeviceOptions
                    || BcdIds.IsWellKnown(entry.Id);
       return owners ? Strings.Delete_System : null;
     }
 
     /// <summary>bcdedit will not copy a device object or one of the system alias objects.</summary>
     public bool CanCopy(BcdEntry entry)
-      => entry.Kind is BcdObjectKind.Application or BcdObjectKind.InheritOnly
+      => entry.Kind is BcdObjectKind.OtherApplication or BcdObjectKind.Inherited
                     or BcdObjectKind.OsLoader or BcdObjectKind.Resume or BcdObjectKind.BootSector
-                    or BcdObjectKind.RealModeLauncher;
+                    or BcdObjectKind.LegacyLoader;
 
     public string Copy(string sourceId, string description)
     {
@@ -150,7 +150,7 @@ namespace RENDAREN.Boot
       // changes on the copy.
       var entry             = source.Clone();
       entry.Id              = id;
-      entry.Elements[BcdElementType.Description] = new BcdString(description);
+      entry.Elements[BcdElements.Description] = new BcdString(description);
       Working.Entries.Add(entry);
 
       var bootManager = Working.BootManager;
@@ -158,13 +158,13 @@ namespace RENDAREN.Boot
       if (bootManager != null
           && (entry.Kind == BcdObjectKind.OsLoader
               || Working.DisplayOrder.Any(i => BcdIds.Equal(i, sourceId)))) {
-        var order = List(BcdIds.BootMgr, BcdElementType.BootMgrDisplayOrder).ToList();
+        var order = List(BcdIds.BootMgr, BcdElements.DisplayOrder).ToList();
         var at    = order.FindIndex(i => BcdIds.Equal(i, sourceId));
         // The copy goes right after its source, or at the end when the source is unlisted: with
         // order [A, B], copying A gives [A, copy, B].
         order.Insert(at < 0 ? order.Count : at + 1, id);
         // Written directly rather than through Set, so only the single OnChanged below fires.
-        bootManager.Elements[BcdElementType.BootMgrDisplayOrder] = new BcdObjectList(order);
+        bootManager.Elements[BcdElements.DisplayOrder] = new BcdObjectList(order);
       }
       OnChanged();
       return id;
@@ -191,14 +191,14 @@ namespace RENDAREN.Boot
     public string CreateWindows(string description, BcdDevice device)
     {
       var id    = BcdIds.NewId();
-      var entry = new BcdEntry { Id = id, Type = BcdObjectType.WindowsOsLoader };
-      entry.Elements[BcdElementType.Device]      = device;
+      var entry = new BcdEntry { Id = id, Type = BcdTypes.OsLoaderType };
+      entry.Elements[BcdElements.ApplicationDevice]      = device;
       // The loader path follows the snapshot's firmware mode: the .efi loader on UEFI, the .exe
       // one otherwise.
-      entry.Elements[BcdElementType.Path]        = new BcdString(Working.Uefi
+      entry.Elements[BcdElements.ApplicationPath]        = new BcdString(Working.Uefi
                                                                    ? @"\Windows\system32\winload.efi"
                                                                    : @"\Windows\system32\winload.exe");
-      entry.Elements[BcdElementType.Description] = new BcdString(description);
+      entry.Elements[BcdElements.Description] = new BcdString(description);
       // Element 0x12000005 comes from the current entry, or from the default when the current one
       // is missing, and is copied only when it is a string.
       var locale = (Working.Find(Working.CurrentId) ?? Working.Find(Working.DefaultId))?[0x12000005u];
@@ -206,9 +206,9 @@ namespace RENDAREN.Boot
       // Inheritance is added only when the boot loader settings object exists, so the new entry
       // never lists a missing id.
       if (Working.Find(BcdIds.BootLoaderSettings) != null)
-        entry.Elements[BcdElementType.InheritedObjects] = new BcdObjectList(new[] { BcdIds.BootLoaderSettings });
-      entry.Elements[BcdElementType.OsDevice]    = device;
-      entry.Elements[BcdElementType.SystemRoot]  = new BcdString(@"\Windows");
+        entry.Elements[BcdElements.InheritedObjects] = new BcdObjectList(new[] { BcdIds.BootLoaderSettings });
+      entry.Elements[BcdElements.OsDevice]    = device;
+      entry.Elements[BcdElements.SystemRoot]  = new BcdString(@"\Windows");
       entry.Elements[0x25000020u]                = new BcdInteger(0);
       entry.Elements[0x250000C2u]                = new BcdInteger(1);
       // Marked as created, so Changes emits a create followed by one set for each element above.
@@ -217,7 +217,7 @@ namespace RENDAREN.Boot
 
       var bootManager = Working.BootManager;
       if (bootManager != null)
-        bootManager.Elements[BcdElementType.BootMgrDisplayOrder]
+        bootManager.Elements[BcdElements.DisplayOrder]
           = new BcdObjectList(Working.DisplayOrder.Append(id).ToList());
       OnChanged();
       return id;
@@ -233,10 +233,10 @@ namespace RENDAREN.Boot
       // because removing from a Dictionary while enumerating it throws.
       foreach (var type in entry.Elements.Keys.Where(type => type >> 28 == 2).ToList())
         entry.Elements.Remove(type);
-      entry.Elements[BcdElementType.Path] = new BcdString(path);
+      entry.Elements[BcdElements.ApplicationPath] = new BcdString(path);
       // int.MaxValue clamps to the list end, so the entry ends up last even though Copy may have
       // placed it after its source.
-      Move(BcdIds.BootMgr, BcdElementType.BootMgrDisplayOrder, id, int.MaxValue);
+      Move(BcdIds.BootMgr, BcdElements.DisplayOrder, id, int.MaxValue);
       return id;
     }
 
@@ -263,7 +263,7 @@ namespace RENDAREN.Boot
           } else if (value  is BcdObjectRef reference && BcdIds.Equal(reference.Id, id)) {
             // The boot manager's default moves to the first other display-order entry instead of
             // being dropped; every other reference to the id is removed.
-            if (owner.Kind == BcdObjectKind.BootManager && type == BcdElementType.BootMgrDefault) {
+            if (owner.Kind == BcdObjectKind.BootManager && type == BcdElements.DefaultObject) {
               var order = Working.DisplayOrder.FirstOrDefault(i => !BcdIds.Equal(i, id));
               if (order != null) owner.Elements[type] = new BcdObjectRef(order);
               else               owner.Elements.Remove(type);
@@ -366,7 +366,7 @@ namespace RENDAREN.Boot
       // osloader, and any other device with a bare /inherit after TrimEnd; anything unmatched
       // becomes a rem line, which cmd treats as a comment.
       return change switch {
-        CreateEntryChange c when owner?.Kind is BcdObjectKind.Device or BcdObjectKind.DeviceOptions
+        CreateEntryChange c when owner?.Kind is BcdObjectKind.DeviceOptions
           => $"bcdedit /create {name} " + (owner.Kind == BcdObjectKind.DeviceOptions ? "/device"
                                                                                      : "/inherit " + (BcdTypes.ScopeOf(owner.Type) == BcdElementScope.OsLoader ? "osloader" : "")).TrimEnd(),
         CreateEntryChange c => $"bcdedit /create {name} /d {BcdFormat.Quote(owner?.Description ?? "")} /application "

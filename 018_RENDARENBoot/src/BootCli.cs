@@ -9,6 +9,7 @@ internal static partial class BootCli {
 			ModuleId = "rendaren.boot",
 			Commands = [
 				new CliCommand("store", Strings.Cli_Store, Store) {
+					Positional = "file", MaxPositional = 1,
 					Timeout = TimeSpan.FromMinutes(1)
 				}
 			]

@@ -290,8 +290,8 @@ internal sealed class BootEditor : Panel, RENDAREN.UI.WinForms.IPaletteAware {
 					&& !working.FirmwareOrder.Any(id => BcdIds.Equal(id, e.Id))));
 		var menu = working.DisplayOrder.Concat(working.ToolsOrder).Select(working.Find).OfType<BcdEntry>().ToList();
 		return menu.Concat(working.Entries.Where(e =>
-			e.Kind is BcdObjectKind.Application or BcdObjectKind.Inherit
-			or BcdObjectKind.FirmwareApplication or BcdObjectKind.MemoryTesterRoot or BcdObjectKind.Resume
+			e.Kind is BcdObjectKind.OtherApplication or BcdObjectKind.Inherited
+			or BcdObjectKind.FirmwareApplication or BcdObjectKind.MemoryDiagnostics or BcdObjectKind.Resume
 			&& !menu.Contains(e)));
 	}
 

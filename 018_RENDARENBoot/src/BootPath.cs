@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text;
-using RENDAREN.Bcd;
 
 namespace RENDAREN.Boot;
 
@@ -24,8 +23,8 @@ public sealed record BootPath(
         static string Alias(BcdSnapshot s, string id) => BcdIds.Alias(id, s.CurrentId);
         static FindingLevel? Worst(BcdSnapshot s, BcdEntry? e) => e is null ? FindingLevel.Problem : BcdFindings.Worst(s, e);
 
-        var firmwareOnce = (s.FirmwareBootManager?[BcdDataTypes.BootSequenceObject] as BcdObjectList)?.Ids.FirstOrDefault();
-        var once = (bootMgr?[BcdDataTypes.BootSequenceObject] as BcdObjectList)?.Ids.FirstOrDefault();
+        var firmwareOnce = (s.FirmwareBootManager?[BcdElements.BootSequence] as BcdObjectList)?.Ids.FirstOrDefault();
+        var once = (bootMgr?[BcdElements.BootSequence] as BcdObjectList)?.Ids.FirstOrDefault();
         var hasOneTime = firmwareOnce is not null || once is not null;
         // A one-time choice only applies to the next start.
         if (!nextStart) { once = null; firmwareOnce = null; }
@@ -33,13 +32,13 @@ public sealed record BootPath(
         if (s.Uefi && s.FirmwareBootManager is { } fw)
         {
             var order = s.FirmwareOrder;
-            var displayed = order.ToList().FindIndex(id => BcdIds.Equal(id, BcdIds.BootManager));
-            var fwAlias = Alias(s, BcdIds.FirmwareBootManager);
+            var displayed = order.ToList().FindIndex(id => BcdIds.Equal(id, BcdIds.BootMgr));
+            var fwAlias = Alias(s, BcdIds.FwBootMgr);
             steps.Add(new PathStep(null, new PathNode(PathNodeKind.Firmware, Strings.Path_Uefi,
-                new[] { Strings.Path_UefiDetail }, BcdIds.FirmwareBootManager, Worst(s, fw),
+                new[] { Strings.Path_UefiDetail }, BcdIds.FwBootMgr, Worst(s, fw),
                 order.Select((id, i) => new PathOption($"{i + 1}. {Name(s, id)}",
-                    firmwareOnce is null && BcdIds.Equal(id, BcdIds.BootManager) || BcdIds.Equal(id, firmwareOnce))).ToList())));
-            if (firmwareOnce is not null && !BcdIds.Equal(firmwareOnce, BcdIds.BootManager))
+                    firmwareOnce is null && BcdIds.Equal(id, BcdIds.BootMgr) || BcdIds.Equal(id, firmwareOnce))).ToList())));
+            if (firmwareOnce is not null && !BcdIds.Equal(firmwareOnce, BcdIds.BootMgr))
             {
                 // BootSequence names another program than the manager; the
                 // path stops at the firmware decision rather than guess from
@@ -84,9 +83,9 @@ public sealed record BootPath(
             steps.Add(new PathStep(null, new PathNode(PathNodeKind.Firmware, Strings.Path_Uefi,
                 new[] { Strings.Path_UefiDetail }, null, FindingLevel.Problem)));
             steps.Add(new PathStep(new PathEdge(Strings.Path_FwBootMgrMissing,
-                    BcdIds.Alias(BcdIds.FirmwareBootManager), FindingLevel.Problem),
+                    BcdIds.Alias(BcdIds.FwBootMgr), FindingLevel.Problem),
                 new PathNode(PathNodeKind.Missing,
-                    BcdIds.Alias(BcdIds.FirmwareBootManager) + " – " + Strings.Value_Missing,
+                    BcdIds.Alias(BcdIds.FwBootMgr) + " – " + Strings.Value_Missing,
                     new[] { Strings.Path_FwBootMgrMissingDetail }, null, FindingLevel.Problem)));
             // The boot file below is only a candidate.
             steps.Add(new PathStep(new PathEdge(Strings.Path_IfFirmwareStartsIt, null, FindingLevel.Notice),
@@ -107,14 +106,14 @@ public sealed record BootPath(
         var displayOrder = s.DisplayOrder;
         var target = once ?? s.DefaultId ?? displayOrder.FirstOrDefault();
         steps.Add(new PathStep(
-            new PathEdge(string.Format(Strings.Path_ReadsBcdFrom, PartitionText(s, bootMgr[BcdDataTypes.BootDevice] as BcdDevice)), Alias(s, BcdIds.BootManager) + " device"),
-            new PathNode(PathNodeKind.Manager, BcdTypes.Title(bootMgr), new[] { string.Format(Strings.Path_MenuDetail,
-                displayOrder.Count, s.Timeout ?? 0) }, BcdIds.BootManager, Worst(s, bootMgr),
+            new PathEdge(string.Format(Strings.Path_ReadsBcdFrom, PartitionText(s, bootMgr[BcdElements.ApplicationDevice] as BcdDevice)), Alias(s, BcdIds.BootMgr) + " device"),
+            new PathNode(PathNodeKind.BootManager, BcdTypes.Title(bootMgr), new[] { string.Format(Strings.Path_MenuDetail,
+                displayOrder.Count, s.Timeout ?? 0) }, BcdIds.BootMgr, Worst(s, bootMgr),
                 displayOrder.Select(id => new PathOption(Name(s, id), BcdIds.Equal(id, target))).ToList())));
         var menuIndex = steps.Count - 1;
 
-        var waitsInMenu = displayOrder.Count > 1 || (bootMgr[BcdDataTypes.DisplayBootMenu] as BcdBoolean)?.Value == true;
-        var device = Alias(s, BcdIds.BootManager);
+        var waitsInMenu = displayOrder.Count > 1 || (bootMgr[BcdElements.DisplayBootMenu] as BcdBoolean)?.Value == true;
+        var device = Alias(s, BcdIds.BootMgr);
         var decision = once is not null
             ? new PathEdge(string.Format(Strings.Path_Once, Name(s, once)), device + " bootsequence", FindingLevel.Notice)
             : s.DefaultId is null ? new PathEdge(Strings.Path_NoDefault, device + " default", FindingLevel.Notice)
@@ -124,7 +123,7 @@ public sealed record BootPath(
             : !waitsInMenu ? new PathEdge(string.Format(Strings.Path_Single, Name(s, s.DefaultId)), device + " default")
             : new PathEdge(string.Format(Strings.Path_NoWait, Name(s, s.DefaultId)), device + " timeout · default", FindingLevel.Notice);
 
-        if (bootMgr[BcdDataTypes.ResumeObject] is BcdObjectRef resume)
+        if (bootMgr[BcdElements.ResumeObject] is BcdObjectRef resume)
         {
             var e = s.Find(resume.Id);
             branches.Add(new PathBranch(menuIndex, new[] { new PathStep(
@@ -140,7 +139,7 @@ public sealed record BootPath(
         }
         var alias = Alias(s, loader.Id);
         var details = new List<string> { $"{BcdTypes.KindName(loader.Kind)} · {alias}" };
-        if (BcdFormat.PartitionOf(loader[BcdDataTypes.OsDevice] as BcdDevice) is { } p)
+        if (BcdFormat.PartitionOf(loader[BcdElements.OsDevice] as BcdDevice) is { } p)
             details.Add(string.Format(Strings.Preview_OnVolume, BcdFormat.VolumeInWords(s, p)));
         steps.Add(new PathStep(decision, new PathNode(PathNodeKind.Entry, BcdTypes.Title(loader), details, loader.Id, Worst(s, loader))));
         var loaderIndex = steps.Count - 1;
@@ -157,7 +156,7 @@ public sealed record BootPath(
                 alias + " recoverysequence" + (enabled ? "" : " · recoveryenabled"), enabled ? null : FindingLevel.Notice);
             branches.Add(new PathBranch(loaderIndex, Recovery(s, id, edge)));
         }
-        else if (s.Effective(loader, BcdDataTypes.WinPe) is not BcdBoolean { Value: true })
+        else if (s.Effective(loader, BcdElements.WinPe) is not BcdBoolean { Value: true })
         {
             branches.Add(new PathBranch(loaderIndex, new[] { new PathStep(
                 new PathEdge(Strings.Path_RecoveryEdge, alias + " recoverysequence", FindingLevel.Info),
@@ -171,19 +170,19 @@ public sealed record BootPath(
     static IEnumerable<PathStep> Loader(BcdSnapshot s, BcdEntry e, bool inImage = false)
     {
         var alias = BcdIds.Alias(e.Id, s.CurrentId);
-        var program = (e[BcdDataTypes.BootApplicationPath] as BcdString)?.Value ?? "";
-        var device = e[BcdDataTypes.BootDevice] as BcdDevice;
+        var program = (e[BcdElements.ApplicationPath] as BcdString)?.Value ?? "";
+        var device = e[BcdElements.ApplicationDevice] as BcdDevice;
         // The image comes from the managing loader; its own path is only a candidate.
         yield return new PathStep(
             new PathEdge(inImage ? Strings.Path_StartsFromImage : Strings.Path_StartsProgram, alias + " device · path",
                 !inImage && (Missing(s, BcdFindings.FilePath(e)) || Missing(s, BcdFormat.PartitionOf(device))) ? FindingLevel.Problem : null),
-            new PathNode(PathNodeKind.File, System.IO.Path.GetFileName(program.TrimEnd('\\')) is { Length: > 0 } n ? n : Strings.Value_NotSet,
+            new PathNode(PathNodeKind.LoaderFile, System.IO.Path.GetFileName(program.TrimEnd('\\')) is { Length: > 0 } n ? n : Strings.Value_NotSet,
                 inImage ? new[] { program, Strings.Path_InImage } : new[] { program, device is null ? Strings.Value_NotSet : BcdFormat.Device(s, device) }, e.Id,
                 !inImage && (Missing(s, BcdFindings.FilePath(e)) || Missing(s, BcdFormat.PartitionOf(device))) ? FindingLevel.Problem : null));
         if (e.Kind != BcdObjectKind.OsLoader) yield break;
-        var device2 = e[BcdDataTypes.OsDevice] as BcdDevice;
-        var systemRoot = (e[BcdDataTypes.SystemRoot] as BcdString)?.Value ?? @"\Windows";
-        var loaded = s.Effective(e, BcdDataTypes.WinPe) is BcdBoolean { Value: true };
+        var device2 = e[BcdElements.OsDevice] as BcdDevice;
+        var systemRoot = (e[BcdElements.SystemRoot] as BcdString)?.Value ?? @"\Windows";
+        var loaded = s.Effective(e, BcdElements.WinPe) is BcdBoolean { Value: true };
         var findings = BcdFindings.For(s, e).Where(f => f.Level == FindingLevel.Notice).Select(f => f.Text).ToList();
         // The kernel runs from the osdevice volume.
         var deviceText = inImage
@@ -193,7 +192,7 @@ public sealed record BootPath(
         var kernel = string.Format(Strings.Path_Kernel, deviceText);
         yield return new PathStep(
             new PathEdge(kernel, alias + " osdevice · systemroot", findings.Count > 0 ? FindingLevel.Notice : null),
-            new PathNode(PathNodeKind.Kernel, loaded ? inImage ? "Windows RE" : "Windows PE" : "Windows", [deviceText, .. findings], e.Id, findings.Count > 0 ? FindingLevel.Notice : null));
+            new PathNode(PathNodeKind.Windows, loaded ? inImage ? "Windows RE" : "Windows PE" : "Windows", [deviceText, .. findings], e.Id, findings.Count > 0 ? FindingLevel.Notice : null));
     }
 
     /// The recovery environment, with everything it requires.
@@ -208,7 +207,7 @@ public sealed record BootPath(
         var alias = BcdIds.Alias(e.Id, s.CurrentId);
         steps.Add(new PathStep(edge, new PathNode(PathNodeKind.Recovery, BcdTypes.Title(e),
             new[] { BcdTypes.KindName(e.Kind) + " · " + alias }, e.Id, BcdFindings.Worst(s, e))));
-        if (e[BcdDataTypes.OsDevice] is not BcdDevice device || device.DeviceType is not (3 or 4)
+        if (e[BcdElements.OsDevice] is not BcdDevice device || device.DeviceType is not (3 or 4)
             || device.Parent is null)
         {
             steps.AddRange(Loader(s, e));
@@ -237,7 +236,7 @@ public sealed record BootPath(
                 var sdiMissing = Missing(s, sdiFullPath);
                 steps.Add(new PathStep(new PathEdge(Strings.Path_Sdi, optionsAlias + " ramdisksdidevice · ramdisksdipath",
                     sdiMissing ? FindingLevel.Problem : null),
-                    new PathNode(PathNodeKind.File, Path.GetFileName(sdiFile), new[] { sdiFile, BcdFormat.VolumeInWords(s, sdiPartition) }, options.Id,
+                    new PathNode(PathNodeKind.LoaderFile, Path.GetFileName(sdiFile), new[] { sdiFile, BcdFormat.VolumeInWords(s, sdiPartition) }, options.Id,
                         sdiMissing ? FindingLevel.Problem : null)));
                 if (sdiMissing) return steps;
             }
@@ -246,7 +245,7 @@ public sealed record BootPath(
         var missing = Missing(s, file) || Missing(s, BcdFormat.PartitionOf(device));
         steps.Add(new PathStep(new PathEdge(Strings.Path_RamdiskImage, alias + " osdevice",
             missing ? FindingLevel.Problem : null),
-            new PathNode(PathNodeKind.File, Path.GetFileName(device.Path ?? ""),
+            new PathNode(PathNodeKind.LoaderFile, Path.GetFileName(device.Path ?? ""),
                 new[] { device.Path ?? "", BcdFormat.VolumeInWords(s, device.Parent.Path ?? "") }, e.Id, missing ? FindingLevel.Problem : null)));
         if (missing) return steps;
         steps.AddRange(Loader(s, e, true));
@@ -262,19 +261,19 @@ public sealed record BootPath(
     static PathNode FirmwareEntry(BcdSnapshot s, string id, string? note = null) => s.Find(id) is not { } e
         ? Missing(id)
         : new PathNode(PathNodeKind.FirmwareEntry, BcdTypes.Title(e),
-            new[] { BcdTypes.KindName(e.Kind), note, e[BcdDataTypes.BootApplicationPath] is BcdString { Value: { Length: > 0 } p } ? p : null,
-                e[BcdDataTypes.BootDevice] is BcdDevice d ? BcdFormat.Device(s, d) : null }.OfType<string>().ToList(),
+            new[] { BcdTypes.KindName(e.Kind), note, e[BcdElements.ApplicationPath] is BcdString { Value: { Length: > 0 } p } ? p : null,
+                e[BcdElements.ApplicationDevice] is BcdDevice d ? BcdFormat.Device(s, d) : null }.OfType<string>().ToList(),
             e.Id, BcdFindings.Worst(s, e));
 
     /// The boot manager's file as the firmware loads it: `bootmgfw.efi` on
     /// UEFI, `bootmgr` on BIOS.
     static PathNode BootFile(BcdSnapshot s, BcdEntry? manager)
     {
-        if (manager is null) return Missing(BcdIds.BootManager);
-        var path = (manager[BcdDataTypes.BootApplicationPath] as BcdString)?.Value ?? (s.Uefi ? @"\EFI\Microsoft\Boot\bootmgfw.efi" : @"\bootmgr");
-        var device = manager[BcdDataTypes.BootDevice] as BcdDevice;
+        if (manager is null) return Missing(BcdIds.BootMgr);
+        var path = (manager[BcdElements.ApplicationPath] as BcdString)?.Value ?? (s.Uefi ? @"\EFI\Microsoft\Boot\bootmgfw.efi" : @"\bootmgr");
+        var device = manager[BcdElements.ApplicationDevice] as BcdDevice;
         var missing = Missing(s, BcdFindings.FilePath(manager)) || Missing(s, BcdFormat.PartitionOf(device));
-        return new PathNode(PathNodeKind.Boot, Path.GetFileName(path), new[] { path, PartitionText(s, device) }, BcdIds.BootManager,
+        return new PathNode(PathNodeKind.BootFile, Path.GetFileName(path), new[] { path, PartitionText(s, device) }, BcdIds.BootMgr,
             missing ? FindingLevel.Problem : null);
     }
 

@@ -25,7 +25,7 @@ public sealed partial class BootView
             (Strings.Group_Tools, Unplaced(Targets(working.ToolsOrder))),
             (Strings.Group_OtherLoaders, Unplaced(working.Entries.Where(e => e.Kind == BcdObjectKind.OsLoader))),
             (Strings.Group_Firmware, Unplaced(Targets(working.FirmwareOrder).Where(e => e.Kind == BcdObjectKind.FirmwareApplication).Concat(working.Entries.Where(e => e.Kind == BcdObjectKind.FirmwareApplication)))),
-            (Strings.Group_OtherApplications, Unplaced(working.Entries.Where(e => e.Kind is not (BcdObjectKind.Inherited or BcdObjectKind.DeviceOptions or BcdObjectKind.Unknown)))),
+            (Strings.Group_OtherApplications, Unplaced(working.Entries.Where(e => e.Kind is not (BcdObjectKind.Inherited or BcdObjectKind.DeviceOptions or BcdObjectKind.Other)))),
             (Strings.Group_Inherited, Unplaced(working.Entries.Where(e => e.Kind == BcdObjectKind.Inherited).OrderBy(e => BcdTypes.Title(e)))),
             (Strings.Group_Other, Unplaced(working.Entries)),
         };
@@ -78,7 +78,7 @@ public sealed partial class BootView
             if (node.Nodes.Count > 0)
             {
                 var cx = chevronX + S(8);
-                using var chevronPen = new Pen(muted, 1.6F * DeviceDpi / 96F);
+                using var chevronPen = new Pen(muted, 1.6F * this.DeviceDpi / 96F);
                 if (node.IsExpanded)
                     e.Graphics.DrawLines(chevronPen, [new Point(cx - S(4), centerY - S(2)), new Point(cx, centerY + S(2)), new Point(cx + S(4), centerY - S(2))]);
                 else
@@ -168,8 +168,8 @@ public sealed partial class BootView
         var repair = finding.Repair is not null && ((finding.Repair.Apply is null && finding.Repair.Options is null) || CanEdit)
             ? "→ " + finding.Repair.Title + (finding.Repair.Options is not null ? " …" : finding.Repair.Apply is not null ? "" : "  " + Strings.Repair_CommandMark)
             : null;
-        return new RendarenFinding(finding.Level, finding.Text, finding.Source is null ? null : string.Format(Strings.Finding_Source, finding.Source), repair, finding);
+        return new RendarenFinding((RendarenFindingLevel)finding.Level, finding.Text, finding.Source is null ? null : string.Format(Strings.Finding_Source, finding.Source), repair, finding);
     }
 
-    private int S(int logical) => LogicalToDeviceUnits(logical);
+    private int S(int logical) => this.LogicalToDeviceUnits(logical);
 }

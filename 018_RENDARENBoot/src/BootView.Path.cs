@@ -24,7 +24,7 @@ public sealed partial class BootView
         {
             var once = (working.BootManager?[BootSequenceElement] as BcdObjectList)?.Ids.FirstOrDefault();
             var style = working.Find(working.DefaultId) is { } def && working.Effective(def, BootMenuPolicyElement) is BcdInteger { Value: 0 }
-                ? MenuStyle.Legacy : MenuStyle.Modern;
+                ? MenuStyle.Legacy : MenuStyle.Standard;
             preview.SetMenu(style,
                 working.DisplayOrder.Select(id => PreviewItem(working, id, BcdIds.Equal(id, once))).ToList(),
                 working.ToolsOrder.Select(id => PreviewItem(working, id, BcdIds.Equal(id, once))).ToList(),

@@ -317,7 +317,7 @@ public sealed partial class BootView : UserControl, IPaletteAware
         menu.BackColor = backupMenu.BackColor = restartMenu.BackColor = openMenu.BackColor = surface;
         menu.ForeColor = backupMenu.ForeColor = restartMenu.ForeColor = openMenu.ForeColor = text;
         // The scroll bars are themed too, so they match the page.
-        foreach (var control in new Control[] { tree, elements })
+        foreach (var control in OperatingSystem.IsWindows() ? new Control[] { tree, elements } : [])
             if (control.IsHandleCreated) SetWindowTheme(control.Handle, dark ? "DarkMode_Explorer" : "Explorer", null);
             else control.HandleCreated += (_, _) => SetWindowTheme(control.Handle, dark ? "DarkMode_Explorer" : "Explorer", null);
         tree.Invalidate();
@@ -331,14 +331,14 @@ public sealed partial class BootView : UserControl, IPaletteAware
     private void RebuildIcons()
     {
         var old = tree.ImageList;
-        tree.ImageList = Icons.Create(palette, LogicalToDeviceUnits(20));
+        tree.ImageList = Icons.Create(palette, this.LogicalToDeviceUnits(20));
         pathView.ApplyPalette(palette, tree.ImageList);
         old?.Dispose();
     }
 
-    protected override void OnDpiChangedAfterParent(EventArgs e)
+    // Mono's Control has no DPI change after the parent to override; the icons follow the handle instead.
+    protected void OnDpiChangedAfterParent(EventArgs e)
     {
-        base.OnDpiChangedAfterParent(e);
         RebuildIcons();
     }
 
@@ -346,7 +346,7 @@ public sealed partial class BootView : UserControl, IPaletteAware
     {
         base.OnHandleCreated(e);
         // The icons are per device, so rebuild when the size is wrong.
-        if (tree.ImageList?.ImageSize.Width != LogicalToDeviceUnits(20))
+        if (tree.ImageList?.ImageSize.Width != this.LogicalToDeviceUnits(20))
             RebuildIcons();
     }
 

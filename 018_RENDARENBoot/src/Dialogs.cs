@@ -11,7 +11,7 @@ namespace RENDAREN.Boot;
 static class TextDialog {
     public static DialogResult Show(
         IWin32Window? owner,
-        string title, string intro, string body, string accept, string? cancel)
+        string title, string intro, string body, string accept, string? cancel = null)
     {
         using var dialog = new RendarenDialog {
             Text = title,

@@ -2,25 +2,6 @@ using System.Collections.Generic;
 
 namespace RENDAREN.Boot;
 
-public enum PathNodeKind
-{
-    Preamble,
-    RendarenTargeting,
-    Allowlist,
-    BatLaunch,
-    CmdlineCheck,
-    BypassCheck,
-    ChecksumCheck,
-    StatusReady,
-    TargetedProcess,
-    Status,
-    EntryValidation,
-    ProtectedEntry,
-    TargetingErrorUnknownExe,
-    TargetingInconclusive,
-    ResumeBoot
-}
-
 // A node of the execution path.
 // Title is the node's name and line. EntryId names the entry the node speaks
 // about, Level is the node's finding level, Details its description.
@@ -28,18 +9,18 @@ public sealed record PathNode(
     PathNodeKind Kind,
     string Title,
     IReadOnlyList<string>? Details,
-    string? EntryId,
-    FindingLevel? Level,
-    IReadOnlyList<PathOption>? Options);
+    string? EntryId = null,
+    FindingLevel? Level = null,
+    IReadOnlyList<PathOption>? Options = null);
 
 // An option (exit) to the node it is drawn under in a Path.
 public sealed record PathOption(string Text, bool Chosen);
 
 // A decision, and an edge between nodes.
-public sealed record PathEdge(string Decision, string Source, FindingLevel? Level = null);
+public sealed record PathEdge(string Decision, string? Source = null, FindingLevel? Level = null);
 
 // Node traversed by the target
-public sealed record PathStep(PathEdge Edge, PathNode Node);
+public sealed record PathStep(PathEdge? Edge, PathNode Node);
 
 // A branch leaving the path at From, followed by its steps.
 public sealed record PathBranch(int From, IReadOnlyList<PathStep> Steps)

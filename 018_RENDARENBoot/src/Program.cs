@@ -32,7 +32,7 @@ static class Program
             return 78;
         }
 
-        if (args is [var attach, ..] && attach is "--export" or "--selftest")
+        if (args is [var attach, ..] && attach is "--export" or "--selftest" && OperatingSystem.IsWindows())
         {
             AttachConsole(-1);   // ATTACH_PARENT_PROCESS – console use only
         }
@@ -310,7 +310,7 @@ static partial class SelfTest
     }
 }
 
-public sealed class BcdStoreException : Exception
+public sealed class BcdStoreException(string method) : Exception(string.Format(Strings.Store_CallFailed, method))
 {
-    public string? Method { get; }
+    public string? Method { get; } = method;
 }

@@ -13,6 +13,7 @@ public class RendarenChromeForm : Form
     private RendarenThemeHost? host;
     private Label? title;
     private Point? dragFrom;
+    private RendarenManagementBar? managementBar;
 
     public ThemeContext ThemeContext => context ??= new ThemeContext(ThemeResolver.LoadActive());
 
@@ -89,9 +90,17 @@ public class RendarenChromeForm : Form
         title.DoubleClick += (_, _) => ToggleMaximized();
         Controls.Add(header);
         ChromeHeader = header;
-        RendarenManagementBar.Attach(this, header);
+        managementBar = RendarenManagementBar.Attach(this, header);
         CopySupport.AttachTree(this);
         Attach();
+    }
+
+    protected override void OnControlAdded(ControlEventArgs e)
+    {
+        base.OnControlAdded(e);
+        if (ChromeHeader == null || e.Control == ChromeHeader || e.Control == managementBar) return;
+        managementBar?.SendToBack(); // the title bar and the management bar dock before the content
+        ChromeHeader.SendToBack();
     }
 
     protected override void OnTextChanged(EventArgs e)

@@ -62,11 +62,11 @@ public sealed class UiTests
             facts.SetFacts([new RendarenFact("Model", "RENDAREN", Color.Green, true)]);
             view.Controls.Add(facts);
             form.Controls.Add(view);
-            view.BringToFront();
             form.UseTheme(palette);
             view.UseTheme(palette);
             form.Show();
             for (var i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(30); }
+            Assert.True(view.Top >= form.ChromeHeader!.Bottom, "the view lies under the title bar");
             // What the X server shows (Mono's DrawToBitmap leaves out child controls).
             using var bitmap = new Bitmap(form.ClientSize.Width, form.ClientSize.Height);
             using (var screen = Graphics.FromImage(bitmap)) screen.CopyFromScreen(form.PointToScreen(Point.Empty), Point.Empty, bitmap.Size);
