@@ -10,8 +10,6 @@ using System.Drawing;
 using RENDAREN.UI.WinForms;
 using System.Windows.Forms;
 using RENDAREN.Theming;
-using RENDAREN.UI;
-using static LanguageManager;
 
 /// <summary>
 /// Zeigt technische und rechtliche Programminformationen fuer den Suite-Host an.

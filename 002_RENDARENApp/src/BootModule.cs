@@ -11,6 +11,12 @@ namespace RENDAREN.App;
 /// </summary>
 internal sealed partial class BootModule : IRendarenModule
 {
+    private ModuleContext? context;
+
+    public ModuleDescriptor Descriptor { get; }
+
+    public IReadOnlyList<ModuleTool> Tools { get; }
+
     public BootModule()
     {
         Descriptor = new ModuleDescriptor("rendaren.boot", BootTexts.ToolName, new Version(0, 1));
@@ -47,6 +53,8 @@ internal sealed partial class BootModule : IRendarenModule
 
     private sealed partial class View : IRendarenView, IRendarenDiagnosticView
     {
+        private readonly BootView view;
+
         public View(ModuleContext? context)
         {
             view = new BootView();

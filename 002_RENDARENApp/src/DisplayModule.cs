@@ -7,6 +7,9 @@ namespace RENDAREN.App;
 /// <summary>The display tool, as an embedded module.</summary>
 internal sealed partial class DisplayModule : IRendarenModule
 {
+    public ModuleDescriptor Descriptor { get; }
+    public IReadOnlyList<ModuleTool> Tools { get; }
+
     public DisplayModule()
     {
         Descriptor = new ModuleDescriptor("rendaren.display", DisplayTexts.ToolName, new Version(1, 0));
@@ -32,6 +35,8 @@ internal sealed partial class DisplayModule : IRendarenModule
 
     private sealed partial class View : IRendarenView
     {
+        private readonly DisplayView view;
+
         public View()
         {
             view = new DisplayView();

@@ -20,6 +20,24 @@ internal sealed record ToolAvailability(bool Installed, string Detail)
             Path.Combine(Environment.SystemDirectory, Environment.ExpandEnvironmentVariables(tool.Target)));
         return tool.Kind != ToolKind.MmcSnapIn ? path : ConsoleFiles.Localized(path);
     }
+
+    /// <summary>Is what the tool starts present? A module's tools are; Windows targets are never present elsewhere.</summary>
+    internal static ToolAvailability Inspect(ToolEntry tool)
+    {
+        if (tool.Kind is not (ToolKind.Mmc or ToolKind.Executable or ToolKind.Applet or ToolKind.Folder or ToolKind.Shell
+            or ToolKind.Settings or ToolKind.ManagedApplication)) return new(true, "");
+        if (!OperatingSystem.IsWindows()) return new(false, Strings.Availability_WindowsOnly);
+        var present = tool.Kind switch
+        {
+            ToolKind.Mmc or ToolKind.Executable or ToolKind.Applet => File.Exists(ResolvePath(tool)),
+            ToolKind.Folder => Directory.Exists(ResolvePath(tool)),
+            ToolKind.Shell => !tool.Target.StartsWith("::{", StringComparison.Ordinal)
+                || Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"CLSID\" + tool.Target.Substring(2, 38)) is not null,
+            _ => true
+        };
+        return present ? new(true, "") : new(false, tool.Prerequisite.Length > 0 ? tool.Prerequisite : Strings.Availability_Missing)
+            { TechnicalDetails = ResolvePath(tool) };
+    }
 }
 
 public class ToolCard : Button, TextForms.ITextFormsContent, RENDAREN.UI.WinForms.IPaletteAware
@@ -84,18 +102,18 @@ public class ToolCard : Button, TextForms.ITextFormsContent, RENDAREN.UI.WinForm
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
     }
     protected override void OnPaintBackground(PaintEventArgs e) { }
-    private int P(int logical) => LogicalToDeviceUnits(logical);
+    private int P(int logical) => this.LogicalToDeviceUnits(logical);
 
     protected override void OnPaint(PaintEventArgs e)
     {
         var client = new Rectangle(1, 1, Width - 3, Height - 3);
         var palette = SuitePalette.For(this);
-        if (palette.ClassicRendering) { e.Graphics.Clear(palette.Surface); RENDAREN.UI.WinForms.ClassicControlPaint.Face(e.Graphics, client, palette.Raised, DeviceDpi, false); if (Focused && ShowFocusCues) RENDAREN.UI.WinForms.ClassicControlPaint.Focus(e.Graphics, client, palette.Text, palette.Raised, DeviceDpi); }
+        if (palette.ClassicRendering) { e.Graphics.Clear(palette.Surface); RENDAREN.UI.WinForms.ClassicControlPaint.Face(e.Graphics, client, palette.Raised, this.DeviceDpi, false); if (Focused && ShowFocusCues) RENDAREN.UI.WinForms.ClassicControlPaint.Focus(e.Graphics, client, palette.Text, palette.Raised, this.DeviceDpi); }
         else
         {
-            Shape.PaintParentBackground(this, e.Graphics, Parent?.BackColor ?? BackColor);
+            RENDAREN.UI.WinForms.PaletteControls.PaintParentBackground(this, e.Graphics, Parent?.BackColor ?? BackColor);
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            using var rounded = Shape.Rounded(client, palette.CornerRadius * DeviceDpi / 96f);
+            using var rounded = RENDAREN.UI.WinForms.ThemePainter.RoundedPath(client, palette.CornerRadius * this.DeviceDpi / 96f);
             using (var fill = new SolidBrush(BackColor)) e.Graphics.FillPath(fill, rounded);
             if (tileBackdrop is not null)
             {
@@ -111,10 +129,10 @@ public class ToolCard : Button, TextForms.ITextFormsContent, RENDAREN.UI.WinForm
             bool emphasized = Focused || ClientRectangle.Contains(PointToClient(Control.MousePosition));
             var emphasis = palette.Focus;
             if (emphasized && emphasis?.Background is { } backgroundFill)
-                RENDAREN.UI.WinForms.ThemePainter.Background(e.Graphics, client, palette.CornerRadius * DeviceDpi / 96f, backgroundFill, palette.Selection, emphasis.BackgroundOpacity);
-            if (emphasized) RENDAREN.UI.WinForms.ThemePainter.Glow(e.Graphics, client, palette.CornerRadius * DeviceDpi / 96f, palette.Glow, DeviceDpi);
+                RENDAREN.UI.WinForms.ThemePainter.Background(e.Graphics, client, palette.CornerRadius * this.DeviceDpi / 96f, backgroundFill, palette.Selection, emphasis.BackgroundOpacity);
+            if (emphasized) RENDAREN.UI.WinForms.ThemePainter.Glow(e.Graphics, client, palette.CornerRadius * this.DeviceDpi / 96f, palette.Glow, this.DeviceDpi);
             if (!emphasized || (emphasis?.BorderWidth ?? 1) > 0)
-                RENDAREN.UI.WinForms.ThemePainter.Outline(e.Graphics, client, palette.CornerRadius * DeviceDpi / 96f, emphasized ? emphasis?.Border : null, emphasized ? palette.Accent : palette.Border, emphasized ? (emphasis?.BorderWidth ?? 1) * DeviceDpi / 96f : 1f);
+                RENDAREN.UI.WinForms.ThemePainter.Outline(e.Graphics, client, palette.CornerRadius * this.DeviceDpi / 96f, emphasized ? emphasis?.Border : null, emphasized ? palette.Accent : palette.Border, emphasized ? (emphasis?.BorderWidth ?? 1) * this.DeviceDpi / 96f : 1f);
         }
         using var titleFont = palette.ClassicRendering ? new Font(Font, FontStyle.Bold) : new Font("Segoe UI Semibold", Compact ? 10 : 12);
         int textLeft = P(Compact ? 60 : 98);
@@ -149,7 +167,7 @@ public class ToolCard : Button, TextForms.ITextFormsContent, RENDAREN.UI.WinForm
         }
         if (ShowChevron && !Compact)
         {
-            using var pen = new Pen(muted, 1.5f * DeviceDpi / 96f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round, LineJoin = System.Drawing.Drawing2D.LineJoin.Round };
+            using var pen = new Pen(muted, 1.5f * this.DeviceDpi / 96f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round, LineJoin = System.Drawing.Drawing2D.LineJoin.Round };
             int x = Width - P(24), y = Height / 2;
             e.Graphics.DrawLines(pen, new Point[] { new(x - P(3), y - P(6)), new(x + P(3), y), new(x - P(3), y + P(6)) });
         }

@@ -7,6 +7,8 @@ internal sealed partial class FindingsModule : IRendarenModule
 {
     Func<DiagnosticFindingSnapshot> capture;
     Action<SupportRequest>? support;
+    ModuleContext context = null!;
+    public ModuleDescriptor Descriptor { get; }
 
     public FindingsModule(Func<DiagnosticFindingSnapshot> capture, Action<SupportRequest>? support = null)
     {

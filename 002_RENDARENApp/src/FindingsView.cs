@@ -74,7 +74,7 @@ internal sealed class FindingsView : UserControl, IRendarenView, IPaletteAware
         BackColor = palette.Surface;
         ForeColor = palette.Text;
         table.ApplyPalette(palette);
-        refresh.Apply(palette);
-        supportButton.Apply(palette);
+        PaletteControls.Apply(refresh, palette);
+        PaletteControls.Apply(supportButton, palette);
     }
 }

@@ -44,9 +44,9 @@ public class HeroPanel : Panel, RENDAREN.UI.WinForms.IPaletteAware
         Rectangle bounds = ClientRectangle;
         bool usesPhotographicBackground = FindForm() is MainForm { HasBrandBackground: true };
         bool transparentHeader = BackColor.A == 0 && usesPhotographicBackground;
-        Shape.PaintParentBackground(this, e.Graphics, Parent?.BackColor ?? BackColor);
+        RENDAREN.UI.WinForms.PaletteControls.PaintParentBackground(this, e.Graphics, Parent?.BackColor ?? BackColor);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        using GraphicsPath shell = Shape.Rounded(new(0, 0, Width, Height), SuitePalette.For(this).CornerRadius * DeviceDpi / 96f);
+        using GraphicsPath shell = RENDAREN.UI.WinForms.ThemePainter.RoundedPath(new(0, 0, Width, Height), SuitePalette.For(this).CornerRadius * this.DeviceDpi / 96f);
         using (SolidBrush fill = new(start)) if (!transparentHeader) e.Graphics.FillPath(fill, shell);
         GraphicsState state = e.Graphics.Save();
         e.Graphics.SetClip(shell);

@@ -7,6 +7,11 @@ namespace RENDAREN.App;
 /// </summary>
 internal sealed partial class InspectorModule : IRendarenModule
 {
+    readonly Func<IReadOnlyList<IRendarenObjectProvider>> providers;
+    readonly Action<SupportRequest>? support;
+    public ModuleDescriptor Descriptor { get; }
+    public IReadOnlyList<ModuleTool> Tools { get; }
+
     internal InspectorModule(
         Func<IReadOnlyList<IRendarenObjectProvider>> providers,
         Action<SupportRequest>? support = null)

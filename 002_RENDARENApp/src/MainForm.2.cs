@@ -1,29 +1,22 @@
-using RENDAREN.Admin;
+#if !NO_BLUETOOTH
 using RENDAREN.Bluetooth;
+#endif
+#if !NO_BOOT
 using RENDAREN.Boot;
+#endif
 using RENDAREN.Contracts;
 using RENDAREN.Core;
-using RENDAREN.Crash;
-using RENDAREN.Display;
 using RENDAREN.ExternalTools;
-using RENDAREN.Firmware;
 using RENDAREN.Licensing;
-using RENDAREN.MSInfo;
 using RENDAREN.Management;
-using RENDAREN.Management.Networking;
-using RENDAREN.Management.Storage;
-using RENDAREN.Management.Usb;
-using RENDAREN.Management.Windows;
+#if !NO_NETWORK
 using RENDAREN.Network;
-using RENDAREN.Network.Discovery;
-using RENDAREN.Storage;
+#endif
 using RENDAREN.Theming;
+#if !NO_USB
 using RENDAREN.Usb;
+#endif
 using RENDAREN.UI.WinForms;
-using RENDAREN.VendorHost.Runtime;
-using RENDAREN.WinGet;
-using RENDAREN.Windows;
-using RENDAREN.WindowsUpdate;
 
 namespace RENDAREN.App;
 
@@ -44,6 +37,9 @@ public partial class MainForm : RendarenChromeForm
 
     ToolEntry? RegisterConsoleFile(string path)
     {
+#if NO_MMC
+        ShowModules(); return null;
+#else
         var module = modules.OfType<MmcModule>().FirstOrDefault();
         if (module is null) { ShowModules(); return null; }
         if (!IsConsoleFile(path))
@@ -58,6 +54,7 @@ public partial class MainForm : RendarenChromeForm
         settings.CustomTools.Add(entry);
         SaveSettings();
         return entry;
+#endif
     }
 
     internal void AddSavedConsole(string path)
@@ -72,6 +69,9 @@ public partial class MainForm : RendarenChromeForm
 
     private void OpenConsole(string path, string arguments, string? targetServer)
     {
+#if NO_MMC
+        ShowModules();
+#else
         var module = modules.OfType<MmcModule>().FirstOrDefault();
         if (module is null) { ShowModules(); return; }
         var file = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
@@ -89,6 +89,7 @@ public partial class MainForm : RendarenChromeForm
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
         Activate();
         OpenTool(entry);
+#endif
     }
 
     void OpenServerManagerTool(string path, string arguments, string server)
@@ -213,7 +214,7 @@ public partial class MainForm : RendarenChromeForm
 
     internal bool ExportDiagnostic(string toolId, string path)
     {
-        if (InvokeRequired) return Invoke(() => ExportDiagnostic(toolId, path));
+        if (InvokeRequired) return (bool)Invoke(() => ExportDiagnostic(toolId, path));
         foreach (var page in openTools.Where(t => t.Value.Id == toolId || (toolId == "bluetooth-devices" && t.Value.Id == "ble-monitor") || (toolId == "network" && t.Value.Id == "diagnostics")).OrderByDescending(t => t.Value.Id == "ble-monitor").Select(t => t.Key))
             if (views.TryGetValue(page, out var view) && view is IRendarenDiagnosticExporter exporter && exporter.ExportDiagnostic(path))
                 return true;
@@ -225,11 +226,21 @@ public partial class MainForm : RendarenChromeForm
         switch (toolId)
         {
             case "support-package": SupportPackage.Load(path); break;
+#if !NO_NETWORK
             case "diagnostics": NetworkDiagnostics.Load(path); break;
+#endif
+#if !NO_USB
             case "usb": UsbDiagnostics.Load(path); break;
+#endif
+#if !NO_BLUETOOTH
             case "bluetooth-devices": BluetoothDiagnostics.Load(path); break;
+#endif
+#if !NO_STORAGE
             case "storage": RENDAREN.Storage.StorageDiagnostics.Load(path); break;
+#endif
+#if !NO_BOOT
             case "boot-editor": BcdSnapshot.Load(path); break;
+#endif
             default: return false;
         }
         var entry = Tools.FirstOrDefault(t => t.Id == toolId);

@@ -4,17 +4,10 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using RENDAREN.Admin;
-using RENDAREN.Bluetooth;
-using RENDAREN.Boot;
 using RENDAREN.Contracts;
 using RENDAREN.Core;
 using RENDAREN.Management;
-using RENDAREN.Storage;
-using RENDAREN.Network;
-using RENDAREN.Updates;
 using RENDAREN.UI.WinForms;
-using RENDAREN.WinGet;
 
 namespace RENDAREN.App;
 
@@ -176,6 +169,7 @@ public partial class MainForm : RendarenChromeForm
             if (settings.SimpleMode && section is not FavoritesSection and not RecentSection)
                 filtered = ToolCatalog.SimpleOnly(filtered);
             var dashboardRecent = section == StartSection
+                && search.TextLength == 0
                 && viewMode.SelectedIndex == 0
                 && topicFilter.SelectedIndex <= 0
                 && availabilityFilter.SelectedIndex <= 0

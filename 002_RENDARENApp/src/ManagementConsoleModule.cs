@@ -7,6 +7,10 @@ namespace RENDAREN.App;
 /// </summary>
 internal sealed partial class ManagementConsoleModule : IRendarenModule
 {
+    internal const string ToolId = "management-console";
+    public ModuleDescriptor Descriptor { get; }
+    public IReadOnlyList<ModuleTool> Tools { get; }
+
     public ManagementConsoleModule()
     {
         Descriptor = new ModuleDescriptor("rendaren.management", Strings.ManagementConsole_Name, new Version(0, 1));
@@ -36,6 +40,8 @@ internal sealed partial class ManagementConsoleModule : IRendarenModule
     /// </summary>
     private sealed partial class View : IRendarenView
     {
+        readonly ManagementConsoleView content;
+
         public Control Content
         {
             get

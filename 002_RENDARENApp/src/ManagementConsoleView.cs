@@ -425,8 +425,8 @@ sealed class ManagementConsoleView : UserControl
     }
 
     static string[] Ids(string text) =>
-        text.Split([',', ';', ' '],
-            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        text.Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries)
+            .Select(id => id.Trim()).Where(id => id.Length > 0).ToArray();
 
     static string NullIfEmpty(string text) =>
         string.IsNullOrWhiteSpace(text) ? null : text.Trim();

@@ -1,7 +1,6 @@
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Text.Json;
 using RENDAREN.Contracts;
 using RENDAREN.Management;
@@ -13,7 +12,7 @@ namespace RENDAREN.App;
 /// The module's load context is kept apart from the application's own, so it can
 /// be unloaded again when the module is removed.</summary>
 internal sealed record ModulePluginLoad(
-    IRendarenModule? Module, AssemblyLoadContext? LoadContext, string? Error);
+    IRendarenModule? Module, ModulePluginLoader.PluginLoadContext? LoadContext, string? Error);
 
 /// <summary>Loads installed product modules, one per subfolder of the given
 /// directory. Each module carries its own <c>module.json</c> and its own assemblies,
@@ -84,8 +83,7 @@ internal static class ModulePluginLoader
                 // The module and its dependencies are read from the file; whatever is
                 // already loaded is reused, rather than doubled.
                 System.Reflection.Assembly loaded;
-                using (FileStream stream = File.OpenRead(assemblyPath))
-                    loaded = context.LoadFromStream(stream);
+                loaded = context.Load();
                 AssemblyName? reference = loaded.GetReferencedAssemblies()
                     .FirstOrDefault(r => IsRendarenOwn(r.Name ?? ""));
                 if (reference is not null)
@@ -120,36 +118,13 @@ internal static class ModulePluginLoader
         return result;
     }
 
-    /// <summary>Loads a module into its own collectible context: everything it
-    /// brings is read from its own file, resolved through its own dependency
-    /// manifest, and unloadable once the module is removed. The shared SDK is not
-    /// one of them - a module sees the core's own interface, so what it runs on
-    /// and what the core hands it can never be two different copies of it.</summary>
-    private sealed class PluginLoadContext(string assemblyPath)
-        : AssemblyLoadContext(name: Path.GetFileNameWithoutExtension(assemblyPath), isCollectible: true)
+    /// <summary>net48 has no collectible load context: the module is loaded with
+    /// <c>Assembly.LoadFrom</c>, so its dependencies resolve from its own folder and the
+    /// shared SDK from the application's. It stays loaded until the process ends.</summary>
+    internal sealed class PluginLoadContext(string assemblyPath)
     {
-        private readonly AssemblyDependencyResolver resolver = new(assemblyPath);
+        internal System.Reflection.Assembly Load() => System.Reflection.Assembly.LoadFrom(assemblyPath);
 
-        protected override System.Reflection.Assembly? Load(AssemblyName assemblyName)
-        {
-            string? assemblyNameText = assemblyName.Name;
-            if (assemblyNameText is not null)
-            {
-                if (IsRendarenOwn(assemblyNameText))
-                    throw new FileLoadException(
-                        string.Format(Strings.Plugin_RendarenAssembly, assemblyNameText));
-                // The SDK resolves to the context that loaded the module, which is the
-                // same SDK the core itself runs on.
-                if (IsShared(assemblyNameText)) return null;
-            }
-            string? path = resolver.ResolveAssemblyToPath(assemblyName);
-            return path is null ? null : LoadFromAssemblyPath(path);
-        }
-
-        protected override nint LoadUnmanagedDll(string unmanagedDllName)
-        {
-            string? path = resolver.ResolveUnmanagedDllToPath(unmanagedDllName);
-            return path is null ? nint.Zero : LoadUnmanagedDllFromPath(path);
-        }
+        internal void Unload() { }
     }
 }

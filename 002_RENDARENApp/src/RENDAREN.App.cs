@@ -10,7 +10,7 @@ namespace RENDAREN.App;
 static class ConsoleForwarding {
     internal const int MaxRequestLineLength = 36928;
 
-    static string PipeName => $"RENDAREN.App.{Process.GetCurrentProcess().SessionId}.{WindowsIdentity.GetCurrent().User?.Value}";
+    static string PipeName => $"RENDAREN.App.{Process.GetCurrentProcess().SessionId}.{(OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User?.Value : Environment.UserName)}";
 
     public static bool TryParse(string[] args, out string path, out string arguments) {
         path = ""; arguments = "";
@@ -46,7 +46,7 @@ static class ConsoleForwarding {
             var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(
                 new Request(fullPath, arguments)) + "\n");
             pipe.WriteAsync(bytes, deadline.Token).AsTask().GetAwaiter().GetResult();
-            using var reader = new StreamReader(pipe, leaveOpen: true);
+            using var reader = new StreamReader(pipe, Encoding.UTF8, true, 1024, leaveOpen: true);
             return ReadBoundedLineAsync(reader, 16, deadline.Token).GetAwaiter().GetResult() == "ok";
         } catch (Exception ex) when (ex is TimeoutException or IOException or InvalidDataException or
             UnauthorizedAccessException or OperationCanceledException or ArgumentException or
@@ -72,13 +72,13 @@ static class ConsoleForwarding {
         Task.Run(async () => {
             while (!ui.IsDisposed)
                 try {
-                    await using var pipe = new NamedPipeServerStream(PipeName,
+                    using var pipe = new NamedPipeServerStream(PipeName,
                         PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
                         PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
                     await pipe.WaitForConnectionAsync();
-                    using var reader = new StreamReader(pipe, leaveOpen: true);
-                    var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
-                    await using var _ = writer.ConfigureAwait(false);
+                    using var reader = new StreamReader(pipe, Encoding.UTF8, true, 1024, leaveOpen: true);
+                    var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true };
+                    using var _ = writer;
                     string reply;
                     using (var readTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(5))) {
                         var line = await ReadBoundedLineAsync(reader, MaxRequestLineLength, readTimeout.Token);
@@ -181,4 +181,16 @@ static class DevelopmentServerConnection {
 
     internal static bool IsBuildOutput
         => File.Exists(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "RENDAREN.App.csproj")));
+
+    /// <summary>Asks RENDAREN.Service; a build output starts the service's worker from the build tree once, since no service is installed there.</summary>
+    internal static async Task<RENDAREN.Core.ServerConnectionResponse> AskAsync(string operation, string? code, CancellationToken stop) {
+        if (IsBuildOutput) {
+            await startupGate.WaitAsync(stop);
+            try {
+                var exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "027_RENDARENService", "bin", "Debug", "net48", "RENDAREN.Service.exe"));
+                if ((worker is null || worker.HasExited) && File.Exists(exe)) worker = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true });
+            } finally { startupGate.Release(); }
+        }
+        return await RENDAREN.Core.ServerConnection.AskAsync(operation, code, stop);
+    }
 }

@@ -28,6 +28,43 @@ internal sealed class RsatInstallationDialog : RendarenChromeForm
     private readonly TableLayoutPanel root;
     private readonly TableLayoutPanel card;
 
+    internal RsatInstallationDialog(string toolId, bool offer, ThemePalette palette)
+    {
+        Text = Strings.Rsat_Title;
+        StartPosition = FormStartPosition.CenterParent;
+        ShowInTaskbar = false;
+        Width = this.LogicalToDeviceUnits(560);
+        InitializeRendarenChrome();
+        var name = ToolCatalog.All.FirstOrDefault(tool => tool.Id == toolId)?.Name ?? toolId;
+        root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, Padding = new Padding(20) };
+        card = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, AutoSize = true, Padding = new Padding(16) };
+        title = new Label { Text = name, AutoSize = true, Font = new Font(Font.FontFamily, 13f), Margin = new Padding(0, 0, 0, 12) };
+        status = new Label { Text = string.Format(Strings.Rsat_Offer, name), AutoSize = true, Dock = DockStyle.Fill };
+        guidance = new Label { Text = RsatInstaller.BadgeFor(toolId), AutoSize = true, Dock = DockStyle.Fill };
+        progress = new ComponentActivityBar { Height = this.LogicalToDeviceUnits(4), Dock = DockStyle.Fill, Visible = running };
+        showDetails = new LinkLabel { AutoSize = true, Visible = false };
+        details = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, Visible = false };
+        card.Controls.AddRange([status, guidance, progress, showDetails, details]);
+        var body = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
+        close = new RendarenButton { Text = Strings.Window_Close, AutoSize = true, DialogResult = DialogResult.Cancel };
+        body.Controls.Add(close);
+        if (offer)
+        {
+            var install = new RendarenButton { Text = Strings.Rsat_Install, AutoSize = true, DialogResult = DialogResult.OK };
+            body.Controls.Add(install);
+            AcceptButton = install;
+        }
+        CancelButton = close;
+        root.Controls.Add(title, 0, 0);
+        root.Controls.Add(card, 0, 1);
+        root.Controls.Add(body, 0, 2);
+        Controls.Add(root);
+        root.BringToFront();
+        UseTheme(palette);
+        ApplySurfaces();
+        Shown += (_, _) => FitContentHeight();
+    }
+
     /// <summary>
     /// Fits the window height to the content that is currently visible, capped by the screen's
     /// working area.
@@ -40,7 +77,7 @@ internal sealed class RsatInstallationDialog : RendarenChromeForm
         {
             if (!child.Visible) continue;
             var childHeight = child == details
-                ? LogicalToDeviceUnits(150)
+                ? this.LogicalToDeviceUnits(150)
                 : child == progress
                     ? progress.Height
                     : child.GetPreferredSize(new Size(contentWidth - child.Margin.Horizontal, 0)).Height;
@@ -57,7 +94,7 @@ internal sealed class RsatInstallationDialog : RendarenChromeForm
             + 2;
         Height = Math.Min(
             preferred,
-            Screen.FromControl(this).WorkingArea.Height - LogicalToDeviceUnits(40));
+            Screen.FromControl(this).WorkingArea.Height - this.LogicalToDeviceUnits(40));
         PerformLayout();
     }
 

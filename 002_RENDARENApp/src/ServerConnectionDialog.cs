@@ -210,7 +210,7 @@ internal sealed class ServerConnectionDialog : RendarenDialog {
 			if (enrolled) {
 				RendarenFact[] latest = [new(Strings.Settings_LastReport, response.Status.LastSent?.ToLocalTime().ToString("G") ?? Strings.Server_NotYet), new(Strings.Settings_WaitingReports, response.Status.Queued.ToString())];
 				if (!facts.Facts.SequenceEqual(latest)) facts.SetFacts(latest);
-				facts.Height = facts.HeightFor();
+				facts.Height = facts.HeightFor(1);
 			}
 			if (!background || !actionError) error.Text = "";
 			if (software.Checked != response.Status.SoftwareAllowed) { syncing = true; software.Checked = response.Status.SoftwareAllowed; syncing = false; }

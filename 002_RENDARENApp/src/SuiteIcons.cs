@@ -62,7 +62,7 @@ internal static class SuiteIcons {
 
 		// A module's own icon, scaled to the requested size and cached under that size.
 		if (modules.TryGetValue(category, out Bitmap? module))
-			return cache[(category, size)] = module.Scale(size);
+			return cache[(category, size)] = RendarenIcons.Scale(module, size);
 
 		// A neutral placeholder for any future category without a bespoke icon yet.
 		Bitmap bitmap = new(size, size);
@@ -80,10 +80,10 @@ internal static class SuiteIcons {
 				using (SolidBrush dark = new(Color.FromArgb(82, 94, 106)))
 				{
 					g.FillRectangle(dark, 28, 44, 8, 10);
-					using GraphicsPath barefoot = Shape.Rounded(new RectangleF(18, 53, 28, 4), 2);
+					using GraphicsPath barefoot = RENDAREN.UI.WinForms.ThemePainter.RoundedPath(new RectangleF(18, 53, 28, 4), 2);
 					g.FillPath(dark, barefoot);
 				}
-				using (GraphicsPath monitor = Shape.Rounded(new RectangleF(5, 9, 54, 37), 3))
+				using (GraphicsPath monitor = RENDAREN.UI.WinForms.ThemePainter.RoundedPath(new RectangleF(5, 9, 54, 37), 3))
 				{
 					g.FillPath(shell, monitor);
 					g.DrawPath(edge, monitor);
@@ -94,7 +94,7 @@ internal static class SuiteIcons {
 				g.FillRectangle(shell, 15, 5, 34, 24);
 				using (SolidBrush screen = new(Color.FromArgb(242, 247, 252)))
 					g.FillRectangle(screen, 19, 9, 26, 17);
-				using (GraphicsPath stand = Shape.Rounded(new RectangleF(5, 24, 54, 29), 6))
+				using (GraphicsPath stand = RENDAREN.UI.WinForms.ThemePainter.RoundedPath(new RectangleF(5, 24, 54, 29), 6))
 				{
 					g.FillPath(shell, stand);
 					g.DrawPath(edge, stand);
@@ -116,7 +116,7 @@ internal static class SuiteIcons {
 				for (int i = 0; i < tiles.Length; i++)
 				{
 					(int x, int y, Color start, Color end) = tiles[i];
-					using GraphicsPath tile = Shape.Rounded(new RectangleF(x, y, 24, 24), 5);
+					using GraphicsPath tile = RENDAREN.UI.WinForms.ThemePainter.RoundedPath(new RectangleF(x, y, 24, 24), 5);
 					using LinearGradientBrush brush = new(new Rectangle(x, y, 24, 24), start, end, 90);
 					g.FillPath(brush, tile);
 				}

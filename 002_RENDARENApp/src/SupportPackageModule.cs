@@ -1,6 +1,5 @@
 using RENDAREN.Contracts;
 using RENDAREN.Core;
-using RENDAREN.Storage;
 
 namespace RENDAREN.App;
 

@@ -57,6 +57,7 @@ internal static class ToolIcons
         if (ModuleIcons.TryGetValue(tool.Id, out var module)) return Cache[(tool.Id, size)] = Scaled(module, size);
         if (tool.Id == "display") return Cache[(tool.Id, size)] = LineIcons.Render(LineIcon.DisplaySettings, size, Color.FromArgb(0x46, 0x9B, 0xE1));
         Bitmap? result = null;
+        if (!OperatingSystem.IsWindows()) return Cache[(tool.Id, size)] = result;
         try
         {
             var resolved = tool.Kind is ToolKind.Executable or ToolKind.MmcSnapIn or ToolKind.ControlPanel or ToolKind.Folder

@@ -15,7 +15,7 @@ internal static class UserNames
     {
         var buffer = new System.Text.StringBuilder(256);
         var size = (uint)buffer.Capacity;
-        return GivenNameFrom(GetUserNameEx(NameDisplay, buffer, ref size) ? buffer.ToString() : null)
+        return GivenNameFrom(OperatingSystem.IsWindows() && GetUserNameEx(NameDisplay, buffer, ref size) ? buffer.ToString() : null)
                ?? Environment.UserName;
     }
 

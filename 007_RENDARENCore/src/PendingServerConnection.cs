@@ -66,7 +66,8 @@ public sealed class PendingServerConnection
                 access.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
                     AccessControlType.Allow));
-            new DirectoryInfo(directory).Create(access);
+            if (OperatingSystem.IsWindows()) new DirectoryInfo(directory).Create(access);
+            else Directory.CreateDirectory(directory);
         }
         Validate();
         using var _ = Lock();
@@ -136,6 +137,7 @@ public sealed class PendingServerConnection
 
     private void Check(FileSystemInfo item, bool parentOnly = false)
     {
+        if (!OperatingSystem.IsWindows()) return; // no Windows access lists to check
         FileSystemSecurity security = item is DirectoryInfo dir ? dir.GetAccessControl() : ((FileInfo)item).GetAccessControl();
         if (security.GetOwner(typeof(SecurityIdentifier)) is not SecurityIdentifier owner || !Trusted(owner))
             throw new UnauthorizedAccessException("Configuration owner is not trusted.");

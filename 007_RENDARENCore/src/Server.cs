@@ -26,9 +26,13 @@ public static class ServerConnection
         connect.CancelAfter(TimeSpan.FromSeconds(3));
         await pipe.ConnectAsync(connect.Token);
 
-        var owner = pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
-        if (owner is null || (!owner.IsWellKnown(WellKnownSidType.LocalSystemSid) && !owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid)))
-            throw new UnauthorizedAccessException("The pipe does not belong to RENDAREN.Service.");
+        // Off Windows a pipe has no owner or access list to check.
+        if (OperatingSystem.IsWindows())
+        {
+            var owner = pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
+            if (owner is null || (!owner.IsWellKnown(WellKnownSidType.LocalSystemSid) && !owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid)))
+                throw new UnauthorizedAccessException("The pipe does not belong to RENDAREN.Service.");
+        }
 
         await SendAsync(pipe, new ServerConnectionRequest(Version, operation, code), stop);
         return await ReceiveAsync<ServerConnectionResponse>(pipe, stop);

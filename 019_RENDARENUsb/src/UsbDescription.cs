@@ -13,6 +13,8 @@ namespace RENDAREN.Usb
 		InLegacyHub,
 		Enumerating,
 		Reset,
+		Success = Connected,
+		ErrorNotConnected = NoDevice,
 	}
 
 	public enum AltModeState
@@ -43,6 +45,10 @@ namespace RENDAREN.Usb
 		Device,
 		Function,
 		FreePort,
+		InternalDevice,
+		MultiTransDevice,
+		PhysicalPort,
+		HostController = Controller,
 	}
 
 	internal enum DeviceKind

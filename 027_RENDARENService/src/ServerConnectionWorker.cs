@@ -24,7 +24,7 @@ internal sealed class ServerConnectionWorker : BackgroundService
     CancellationTokenSource? activeCycle;
     ServerTransferState transfer = new("idle", null, 0, 0);
     string? lastError;
-    public ServerConnectionWorker(Microsoft.Extensions.Logging.ILogger<ServerConnectionWorker> log) : this(log, new AgentState(AgentState.DefaultDirectory), new Collection(new WindowsProvider(new SystemCommandRunner(), ToolDirectory())), null, new PendingServerConnection(), AgentTasks.ForThisPlatform())
+    public ServerConnectionWorker(Microsoft.Extensions.Logging.ILogger<ServerConnectionWorker> log) : this(log, new AgentState(AgentState.DefaultDirectory), new Collection(OperatingSystem.IsWindows() ? new WindowsProvider(new SystemCommandRunner(), ToolDirectory()) : new LinuxProvider(new SystemCommandRunner())), null, new PendingServerConnection(), AgentTasks.ForThisPlatform())
     {
     }
     internal ServerConnectionWorker(Microsoft.Extensions.Logging.ILogger<ServerConnectionWorker> log, AgentState state, Collection collection, SecurityIdentifier? testOwner = null, PendingServerConnection? configuration = null, ITaskRunner? tasks = null)
@@ -133,20 +133,24 @@ internal sealed class ServerConnectionWorker : BackgroundService
         {
             try
             {
-                var pipe = createPipe?.Invoke() ?? new NamedPipeServerStream(DesktopIpc.ServiceSecurity.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous, 65536, 65536, PipeAcl());
+                // Off Windows the pipe has no access list; the caller is checked below.
+                var pipe = createPipe?.Invoke() ?? (OperatingSystem.IsWindows()
+                    ? new NamedPipeServerStream(ServerConnection.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous, 65536, 65536, PipeAcl())
+                    : new NamedPipeServerStream(ServerConnection.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous));
                 using (pipe)
                 {
                     await pipe.WaitForConnectionAsync(stop);
-                    if (!OperatingSystem.IsWindows() || pipe.GetImpersonationUserName() != SystemIpc.BoundApp())
+                    if (pipe.GetImpersonationUserName() != SystemIpc.BoundApp())
                     {
                         pipe.Disconnect(); continue;
                     }
                     using var call = CancellationTokenSource.CreateLinkedTokenSource(stop);
-                    await pipe.WriteExactAsync(SystemIpc.Banner, call.Token);
-                    var request = await pipe.ReadMessageAsync<ServerConnectionRequest>(TimeSpan.FromSeconds(30), call.Token);
-                    if (request?.Protocol != 1) continue;
-                    var response = await HandleAsync(request, call.Token);
-                    await pipe.WriteMessageAsync(response, TimeSpan.FromSeconds(5), call.Token);
+                    call.CancelAfter(TimeSpan.FromSeconds(30));
+                    var request = await ServerConnection.ReceiveAsync<ServerConnectionRequest>(pipe, call.Token);
+                    call.CancelAfter(Timeout.Infinite);
+                    var response = request.Version != ServerConnection.Version ? new(new ServerConnectionStatus(), "unsupported-version") : await HandleAsync(request, call.Token);
+                    call.CancelAfter(TimeSpan.FromSeconds(5));
+                    await ServerConnection.SendAsync(pipe, response, call.Token);
                 }
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested) { return; }
@@ -165,43 +169,48 @@ internal sealed class ServerConnectionWorker : BackgroundService
         try
         {
             ValidateStore();
-            switch (request.Action)
+            switch (request.Operation)
             {
                 case "status":
-                    return new(true, null, Status());
-                case "join":
+                    return new(Status());
+                case "enroll":
                     var invitation = JoinCode.Decode(request.Code);
-                    if (invitation is null) return new(false, "invalid-join-code", Status());
+                    if (invitation is null) return new(Status(), "invalid-code");
                     CancelCycle();
                     await gate.WaitAsync(stop);
                     try
                     {
                         using var hold = state.TakeLock("run.lock");
-                        if (hold is null) return new(false, "collector-busy", Status());
+                        if (hold is null) return new(Status(), "collector-busy");
                         Phase("enrolling");
-                        await Enrollment.JoinAsync(state, invitation.Value.Endpoint, invitation.Value.Token, invitation.Value.Pin, WindowsProvider.Host(), stop);
+                        var enrolled = await Enrollment.JoinAsync(state, invitation.Value.Endpoint, invitation.Value.Token, invitation.Value.Pin, WindowsProvider.Host(), stop);
+                        // The App saved the code before asking; it is enrolled now, not pending.
+                        if (pending.ReadPending() is { } saved && saved.Code == request.Code?.Trim()) pending.Confirm(saved.Id, enrolled.Server, enrolled.AgentId);
                         lastError = null;
                     }
                     finally { gate.Release(); }
                     Wake();
-                    return new(true, null, Status());
+                    return new(Status());
                 case "send":
                     Wake();
-                    return new(true, null, Status());
+                    return new(Status());
+                case "software":
+                    state.Allow("winget-install", request.Code == "on");
+                    return new(Status());
                 case "disconnect":
                     CancelCycle();
                     await gate.WaitAsync(stop);
                     try { state.DeleteSettings(); }
                     finally { gate.Release(); }
-                    return new(true, null, Status());
+                    return new(Status());
                 default:
-                    return new(false, "unknown-action", null);
+                    return new(Status(), "unknown-action");
             }
         }
         catch (Exception exception)
         {
             log.LogWarning("RENDAREN server connection request failed ({Type}).", exception.GetType().Name);
-            return new(false, "service-access-required", null);
+            return new(new ServerConnectionStatus(), "service-access-required");
         }
     }
     void ValidateStore()
@@ -210,7 +219,7 @@ internal sealed class ServerConnectionWorker : BackgroundService
         for (var node = directory; node is not null; node = node.Parent)
             if (node.Exists && (node.Attributes & FileAttributes.ReparsePoint) != 0) throw new UnauthorizedAccessException("Collector path is redirected.");
         var parent = directory.Parent;
-        if (parent is not null && parent.Exists)
+        if (OperatingSystem.IsWindows() && parent is not null && parent.Exists)
         {
             var acl = parent.GetAccessControl();
             if (acl.GetOwner(typeof(SecurityIdentifier)) is not SecurityIdentifier owner || !Trusted(owner)) throw new UnauthorizedAccessException("Collector parent owner is not trusted.");
@@ -225,7 +234,7 @@ internal sealed class ServerConnectionWorker : BackgroundService
         foreach (var path in paths)
         {
             if ((path.Attributes & FileAttributes.ReparsePoint) != 0) throw new UnauthorizedAccessException("Collector path is redirected.");
-            if (path is FileInfo { Name: "run.lock" or "tasks.lock" }) continue;
+            if (path is FileInfo { Name: "run.lock" or "tasks.lock" } || !OperatingSystem.IsWindows()) continue;
             FileSystemSecurity acl = path is DirectoryInfo value ? value.GetAccessControl() : ((FileInfo)path).GetAccessControl();
             if (acl.GetOwner(typeof(SecurityIdentifier)) is not SecurityIdentifier owner || !Trusted(owner)) throw new UnauthorizedAccessException("Collector store owner is not trusted.");
             foreach (FileSystemAccessRule rule in acl.GetAccessRules(true, true, typeof(SecurityIdentifier)))

@@ -187,7 +187,7 @@ public sealed class LinuxProvider : IPlatformProvider, IReportsProgress
         }
         if (await Output("lspci", stop, "-mm") is { } devices2)
         {
-            into.Inventory["pci"] = new JsonArray(devices2.Split('\n').Select(l => (Slot: l.Split(' ')[0], Fields: Regex.Matches(l, "\"([^\"]*)\"").Select(m => m.Groups[1].Value).ToArray())).Where(d => d.Fields.Length >= 3).Select(d => (JsonNode)new JsonObject { ["slot"] = d.Slot, ["class"] = d.Fields[0], ["vendor"] = d.Fields[1], ["device"] = d.Fields[2] }).ToArray());
+            into.Inventory["pci"] = new JsonArray(devices2.Split('\n').Select(l => (Slot: l.Split(' ')[0], Fields: Regex.Matches(l, "\"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToArray())).Where(d => d.Fields.Length >= 3).Select(d => (JsonNode)new JsonObject { ["slot"] = d.Slot, ["class"] = d.Fields[0], ["vendor"] = d.Fields[1], ["device"] = d.Fields[2] }).ToArray());
         }
         if (await Output("lsusb", stop) is { } usb)
         {
@@ -282,7 +282,7 @@ public sealed class LinuxProvider : IPlatformProvider, IReportsProgress
             {
                 continue;
             }
-            var mount = string.Join(' ', fields[5..]);
+            var mount = string.Join(' ', fields.Skip(5));
             rows.Add(new JsonObject { ["device"] = fields[0], ["mount"] = mount, ["bytes"] = total, ["freeBytes"] = free, ["used"] = fields[4] });
             if (Unix.Full($"linux.disk-full.{mount}", mount, total, free, "df -P", "storage", now) is { } finding)
             {
@@ -495,7 +495,7 @@ public sealed class LinuxProvider : IPlatformProvider, IReportsProgress
         }
         foreach (var (name, radio) in wifi)
         {
-            local.Wifi(name, radio.Ssid, radio.Bssid, radio.Signal, radio.Rate, int.TryParse(radio.Frequency?.Split('.')[0], out var megahertz) ? megahertz : 0, Standard(radio.Bitrate));
+            local.Wifi(name, radio.Ssid, radio.Bssid, radio.Signal, radio.Rate, int.TryParse(radio.Frequency?.Split('.')[0], out var megahertz) ? megahertz : 0, Standard(radio.Bitrate), null);
         }
         into.Capabilities.Add(new Capability("network.interfaces", CapabilityState.Ok, "sys"));
         if (interfaces.Keys.Any(Wireless))
@@ -554,7 +554,7 @@ public sealed class LinuxProvider : IPlatformProvider, IReportsProgress
 
         // When /etc/resolv.conf names only a local stub, resolvectl knows the servers behind it.
         var resolv = Read("etc/resolv.conf") ?? "";
-        var direct = Regex.Matches(resolv, @"^nameserver\s+(\S+)", RegexOptions.Multiline).Select(m => m.Groups[1].Value).ToList();
+        var direct = Regex.Matches(resolv, @"^nameserver\s+(\S+)", RegexOptions.Multiline).Cast<Match>().Select(m => m.Groups[1].Value).ToList();
         if (direct.All(d => d.StartsWith("127.", StringComparison.Ordinal)) && await Output("resolvectl", stop, "dns") is { } resolved)
         {
             direct = resolved.Split('\n').Select(l => { var tail = l.LastIndexOf("):", StringComparison.Ordinal); return tail > 0 ? l[(tail + 2)..] : l.StartsWith("Global:", StringComparison.Ordinal) ? l[7..] : ""; }).SelectMany(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Where(a => (a.Contains('.') || a.Contains(':')) && System.Net.IPAddress.TryParse(a, out _)).Distinct().ToList();
@@ -565,7 +565,7 @@ public sealed class LinuxProvider : IPlatformProvider, IReportsProgress
         {
             ["interfaces"] = items,
             ["dnsServers"] = JsonArrays.ToJsonArray(direct.Select(d => (JsonNode)d)),
-            ["searchDomains"] = JsonArrays.ToJsonArray(Regex.Matches(resolv, @"^search\s+(.+)$", RegexOptions.Multiline).SelectMany(m => m.Groups[1].Value.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Select(s => (JsonNode)s)),
+            ["searchDomains"] = JsonArrays.ToJsonArray(Regex.Matches(resolv, @"^search\s+(.+)$", RegexOptions.Multiline).Cast<Match>().SelectMany(m => m.Groups[1].Value.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Select(s => (JsonNode)s)),
             ["wifi"] = wifi.Count == 0 ? null : new JsonArray(wifi.Select(r => (JsonNode)new JsonObject
             {
                 ["interface"] = r.Key,

@@ -78,14 +78,14 @@ public sealed class MacProvider : IPlatformProvider, IReportsProgress
         var hardware = Items(profile, "SPHardwareDataType").FirstOrDefault();
 
         into.Host = new(
-            Name:          hostname ?? Environment.MachineName,
+            Hostname:      hostname ?? Environment.MachineName,
             Platform:      "macos",
             OsName:        await Output("sw_vers", stop, "-productName") ?? "macOS",
             OsVersion:     version ?? "unknown",
             Architecture:  RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(),
             Model:         Unix.Text(hardware?["machine_model"]),
             Manufacturer:  "Apple",
-            SerialNumber:  Unix.Text(hardware?["serial_number"]));
+            Serial:        Unix.Text(hardware?["serial_number"]));
 
         into.Capabilities.Add(new("os", version == null ? CapabilityState.Unavailable : CapabilityState.Collected, "sw_vers"));
 
@@ -107,7 +107,7 @@ public sealed class MacProvider : IPlatformProvider, IReportsProgress
         await Unix.Guard(into, "network.interfaces", "system", async () => wired = await this.NetworkAsync(into, profile, local, stop), stop);
 
         var heard = new Collected();
-        var listening = this.discovery.NeighborsAsync(heard, wired, restart: false, stop);
+        var listening = this.discovery.NeighborsAsync(heard, wired, lldpd: false, stop);
 
         Progress?.Invoke(Steps[4], 4, Steps.Length);
 
@@ -472,7 +472,7 @@ public sealed class MacProvider : IPlatformProvider, IReportsProgress
 
         if (await Said("sharing", stop, "-l") is { } shares)
         {
-            sharing["sharePoints"] = JsonArrays.ToJsonArray(Regex.Matches(shares, @"^name:\s*(.+)$", RegexOptions.Multiline).Select(m => (JsonNode?) m.Groups[1].Value.Trim()));
+            sharing["sharePoints"] = JsonArrays.ToJsonArray(Regex.Matches(shares, @"^name:\s*(.+)$", RegexOptions.Multiline).Cast<Match>().Select(m => (JsonNode?) m.Groups[1].Value.Trim()));
         }
 
         security["sharing"] = sharing;
@@ -686,7 +686,7 @@ public sealed class MacProvider : IPlatformProvider, IReportsProgress
         var backup = new JsonObject
         {
             ["timeMachine"] = configured,
-            ["destinations"] = JsonArrays.ToJsonArray(Regex.Matches(info, @"^Name\s*:\s*(.+)$", RegexOptions.Multiline).Select(m => (JsonNode?) m.Groups[1].Value.Trim())),
+            ["destinations"] = JsonArrays.ToJsonArray(Regex.Matches(info, @"^Name\s*:\s*(.+)$", RegexOptions.Multiline).Cast<Match>().Select(m => (JsonNode?) m.Groups[1].Value.Trim())),
         };
 
         into.Capabilities.Add(new("backup", CapabilityState.Collected, "tmutil"));
@@ -870,7 +870,7 @@ public sealed class MacProvider : IPlatformProvider, IReportsProgress
 
         if (await this.Output("networksetup", stop, "-listallhardwareports") is { } hardware)
         {
-            ports = Regex.Matches(hardware ?? "", @"Hardware Port:\s*(.+?)\s*\n\s*Device:\s*(\S+)")
+            ports = Regex.Matches(hardware ?? "", @"Hardware Port:\s*(.+?)\s*\n\s*Device:\s*(\S+)").Cast<Match>()
                 .GroupBy(m => m.Groups[2].Value, StringComparer.Ordinal)
                 .ToDictionary(g => g.Key, g => g.First().Groups[1].Value.Trim(), StringComparer.Ordinal);
         }
@@ -878,7 +878,7 @@ public sealed class MacProvider : IPlatformProvider, IReportsProgress
         var wifi = await this.WifiAsync(into, profile, ports, stop);
         var dns = await this.Output("scutil", stop, "--dns") ?? "";
 
-        local.DnsServers = [.. Regex.Matches(dns, @"nameserver\[\d+\]\s*:\s*(\S+)")
+        local.DnsServers = [.. Regex.Matches(dns, @"nameserver\[\d+\]\s*:\s*(\S+)").Cast<Match>()
             .Select(m => m.Groups[1].Value).Distinct()];
 
         foreach (var (name, mac, up, addresses) in live)
@@ -971,7 +971,7 @@ public sealed class MacProvider : IPlatformProvider, IReportsProgress
                 ["addresses"] = new JsonArray(i.Addresses.Select(a => (JsonNode?) $"{a.Address}/{a.Prefix}").ToArray()),
             }).ToArray()),
             ["dnsServers"] = JsonArrays.ToJsonArray(local.DnsServers.Select(s => (JsonNode?) s)),
-            ["searchDomains"] = JsonArrays.ToJsonArray(Regex.Matches(dns, @"search domain\[\d+\]\s*:\s*(\S+)").Select(m => m.Groups[1].Value).Distinct().Select(s => (JsonNode?) s)),
+            ["searchDomains"] = JsonArrays.ToJsonArray(Regex.Matches(dns, @"search domain\[\d+\]\s*:\s*(\S+)").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().Select(s => (JsonNode?) s)),
             ["proxies"] = await this.Output("scutil", stop, "--proxy") is { } proxy ? Unix.Object(Unix.Pairs(proxy, ':')
                 .Where(p => !p.Key.Contains('<') && !p.Key.Contains('}'))) : null,
             ["wifi"] = wifi?.Details,
@@ -1084,7 +1084,7 @@ public sealed class MacProvider : IPlatformProvider, IReportsProgress
         using var gate = new SemaphoreSlim(8);
         async Task<T> Bounded<T>(Func<Task<T>> run) { await gate.WaitAsync(stop); try { return await run(); } finally { gate.Release(); } }
         Task<(string Type, string Name)[]> Browse(string kind) => Bounded(async () =>
-            ParseArp(await Dig(TimeSpan.FromSeconds(2), "-B", kind, "local.") ?? "").Select(p => (kind, string.Join(' ', p[6..]))).ToArray());
+            ParseArp(await Dig(TimeSpan.FromSeconds(2), "-B", kind, "local.") ?? "").Select(p => (kind, string.Join(' ', p.Skip(6)))).ToArray());
 
         // One browse per service type, and at most 64 services looked up.
         var services = (await Task.WhenAll(kinds.Select(Browse))).SelectMany(x => x).Distinct().Take(64).ToArray();

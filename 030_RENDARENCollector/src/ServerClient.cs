@@ -128,7 +128,7 @@ public sealed class ServerClient : IDisposable
         if (content.Headers.ContentLength is > maxBody)
             throw new InvalidDataException("The RENDAREN server response is too large.");
 
-        await using var input = await content.ReadAsStreamAsync(stop).ConfigureAwait(false);
+        using var input = await content.ReadAsStreamAsync(stop).ConfigureAwait(false);
         using var buffer = new MemoryStream();
         var chunk = new byte[8192];
         while (true)

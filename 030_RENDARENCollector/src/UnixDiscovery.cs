@@ -190,7 +190,7 @@ public sealed class UnixDiscovery(ICommandRunner runner)
 
                 result.Add(new LinkNeighbor(
                     Protocol: protocol,
-                    Adapter: "",
+                    SourceMac: "",
                     ChassisId: chassisId,
                     PortId: portId,
                     PortDescription: Text(port, "descr"),
@@ -199,10 +199,10 @@ public sealed class UnixDiscovery(ICommandRunner runner)
                     Capabilities: capabilities,
                     EnabledCapabilities: capabilities,
                     ManagementAddresses: managements,
-                    TtlSeconds: 120,
-                    Vlan: int.TryParse(Unix.Text(pvid?["vlan-id"]), out var id) ? id : null,
-                    InterfaceName: Unix.Text(neighbor["name"]),
-                    ObservedAt: DateTimeOffset.UtcNow) { FullDuplex = Unix.MediumDuplex(autoNegotiation) });
+                    TimeToLive: 120,
+                    PortVlan: int.TryParse(Unix.Text(pvid?["vlan-id"]), out var id) ? id : null,
+                    InterfaceHint: Unix.Text(neighbor["name"]),
+                    ReceivedAt: DateTimeOffset.UtcNow) { FullDuplex = Unix.MediumDuplex(autoNegotiation) });
             }
         }
         return LinkLayerDiscovery.Merge(result);
@@ -281,7 +281,7 @@ public sealed class UnixDiscovery(ICommandRunner runner)
                 discovered.Count == 0 ? "Nothing was announced." : $"{discovered.Count} services."));
             // The adapter is the one whose subnet holds an announced address.
             announced = [.. discovered.Select(s => new MdnsService(
-                Adapter: AdapterOf(local, s.Addresses), Instance: s.Instance, Type: s.Type,
+                AdapterId: AdapterOf(local, s.Addresses), Instance: s.Instance, Type: s.Type,
                 Host: s.Host.TrimEnd('.'), Port: s.Port, Addresses: s.Addresses,
                 Text: s.Text ?? []))];
             into.Inventory["mdns"] = new JsonObject
@@ -319,13 +319,13 @@ public sealed class UnixDiscovery(ICommandRunner runner)
         {
             try
             {
-                return new VendorRun(protocol.Name, await DiscoveryProtocols.ListenAsync(
+                return new VendorRun(protocol.Title, await DiscoveryProtocols.ListenAsync(
                     protocol, adapters, TimeSpan.FromSeconds(3), stop));
             }
             catch (Exception ex) when (ex is OperationCanceledException or System.Net.Sockets.SocketException
                 or ObjectDisposedException)
             {
-                return new VendorRun(protocol.Name, [], ex.Message);
+                return new VendorRun(protocol.Title, [], ex.Message);
             }
         }));
     };

@@ -45,7 +45,7 @@ public partial class AdminView : UserControl, IPaletteAware
     updatingWorkspaceExtent = true;
     try
     {
-      var needed = LogicalToDeviceUnits(360) + split.Margin.Vertical + layout.Padding.Vertical;
+      var needed = this.LogicalToDeviceUnits(360) + split.Margin.Vertical + layout.Padding.Vertical;
       foreach (var control in new Control[] { toolbar, description, summary }) needed += control.Height + control.Margin.Vertical;
       var size = new Size(0, needed);
       if (layout.MinimumSize != size) layout.MinimumSize = size;
@@ -66,7 +66,7 @@ public partial class AdminView : UserControl, IPaletteAware
     AutoScroll = true;
     layout.Layout += (_, _) => UpdateWorkspaceExtent();
     HandleCreated += (_, _) => UpdateWorkspaceExtent();
-    DpiChangedAfterParent += (_, _) => UpdateWorkspaceExtent();
+    this.DpiChangedAfterParent += (_, _) => UpdateWorkspaceExtent();
     split.SizeChanged += (_, _) => DpiLayout.FitSplitMinimums(split, 120, 180);
     DpiLayout.FitSplitMinimums(split, 120, 180);
     externalEvidencePage.Text = Strings.External_Tab;
@@ -76,7 +76,7 @@ public partial class AdminView : UserControl, IPaletteAware
     {
       // Preserve legacy minimum as a floor while allowing every rich-evidence
       // child to require its natural height in an accessibility viewport.
-      var height = Math.Max(LogicalToDeviceUnits(180), evidencePage.ClientSize.Height);
+      var height = Math.Max(this.LogicalToDeviceUnits(180), evidencePage.ClientSize.Height);
       if (detailLayout.Height != height) detailLayout.Height = height;
     };
 

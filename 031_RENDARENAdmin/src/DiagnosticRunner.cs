@@ -338,12 +338,11 @@ public static partial class DiagnosticRunner {
 
   internal static async Task<string> RunPowerShellAsync(string script, string? input,
       CancellationToken cancellationToken) {
-    var startInfo = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,
-      @"WindowsPowerShell\v1.0\powershell.exe")) {
+    var startInfo = new ProcessStartInfo(OperatingSystem.IsWindows() ? Path.Combine(Environment.SystemDirectory,
+      @"WindowsPowerShell\v1.0\powershell.exe") : "pwsh") {
       UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true,
       RedirectStandardOutput = true, RedirectStandardError = true,
-      StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
-      StandardInputEncoding = new UTF8Encoding(false)
+      StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8
     };
     foreach (var item in new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-EncodedCommand",
         Convert.ToBase64String(Encoding.Unicode.GetBytes(Loader)) })
@@ -352,8 +351,8 @@ public static partial class DiagnosticRunner {
     if (!process.Start()) throw new InvalidOperationException(Strings.Runner_NotStarted);
     var output = process.StandardOutput.ReadToEndAsync();
     var errors = process.StandardError.ReadToEndAsync();
-    await process.StandardInput.WriteAsync(script + "\0" + input).ConfigureAwait(false);
-    process.StandardInput.Close();
+    using (var stdin = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false)))
+      await stdin.WriteAsync(script + "\0" + input).ConfigureAwait(false);
     try { await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false); }
     catch (OperationCanceledException) {
       try { if (!process.HasExited) process.Kill(true); } catch (InvalidOperationException) { }

@@ -23,6 +23,8 @@ namespace RENDAREN.Admin
         readonly List<SafeFileHandle> directories = [];
         internal TrustedCheckFiles(string directory, bool allowChildWrites)
         {
+            // Owners and ACLs are validated through kernel32; elsewhere a folder cannot be validated and is refused.
+            if (!OperatingSystem.IsWindows()) throw new Win32Exception(50);
             string full = Path.GetFullPath(directory);
             if (full.StartsWith("\\\\", StringComparison.Ordinal) || new DriveInfo(Path.GetPathRoot(full)!).DriveType is DriveType.Network) throw new UnauthorizedAccessException(RENDAREN.Admin.Strings.Trust_LocalOnly);
             Stack<DirectoryInfo> chain = [];

@@ -120,7 +120,7 @@ public static partial class ScriptCatalog
 
     private static Dictionary<string, string> Merge(IReadOnlyDictionary<string, string> first, IReadOnlyDictionary<string, string> second)
     {
-        var result = new Dictionary<string, string>(first, StringComparer.OrdinalIgnoreCase);
+        var result = first.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         foreach (var (key, value) in second)
         {
             result[key] = value;

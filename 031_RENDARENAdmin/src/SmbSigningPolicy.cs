@@ -83,7 +83,7 @@ internal static class SmbSigningPolicy
                 ["Registry"] = registryPath,
                 ["ConfiguredState"] = observation.State.ToString(),
                 ["EffectiveSessionSigningVerified"] = "false",
-            }, RemediationTarget: "smb");
+            }, RecipeId: "smb");
     }
 
     internal enum PolicyState

@@ -47,7 +47,7 @@ internal sealed class SysinternalsEvidencePanel : UserControl, IPaletteAware
             try
             {
                 int width = Math.Max(1, layout.ClientSize.Width - layout.Padding.Horizontal);
-                int height = Math.Max(LogicalToDeviceUnits(100), raw.AutoScrollMinSize.Height) + layout.Padding.Vertical + raw.Margin.Vertical;
+                int height = Math.Max(this.LogicalToDeviceUnits(100), raw.AutoScrollMinSize.Height) + layout.Padding.Vertical + raw.Margin.Vertical;
                 foreach (var child in new Control[] { title, metadata, interpretation, footer })
                 {
                     height += child.GetPreferredSize(new(Math.Max(1, width - child.Margin.Horizontal), 0)).Height + child.Margin.Vertical;

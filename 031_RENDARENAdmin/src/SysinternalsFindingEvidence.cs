@@ -1,9 +1,8 @@
 using System.Text.RegularExpressions;
-using RENDAREN.Admin.Properties;
 using RENDAREN.ExternalTools;
 using RENDAREN.SDK;
 using RENDAREN.Theming;
-using Strings = RENDAREN.Admin.Properties.Strings;
+using Strings = RENDAREN.Admin.Strings;
 
 namespace RENDAREN.Admin;
 

@@ -11,6 +11,6 @@ public interface IRepairOperation
     string Capture();
     void Apply();
     void Restore(string before, string expectedAfter);
-    bool IsApplied(string before, string actualAfter) => true;
-    bool IsRestored(string before) => Capture() == before;
+    bool IsApplied(string before, string actualAfter);
+    bool IsRestored(string before);
 }

@@ -49,7 +49,7 @@ public sealed class FileQuarantineRepair : IRepairOperation
     private readonly bool trustedSource;
     public FileQuarantineRepair(string source, string quarantine) : this(source, quarantine, DiagnosticRunner.IsElevated) {}
     internal FileQuarantineRepair(string source, string quarantine, bool trustedSource) { Target=Path.GetFullPath(source); Request=Path.GetFullPath(quarantine); this.trustedSource=trustedSource; }
-    private sealed record FileState(bool Exists, long Length=0, long Created=0, long Modified=0, FileAttributes Attributes=FileAttributes.None, string Hash="", string Security="");
+    private sealed record FileState(bool Exists, long Length=0, long Created=0, long Modified=0, FileAttributes Attributes=0, string Hash="", string Security="");
     private sealed record State(FileState Source, FileState Quarantine);
     public string Kind=>"file-quarantine";
     public string Target {get;} public string Request {get;} public bool Reversible=>true;
@@ -57,7 +57,7 @@ public sealed class FileQuarantineRepair : IRepairOperation
     private TrustedCheckFiles TrustSource()
     {
         if (!trustedSource) return null;
-        var trusted = new TrustedCheckFiles(Path.GetDirectoryName(Target), allowExecutableContent: true);
+        var trusted = new TrustedCheckFiles(Path.GetDirectoryName(Target), allowChildWrites: true);
         try { if (File.Exists(Target)) TrustedCheckFiles.ValidateFile(new FileInfo(Target).GetAccessControl()); return trusted; }
         catch { trusted.Dispose(); throw; }
     }

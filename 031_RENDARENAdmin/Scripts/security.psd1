@@ -1,0 +1,15 @@
+@{
+Name = 'Firewall and antivirus'
+Description = 'Checks that every Windows Firewall profile is on and that Microsoft Defender Antivirus is on, protects in real time and has current signatures.'
+Firewall = 'Windows Firewall'
+FirewallEvidence = 'Profile {0}: {1}.'
+On = 'on'
+Off = 'off'
+FirewallNext = 'Turn the firewall on for this profile, unless another firewall protects the computer.'
+Antivirus = 'Microsoft Defender Antivirus'
+AntivirusOff = 'Antivirus protection is off.'
+RealTimeOff = 'Real-time protection is off.'
+SignaturesOld = 'The signatures are {0} days old.'
+AntivirusOk = 'Antivirus and real-time protection are on; the signatures are {0} days old.'
+AntivirusNext = 'Open Windows Security, turn protection on and update the signatures, unless another antivirus program protects the computer.'
+}

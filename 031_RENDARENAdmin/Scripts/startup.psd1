@@ -1,0 +1,15 @@
+@{
+Name = 'Autostart and scheduled tasks'
+Description = 'Finds Run entries whose program file is gone and enabled scheduled tasks whose last run failed.'
+RunKeys = 'Autostart entries'
+RunKeysOk = 'The program file of every Run entry exists.'
+MissingTarget = 'The Run entry {0} starts {1}, which does not exist ({2}).'
+MissingTargetNext = 'Remove the entry if the program was uninstalled; otherwise reinstall the program.'
+Remove = 'Remove entry'
+RemoveConfirm = 'The autostart entry {0} will be removed from the registry. The repair history can restore it.'
+Changed = 'The entry or its program file has changed since the check.'
+Tasks = 'Scheduled tasks'
+TasksOk = 'No enabled scheduled task failed on its last run.'
+TaskFailed = '{0} last ran at {1} and ended with result {2}.'
+TaskNext = 'Open the task in Task Scheduler and read its history.'
+}

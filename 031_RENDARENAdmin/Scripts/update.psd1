@@ -1,0 +1,15 @@
+@{
+Name = 'Windows Update'
+Description = 'Checks when the last update was installed, whether an update waits for a restart and whether the Windows Update service may run.'
+LastUpdate = 'Last installed update'
+LastUpdateEvidence = '{0} was installed on {1}, {2} days ago.'
+NoUpdate = 'No installed update with an installation date was found.'
+LastUpdateNext = 'Open Windows Update and install the pending updates.'
+Reboot = 'Restart for updates'
+RebootPending = 'Installed updates wait for a restart.'
+NoReboot = 'No update waits for a restart.'
+RebootNext = 'Restart the computer to finish the updates.'
+Service = 'Windows Update service'
+ServiceDisabled = 'The Windows Update service (wuauserv) is disabled.'
+ServiceNext = 'Set the start type of the Windows Update service to Manual.'
+}
