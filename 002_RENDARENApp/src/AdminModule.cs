@@ -21,7 +21,7 @@ internal sealed class AdminModule : IRendarenModule
     public ModuleDescriptor Descriptor { get; } = new("rendaren.admin",
         ToolCatalog.DisplayName("troubleshooting"), new Version(0, 1));
 
-    private ToolEntry[] DiscoveredTools { get; } = ScriptCatalog.All
+    internal ToolEntry[] DiscoveredTools { get; } = ScriptCatalog.All
         .Where(r => !ToolCatalog.All.Any(t => t.Kind == ToolKind.Admin && t.Target == r.Id)
             && !ToolCatalog.All.Any(t => t.Id == "check-" + r.Id))
         .Select(r => new ToolEntry("check-" + r.Id, CheckName(r.Name),

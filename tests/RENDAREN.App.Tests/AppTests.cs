@@ -107,7 +107,7 @@ public sealed class AppTests : IDisposable
     {
         using (var form = Start(new TestModule()))
         {
-            Find<TextBox>(form, "search").Text = "firewall";
+            Find<TextBox>(form, "search").Text = "firewall advanced security";
             Cards(form).Single().ContextMenuStrip!.Items[0].PerformClick();
             Assert.Contains("★", Cards(form).Single().Title);
             var tool = new ToolEntry("test-tool", "Test tool", "system", "", "⚙", ToolKind.Diagnostic, "test-tool");
