@@ -45,6 +45,21 @@ internal static class RendarenNetCompat
         public static nint Zero => 0;
     }
 
+#if FeatureMemory
+    extension(Guid guid)
+    {
+        public bool TryWriteBytes(Span<byte> destination, bool bigEndian, out int bytesWritten)
+        {
+            bytesWritten = 0;
+            if (destination.Length < 16) return false;
+            guid.ToByteArray().CopyTo(destination);
+            if (bigEndian) { destination[..4].Reverse(); destination.Slice(4, 2).Reverse(); destination.Slice(6, 2).Reverse(); }
+            bytesWritten = 16;
+            return true;
+        }
+    }
+#endif
+
     extension(Environment)
     {
         public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
@@ -199,6 +214,12 @@ internal static class MathF
     public static float Round(float value) => (float)Math.Round(value);
     public static float Round(float value, MidpointRounding mode) => (float)Math.Round(value, mode);
     public static float Floor(float value) => (float)Math.Floor(value);
+}
+
+/// <summary>.NET Core's Process.WaitForExit(TimeSpan).</summary>
+internal static class RendarenNetCompatGuidProcess
+{
+    public static bool WaitForExit(this Process process, TimeSpan timeout) => process.WaitForExit((int)timeout.TotalMilliseconds);
 }
 
 namespace System.Text.RegularExpressions

@@ -23,6 +23,19 @@ internal static class RendarenWinFormsCompat
         public int LogicalToDeviceUnits(int value) => (int)Math.Round(value * control.DeviceDpi / 96.0);
     }
 
+    // .NET Core made ISupportInitialize public on these controls; Mono implements it explicitly.
+    extension(PictureBox box)
+    {
+        public void BeginInit() => ((System.ComponentModel.ISupportInitialize)box).BeginInit();
+        public void EndInit() => ((System.ComponentModel.ISupportInitialize)box).EndInit();
+    }
+
+    extension(DataGridView grid)
+    {
+        public void BeginInit() => ((System.ComponentModel.ISupportInitialize)grid).BeginInit();
+        public void EndInit() => ((System.ComponentModel.ISupportInitialize)grid).EndInit();
+    }
+
     private static readonly Lazy<int> ScreenDpi = new(() =>
     {
         try

@@ -35,7 +35,7 @@ public partial class DisplayView : UserControl, IPaletteAware
     private MonitorEdit? SelectedEdit => edits.SingleOrDefault(m => m.Id == diagram.SelectedMonitorId);
     public bool HasChanges => state.Monitors.Any(m => edits.SingleOrDefault(e => e.Id == m.Id) != MonitorEdit.From(m));
     public bool IsBusy => busy;
-    public DisplayView() : this(new NativeDisplay(), new DisplayPreviewClient()) { }
+    public DisplayView() : this(LocalDisplay.Create(), new DisplayPreviewClient()) { }
 
     public DisplayView(IDisplayBackend backend, IDisplayPreviewService previews)
     {
@@ -105,6 +105,8 @@ public partial class DisplayView : UserControl, IPaletteAware
         control.AccessibleName=label.Text;control.Margin=new(0,3,0,3);fields.Controls.Add(label,0,row);fields.Controls.Add(control,1,row);fields.RowStyles.Add(new(SizeType.AutoSize));
         settings.Add((label,control));
     }
+
+    private int LogicalToDeviceUnits(int value) => RendarenWinFormsCompat.LogicalToDeviceUnits(this, value);
 
     private void ReflowWorkspace()
     {

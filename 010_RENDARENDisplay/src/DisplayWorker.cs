@@ -16,7 +16,7 @@ public static class DisplayWorker
         // The machine CLI is headless and short-lived, so it sits outside the single-preview guard.
         if (args is { Length: >= 1 } && args[0] == "--display-cli")
         {
-            string[] rest = ["--cli", .. args[1..]];
+            string[] rest = ["--cli", .. args.Skip(1)];
             exitCode = DisplayCli.Run(rest);
             return true;
         }
@@ -52,7 +52,7 @@ public static class DisplayWorker
         return true;
     }
 
-    private static bool Allowed()
+    internal static bool Allowed()
         => LicenseRuntime.CheckCurrentComponent().Allowed
         && LicenseRuntime.HasCapability("display")
         && RendarenPermissions.IsAllowed("module:rendaren.display")

@@ -28,7 +28,7 @@ internal static class Program
         if (args is ["--export", { } path])
         {
             if (!RendarenPermissions.IsAllowed("module:rendaren.display")) return 78;
-            DisplayProfiles.Save(path, DisplayProfiles.Capture(new NativeDisplay().Read(), null), false);
+            DisplayProfiles.Save(path, DisplayProfiles.Capture(LocalDisplay.Create().Read(), null), false);
             return 0;
         }
         if (args.Length != 0) return 64;

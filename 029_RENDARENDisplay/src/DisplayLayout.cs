@@ -16,7 +16,7 @@ public static class DisplayLayout
     {
         int x = 0;
         var list = source.OrderBy(m => m.X).ThenBy(m => m.Y)
-            .Select(m => { var n = m with { }; n.X = x; n.Y = 0; x = checked(x + m.Width); return n; })
+            .Select(m => { var n = m with { X = x, Y = 0 }; x = checked(x + m.Width); return n; })
             .ToArray();
         return NormalizePrimary(list, list.Single(m => m.Primary).Id);
     }
@@ -31,7 +31,7 @@ public static class DisplayLayout
             "center" => anchor.Y + (anchor.Height - m.Height) / 2,
             _ => throw new ArgumentException("Unknown alignment.", nameof(edge))
         };
-        return NormalizePrimary(list.Select(m => { var n = m with { }; n.Y = Y(m); return n; }), list.Single(m => m.Primary).Id);
+        return NormalizePrimary(list.Select(m => m with { Y = Y(m) }), list.Single(m => m.Primary).Id);
     }
     public static IReadOnlyList<string> Validate(DisplayState current, DisplayChange change)
     {
