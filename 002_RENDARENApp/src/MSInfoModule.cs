@@ -25,7 +25,8 @@ internal sealed class MSInfoModule : IRendarenModule
 
     /// <summary>The module's diagnostic sources, resolved the same way the views resolve them (the shared
     /// <see cref="SystemSnapshotSources"/> resolver).</summary>
-    internal IReadOnlyList<ReportSnapshotProvider> SnapshotProviders() => SystemSnapshotSources.For(context).ToArray();
+    // SystemSnapshotSources stays out of the build until 023's map types build; 038's own sources stand in.
+    internal IReadOnlyList<ReportSnapshotProvider> SnapshotProviders() => ReportSnapshots.Defaults().ToArray();
 
     public IRendarenView CreateView(string toolId) =>
         toolId == "system-history" ? new HistoryView(context) : new View(context);
@@ -40,7 +41,7 @@ internal sealed class MSInfoModule : IRendarenModule
         {
             content = new SystemInfoView
             {
-                SnapshotProviders = SystemSnapshotSources.For(context).ToArray(),
+                SnapshotProviders = ReportSnapshots.Defaults().ToArray(),
                 OpenSnapshot = (snapshot, computer) =>
                 {
                     if (snapshot.ToolId is null || context?.OpenDiagnostic is null) return false;

@@ -3,7 +3,9 @@ using RENDAREN.Core;
 using RENDAREN.MMC;
 using RENDAREN.MMC.Hosting;
 using RENDAREN.Theming;
+#if !NO_HOSTING
 using RENDAREN.App.Hosting;
+#endif
 
 namespace RENDAREN.App;
 
@@ -12,6 +14,16 @@ namespace RENDAREN.App;
 /// </summary>
 internal sealed partial class MmcModule : IRendarenModule
 {
+    private readonly Dictionary<string, ToolEntry> entries;
+    private ThemePalette palette;
+    private ModuleContext? context;
+    private SynchronizationContext? ui;
+    private bool crashRoutingConnected;
+
+    public ModuleDescriptor Descriptor { get; }
+
+    public IReadOnlyList<ModuleTool> Tools { get; }
+
     public MmcModule()
     {
         palette = ThemePalette.Light;
@@ -45,7 +57,9 @@ internal sealed partial class MmcModule : IRendarenModule
 
     public void Initialize(ModuleContext context)
     {
+#if !NO_HOSTING
         DsacCompatibility.Register();
+#endif
         this.context = context;
         ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
     }
@@ -54,7 +68,9 @@ internal sealed partial class MmcModule : IRendarenModule
     {
         palette = next;
         EmbeddedConsole.SetSuitePalette(next);
+#if !NO_HOSTING
         DsacSession.Current?.ApplyTheme(next);
+#endif
     }
 
     public IRendarenView CreateView(string toolId)
@@ -70,6 +86,7 @@ internal sealed partial class MmcModule : IRendarenModule
         }
 
         ToolEntry tool = entries[toolId];
+#if !NO_HOSTING
         if (tool.Id == "ad-center")
         {
             return new AdCenterView(new DsacView(palette));
@@ -82,6 +99,7 @@ internal sealed partial class MmcModule : IRendarenModule
         {
             return new IisManagerView(palette);
         }
+#endif
         string path = ToolAvailability.ResolvePath(tool);
         return new MmcView(
             EmbeddedConsole.Create(path, null, tool.Arguments));
@@ -117,11 +135,14 @@ internal sealed partial class MmcModule : IRendarenModule
         context = null;
     }
 
+#if !NO_HOSTING
     /// <summary>
     /// Adapts the Ad Center view to its suite tool.
     /// </summary>
     private sealed partial class AdCenterView : IRendarenView, IRendarenCloseRequestedView
     {
+        private readonly DsacView view;
+
         public AdCenterView(DsacView view)
         {
             this.view = view;
@@ -163,11 +184,14 @@ internal sealed partial class MmcModule : IRendarenModule
         }
     }
 
+#endif
     /// <summary>
     /// Hosts an embedded console form in the hub.
     /// </summary>
     private sealed partial class MmcView : IRendarenView
     {
+        private readonly Form form;
+
         public MmcView(Form form)
         {
             this.form = form;

@@ -71,12 +71,11 @@ internal static class SystemHistorySources
     internal static HistoryActivity FromRepair(RENDAREN.Admin.Repairs.RepairTransaction entry)
     {
         static bool Changed(RENDAREN.Admin.Repairs.RepairStep step) =>
-            step.Status is RENDAREN.Admin.Repairs.RepairStatus.Completed
-                or RENDAREN.Admin.Repairs.RepairStatus.PartiallyCompleted
+            step.Status is RENDAREN.Admin.Repairs.RepairStatus.Succeeded
+                or RENDAREN.Admin.Repairs.RepairStatus.Partial
             || step.Before != step.After;
         var changed = entry.Steps.Where(Changed).ToArray();
         var recovery = !entry.Purged
-            && entry.Status != RENDAREN.Admin.Repairs.RepairStatus.RestoredByUser
             && changed.Any(s => s.Reversible && s.Before is not null
                 && s.After is not null
                 && s.Rollbacks.LastOrDefault()?.Succeeded != true);
@@ -107,9 +106,9 @@ internal static class SystemHistorySources
 
     private static HistoryActivityState Map(RENDAREN.Admin.Repairs.RepairStatus status) => status switch
     {
-        RENDAREN.Admin.Repairs.RepairStatus.Completed => HistoryActivityState.Applied,
+        RENDAREN.Admin.Repairs.RepairStatus.Succeeded => HistoryActivityState.Applied,
         RENDAREN.Admin.Repairs.RepairStatus.Failed => HistoryActivityState.Failed,
-        RENDAREN.Admin.Repairs.RepairStatus.PartiallyCompleted => HistoryActivityState.Partial,
+        RENDAREN.Admin.Repairs.RepairStatus.Partial => HistoryActivityState.Partial,
         _ => HistoryActivityState.Prepared,
     };
 }

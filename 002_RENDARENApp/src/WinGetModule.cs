@@ -7,6 +7,9 @@ namespace RENDAREN.App;
 
 internal sealed partial class WinGetModule : IRendarenModule
 {
+    public ModuleDescriptor Descriptor { get; }
+    public IReadOnlyList<ModuleTool> Tools { get; }
+
     public WinGetModule()
     {
         Descriptor = new ModuleDescriptor("rendaren.winget", Strings.Module_WinGet, new Version(0, 1));

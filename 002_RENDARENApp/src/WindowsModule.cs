@@ -6,6 +6,10 @@ namespace RENDAREN.App;
 
 internal sealed partial class WindowsModule : IRendarenModule
 {
+    private const string StartupToolId = "startup-manager";
+    private RENDAREN.Windows.EmbeddedControlPanel? host;
+    public ModuleDescriptor Descriptor { get; }
+    public IReadOnlyList<ModuleTool> Tools { get; }
     public WindowsModule()
     {
         Descriptor = new ModuleDescriptor("rendaren.windows", Strings.Module_Windows, new Version(0, 1));

@@ -6,6 +6,8 @@ namespace RENDAREN.App;
 
 internal sealed partial class WindowsUpdateModule : IRendarenModule
 {
+    public ModuleDescriptor Descriptor { get; }
+    public IReadOnlyList<ModuleTool> Tools { get; }
     public WindowsUpdateModule()
     {
         Descriptor = new ModuleDescriptor("rendaren.windowsupdate", "Windows Update", new Version(0, 1));

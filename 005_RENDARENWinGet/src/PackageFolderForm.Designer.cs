@@ -77,7 +77,7 @@ partial class PackageFolderForm
         close.Text = Strings.Folder_Close;
         close.DialogResult = DialogResult.Cancel;
         close.AutoSize = true;
-        buttons.Controls.AddRange(refresh, openFolder, close);
+        buttons.Controls.AddRange([refresh, openFolder, close]);
         layout.Controls.Add(introduction, 0, 0);
         layout.Controls.Add(files, 0, 1);
         layout.Controls.Add(status, 0, 2);

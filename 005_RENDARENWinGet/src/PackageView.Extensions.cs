@@ -202,7 +202,7 @@ public partial class PackageView
         try
         {
             var rows = installedRows.ToArray();
-            var report = new Progress<(PackageRow Row, Image? Image)>(item =>
+            IProgress<(PackageRow Row, Image? Image)> report = new Progress<(PackageRow Row, Image? Image)>(item =>
             {
                 if (!IsDisposed && !cts.IsCancellationRequested) item.Row.Icon = item.Image;
             });

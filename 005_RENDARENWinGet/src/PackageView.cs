@@ -48,7 +48,7 @@ public partial class PackageView : UserControl, IPaletteAware
         AutoScroll = true;
         layout.Layout += (_, _) => UpdateMinimumExtent();
         HandleCreated += (_, _) => UpdateMinimumExtent();
-        DpiChangedAfterParent += (_, _) => UpdateMinimumExtent();
+        this.DpiChangedAfterParent += (_, _) => UpdateMinimumExtent();
         winGetSession = PackageAgent.AcquireSession();
         InitializeExtensions();
         foreach (var grid in new[] { updates, installed, results, catalog, facts })
@@ -125,7 +125,7 @@ public partial class PackageView : UserControl, IPaletteAware
         try
         {
             int minimumWidth = Math.Max(
-                LogicalToDeviceUnits(284), split.Panel1MinSize + split.Panel2MinSize +
+                this.LogicalToDeviceUnits(284), split.Panel1MinSize + split.Panel2MinSize +
                 split.SplitterWidth) + split.Margin.Vertical + layout.Padding.Vertical;
             int minimumHeight = minimumWidth;
             if (layout.RowStyles[0].Height > 0f) minimumHeight += heading.Height + heading.Margin.Vertical;
@@ -423,15 +423,15 @@ public partial class PackageView : UserControl, IPaletteAware
             {
                 if (!installedById.TryGetValue(p.Id, out var installed))
                     return new PackageRow(p, outcomes.GetValueOrDefault(p.Id, ""));
-                p = p with { };
-                p.Installed = true;
-                p.InstalledVersion = installed.InstalledVersion;
-                p.UpdateAvailable = installed.Info.UpdateAvailable;
-                p.InstalledId = installed.Info.InstalledId;
-                p.InstalledName = installed.Info.InstalledName;
-                p.InstallLocation = installed.Info.InstallLocation;
-                p.InstalledScope = installed.Info.InstalledScope;
-                p.LocalFacts = installed.Info.LocalFacts;
+                p = p with {
+                Installed = true,
+                InstalledVersion = installed.InstalledVersion,
+                UpdateAvailable = installed.Info.UpdateAvailable,
+                InstalledId = installed.Info.InstalledId,
+                InstalledName = installed.Info.InstalledName,
+                InstallLocation = installed.Info.InstallLocation,
+                InstalledScope = installed.Info.InstalledScope,
+                LocalFacts = installed.Info.LocalFacts };
                 return new PackageRow(p, outcomes.GetValueOrDefault(p.Id, ""));
             }).ToList();
             ShowLists();

@@ -218,7 +218,7 @@ public sealed class BleAdvertisement
 		{
 			// iBeacon: 16 uuid, 2 major, 2 minor, 1 calibrated at 1 m.
 			this.BeaconFormats.Add("iBeacon");
-			this.BeaconId = $"{new Guid(data.Slice(2, 16), bigEndian: true)} / "
+			this.BeaconId = $"{BigEndianGuid(data.Slice(2, 16))} / "
 				+ $"{BinaryPrimitives.ReadUInt16BigEndian(data.Slice(18))} / "
 				+ $"{BinaryPrimitives.ReadUInt16BigEndian(data.Slice(20))}";
 			this.MeasuredPowerAt1m = (SByte)data[22];
@@ -425,6 +425,16 @@ public sealed class BleAdvertisement
 		return uuid;
 	}
 
+	// net48 has no Guid(span, bigEndian:): the first three fields are swapped to the little-endian layout.
+	private static Guid BigEndianGuid(ReadOnlySpan<Byte> bytes)
+	{
+		var b = bytes.Slice(0, 16).ToArray();
+		Array.Reverse(b, 0, 4);
+		Array.Reverse(b, 4, 2);
+		Array.Reverse(b, 6, 2);
+		return new Guid(b);
+	}
+
 	private static Int32 UInt24(ReadOnlySpan<Byte> value) => (Int32)(value[0] | (Int32)value[1] << 8 | (Int32)value[2] << 16);
 
 	private static String Uuid16(UInt16 uuid) => uuid.ToString("X4");
@@ -434,7 +444,7 @@ public sealed class BleAdvertisement
 		Span<Byte> bigEndian = stackalloc Byte[16];
 		littleEndian.CopyTo(bigEndian);
 		bigEndian.Reverse();
-		var guid = new Guid(bigEndian, bigEndian: true);
+		var guid = BigEndianGuid(bigEndian);
 
 		// A 128-bit UUID which spells out BaseUuid in its last twelve bytes is the same service as
 		// its short form.

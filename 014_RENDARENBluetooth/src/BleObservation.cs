@@ -37,6 +37,8 @@ public sealed record BleDistance(double Meters, BleRange Range, int ReferenceAt1
         return Estimate(rssi, reference, source);
     }
 
+    public static BleDistance Estimate(double rssi) => Estimate(rssi, AssumedAt1m, BleReferenceSource.Assumed);
+
     public static BleDistance Estimate(double rssi, int referenceAt1m, BleReferenceSource source)
     {
         var meters = Math.Pow(10, (referenceAt1m - rssi) / (10 * PathLossExponent));
@@ -146,7 +148,7 @@ public sealed class BleObservation
         {
             return [];
         }
-        var end = latest.Time - windows * Window;
+        var end = latest.Time - TimeSpan.FromTicks(windows * Window.Ticks); // net48 has no int * TimeSpan
         return Samples.Where(s => s.Time > end - Window && s.Time <= end);
     }
 

@@ -235,7 +235,7 @@ public static class BluetoothInventory
             info.Diagnostics.Add($"Adapter device information: {e.GetType().Name}: {e.Message}");
         }
 
-        if (info.InstanceId != null && CfgMgr.Locate(info.InstanceId) is { } node)
+        if (info.InstanceId != null && OperatingSystem.IsWindows() && CfgMgr.Locate(info.InstanceId) is { } node)
         {
             info.Device = CfgMgr.Function(node, info.InstanceId);
             info.Device.RawProperties = CfgMgr.RawProperties(node);
@@ -249,7 +249,7 @@ public static class BluetoothInventory
             info.Name = info.Device.Name ?? info.Name;
         }
 
-        if (info.LmpVersion == null)
+        if (info.LmpVersion == null && OperatingSystem.IsWindows())
         {
             RadioInfo.Fill(info);
         }
@@ -379,7 +379,7 @@ public static class BluetoothInventory
     /// </summary>
     private static void AttachFunctions(List<BluetoothDeviceEntry> devices)
     {
-        if (devices.Count == 0)
+        if (devices.Count == 0 || !OperatingSystem.IsWindows())
         {
             return;
         }

@@ -41,7 +41,7 @@ public sealed class BluetoothSearch : IDisposable
 	}
 
 	private void Raise(DeviceInformation info) => Changed?.Invoke(
-		BluetoothInventory.FromEndpoint(info.Id, info.Name, info.Properties, present: true));
+		BluetoothInventory.FromEndpoint(info.Id, info.Name, info.Properties, search: true));
 
 	public bool Running => watcher.Status is DeviceWatcherStatus.Started or DeviceWatcherStatus.EnumerationCompleted;
 

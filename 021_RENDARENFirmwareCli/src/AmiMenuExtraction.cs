@@ -20,7 +20,7 @@ internal static class AmiMenuExtraction
             .GroupBy(x => Convert.ToHexString(SHA256.HashData(x.Bytes)))
             .Select(x => (
                 Sha256: x.Key,
-                Path: x.First().Path,
+                Path: x.OrderBy(y => !y.Path.EndsWith(".packages.bin", StringComparison.Ordinal)).First().Path,
                 Bytes: x.First().Bytes))
             .ToArray();
 

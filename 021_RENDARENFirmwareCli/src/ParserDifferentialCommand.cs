@@ -62,7 +62,7 @@ internal static class ParserDifferentialCommand
         var output = Execute(python, ["-I", adapter, imagePath, tree], directory);
         if (!File.Exists(tree)) { Console.Error.WriteLine("uefi-firmware-parser produced no tree: " + output.Trim()); return null; }
         var version = "uefi-firmware-parser " + Execute(python, ["-I", "-c", "import importlib.metadata as m; print(m.version('uefi_firmware'))"], directory).Trim();
-        var valid = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var valid = output.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
         return (version, ExternalParserTree.Parse(File.ReadAllText(tree)), valid);
     }
     private static string? Option(string[] args, string name) => args.FirstOrDefault(x => x.StartsWith(name + '=', StringComparison.OrdinalIgnoreCase))?.Split('=', 2)[1];

@@ -169,9 +169,7 @@ internal partial class Program
                 Guid[]? lookupFfsFileGuids = null;
                 if (lookupManyOption is not null)
                 {
-                    var tokens = lookupManyOption[19..].Split(
-                        ',',
-                        StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    var tokens = lookupManyOption[19..].Split(',').Select(static x => x.Trim()).Where(static x => x.Length > 0).ToArray();
                     if (firmwareInventoryPath is null || tokens.Length is 0 or > 64 ||
                         tokens.Any(static x => !Guid.TryParseExact(x, "D", out _)))
                     {
@@ -673,7 +671,7 @@ internal partial class Program
                 && setting.Current?.Raw == state.TestValue;
             if (!persisted)
             {
-                Console.Error.WriteLine($"{setting.Prompt}: mutation did not persist. Current={setting.Current?.Raw?.ToString() ?? "<missing>"} expected={state.TestValue}.");
+                Console.Error.WriteLine($"{setting.Prompt}: mutation did not persist. Current={setting.Current?.Raw.ToString() ?? "<missing>"} expected={state.TestValue}.");
                 return 39;
             }
 
@@ -741,7 +739,7 @@ internal partial class Program
                 return 0;
             }
 
-            Console.Error.WriteLine($"{setting.Prompt}: restore did not persist. Current={setting.Current?.Raw?.ToString() ?? "<missing>"} expected={state.OriginalValue}.");
+            Console.Error.WriteLine($"{setting.Prompt}: restore did not persist. Current={setting.Current?.Raw.ToString() ?? "<missing>"} expected={state.OriginalValue}.");
             return 42;
         }
 
@@ -858,7 +856,7 @@ internal partial class Program
                 writeResult.Success,
                 writeResult.NativeError,
                 readBack.Available,
-                readBack.NativeError,
+                ReadBackNativeError = readBack.NativeError,
                 verified,
                 value = readBack.Data is null ? null : Convert.ToHexString(readBack.Data),
             }));
@@ -1862,7 +1860,7 @@ internal partial class Program
         };
 
         string exportHash;
-        await using (var stream = File.OpenRead(path))
+        using (var stream = File.OpenRead(path))
         {
             exportHash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream)
                 .ConfigureAwait(false));

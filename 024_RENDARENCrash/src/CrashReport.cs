@@ -5,7 +5,19 @@ namespace RENDAREN.Crash;
 
 /// <summary>How a dump was captured: the process, the capturing tool's version, the capture
 /// time and the kind of capture.</summary>
-public sealed record ProcessDumpCapture(int ProcessId, string ToolVersion, DateTimeOffset CapturedAtUtc, string Kind = "triage");
+public sealed record ProcessDumpCapture(int ProcessId, string ToolVersion, DateTimeOffset CapturedAtUtc, string Kind = "triage")
+{
+    public ProcessDumpCategory Category { get; init; }
+    public string Confidence { get; init; } = "";
+    public double ConfidenceScore { get; init; }
+    public string Summary { get; init; } = "";
+    public IReadOnlyList<string> Evidence { get; init; } = [];
+    public string SessionId { get; init; } = "";
+    public List<string> Confirmation { get; init; } = [];
+}
+
+/// <summary>What kind of process a dump was captured from.</summary>
+public enum ProcessDumpCategory { Unknown }
 
 /// <summary>The persisted crash report as shown by the viewer.</summary>
 public sealed record CrashReport(string DumpPath, bool Kernel, string Code, string Title,
@@ -44,7 +56,13 @@ public sealed record CrashReport(string DumpPath, bool Kernel, string Code, stri
 public sealed record DumpEntry(string Path, long Bytes, DateTime Modified)
 {
     /// <summary>The capture this dump came from, when known.</summary>
-    public ProcessDumpCapture? Capture { get; init; }
+    public ProcessDumpCapture? Capture { get; set; }
+
+    public ProcessDumpCategory ProcessCategory => Capture?.Category ?? ProcessDumpCategory.Unknown;
+    public string ProcessConfidence => Capture?.Confidence ?? "";
+    public double ProcessConfidenceScore => Capture?.ConfidenceScore ?? 0;
+    public string ProcessClassification => Capture?.Summary ?? "";
+    public IReadOnlyList<string> ProcessEvidence => Capture?.Evidence ?? [];
 
     public string Name => System.IO.Path.GetFileName(Path);
     public string Size => $"{Bytes / 1_048_576.0:N1} MiB";

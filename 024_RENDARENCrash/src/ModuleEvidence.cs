@@ -6,4 +6,6 @@ public enum ModuleEvidence
     InstructionPointer,
     StackAddress,
     Loaded,
+    TriggerModule = ExceptionAddress,
+    FaultingAddress = InstructionPointer,
 }

@@ -39,6 +39,41 @@ namespace RENDAREN.Crash {
                 resourceCulture = value;
             }
         }
+        internal static string Dump_Filter {
+            get {
+                return ResourceManager.GetString("Dump_Filter", resourceCulture);
+            }
+        }
+        internal static string Status_TriageProgress {
+            get {
+                return ResourceManager.GetString("Status_TriageProgress", resourceCulture);
+            }
+        }
+        internal static string Status_TriageSaved {
+            get {
+                return ResourceManager.GetString("Status_TriageSaved", resourceCulture);
+            }
+        }
+        internal static string Triage_Cancelled {
+            get {
+                return ResourceManager.GetString("Triage_Cancelled", resourceCulture);
+            }
+        }
+        internal static string Triage_Capturing {
+            get {
+                return ResourceManager.GetString("Triage_Capturing", resourceCulture);
+            }
+        }
+        internal static string Triage_SaveTitle {
+            get {
+                return ResourceManager.GetString("Triage_SaveTitle", resourceCulture);
+            }
+        }
+        internal static string Triage_Title {
+            get {
+                return ResourceManager.GetString("Triage_Title", resourceCulture);
+            }
+        }
         internal static string Bsod_Complete {
             get {
                 return ResourceManager.GetString("Bsod_Complete", resourceCulture);

@@ -59,8 +59,7 @@ public sealed class SymbolStore : IDisposable
 		missing = new SortedSet<String>(StringComparer.OrdinalIgnoreCase);
 		folders = new HashSet<String>(StringComparer.OrdinalIgnoreCase);
 		limit = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-		HttpMessageHandler transport = handler ?? new SocketsHttpHandler {
-			ConnectTimeout = TimeSpan.FromSeconds(15),
+		HttpMessageHandler transport = handler ?? new HttpClientHandler {
 			DefaultProxyCredentials = CredentialCache.DefaultCredentials
 		};
 		client = new HttpClient(transport) { Timeout = Timeout.InfiniteTimeSpan };

@@ -9,12 +9,13 @@ namespace RENDAREN.Windows;
 
 public sealed class EmbeddedControlPanel : IDisposable
 {
-    private readonly ControlPanelNavigation navigation;
+    private readonly ControlPanelNavigation? navigation;
 
     public EmbeddedControlPanel()
     {
         Application.OleRequired();
-        navigation = new();
+        // The shell is Windows only; elsewhere the views report that they are not available.
+        navigation = OperatingSystem.IsWindows() ? new() : null;
     }
 
     public MainForm CreateView(string? address = null) => new()
@@ -26,5 +27,5 @@ public sealed class EmbeddedControlPanel : IDisposable
         DeveloperTools = false,
     };
 
-    public void Dispose() => navigation.Dispose();
+    public void Dispose() => navigation?.Dispose();
 }

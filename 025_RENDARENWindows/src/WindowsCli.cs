@@ -22,7 +22,7 @@ internal static class WindowsCli
     private static Task<CliOutcome> Startup(CliContext context, CancellationToken stop)
     {
         var sources = new List<string>();
-        var entries = StartupInventory.Read(verifySignatures: !context.Arguments.Has("--no-signatures"), sources: sources);
+        var entries = StartupInventory.Read(withSignatures: !context.Arguments.Has("--no-signatures"), warnings: sources);
         foreach (var source in sources) context.Warn(source);
         return Task.FromResult(new CliOutcome
         {

@@ -19,7 +19,7 @@ internal static class UpdateCli
             ModuleId = "rendaren.windowsupdate",
             LicenseCheck = static () =>
             {
-                LicenseStatus status = LicenseRuntime.CheckCurrentComponent();
+                var status = LicenseRuntime.CheckCurrentComponent();
                 return status.Allowed ? null : LicenseRuntime.BlockedMessage("RENDAREN.WindowsUpdate");
             },
             Commands =

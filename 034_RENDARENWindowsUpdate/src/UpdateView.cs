@@ -21,7 +21,7 @@ public class UpdateView : UserControl, IPaletteAware
 		InitializeComponent();
 		DpiLayout.PreserveContentHeight(this, layout, () =>
 		{
-			int height = LogicalToDeviceUnits(360)
+			int height = this.LogicalToDeviceUnits(360)
 				+ split.Margin.Vertical
 				+ layout.Padding.Vertical;
 			foreach (Control control in layout.Controls)
@@ -940,7 +940,7 @@ public class UpdateView : UserControl, IPaletteAware
 		{
 			return;
 		}
-		int splitter = Math.Max(split.Panel1MinSize, Math.Min(split.Height / 6, LogicalToDeviceUnits(80)));
+		int splitter = Math.Max(split.Panel1MinSize, Math.Min(split.Height / 6, this.LogicalToDeviceUnits(80)));
 		if (split.Height - splitter - split.SplitterWidth >= split.Panel2MinSize)
 		{
 			split.SplitterDistance = splitter;

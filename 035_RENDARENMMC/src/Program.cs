@@ -142,7 +142,7 @@ namespace RENDAREN.MMC
         /// <c>unpack</c> extracts such a file into a directory.</summary>
         private static int RunMmcxCommand( string[] args )
         {
-            AttachConsole( -1 ); // attach to the parent console; no-op if there is none (e.g. under WinForms)
+            if( OperatingSystem.IsWindows() ) AttachConsole( -1 ); // attach to the parent console; no-op if there is none (e.g. under WinForms)
             try
             {
                 if( args.Length != 3 ) { Console.Error.WriteLine( Strings.Program_UsageControlpanelAppPackContentMxlFileMmcx ); Console.Error.WriteLine( Strings.Program_ControlpanelAppUnpackFileMmcxDirectory ); return 2; }

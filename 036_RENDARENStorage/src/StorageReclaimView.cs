@@ -316,7 +316,8 @@ public sealed class StorageReclaimView : UserControl, IPaletteAware
 
     protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); FitText(); }
     protected override void OnFontChanged(EventArgs e) { base.OnFontChanged(e); FitText(); }
-    protected override void OnDpiChangedAfterParent(EventArgs e) { base.OnDpiChangedAfterParent(e); FitText(); }
+    // Mono's Control has no DPI change after the parent to override.
+    protected void OnDpiChangedAfterParent(EventArgs e) => FitText();
 
     private void FitText()
     {

@@ -26,6 +26,8 @@ public sealed record BackPanelSnapshot(
             token.ThrowIfCancellationRequested();
             var captured = DateTimeOffset.UtcNow;
             var connectors = new List<BackPanelConnector>();
+            if (!OperatingSystem.IsWindows())
+                return FromConnectors(connectors, captured) with { Error = Strings.BackPanel_Unavailable };
             try
             {
                 var options = new System.Management.EnumerationOptions

@@ -7,14 +7,8 @@ public enum HistoryActivityState
     Partial,
     Interrupted,
     Observed,
-    Restored
+    Restored,
+    Applied,
+    Prepared
 }
 
-public enum HistoryChangeKind
-{
-    Added,
-    Removed,
-    Changed,
-    Unchanged,
-    Unavailable
-}

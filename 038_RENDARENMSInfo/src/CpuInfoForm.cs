@@ -71,14 +71,13 @@ public class CpuInfoForm : RendarenDialog, IPaletteAware
         IReadOnlyList<CpuCache> caches;
         try
         {
-            var source = new InformationSource { Alias = "processor", Title = Strings.Processor, Command = "Get-LinxInfo -Processor" };
-            result = await new InformationRunner().RunAsync(source);
-            caches = InformationRunner.CpuCaches();
+            result = await SystemInformationCollector.CollectAsync("cpu");
+            caches = CpuCache.From(result);
         }
         catch (Exception ex) { return; }
 
         var cpu = new CpuInfoModel(result, caches);
-        cpuPackage.Preview = cpu;
+        CpuPackagePresentation.Apply(cpuPackage, result.Rows, cpu.Name, cpu.Vendor);
         factTips.SetToolTip(cpuPackage, $"{cpuPackage.AccessibleDescription}\r\n{cpu.Architecture} · {cpu.Cores}\r\n{Strings.FreqMax}: {cpu.MaxClock} · {Strings.Voltage} {cpu.VoltageSummary}");
         Text = cpu.Name;
         titleLabel.Text = cpu.Name;
@@ -130,7 +129,7 @@ public class CpuInfoForm : RendarenDialog, IPaletteAware
         try
         {
             featuresFlow.Controls.Clear();
-            if (result.Columns.All(c => !string.Equals(c.Key, "flags", StringComparison.OrdinalIgnoreCase)))
+            if (result.Rows.All(r => !string.Equals(r.Property, "flag", StringComparison.OrdinalIgnoreCase)))
                 AddFeature(Strings.NotAvailable, false);
             else
             {
@@ -164,7 +163,7 @@ public class CpuInfoForm : RendarenDialog, IPaletteAware
         try
         {
             var result = await ExternalToolRunner.RunAsync(new ExternalToolRequest("coreinfo", "-accepteula -nobanner -c -f -g -l -n", Timeout: TimeSpan.FromSeconds(30)), operation.Token);
-            if (DiagnosticOutputParser.TryParse(result) is not { } diagnostic) { topologyResults.Notice = Strings.Coreinfo_NoUsableOutput; return; }
+            if (DiagnosticDataAdapters.Read(result) is not { Records.Count: > 0 } diagnostic) { topologyResults.Notice = Strings.Coreinfo_NoUsableOutput; return; }
             PresentCpuTopology(diagnostic);
         }
         catch (OperationCanceledException) when (operation.IsCancellationRequested) { }
@@ -217,7 +216,7 @@ public class CpuInfoForm : RendarenDialog, IPaletteAware
         var tile = new CpuFactTile
         {
             Caption = caption, Value = value, Width = GetFactWidth(target, caption, value),
-            Height = LogicalToDeviceUnits(44), BackColor = Palette.Raised, ForeColor = ForeColor,
+            Height = this.LogicalToDeviceUnits(44), BackColor = Palette.Raised, ForeColor = ForeColor,
         };
         target.Controls.Add(tile);
         tile.BackColor = Palette.Raised;
@@ -243,8 +242,8 @@ public class CpuInfoForm : RendarenDialog, IPaletteAware
         var label = new Label
         {
             AutoSize = true, Text = text,
-            Margin = new Padding(0, 0, LogicalToDeviceUnits(7), LogicalToDeviceUnits(7)),
-            Padding = new Padding(LogicalToDeviceUnits(8), LogicalToDeviceUnits(4), LogicalToDeviceUnits(8), LogicalToDeviceUnits(4)),
+            Margin = new Padding(0, 0, this.LogicalToDeviceUnits(7), this.LogicalToDeviceUnits(7)),
+            Padding = new Padding(this.LogicalToDeviceUnits(8), this.LogicalToDeviceUnits(4), this.LogicalToDeviceUnits(8), this.LogicalToDeviceUnits(4)),
             Font = new Font("Segoe UI Semibold", 8.0f),
             ForeColor = supported ? ForeColor : statusLabel.ForeColor,
             BackColor = supported ? Palette.Selection : Color.Transparent,

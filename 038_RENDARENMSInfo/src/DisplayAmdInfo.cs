@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace RENDAREN.MSInfo;
 
-internal static class DisplayAmdInfo
+internal static partial class DisplayAmdInfo
 {
    private const int MaximumAdapters = 250;
    private const int MaximumDisplays = 150;

@@ -42,7 +42,7 @@ public class InfoCard : Panel, IPaletteAware
         }
 
         var inset = new Rectangle(1, 1, Width - 3, Height - 3);
-        using var path = Rounded(inset, Math.Min(Math.Clamp(BorderRadius, 0, 64) * DeviceDpi / 48, Math.Min(inset.Width, inset.Height)));
+        using var path = Rounded(inset, Math.Min(Math.Clamp(BorderRadius, 0, 64) * this.DeviceDpi / 48, Math.Min(inset.Width, inset.Height)));
         using (var fill = new SolidBrush(BackColor))
         {
             e.Graphics.FillPath(fill, path);

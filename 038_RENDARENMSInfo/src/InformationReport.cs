@@ -12,6 +12,7 @@ public sealed record InformationReport(string Computer, DateTimeOffset CreatedAt
     public BackPanelSnapshot? BackPanel { get; init; }
     public DisplaySnapshot? Display { get; init; }
     public DateTimeOffset? CompletedAt { get; init; }
+    public const string Extension = ".cpsinfo";
     public string Format => "RENDAREN.MSInfo";
     public int FormatVersion => 1;
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
@@ -34,6 +35,14 @@ public sealed record InformationReport(string Computer, DateTimeOffset CreatedAt
         var snapshots = await ReportSnapshots.CaptureAsync(snapshotProviders ?? ReportSnapshots.Defaults(true), progress, token);
         return new(Environment.MachineName, started, results) { BackPanel = backPanel, Display = display, Snapshots = snapshots, CompletedAt = DateTimeOffset.UtcNow };
     }
+
+    /// <summary>A report of the categories collected so far on this computer.</summary>
+    public static InformationReport CreateCurrent(IEnumerable<InformationResult> results) =>
+        new(Environment.MachineName, DateTimeOffset.UtcNow, results.ToArray()) { CompletedAt = DateTimeOffset.UtcNow };
+
+    /// <summary>Saves as text (.txt), MSInfo32 XML (.nfo) or the JSON report.</summary>
+    public Task SaveAsync(string path) => Path.GetExtension(path).Equals(".txt", StringComparison.OrdinalIgnoreCase)
+        ? File.WriteAllTextAsync(path, ToText(), Encoding.UTF8) : Task.Run(() => Save(path));
 
     public void Save(string path)
     {

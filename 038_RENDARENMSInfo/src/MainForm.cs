@@ -14,6 +14,7 @@ public class MainForm : RendarenChromeForm, IPaletteAware
         {
             InitializeComponent();
         }
+        public void LoadReport(string path) => information.LoadReport(path);
         public void ApplyPalette(ThemePalette palette)
         {
             banner.BackColor = palette.Header;

@@ -78,17 +78,17 @@ public class MemoryInfoForm : RendarenDialog, IPaletteAware
                     {
                         var card = new InfoCard
                         {
-                            Height = LogicalToDeviceUnits(170),
-                            Margin = new Padding(0, 0, LogicalToDeviceUnits(10), LogicalToDeviceUnits(10)),
-                            Padding = new Padding(LogicalToDeviceUnits(14))
+                            Height = this.LogicalToDeviceUnits(170),
+                            Margin = new Padding(0, 0, this.LogicalToDeviceUnits(10), this.LogicalToDeviceUnits(10)),
+                            Padding = new Padding(this.LogicalToDeviceUnits(14))
                         };
                         RendarenMemoryModule chip = MemoryModulePresentation.Create(group);
                         chip.Dock = DockStyle.Top;
-                        chip.Height = LogicalToDeviceUnits(78);
+                        chip.Height = this.LogicalToDeviceUnits(78);
                         card.Controls.Add(new Label
                         {
                             Dock = DockStyle.Bottom,
-                            Height = LogicalToDeviceUnits(62),
+                            Height = this.LogicalToDeviceUnits(62),
                             BackColor = Color.Transparent,
                             Text = $"{Strings.Module} {index++}  ·  {Value(group, Strings.Slot)}\r\n{Value(group, Strings.Manufacturer)}  {Value(group, Strings.PartNumber)}\r\n{Value(group, Strings.Capacity)}  ·  {Clock(group)}"
                         });
@@ -106,13 +106,13 @@ public class MemoryInfoForm : RendarenDialog, IPaletteAware
         private void LayoutModules()
         {
             if (IsDisposed || Disposing || modulesFlow.ClientSize.Width <= 0 || body.ClientSize.Height <= 0) return;
-            var spacing = LogicalToDeviceUnits(10);
-            int width = Math.Max(1, Math.Min(LogicalToDeviceUnits(400), modulesFlow.ClientSize.Width - spacing));
+            var spacing = this.LogicalToDeviceUnits(10);
+            int width = Math.Max(1, Math.Min(this.LogicalToDeviceUnits(400), modulesFlow.ClientSize.Width - spacing));
             foreach (Control card in modulesFlow.Controls) card.Width = width;
             int columns = Math.Max(1, modulesFlow.ClientSize.Width / (width + spacing));
             int rows = Math.Max(1, (modulesFlow.Controls.Count + columns - 1) / columns);
             if (modulesPanel.Dock != DockStyle.Fill)
-                modulesPanel.Height = Math.Min(body.ClientSize.Height, modulesPanel.Padding.Vertical + rows * (LogicalToDeviceUnits(170) + spacing));
+                modulesPanel.Height = Math.Min(body.ClientSize.Height, modulesPanel.Padding.Vertical + rows * (this.LogicalToDeviceUnits(170) + spacing));
         }
 
         private static string Value(IGrouping<string, InformationRow> group, string property) => group.FirstOrDefault(row => row.Property == property)?.Value ?? "–";

@@ -46,6 +46,9 @@ static class Program
             return 78;
         using var form = new MainForm();
         form.UseStandaloneChrome();
+        // A saved report (.cpsinfo or .nfo) given on the command line opens in the view.
+        if (args.FirstOrDefault(System.IO.File.Exists) is { } report)
+            form.Shown += (_, _) => form.LoadReport(report);
         RendarenApplication.Run(form);
         return 0;
     }

@@ -113,7 +113,7 @@ public static class ReportSnapshots
         {
             using var monitor = new Hardware.LibreHardwareMonitorProvider();
             File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(
-                new { Schema = "RENDAREN.Hardware", SchemaVersion = 1, Snapshot = monitor.Capture(), ProviderReport = monitor.GetProviderReport() }));
+                new { Format = "RENDAREN.Hardware", FormatVersion = 1, Snapshot = monitor.Capture(), ProviderReport = monitor.GetProviderReport() }));
         }, token));
         if (!includeUnavailableSources)
             yield break;

@@ -17,4 +17,8 @@ public sealed record InformationResult(
     public IReadOnlyList<string>? NativeCategoryPath { get; init; }
 }
 
-public sealed record InformationCategory(string Id, string Name, string Group);
+public sealed record InformationCategory(string Id, string Name, string Group)
+{
+    /// <summary>Where the category's data comes from: "WMI", "Native" or "Snapshot".</summary>
+    public string Service { get; init; } = "WMI";
+}

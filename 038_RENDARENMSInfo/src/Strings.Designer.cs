@@ -4603,5 +4603,125 @@ namespace RENDAREN.MSInfo {
                 return ResourceManager.GetString("Yes", resourceCulture);
             }
         }
+        
+        internal static string CPU_Family {
+            get {
+                return ResourceManager.GetString("CPU_Family", resourceCulture);
+            }
+        }
+        
+        internal static string Coreinfo_NoUsableOutput {
+            get {
+                return ResourceManager.GetString("Coreinfo_NoUsableOutput", resourceCulture);
+            }
+        }
+        
+        internal static string Coreinfo_Starting {
+            get {
+                return ResourceManager.GetString("Coreinfo_Starting", resourceCulture);
+            }
+        }
+        
+        internal static string Cpu_Details {
+            get {
+                return ResourceManager.GetString("Cpu_Details", resourceCulture);
+            }
+        }
+        
+        internal static string Cpu_Interpretation {
+            get {
+                return ResourceManager.GetString("Cpu_Interpretation", resourceCulture);
+            }
+        }
+        
+        internal static string Cpu_Powerplan {
+            get {
+                return ResourceManager.GetString("Cpu_Powerplan", resourceCulture);
+            }
+        }
+        
+        internal static string DeviceType {
+            get {
+                return ResourceManager.GetString("DeviceType", resourceCulture);
+            }
+        }
+        
+        internal static string FreqMax {
+            get {
+                return ResourceManager.GetString("FreqMax", resourceCulture);
+            }
+        }
+        
+        internal static string Global_ProgramVendorID {
+            get {
+                return ResourceManager.GetString("Global_ProgramVendorID", resourceCulture);
+            }
+        }
+        
+        internal static string History_StateRestored {
+            get {
+                return ResourceManager.GetString("History_StateRestored", resourceCulture);
+            }
+        }
+        
+        internal static string InstalledProduct {
+            get {
+                return ResourceManager.GetString("InstalledProduct", resourceCulture);
+            }
+        }
+        
+        internal static string Name_L1 {
+            get {
+                return ResourceManager.GetString("Name_L1", resourceCulture);
+            }
+        }
+        
+        internal static string Name_L2 {
+            get {
+                return ResourceManager.GetString("Name_L2", resourceCulture);
+            }
+        }
+        
+        internal static string Name_L3 {
+            get {
+                return ResourceManager.GetString("Name_L3", resourceCulture);
+            }
+        }
+        
+        internal static string Name_L4 {
+            get {
+                return ResourceManager.GetString("Name_L4", resourceCulture);
+            }
+        }
+        
+        internal static string Name_Max {
+            get {
+                return ResourceManager.GetString("Name_Max", resourceCulture);
+            }
+        }
+        
+        internal static string Physical {
+            get {
+                return ResourceManager.GetString("Physical", resourceCulture);
+            }
+        }
+        
+        internal static string RENDARENReportFilterWithAlternates {
+            get {
+                return ResourceManager.GetString("RENDARENReportFilterWithAlternates", resourceCulture);
+            }
+        }
+        
+        internal static string Voltage {
+            get {
+                return ResourceManager.GetString("Voltage", resourceCulture);
+            }
+        }
+        
+        internal static string WindowsInstaller {
+            get {
+                return ResourceManager.GetString("WindowsInstaller", resourceCulture);
+            }
+        }
     }
 }

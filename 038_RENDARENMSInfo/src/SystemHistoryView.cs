@@ -150,13 +150,13 @@ public sealed class SystemHistoryView : UserControl, IPaletteAware
     public void UseEmbeddedLayout(bool enabled = true) => subtitle.Visible = !enabled;
 
     protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); ScaleMetrics(); }
-    protected override void OnDpiChangedAfterParent(EventArgs e) { base.OnDpiChangedAfterParent(e); ScaleMetrics(); }
+    protected void OnDpiChangedAfterParent(EventArgs e) => ScaleMetrics();
 
     private void ScaleMetrics()
     {
-        layout.Padding = new Padding(LogicalToDeviceUnits(12));
-        search.Width = LogicalToDeviceUnits(220);
-        sourceFilter.Width = stateFilter.Width = domainFilter.Width = LogicalToDeviceUnits(190);
+        layout.Padding = new Padding(this.LogicalToDeviceUnits(12));
+        search.Width = this.LogicalToDeviceUnits(220);
+        sourceFilter.Width = stateFilter.Width = domainFilter.Width = this.LogicalToDeviceUnits(190);
     }
 
     private HistoryActivityRow? SelectedActivity => activities.CurrentRow?.Tag as HistoryActivityRow;

@@ -122,7 +122,7 @@ public partial class SystemInfoView : UserControl, IPaletteAware
         },
         "wer" => new[]
         {
-            new RelatedTopic(Strings.CrashAndDumpAnalysis, "crash", moduleId: "rendaren.crash"),
+            new RelatedTopic(Strings.CrashAndDumpAnalysis, "crash", RequiredModuleId: "rendaren.crash"),
             new RelatedTopic(Strings.ReliabilityMonitor, "reliability", "perfmon.exe", "/rel"),
             new RelatedTopic(Strings.EventViewer, "events", "eventvwr.msc")
         },
@@ -367,7 +367,7 @@ public partial class SystemInfoView : UserControl, IPaletteAware
         using var font = new Font("Segoe UI", 9f);
         document.PrintPage += (_, e) =>
         {
-            e.Graphics!.MeasureString(remaining, font, e.MarginBounds.Size, StringFormat.GenericTypographic, out var fitted, out _);
+            e.Graphics!.MeasureString(remaining, font, e.MarginBounds.Size, StringFormat.GenericTypographic, out var fitted, out int _);
             if (fitted <= 0) { e.HasMorePages = false; return; }
             e.Graphics.DrawString(remaining[..fitted], font, Brushes.Black, e.MarginBounds, StringFormat.GenericTypographic);
             remaining = remaining[fitted..];

@@ -151,7 +151,7 @@ public partial class SystemInfoView : UserControl, IPaletteAware
         if (e.Node is null || e.Bounds.IsEmpty) return;
         var node = e.Node; var rowBounds = new Rectangle(0, e.Bounds.Top, categories.ClientSize.Width, e.Bounds.Height);
         var selected = node.IsSelected;
-        if (selected) ThemePainter.Selection(e.Graphics, rowBounds, palette, surface, categories.Focused, DeviceDpi / 96f);
+        if (selected) ThemePainter.Selection(e.Graphics, rowBounds, palette, surface, categories.Focused, this.DeviceDpi / 96f);
         else using (var brush = new SolidBrush(surface)) e.Graphics.FillRectangle(brush, rowBounds);
         if (selected && categories.Focused)
         {

@@ -72,10 +72,10 @@ public partial class SystemInfoView : UserControl, IPaletteAware
         var note = displayConnectionsNote!.GetPreferredSize(
                 new(Math.Max(1, displayConnectionsFrame.Width - displayConnectionsNote.Margin.Horizontal), 0))
             .Height + displayConnectionsNote.Margin.Vertical;
-        var desired = Math.Max(LogicalToDeviceUnits(220),
+        var desired = Math.Max(this.LogicalToDeviceUnits(220),
             displayConnections!.FirstAdapterViewportHeight + note);
         var rowsMin = Math.Min(split!.Panel2.ClientSize.Height / 2,
-            Math.Max(LogicalToDeviceUnits(56),
+            Math.Max(this.LogicalToDeviceUnits(56),
                 values!.Font.Height * 2 + values.ColumnHeadersHeight));
         displayConnectionsFrame.Height = Math.Max(1,
             Math.Min(desired, split.Panel2.ClientSize.Height - rowsMin));
@@ -108,12 +108,12 @@ public partial class SystemInfoView : UserControl, IPaletteAware
 
         // Preserve the selection, scroll position and current cell across the row rebuild.
         var previousSelectedRows = preservePosition
-            ? values!.SelectedRows.Cast<DataGridViewRow>().Select(Key).ToHashSet()
+            ? values!.SelectedRows.Cast<DataGridViewRow>().Select(DataRowKey).ToHashSet()
             : new HashSet<string>();
         var scrollKey = preservePosition
             && values!.FirstDisplayedScrollingRowIndex >= 0
-            ? Key(values.Rows[values.FirstDisplayedScrollingRowIndex]) : null;
-        var currentKey = preservePosition && values!.CurrentRow is not null ? Key(values.CurrentRow) : null;
+            ? DataRowKey(values.Rows[values.FirstDisplayedScrollingRowIndex]) : null;
+        var currentKey = preservePosition && values!.CurrentRow is not null ? DataRowKey(values.CurrentRow) : null;
         var currentColumn = values!.CurrentCell?.ColumnIndex ?? 0;
 
         sectionRows.Clear();
@@ -151,14 +151,14 @@ public partial class SystemInfoView : UserControl, IPaletteAware
         if (preservePosition)
         {
             var refreshedCurrent = values.Rows.Cast<DataGridViewRow>()
-                .FirstOrDefault(row => Key(row) == currentKey);
+                .FirstOrDefault(row => DataRowKey(row) == currentKey);
             if (refreshedCurrent is not null)
                 values.CurrentCell = refreshedCurrent.Cells[Math.Min(currentColumn, refreshedCurrent.Cells.Count - 1)];
             values.ClearSelection();
             foreach (DataGridViewRow row in values.Rows)
-                if (previousSelectedRows.Contains(Key(row))) row.Selected = true;
+                if (previousSelectedRows.Contains(DataRowKey(row))) row.Selected = true;
             var refreshedFirst = values.Rows.Cast<DataGridViewRow>()
-                .FirstOrDefault(row => Key(row) == scrollKey);
+                .FirstOrDefault(row => DataRowKey(row) == scrollKey);
             if (refreshedFirst is not null) values.FirstDisplayedScrollingRowIndex = refreshedFirst.Index;
         }
         if (!ReferenceEquals(displayConnections!.Snapshot, snapshot))

@@ -192,10 +192,10 @@ public partial class SystemInfoView : UserControl, IPaletteAware
         var noteHeight = backPanelNote.GetPreferredSize(new Size(
             Math.Max(1, backPanelFrame.Width - backPanelNote.Margin.Horizontal), 0)).Height +
             backPanelNote.Margin.Vertical;
-        var ideal = Math.Max(LogicalToDeviceUnits(180), backPanel.FirstShieldViewportHeight + noteHeight);
+        var ideal = Math.Max(this.LogicalToDeviceUnits(180), backPanel.FirstShieldViewportHeight + noteHeight);
         var maximum = split.Panel2.ClientSize.Height / 2;
         var insightsHeight = Math.Min(maximum, Math.Max(
-            LogicalToDeviceUnits(80), values.Font.Height * 3 + values.ColumnHeadersHeight));
+            this.LogicalToDeviceUnits(80), values.Font.Height * 3 + values.ColumnHeadersHeight));
         var minimumInsightsHeight = Math.Min(
             insightsHeight,
             values.Font.Height * 2 + values.ColumnHeadersHeight);

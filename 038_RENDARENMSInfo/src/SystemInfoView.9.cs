@@ -29,7 +29,7 @@ public partial class SystemInfoView : UserControl, IPaletteAware
         });
     }
 
-    private async Task LoadSelectedWithConnectionsAsync()
+    private async Task LoadSelectedAsync()
     {
         if (!started)
             return;
@@ -51,10 +51,8 @@ public partial class SystemInfoView : UserControl, IPaletteAware
         }
         else if (openedReport != null && openedReport.Snapshots.FirstOrDefault(s => "snapshot:" + s.Id == selectedId) is { } snapshot)
         {
-            var requested = selectedId;
-            await RunAsync(_ => snapshot.CollectAsync(snapshot.CaptureDeadline));
-            if (!IsDisposed && requested != selectedId && !busy)
-                await LoadSelectedAsync();
+            cache[selectedId] = new InformationResult(selectedId, snapshot.CompletedAt, SnapshotRows(snapshot).ToArray(), []);
+            DisplaySelected();
         }
         else if (openedReport != null)
         {
@@ -65,9 +63,8 @@ public partial class SystemInfoView : UserControl, IPaletteAware
             var requested = selectedId;
             await RunAsync(async cancel =>
             {
-                foreach (var provider in providers)
-                    provider.Prepare(this, requested, cache, cancel);
-                await Task.WhenAll(preparations.Values);
+                cache[requested] = await SystemInformationCollector.CollectAsync(requested, cancel);
+                if (requested == selectedId) DisplaySelected();
             });
             if (!IsDisposed && requested != selectedId && !busy)
                 await LoadSelectedAsync();
@@ -90,7 +87,7 @@ public partial class SystemInfoView : UserControl, IPaletteAware
             return;
         }
 
-        await RunAsync(CollectBackPanelAsync);
+        await RunAsync(CaptureBackPanelAsync);
         if (!IsDisposed && selectedId != "backpanel" && !busy)
             await LoadSelectedAsync();
     }
@@ -114,7 +111,7 @@ public partial class SystemInfoView : UserControl, IPaletteAware
             return;
         }
 
-        await RunAsync(CollectDisplayConnectionsAsync);
+        await RunAsync(CaptureDisplaySnapshotAsync);
         if (!IsDisposed && selectedId != "display" && !busy)
             await LoadSelectedAsync();
     }

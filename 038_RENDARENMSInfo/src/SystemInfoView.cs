@@ -24,7 +24,7 @@ public partial class SystemInfoView : UserControl, IPaletteAware
   bool busy;
   bool updatingDetailsScroll;
   HashSet<int> sectionRows = [];
-  ThemePalette palette = Themes.SystemDefault.Definition.Palette;
+  ThemePalette palette = ThemePalette.Light;
   Color surface, foreground, muted, border, selection, accent;
   readonly Stack<string> back = new();
   readonly Stack<string> forward = new();

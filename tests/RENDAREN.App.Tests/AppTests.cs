@@ -122,6 +122,18 @@ public sealed class AppTests : IDisposable
     });
 
     [Fact]
+    public void CardsOfTheJoinedToolPartsOpenTheirViewsAsTabs() => OnSta(() =>
+    {
+        using var form = Start();
+        foreach (var (id, view) in new[] { ("boot-editor", "BootView"), ("usb", "UsbView"), ("check-storage", "AdminView") })
+        {
+            form.OpenTool(new ToolEntry(id, id, "system", "", "", ToolKind.Diagnostic, id));
+            Assert.Equal(id, Find<TabControl>(form, "tabs").SelectedTab.Text);
+            Assert.Equal(view, Find<TabControl>(form, "tabs").SelectedTab.Controls[0].GetType().Name);
+        }
+    });
+
+    [Fact]
     public void ThemeSwitchesBetweenLightDarkAndJsonThemes() => OnSta(() =>
     {
         Directory.CreateDirectory(Path.Combine(dir, "Themes"));

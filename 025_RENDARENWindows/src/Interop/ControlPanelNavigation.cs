@@ -54,9 +54,9 @@ public sealed class ControlPanelNavigation : INativeClassFactory, IDisposable
     public OpenControlPanel(IOpenControlPanel native) => sn = native;
     public int GetPath(string name, IntPtr path, uint capacity) => sn.GetPath(name, path, capacity);
     public int GetCurrentView(out int view) => sn.GetCurrentView(out view);
-    public int Open(string name, string page, IntPtr site)
+    public int Open(string name, string page, nint site)
     {
-      IntPtr nav = 0, path = 0;
+      nint nav = 0, path = 0;
       try
       {
         if (site == 0 || QueryService(site, typeof(IControlPanelNavigation).GUID, typeof(IControlPanelNavigation).GUID, out nav) < 0 || nav == 0)

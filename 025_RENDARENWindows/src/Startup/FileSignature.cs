@@ -28,7 +28,8 @@ public static class FileSignature
      try
      {
          using var certificate = X509Certificate.CreateFromSignedFile(path);
-         return new X509Certificate2(certificate);
+         // Mono answers a file without a signature with an empty certificate.
+         return certificate.Handle == IntPtr.Zero ? null : new X509Certificate2(certificate);
      }
      catch (Exception ex) when (ex is CryptographicException or IOException or UnauthorizedAccessException)
      {
@@ -61,6 +62,8 @@ public static class FileSignature
 
  static (SignatureState State, uint Error, byte[]? Certificate) Verify(string path)
  {
+     if (!OperatingSystem.IsWindows())
+         return (SignatureState.Unknown, 0, null);
      var info = new WinTrustFileInfo
      {
          cbStruct = (uint)Marshal.SizeOf<WinTrustFileInfo>(),

@@ -15,6 +15,8 @@ public static class PackagedStartup
     /// </summary>
     public static IEnumerable<StartupPackage> ReadPackages(ICollection<string>? warnings = null)
     {
+        if (!OperatingSystem.IsWindows())
+            yield break;
         var manager = new PackageManager();
 
         foreach (var package in manager.FindPackagesForUser(""))

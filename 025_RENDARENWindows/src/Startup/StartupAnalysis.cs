@@ -1,5 +1,3 @@
-using RENDAREN.Localization.Localizers.Windows;
-
 namespace RENDAREN.Windows.Startup;
 
 /// <summary>

@@ -38,7 +38,7 @@ public static partial class StartupCommand
         var bases = Path.IsPathFullyQualified(candidate)
             ? [candidate]
             : new[] { Environment.SystemDirectory, Environment.GetFolderPath(Environment.SpecialFolder.Windows) }
-                .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).Select(static directory => directory.Trim()))
                 .Select(directory => Path.Combine(directory, candidate));
         foreach (var basePath in bases)
         {
@@ -67,6 +67,8 @@ public static partial class StartupCommand
     public static (string Target, string Arguments)? ReadShortcut(string path)
     {
         object? link = null;
+        if (!OperatingSystem.IsWindows())
+            return null;
         try
         {
             link = new ShellLink();
@@ -89,6 +91,10 @@ public static partial class StartupCommand
                 Marshal.FinalReleaseComObject(link);
         }
     }
+
+    [ComImport]
+    [Guid("00021401-0000-0000-C000-000000000046")]
+    private class ShellLink;
 
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

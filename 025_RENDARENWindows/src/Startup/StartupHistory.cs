@@ -57,7 +57,7 @@ public sealed class StartupHistory
 	/// <param name="changedByRendaren">Key of the item changed by the RENDAREN action; its observation carries
 	/// <see cref="StartupObservation.ByRendaren" />.</param>
 	/// <param name="changedKeysByRendaren">Keys of all items changed by the RENDAREN action.</param>
-	public IReadOnlyList<StartupObservation> Observe(IReadOnlyList<StartupEntry> entries, bool packagesComplete = true, string? changedByRendaren = null, DateTime? nowUtc = null, IReadOnlySet<string>? changedKeysByRendaren = null)
+	public IReadOnlyList<StartupObservation> Observe(IReadOnlyList<StartupEntry> entries, bool packagesComplete = true, string? changedByRendaren = null, DateTime? nowUtc = null, ISet<string>? changedKeysByRendaren = null)
 	{
 		var now = nowUtc ?? DateTime.UtcNow;
 		PreviousObservationUtc = document.LastObservedAtUtc;

@@ -106,7 +106,7 @@ public static class StartupInventory
 			yield break;
 		}
 
-		using var key = location.Value.Root.OpenSubKey(location.Value.Path);
+		using var key = location.Value.Hive.OpenSubKey(location.Value.Path);
 		if (key == null)
 		{
 			yield break;

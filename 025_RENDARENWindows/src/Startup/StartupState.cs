@@ -7,5 +7,7 @@ public enum StartupState
   ApprovalWithoutItem,
   PolicyEnabled,
   PolicyDisabled,
-  Unknown
+  Unknown,
+  DefaultEnabled,
+  DefaultDisabled
 }

@@ -137,7 +137,7 @@ public sealed class StartupView : UserControl, IPaletteAware
         signatureTab.Controls.Add(signatureActions);
         objectDetails.TabPages.AddRange([insightTab, signatureTab]);
         Controls.Add(objectDetails);
-        SizeChanged += (_, _) => objectDetails.Height = Math.Clamp(ClientSize.Height / 2, LogicalToDeviceUnits(220), LogicalToDeviceUnits(320));
+        SizeChanged += (_, _) => objectDetails.Height = Math.Clamp(ClientSize.Height / 2, this.LogicalToDeviceUnits(220), this.LogicalToDeviceUnits(320));
         Controls.Add(summary);
         Controls.Add(toolbar);
         content.SizeChanged += (_, _) => historyIntro.MaximumSize = performanceInfo.MaximumSize
@@ -254,7 +254,7 @@ public sealed class StartupView : UserControl, IPaletteAware
             performance = result.Performance;
             applications = StartupApplications.Group(entries);
             readWarnings = warnings;
-            recentChanges = history.Observe(entries, complete: warnings.Count == 0, keys: rendarenChangeKeys);
+            recentChanges = history.Observe(entries, packagesComplete: warnings.Count == 0, changedKeysByRendaren: rendarenChangeKeys);
             rendarenChangeKeys.Clear();
             analysis = StartupAnalysis.Analyze(entries, recentChanges);
             performanceInfo.Text = performance.Error is null ? RENDAREN.Windows.Strings.Startup_PerformanceIntro : RENDAREN.Windows.Strings.Startup_PerformanceUnavailable;
@@ -617,7 +617,7 @@ public sealed class StartupView : UserControl, IPaletteAware
             });
         }
         if (entry.CanDisable) AddAction(RENDAREN.Windows.Strings.Startup_Disable, () => Change(StartupChange.Disable));
-        if (entry.CanRemove && findings.Any(f => f.Kind is StartupFindingKind.ApprovalWithoutItem or StartupFindingKind.MissingTarget))
+        if (entry.CanRemove && findings.Any(f => f.Kind is StartupFindingKind.Orphan or StartupFindingKind.MissingFile))
             AddAction(RENDAREN.Windows.Strings.Startup_Remove, () => Change(StartupChange.Remove));
         if (findings.Any(f => f.Kind == StartupFindingKind.Signature) && entry.TargetExists)
         {

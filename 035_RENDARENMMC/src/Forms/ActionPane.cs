@@ -140,7 +140,7 @@ public partial class ActionPane : UserControl, IPaletteAware
     }
 
     /// <summary>Rechnet einen logischen Wert in die am Bereich eingestellten Geräteeinheiten um.</summary>
-    private int P(int logical) => LogicalToDeviceUnits(logical);
+    private int P(int logical) => this.LogicalToDeviceUnits(logical);
 
     /// <summary>Zeilenhöhe: die Angabe (logische Größen), nie weniger als die Schrift samt Linienabstand verlangt.</summary>
     private int RowHeight(int logical, Font font) => Math.Max(P(logical), font.Height + P(6));

@@ -48,7 +48,7 @@ internal sealed class PendingSnapIn
     public IComponentData? ComponentData { get; init; }
 
     /// The CLR-loaded form of the snap-in, if any.
-    public FxLoadedSnapIn? Fx { get; init; }
+    public object? Fx { get; init; } // FxLoadedSnapIn once the .NET snap-in host (M2) is in the build
 
     /// The snap-in has been saved; once set, <see cref="Discard"/> does nothing.
     public bool Committed { get; set; }

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using RENDAREN.MMC.Hosting;
 using RENDAREN.MMC.Theming;
 using RENDAREN.UI.WinForms;
-using static RENDAREN.MMC.Forms.Strings;
+using static RENDAREN.MMC.Strings;
 
 namespace RENDAREN.MMC.Forms
 {

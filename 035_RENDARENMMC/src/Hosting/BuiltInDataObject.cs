@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 using RENDAREN.MMC.Native;
+using IDataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
 
 namespace RENDAREN.MMC.Hosting;
 

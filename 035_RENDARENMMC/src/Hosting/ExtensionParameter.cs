@@ -7,6 +7,8 @@ internal sealed record ExtensionParameter(string Name, bool Required, string? De
     /// <summary>Reads a script's top-level param() block.</summary>
     public static IReadOnlyList<ExtensionParameter> Read(string content)
     {
+        // Without a param() block there is nothing to read, so PowerShell's parser (absent off Windows) is not needed.
+        if (!System.Text.RegularExpressions.Regex.IsMatch(content, @"(?im)^\s*param\s*\(")) return [];
         if (PowerShellCompatibility.Load() is null) throw new InvalidDataException(Strings.Extensions_InvalidHeaders);
         return ParseCore(content);
     }

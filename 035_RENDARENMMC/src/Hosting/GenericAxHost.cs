@@ -26,7 +26,7 @@ internal sealed class GenericAxHost : AxHost
     // unaware context; both thread settings are restored afterwards.
     protected override void CreateHandle()
     {
-        if (DeviceDpi <= 96)
+        if (this.DeviceDpi <= 96)
         {
             base.CreateHandle();
             return;
@@ -126,6 +126,6 @@ internal sealed class GenericAxHost : AxHost
         [DllImport("user32.dll")]
         public static extern nint SetThreadDpiAwarenessContext(nint dpiContext);
 
-        public static readonly nint DPI_AWARENESS_CONTEXT_UNAWARE_GDISCALED = new(-5);
+        public static readonly nint DPI_AWARENESS_CONTEXT_UNAWARE_GDISCALED = (nint)(-5);
     }
 }

@@ -87,7 +87,7 @@ internal sealed record ExtensionScript(
         var id = Required("id");
         if (!System.Text.RegularExpressions.Regex.IsMatch(id, @"^[a-zA-Z0-9][a-zA-Z0-9._-]{0,79}$"))
             throw new InvalidDataException(Strings.Extensions_InvalidHeaders);
-        var snapIns = Required("snapin").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var snapIns = Required("snapin").Split(';').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
         if (snapIns.Length == 0 || snapIns.Any(s => s.Contains('*'))) throw new InvalidDataException(Strings.Extensions_InvalidHeaders);
         var suffix = (culture ?? System.Globalization.CultureInfo.CurrentUICulture).TwoLetterISOLanguageName;
         var title = Required("title");

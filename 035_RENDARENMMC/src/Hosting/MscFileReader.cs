@@ -43,6 +43,16 @@ internal static class MscFileReader
                 rootNodes.AddRange(CollectSnapIns(child, stringTables, binaries, viewId));
         }
 
+        // The top node is the console root folder; the writer adds it back around the snap-ins.
+        string rootName = "Console Root";
+        int? rootNodeId = null;
+        if (rootNodes is [{ } consoleRoot] && consoleRoot.Clsid == BuiltInSnapIns.FolderClsid)
+        {
+            rootName = consoleRoot.Name ?? rootName;
+            rootNodeId = consoleRoot.NodeId;
+            rootNodes = consoleRoot.Children.ToList();
+        }
+
         var stringTable = ConsoleStringTable.FromFile(root);
         var extensionSelection = ExtensionSelection.FromConsoleFile(root);
         void UseDocumentState(IEnumerable<MscSnapInEntry> list)
@@ -63,6 +73,8 @@ internal static class MscFileReader
             Frame = ReadFrame(root),
             Columns = ReadColumns(root),
             Source = document,
+            RootName = rootName,
+            RootNodeId = rootNodeId,
         };
     }
 

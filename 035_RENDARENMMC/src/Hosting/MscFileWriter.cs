@@ -248,7 +248,7 @@ internal static class MscFileWriter
         BitConverter.GetBytes(-1).CopyTo(data, 16);            // image index
 
         return new MscSnapInEntry(BuiltInSnapIns.FolderClsid, name, data,
-            isFx: false, isPreload: true, children) { NodeId = nodeId };
+            false, true, children) { NodeId = nodeId };
     }
 
     /// <summary>Saved bitmaps, in binary-pool order (empty when the source had none).</summary>

@@ -43,14 +43,14 @@ static class PowerShellCompatibility
 
     public static System.Reflection.Assembly Load()
     {
-        var loaded = System.Runtime.Loader.AssemblyLoadContext.Default.Assemblies
+        var loaded = AppDomain.CurrentDomain.GetAssemblies()
             .FirstOrDefault(a => a.GetName().Name == AutomationFileName.Replace(".dll", ""));
         if (loaded is not null)
             return loaded;
 
         var path = PatchedPath.Value;
         return path is null ? null :
-            System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromAssemblyPath(path);
+            System.Reflection.Assembly.LoadFrom(path);
     }
 
     // A copy in the user cache with the Import-Module

@@ -55,7 +55,7 @@ internal static class PropertyChangeNotifications
     {
         // Install runs at most once. A second call returns here even when the first registration
         // failed, because _factory is set before registering and the HRESULT is only traced.
-        if (_factory != null)
+        if (_factory != null || !OperatingSystem.IsWindows()) // the NodeManager hook is a COM registration: Windows only
         {
             return;
         }

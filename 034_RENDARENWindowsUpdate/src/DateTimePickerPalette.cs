@@ -1,0 +1,14 @@
+using RENDAREN.Theming;
+using RENDAREN.UI.WinForms;
+
+namespace RENDAREN.WindowsUpdate;
+
+// RendarenDateTimePicker (022) lacks the ApplyPalette that UpdateScheduleDialog calls.
+internal static class DateTimePickerPalette
+{
+    public static void ApplyPalette(this RendarenDateTimePicker picker, ThemePalette palette)
+    {
+        picker.BackColor = picker.CalendarMonthBackground = palette.Surface;
+        picker.ForeColor = picker.CalendarForeColor = palette.Text;
+    }
+}

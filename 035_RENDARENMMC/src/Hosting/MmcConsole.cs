@@ -1,0 +1,152 @@
+using System.Xml.Linq;
+
+namespace RENDAREN.MMC.Hosting;
+
+/// <summary>
+/// An open console: its tree of snap-in sessions, the file's string table, view and column settings, and the
+/// .mmcx/.mxl content it came from. Reads and writes .msc, .mmcx and .mxl.
+/// </summary>
+internal sealed class MmcConsole : IDisposable
+{
+    private readonly SynchronizationContext? _ui = SynchronizationContext.Current;
+
+    public List<ScopeNode> Roots { get; } = [];
+    public string RootName { get; set; } = Strings.MainForm_ConsoleRoot;
+    public ConsoleStringTable StringTable { get; private set; } = new();
+    public MscConsoleFile? File { get; private set; }
+    public MmcxDocument? Content { get; private set; }
+    public string? FilePath { get; private set; }
+    /// <summary>Snap-ins that could not be loaded, with the reason.</summary>
+    public List<string> Problems { get; } = [];
+    /// <summary>Mounts whose parent node no longer exists.</summary>
+    public List<MmcxMount> LostMounts { get; } = [];
+
+    public void PostToUiThread(Action action)
+    {
+        if (_ui != null) _ui.Post(_ => action(), null);
+        else action();
+    }
+
+    public static MmcConsole Open(string path)
+    {
+        var console = new MmcConsole { FilePath = Path.GetFullPath(path) };
+        string ext = Path.GetExtension(path).ToLowerInvariant();
+        if (ext is ".mmcx" or ".mxl")
+        {
+            Dictionary<string, byte[]> parts = [];
+            if (ext == ".mmcx") (console.Content, parts) = MmcxDocument.ReadPackage(path);
+            else console.Content = MmcxDocument.FromXml(XDocument.Load(path));
+            console.Load(console.ReadMain(console.Content, parts, Path.GetDirectoryName(console.FilePath)!));
+            foreach (var mount in console.Content.Mounts) console.Mount(mount, Path.GetDirectoryName(console.FilePath)!);
+        }
+        else console.Load(MscFileReader.Read(path));
+        return console;
+    }
+
+    private MscConsoleFile ReadMain(MmcxDocument content, Dictionary<string, byte[]> parts, string directory)
+    {
+        if (content.ConsolePart is { } part && parts.TryGetValue(part.TrimStart('/'), out var bytes))
+        {
+            string temp = Path.Combine(Path.GetTempPath(), "rendaren-mmcx-" + Guid.NewGuid().ToString("N") + ".msc");
+            System.IO.File.WriteAllBytes(temp, bytes);
+            try { return MscFileReader.Read(temp); } finally { System.IO.File.Delete(temp); }
+        }
+        string? source = content.ConsolePart ?? content.ConsoleSource;
+        if (source == null) throw new InvalidDataException(Strings.MainForm_ConsoleHasNeitherAPartInThePackageNorASource);
+        return MscFileReader.Read(Path.Combine(directory, source));
+    }
+
+    private void Load(MscConsoleFile file)
+    {
+        File = file;
+        StringTable = file.StringTable ?? new ConsoleStringTable();
+        RootName = file.RootName;
+        foreach (var entry in file.SnapIns) Roots.Add(CreateNode(entry, null));
+    }
+
+    private ScopeNode CreateNode(MscSnapInEntry entry, ScopeNode? parent)
+    {
+        var info = SnapInRegistry.Find(entry.Clsid, entry.IsFx) ?? new SnapInInfo { Clsid = entry.Clsid, Name = entry.Name ?? entry.Clsid.ToString("B"), IsFx = entry.IsFx, Standalone = true };
+        SnapInSession session;
+        try { session = SnapInSession.Create(this, info, entry.ComponentDataStream, entry); }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            SnapInDiagnostics.Trace($"MmcConsole: '{info.Name}' failed: {e}");
+            session = SnapInSession.Create(this, new SnapInInfo { Clsid = Guid.Empty, Name = info.Name }, null, entry);
+        }
+        if (session.UnavailableReason != null) Problems.Add(session.UnavailableReason);
+        var node = new ScopeNode(session, parent);
+        foreach (var child in entry.Children) node.Children.Add(CreateNode(child, node));
+        return node;
+    }
+
+    /// <summary>Adds a console's snap-ins under the node its mount names; a mount whose node is gone is listed in <see cref="LostMounts"/>.</summary>
+    private void Mount(MmcxMount mount, string directory)
+    {
+        List<ScopeNode> siblings = Roots;
+        ScopeNode? parent = null;
+        foreach (var item in mount.ParentItems)
+        {
+            parent = siblings.FirstOrDefault(n => n.DisplayName == item.Name);
+            if (parent == null) { LostMounts.Add(mount); return; }
+            siblings = parent.Children;
+        }
+        foreach (var entry in MscFileReader.Read(Path.Combine(directory, mount.Source)).SnapIns) siblings.Add(CreateNode(entry, parent));
+    }
+
+    public ScopeNode Add(SnapInSession session, ScopeNode? parent)
+    {
+        var node = new ScopeNode(session, parent);
+        (parent?.Children ?? Roots).Add(node);
+        return node;
+    }
+
+    public void Remove(ScopeNode node)
+    {
+        (node.Parent?.Children ?? Roots).Remove(node);
+        void Destroy(ScopeNode n) { n.Session.Destroy(); n.Children.ForEach(Destroy); }
+        Destroy(node);
+    }
+
+    /// <summary>The console as a console file: every node saves its own state through its snap-in.</summary>
+    public MscConsoleFile ToFile(MscViewState? view = null)
+    {
+        MscSnapInEntry Entry(ScopeNode node) => new(node.Session.Info.Clsid, node.DisplayName, node.Session.Save(), node.Session.Info.IsFx,
+            true, node.Children.Select(Entry).ToList())
+        { NodeId = node.Session.Saved?.NodeId, SavedState = node.Session.Saved?.SavedState.Clone() ?? new SnapInSavedState() };
+        var entries = Roots.Select(Entry).ToList();
+        return File is { } file
+            ? file with { SnapIns = entries, StringTable = StringTable, RootName = RootName, View = view ?? file.View }
+            : new MscConsoleFile(entries) { StringTable = StringTable, RootName = RootName, View = view };
+    }
+
+    /// <summary>Saves as .msc, or as .mmcx/.mxl: <paramref name="embed"/> puts the console into the package, otherwise it is written to its source .msc.</summary>
+    public void Save(string path, bool embed = true, MscViewState? view = null)
+    {
+        string ext = Path.GetExtension(path).ToLowerInvariant();
+        var file = ToFile(view);
+        if (ext is not (".mmcx" or ".mxl")) { MscFileWriter.Write(path, file); File = file; FilePath = Path.GetFullPath(path); return; }
+        string directory = Path.GetDirectoryName(Path.GetFullPath(path))!;
+        string source = Content?.ConsoleSource ?? Path.GetFileNameWithoutExtension(path) + ".msc";
+        var content = new MmcxDocument { ConsoleId = Content?.ConsoleId ?? Guid.NewGuid(), ConsoleSource = source, Mounts = Content?.Mounts ?? [], Source = Content?.Source };
+        if (ext == ".mmcx" && embed)
+        {
+            string temp = Path.GetTempFileName();
+            try { MscFileWriter.Write(temp, file); MmcxDocument.WritePackage(path, content, System.IO.File.ReadAllBytes(temp)); }
+            finally { System.IO.File.Delete(temp); }
+        }
+        else
+        {
+            MscFileWriter.Write(Path.Combine(directory, source), file);
+            if (ext == ".mmcx") MmcxDocument.WritePackage(path, content, null);
+            else content.ToXml().Save(path);
+        }
+        File = file; Content = content; FilePath = Path.GetFullPath(path);
+    }
+
+    public void Dispose()
+    {
+        void Destroy(ScopeNode n) { n.Session.Destroy(); n.Children.ForEach(Destroy); }
+        Roots.ForEach(Destroy);
+    }
+}

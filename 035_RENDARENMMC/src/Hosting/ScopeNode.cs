@@ -1,0 +1,10 @@
+namespace RENDAREN.MMC.Hosting;
+
+/// <summary>One node of the console tree: a snap-in's root node under the console root or under another snap-in.</summary>
+internal sealed class ScopeNode(SnapInSession session, ScopeNode? parent)
+{
+    public SnapInSession Session { get; } = session;
+    public ScopeNode? Parent { get; set; } = parent;
+    public List<ScopeNode> Children { get; } = [];
+    public string DisplayName => Session.DisplayName;
+}

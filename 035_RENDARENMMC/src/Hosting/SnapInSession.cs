@@ -1,0 +1,150 @@
+using System.Runtime.InteropServices;
+using RENDAREN.MMC.Interop;
+using IDataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
+
+namespace RENDAREN.MMC.Hosting;
+
+/// <summary>
+/// One loaded snap-in: its IComponentData, its view (IComponent) and its saved state. Built-in snap-ins run as
+/// managed objects; the session is the console they are initialized with and serves them its string table.
+/// Native snap-ins need COM activation, which only Windows has: elsewhere the session stays "not available".
+/// </summary>
+internal sealed class SnapInSession : IStringTable
+{
+    private readonly MmcConsole _console;
+    private IComponent? _component;
+
+    private SnapInSession(MmcConsole console, SnapInInfo info, IComponentData? data, string? unavailable)
+    {
+        _console = console; Info = info; ComponentData = data; UnavailableReason = unavailable;
+    }
+
+    public SnapInInfo Info { get; }
+    public IComponentData? ComponentData { get; }
+    /// <summary>Why the snap-in could not be loaded; null when it runs.</summary>
+    public string? UnavailableReason { get; }
+    public bool IsDestroyed { get; private set; }
+    /// <summary>The saved node, kept whole for a snap-in that could not be loaded so that saving loses nothing.</summary>
+    public MscSnapInEntry? Saved { get; init; }
+
+    public static SnapInSession Create(MmcConsole console, SnapInInfo info, byte[]? state, MscSnapInEntry? saved = null)
+    {
+        IComponentData? data = BuiltInSnapIns.TryCreate(info);
+        string? reason = null;
+        if (data == null)
+        {
+            if (!OperatingSystem.IsWindows() || info.IsFx) reason = string.Format(Strings.SnapInSession_CocreateinstanceReturnedNullFor, info.Name);
+            else
+            {
+                try { data = Activator.CreateInstance(Type.GetTypeFromCLSID(info.Clsid, true)!) as IComponentData; }
+                catch (Exception e) when (e is COMException or InvalidCastException or NotImplementedException) { reason = e.Message; }
+                reason ??= data == null ? string.Format(Strings.SnapInSession_DoesNotImplementIcomponentdata, info.Name) : null;
+            }
+        }
+        var session = new SnapInSession(console, info, data, reason) { Saved = saved };
+        if (data == null) return session;
+        data.Initialize(session);
+        if (state is { Length: > 0 } && data is IPersistStreamImplementation persist) persist.Load(new ManagedStream(new MemoryStream(state)));
+        return session;
+    }
+
+    public string DisplayName
+    {
+        get
+        {
+            if (ComponentData == null) return Saved?.Name ?? Info.Name;
+            var item = new SCOPEDATAITEM { mask = MmcConsts.SDI_STR };
+            ComponentData.GetDisplayInfo(ref item);
+            return item.displayname != IntPtr.Zero ? Marshal.PtrToStringUni(item.displayname) ?? Info.Name : Info.Name;
+        }
+    }
+
+    public IComponent? Component
+    {
+        get
+        {
+            if (_component == null && ComponentData != null)
+            {
+                ComponentData.CreateComponent(out object component);
+                _component = (IComponent)component;
+                _component.Initialize(this);
+            }
+            return _component;
+        }
+    }
+
+    /// <summary>The result view the snap-in asks for (a URL for a link), or null for none.</summary>
+    public string? ResultViewType
+    {
+        get
+        {
+            if (Component is not { } component || component.GetResultViewType(IntPtr.Zero, out IntPtr type, out _) != 0 || type == IntPtr.Zero) return null;
+            try { return Marshal.PtrToStringUni(type); } finally { Marshal.FreeCoTaskMem(type); }
+        }
+    }
+
+    public void Rename(string name)
+    {
+        IntPtr text = Marshal.StringToCoTaskMemUni(name);
+        try { ComponentData?.Notify(null!, MMC_NOTIFY_TYPE.MMCN_RENAME, IntPtr.Zero, text); }
+        finally { Marshal.FreeCoTaskMem(text); }
+    }
+
+    /// <summary>The snap-in's state as it saves it, or what was read when it could not be loaded.</summary>
+    public byte[]? Save()
+    {
+        if (ComponentData is not IPersistStreamImplementation persist) return Saved?.ComponentDataStream;
+        var stream = new ManagedStream(new MemoryStream());
+        persist.Save(stream, true);
+        return stream.ToArray();
+    }
+
+    public IDataObject? TryGetScopeDataObject(ScopeNode node)
+    {
+        if (ComponentData == null) return null;
+        ComponentData.QueryDataObject(IntPtr.Zero, DATA_OBJECT_TYPES.CCT_SCOPE, out var data);
+        return data;
+    }
+
+    public void NotifyPropertyChange(MmcConsole console, object snapInObject, bool scopePane, nint param)
+    {
+        if (snapInObject is IComponent component) component.Notify(null!, MMC_NOTIFY_TYPE.MMCN_PROPERTY_CHANGE, IntPtr.Zero, param);
+        else ComponentData?.Notify(null!, MMC_NOTIFY_TYPE.MMCN_PROPERTY_CHANGE, (nint)(scopePane ? 1 : 0), param);
+    }
+
+    public void Destroy()
+    {
+        if (IsDestroyed) return;
+        IsDestroyed = true;
+        _component?.Destroy(IntPtr.Zero);
+        ComponentData?.Destroy();
+        PropertyChangeNotifications.ReleaseSession(this);
+    }
+
+    // ---- IStringTable over the console file's table, owned by this snap-in's CLSID ----
+    private ConsoleStringTable Table => _console.StringTable;
+
+    int IStringTable.AddString(string pszAdd, out uint pStringID) { pStringID = (uint)Table.Add(Info.Clsid, pszAdd); return 0; }
+
+    int IStringTable.GetString(uint StringID, uint cchBuffer, IntPtr lpBuffer, IntPtr pcchOut)
+    {
+        if (Table.Get((int)StringID) is not { } text) return unchecked((int)0x80070490);
+        int n = Math.Min(text.Length, (int)cchBuffer - 1);
+        Marshal.Copy(text.ToCharArray(0, n), 0, lpBuffer, n);
+        Marshal.WriteInt16(lpBuffer, n * 2, 0);
+        if (pcchOut != IntPtr.Zero) Marshal.WriteInt32(pcchOut, n);
+        return 0;
+    }
+
+    int IStringTable.GetStringLength(uint StringID, out uint pcchString)
+    {
+        string? text = Table.Get((int)StringID);
+        pcchString = (uint)(text?.Length ?? 0);
+        return text == null ? unchecked((int)0x80070490) : 0;
+    }
+
+    int IStringTable.DeleteString(uint StringID) => Table.Delete(Info.Clsid, (int)StringID) ? 0 : unchecked((int)0x80070490);
+    int IStringTable.DeleteAllStrings() { Table.DeleteAll(Info.Clsid); return 0; }
+    int IStringTable.FindString(string pszFind, out uint pStringID) { int? id = Table.Find(Info.Clsid, pszFind); pStringID = (uint)(id ?? 0); return id == null ? 1 : 0; }
+    int IStringTable.Enumerate(out IntPtr ppEnum) { ppEnum = IntPtr.Zero; return unchecked((int)0x80004001); }
+}

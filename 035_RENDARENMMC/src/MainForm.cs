@@ -1,0 +1,276 @@
+using RENDAREN.MMC.Forms;
+using RENDAREN.MMC.Hosting;
+using RENDAREN.MMC.Theming;
+using RENDAREN.Theming;
+using RENDAREN.UI.WinForms;
+
+namespace RENDAREN.MMC;
+
+/// <summary>
+/// The console window: the console tree, the result pane (the selected node's children, or the link it shows),
+/// the actions pane, and the File / Action / View / Help menus.
+/// </summary>
+internal sealed class MainForm : Form
+{
+    private readonly TreeView _tree = new() { Dock = DockStyle.Left, Width = 240, HideSelection = false, LabelEdit = true };
+    private readonly ListView _list = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
+    private readonly ActionPane _actions = new() { Dock = DockStyle.Right, Width = 200 };
+    private readonly Splitter _treeSplitter = new() { Dock = DockStyle.Left }, _actionsSplitter = new() { Dock = DockStyle.Right };
+    private readonly LinkLabel _link = new() { Dock = DockStyle.Fill, Visible = false, Padding = new Padding(12) };
+    private readonly StatusStrip _status = new();
+    private readonly ToolStripStatusLabel _statusText = new();
+    private readonly MenuStrip _menu = new();
+    private readonly ExtensionCatalog _extensions = new();
+    private MmcConsole _console = new();
+
+    public MainForm(string? path)
+    {
+        Text = Strings.MainForm_MmcSnapInHost;
+        Size = new Size(1000, 680);
+        _list.Columns.Add(Strings.MainForm_Name, 260);
+        _list.Columns.Add(Strings.MainForm_Description, 300);
+        _status.Items.Add(_statusText);
+        _link.LinkClicked += (_, _) => EventCrashRouting.OpenLink(_link.Text);
+        BuildMenu();
+        Controls.AddRange([_list, _link, _actionsSplitter, _actions, _treeSplitter, _tree, _menu, _status]);
+        MainMenuStrip = _menu;
+        _tree.AfterSelect += (_, _) => ShowSelection();
+        _tree.AfterLabelEdit += (_, e) => { if (e.Label is { Length: > 0 } name) Rename(e.Node, name); else e.CancelEdit = true; };
+        _list.DoubleClick += (_, _) => { if (_list.SelectedItems.Count == 1 && _list.SelectedItems[0].Tag is TreeNode n) _tree.SelectedNode = n; };
+        _actions.ActionInvoked += (_, _) => ShowSelection();
+        if (path != null) Load += (_, _) => OpenConsole(path);
+        else FillTree();
+    }
+
+    /// <summary>The dividers the theme paints.</summary>
+    internal IReadOnlyList<Control> Dividers => [_treeSplitter, _actionsSplitter];
+
+    internal MmcConsole Console => _console;
+
+    internal IReadOnlyList<ToolStripItem> MenuItems => _menu.Items.Cast<ToolStripItem>().ToList();
+
+    internal void UseStandaloneChrome() => Icon = null;
+
+    internal void ApplyRendarenOwnedMenus(ThemePalette palette) => _menu.Renderer = new DarkToolStripRenderer();
+
+    private void BuildMenu()
+    {
+        var file = new ToolStripMenuItem(Strings.MainForm_File);
+        file.DropDownItems.Add(Strings.MainForm_New, null, (_, _) => { _console.Dispose(); _console = new MmcConsole(); FillTree(); });
+        file.DropDownItems.Add(Strings.MainForm_Open, null, (_, _) => Open());
+        file.DropDownItems.Add(Strings.MainForm_SaveAs, null, (_, _) => SaveAs());
+        file.DropDownItems.Add(Strings.MainForm_AddRemoveSnapIn, null, (_, _) => AddRemoveSnapIns());
+        file.DropDownItems.Add(new ToolStripSeparator());
+        file.DropDownItems.Add(Strings.MainForm_EXit, null, (_, _) => Close());
+        var action = new ToolStripMenuItem(Strings.MainForm_Action);
+        action.DropDownItems.Add(Strings.MainForm_Rename, null, (_, _) => _tree.SelectedNode?.BeginEdit());
+        action.DropDownItems.Add(Strings.MainForm_Delete, null, (_, _) => DeleteSelected());
+        action.DropDownItems.Add(Strings.MainForm_Refresh, null, (_, _) => ShowSelection());
+        action.DropDownItems.Add(Strings.MainForm_Properties, null, (_, _) => ShowProperties());
+        action.DropDownItems.Add(Strings.MainForm_ExportList, null, (_, _) => ExportList());
+        action.DropDownItems.Add(Strings.MainForm_CopyListAsText, null, (_, _) => { if (ListText() is { Length: > 0 } text) Clipboard.SetText(text); });
+        action.DropDownItems.Add(Strings.MainForm_AnalyzeCrash, null, (_, _) => AnalyzeCrash());
+        action.DropDownItems.Add(Strings.MainForm_EditRunScript, null, (_, _) => RunScript());
+        var view = new ToolStripMenuItem(Strings.MainForm_View);
+        foreach (var (text, mode) in new[] { (Strings.MainForm_LargeIcons, View.LargeIcon), (Strings.MainForm_SmallIcons, View.SmallIcon), (Strings.MainForm_List, View.List), (Strings.MainForm_Details, View.Details) })
+            view.DropDownItems.Add(text, null, (_, _) => _list.View = mode);
+        view.DropDownItems.Add(Strings.MainForm_ShowHideConsoleTree, null, (_, _) => _tree.Visible = _treeSplitter.Visible = !_tree.Visible);
+        view.DropDownItems.Add(Strings.MainForm_ShowHideActionsPane, null, (_, _) => _actions.Visible = _actionsSplitter.Visible = !_actions.Visible);
+        var help = new ToolStripMenuItem(Strings.MainForm_Help);
+        help.DropDownItems.Add(Strings.MainForm_HelpForSelection, null, (_, _) => ShowHelp());
+        _menu.Items.AddRange([file, action, view, help]);
+    }
+
+    internal void OpenConsole(string path)
+    {
+        try
+        {
+            var console = MmcConsole.Open(path);
+            _console.Dispose();
+            _console = console;
+            Text = Path.GetFileNameWithoutExtension(path) + " - " + Strings.MainForm_MmcSnapInHost;
+            FillTree();
+            _statusText.Text = string.Format(Strings.MainForm_WasLoaded, Path.GetFileName(path));
+            var problems = console.Problems.Concat(console.LostMounts.Select(m => Strings.MainForm_TheseMountedConsolesWereNotLoadedBecauseTheirNodeNoLongerExists + " " + m.Source)).ToList();
+            if (problems.Count > 0 && Visible)
+                RendarenMessageBox.Show(this, Strings.MainForm_SomeSnapInsCouldNotBeLoaded + Environment.NewLine + string.Join(Environment.NewLine, problems), Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException or System.Xml.XmlException or UnauthorizedAccessException or InvalidOperationException or FormatException)
+        {
+            RendarenMessageBox.Show(this, string.Format(Strings.MainForm_CouldNotLoad, path, e.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+    }
+
+    private void Open()
+    {
+        using var dialog = new OpenFileDialog { Filter = Strings.MainForm_ConsoleFilesMscMmcxMxlMscMmcxMxlMmcConsoleFilesMscMscExtendedCons };
+        if (dialog.ShowDialog(this) == DialogResult.OK) OpenConsole(dialog.FileName);
+    }
+
+    private void SaveAs()
+    {
+        using var dialog = new SaveFileDialog { Filter = Strings.MainForm_MmcConsoleFilesMscMscExtendedConsolesMmcxMmcxMmcxSourceMxlMxlAllF, FileName = _console.FilePath ?? "" };
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        bool embed = true;
+        if (Path.GetExtension(dialog.FileName).Equals(".mmcx", StringComparison.OrdinalIgnoreCase) && _console.Content?.ConsoleSource != null)
+        {
+            var answer = RendarenMessageBox.Show(this, string.Format(Strings.MainForm_TheMainConsoleComesFromYesEmbedItInTheFileSelfContainedAndPortabl, _console.Content.ConsoleSource), Text, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+            if (answer == DialogResult.Cancel) return;
+            embed = answer == DialogResult.Yes;
+        }
+        SaveTo(dialog.FileName, embed);
+    }
+
+    internal void SaveTo(string path, bool embed = true)
+    {
+        if (ConsoleSaveTargets.IsInWindowsDirectory(path)) { RendarenMessageBox.Show(this, Strings.MainForm_SaveIntoWindowsRefused, Text); return; }
+        try { _console.Save(path, embed); _statusText.Text = string.Format(Strings.MainForm_WasSaved, Path.GetFileName(path)); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
+        { RendarenMessageBox.Show(this, string.Format(Strings.MainForm_CouldNotWrite, path, e.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
+    }
+
+    private void FillTree()
+    {
+        _tree.BeginUpdate();
+        _tree.Nodes.Clear();
+        var root = _tree.Nodes.Add(_console.RootName);
+        void Add(TreeNodeCollection into, ScopeNode node)
+        {
+            var item = into.Add(node.DisplayName);
+            item.Tag = node;
+            if (node.Session.UnavailableReason != null) item.ForeColor = SystemColors.GrayText;
+            node.Children.ForEach(c => Add(item.Nodes, c));
+        }
+        _console.Roots.ForEach(n => Add(root.Nodes, n));
+        root.ExpandAll();
+        _tree.EndUpdate();
+        _tree.SelectedNode = root;
+        ShowSelection();
+    }
+
+    private void ShowSelection()
+    {
+        var selected = _tree.SelectedNode;
+        var scope = selected?.Tag as ScopeNode;
+        string? url = scope?.Session.ResultViewType;
+        _link.Visible = url != null && WebAddress.IsSafe(url);
+        _list.Visible = !_link.Visible;
+        _link.Text = url ?? "";
+        _list.BeginUpdate();
+        _list.Items.Clear();
+        foreach (TreeNode child in selected?.Nodes ?? new TreeNode().Nodes)
+            _list.Items.Add(new ListViewItem([child.Text, (child.Tag as ScopeNode)?.Session.UnavailableReason ?? (child.Tag as ScopeNode)?.Session.Info.Name ?? ""]) { Tag = child });
+        _list.EndUpdate();
+        if (scope?.Session.UnavailableReason is { } reason) _statusText.Text = reason;
+        var items = new List<ToolStripItem>
+        {
+            new ToolStripMenuItem(Strings.MainForm_AddRemoveSnapIn, null, (_, _) => AddRemoveSnapIns()),
+            new ToolStripMenuItem(Strings.MainForm_Refresh, null, (_, _) => ShowSelection()),
+            new ToolStripMenuItem(Strings.MainForm_ExportList, null, (_, _) => ExportList()),
+        };
+        if (scope != null)
+        {
+            items.Add(new ToolStripMenuItem(Strings.MainForm_Rename, null, (_, _) => selected!.BeginEdit()));
+            items.Add(new ToolStripMenuItem(Strings.MainForm_Delete, null, (_, _) => DeleteSelected()));
+        }
+        _actions.SetSections([new ActionPaneSection(selected?.Text ?? Strings.MainForm_ConsoleRoot, items)]);
+    }
+
+    private void Rename(TreeNode node, string name)
+    {
+        if (node.Tag is ScopeNode scope) scope.Session.Rename(name);
+        else _console.RootName = name;
+        BeginInvoke(new Action(() => { node.Text = (node.Tag as ScopeNode)?.DisplayName ?? name; ShowSelection(); }));
+    }
+
+    private void DeleteSelected()
+    {
+        if (_tree.SelectedNode?.Tag is not ScopeNode scope) return;
+        _console.Remove(scope);
+        FillTree();
+    }
+
+    /// <summary>Runs the Add/Remove Snap-in dialog and applies what it added and removed.</summary>
+    internal SnapInPickerDialog CreateSnapInPicker()
+    {
+        ConsoleSnapInEntry Entry(ScopeNode node) => new(node, node.DisplayName, null, true, true, node.Children.Select(Entry).ToList());
+        return new SnapInPickerDialog(SnapInRegistry.All(), _console.Roots.Select(Entry).ToList(), _console.RootName, null, Prepare);
+    }
+
+    private PendingSnapIn? Prepare(SnapInInfo info, IWin32Window owner)
+    {
+        var session = SnapInSession.Create(_console, info, null);
+        if (session.UnavailableReason != null) { RendarenMessageBox.Show(owner, session.UnavailableReason, Text); return null; }
+        if (session.ComponentData is BuiltInSnapIn builtIn && !builtIn.RunAddWizard(owner)) { session.Destroy(); return null; }
+        return new PendingSnapIn(info, session.DisplayName, null, session.Destroy) { ComponentData = session.ComponentData, Fx = session };
+    }
+
+    private void AddRemoveSnapIns()
+    {
+        using var dialog = CreateSnapInPicker();
+        if (dialog.ShowDialog(this) != DialogResult.OK) { foreach (var p in dialog.Added) p.Discard(); return; }
+        foreach (var node in dialog.Removed.OfType<ScopeNode>()) _console.Remove(node);
+        foreach (var placement in dialog.Placements)
+            if (placement.Item is PendingSnapIn { Fx: SnapInSession session } pending)
+            {
+                _console.Add(session, placement.Parent as ScopeNode);
+                pending.Committed = true;
+            }
+        FillTree();
+    }
+
+    private void ExportList()
+    {
+        if (_list.Items.Count == 0) { RendarenMessageBox.Show(this, Strings.MainForm_ThereIsNoDataToExport, Text); return; }
+        using var dialog = new SaveFileDialog { Filter = Strings.MainForm_TextFileTabDelimitedTxtTxtAllFiles };
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        try { File.WriteAllText(dialog.FileName, ListText()); }
+        catch (IOException e) { RendarenMessageBox.Show(this, Strings.MainForm_ExportFailed + " " + e.Message, Text); }
+    }
+
+    private string ListText() => string.Join(Environment.NewLine, _list.Items.Cast<ListViewItem>().Select(i => string.Join("\t", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))));
+
+    private void ShowProperties()
+    {
+        if ((_tree.SelectedNode?.Tag as ScopeNode)?.Session.ComponentData is IHostProperties properties) properties.ShowProperties(this);
+        else RendarenMessageBox.Show(this, Strings.PropertySheetHost_ThisItemDoesNotProvideAPropertiesPage, Text);
+    }
+
+    /// <summary>Hands a crash dump to whoever analyses crashes (the App's crash module, else the system).</summary>
+    private void AnalyzeCrash()
+    {
+        using var dialog = new OpenFileDialog { Filter = "Crash dumps (*.dmp)|*.dmp|All files (*.*)|*.*" };
+        if (dialog.ShowDialog(this) == DialogResult.OK) EventCrashRouting.OpenLink(dialog.FileName);
+    }
+
+    private void ShowHelp()
+    {
+        string? name = (_tree.SelectedNode?.Tag as ScopeNode)?.DisplayName;
+        RendarenMessageBox.Show(this, name == null ? Strings.MainForm_NoHelpAvailableNoSnapInSelected : Strings.MainForm_NoHelpIsAvailableFor + " " + name, Text);
+    }
+
+    /// <summary>The extension scripts that fit the selected snap-in, run through the script dialog.</summary>
+    private void RunScript()
+    {
+        if (_tree.SelectedNode?.Tag is not ScopeNode scope) return;
+        _extensions.Reload();
+        var context = ContextFor(scope);
+        var script = _extensions.Scripts.FirstOrDefault(s => s.Matches(context));
+        if (script == null) { RendarenMessageBox.Show(this, string.Join(Environment.NewLine, [Strings.Extensions_Title, .. _extensions.Problems]), Text); return; }
+        using var dialog = new ExtensionScriptDialog(_extensions, script, context);
+        dialog.ShowDialog(this);
+    }
+
+    internal ExtensionContext ContextFor(ScopeNode scope)
+    {
+        var item = new ExtensionItem(scope.DisplayName, scope.DisplayName, null, new Dictionary<string, string>());
+        return new ExtensionContext(new ExtensionSnapIn(scope.Session.Info.Clsid, scope.Session.Info.Name), item, [item], "node",
+            new ExtensionConsole(_console.FilePath ?? "", _console.RootName), Environment.MachineName);
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        _console.Dispose();
+        base.OnFormClosed(e);
+    }
+}

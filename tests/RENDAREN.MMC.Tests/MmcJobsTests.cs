@@ -1,0 +1,175 @@
+using System.Xml.Linq;
+using RENDAREN.MMC.Hosting;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RENDAREN.MMC.Tests;
+
+public sealed class MmcJobsTests : IDisposable
+{
+    readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mmc-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(folder, recursive: true);
+
+    static SnapInInfo Info(Guid clsid) => SnapInRegistry.BuiltIns.First(b => b.Clsid == clsid);
+
+    /// <summary>A built-in snap-in's saved stream: version 1, size 20, name and data string-table ids.</summary>
+    static byte[] Stream(MmcConsole console, Guid owner, string name, string? data)
+    {
+        var bytes = new byte[20];
+        BitConverter.GetBytes(1).CopyTo(bytes, 0);
+        BitConverter.GetBytes(20).CopyTo(bytes, 4);
+        BitConverter.GetBytes(console.StringTable.Add(owner, name)).CopyTo(bytes, 12);
+        BitConverter.GetBytes(data == null ? -1 : console.StringTable.Add(owner, data)).CopyTo(bytes, 16);
+        return bytes;
+    }
+
+    /// <summary>Console Root / Tools (Folder) / Docs (Link to http://localhost/docs).</summary>
+    MmcConsole CreateConsole()
+    {
+        var console = new MmcConsole();
+        var tools = console.Add(SnapInSession.Create(console, Info(BuiltInSnapIns.FolderClsid), Stream(console, BuiltInSnapIns.FolderClsid, "Tools", null)), null);
+        console.Add(SnapInSession.Create(console, Info(BuiltInSnapIns.LinkClsid), Stream(console, BuiltInSnapIns.LinkClsid, "Docs", "http://localhost/docs")), tools);
+        return console;
+    }
+
+    static string Describe(IEnumerable<ScopeNode> nodes) =>
+        string.Join(";", nodes.Select(n => n.DisplayName + "=" + n.Session.ResultViewType + "(" + Describe(n.Children) + ")"));
+
+    [Fact]
+    public void FolderAndLinkConsoleSavesAndReopens()
+    {
+        string path = Path.Combine(folder, "tools.msc");
+        using (var console = CreateConsole())
+        {
+            console.Roots[0].Session.Rename("My Tools");
+            console.Save(path);
+        }
+        using var reopened = MmcConsole.Open(path);
+        Assert.Empty(reopened.Problems);
+        Assert.Equal("Console Root", reopened.RootName);
+        Assert.Equal("My Tools=(Docs=http://localhost/docs())", Describe(reopened.Roots));
+        // Saving again neither nests the tree under another root nor grows the string table.
+        string again = Path.Combine(folder, "again.msc");
+        reopened.Save(again);
+        using var third = MmcConsole.Open(again);
+        Assert.Equal(Describe(reopened.Roots), Describe(third.Roots));
+        Assert.Equal(reopened.StringTable.Strings(BuiltInSnapIns.LinkClsid), third.StringTable.Strings(BuiltInSnapIns.LinkClsid));
+    }
+
+    [Fact]
+    public void MscRoundTripKeepsTreeStringTablesAndColumns()
+    {
+        string path = Path.Combine(folder, "columns.msc");
+        using (var console = CreateConsole())
+        {
+            var columns = new MscColumnSettings(BuiltInSnapIns.FolderClsid, [1, 2, 3], 0, [new MscColumn(1, 120, "Left"), new MscColumn(0, 80, "Right")], 1, true);
+            MscFileWriter.Write(path, console.ToFile() with { Columns = [columns] });
+        }
+        var first = MscFileReader.Read(path);
+        string copy = Path.Combine(folder, "copy.msc");
+        MscFileWriter.Write(copy, first);
+        var second = MscFileReader.Read(copy);
+
+        Assert.Equal(["Tools"], second.SnapIns.Select(s => s.Name));
+        Assert.Equal(["Docs"], second.SnapIns[0].Children.Select(s => s.Name));
+        Assert.Equal(["Docs", "http://localhost/docs"], second.StringTable.Strings(BuiltInSnapIns.LinkClsid));
+        var column = Assert.Single(second.Columns);
+        Assert.Equal(new byte[] { 1, 2, 3 }, column.ColumnSetId);
+        Assert.Equal([(1, 120, "Left"), (0, 80, "Right")], column.Columns.Select(c => (c.Index, c.Width, c.Format)));
+        Assert.Equal((1, true), (column.SortColumn, column.SortDescending));
+    }
+
+    [Fact]
+    public void MmcxPacksUnpacksAndReads()
+    {
+        string package = Path.Combine(folder, "tools.mmcx");
+        using (var console = CreateConsole()) console.Save(package);
+        using (var embedded = MmcConsole.Open(package))
+            Assert.Equal("Tools=(Docs=http://localhost/docs())", Describe(embedded.Roots));
+
+        string unpacked = Path.Combine(folder, "unpacked");
+        MmcxDocument.Unpack(package, unpacked);
+        Assert.True(File.Exists(Path.Combine(unpacked, "consoles", "main.msc")));
+        string repacked = Path.Combine(folder, "repacked.mmcx");
+        MmcxDocument.Pack(Path.Combine(unpacked, "content.mxl"), repacked);
+        using (var console = MmcConsole.Open(repacked))
+            Assert.Equal("Tools=(Docs=http://localhost/docs())", Describe(console.Roots));
+        using (var source = MmcConsole.Open(Path.Combine(unpacked, "content.mxl")))
+            Assert.Equal("Tools=(Docs=http://localhost/docs())", Describe(source.Roots));
+    }
+
+    [Fact]
+    public void SavingAsReferencedMmcxWritesTheSourceConsole()
+    {
+        string package = Path.Combine(folder, "ref.mmcx");
+        using (var console = CreateConsole()) console.Save(package, embed: false);
+        Assert.True(File.Exists(Path.Combine(folder, "ref.msc")));
+        using var reopened = MmcConsole.Open(package);
+        Assert.Equal("Tools=(Docs=http://localhost/docs())", Describe(reopened.Roots));
+    }
+
+    [Fact]
+    public void ConsoleNamingAnUnknownSnapInReportsItAndKeepsItsState()
+    {
+        string path = Path.Combine(folder, "native.msc");
+        var services = new Guid("58221C66-EA27-11CF-ADCF-00AA00A80033");
+        using (var console = CreateConsole())
+            MscFileWriter.Write(path, console.ToFile() with { SnapIns = [new MscSnapInEntry(services, "Services", [9, 8, 7], false, true, [])] });
+        using var reopened = MmcConsole.Open(path);
+        var problem = Assert.Single(reopened.Problems);
+        Assert.Contains("Services", problem);
+        string saved = Path.Combine(folder, "saved.msc");
+        reopened.Save(saved);
+        Assert.Equal(new byte[] { 9, 8, 7 }, MscFileReader.Read(saved).SnapIns[0].ComponentDataStream);
+    }
+
+    [Fact]
+    public void AddRemoveSnapInDialogListsTheBuiltIns()
+    {
+        using var form = new MainForm(null);
+        using var dialog = form.CreateSnapInPicker();
+        dialog.CreateControl();
+        var names = Controls(dialog).OfType<ListView>().SelectMany(l => l.Items.Cast<ListViewItem>()).Select(i => i.Text).ToList();
+        Assert.Contains("Folder", names);
+        Assert.Contains("Link to web address", names);
+    }
+
+    static IEnumerable<Control> Controls(Control root) => root.Controls.Cast<Control>().SelectMany(c => Controls(c).Prepend(c));
+}
+
+public sealed class ExtensionScriptTests : IDisposable
+{
+    readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mmc-ext-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(folder, recursive: true);
+
+    [Fact]
+    public void ExtensionScriptRunsAndShowsItsOutput()
+    {
+        string pwsh = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".rendaren", "pwsh");
+        Environment.SetEnvironmentVariable("PATH", pwsh + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        File.WriteAllText(Path.Combine(folder, "hello.ps1"),
+            "# rendaren.id: hello\n# rendaren.snapin: Folder\n# rendaren.title: Say hello\n# rendaren.confirm: false\n'Hello from ' + $RendarenContext.Node.Name\n");
+        var catalog = new ExtensionCatalog(folder);
+        catalog.Reload();
+        Assert.Empty(catalog.Problems);
+        using var form = new MainForm(null);
+        using var console = new MmcConsole();
+        var node = console.Add(SnapInSession.Create(console, SnapInRegistry.BuiltIns[0], null), null);
+        var context = form.ContextFor(node);
+        var script = Assert.Single(catalog.Scripts, s => s.Matches(context));
+
+        using var dialog = new RENDAREN.MMC.Forms.ExtensionScriptDialog(catalog, script, context);
+        dialog.Show();
+        Descendants(dialog).OfType<Button>().Single(b => b.Text == Strings.Extensions_Run).PerformClick();
+        var output = Descendants(dialog).OfType<TextBox>().Single(t => t.Multiline);
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!dialog.WasExecuted || output.Text == Strings.Extensions_Running) { Application.DoEvents(); Thread.Sleep(20); Assert.True(DateTime.UtcNow < deadline, output.Text); }
+        Assert.True(dialog.Succeeded, output.Text);
+        Assert.Contains("Hello from Folder", output.Text);
+    }
+
+    static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
+}
