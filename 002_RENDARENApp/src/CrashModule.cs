@@ -8,6 +8,10 @@ namespace RENDAREN.App;
 /// <summary>The crash analyzer, as an embedded module.</summary>
 internal sealed partial class CrashModule : IRendarenModule
 {
+    public ModuleDescriptor Descriptor { get; }
+
+    public IReadOnlyList<ModuleTool> Tools { get; }
+
     public CrashModule()
     {
         Descriptor = new ModuleDescriptor("rendaren.crash", Strings.Module_Crash, new Version(0, 1));
@@ -31,6 +35,8 @@ internal sealed partial class CrashModule : IRendarenModule
 
     private sealed partial class View : IRendarenView, IRendarenNavigableView
     {
+        private readonly CrashView content;
+
         public View()
         {
             content = new CrashView();

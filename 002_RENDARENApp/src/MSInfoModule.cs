@@ -25,8 +25,7 @@ internal sealed class MSInfoModule : IRendarenModule
 
     /// <summary>The module's diagnostic sources, resolved the same way the views resolve them (the shared
     /// <see cref="SystemSnapshotSources"/> resolver).</summary>
-    // SystemSnapshotSources stays out of the build until 023's map types build; 038's own sources stand in.
-    internal IReadOnlyList<ReportSnapshotProvider> SnapshotProviders() => ReportSnapshots.Defaults().ToArray();
+    internal IReadOnlyList<ReportSnapshotProvider> SnapshotProviders() => SystemSnapshotSources.For(context).ToArray();
 
     public IRendarenView CreateView(string toolId) =>
         toolId == "system-history" ? new HistoryView(context) : new View(context);
@@ -41,7 +40,7 @@ internal sealed class MSInfoModule : IRendarenModule
         {
             content = new SystemInfoView
             {
-                SnapshotProviders = ReportSnapshots.Defaults().ToArray(),
+                SnapshotProviders = SystemSnapshotSources.For(context).ToArray(),
                 OpenSnapshot = (snapshot, computer) =>
                 {
                     if (snapshot.ToolId is null || context?.OpenDiagnostic is null) return false;

@@ -26,7 +26,7 @@ internal static class SystemSnapshotSources
                 : Task.FromException(new InvalidOperationException(
                     "Module unavailable: " + module)));
 
-        foreach (var source in ReportSnapshots.Defaults(includeSystemSnapshot: false))
+        foreach (var source in ReportSnapshots.Defaults(includeUnavailableSources: false))
         {
             yield return source with
             {
@@ -54,8 +54,8 @@ internal static class SystemSnapshotSources
         yield return Provider("boot", "Boot / BCD", ".cpsboot", "boot-editor", "rendaren.boot", (path, token) => Task.Run(() => new WmiBcdStore().Read().Save(path), token));
         yield return Provider("startup", "Startup", ".json", null, "rendaren.windows", (path, token) => Task.Run(() =>
         {
-            var errors = new List<string>(); var entries = StartupInventory.Read(readOwners: true, errors: errors);
-            File.WriteAllText(path, JsonSerializer.Serialize(new { kind = "RENDAREN.Startup", version = 1, createdAt = DateTimeOffset.UtcNow, source = Environment.MachineName, entries, errors }));
+            var errors = new List<string>(); var entries = StartupInventory.Read(withSignatures: true, warnings: errors);
+            File.WriteAllText(path, JsonSerializer.Serialize(new { Format = "RENDAREN.Startup", version = 1, createdAt = DateTimeOffset.UtcNow, source = Environment.MachineName, entries, errors }));
         }, token));
         yield return new ReportSnapshotProvider("inventory", "Hardware / Plug and Play", ".json", null,
             (path, token) => Task.Run(() => CaptureInventory(path, token), token));
@@ -101,8 +101,8 @@ internal static class SystemSnapshotSources
         }
         File.WriteAllText(path, JsonSerializer.Serialize(new
         {
-            kind = "RENDAREN.Inventory", version = 1, source = Environment.MachineName,
-            createdAt = DateTimeOffset.UtcNow, groups, errors
+            Format = "RENDAREN.Inventory", version = 1, source = Environment.MachineName,
+            createdAt = DateTimeOffset.UtcNow, Classes = groups, errors
         }));
     }
 
@@ -140,7 +140,7 @@ internal static class SystemSnapshotSources
         var packages = PackagedStartup.ReadPackages(errors).ToArray();
         File.WriteAllText(path, JsonSerializer.Serialize(new
         {
-            kind = "RENDAREN.Software", version = 1, source = Environment.MachineName,
+            Format = "RENDAREN.Software", version = 1, source = Environment.MachineName,
             createdAt = DateTimeOffset.UtcNow, installed = rows,
             startupPackages = packages, errors
         }));

@@ -52,22 +52,37 @@ internal sealed class UpdateServiceWorker(UpdateJobStore store, UpdateJobEngine 
         return acl;
     }
 
+    // A new pipe instance waits while the last caller is answered, so that a caller never meets a closing pipe.
     async Task ListenAsync(CancellationToken stop)
     {
         while (!stop.IsCancellationRequested)
         {
+            NamedPipeServerStream? pipe = null;
             try
             {
-                using var pipe = OperatingSystem.IsWindows()
-                    ? new NamedPipeServerStream(UpdateServiceProtocol.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, PipeAcl())
-                    : new NamedPipeServerStream(UpdateServiceProtocol.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                await pipe.WaitForConnectionAsync(stop);
+                pipe = OperatingSystem.IsWindows()
+                    ? new NamedPipeServerStream(UpdateServiceProtocol.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, PipeAcl())
+                    : new NamedPipeServerStream(UpdateServiceProtocol.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                using (stop.Register(pipe.Dispose))
+                    await pipe.WaitForConnectionAsync(stop);
+                _ = AnswerAsync(pipe, stop);
+            }
+            catch (Exception) when (stop.IsCancellationRequested) { pipe?.Dispose(); return; }
+            catch (Exception exception) { pipe?.Dispose(); log.LogWarning("Update service pipe failed ({Type}).", exception.GetType().Name); }
+        }
+    }
+
+    async Task AnswerAsync(NamedPipeServerStream pipe, CancellationToken stop)
+    {
+        using (pipe)
+        {
+            try
+            {
                 using var call = CancellationTokenSource.CreateLinkedTokenSource(stop);
                 call.CancelAfter(TimeSpan.FromSeconds(30));
                 var request = await UpdateServiceProtocol.ReceiveAsync<UpdateServiceRequest>(pipe, call.Token);
                 await UpdateServiceProtocol.SendAsync(pipe, Handle(request), call.Token);
             }
-            catch (OperationCanceledException) when (stop.IsCancellationRequested) { return; }
             catch (Exception exception) { log.LogWarning("Update service pipe request failed ({Type}).", exception.GetType().Name); }
         }
     }

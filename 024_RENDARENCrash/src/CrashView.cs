@@ -84,7 +84,7 @@ public class CrashView : UserControl, IPaletteAware
     {
         InitializeComponent();
         DpiLayout.PreserveContentHeight(this, layout, () =>
-            LogicalToDeviceUnits(400) + split.Margin.Vertical + layout.Padding.Vertical
+            this.LogicalToDeviceUnits(400) + split.Margin.Vertical + layout.Padding.Vertical
             + layout.Controls.Cast<Control>()
                 .Where(control => control != split && control.Visible
                     && (layout.RowStyles[layout.GetRow(control)].SizeType != SizeType.Absolute

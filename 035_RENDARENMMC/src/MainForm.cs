@@ -22,6 +22,7 @@ internal sealed class MainForm : Form
     private readonly MenuStrip _menu = new();
     private readonly ExtensionCatalog _extensions = new();
     private MmcConsole _console = new();
+    private ScopeNode? _cut;
 
     public MainForm(string? path)
     {
@@ -66,6 +67,9 @@ internal sealed class MainForm : Form
         action.DropDownItems.Add(Strings.MainForm_Rename, null, (_, _) => _tree.SelectedNode?.BeginEdit());
         action.DropDownItems.Add(Strings.MainForm_Delete, null, (_, _) => DeleteSelected());
         action.DropDownItems.Add(Strings.MainForm_Refresh, null, (_, _) => ShowSelection());
+        action.DropDownItems.Add(Strings.MainForm_CuT, null, (_, _) => _cut = _tree.SelectedNode?.Tag as ScopeNode);
+        action.DropDownItems.Add(Strings.MainForm_Copy, null, (_, _) => { if (_tree.SelectedNode is { } n) Clipboard.SetText(n.Text); });
+        action.DropDownItems.Add(Strings.MainForm_Paste, null, (_, _) => Paste());
         action.DropDownItems.Add(Strings.MainForm_Properties, null, (_, _) => ShowProperties());
         action.DropDownItems.Add(Strings.MainForm_ExportList, null, (_, _) => ExportList());
         action.DropDownItems.Add(Strings.MainForm_CopyListAsText, null, (_, _) => { if (ListText() is { Length: > 0 } text) Clipboard.SetText(text); });
@@ -226,6 +230,20 @@ internal sealed class MainForm : Form
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         try { File.WriteAllText(dialog.FileName, ListText()); }
         catch (IOException e) { RendarenMessageBox.Show(this, Strings.MainForm_ExportFailed + " " + e.Message, Text); }
+    }
+
+    /// <summary>Moves the cut node under the selection.</summary>
+    internal void Paste()
+    {
+        if (_cut is not { } cut) return;
+        var target = _tree.SelectedNode?.Tag as ScopeNode;
+        for (var p = target; p != null; p = p.Parent)
+            if (p == cut) { RendarenMessageBox.Show(this, Strings.MainForm_TheItemCannotBePastedHere, Text); return; }
+        (cut.Parent?.Children ?? _console.Roots).Remove(cut);
+        cut.Parent = target;
+        (target?.Children ?? _console.Roots).Add(cut);
+        _cut = null;
+        FillTree();
     }
 
     private string ListText() => string.Join(Environment.NewLine, _list.Items.Cast<ListViewItem>().Select(i => string.Join("\t", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))));

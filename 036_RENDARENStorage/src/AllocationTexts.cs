@@ -39,12 +39,12 @@ internal static class AllocationTexts
     /// </summary>
     internal static string Kind(ClusterKind kind) => kind switch
     {
-        ClusterKind.Used => Texts.Get(nameof(Kind)),
+        ClusterKind.Files => Texts.Get(nameof(Kind)),
         ClusterKind.Free => Texts.Get($"{nameof(Kind)}_2"),
-        ClusterKind.Reserved => Texts.Get($"{nameof(Kind)}_3"),
-        ClusterKind.Unallocated => Texts.Get($"{nameof(Kind)}_4"),
-        ClusterKind.Sparse => Texts.Get($"{nameof(Kind)}_5"),
-        ClusterKind.Metadata => Texts.Get($"{nameof(Kind)}_6"),
+        ClusterKind.System => Texts.Get($"{nameof(Kind)}_3"),
+        ClusterKind.Bad => Texts.Get($"{nameof(Kind)}_4"),
+        ClusterKind.Fragmented => Texts.Get($"{nameof(Kind)}_5"),
+        ClusterKind.FileSystem => Texts.Get($"{nameof(Kind)}_6"),
         _ => Texts.Get($"{nameof(Kind)}_7"),
     };
     internal static string Name => Texts.Get(nameof(Name));
@@ -81,10 +81,8 @@ internal static class AllocationTexts
 
     internal static string Result(ClusterMapResult r)
     {
-        // Everything not Used counts as free here, so reserved or metadata clusters raise the
-        // figure. For 1000 clusters with 250 used, the result is 75. An empty map gives 0 instead
-        // of dividing by zero.
-        double freePercent = r.Clusters == 0 ? 0 : 100.0 * (r.Clusters - r.Totals[(int)ClusterKind.Used]) / r.Clusters;
+        // The share of free clusters. An empty map gives 0 instead of dividing by zero.
+        double freePercent = r.Clusters == 0 ? 0 : 100.0 * r.Totals[(int)ClusterKind.Free] / r.Clusters;
         string text = Texts.Format("Result", r.FileSystem, r.Clusters, SpaceTexts.Bytes(r.ClusterBytes), freePercent, r.Elapsed.TotalSeconds);
         // A bitmap scan reports either the file system or the OwnerFallback text. Other methods
         // report file and fragmented-file counts.

@@ -50,6 +50,8 @@ internal static class Program
         // view.
         if (args is ["--disk", var routedDisk, "--route", var route])
             form.Shown += (_, _) => view.NavigateToDisk(routedDisk, route);
+        // --image opens a disk image (or scans a folder) on the space page.
+        if (args is ["--image", var image]) form.Shown += (_, _) => view.Navigate("storage.volume", image, "allocation");
         // A single argument naming an existing file is treated like --import, so a snapshot path
         // can be passed directly.
         var importPath = args switch { ["--import", var p] => p, [var p] when File.Exists(p) => p, _ => null };

@@ -129,7 +129,7 @@ public sealed class StorageReclaimView : UserControl, IPaletteAware
         items = value;
         Fill();
         var freeable = items
-            .Where(i => i.Kind is not (ReclaimKind.PageFile or ReclaimKind.LargeInert))
+            .Where(i => i.Kind is not (ReclaimKind.PageFile or ReclaimKind.Downloads))
             .Sum(i => i.Bytes ?? 0);
         status.Text = StorageTexts.ReclaimMeasured(freeable, elapsed.TotalSeconds,
             items.Any(i => i.Partial), items.Any(i => i.Unavailable is not null));
@@ -204,8 +204,8 @@ public sealed class StorageReclaimView : UserControl, IPaletteAware
             case ReclaimKind.DeliveryOptimization:
             case ReclaimKind.ThumbnailCache:
             case ReclaimKind.DirectXShaders:
-            case ReclaimKind.WindowsUpdateCleanup:
-            case ReclaimKind.WindowsUpgrade:
+            case ReclaimKind.WindowsUpdate:
+            case ReclaimKind.PreviousWindows:
                 yield return (StorageTexts.ActionDiskCleanup, async () =>
                 {
                     var code = await RunElevated(
@@ -213,7 +213,7 @@ public sealed class StorageReclaimView : UserControl, IPaletteAware
                     if (code is not null) await RemeasureAsync();
                 });
                 break;
-            case ReclaimKind.HiberFile when item.Bytes > 0:
+            case ReclaimKind.Hibernation when item.Bytes > 0:
                 yield return (StorageTexts.ActionHibernateOff, async () =>
                 {
                     if (RendarenMessageBox.Show(this, StorageTexts.HibernateConfirm,
@@ -231,7 +231,7 @@ public sealed class StorageReclaimView : UserControl, IPaletteAware
                     return Task.CompletedTask;
                 });
                 break;
-            case ReclaimKind.BackupCatalog:
+            case ReclaimKind.ShadowCopies:
                 yield return (StorageTexts.ActionSystemProtection, () =>
                 {
                     Open(Elevated.System32("SystemPropertiesProtection.exe"));
@@ -251,7 +251,7 @@ public sealed class StorageReclaimView : UserControl, IPaletteAware
                     await RemeasureAsync();
                 });
                 break;
-            case ReclaimKind.LargeInert when item.Path is not null:
+            case ReclaimKind.Downloads when item.Path is not null:
                 yield return (StorageTexts.ActionShowLargest, () =>
                 {
                     ShowFilesRequested?.Invoke(this, item.Path);

@@ -54,6 +54,13 @@ public static class SystemInformationCollector
     {
         var spec = Specs.FirstOrDefault(s => s.Id == id);
         if (spec.Id is null) throw new ArgumentException(string.Format(Strings.Cli_UnknownCategory, id), nameof(id));
+        if (id == "directx" && OperatingSystem.IsWindows())
+            return Task.Run(() =>
+            {
+                List<InformationRow> rows = []; List<string> errors = [];
+                DirectXDiagnostics.Collect(rows, errors, token);
+                return new InformationResult(id, DateTimeOffset.Now, rows, errors);
+            }, token);
         if (spec.Wmi is null || !OperatingSystem.IsWindows())
             return Task.FromResult(new InformationResult(id, DateTimeOffset.Now, [], [Strings.NotAvailable]));
         return Task.Run(() =>

@@ -78,8 +78,8 @@ public sealed class AppTests : IDisposable
     public void SearchAndFiltersNarrowTheCatalogAndWindowsToolsSayTheyAreMissing() => OnSta(() =>
     {
         using var form = Start(new TestModule());
-        Find<TextBox>(form, "search").Text = "firewall";
-        var found = Assert.Single(Cards(form), card => card.ThemeTileId == "firewall");
+        Find<TextBox>(form, "search").Text = "printer default";
+        var found = Assert.Single(Cards(form), card => card.ThemeTileId == "printers-settings");
         Assert.Equal(Strings.Availability_WindowsOnly, found.Badge);
         Find<TextBox>(form, "search").Text = "";
 

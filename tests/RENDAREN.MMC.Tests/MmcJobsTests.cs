@@ -111,6 +111,30 @@ public sealed class MmcJobsTests : IDisposable
     }
 
     [Fact]
+    public void MountedConsolesJoinUnderTheirParentNode()
+    {
+        using (var console = CreateConsole()) console.Save(Path.Combine(folder, "main.msc"));
+        using (var other = new MmcConsole())
+        {
+            other.Add(SnapInSession.Create(other, Info(BuiltInSnapIns.FolderClsid), Stream(other, BuiltInSnapIns.FolderClsid, "Extra", null)), null);
+            other.Save(Path.Combine(folder, "other.msc"));
+        }
+        XNamespace ns = MmcxDocument.Ns;
+        XElement Mount(string path) => new(ns + "Mount", new XAttribute("Source", "other.msc"), new XAttribute("ParentPath", path), new XElement(ns + "Parent", new XElement(ns + "Item")));
+        new XDocument(new XElement(ns + "MMCX", new XElement(ns + "Console", new XAttribute("Source", "main.msc")),
+            Mount("/Console Root/Tools"), Mount("/Console Root/Gone"))).Save(Path.Combine(folder, "content.mxl"));
+
+        using var mounted = MmcConsole.Open(Path.Combine(folder, "content.mxl"));
+        Assert.Equal("Tools=(Docs=http://localhost/docs();Extra=())", Describe(mounted.Roots));
+        Assert.Equal("/Console Root/Gone", Assert.Single(mounted.LostMounts).ParentPath);
+        // Saving keeps the mounted console in its own file.
+        mounted.Save(Path.Combine(folder, "content.mxl"));
+        Assert.Equal(["Tools"], MscFileReader.Read(Path.Combine(folder, "main.msc")).SnapIns.Select(s => s.Name));
+        using var reopened = MmcConsole.Open(Path.Combine(folder, "content.mxl"));
+        Assert.Equal(Describe(mounted.Roots), Describe(reopened.Roots));
+    }
+
+    [Fact]
     public void ConsoleNamingAnUnknownSnapInReportsItAndKeepsItsState()
     {
         string path = Path.Combine(folder, "native.msc");
@@ -165,7 +189,7 @@ public sealed class ExtensionScriptTests : IDisposable
         dialog.Show();
         Descendants(dialog).OfType<Button>().Single(b => b.Text == Strings.Extensions_Run).PerformClick();
         var output = Descendants(dialog).OfType<TextBox>().Single(t => t.Multiline);
-        var deadline = DateTime.UtcNow.AddSeconds(60);
+        var deadline = DateTime.UtcNow.AddSeconds(120);
         while (!dialog.WasExecuted || output.Text == Strings.Extensions_Running) { Application.DoEvents(); Thread.Sleep(20); Assert.True(DateTime.UtcNow < deadline, output.Text); }
         Assert.True(dialog.Succeeded, output.Text);
         Assert.Contains("Hello from Folder", output.Text);

@@ -172,6 +172,19 @@ public sealed class MsInfoTests : IDisposable
     }
 
     [Fact]
+    public async Task TheAppsReportKeepsItsSuiteSnapshotsWhenReopened()
+    {
+        var report = await InformationReport.CollectAsync(null, CancellationToken.None, new MSInfoModule().SnapshotProviders());
+        var path = Path.Combine(dir, "app.cpsinfo");
+        report.Save(path);
+        var reopened = InformationReport.Load(path);
+        Assert.True(reopened.Snapshots.Single(s => s.Id == "inventory").Captured);
+        Assert.True(reopened.Snapshots.Single(s => s.Id == "hardware").Captured);
+        Assert.Contains("Module unavailable", reopened.Snapshots.Single(s => s.Id == "usb").Error);
+        Assert.Equal(Strings.BackPanel_Unavailable, reopened.BackPanel!.Error);
+    }
+
+    [Fact]
     public async Task HistoryStoreRecordsDiffsAndMergesActivity()
     {
         var store = new SystemHistoryStore(dir);

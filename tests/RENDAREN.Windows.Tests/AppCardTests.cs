@@ -27,8 +27,9 @@ public sealed class AppCardTests
                 form.Controls.Find("cards", true).Single().Controls.OfType<ToolCard>().Single(card => card.ThemeTileId == "startup-manager").PerformClick();
                 var view = ((TabControl)form.Controls.Find("tabs", true).Single()).SelectedTab.Controls.Find("startupItems", true).Single().Parent!.Parent;
                 Assert.IsType<StartupView>(view);
+                // The first read lists every process's image, which takes Mono a few seconds.
                 for (var wait = 0; wait < 3000 && ((StartupView)view!).IsLoading; wait++) { Application.DoEvents(); Thread.Sleep(20); }
-                Assert.False(((StartupView)view!).IsLoading, System.Threading.SynchronizationContext.Current?.GetType().Name + " " + view!.Controls.OfType<Label>().Select(l => l.Text).LastOrDefault());
+                Assert.False(((StartupView)view!).IsLoading);
             }
             catch (Exception e) { failure = e; }
         });

@@ -766,7 +766,7 @@ public sealed class StartupView : UserControl, IPaletteAware
     {
         if (Selected is not { } entry) return;
         using var certificate = FileSignature.ReadCertificate(entry.TargetPath);
-        if (certificate is null) { ShowFileProperties(); return; }
+        if (certificate is null || !OperatingSystem.IsWindows()) { ShowFileProperties(); return; }
         try { X509Certificate2UI.DisplayCertificate(certificate, FindForm()?.Handle ?? Handle); }
         catch (CryptographicException exception) { summary.Text = exception.Message; }
     }

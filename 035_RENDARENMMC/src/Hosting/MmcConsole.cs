@@ -20,6 +20,7 @@ internal sealed class MmcConsole : IDisposable
     public List<string> Problems { get; } = [];
     /// <summary>Mounts whose parent node no longer exists.</summary>
     public List<MmcxMount> LostMounts { get; } = [];
+    private readonly Dictionary<MmcxMount, MscConsoleFile> _mountFiles = [];
 
     public void PostToUiThread(Action action)
     {
@@ -64,19 +65,19 @@ internal sealed class MmcConsole : IDisposable
         foreach (var entry in file.SnapIns) Roots.Add(CreateNode(entry, null));
     }
 
-    private ScopeNode CreateNode(MscSnapInEntry entry, ScopeNode? parent)
+    private ScopeNode CreateNode(MscSnapInEntry entry, ScopeNode? parent, ConsoleStringTable? table = null, MmcxMount? mount = null)
     {
         var info = SnapInRegistry.Find(entry.Clsid, entry.IsFx) ?? new SnapInInfo { Clsid = entry.Clsid, Name = entry.Name ?? entry.Clsid.ToString("B"), IsFx = entry.IsFx, Standalone = true };
         SnapInSession session;
-        try { session = SnapInSession.Create(this, info, entry.ComponentDataStream, entry); }
+        try { session = SnapInSession.Create(this, info, entry.ComponentDataStream, entry, table); }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
             SnapInDiagnostics.Trace($"MmcConsole: '{info.Name}' failed: {e}");
             session = SnapInSession.Create(this, new SnapInInfo { Clsid = Guid.Empty, Name = info.Name }, null, entry);
         }
         if (session.UnavailableReason != null) Problems.Add(session.UnavailableReason);
-        var node = new ScopeNode(session, parent);
-        foreach (var child in entry.Children) node.Children.Add(CreateNode(child, node));
+        var node = new ScopeNode(session, parent) { Mount = mount };
+        foreach (var child in entry.Children) node.Children.Add(CreateNode(child, node, table));
         return node;
     }
 
@@ -91,7 +92,8 @@ internal sealed class MmcConsole : IDisposable
             if (parent == null) { LostMounts.Add(mount); return; }
             siblings = parent.Children;
         }
-        foreach (var entry in MscFileReader.Read(Path.Combine(directory, mount.Source)).SnapIns) siblings.Add(CreateNode(entry, parent));
+        var file = _mountFiles[mount] = MscFileReader.Read(Path.Combine(directory, mount.Source));
+        foreach (var entry in file.SnapIns) siblings.Add(CreateNode(entry, parent, file.StringTable, mount));
     }
 
     public ScopeNode Add(SnapInSession session, ScopeNode? parent)
@@ -111,14 +113,18 @@ internal sealed class MmcConsole : IDisposable
     /// <summary>The console as a console file: every node saves its own state through its snap-in.</summary>
     public MscConsoleFile ToFile(MscViewState? view = null)
     {
-        MscSnapInEntry Entry(ScopeNode node) => new(node.Session.Info.Clsid, node.DisplayName, node.Session.Save(), node.Session.Info.IsFx,
-            true, node.Children.Select(Entry).ToList())
-        { NodeId = node.Session.Saved?.NodeId, SavedState = node.Session.Saved?.SavedState.Clone() ?? new SnapInSavedState() };
-        var entries = Roots.Select(Entry).ToList();
+        var entries = Roots.Where(n => n.Mount == null).Select(Entry).ToList();
         return File is { } file
             ? file with { SnapIns = entries, StringTable = StringTable, RootName = RootName, View = view ?? file.View }
             : new MscConsoleFile(entries) { StringTable = StringTable, RootName = RootName, View = view };
     }
+
+    /// <summary>A node as the console file saves it; mounted consoles below it are saved in their own files.</summary>
+    private static MscSnapInEntry Entry(ScopeNode node) => new(node.Session.Info.Clsid, node.DisplayName, node.Session.Save(), node.Session.Info.IsFx,
+            true, node.Children.Where(c => c.Mount == null).Select(Entry).ToList())
+        { NodeId = node.Session.Saved?.NodeId, SavedState = node.Session.Saved?.SavedState.Clone() ?? new SnapInSavedState() };
+
+    private IEnumerable<ScopeNode> All(IEnumerable<ScopeNode> nodes) => nodes.SelectMany(n => All(n.Children).Prepend(n));
 
     /// <summary>Saves as .msc, or as .mmcx/.mxl: <paramref name="embed"/> puts the console into the package, otherwise it is written to its source .msc.</summary>
     public void Save(string path, bool embed = true, MscViewState? view = null)
@@ -141,6 +147,8 @@ internal sealed class MmcConsole : IDisposable
             if (ext == ".mmcx") MmcxDocument.WritePackage(path, content, null);
             else content.ToXml().Save(path);
         }
+        foreach (var (mount, mounted) in _mountFiles)
+            MscFileWriter.Write(Path.Combine(directory, mount.Source), mounted with { SnapIns = All(Roots).Where(n => n.Mount == mount).Select(Entry).ToList() });
         File = file; Content = content; FilePath = Path.GetFullPath(path);
     }
 

@@ -7,4 +7,6 @@ internal sealed class ScopeNode(SnapInSession session, ScopeNode? parent)
     public ScopeNode? Parent { get; set; } = parent;
     public List<ScopeNode> Children { get; } = [];
     public string DisplayName => Session.DisplayName;
+    /// <summary>The mount this node came in with, for the top node of a mounted console.</summary>
+    public MmcxMount? Mount { get; init; }
 }

@@ -13,6 +13,7 @@ internal sealed class SnapInSession : IStringTable
 {
     private readonly MmcConsole _console;
     private IComponent? _component;
+    private ConsoleStringTable? _table;
 
     private SnapInSession(MmcConsole console, SnapInInfo info, IComponentData? data, string? unavailable)
     {
@@ -27,7 +28,8 @@ internal sealed class SnapInSession : IStringTable
     /// <summary>The saved node, kept whole for a snap-in that could not be loaded so that saving loses nothing.</summary>
     public MscSnapInEntry? Saved { get; init; }
 
-    public static SnapInSession Create(MmcConsole console, SnapInInfo info, byte[]? state, MscSnapInEntry? saved = null)
+    /// <summary>Loads a snap-in; <paramref name="table"/> is the string table of the file it was saved in, when that is not the console's own (a mounted console).</summary>
+    public static SnapInSession Create(MmcConsole console, SnapInInfo info, byte[]? state, MscSnapInEntry? saved = null, ConsoleStringTable? table = null)
     {
         IComponentData? data = BuiltInSnapIns.TryCreate(info);
         string? reason = null;
@@ -41,7 +43,7 @@ internal sealed class SnapInSession : IStringTable
                 reason ??= data == null ? string.Format(Strings.SnapInSession_DoesNotImplementIcomponentdata, info.Name) : null;
             }
         }
-        var session = new SnapInSession(console, info, data, reason) { Saved = saved };
+        var session = new SnapInSession(console, info, data, reason) { Saved = saved, _table = table };
         if (data == null) return session;
         data.Initialize(session);
         if (state is { Length: > 0 } && data is IPersistStreamImplementation persist) persist.Load(new ManagedStream(new MemoryStream(state)));
@@ -122,7 +124,7 @@ internal sealed class SnapInSession : IStringTable
     }
 
     // ---- IStringTable over the console file's table, owned by this snap-in's CLSID ----
-    private ConsoleStringTable Table => _console.StringTable;
+    private ConsoleStringTable Table => _table ?? _console.StringTable;
 
     int IStringTable.AddString(string pszAdd, out uint pStringID) { pStringID = (uint)Table.Add(Info.Clsid, pszAdd); return 0; }
 

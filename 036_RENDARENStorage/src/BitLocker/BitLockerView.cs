@@ -220,7 +220,7 @@ namespace RENDAREN.Storage.BitLocker
             var initial = managementLayout is null;
             // The first setup runs before the control has been scaled and takes the logical sizes as they are; later switches
             // convert them to the current DPI.
-            int Px(int value) => initial ? value : LogicalToDeviceUnits(value);
+            int Px(int value) => initial ? value : this.LogicalToDeviceUnits(value);
             managementLayout = canManage;
             SuspendLayout();
             volumes.BeginUpdate();
@@ -252,7 +252,7 @@ namespace RENDAREN.Storage.BitLocker
         private void FitShellStatusColumn()
         {
             if (managementLayout != false || volumes.Columns.Count != 2) return;
-            volumes.Columns[1].Width = Math.Max(LogicalToDeviceUnits(120), volumes.ClientSize.Width - volumes.Columns[0].Width);
+            volumes.Columns[1].Width = Math.Max(this.LogicalToDeviceUnits(120), volumes.ClientSize.Width - volumes.Columns[0].Width);
         }
 
         private void FitNote()

@@ -165,7 +165,7 @@ public sealed class RecoveryDialog : RendarenDialog
         }
         Run(() =>
         {
-            password.Text = new string(Secret().Password);
+            password.Text = Secret().Password.ToString();
             password.UseSystemPasswordChar = false;
         });
         UpdateButtons();
@@ -179,7 +179,7 @@ public sealed class RecoveryDialog : RendarenDialog
         }
         Run(() =>
         {
-            var secret = new string(Secret().Password);
+            var secret = Secret().Password.ToString();
             ClipboardGuard.Copy(prompts, secret);
             if (password.UseSystemPasswordChar)
             {
