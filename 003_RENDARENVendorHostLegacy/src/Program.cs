@@ -151,11 +151,6 @@ namespace RENDAREN.VendorHost.Legacy
                 if (options.ParentHwnd != IntPtr.Zero)
                 {
                     AlignDpiAwarenessWithParent(options.ParentHwnd);
-
-                    // Hosted vendor plugins do complex WPF composition inside a
-                    // native HWND owned by another process. Software composition
-                    // is used for that hosted surface.
-                    RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
                 }
 
                 if (!options.Vendor.Equals("razer", StringComparison.OrdinalIgnoreCase) &&
@@ -201,22 +196,7 @@ namespace RENDAREN.VendorHost.Legacy
                         return 3;
                     }
 
-                    var surface = adapter.CreateSurface(selected);
-
-                    VendorBridgeClient bridge = null;
-                    FrameworkElement hostedContent = surface.Content;
-
-                    if (!string.IsNullOrWhiteSpace(options.Pipe))
-                    {
-                        bridge = new VendorBridgeClient();
-                        bridge.Connect(options.Pipe, selected);
-                        hostedContent = CreateAugmentedSurface(
-                            surface.Content, bridge, selected);
-                    }
-
-                    return options.ParentHwnd != IntPtr.Zero
-                        ? RunAsDirectChild(options, selected, surface, hostedContent, bridge)
-                        : RunAsStandaloneWindow(options, selected, surface, hostedContent, bridge);
+                    return RunSurface(options, adapter, selected);
                 }
             }
             catch (Exception ex)
@@ -224,6 +204,35 @@ namespace RENDAREN.VendorHost.Legacy
                 Console.Error.WriteLine(ex);
                 return 1;
             }
+        }
+
+        // WPF in its own method: Main stays loadable where WPF is absent (Mono).
+        private static int RunSurface(HostArguments options, RazerSynapse3Adapter adapter, VendorDevice selected)
+        {
+            if (options.ParentHwnd != IntPtr.Zero)
+            {
+                // Hosted vendor plugins do complex WPF composition inside a
+                // native HWND owned by another process. Software composition
+                // is used for that hosted surface.
+                RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
+            }
+
+            var surface = adapter.CreateSurface(selected);
+
+            VendorBridgeClient bridge = null;
+            FrameworkElement hostedContent = surface.Content;
+
+            if (!string.IsNullOrWhiteSpace(options.Pipe))
+            {
+                bridge = new VendorBridgeClient();
+                bridge.Connect(options.Pipe, selected);
+                hostedContent = CreateAugmentedSurface(
+                    surface.Content, bridge, selected);
+            }
+
+            return options.ParentHwnd != IntPtr.Zero
+                ? RunAsDirectChild(options, selected, surface, hostedContent, bridge)
+                : RunAsStandaloneWindow(options, selected, surface, hostedContent, bridge);
         }
 
         private static void AlignDpiAwarenessWithParent(IntPtr parentHwnd)

@@ -21,7 +21,7 @@ public static class HpBootOrderCodec
         if (!TryValidateTarget(target, out int maximum, out detail))
             return false;
 
-        string[] tokens = providerValue.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] tokens = providerValue.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
         if (tokens.Length == 0)
         {
             detail = "HP returned an empty boot-order list.";

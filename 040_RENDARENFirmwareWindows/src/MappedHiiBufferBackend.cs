@@ -3,21 +3,7 @@ using RENDAREN.Firmware.Core.Machine;
 
 namespace RENDAREN.Firmware.Windows;
 
-public sealed record HiiBufferProviderMapping
-{
-    public required Guid FormSetGuid { get; init; }
-    public required Guid StoreGuid { get; init; }
-    public required ushort VarStoreId { get; init; }
-    public required int Offset { get; init; }
-    public required int Width { get; init; }
-    public int? BitOffset { get; init; }
-    public int? BitWidth { get; init; }
-    public required string ProviderKey { get; init; }
-    public IReadOnlyList<HiiBufferProviderOption> Options { get; set; } = Array.Empty<HiiBufferProviderOption>();
-    public ushort? QuestionId { get; init; }
-}
-
-public sealed record HiiBufferProviderOption(ulong Value, string ProviderValue);
+// HiiBufferProviderMapping and HiiBufferProviderOption: see HiiBufferMapping.cs.
 
 public sealed class MappedHiiBufferBackend : IHiiBufferBackend, IHiiBufferBackendResolution
 {

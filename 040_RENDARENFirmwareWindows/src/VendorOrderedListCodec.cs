@@ -19,9 +19,7 @@ public static class VendorOrderedListCodec
         if (!TryValidateTarget(target, out var maxContainers, out detail))
             return false;
 
-        var tokens = providerValue.Split(
-            ':',
-            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var tokens = providerValue.Split(':').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
         if (tokens.Length == 0)
         {
             detail = "provider returned an empty ordered list.";

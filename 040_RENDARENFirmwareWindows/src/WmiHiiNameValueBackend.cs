@@ -15,6 +15,7 @@ public abstract class WmiHiiNameValueBackend : IHiiNameValueTextBackend
 
     protected ManagementScope CreateScope()
     {
+        if (!OperatingSystem.IsWindows()) throw new InvalidOperationException("WMI is not available on this platform.");
         var scope = new ManagementScope(@"\\.\" + NamespacePath);
         scope.Connect();
         return scope;
