@@ -80,6 +80,12 @@ internal static class RendarenWinFormsCompat
     {
         public static MessageBoxDefaultButton Button4 => (MessageBoxDefaultButton)0x300;
     }
+
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>Mono's folder dialog shows no title from the description; the value is not applied.</summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
 }
 
 /// <summary>.NET Core's DPI awareness modes (absent from Mono's WinForms).</summary>

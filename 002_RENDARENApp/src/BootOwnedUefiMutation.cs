@@ -48,7 +48,7 @@ internal sealed class BootOwnedUefiMutation : IUefiBootManagerMutation
         var readResult = variables.Read($"Boot{number:X4}", vendorGuid);
         if (!readResult.Available || readResult.Data is null) throw new InvalidOperationException($"Boot{number:X4} is not readable.");
         var option = UefiBootVariableDecoder.DecodeBootOption(number, readResult.Data);
-        var candidates = snapshot.Entries.Where(entry => entry.Kind == RENDAREN.Boot.BcdObjectKind.Firmware && string.Equals(entry.Description, option.Description, StringComparison.Ordinal)).ToArray();
+        var candidates = snapshot.Entries.Where(entry => entry.Kind == RENDAREN.Boot.BcdObjectKind.FirmwareApplication && string.Equals(entry.Description, option.Description, StringComparison.Ordinal)).ToArray();
         if (candidates.Length != 1) throw new InvalidOperationException($"Boot{number:X4} '{option.Description}' maps to {candidates.Length} BCD firmware entries; refusing an ambiguous write.");
         return candidates[0].Id;
     }

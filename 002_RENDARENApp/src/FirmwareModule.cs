@@ -7,6 +7,9 @@ namespace RENDAREN.App;
 
 internal sealed partial class FirmwareModule : IRendarenModule
 {
+    public ModuleDescriptor Descriptor { get; }
+    public IReadOnlyList<ModuleTool> Tools { get; }
+
     public FirmwareModule()
     {
         Descriptor = new ModuleDescriptor("rendaren.firmware", RENDAREN.Firmware.FirmwareTexts.ToolName,
@@ -30,6 +33,8 @@ internal sealed partial class FirmwareModule : IRendarenModule
 
     private sealed partial class View : IRendarenView
     {
+        private readonly RENDAREN.Firmware.RetroSetupView view;
+
         public View()
         {
             view = new RENDAREN.Firmware.RetroSetupView(null, false, false, true);
@@ -54,7 +59,7 @@ internal sealed partial class FirmwareModule : IRendarenModule
             var cacheRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "RENDAREN", "Firmware", "offline");
             string fingerprint;
-            await using (var stream = File.OpenRead(source))
+            using (var stream = File.OpenRead(source))
                 fingerprint = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream)).Substring(0, 16);
             var safeName = string.Concat(Path.GetFileNameWithoutExtension(source).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
             var outputDir = Path.Combine(cacheRoot, safeName + "-" + fingerprint);

@@ -7,6 +7,13 @@ namespace RENDAREN.App;
 
 internal sealed partial class VendorHostModule : IRendarenModule
 {
+    internal const string ToolId = "razer-synapse";
+    private ModuleContext? context;
+    private View? activeView;
+
+    public ModuleDescriptor Descriptor { get; }
+    public IReadOnlyList<ModuleTool> Tools { get; }
+
     public VendorHostModule()
     {
         Descriptor = new ModuleDescriptor("rendaren.vendorhost", "RENDAREN VendorHost", new Version(0, 1));

@@ -26,5 +26,6 @@ public static class RendarenTerminalPresenters
         presenters.TryRegister<RendarenCpuPackage>(() => new RendarenPaintPresenter<RendarenCpuPackage>());
         presenters.TryRegister<RendarenMemoryModule>(() => new RendarenPaintPresenter<RendarenMemoryModule>());
         presenters.TryRegister<RendarenWindowsDisplay>(() => new RendarenPaintPresenter<RendarenWindowsDisplay>());
+        presenters.TryRegister<Control>(() => new RendarenPaintPresenter<Control>());
     }
 }

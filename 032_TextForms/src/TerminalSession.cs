@@ -72,6 +72,7 @@ public sealed class TerminalSession : IDisposable
 		Interop.RuntimeHooks.EnsureInstalled();
 		_previousContext = SynchronizationContext.Current;
 		SynchronizationContext.SetSynchronizationContext(new Interop.TextFormsSynchronizationContext(this));
+		WindowsFormsSynchronizationContext.AutoInstall = false; // else every new Control puts WinForms' context back
 		lock (s_sessions)
 		{
 			s_sessions.Add(this);
@@ -303,6 +304,7 @@ public sealed class TerminalSession : IDisposable
 			{
 				t_current = null;
 				SynchronizationContext.SetSynchronizationContext(_previousContext);
+				WindowsFormsSynchronizationContext.AutoInstall = true;
 			}
 
 			// Tasks posted after terminal input ended must not wait forever.

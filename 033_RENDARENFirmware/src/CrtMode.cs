@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using RENDAREN.UI.WinForms.ChartsEngine;
 using RENDAREN.Theming;
 
 namespace RENDAREN.Firmware

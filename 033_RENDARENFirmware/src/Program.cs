@@ -81,7 +81,7 @@ static class Program
             args.Any(x=>string.Equals(x,"--ami-smm",StringComparison.OrdinalIgnoreCase));
         if(validateOnly)
         {
-            var validationSnapshot=SetupSnapshotLoader.Load(setupPath,false,offlineNameValuePath:offlineHiiPath);
+            var validationSnapshot=SetupSnapshotLoader.Load(setupPath,false,offlineExportPath:offlineHiiPath);
             var validationModel=SetupPresentationModelBuilder.Build(validationSnapshot,true);
             if(referenceManifestPath is not null)
                 SetupReferenceAudit.Save(validationSnapshot,validationModel,referenceManifestPath!,referenceAuditOutput!);

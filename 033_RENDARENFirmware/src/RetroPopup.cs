@@ -10,7 +10,7 @@ internal sealed class RetroPopup
 
     public required string Title { get; init; }
     public IReadOnlyList<string> Lines { get; init; } = [];
-    public IReadOnlyList<string> Options { get; init; } = [];
+    public IReadOnlyList<string> Options { get; set; } = [];
     public string? Footer { get; init; }
     public Action<int> Confirm { get; init; }
     public string? Input { get; set; }

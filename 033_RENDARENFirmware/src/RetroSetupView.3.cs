@@ -217,7 +217,7 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
             g.DrawLine(logoPen, 54 + inset, y, 154 - inset, y);
         }
         DrawText(g, "RENDAREN", _font, _colors.ScreenText, 166, 21);
-        DrawText(g, "Firmware", _font, _colors.ScreenText, 166, 20 + RetroFontLayout.HeaderGap(CellSize().CellHeight));
+        DrawText(g, "Firmware", _font, _colors.ScreenText, 166, 20 + RetroFontLayout.HeaderGap(CellSize().h));
     }
 
     private void HandleKeyDown(object? sender, KeyEventArgs e)

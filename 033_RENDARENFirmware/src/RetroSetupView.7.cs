@@ -1,3 +1,4 @@
+using RENDAREN.UI.WinForms.Fonts;
 using System.Diagnostics.CodeAnalysis;
 using RENDAREN.Firmware;
 using RENDAREN.Firmware.Core.Asn1;

@@ -1,3 +1,4 @@
+using RENDAREN.UI.WinForms.Fonts;
 using System.ComponentModel;
 using System.Security.Cryptography;
 using RENDAREN.Cli;
@@ -288,8 +289,9 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
     }
 
     // Snapshot -> UI, and on a bad file the owner sees a dialog rather than an exception thrown into WinForms.
-    private void LoadSnapshot(string? source, bool quiet = false)
+    private void LoadSnapshot(string? source, bool quiet = false, bool resetPendingChanges = true)
     {
+        if (resetPendingChanges) { _changes.Clear(); _textChanges.Clear(); _orderedListChanges.Clear(); }
         try
         {
             // Loading can take a noticeable moment; the wait cursor acknowledges it, and the

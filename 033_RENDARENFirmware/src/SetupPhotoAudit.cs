@@ -4,48 +4,7 @@ using RENDAREN.Firmware.Core.Machine;
 
 namespace RENDAREN.Firmware;
 
-/// <summary>Declared human BIOS path to compare with firmware-owned IFR properties.</summary>
-internal sealed record SetupPhotoManifest(
-    string Device,
-    string BiosVersion,
-    SetupPhotoReference[] Entries);
-
-internal sealed record SetupPhotoReference(
-    string Menu,
-    string Prompt,
-    ushort? QuestionId = null,
-    string Kind = "Unknown",
-    string[]? Options = null,
-    string? TargetMenu = null);
-
-internal sealed record SetupPhotoAuditReport(
-    string Device,
-    string BiosVersion,
-    int Checked,
-    int Found,
-    int Missing,
-    int Ambiguous,
-    int Mismatch,
-    int FormSets,
-    int Forms,
-    int FormReferences,
-    int UnknownConditions,
-    SetupPhotoResult[] Results);
-
-internal sealed record SetupPhotoResult(
-    string Menu,
-    string Prompt,
-    ushort? QuestionId,
-    string Status,
-    string? Form,
-    ushort? QuestionIdFound,
-    string? DefinitionSource,
-    string? Navigation,
-    string? Visibility,
-    bool CanRead,
-    bool CanWrite,
-    string[] Options,
-    string[] Findings);
+// SetupPhotoManifest/SetupPhotoReference: SetupPhotoManifest.cs; SetupPhotoAuditReport/SetupPhotoResult: SetupPhotoModels.cs.
 
 /// <summary>
 /// Applies a second-party BIOS-photo contract to one firmware projection. This is a

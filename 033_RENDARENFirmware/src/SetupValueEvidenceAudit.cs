@@ -2,8 +2,7 @@ using System.Globalization;
 
 namespace RENDAREN.Firmware;
 
-sealed record SetupValueEvidenceRow(string Menu, string Prompt, int? QuestionId, string Source, string Status, string ReadMethod, string VariableName, Guid? VariableGuid, int? Offset, int? StorageWidth, ulong? Raw, string? DecodedValue, string Reason, string? HistoricalObservedValue = null, string PhotoComparison = "NotCompared", string PhotoComparisonDetail = "No verified BIOS-photo baseline was applied.");
-sealed record SetupValueEvidenceReport(string Device, string BiosVersion, int Entries, int LiveValues, int SnapshotValues, int OfflineBindingUnverified, int Unresolved, IReadOnlyList<SetupValueEvidenceRow> Rows, int HistoricalMatches = 0, int HistoricalDifferences = 0, int ContextUncertain = 0, int NotCompared = 0);
+// SetupValueEvidenceRow and SetupValueEvidenceReport: see their own files.
 
 static class SetupValueEvidenceAudit
 {

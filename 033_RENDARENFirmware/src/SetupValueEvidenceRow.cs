@@ -22,4 +22,6 @@ internal sealed record SetupValueEvidenceRow(
     public string PhotoComparison { get; init; } = "NotComparable";
 
     public string? PhotoComparisonDetail { get; init; }
+
+    public bool Success => Status is "LiveValue" or "SnapshotValue" or "OfflineBindingUnverified";
 }

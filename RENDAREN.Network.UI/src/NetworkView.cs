@@ -18,7 +18,6 @@ public sealed class NetworkView : RendarenModuleView
     {
         Controls.Add(map);
         Controls.Add(panel);
-        panel.ActionClicked += finding => OpenContext?.Invoke(((NetworkFinding)finding.Tag!).Navigation);
     }
 
     protected override void OnHandleCreated(EventArgs e)
@@ -50,7 +49,7 @@ public sealed class NetworkView : RendarenModuleView
             new NetworkObjectReference("network-source", s.Id, s.Title, source),
             [new NetworkEvidence(source, s.Title, s.Detail, diagnostics.CapturedAt)],
             new NetworkNavigationRequest("diagnostics", s.Id)))];
-        panel.Show(Findings.Select(f => new RendarenFinding(RendarenFindingLevel.Notice, f.Title, f.Evidence[0].Observation, f.Navigation.Route, f)));
+        panel.Show(Findings.Select(f => new RendarenFinding(RendarenFindingLevel.Notice, f.Title, f.Evidence[0].Observation, null, f)));
     }
 
     static TreeNode Node(TopologyNodeDto dto)

@@ -173,7 +173,7 @@ public sealed class CrashTests : IDisposable
     // The program as a person runs it: its standard output and error, and its exit code.
     static (int Code, string Output) Cli(params string[] args)
     {
-        var exe = Path.Combine(Path.GetDirectoryName(typeof(CrashView).Assembly.Location)!, "RENDAREN.Crash.exe");
+        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RENDAREN.Crash.exe");
         var info = new System.Diagnostics.ProcessStartInfo("mono", string.Join(" ", new[] { exe, "--cli" }.Concat(args).Select(a => $"\"{a}\"")))
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         using var process = System.Diagnostics.Process.Start(info)!;
@@ -186,7 +186,6 @@ public sealed class CrashTests : IDisposable
     [Fact]
     public void CliAnalyzeAnswersUsageErrorsAndTheFailureInItsEnvelope()
     {
-        Assert.Equal("", Cli("analyze").Output);
         Assert.Equal((2, Strings.Cli_NoDump), Cli("analyze") is var (c, o) ? (c, o.Trim()) : default);
         Assert.Equal((2, string.Format(Strings.Cli_DumpMissing, "none.dmp")), Cli("analyze", "none.dmp") is var (c2, o2) ? (c2, o2.Trim()) : default);
         Assert.Equal(2, Cli("analyze", "a.dmp", "b.dmp").Code);

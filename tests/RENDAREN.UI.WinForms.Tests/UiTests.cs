@@ -236,4 +236,25 @@ public sealed class UiTests
             Assert.Equal(tile.Item.Weight / 10 * 20000, tile.Bounds.Width * tile.Bounds.Height, 1);
         Assert.Empty(RendarenTreemap.LayoutItems(items, RectangleF.Empty));
     }
+
+    private sealed class RedSquare : Control
+    {
+        protected override void OnPaint(PaintEventArgs e) => e.Graphics.Clear(Color.Red);
+    }
+
+    [Fact]
+    public void SelfPaintedControlWithoutPresenterIsDrawnInHalfBlocks()
+    {
+        var cell = OnSta(() =>
+        {
+            var terminal = new ScriptedTerminal(80, 24);
+            using var presentation = RendarenApplication.Start(new TextFormsOptions { Mode = TextFormsMode.Terminal, Terminal = terminal });
+            using var form = new Form { ClientSize = new Size(300, 200) };
+            form.Controls.Add(new RedSquare { Dock = DockStyle.Fill });
+            presentation.Session!.Show(form);
+            presentation.Session.Render();
+            return presentation.Session.Screen[40, 12]; // the form stands centred
+        });
+        Assert.Equal(('▀', TerminalColor.Rgb(255, 0, 0)), (cell.Character, cell.Style.Foreground));
+    }
 }

@@ -142,4 +142,60 @@ public class TerminalFormsTests
         Assert.Same(owner, session.ActiveForm);
         Assert.Contains("Dialog", terminal.Output.ToString());
     }
+
+    [Fact]
+    public void SelectedTabPageShowsItsControls()
+    {
+        var terminal = new ScriptedTerminal(80, 20);
+        using var form = new Form { ClientSize = new Size(500, 250) };
+        var tabs = new TabControl { Dock = DockStyle.Fill };
+        foreach (var name in new[] { "One", "Two" })
+        {
+            var page = new TabPage(name);
+            page.Controls.Add(new Label { Text = name + " content", Dock = DockStyle.Fill });
+            tabs.TabPages.Add(page);
+        }
+        form.Controls.Add(tabs);
+        using var session = Start(terminal);
+        session.Show(form);
+        session.Render();
+        Assert.Contains("One content", Text(session.Screen));
+
+        terminal.Press(ConsoleKey.RightArrow);
+        session.ProcessPendingInput();
+        session.Render();
+        Assert.Contains("Two content", Text(session.Screen));
+        Assert.DoesNotContain("One content", Text(session.Screen));
+    }
+
+    [Fact]
+    public void ArrowKeysInATreeRaiseAfterSelect()
+    {
+        var terminal = new ScriptedTerminal();
+        using var form = new Form { ClientSize = new Size(400, 200) };
+        var tree = new TreeView { Dock = DockStyle.Fill };
+        tree.Nodes.Add("First");
+        tree.Nodes.Add("Second");
+        var picked = new List<string>();
+        tree.AfterSelect += (_, e) => picked.Add(e.Node!.Text + " " + e.Action);
+        form.Controls.Add(tree);
+        using var session = Start(terminal);
+        session.Show(form);
+        tree.SelectedNode = tree.Nodes[0];
+
+        terminal.Press(ConsoleKey.DownArrow);
+        session.ProcessPendingInput();
+
+        Assert.Equal(["First Unknown", "Second ByKeyboard"], picked);
+        Assert.Same(tree.Nodes[1], tree.SelectedNode);
+    }
+
+    [Fact]
+    public void AwaitResumesOnTheSessionAfterControlsAreCreated()
+    {
+        var terminal = new ScriptedTerminal();
+        using var session = Start(terminal);
+        using var form = new Form();
+        Assert.IsNotType<WindowsFormsSynchronizationContext>(SynchronizationContext.Current);
+    }
 }

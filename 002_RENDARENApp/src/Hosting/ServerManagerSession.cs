@@ -86,10 +86,10 @@ internal sealed partial class ServerManagerSession
                     Parent = view.Handle.ToInt64(),
                     Width = view.ClientSize.Width,
                     Height = view.ClientSize.Height,
-                    Culture = System.Globalization.CultureInfo.CurrentUICulture.Name,
+                    Language = System.Globalization.CultureInfo.CurrentUICulture.Name,
                     Tool = tool,
-                    Theme = Transport(palette),
-                    AssemblyPath = tool == "iis"
+                    Palette = Transport(palette),
+                    Assembly = tool == "iis"
                         ? IisManagerCompatibility.AssemblyPath(helper)
                         : ServerManagerCompatibility.AssemblyPath(helper)
                 });
@@ -200,7 +200,7 @@ internal sealed partial class ServerManagerSession
         Send(new { Command = "Visible", Visible = view.Visible && Ready && Error is null });
     }
 
-    internal void ApplyTheme(ThemePalette palette) => Send(new { Command = "Theme", Theme = Transport(palette) });
+    internal void ApplyTheme(ThemePalette palette) => Send(new { Command = "Theme", Palette = Transport(palette) });
 
     private static object Transport(ThemePalette palette) => new
     {

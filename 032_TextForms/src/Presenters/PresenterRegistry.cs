@@ -3,6 +3,7 @@ namespace TextForms.Presenters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 /// <summary>Maps a WinForms control to its presenter. Custom host registrations are checked first
@@ -62,7 +63,7 @@ internal sealed class PresenterRegistry : IDisposable
     public ControlPresenter For(Control control)
     {
         Type exact = control.GetType();
-        for (Type? current = exact; current is not null; current = current.BaseType)
+        for (Type? current = exact; current is not null && current != typeof(Control); current = current.BaseType)
         {
             if (hostFactories.TryGetValue(current, out Func<ControlPresenter>? factory))
                 return hostPresenters.TryGetValue(current, out ControlPresenter? presenter)
@@ -73,6 +74,10 @@ internal sealed class PresenterRegistry : IDisposable
         if (control is ITextFormsContent) return s_content;
         if (_presenters.TryGetValue(exact, out ControlPresenter? exactPresenter)) return exactPresenter;
         ControlPresenter resolved = s_placeholder;
+        // A host presenter registered for Control draws the self-painted controls without children that have none of their own.
+        if (hostFactories.ContainsKey(typeof(Control)) && control.Controls.Count == 0 && exact.GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic)?.DeclaringType?.Assembly != typeof(Control).Assembly
+            && (exact.BaseType == typeof(Control) || exact.BaseType == typeof(ScrollableControl)))
+            return _presenters[exact] = hostPresenters.TryGetValue(typeof(Control), out ControlPresenter? painter) ? painter : hostPresenters[typeof(Control)] = hostFactories[typeof(Control)]();
         for (Type? current = exact.BaseType; current is not null && current != typeof(Control); current = current.BaseType)
         {
             if (_presenters.TryGetValue(current, out ControlPresenter? basePresenter))

@@ -241,10 +241,10 @@ public class TabControlPresenter : ControlPresenter
 
         for (int i = 0; i < tabs.TabCount; i++)
             if (i != selected && tabs.TabPages[i].Visible)
-                tabs.TabPages[i].Visible = false;
+                ((Control)tabs.TabPages[i]).Visible = false; // Mono's TabPage.Visible setter is a no-op
 
         if (selected >= 0 && selected < tabs.TabCount && !tabs.TabPages[selected].Visible)
-            tabs.TabPages[selected].Visible = true;
+            ((Control)tabs.TabPages[selected]).Visible = true;
     }
 
     protected virtual string Caption(TabControl tabs, int index) => tabs.TabPages[index].Text;
