@@ -33,6 +33,7 @@ public class RendarenPaintPresenter<TControl> : ControlPresenter where TControl 
         for (var y = 0; y < canvas.Size.Height; y++)
             for (var x = 0; x < canvas.Size.Width; x++)
                 canvas.Set(x, y, '▀', style with { Foreground = Sample(x, 2 * y), Background = Sample(x, 2 * y + 1) });
+        if (context.IsFocused(control)) canvas.DrawBox(canvas.Bounds, context.Glyphs.GroupBorder, context.FocusStyleOf(control));
     }
 }
 

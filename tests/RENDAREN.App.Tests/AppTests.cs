@@ -125,7 +125,7 @@ public sealed class AppTests : IDisposable
     public void CardsOfTheJoinedToolPartsOpenTheirViewsAsTabs() => OnSta(() =>
     {
         using var form = Start();
-        foreach (var (id, view) in new[] { ("boot-editor", "BootView"), ("usb", "UsbView"), ("check-storage", "AdminView") })
+        foreach (var (id, view) in new[] { ("boot-editor", "BootView"), ("usb", "UsbView"), ("check-storage", "AdminView"), ("display", "DisplayView") })
         {
             form.OpenTool(new ToolEntry(id, id, "system", "", "", ToolKind.Diagnostic, id));
             Assert.Equal(id, Find<TabControl>(form, "tabs").SelectedTab.Text);

@@ -11,27 +11,53 @@ public sealed class FirmwareTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rendaren-fw-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    public FirmwareTests() =>
+    public FirmwareTests()
+    {
         UefiHiiExportWriter.WriteFile(In("hii-export.bin"), [new UefiHiiPackageList(new Guid("99999999-8888-7777-6666-555555555555"), PackageStream())]);
+        // The captured Setup bytes beside the export: Boot Mode = On, Fast Boot = off, Timeout = 42.
+        var header = $"GUID={BitConverter.ToString(SetupGuid.ToByteArray()).Replace("-", "")}&NAME={string.Concat("Setup".Select(c => ((int)c).ToString("x4")))}&PATH=00";
+        File.WriteAllBytes(In("hii-config.txt"), System.Text.Encoding.Unicode.GetBytes($"{header}&OFFSET=0&WIDTH=4&VALUE=002A0001"));
+    }
 
     public void Dispose() => Directory.Delete(_dir, true);
 
     private string In(string name) => Path.Combine(_dir, name);
 
     [Fact]
-    public void Scratch()
+    public void Retro_setup_shows_the_export_navigates_stages_a_change_and_plans_the_write()
     {
-        File.Copy(In("hii-export.bin"), "/tmp/fw/hii-export.bin", true);
+        var before = Directory.GetFiles(_dir).Select(f => (f, File.GetLastWriteTimeUtc(f))).ToArray();
         Sta(() =>
         {
             using var form = new Form { Size = new Size(1200, 800) };
-            var view = new RetroSetupView(null, false, false, true) { Dock = DockStyle.Fill };
+            // As Program starts it: writes only behind the licence capability.
+            var view = new RetroSetupView(null, RENDAREN.Licensing.LicenseRuntime.HasCapability("firmware.write"), false, true) { Dock = DockStyle.Fill };
             form.Controls.Add(view);
             form.Show();
             view.LoadSource(In("hii-export.bin"));
-            Application.DoEvents();
-            File.WriteAllText("/tmp/fw/screen.txt", Screen(view));
+            var screen = Screen(view);
+            Assert.Contains("Main    Advanced    Security    Boot    Power    Save & Exit", screen);
+            Assert.Matches(@"Boot Mode\s+\[On\]", screen);
+            Assert.Matches(@"Fast Boot\s+\[Disabled\]", screen);
+            Assert.DoesNotContain("Timeout", screen);                       // suppressed while Boot Mode is On
+            for (var i = 0; i < 5; i++) Key(view, Keys.Down);
+            Assert.Contains("Boot help", Screen(view));
+            Key(view, Keys.Down);
+            Key(view, Keys.Enter);
+            Assert.Contains("Enter stages the change (dry run).", Screen(view));
+            Key(view, Keys.Down);
+            Key(view, Keys.Enter);
+            screen = Screen(view);
+            File.WriteAllText("/tmp/fw/staged.txt", screen);
+            Assert.Matches(@"\*Fast Boot\s+\[Enabled\]", screen.Replace(" *", "*"));
+            Assert.Contains("Pending: 1", screen);
+            Key(view, Keys.F10);
+            File.WriteAllText("/tmp/fw/f10.txt", Screen(view));
+            Key(view, Keys.Escape);
+            Key(view, Keys.Right);
+            Assert.Contains("Advanced", Screen(view).Split('\n')[3]);
         });
+        Assert.Equal(before, Directory.GetFiles(_dir).Select(f => (f, File.GetLastWriteTimeUtc(f))).ToArray());
     }
 
     private static string Screen(RetroSetupView view)

@@ -115,3 +115,17 @@ public sealed class VendorHostTests : IDisposable
     private static IEnumerable<Label> Labels(Control root) =>
         root.Controls.OfType<Label>().Concat(root.Controls.Cast<Control>().SelectMany(Labels));
 }
+
+public sealed class ServerManagerProtocolTests
+{
+    [Fact]
+    public void ParsesTheHostsMessagesAndRefusesOthers()
+    {
+        var ready = RENDAREN.App.Hosting.ServerManagerProtocol.Parse("""{"State":"Ready","Handle":4660,"Text":null}""");
+        Assert.Equal(("Ready", 0x1234L, (string?)null), (ready.State, ready.Handle, ready.Text));
+        var tool = RENDAREN.App.Hosting.ServerManagerProtocol.Parse("""{"State":"OpenTool","Handle":0,"Text":"{\"Path\":\"C:\\\\services.msc\"}"}""");
+        Assert.Equal("""{"Path":"C:\\services.msc"}""", tool.Text);
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => RENDAREN.App.Hosting.ServerManagerProtocol.Parse("null"));
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => RENDAREN.App.Hosting.ServerManagerProtocol.Parse("Stage: loading"));
+    }
+}
