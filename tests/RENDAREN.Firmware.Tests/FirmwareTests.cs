@@ -48,9 +48,8 @@ public sealed class FirmwareTests : IDisposable
             Key(view, Keys.Down);
             Key(view, Keys.Enter);
             screen = Screen(view);
-            File.WriteAllText("/tmp/fw/staged.txt", screen);
-            Assert.Matches(@"\*Fast Boot\s+\[Enabled\]", screen.Replace(" *", "*"));
-            Assert.Contains("Pending: 1", screen);
+            Assert.Matches(@"! \*Fast Boot\s+\[Disabled→Enabled\]", screen);   // staged, blocked: no backend writes offline
+            Assert.Contains("Pending: 1 1 blocked", screen);
             Key(view, Keys.F10);
             File.WriteAllText("/tmp/fw/f10.txt", Screen(view));
             Key(view, Keys.Escape);
