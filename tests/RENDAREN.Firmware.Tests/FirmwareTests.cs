@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
 using RENDAREN.Firmware.Core.Hii;
+using RENDAREN.Firmware.Core.Hii.Setup;
 using Xunit;
 using static RENDAREN.Firmware.Core.Tests.HiiInput;
 
@@ -51,12 +52,121 @@ public sealed class FirmwareTests : IDisposable
             Assert.Matches(@"! \*Fast Boot\s+\[Disabled→Enabled\]", screen);   // staged, blocked: no backend writes offline
             Assert.Contains("Pending: 1 1 blocked", screen);
             Key(view, Keys.F10);
-            File.WriteAllText("/tmp/fw/f10.txt", Screen(view));
+            Assert.Contains("Offline snapshot: the UEFI runtime is not available,", Screen(view));
             Key(view, Keys.Escape);
             Key(view, Keys.Right);
             Assert.Contains("Advanced", Screen(view).Split('\n')[3]);
         });
         Assert.Equal(before, Directory.GetFiles(_dir).Select(f => (f, File.GetLastWriteTimeUtc(f))).ToArray());
+    }
+
+    [Fact]
+    public void Explorer_lists_the_forms_and_questions_of_the_export() => Sta(() =>
+    {
+        using var form = new MainForm(In("hii-export.bin"));
+        form.Show();
+        Application.DoEvents();
+        var tree = All<TreeView>(form).Single();
+        Assert.Contains("Main", Nodes(tree.Nodes).Select(n => n.Text));
+        var grid = All<DataGridView>(form).Single();
+        Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => (string)r.Cells[0].Value == "Boot Mode");
+    });
+
+    [Fact]
+    public void Validate_only_writes_each_audit()
+    {
+        File.WriteAllText(In("photo.json"), """{"device":"T","biosVersion":"1","entries":[{"menu":"Main","prompt":"Boot Mode","observedValue":"On"},{"menu":"Main","prompt":"Missing"}]}""");
+        File.WriteAllText(In("reference.json"), """{"device":"T","biosVersion":"1","settings":[{"id":"boot","description":"Boot Mode","formSet":"11111111-2222-3333-4444-555555555555","questionIds":[16]}]}""");
+        File.WriteAllText(In("signals.json"), """{"manufacturer":"M","model":"X","biosVersion":"1","capturedUtc":"2026-01-01T00:00:00Z","signals":[]}""");
+        var (code, output) = Run("--validate-only", In("hii-export.bin"), "--reference-manifest=" + In("reference.json"), "--reference-audit-output=" + In("ref-out.json"),
+            "--photo-manifest=" + In("photo.json"), "--photo-audit-output=" + In("photo-out.json"), "--value-audit-output=" + In("value-out.json"),
+            "--candidate-visibility-output=" + In("vis-out.json"), "--independent-signals=" + In("signals.json"), "--corroboration-output=" + In("cor-out.json"));
+        Assert.True(code == 0, output);
+        Assert.Contains("SETUP-VIEWER-VALID packageLists=1 formSets=1 forms=2", output);
+        Assert.Contains("SETUP-PHOTO-AUDIT expected=2 found=1 missing=1", output);
+        Assert.Contains("SETUP-VALUE-EVIDENCE expected=2 live=0 snapshot=1", output);
+        Assert.Contains("SETUP-CANDIDATE-VISIBILITY", output);
+        Assert.Contains("SETUP-INDEPENDENT-CORROBORATION identity=False", output);
+        foreach (var file in new[] { "ref-out.json", "photo-out.json", "value-out.json", "vis-out.json", "cor-out.json" }) Assert.True(File.Exists(In(file)), file);
+        // An audit output without its manifest is refused.
+        Assert.NotEqual(0, Run("--validate-only", In("hii-export.bin"), "--photo-audit-output=" + In("x.json")).Code);
+    }
+
+    [Fact]
+    public void Mapping_audit_reports_the_coverage_of_a_name_value_map()
+    {
+        File.WriteAllText(In("map.json"), """[{"formSetGuid":"11111111-2222-3333-4444-555555555555","storeGuid":"0A0B0C0D-0E0F-1011-1213-141516171819","varStoreId":2,"nameStringId":1,"questionId":20,"providerKey":"BootOrder"}]""");
+        var (code, output) = Run(In("hii-export.bin"), "--name-value-map=" + In("map.json"), "--mapping-audit-output=" + In("audit.json"), "--mapping-audit-strict");
+        var audit = File.ReadAllText(In("audit.json"));
+        Assert.Contains("\"IsComplete\": false", audit);
+        Assert.Equal(5, code);                                          // strict: incomplete coverage fails
+        Assert.Contains("BootOrder", audit);                            // the mapping file was loaded
+    }
+
+    [Fact]
+    public void Cli_survey_reports_the_firmware_sources_as_missing_here()
+    {
+        var (code, output) = Run("--cli", "survey");
+        Assert.Equal(0, code);
+        Assert.Contains("UEFI: False", output);
+        Assert.Contains("[missing] uefi-variables", output);
+    }
+
+    [Fact]
+    public void Vendor_codecs_map_provider_values_to_ifr_values()
+    {
+        var boot = new HiiNameValueTarget(Guid.Empty, Guid.Empty, 1, 1, "BootOrder", 1, "Boot Order", "OrderedList", 1,
+            [new(1, "BootListType-1:Disk"), new(2, "BootListType-1:Usb")]) { MaxContainers = 3, OrderedListFlags = 1 };
+        Assert.True(RENDAREN.Firmware.Windows.DellBootOrderCodec.TryDecode(boot, [new("BootListType-1:Usb", 1), new("BootListType-1:Disk", 2), new("Other", 3)], out var dell, out var type, out _));
+        Assert.Equal([2, 1, 0], dell.ToArray());
+        Assert.Equal(1, type);
+        Assert.False(RENDAREN.Firmware.Windows.DellBootOrderCodec.TryDecode(boot, [new("BootListType-1:Usb", 1), new("BootListType-1:Disk", 1)], out _, out _, out var duplicate));
+        Assert.Contains("duplicate", duplicate);
+        Assert.True(RENDAREN.Firmware.Windows.HpBootOrderCodec.TryDecode(boot with { Key = "Boot Order" }, " BootListType-1:Usb , ,BootListType-1:Disk", out var hp, out _));
+        Assert.Equal([2, 1, 0], hp.ToArray());
+        var order = boot with { Options = [new(1, "Disk"), new(2, "Usb")] };
+        Assert.True(RENDAREN.Firmware.Windows.VendorOrderedListCodec.TryDecode(order, " Usb : : Disk ", out var list, out _));
+        Assert.Equal([2, 1, 0], list.ToArray());
+        Assert.False(RENDAREN.Firmware.Windows.VendorOrderedListCodec.TryDecode(order, "Usb:Usb", out _, out var unique));
+        Assert.Contains("unique-set", unique);
+        Assert.True(RENDAREN.Firmware.Windows.VendorOrderedListCodec.TryEncode(order, [2, 1, 0], out var encoded, out _));
+        Assert.Equal("Usb:Disk", encoded);
+        var mode = new HiiNameValueTarget(Guid.Empty, Guid.Empty, 1, 1, "Mode", 2, "Mode", "OneOf", 1, [new(0, "Off"), new(1, "On")]);
+        Assert.True(RENDAREN.Firmware.Windows.VendorValueCodec.TryDecode(mode, " On ", out var value) && value == 1);
+        Assert.False(RENDAREN.Firmware.Windows.VendorValueCodec.TryDecode(mode, "1", out _));      // named options take no raw numbers
+        var number = mode with { Options = [] };
+        Assert.True(RENDAREN.Firmware.Windows.VendorValueCodec.TryDecode(number, "0xFF", out value) && value == 255);
+        Assert.False(RENDAREN.Firmware.Windows.VendorValueCodec.TryDecode(number, "256", out _)); // wider than the 1-byte question
+    }
+
+    [Fact]
+    public void The_apps_firmware_card_opens_the_setup_view() => Sta(() =>
+    {
+        using var form = new RENDAREN.App.MainForm(RENDAREN.Core.UserSettings.Load());
+        _ = form.Handle;
+        RENDAREN.App.Program.Register(form);
+        form.Show();
+        form.OpenTool(new RENDAREN.Core.ToolEntry("firmware-setup", "firmware-setup", "system", "", "", RENDAREN.Core.ToolKind.Diagnostic, "firmware-setup"));
+        var tabs = All<TabControl>(form).Single(t => t.Name == "tabs");
+        Assert.IsType<RetroSetupView>(tabs.SelectedTab.Controls[0]);
+    });
+
+    private static IEnumerable<T> All<T>(Control root) => root.Controls.OfType<T>().Concat(root.Controls.Cast<Control>().SelectMany(All<T>));
+
+    private static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(n => Nodes(n.Nodes).Prepend(n));
+
+    private (int Code, string Output) Run(params string[] args)
+    {
+        var exe = Path.Combine(AppContext.BaseDirectory, "RENDAREN.Firmware.exe");
+        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+        {
+            WorkingDirectory = _dir, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+        };
+        using var process = Process.Start(info)!;
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output + error.Result);
     }
 
     private static string Screen(RetroSetupView view)
@@ -68,13 +178,24 @@ public sealed class FirmwareTests : IDisposable
     private static void Key(RetroSetupView view, Keys key) =>
         typeof(RetroSetupView).GetMethod("HandleKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, [view, new KeyEventArgs(key)]);
 
+    // Mono's WinForms keeps one UI thread: every window test runs on the same STA thread.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Ui = UiThread();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> UiThread()
+    {
+        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return queue;
+    }
+
     private static void Sta(Action action)
     {
         Exception? failure = null;
-        var thread = new Thread(() => { try { action(); } catch (Exception ex) { failure = ex; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        using var done = new ManualResetEventSlim();
+        Ui.Add(() => { try { action(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
+        done.Wait();
         if (failure is not null) throw new Xunit.Sdk.XunitException(failure.ToString());
     }
 }
