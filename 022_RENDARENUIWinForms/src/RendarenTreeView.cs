@@ -14,6 +14,6 @@ public class RendarenTreeView : TreeView
     {
         base.OnHandleCreated(e);
         // TVM_SETEXTENDEDSTYLE: double buffering
-        SendMessage(Handle, 0x1100 + 44, (IntPtr)0x0004, (IntPtr)0x0004);
+        if (OperatingSystem.IsWindows()) SendMessage(Handle, 0x1100 + 44, (IntPtr)0x0004, (IntPtr)0x0004);
     }
 }

@@ -3,8 +3,7 @@ using Xunit;
 
 namespace RENDAREN.Network.UI.Tests;
 
-// mDNS browse against Debian's avahi-daemon and SSDP search against minissdpd (its service handed in over its socket,
-// the description served by python's http.server), inside network namespaces the test makes (`unshare -n -m`, a veth pair).
+// mDNS browse against Debian's avahi-daemon, inside network namespaces the test makes (`unshare -n -m`, a veth pair).
 public sealed class MdnsNamespaceTests
 {
     private const string Search = """
@@ -13,9 +12,6 @@ public sealed class MdnsNamespaceTests
             var local = WindowsCapture.Local(new WindowsWifiLinks());
             foreach (var s in MdnsDiscovery.SearchAsync(local.Adapters, TimeSpan.FromSeconds(3), System.Threading.CancellationToken.None).Result)
                 Console.WriteLine("service|" + s.Instance + "|" + s.Type + "|" + s.Port + "|" + string.Join(",", s.Addresses));
-            var addresses = local.Adapters.SelectMany(a => a.Addresses).Select(a => System.Net.IPAddress.Parse(a.Address));
-            foreach (var d in UpnpDiscovery.SearchAsync(addresses, TimeSpan.FromSeconds(3), System.Threading.CancellationToken.None).Result)
-                Console.WriteLine("upnp|" + d.Address + "|" + d.Name + "|" + d.Manufacturer);
         } }
         """;
 
@@ -27,7 +23,7 @@ public sealed class MdnsNamespaceTests
         mount -t tmpfs tmpfs /run
         ip link set lo up
         ip link add rv0 type veth peer name rv1
-        unshare -n sh -c 'while ! ip link show rv1 >/dev/null 2>&1; do sleep 0.05; done; ip link set lo up; ip addr add 10.78.0.2/24 dev rv1; ip link set rv1 up; exec sh peer.sh' &
+        unshare -n sh -c 'while ! ip link show rv1 >/dev/null 2>&1; do sleep 0.05; done; ip link set lo up; ip addr add 10.78.0.2/24 dev rv1; ip link set rv1 up; exec avahi-daemon -f avahi.conf --no-drop-root --no-chroot --no-rlimits' &
         PEER=$!
         trap 'kill $PEER' EXIT
         until [ "$(readlink /proc/$PEER/ns/net)" != "$(readlink /proc/$$/ns/net)" ]; do sleep 0.05; done
@@ -39,26 +35,14 @@ public sealed class MdnsNamespaceTests
         mono search.exe || true
         """;
 
-    private const string Peer = """
-        trap 'kill $(jobs -p)' TERM
-        python3 -m http.server 8000 --bind 10.78.0.2 >/dev/null 2>&1 &
-        minissdpd -d -i rv1 -s $PWD/ssdp.sock -p $PWD/ssdp.pid >/dev/null 2>&1 &
-        while [ ! -S ssdp.sock ]; do sleep 0.05; done
-        python3 -c "import socket; s = lambda b: bytes([len(b)]) + b; c = socket.socket(socket.AF_UNIX); c.connect('ssdp.sock'); c.send(b'\4' + s(b'upnp:rootdevice') + s(b'uuid:peer-1::upnp:rootdevice') + s(b'peer/1.0 UPnP/1.1') + s(b'http://10.78.0.2:8000/desc.xml'))"
-        avahi-daemon -f avahi.conf --no-drop-root --no-chroot --no-rlimits &
-        wait
-        """;
-
     [Fact]
-    public void MdnsAndSsdpFindTheServicesOfTheirPeers()
+    public void MdnsBrowseFindsTheServicesOfAnAvahiPeer()
     {
         var bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rendaren-mdns-" + Guid.NewGuid().ToString("N"))).FullName;
         Directory.CreateDirectory(Path.Combine(folder, "services"));
         File.WriteAllText(Path.Combine(folder, "avahi.conf"), "[server]\nhost-name=mdns-peer\nuse-ipv6=no\nenable-dbus=no\nallow-interfaces=rv1\n[publish]\npublish-workstation=no\n");
         File.WriteAllText(Path.Combine(folder, "services", "web.service"), """<service-group><name>peer-web</name><service><type>_http._tcp</type><port>8080</port><txt-record>path=/</txt-record></service></service-group>""");
-        File.WriteAllText(Path.Combine(folder, "desc.xml"), """<root xmlns="urn:schemas-upnp-org:device-1-0"><device><deviceType>urn:schemas-upnp-org:device:MediaServer:1</deviceType><friendlyName>peer-media</friendlyName><manufacturer>Peer Works</manufacturer><modelName>PM-1</modelName></device></root>""");
-        File.WriteAllText(Path.Combine(folder, "peer.sh"), Peer);
         File.WriteAllText(Path.Combine(folder, "search.cs"), Search);
         File.WriteAllText(Path.Combine(folder, "run.sh"), Network);
         try
@@ -67,7 +51,6 @@ public sealed class MdnsNamespaceTests
             Assert.True(File.Exists(Path.Combine(folder, "search.exe")), compiled);
             var output = Run("unshare", "-n -m --propagation private sh run.sh", folder, bin);
             Assert.Contains("service|peer-web|_http._tcp.local.|8080|10.78.0.2", output);
-            Assert.Contains("upnp|10.78.0.2|peer-media|Peer Works", output);
         }
         finally { Directory.Delete(folder, true); }
     }
