@@ -24,26 +24,17 @@ public sealed class AppConsoleTests : IDisposable
             console.Add(SnapInSession.Create(console, SnapInRegistry.BuiltIns[0], null), null);
             console.Save(path);
         }
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        Ui.Run(() =>
         {
-            try
-            {
-                using var form = new RENDAREN.App.MainForm(RENDAREN.Core.UserSettings.Load());
-                _ = form.Handle;
-                RENDAREN.App.Program.Register(form);
-                form.Show();
-                form.OpenConsole(path, "");
-                Application.DoEvents();
-                var tabs = (TabControl)form.Controls.Find("tabs", true).Single();
-                var console = tabs.SelectedTab.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>().Prepend(c)).OfType<RENDAREN.MMC.MainForm>().Single();
-                Assert.Equal("Folder", Assert.Single(console.Console.Roots).DisplayName);
-            }
-            catch (Exception e) { failure = e; }
+            using var form = new RENDAREN.App.MainForm(RENDAREN.Core.UserSettings.Load());
+            _ = form.Handle;
+            RENDAREN.App.Program.Register(form);
+            form.Show();
+            form.OpenConsole(path, "");
+            Application.DoEvents();
+            var tabs = (TabControl)form.Controls.Find("tabs", true).Single();
+            var console = tabs.SelectedTab.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>().Prepend(c)).OfType<RENDAREN.MMC.MainForm>().Single();
+            Assert.Equal("Folder", Assert.Single(console.Console.Roots).DisplayName);
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null) throw new Exception(failure.ToString(), failure);
     }
 }

@@ -150,7 +150,7 @@ public sealed class MmcJobsTests : IDisposable
     }
 
     [Fact]
-    public void AddRemoveSnapInDialogListsTheBuiltIns()
+    public void AddRemoveSnapInDialogListsTheBuiltIns() => Ui.Run(() =>
     {
         using var form = new MainForm(null);
         using var dialog = form.CreateSnapInPicker();
@@ -158,7 +158,7 @@ public sealed class MmcJobsTests : IDisposable
         var names = Controls(dialog).OfType<ListView>().SelectMany(l => l.Items.Cast<ListViewItem>()).Select(i => i.Text).ToList();
         Assert.Contains("Folder", names);
         Assert.Contains("Link to web address", names);
-    }
+    });
 
     static IEnumerable<Control> Controls(Control root) => root.Controls.Cast<Control>().SelectMany(c => Controls(c).Prepend(c));
 }
@@ -170,7 +170,7 @@ public sealed class ExtensionScriptTests : IDisposable
     public void Dispose() => Directory.Delete(folder, recursive: true);
 
     [Fact]
-    public void ExtensionScriptRunsAndShowsItsOutput()
+    public void ExtensionScriptRunsAndShowsItsOutput() => Ui.Run(() =>
     {
         string pwsh = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".rendaren", "pwsh");
         Environment.SetEnvironmentVariable("PATH", pwsh + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
@@ -193,7 +193,32 @@ public sealed class ExtensionScriptTests : IDisposable
         while (!dialog.WasExecuted || output.Text == Strings.Extensions_Running) { Application.DoEvents(); Thread.Sleep(20); Assert.True(DateTime.UtcNow < deadline, output.Text); }
         Assert.True(dialog.Succeeded, output.Text);
         Assert.Contains("Hello from Folder", output.Text);
-    }
+    });
 
     static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
+}
+
+// Mono's WinForms posts async continuations to the thread that first made its synchronization context:
+// every test that creates a window runs on this one UI thread.
+static class Ui
+{
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Queue = Start();
+
+    static System.Collections.Concurrent.BlockingCollection<Action> Start()
+    {
+        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return queue;
+    }
+
+    public static void Run(Action work)
+    {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        Queue.Add(() => { try { work(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
+        done.Wait();
+        if (failure != null) throw new Exception(failure.ToString(), failure);
+    }
 }
