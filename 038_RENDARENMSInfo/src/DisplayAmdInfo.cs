@@ -8,6 +8,135 @@ internal static partial class DisplayAmdInfo
    private const int MaximumAdapters = 250;
    private const int MaximumDisplays = 150;
 
+   public static DisplaySnapshot Enrich( DisplaySnapshot snapshot, CancellationToken token )
+   {
+      var amd = snapshot.Adapters.ToDictionary( a => a.Id, StringComparer.OrdinalIgnoreCase );
+      if ( !OperatingSystem.IsWindows() )
+      {
+         return Unavailable( snapshot, amd, Strings.NotAvailable );
+      }
+      IntPtr library = LoadSystemLibrary( "atiadlxx.dll", IntPtr.Zero, 0x800 );
+      if ( library == IntPtr.Zero
+         || Function<AdlCreate>( library, "ADL2_Main_Control_Create" ) is not { } create
+         || Function<AdlDestroy>( library, "ADL2_Main_Control_Destroy" ) is not { } destroy
+         || Function<AdlCountAdapters>( library, "ADL2_Adapter_NumberOfAdapters_Get" ) is not { } count
+         || Function<AdlGetAdapters>( library, "ADL2_Adapter_AdapterInfo_Get" ) is not { } getAdapters
+         || Function<AdlGetDisplays>( library, "ADL2_Display_DisplayInfo_Get" ) is not { } getDisplays )
+      {
+         return Unavailable( snapshot, amd, "atiadlxx.dll or its ADL2 exports are not available" );
+      }
+      using var allocations = new Allocations();
+      if ( create( allocations.Callback, 1, out IntPtr context ) != 0 )
+      {
+         return Unavailable( snapshot, amd, "ADL2_Main_Control_Create failed" );
+      }
+      try
+      {
+         var native = new Native( context, allocations, getDisplays,
+            Function<AdlFreeSyncCaps>( library, "ADL2_Display_FreeSync_Cap" ),
+            Function<AdlFreeSyncState>( library, "ADL2_Display_FreeSyncState_Get" ),
+            Function<AdlDceGet>( library, "ADL2_Display_DCE_Get" ) );
+         AdapterInfo[] adapters = Adapters( context, count, getAdapters );
+         return snapshot with
+         {
+            LinkStateCapturedAt = DateTimeOffset.Now,
+            Targets = snapshot.Targets.Select( target =>
+            {
+               token.ThrowIfCancellationRequested();
+               return amd.TryGetValue( target.AdapterId, out DisplayAdapter? adapter )
+                  ? Query( snapshot, target, adapter, adapters, native ) : target;
+            } ).ToArray()
+         };
+      }
+      finally
+      {
+         destroy( context );
+         GC.KeepAlive( allocations.Callback );
+      }
+   }
+
+   private static AdapterInfo[] Adapters( IntPtr context, AdlCountAdapters count, AdlGetAdapters getAdapters )
+   {
+      if ( count( context, out int n ) != 0 || n <= 0 || n > MaximumAdapters )
+      {
+         return [];
+      }
+      int size = Marshal.SizeOf<AdapterInfo>();
+      IntPtr buffer = Marshal.AllocHGlobal( size * n );
+      try
+      {
+         Marshal.Copy( new byte[ size * n ], 0, buffer, size * n );
+         return getAdapters( context, buffer, size * n ) != 0 ? []
+            : Enumerable.Range( 0, n ).Select( i => Marshal.PtrToStructure<AdapterInfo>( buffer + i * size ) ).ToArray();
+      }
+      finally { Marshal.FreeHGlobal( buffer ); }
+   }
+
+   private static DisplayTarget Query( DisplaySnapshot snapshot, DisplayTarget target, DisplayAdapter adapter,
+      AdapterInfo[] adapters, Native native )
+   {
+      AdapterInfo[] matches = adapters.Where( a => a.Present != 0
+         && string.Equals( a.DisplayName, target.SourceDeviceName, StringComparison.OrdinalIgnoreCase )
+         && string.Equals( DisplayTelemetry.NormalizePnpId( a.PnpString ),
+            DisplayTelemetry.NormalizePnpId( adapter.PnpDeviceId ), StringComparison.OrdinalIgnoreCase ) ).ToArray();
+      if ( matches.Length != 1 )
+      {
+         return Unknown( target, "no unique ADL adapter index for this PnP instance and GDI source" );
+      }
+      AdapterInfo info = matches[ 0 ];
+      if ( native.GetDisplays( native.Context, info.AdapterIndex, out int n, out IntPtr list, 0 ) != 0 )
+      {
+         return Unknown( target, "ADL2_Display_DisplayInfo_Get failed" );
+      }
+      DisplayInfo[] mapped;
+      try
+      {
+         int size = Marshal.SizeOf<DisplayInfo>();
+         if ( n < 0 || n > MaximumDisplays || n > 0 && !native.Allocations.Contains( list, n * size ) )
+         {
+            return Unknown( target, "ADL2_Display_DisplayInfo_Get returned an invalid display list" );
+         }
+         // ADL_DISPLAY_DISPLAYINFO_DISPLAYCONNECTED | ADL_DISPLAY_DISPLAYINFO_DISPLAYMAPPED
+         mapped = Enumerable.Range( 0, n ).Select( i => Marshal.PtrToStructure<DisplayInfo>( list + i * size ) )
+            .Where( d => ( d.Value & 3 ) == 3 && d.Id.LogicalAdapterIndex == info.AdapterIndex ).ToArray();
+      }
+      finally { native.Allocations.Release( list ); }
+      if ( !CanAssociate( snapshot, target, info.PnpString, info.DisplayName, mapped.Length ) )
+      {
+         return Unknown( target, "the ADL display is not uniquely mapped to this Windows target" );
+      }
+      int display = mapped[ 0 ].Id.LogicalIndex;
+      var errors = new List<string>();
+      var facts = new DisplayAmdFacts( info.PnpString, info.DisplayName, info.AdapterIndex, display )
+      {
+         ConnectorType = mapped[ 0 ].ConnectorType >= 0 ? mapped[ 0 ].ConnectorType : null
+      };
+      var caps = new FreeSyncCap();
+      if ( native.FreeSyncCaps?.Invoke( native.Context, info.AdapterIndex, display, ref caps ) == 0 )
+      {
+         facts = facts with { FreeSyncCapabilities = caps.Capabilities };
+         if ( caps.MinimumMicroHz >= 0 && caps.MaximumMicroHz >= caps.MinimumMicroHz )
+         {
+            facts = facts with { FreeSyncMinimumMicroHz = caps.MinimumMicroHz, FreeSyncMaximumMicroHz = caps.MaximumMicroHz };
+         }
+      }
+      else errors.Add( "AMD ADL2 ADL2_Display_FreeSync_Cap failed" );
+      if ( native.FreeSyncState?.Invoke( native.Context, info.AdapterIndex, display, out int current, out _, out _, out _ ) == 0 )
+      {
+         facts = facts with { FreeSyncConfiguration = current };
+      }
+      else errors.Add( "AMD ADL2 ADL2_Display_FreeSyncState_Get failed" );
+      var dce = new DceSettings { Type = 1 }; // DceSetting_DpSettings
+      if ( native.DceGet?.Invoke( native.Context, info.AdapterIndex, display, ref dce ) == 0 && dce.ActiveLanes <= 64 && dce.TotalLanes <= 64 )
+      {
+         facts = facts with { DpLinkRateCode = dce.Rate, ActiveLaneCount = dce.ActiveLanes, TotalLaneCount = dce.TotalLanes };
+      }
+      return ApplyAmdFacts( target, adapter.PnpDeviceId!, facts with { Errors = errors } );
+   }
+
+   private sealed record Native( IntPtr Context, Allocations Allocations, AdlGetDisplays GetDisplays,
+      AdlFreeSyncCaps? FreeSyncCaps, AdlFreeSyncState? FreeSyncState, AdlDceGet? DceGet );
+
    internal static DisplayTarget ApplyAmdFacts(
       DisplayTarget target, string expectedPnpId, DisplayAmdFacts facts )
    {

@@ -84,36 +84,3 @@ public sealed record DisplayPcieInfo(double? CurrentLinkSpeedGbps, uint? Current
 
 /// <summary>Whether the session is a remote desktop session.</summary>
 public sealed record DisplaySessionInfo(bool IsRdp, string Source);
-
-/// <summary>Reads the display topology. The Windows display APIs (QueryDisplayConfig, SetupAPI) are not read by
-/// this build; the snapshot says so in its Error instead of holding invented adapters.</summary>
-internal static class DisplayCapture
-{
-    public static Task<DisplaySnapshot> CaptureAsync(CancellationToken token)
-    {
-        token.ThrowIfCancellationRequested();
-        return Task.FromResult(new DisplaySnapshot(DateTimeOffset.Now, [], [], Strings.NotAvailable)
-        {
-            Session = new DisplaySessionInfo(SystemInformation.TerminalServerSession, "SystemInformation.TerminalServerSession")
-        });
-    }
-}
-
-/// <summary>NVIDIA NvAPI facts: the vendor library is not loaded here, so the snapshot passes on unchanged.</summary>
-internal static partial class DisplayVendorInfo
-{
-    public static DisplaySnapshot Enrich(DisplaySnapshot snapshot, CancellationToken token) => snapshot;
-}
-
-/// <summary>Intel IGCL facts: the vendor library is not loaded here, so the snapshot passes on unchanged.</summary>
-internal static class DisplayIntelInfo
-{
-    public static DisplaySnapshot Enrich(DisplaySnapshot snapshot, CancellationToken token) => snapshot;
-}
-
-/// <summary>AMD ADL2 facts: the vendor library is not loaded here, so AMD targets take the code's "unavailable" state.</summary>
-internal static partial class DisplayAmdInfo
-{
-    public static DisplaySnapshot Enrich(DisplaySnapshot snapshot, CancellationToken token) =>
-        Unavailable(snapshot, snapshot.Adapters.ToDictionary(a => a.Id, StringComparer.OrdinalIgnoreCase), Strings.NotAvailable);
-}

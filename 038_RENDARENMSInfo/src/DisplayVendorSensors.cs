@@ -39,6 +39,7 @@ internal static class DisplayVendorCapture
 		{
 			Adapters = snapshot.Adapters.Select(adapter => adapterFacts.GetValueOrDefault(adapter.Id) ?? adapter).ToArray(),
 			Targets = snapshot.Targets.Select(target => target.IsRdpDisplay ? target : targetFacts.GetValueOrDefault(target.Id) ?? target).ToArray(),
+			LinkStateCapturedAt = enriched.LinkStateCapturedAt ?? snapshot.LinkStateCapturedAt,
 			Errors = snapshot.Errors.Concat(enriched.Errors).Distinct(StringComparer.Ordinal).ToArray()
 		};
 	}
@@ -53,6 +54,49 @@ internal static class DisplayVendorCapture
 internal static partial class DisplayVendorInfo
 {
 	private const int MaximumDisplays = 128;
+
+	public static DisplaySnapshot Enrich(DisplaySnapshot snapshot, CancellationToken token)
+	{
+		if (!OperatingSystem.IsWindows()) return snapshot;
+		var library = LoadSystemLibrary("nvapi64.dll", IntPtr.Zero, 0x800);
+		if (library == IntPtr.Zero || !NativeLibrary.TryGetExport(library, "nvapi_QueryInterface", out var export)) return Unavailable(snapshot, "NVIDIA NvAPI (nvapi64.dll) is not available");
+		var query = Marshal.GetDelegateForFunctionPointer<NvQuery>(export);
+		if (Function<NvStatus>(query, 0x0150E828) is not { } initialize || initialize() != 0) return Unavailable(snapshot, "NVIDIA NvAPI_Initialize failed");
+		try
+		{
+			var ids = Function<NvTargetDisplayIds>(query, 0xE7E5F89E);
+			var identity = Function<NvDisplayIdentity>(query, 0xBAE8AA5E);
+			var port = Function<NvDisplayPort>(query, 0xC64FF367);
+			var vrr = Function<NvVrr>(query, 0xDF8FDA57);
+			var nvidia = snapshot.Adapters.Where(adapter => DisplayVendorCapture.HasPciVendor(adapter, 0x10DE)).Select(adapter => adapter.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+			return snapshot with
+			{
+				LinkStateCapturedAt = DateTimeOffset.Now,
+				Targets = snapshot.Targets.Select(target =>
+				{
+					token.ThrowIfCancellationRequested();
+					return target.IsRdpDisplay || !nvidia.Contains(target.AdapterId) || !TryLuid(target.AdapterId, out var luid) ? target : Query(Reset(target), luid, ids, identity, port, vrr);
+				}).ToArray()
+			};
+		}
+		finally { Function<NvStatus>(query, 0xD22BDD7E)?.Invoke(); }
+	}
+
+	static DisplayTarget Query(DisplayTarget target, AdapterLuid luid, NvTargetDisplayIds? ids, NvDisplayIdentity? identity, NvDisplayPort? port, NvVrr? vrr)
+	{
+		if (ids is null || identity is null) return target with { Errors = [.. target.Errors, "NVIDIA NvAPI has no display-ID functions"] };
+		var info = new TargetInfo { Version = Version<TargetInfo>(1), Adapter = luid, TargetId = target.TargetId };
+		var status = ids(ref info);
+		if (status != 0 || info.DisplayIdCount != 1) return target with { Errors = [.. target.Errors, $"NVIDIA NvAPI_DISP_GetDisplayIdsFromTarget returned status {status} with {info.DisplayIdCount} display IDs"] };
+		var display = new DisplayInfo { Version = Version<DisplayInfo>(1) };
+		if ((status = identity(info.FirstDisplayId, ref display)) != 0) return target with { Errors = [.. target.Errors, $"NVIDIA NvAPI_DISP_GetDisplayIdInfoByDisplayId returned status {status}"] };
+		var vrrInfo = new VrrInfo { Version = Version<VrrInfo>(1) };
+		uint? vrrFlags = vrr is not null && vrr(info.FirstDisplayId, ref vrrInfo) == 0 ? vrrInfo.Flags : null;
+		var dp = new DisplayPortInfo { Version = Version<DisplayPortInfo>(1) };
+		var isDp = port is not null && port(IntPtr.Zero, info.FirstDisplayId, ref dp) == 0 && (dp.Flags & 1) != 0;
+		var next = ApplyNvidiaFacts(target, display.Adapter.ToString(), display.TargetId, info.FirstDisplayId, vrrFlags, isDp ? dp.CurrentRate : null, isDp ? dp.CurrentLanes : null, isDp);
+		return isDp && next.VendorDisplayId is not null ? next with { VendorDpcdVersion = dp.DpcdVersion } : next;
+	}
 
 	[DllImport("kernel32.dll", EntryPoint = "LoadLibraryExW", SetLastError = true, CharSet = CharSet.Unicode)]
 	private static extern IntPtr LoadSystemLibrary(string path, IntPtr file, uint flags);

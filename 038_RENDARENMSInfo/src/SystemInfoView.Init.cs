@@ -14,7 +14,7 @@ public partial class SystemInfoView
         InitializeBackPanel();
         DisplayCaptureAsync = async token => DisplayVendorCapture.Enrich(await DisplaySnapshot.CaptureAsync(token), token);
         DisplayTopologyCaptureAsync = DisplaySnapshot.CaptureAsync;
-        DisplayLinkRefreshAsync = (snapshot, token) => Task.FromResult(snapshot);
+        DisplayLinkRefreshAsync = (snapshot, token) => Task.Run(() => DisplayVendorCapture.Enrich(snapshot, token), token);
         DisplayLiveTelemetryAsync = async (snapshot, token) => await (displayTelemetrySession ??= new()).CaptureAsync(snapshot, token);
         DisplayGpuInventoryCaptureAsync = token => SystemInformationCollector.CollectAsync("display", token);
         layout.Layout += Layout_Layout;
