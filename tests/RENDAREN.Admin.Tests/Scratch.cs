@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,22 +13,6 @@ static class Scratch
     [ModuleInitializer]
     internal static void Initialize() => Environment.SetEnvironmentVariable("RENDAREN_REPAIR_HISTORY_PATH", Path.Combine(Folder, "Repairs"));
 
-    private static readonly System.Collections.Concurrent.BlockingCollection<Action> work = [];
-
     /// <summary>Runs window code on one STA thread for the whole run: Mono's WinForms keeps to the first thread that used it.</summary>
-    public static void Ui(Action test)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        work.Add(() => { try { test(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
-        done.Wait();
-        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
-    }
-
-    static Scratch()
-    {
-        var thread = new Thread(() => { foreach (var next in work.GetConsumingEnumerable()) next(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-    }
+    public static void Ui(Action test) => StaThread.Run(test);
 }

@@ -23,26 +23,7 @@ public sealed class AppTests : IDisposable
         Directory.Delete(dir, true);
     }
 
-    // Mono's WinForms keeps one UI thread: every test runs on the same STA thread.
-    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Ui = UiThread();
-
-    private static System.Collections.Concurrent.BlockingCollection<Action> UiThread()
-    {
-        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return queue;
-    }
-
-    private static void OnSta(Action work)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        Ui.Add(() => { try { work(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
-        done.Wait();
-        if (failure != null) throw new Exception(failure.ToString(), failure);
-    }
+    private static void OnSta(Action work) => StaThread.Run(work);
 
     private static MainForm Start(params IRendarenModule[] extra)
     {

@@ -14,26 +14,7 @@ public sealed class BluetoothJobsTests : IDisposable
 
     public void Dispose() => Directory.Delete(folder, recursive: true);
 
-    // Mono's WinForms keeps one UI thread: every test that makes controls runs on the same STA thread.
-    static readonly System.Collections.Concurrent.BlockingCollection<Action> Ui = UiThread();
-
-    static System.Collections.Concurrent.BlockingCollection<Action> UiThread()
-    {
-        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return queue;
-    }
-
-    static void Sta(Action work)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        Ui.Add(() => { try { work(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
-        done.Wait();
-        if (failure != null) throw new Exception(failure.ToString(), failure);
-    }
+    static void Sta(Action work) => StaThread.Run(work);
 
     static byte[] Hex(string hex) => Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
 

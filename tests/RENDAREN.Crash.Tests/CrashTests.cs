@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Runtime.ExceptionServices;
 using RENDAREN.Core;
 using Xunit;
 
@@ -212,25 +211,7 @@ public sealed class CrashTests : IDisposable
         Assert.IsType<CrashView>(tab.Controls[0]);
     });
 
-    static readonly System.Collections.Concurrent.BlockingCollection<Action> Ui = UiThread();
-
-    static System.Collections.Concurrent.BlockingCollection<Action> UiThread()
-    {
-        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return queue;
-    }
-
-    static void Sta(Action test)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        Ui.Add(() => { try { test(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
-        done.Wait();
-        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
-    }
+    static void Sta(Action test) => StaThread.Run(test);
 
     static void Until(Func<bool> done)
     {

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Pipes;
-using System.Runtime.ExceptionServices;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,26 +31,7 @@ sealed class FakeDisplay : IDisplayBackend
 
 static class Support
 {
-    // One UI thread for every test: Mono's WinForms synchronization context marshals to the thread that first made it.
-    static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = StartUiThread();
-
-    static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
-    {
-        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var thread = new Thread(() => { foreach (var item in work.GetConsumingEnumerable()) item(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return work;
-    }
-
-    public static void Ui(Action test)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        Work.Add(() => { try { test(); } catch (Exception exception) { failure = exception; } finally { done.Set(); } });
-        done.Wait();
-        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
-    }
+    public static void Ui(Action test) => StaThread.Run(test);
 
     public static void OnForm<T>(Action<T> act) where T : Form
     {

@@ -178,24 +178,5 @@ public sealed class FirmwareTests : IDisposable
     private static void Key(RetroSetupView view, Keys key) =>
         typeof(RetroSetupView).GetMethod("HandleKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, [view, new KeyEventArgs(key)]);
 
-    // Mono's WinForms keeps one UI thread: every window test runs on the same STA thread.
-    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Ui = UiThread();
-
-    private static System.Collections.Concurrent.BlockingCollection<Action> UiThread()
-    {
-        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return queue;
-    }
-
-    private static void Sta(Action action)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        Ui.Add(() => { try { action(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
-        done.Wait();
-        if (failure is not null) throw new Xunit.Sdk.XunitException(failure.ToString());
-    }
+    private static void Sta(Action action) => StaThread.Run(action);
 }

@@ -17,25 +17,7 @@ public sealed class MsInfoTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Ui = UiThread();
-
-    private static System.Collections.Concurrent.BlockingCollection<Action> UiThread()
-    {
-        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return queue;
-    }
-
-    private static void OnSta(Action work)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        Ui.Add(() => { try { work(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
-        done.Wait();
-        if (failure != null) throw new Exception(failure.ToString(), failure);
-    }
+    private static void OnSta(Action work) => StaThread.Run(work);
 
     private static T Find<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).First();
 

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Runtime.ExceptionServices;
 using Microsoft.Win32;
 using RENDAREN.WinGet;
 using Xunit;
@@ -14,26 +13,7 @@ public sealed class WinGetJobsTests : IDisposable
 
     public void Dispose() => Directory.Delete(folder, recursive: true);
 
-    // Mono's WinForms keeps one UI thread: every test runs on the same STA thread.
-    static readonly System.Collections.Concurrent.BlockingCollection<Action> Ui = UiThread();
-
-    static System.Collections.Concurrent.BlockingCollection<Action> UiThread()
-    {
-        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return queue;
-    }
-
-    internal static void Sta(Action test)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        Ui.Add(() => { try { test(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
-        done.Wait();
-        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
-    }
+    internal static void Sta(Action test) => StaThread.Run(test);
 
     internal static void Until(Func<bool> done)
     {

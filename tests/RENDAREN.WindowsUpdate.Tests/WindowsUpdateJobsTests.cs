@@ -128,26 +128,7 @@ public sealed class WindowsUpdateJobsTests : IDisposable
         }
     }
 
-    // Mono's WinForms keeps one UI thread: every test that makes controls runs on the same STA thread.
-    static readonly System.Collections.Concurrent.BlockingCollection<Action> Ui = UiThread();
-
-    static System.Collections.Concurrent.BlockingCollection<Action> UiThread()
-    {
-        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return queue;
-    }
-
-    static void OnSta(Action work)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        Ui.Add(() => { try { work(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
-        done.Wait();
-        if (failure != null) throw new Exception(failure.ToString(), failure);
-    }
+    static void OnSta(Action work) => StaThread.Run(work);
 
     static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
