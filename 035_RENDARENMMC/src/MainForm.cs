@@ -23,6 +23,7 @@ internal sealed class MainForm : Form
     private readonly ExtensionCatalog _extensions = new();
     private MmcConsole _console = new();
     private ScopeNode? _cut;
+    private GenericAxHost? _ocx;
 
     public MainForm(string? path)
     {
@@ -160,6 +161,7 @@ internal sealed class MainForm : Form
         _link.Visible = url != null && WebAddress.IsSafe(url);
         _list.Visible = !_link.Visible;
         _link.Text = url ?? "";
+        ShowControl(scope, url);
         _list.BeginUpdate();
         _list.Items.Clear();
         foreach (TreeNode child in selected?.Nodes ?? new TreeNode().Nodes)
@@ -176,8 +178,36 @@ internal sealed class MainForm : Form
         {
             items.Add(new ToolStripMenuItem(Strings.MainForm_Rename, null, (_, _) => selected!.BeginEdit()));
             items.Add(new ToolStripMenuItem(Strings.MainForm_Delete, null, (_, _) => DeleteSelected()));
+            try
+            {
+                items.AddRange(scope.Session.ContextMenuItems(scope).Select(m => new ToolStripMenuItem(m.Item.strName, null, (_, _) => scope.Session.RunCommand(scope, m))
+                    { ToolTipText = m.Item.strStatusBarText, Enabled = (m.Item.fFlags & Interop.MmcConsts.MF_GRAYED) == 0 }));
+            }
+            catch (System.Runtime.InteropServices.COMException e) { _statusText.Text = Strings.MainForm_CouldNotCreateTheContextMenu + " " + e.Message; }
         }
         _actions.SetSections([new ActionPaneSection(selected?.Text ?? Strings.MainForm_ConsoleRoot, items)]);
+    }
+
+    /// <summary>An ActiveX result view (the view type is a CLSID): the control fills the result pane and is handed to the view (MMCN_INITOCX).</summary>
+    private void ShowControl(ScopeNode? scope, string? view)
+    {
+        if (_ocx != null) { Controls.Remove(_ocx); _ocx.Dispose(); _ocx = null; }
+        if (scope == null || !Guid.TryParse(view, out _)) return;
+        if (!OperatingSystem.IsWindows()) { _statusText.Text = string.Format(Strings.BuiltInSnapIns_CouldNotCreateTheControl, view, new PlatformNotSupportedException().Message); return; }
+        try
+        {
+            _ocx = new GenericAxHost(view!) { Dock = DockStyle.Fill };
+            Controls.Add(_ocx);
+            _ocx.BringToFront();
+            _ocx.CreateControl();
+            _list.Visible = false;
+            _ocx.ApplyTheme();
+            IntPtr unknown = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(_ocx.GetOcxWrapper()!);
+            try { scope.Session.Component?.Notify(null!, Interop.MMC_NOTIFY_TYPE.MMCN_INITOCX, IntPtr.Zero, unknown); }
+            finally { System.Runtime.InteropServices.Marshal.Release(unknown); }
+        }
+        catch (Exception e) when (e is System.Runtime.InteropServices.COMException or InvalidOperationException or ArgumentException)
+        { _statusText.Text = string.Format(Strings.BuiltInSnapIns_CouldNotCreateTheControl, view, e.Message); }
     }
 
     private void Rename(TreeNode node, string name)
@@ -250,8 +280,9 @@ internal sealed class MainForm : Form
 
     private void ShowProperties()
     {
-        if ((_tree.SelectedNode?.Tag as ScopeNode)?.Session.ComponentData is IHostProperties properties) properties.ShowProperties(this);
-        else RendarenMessageBox.Show(this, Strings.PropertySheetHost_ThisItemDoesNotProvideAPropertiesPage, Text);
+        var scope = _tree.SelectedNode?.Tag as ScopeNode;
+        if (scope?.Session.ComponentData is IHostProperties properties) properties.ShowProperties(this);
+        else if (scope == null || !scope.Session.ShowPropertySheet(scope, Handle)) RendarenMessageBox.Show(this, Strings.PropertySheetHost_ThisItemDoesNotProvideAPropertiesPage, Text);
     }
 
     /// <summary>Hands a crash dump to whoever analyses crashes (the App's crash module, else the system).</summary>
@@ -271,6 +302,12 @@ internal sealed class MainForm : Form
     private void RunScript()
     {
         if (_tree.SelectedNode?.Tag is not ScopeNode scope) return;
+        if (scope.Session.ComponentData is BuiltInActiveX activeX)
+        {
+            using var editor = new ControlScriptDialog(scope.DisplayName, activeX.Script, _console.FilePath, () => activeX.LiveControl);
+            if (editor.ShowDialog(this) == DialogResult.OK) activeX.Script = editor.Script;
+            return;
+        }
         _extensions.Reload();
         var context = ContextFor(scope);
         var script = _extensions.Scripts.FirstOrDefault(s => s.Matches(context));

@@ -15,7 +15,7 @@ public sealed class MmcJobsTests : IDisposable
     static SnapInInfo Info(Guid clsid) => SnapInRegistry.BuiltIns.First(b => b.Clsid == clsid);
 
     /// <summary>A built-in snap-in's saved stream: version 1, size 20, name and data string-table ids.</summary>
-    static byte[] Stream(MmcConsole console, Guid owner, string name, string? data)
+    internal static byte[] Stream(MmcConsole console, Guid owner, string name, string? data)
     {
         var bytes = new byte[20];
         BitConverter.GetBytes(1).CopyTo(bytes, 0);

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
+using RENDAREN.MMC.Hosting;
 using RENDAREN.MMC.Native;
 using RENDAREN.MMC.Theming;
 using RENDAREN.UI.WinForms;
@@ -67,7 +68,7 @@ internal sealed class ActiveXPropertiesDialog : RendarenDialog
     /// <summary>Zeigt die Eigenschaftenseiten des Steuerelements (OleCreatePropertyFrame).</summary>
     private void ShowPropertyPages(string name)
     {
-        if (_control is not ISpecifyPropertyPages pages || pages.GetPages(out CAUUID caGUID) < 0)
+        if (!OperatingSystem.IsWindows() || _control is not ISpecifyPropertyPages pages || pages.GetPages(out CAUUID caGUID) < 0)
         {
             return;
         }

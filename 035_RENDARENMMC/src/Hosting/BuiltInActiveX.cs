@@ -80,7 +80,7 @@ internal sealed class BuiltInActiveX : BuiltInSnapIn, IHostProperties
         {
             try
             {
-                control = Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, throwOnError: true)!);
+                control = OperatingSystem.IsWindows() ? Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, throwOnError: true)!) : throw new PlatformNotSupportedException();
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {

@@ -42,12 +42,10 @@ namespace RENDAREN.MMC.Hosting
                 return new BuiltInFolder(info.Name);
             }
 
-#if MMC_ACTIVEX // the ActiveX host (COM, Windows-only) is out of the build this round
             if (info.Clsid == ActiveXClsid)
             {
                 return new BuiltInActiveX(info.Name);
             }
-#endif
 
             if (info.Clsid == LinkClsid)
             {

@@ -40,7 +40,8 @@ internal static class SnapInDiagnostics
     public static void RunLoadDiagnostic(string nameOrClsid, string? outputFile)
     {
         var all = SnapInRegistry.All();
-        var info = Guid.TryParse(nameOrClsid, out var clsid) ? all.FirstOrDefault(s => s.Clsid == clsid)
+        // A CLSID the registry does not list is still tried, as a console file naming it would be.
+        var info = Guid.TryParse(nameOrClsid, out var clsid) ? all.FirstOrDefault(s => s.Clsid == clsid) ?? new SnapInInfo { Clsid = clsid, Name = nameOrClsid, Standalone = true }
             : all.FirstOrDefault(s => string.Equals(s.Name, nameOrClsid, StringComparison.OrdinalIgnoreCase));
         string report;
         if (info == null) report = $"{nameOrClsid}: not registered";

@@ -103,7 +103,7 @@ internal static class SnapInPersistence
     {
         // One memory-backed stream serves both attempts - the second
         // must start at offset zero, so it is rewound before it.
-        nint streamPtr = SHCreateMemStream(data, (uint)data.Length);
+        nint streamPtr = OperatingSystem.IsWindows() ? SHCreateMemStream(data, (uint)data.Length) : nint.Zero;
 
         if (streamPtr == nint.Zero)
         {
@@ -178,7 +178,7 @@ internal static class SnapInPersistence
     /// </remarks>
     public static byte[]? TrySave(object componentData, string snapInName)
     {
-        nint streamPtr = SHCreateMemStream(Array.Empty<byte>(), 0);
+        nint streamPtr = OperatingSystem.IsWindows() ? SHCreateMemStream(Array.Empty<byte>(), 0) : nint.Zero;
 
         if (streamPtr == nint.Zero)
         {
@@ -255,7 +255,7 @@ internal static class SnapInPersistence
         {
             Guid localIid = iid;
 
-            int qi = MarshalC.QueryInterface(unknown, in localIid, out nint itf);
+            int qi = MarshalC.QueryInterface(unknown, ref localIid, out nint itf);
 
             if (qi < 0)
             {
@@ -319,7 +319,7 @@ internal static class SnapInPersistence
         {
             Guid localIid = iid;
 
-            int qi = MarshalC.QueryInterface(unknown, in localIid, out nint itf);
+            int qi = MarshalC.QueryInterface(unknown, ref localIid, out nint itf);
 
             if (qi < 0)
             {

@@ -52,7 +52,7 @@ namespace RENDAREN.MMC.Hosting
             {
                 // QueryInterface adds its own reference, so releasing unknown in the finally block
                 // leaves itf valid.
-                int hr = Marshal.QueryInterface(unknown, in ifaceId, out var itf);
+                int hr = Marshal.QueryInterface(unknown, ref ifaceId, out var itf);
                 if (hr < 0 || itf == nint.Zero)
                 {
                     return null;
@@ -65,7 +65,7 @@ namespace RENDAREN.MMC.Hosting
                     NativePointerGuard.EnsureReadable(vtable, $"{ifaceId:B} vtable");
                     // Slots 0 to 2 hold IUnknown's methods, so Compare sits at byte offset 3 times
                     // pointer size, e.g. 24 on 64-bit.
-                    var compareSlot = Marshal.ReadIntPtr(vtable, 3 * nint.Size);
+                    var compareSlot = Marshal.ReadIntPtr(vtable, 3 * IntPtr.Size);
                     NativePointerGuard.EnsureExecutable(compareSlot, $"{ifaceId:B} vtable slot 3 (Compare)");
                     var compare = Marshal.GetDelegateForFunctionPointer<CompareNative>(compareSlot);
                     return new SnapInResultComparer(itf, compare);

@@ -46,7 +46,9 @@ internal sealed class SnapInSession : IStringTable
         var session = new SnapInSession(console, info, data, reason) { Saved = saved, _table = table };
         if (data == null) return session;
         data.Initialize(session);
-        if (state is { Length: > 0 } && data is IPersistStreamImplementation persist) persist.Load(new ManagedStream(new MemoryStream(state)));
+        if (state is not { Length: > 0 }) return session;
+        if (data is IPersistStreamImplementation persist) persist.Load(new ManagedStream(new MemoryStream(state)));
+        else SnapInPersistence.TryLoad(data, state, info.Name);
         return session;
     }
 
@@ -95,7 +97,8 @@ internal sealed class SnapInSession : IStringTable
     /// <summary>The snap-in's state as it saves it, or what was read when it could not be loaded.</summary>
     public byte[]? Save()
     {
-        if (ComponentData is not IPersistStreamImplementation persist) return Saved?.ComponentDataStream;
+        if (ComponentData is not IPersistStreamImplementation persist)
+            return (ComponentData == null ? null : SnapInPersistence.TrySave(ComponentData, Info.Name)) ?? Saved?.ComponentDataStream;
         var stream = new ManagedStream(new MemoryStream());
         persist.Save(stream, true);
         return stream.ToArray();
@@ -113,6 +116,55 @@ internal sealed class SnapInSession : IStringTable
         if (snapInObject is IComponent component) component.Notify(null!, MMC_NOTIFY_TYPE.MMCN_PROPERTY_CHANGE, IntPtr.Zero, param);
         else ComponentData?.Notify(null!, MMC_NOTIFY_TYPE.MMCN_PROPERTY_CHANGE, (nint)(scopePane ? 1 : 0), param);
     }
+
+    /// <summary>The commands the snap-in adds to its node's menu (IExtendContextMenu); separators and submenus left out.</summary>
+    public List<SnapInContextMenuItem> ContextMenuItems(ScopeNode node)
+    {
+        if (ComponentData is not IExtendContextMenu extend || TryGetScopeDataObject(node) is not { } data) return [];
+        var callback = new ContextMenuCallback();
+        int allowed = MmcConsts.CCM_INSERTIONALLOWED_TOP | MmcConsts.CCM_INSERTIONALLOWED_NEW | MmcConsts.CCM_INSERTIONALLOWED_TASK | MmcConsts.CCM_INSERTIONALLOWED_VIEW;
+        extend.AddMenuItems(data, callback, ref allowed);
+        const int skipped = MmcConsts.CCM_SPECIAL_SEPARATOR | MmcConsts.CCM_SPECIAL_SUBMENU | MmcConsts.CCM_SPECIAL_INSERTION_POINT;
+        return callback.Items.Where(i => (i.fSpecialFlags & skipped) == 0).Select(i => new SnapInContextMenuItem(i, extend)).ToList();
+    }
+
+    public void RunCommand(ScopeNode node, SnapInContextMenuItem item) => item.Extend.Command(item.Item.lCommandID, TryGetScopeDataObject(node)!);
+
+    /// <summary>Shows the snap-in's property pages for its node in a system property sheet; false when it offers none.</summary>
+    public bool ShowPropertySheet(ScopeNode node, IntPtr owner)
+    {
+        if (!OperatingSystem.IsWindows() || ComponentData is not IExtendPropertySheet sheet || TryGetScopeDataObject(node) is not { } data || sheet.QueryPagesFor(data) != 0) return false;
+        var callback = new PropertySheetCallback();
+        List<IntPtr> handles = [];
+        try
+        {
+            sheet.CreatePropertyPages(callback, PropertyChangeNotifications.CreateHandle(_console, this, ComponentData, true, handles), data);
+            if (callback.Pages.Count == 0) return false;
+            var pages = GCHandle.Alloc(callback.Pages.ToArray(), GCHandleType.Pinned);
+            try
+            {
+                var header = new PROPSHEETHEADER { dwFlags = 0x1 /* PSH_PROPTITLE */, hwndParent = owner, pszCaption = DisplayName, nPages = callback.Pages.Count, phpage = pages.AddrOfPinnedObject() };
+                header.dwSize = Marshal.SizeOf(header);
+                PropertySheet(ref header);
+            }
+            finally { pages.Free(); }
+            return true;
+        }
+        finally { PropertyChangeNotifications.ReleaseHandles(handles); }
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct PROPSHEETHEADER
+    {
+        public int dwSize, dwFlags;
+        public IntPtr hwndParent, hInstance, hIcon;
+        public string pszCaption;
+        public int nPages;
+        public IntPtr nStartPage, phpage, pfnCallback, hbmWatermark, hplWatermark, hbmHeader;
+    }
+
+    [DllImport("comctl32.dll", EntryPoint = "PropertySheetW", CharSet = CharSet.Unicode)]
+    private static extern IntPtr PropertySheet(ref PROPSHEETHEADER header);
 
     public void Destroy()
     {

@@ -88,4 +88,28 @@ namespace RENDAREN.MMC.Native
         {
         }
     }
+
+    /// <summary>Checks a pointer a native snap-in hands over before it is read or called, so that a wild one fails as a COM error.</summary>
+    internal static class NativePointerGuard
+    {
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MEMORY_BASIC_INFORMATION { public nint BaseAddress, AllocationBase; public uint AllocationProtect; public nint RegionSize; public uint State, Protect, Type; }
+
+        [DllImport("kernel32.dll")] private static extern nuint VirtualQuery(nint address, out MEMORY_BASIC_INFORMATION info, nuint length);
+
+        private const uint MEM_COMMIT = 0x1000, PAGE_GUARD = 0x100;
+        private const uint Readable = 0x02 | 0x04 | 0x08 | 0x20 | 0x40 | 0x80, Executable = 0x10 | 0x20 | 0x40 | 0x80;
+
+        public static void EnsureReadable(nint pointer, string what) => Ensure(pointer, what, Readable);
+
+        public static void EnsureExecutable(nint pointer, string what) => Ensure(pointer, what, Executable);
+
+        private static void Ensure(nint pointer, string what, uint access)
+        {
+            if (pointer != 0 && (!OperatingSystem.IsWindows()
+                || VirtualQuery(pointer, out var info, (nuint)Marshal.SizeOf<MEMORY_BASIC_INFORMATION>()) != 0
+                    && info.State == MEM_COMMIT && (info.Protect & PAGE_GUARD) == 0 && (info.Protect & access) != 0)) return;
+            throw new COMException($"{what} 0x{(long)pointer:X} does not point to usable memory.", unchecked((int)0x80004003));
+        }
+    }
 }
