@@ -206,7 +206,7 @@ internal sealed class MainForm : Form
         var session = SnapInSession.Create(_console, info, null);
         if (session.UnavailableReason != null) { RendarenMessageBox.Show(owner, session.UnavailableReason, Text); return null; }
         if (session.ComponentData is BuiltInSnapIn builtIn && !builtIn.RunAddWizard(owner)) { session.Destroy(); return null; }
-        return new PendingSnapIn(info, session.DisplayName, null, session.Destroy) { ComponentData = session.ComponentData, Fx = session };
+        return new PendingSnapIn(info, session.DisplayName, null, session.Destroy) { ComponentData = session.ComponentData, Fx = session.Fx, Session = session };
     }
 
     private void AddRemoveSnapIns()
@@ -215,7 +215,7 @@ internal sealed class MainForm : Form
         if (dialog.ShowDialog(this) != DialogResult.OK) { foreach (var p in dialog.Added) p.Discard(); return; }
         foreach (var node in dialog.Removed.OfType<ScopeNode>()) _console.Remove(node);
         foreach (var placement in dialog.Placements)
-            if (placement.Item is PendingSnapIn { Fx: SnapInSession session } pending)
+            if (placement.Item is PendingSnapIn { Session: { } session } pending)
             {
                 _console.Add(session, placement.Parent as ScopeNode);
                 pending.Committed = true;

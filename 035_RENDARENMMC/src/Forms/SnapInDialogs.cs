@@ -48,7 +48,10 @@ internal sealed class PendingSnapIn
     public IComponentData? ComponentData { get; init; }
 
     /// The CLR-loaded form of the snap-in, if any.
-    public object? Fx { get; init; } // FxLoadedSnapIn once the .NET snap-in host (M2) is in the build
+    public FxLoadedSnapIn? Fx { get; init; }
+
+    /// The console session the snap-in was loaded into.
+    public SnapInSession? Session { get; init; }
 
     /// The snap-in has been saved; once set, <see cref="Discard"/> does nothing.
     public bool Committed { get; set; }

@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Globalization;
 using System.Reflection;
-using System.Runtime.Loader;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 
@@ -99,4 +98,10 @@ internal static class FxFontCompatibility
         }
         return null;
     }
+}
+
+/// <summary>The host's default UI font, read by patched FX modules in place of SystemFonts.DefaultFont.</summary>
+public static class FxSystemFonts
+{
+    public static Font DefaultFont => System.Windows.Forms.Control.DefaultFont;
 }

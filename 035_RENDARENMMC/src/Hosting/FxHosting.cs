@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Reflection.Emit;
 using System.Resources;
 using System.Collections.Concurrent;
@@ -179,3 +178,32 @@ internal sealed record FxListViewRow(
     int RawImageIndex,
     int NodeId,
     IReadOnlyList<string> SubItems);
+
+/// <summary>The active result view's columns and rows.</summary>
+internal sealed record FxListViewData(IReadOnlyList<FxListViewColumn> Columns, IReadOnlyList<FxListViewRow> Rows);
+
+/// <summary>A message view's title and text.</summary>
+internal sealed record FxMessageData(string Title, string BodyText);
+
+/// <summary>A child scope node shown in a result pane without a view of its own.</summary>
+internal sealed record FxChildScopeNodeItem(object ScopeNode, string DisplayName, int RawImageIndex);
+
+/// <summary>
+/// net48 has no AssemblyLoadContext: one AppDomain holds every snap-in, loads go through Assembly.LoadFrom and a
+/// context's Resolving handlers through AppDomain.AssemblyResolve; Unload cannot release anything.
+/// </summary>
+internal sealed class AssemblyLoadContext
+{
+    private readonly Dictionary<Func<AssemblyLoadContext, AssemblyName, Assembly?>, ResolveEventHandler> _handlers = [];
+    public static AssemblyLoadContext Default { get; } = new();
+    public IEnumerable<Assembly> Assemblies => AppDomain.CurrentDomain.GetAssemblies();
+    public Assembly LoadFromAssemblyPath(string path) => Assembly.LoadFrom(path);
+    public Assembly LoadFromAssemblyName(AssemblyName assemblyName) => Assembly.Load(assemblyName);
+    public void Unload() { }
+
+    public event Func<AssemblyLoadContext, AssemblyName, Assembly?> Resolving
+    {
+        add { ResolveEventHandler handler = (_, e) => value(this, new AssemblyName(e.Name)); lock (_handlers) _handlers[value] = handler; AppDomain.CurrentDomain.AssemblyResolve += handler; }
+        remove { lock (_handlers) if (_handlers.TryGetValue(value, out var handler)) { _handlers.Remove(value); AppDomain.CurrentDomain.AssemblyResolve -= handler; } }
+    }
+}

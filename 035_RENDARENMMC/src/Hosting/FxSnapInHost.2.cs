@@ -1,6 +1,5 @@
 using System.IO;
 using System.Reflection;
-using System.Runtime.Loader;
 using RENDAREN.MMC.Native;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
@@ -225,6 +224,59 @@ internal static partial class FxSnapInHost
         var loadedAssembly = Assembly.Load(stream.ToArray());
         SnapInDiagnostics.Trace("FxSnapInHost: loaded IL-patched Microsoft.ManagementConsole.dll (Status.RegisterSponsor/Close neutered)");
         return loadedAssembly;
+    }
+
+    /// <summary>The highest-sorting GAC copy of an MSIL assembly, the .NET 4 GAC before the classic one.</summary>
+    internal static string? FindGacPath(string name)
+    {
+        foreach (var root in new[] { Path.Combine(WindowsDirectory, "Microsoft.NET", "assembly", "GAC_MSIL"), Path.Combine(WindowsDirectory, "assembly", "GAC_MSIL") })
+        {
+            var directory = Path.Combine(root, name);
+            var path = Directory.Exists(directory)
+                ? Directory.EnumerateDirectories(directory).OrderByDescending(d => d).Select(d => Path.Combine(d, name + ".dll")).FirstOrDefault(File.Exists)
+                : null;
+            if (path != null)
+                return path;
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// GradientPanel.OnPaint returns at once for a zero-width or zero-height panel, whose empty rectangle its
+    /// gradient brush cannot be made for.
+    /// </summary>
+    private static void PatchGradientPanelOnPaint(ModuleDefinition module)
+    {
+        var panel = module.GetTypes().FirstOrDefault(t => t.Name == "GradientPanel")
+            ?? throw new InvalidOperationException(Strings.FxSnapInHost_MiguicontrolsPatchGradientpanelTypeNotFound);
+        var onPaint = panel.Methods.FirstOrDefault(m => m.Name == "OnPaint" && m.HasBody)
+            ?? throw new InvalidOperationException(Strings.FxSnapInHost_MiguicontrolsPatchGradientpanelOnpaintNotFound);
+        var il = onPaint.Body.GetILProcessor();
+        var first = onPaint.Body.Instructions[0];
+        var height = il.Create(OpCodes.Ldarg_0);
+        Instruction[] guard =
+        [
+            il.Create(OpCodes.Ldarg_0), il.Create(OpCodes.Call, module.ImportReference(typeof(System.Windows.Forms.Control).GetProperty("Width")!.GetGetMethod()!)),
+            il.Create(OpCodes.Ldc_I4_0), il.Create(OpCodes.Bgt, height), il.Create(OpCodes.Ret),
+            height, il.Create(OpCodes.Call, module.ImportReference(typeof(System.Windows.Forms.Control).GetProperty("Height")!.GetGetMethod()!)),
+            il.Create(OpCodes.Ldc_I4_0), il.Create(OpCodes.Bgt, first), il.Create(OpCodes.Ret),
+        ];
+        foreach (var instruction in guard)
+            il.InsertBefore(first, instruction);
+    }
+
+    /// <summary>
+    /// NativeMethods.SecureZeroMemory imports an entry point kernel32 does not export (it is an inline function);
+    /// RtlZeroMemory takes the same arguments.
+    /// </summary>
+    private static void PatchSecureZeroMemoryEntryPoint(ModuleDefinition module)
+    {
+        var nativeMethods = module.GetTypes().FirstOrDefault(t => t.Name == "NativeMethods" && t.Methods.Any(m => m.Name == "SecureZeroMemory"))
+            ?? module.GetTypes().FirstOrDefault(t => t.Name == "NativeMethods")
+            ?? throw new InvalidOperationException(Strings.FxSnapInHost_MiguicontrolsPatchNativemethodsTypeNotFound);
+        var method = nativeMethods.Methods.FirstOrDefault(m => m.Name == "SecureZeroMemory" && m.HasPInvokeInfo)
+            ?? throw new InvalidOperationException(Strings.FxSnapInHost_MiguicontrolsPatchNativemethodsSecurezeromemoryNotFound);
+        method.PInvokeInfo.EntryPoint = "RtlZeroMemory";
     }
 
     /// <summary>Picks the highest-sorting WinSxS MSIL directory that contains the given DLL.</summary>

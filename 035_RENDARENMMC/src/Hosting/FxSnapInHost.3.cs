@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Windows.Forms;
 
 namespace RENDAREN.MMC.Hosting;
@@ -29,7 +28,7 @@ internal static partial class FxSnapInHost
                 LogFailure("TryGetCurrentListViewData for '" + GetDisplayName(snapIn.RootNode) + "'", null, ex);
                 return null;
             }
-        }, caller: nameof(TryGetCurrentListViewData));
+        }, null, caller: nameof(TryGetCurrentListViewData));
     }
 
     /// <summary>
@@ -61,7 +60,7 @@ internal static partial class FxSnapInHost
                 alignmentText.Contains("Center", StringComparison.OrdinalIgnoreCase) ? HorizontalAlignment.Center : HorizontalAlignment.Left;
             columns.Add(new FxListViewColumn(title, width, alignment));
 
-            RENDAREN.MMC.Native.SnapInDiagnostics.Trace($"FxSnapInHost: list column '{title}' Width={width} Format='{alignmentText}'");
+            SnapInDiagnostics.Trace($"FxSnapInHost: list column '{title}' Width={width} Format='{alignmentText}'");
         }
 
         List<FxListViewRow> rows = [];
@@ -114,13 +113,13 @@ internal static partial class FxSnapInHost
                 }
                 catch (Exception ex) when (ex is not OutOfMemoryException)
                 {
-                    RENDAREN.MMC.Native.SnapInDiagnostics.Trace("FxSnapInHost.ApplyTheme (worker) failed: " + ex.Message);
+                    SnapInDiagnostics.Trace("FxSnapInHost.ApplyTheme (worker) failed: " + ex.Message);
                 }
             });
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            RENDAREN.MMC.Native.SnapInDiagnostics.Trace("FxSnapInHost.ApplyTheme failed: " + ex.Message);
+            SnapInDiagnostics.Trace("FxSnapInHost.ApplyTheme failed: " + ex.Message);
         }
     }
 
@@ -174,10 +173,10 @@ internal static partial class FxSnapInHost
 
                 if (actionItem is StandardVerbMenuItem verbItem)
                 {
-                    RENDAREN.MMC.Native.SnapInDiagnostics.Trace($"FxSnapInHost: invoking scope node standard verb '{verbItem.Verb}' via On{verbItem.Verb} for '{name}'...");
+                    SnapInDiagnostics.Trace($"FxSnapInHost: invoking scope node standard verb '{verbItem.Verb}' via On{verbItem.Verb} for '{name}'...");
                     MethodInfo verbMethod = verbItem.ScopeNode.GetType().GetMethod("On" + verbItem.Verb, BindingFlags.Instance | BindingFlags.NonPublic);
                     verbMethod.Invoke(verbItem.ScopeNode, [CreateStatusArgument(verbMethod, requestStatus)]);
-                    RENDAREN.MMC.Native.SnapInDiagnostics.Trace($"FxSnapInHost: scope node standard verb '{verbItem.Verb}' invocation for '{name}' returned normally.");
+                    SnapInDiagnostics.Trace($"FxSnapInHost: scope node standard verb '{verbItem.Verb}' invocation for '{name}' returned normally.");
                     return;
                 }
 
@@ -187,11 +186,11 @@ internal static partial class FxSnapInHost
                 object status = CreateStatusArgument(raiseTriggeredEvent, requestStatus);
                 string handlerName = isSync ? "OnSyncAction" : "OnAction";
 
-                RENDAREN.MMC.Native.SnapInDiagnostics.Trace($"FxSnapInHost: invoking scope node action via RaiseTriggeredEvent + ScopeNode.{handlerName} for '{name}'...");
+                SnapInDiagnostics.Trace($"FxSnapInHost: invoking scope node action via RaiseTriggeredEvent + ScopeNode.{handlerName} for '{name}'...");
                 raiseTriggeredEvent.Invoke(actionItem, [scopeNode, status]);
                 scopeNode.GetType().GetMethod(handlerName, BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(scopeNode, [actionItem, status]);
-                RENDAREN.MMC.Native.SnapInDiagnostics.Trace("FxSnapInHost: scope node action invocation for '" + name + "' returned normally.");
+                SnapInDiagnostics.Trace("FxSnapInHost: scope node action invocation for '" + name + "' returned normally.");
             }
             catch (Exception ex)
             {
@@ -216,13 +215,13 @@ internal static partial class FxSnapInHost
                 object view = state.ActiveView;
                 if (view is null)
                 {
-                    RENDAREN.MMC.Native.SnapInDiagnostics.Trace($"FxSnapInHost: InvokeScopeMenuAction id={actionId} for '{name}' has no tracked ActiveView - ignoring.");
+                    SnapInDiagnostics.Trace($"FxSnapInHost: InvokeScopeMenuAction id={actionId} for '{name}' has no tracked ActiveView - ignoring.");
                     return;
                 }
 
                 if (viewInstanceId != state.ActiveViewInstanceId)
                 {
-                    RENDAREN.MMC.Native.SnapInDiagnostics.Trace($"FxSnapInHost: InvokeScopeMenuAction id={actionId} for '{name}' names ViewInstanceId={viewInstanceId}, but ActiveViewInstanceId={state.ActiveViewInstanceId} - ignoring as stale.");
+                    SnapInDiagnostics.Trace($"FxSnapInHost: InvokeScopeMenuAction id={actionId} for '{name}' names ViewInstanceId={viewInstanceId}, but ActiveViewInstanceId={state.ActiveViewInstanceId} - ignoring as stale.");
                     return;
                 }
 
@@ -236,10 +235,10 @@ internal static partial class FxSnapInHost
                 actionViewInfoType.GetProperty("SelectionId").SetValue(actionViewInfo, state.ActiveSelectionId);
                 object request = Activator.CreateInstance(fxCommon.GetType("Microsoft.ManagementConsole.Internal.Request", true), [actionViewInfo, requestStatus]);
 
-                RENDAREN.MMC.Native.SnapInDiagnostics.Trace($"FxSnapInHost: invoking scope action id={actionId} via View.ProcessRequest for '{name}'...");
+                SnapInDiagnostics.Trace($"FxSnapInHost: invoking scope action id={actionId} via View.ProcessRequest for '{name}'...");
                 view.GetType().GetMethod("ProcessRequest", BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(view, [request]);
-                RENDAREN.MMC.Native.SnapInDiagnostics.Trace($"FxSnapInHost: scope action id={actionId} invocation for '{name}' returned normally.");
+                SnapInDiagnostics.Trace($"FxSnapInHost: scope action id={actionId} invocation for '{name}' returned normally.");
             }
             catch (Exception ex)
             {
@@ -501,7 +500,7 @@ internal static partial class FxSnapInHost
                 object request = Activator.CreateInstance(fxCommon.GetType("Microsoft.ManagementConsole.Internal.Request", true), [shutdownViewInfo, requestStatus]);
                 view.GetType().GetMethod("ProcessRequest", BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(view, [request]);
-                RENDAREN.MMC.Native.SnapInDiagnostics.Trace("FxSnapInHost: closed view " + view.GetType().Name);
+                SnapInDiagnostics.Trace("FxSnapInHost: closed view " + view.GetType().Name);
             }
             catch (Exception ex)
             {
@@ -539,9 +538,9 @@ internal static partial class FxSnapInHost
             FxWorkerThread worker = snapIn.WorkerThread;
             bool posted = worker.TryInvoke(() =>
             {
-                if (System.Threading.Volatile.Read(in abandoned[0]))
+                if (System.Threading.Volatile.Read(ref abandoned[0]))
                 {
-                    RENDAREN.MMC.Native.SnapInDiagnostics.Trace("FxSnapInHost: shutdown of '" + GetDisplayName(snapIn.RootNode) + "' finally ran on its worker thread, but only after this host had already given up waiting and moved on to Dispose()/Unload() - skipping the protocol shutdown request itself rather than touch an already-abandoned session.");
+                    SnapInDiagnostics.Trace("FxSnapInHost: shutdown of '" + GetDisplayName(snapIn.RootNode) + "' finally ran on its worker thread, but only after this host had already given up waiting and moved on to Dispose()/Unload() - skipping the protocol shutdown request itself rather than touch an already-abandoned session.");
                     return;
                 }
 
@@ -559,13 +558,13 @@ internal static partial class FxSnapInHost
                 Type snapInBaseType = mmc.GetType("Microsoft.ManagementConsole.SnapInBase", true);
                 snapInBaseType.GetMethod("ProcessRequest", BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(snapIn.Instance, [request]);
-                RENDAREN.MMC.Native.SnapInDiagnostics.Trace("FxSnapInHost: shut down '" + GetDisplayName(snapIn.RootNode) + "'");
+                SnapInDiagnostics.Trace("FxSnapInHost: shut down '" + GetDisplayName(snapIn.RootNode) + "'");
             }, TimeSpan.FromSeconds(5));
 
             if (!posted)
             {
                 System.Threading.Volatile.Write(ref abandoned[0], true);
-                RENDAREN.MMC.Native.SnapInDiagnostics.Trace("FxSnapInHost: shutdown of '" + GetDisplayName(snapIn.RootNode) + "' timed out after 5s waiting for its worker thread - the worker's own message loop may be stuck; proceeding to tear its thread/context down regardless.");
+                SnapInDiagnostics.Trace("FxSnapInHost: shutdown of '" + GetDisplayName(snapIn.RootNode) + "' timed out after 5s waiting for its worker thread - the worker's own message loop may be stuck; proceeding to tear its thread/context down regardless.");
             }
         }
         catch (Exception ex)
@@ -645,6 +644,126 @@ internal static partial class FxSnapInHost
     public static string GetLanguageIndependentName(object scopeNode)
     {
         return scopeNode.GetType().GetProperty("LanguageIndependentName")?.GetValue(scopeNode) as string ?? string.Empty;
+    }
+
+    /// <summary>
+    /// The FX load entry point: loads the snap-in registered under <c>FX:{clsid}</c> on its own STA worker - its
+    /// module from the registered ApplicationBase, an instance of its registered type and its root node. The snap-in
+    /// framework (Microsoft.ManagementConsole, MMCFxCommon) comes from Windows' GAC, so elsewhere the load fails.
+    /// </summary>
+    public static FxLoadResult Load(Guid clsid, string name, CancellationToken cancellationToken = default)
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            SnapInDiagnostics.Trace($"FxSnapInHost: '{name}' ({clsid:B}) is a .NET snap-in (MMC 3.0); they load on Windows only.");
+            return FxLoadResult.Failed;
+        }
+
+        FxSnapInInfo info;
+        using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey($@"{SnapInsKeyPath}\FX:{clsid:B}"))
+        {
+            if (key?.GetValue("Type") is not string typeName)
+            {
+                SnapInDiagnostics.Trace($"FxSnapInHost: FX:{clsid:B} has no registered Type.");
+                return FxLoadResult.Failed;
+            }
+            info = new FxSnapInInfo(clsid, name, key.GetValue("AssemblyName") as string ?? typeName.Split(',').ElementAtOrDefault(1)?.Trim() ?? string.Empty,
+                key.GetValue("ModuleName") as string ?? string.Empty, typeName, key.GetValue("ApplicationBase") as string ?? string.Empty);
+        }
+
+        EnsureResolverRegistered();
+        var context = new AssemblyLoadContext();
+        Func<AssemblyLoadContext, AssemblyName, Assembly> resolving = (c, n) => ResolveForSnapIn(c, n, info.ApplicationBase);
+        context.Resolving += resolving;
+        var worker = new FxWorkerThread("FX " + name);
+        FxLoadedSnapIn snapIn = worker.Call(() =>
+        {
+            try
+            {
+                GetPatchedManagementConsole();
+                Assembly module = TryLoadFromApplicationBase(context, info, info.ModuleName, new AssemblyName(info.AssemblyName))
+                    ?? throw new FileNotFoundException(info.ModuleName);
+                object instance = Activator.CreateInstance(module.GetType(info.TypeName.Split(',')[0].Trim(), throwOnError: true), nonPublic: true);
+                object root = instance.GetType().GetProperty("RootNode").GetValue(instance) ?? throw new InvalidOperationException(info.TypeName + ".RootNode");
+                return new FxLoadedSnapIn(instance, root, worker, context, resolving) { Info = info };
+            }
+            catch (Exception ex)
+            {
+                LogFailure("loading '" + name + "'", clsid, ex);
+                return null;
+            }
+        }, null, late => { if (late is not null) Shutdown(late); }, TimeSpan.FromMinutes(1), cancellationToken, responsiveWait: true, caller: nameof(Load));
+
+        if (snapIn is not null)
+        {
+            return FxLoadResult.Loaded(snapIn);
+        }
+
+        worker.Dispose();
+        context.Resolving -= resolving;
+        return cancellationToken.IsCancellationRequested ? FxLoadResult.Cancelled : FxLoadResult.Failed;
+    }
+
+    /// <summary>
+    /// Creates a scope node's result view on the worker: without view descriptions the node's children; otherwise
+    /// the chosen description's view, initialized, with a list's rows, a message's text or a form's control in a host
+    /// panel placed in <paramref name="parentHandle"/>.
+    /// </summary>
+    private static FxResultView CreateResultViewOnWorker(FxLoadedSnapIn snapIn, object scopeNode, nint parentHandle, Size targetSize, Point origin, int? viewIndex)
+    {
+        Panel hostPanel = null;
+        try
+        {
+            var (names, defaultIndex) = GetViewDescriptions(snapIn, scopeNode);
+            if (names.Count == 0)
+            {
+                return new FxResultView(null, scopeNode, -1, null, 0, null, null, GetDisplayName(scopeNode),
+                    GetChildren(scopeNode).Select(c => new FxChildScopeNodeItem(c, GetDisplayName(c), GetRawImageIndex(c))).ToList());
+            }
+
+            int index = viewIndex ?? defaultIndex;
+            object descriptions = scopeNode.GetType().GetProperty("ViewDescriptions").GetValue(scopeNode);
+            object description = descriptions.GetType().GetProperty("Item").GetValue(descriptions, [index]);
+            object view = Activator.CreateInstance((Type)description.GetType().GetProperty("ViewType").GetValue(description), nonPublic: true);
+            MethodInfo initialize = FindInstanceMethod(view.GetType(), "OnInitialize");
+            initialize?.Invoke(view, [CreateStatusArgument(initialize, DynamicInterfaceStub.Create(GetFxCommon().GetType(InternalNs + ".IRequestStatus", true)))]);
+
+            ActionMenuState state = ActionMenuStates.GetOrCreateValue(snapIn.Instance);
+            state.ActiveView = view;
+            state.ActiveViewInstanceId = Interlocked.Increment(ref _nextViewInstanceId);
+            state.ActiveSelectionId = -1;
+            state.ActiveViewActions.Clear();
+
+            hostPanel = new Panel { Location = origin, Size = targetSize };
+            if (view.GetType().GetProperty("Control")?.GetValue(view) is Control control)
+            {
+                control.Dock = DockStyle.Fill;
+                hostPanel.Controls.Add(control);
+            }
+            RENDAREN.MMC.Native.Win32.SetParent(hostPanel.Handle, parentHandle);
+            FxMessageData message = view.GetType().GetProperty("BodyText") is { } body
+                ? new FxMessageData(view.GetType().GetProperty("Title")?.GetValue(view) as string ?? string.Empty, body.GetValue(view) as string ?? string.Empty)
+                : null;
+            return new FxResultView(view, scopeNode, state.ActiveViewInstanceId, hostPanel, hostPanel.Handle, ExtractListViewData(view), message, names[index]);
+        }
+        catch (Exception ex)
+        {
+            LogFailure("creating the result view of '" + GetDisplayName(scopeNode) + "'", snapIn.Info?.Clsid, ex);
+            if (hostPanel is not null)
+            {
+                FxHostedControls.Dispose(hostPanel);
+            }
+            return null;
+        }
+    }
+
+    /// <summary>A result view finished after its caller stopped waiting: it is closed again.</summary>
+    private static void HandleLateResultView(FxLoadedSnapIn snapIn, FxResultView view)
+    {
+        if (view?.View is not null)
+        {
+            TryCloseResultView(snapIn, view.View, view.HostPanel);
+        }
     }
 
     private static Assembly GetFxCommon()

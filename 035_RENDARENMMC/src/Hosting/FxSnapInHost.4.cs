@@ -80,7 +80,7 @@ internal static partial class FxSnapInHost
             snapIn.WorkerThread.Handle,
             title,
             descriptions,
-            isWizard: false,
+            hideApplyButton: false,
             notify: (typeName, pageId) =>
             {
                 Type type = common.GetType("Microsoft.ManagementConsole.Internal." + typeName, throwOnError: true)!;
@@ -175,7 +175,7 @@ internal static partial class FxSnapInHost
 
         public static FxLoadResult Loaded(FxLoadedSnapIn snapIn) => new(FxLoadStatus.Loaded, snapIn);
     }
-    private static object CreateLastParameterInstance(System.Reflection.MethodInfo method, object requestStatus)
+    internal static object CreateStatusArgument(System.Reflection.MethodInfo method, object requestStatus)
     {
         ParameterInfo[] parameters = method.GetParameters();
         Type resultType = parameters[parameters.Length - 1].ParameterType;

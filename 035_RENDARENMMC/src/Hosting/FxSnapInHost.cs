@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Runtime.Loader;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using RENDAREN.MMC.Native;
@@ -589,6 +588,13 @@ internal static partial class FxSnapInHost
                 if (_miguiControlsPatchFailed)
                 {
                     SnapInDiagnostics.Trace("FxSnapInHost: refusing to resolve unpatched MIGUIControls.dll after a failed patch attempt (see earlier 'MIGUIControls patch failed' trace line).");
+                    return null;
+                }
+                try { return LazyPatchedMiguiControls.Value; }
+                catch (Exception ex) when (ex is not OutOfMemoryException)
+                {
+                    _miguiControlsPatchFailed = true;
+                    SnapInDiagnostics.Trace($"FxSnapInHost: MIGUIControls patch failed: {ex}");
                     return null;
                 }
             }

@@ -116,7 +116,7 @@ internal sealed class FxWorkerThread : IDisposable
         Action<T>? discard = null, TimeSpan? timeout = null,
         CancellationToken cancellationToken = default,
         bool responsiveWait = false, bool abandonOnTimeout = true,
-        [CallerMemberName] string operation = "")
+        [CallerMemberName] string caller = "")
     {
         if (cancellationToken.IsCancellationRequested)
         {
@@ -207,7 +207,7 @@ internal sealed class FxWorkerThread : IDisposable
             Retire(() => discard!(result));
         string reason = cancellationToken.IsCancellationRequested
             ? "cancelled" : "timed out";
-        SnapInDiagnostics.Trace($"FxWorkerThread '{_thread.Name}': {operation} {reason}; " +
+        SnapInDiagnostics.Trace($"FxWorkerThread '{_thread.Name}': {caller} {reason}; " +
             (AcceptsCalls ? "late metadata result discarded; session remains active."
                 : "session abandoned, further requests and callbacks rejected."));
         return fallback;
@@ -396,7 +396,7 @@ internal sealed class FxWorkerThread : IDisposable
     {
         if (IsOnThisThread)
             return func();
-        return _marshal!.Invoke(func);
+        return (T)_marshal!.Invoke(func);
     }
 
     /// <summary>Runs <paramref name="action"/> on this worker's thread and waits for it.</summary>

@@ -27,15 +27,19 @@ internal sealed class SnapInSession : IStringTable
     public bool IsDestroyed { get; private set; }
     /// <summary>The saved node, kept whole for a snap-in that could not be loaded so that saving loses nothing.</summary>
     public MscSnapInEntry? Saved { get; init; }
+    /// <summary>The loaded .NET (MMC 3.0) snap-in, for an FX snap-in that loaded.</summary>
+    public FxLoadedSnapIn? Fx { get; private init; }
 
     /// <summary>Loads a snap-in; <paramref name="table"/> is the string table of the file it was saved in, when that is not the console's own (a mounted console).</summary>
     public static SnapInSession Create(MmcConsole console, SnapInInfo info, byte[]? state, MscSnapInEntry? saved = null, ConsoleStringTable? table = null)
     {
         IComponentData? data = BuiltInSnapIns.TryCreate(info);
         string? reason = null;
+        var fx = data == null && info.IsFx ? FxSnapInHost.Load(info.Clsid, info.Name) : null;
         if (data == null)
         {
-            if (!OperatingSystem.IsWindows() || info.IsFx) reason = string.Format(Strings.SnapInSession_CocreateinstanceReturnedNullFor, info.Name);
+            if (fx != null) reason = fx.SnapIn == null ? info.Name + ": " + Strings.MainForm_FxCouldNotLoadSeeTraceTxt : null;
+            else if (!OperatingSystem.IsWindows()) reason = string.Format(Strings.SnapInSession_CocreateinstanceReturnedNullFor, info.Name);
             else
             {
                 try { data = Activator.CreateInstance(Type.GetTypeFromCLSID(info.Clsid, true)!) as IComponentData; }
@@ -43,7 +47,7 @@ internal sealed class SnapInSession : IStringTable
                 reason ??= data == null ? string.Format(Strings.SnapInSession_DoesNotImplementIcomponentdata, info.Name) : null;
             }
         }
-        var session = new SnapInSession(console, info, data, reason) { Saved = saved, _table = table };
+        var session = new SnapInSession(console, info, data, reason) { Saved = saved, _table = table, Fx = fx?.SnapIn };
         if (data == null) return session;
         data.Initialize(session);
         if (state is { Length: > 0 } && data is IPersistStreamImplementation persist) persist.Load(new ManagedStream(new MemoryStream(state)));
@@ -54,7 +58,7 @@ internal sealed class SnapInSession : IStringTable
     {
         get
         {
-            if (ComponentData == null) return Saved?.Name ?? Info.Name;
+            if (ComponentData == null) return Fx != null ? FxSnapInHost.GetDisplayName(Fx.RootNode) : Saved?.Name ?? Info.Name;
             var item = new SCOPEDATAITEM { mask = MmcConsts.SDI_STR };
             ComponentData.GetDisplayInfo(ref item);
             return item.displayname != IntPtr.Zero ? Marshal.PtrToStringUni(item.displayname) ?? Info.Name : Info.Name;
@@ -120,6 +124,7 @@ internal sealed class SnapInSession : IStringTable
         IsDestroyed = true;
         _component?.Destroy(IntPtr.Zero);
         ComponentData?.Destroy();
+        if (Fx != null) FxSnapInHost.Shutdown(Fx);
         PropertyChangeNotifications.ReleaseSession(this);
     }
 

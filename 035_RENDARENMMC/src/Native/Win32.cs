@@ -58,6 +58,79 @@ namespace RENDAREN.MMC.Native
         {
             if (OperatingSystem.IsWindows()) InitCommonControls();
         }
+
+        // The FX snap-in worker's dialog owner and CBT hook (the FX host runs on Windows only).
+        public const int HCBT_DESTROYWND = 4, WS_EX_TOOLWINDOW = 0x80;
+        public const uint GW_OWNER = 4;
+        public delegate nint HookProc(int code, nint wParam, nint lParam);
+        [DllImport("user32.dll", SetLastError = true)] public static extern nint SetWindowsHookEx(int hook, HookProc proc, nint module, uint threadId);
+        [DllImport("user32.dll")] public static extern bool UnhookWindowsHookEx(nint hook);
+        [DllImport("user32.dll")] public static extern nint CallNextHookEx(nint hook, int code, nint wParam, nint lParam);
+        [DllImport("user32.dll")] public static extern nint GetWindow(nint window, uint command);
+        [DllImport("user32.dll")] public static extern bool SetForegroundWindow(nint window);
+        [DllImport("kernel32.dll")] public static extern uint GetCurrentThreadId();
+        [DllImport("user32.dll")] public static extern nint SetParent(nint child, nint parent);
+        [DllImport("user32.dll")] private static extern bool SetWindowPos(nint window, nint after, int x, int y, int cx, int cy, uint flags);
+
+        /// <summary>Moves a hidden window onto <paramref name="bounds"/> without showing or activating it.</summary>
+        public static void MoveHidden(nint window, System.Drawing.Rectangle bounds) => SetWindowPos(window, 0, bounds.X, bounds.Y, bounds.Width, bounds.Height, 0x0014);
+    }
+
+    /// <summary>A window handle as a WinForms owner.</summary>
+    internal sealed class Win32WindowHandle(nint handle) : System.Windows.Forms.IWin32Window
+    {
+        public nint Handle { get; } = handle;
+    }
+
+    /// <summary>The Windows clipboard by registered format name, for the FX snap-ins' Copy/Cut/Paste; empty off Windows.</summary>
+    internal static class ClipboardNative
+    {
+        [DllImport("user32.dll")] private static extern uint GetClipboardSequenceNumber();
+        [DllImport("user32.dll")] private static extern bool IsClipboardFormatAvailable(uint format);
+        [DllImport("user32.dll")] private static extern bool OpenClipboard(nint owner);
+        [DllImport("user32.dll")] private static extern bool CloseClipboard();
+        [DllImport("user32.dll")] private static extern bool EmptyClipboard();
+        [DllImport("user32.dll")] private static extern nint GetClipboardData(uint format);
+        [DllImport("user32.dll")] private static extern nint SetClipboardData(uint format, nint memory);
+
+        public static uint SequenceNumber => OperatingSystem.IsWindows() ? GetClipboardSequenceNumber() : 0;
+
+        public static bool IsAvailable(string format) => OperatingSystem.IsWindows() && IsClipboardFormatAvailable(Win32.RegisterClipboardFormat(format));
+
+        public static byte[]? TryRead(nint owner, string format)
+        {
+            if (!OperatingSystem.IsWindows() || !OpenClipboard(owner)) return null;
+            try
+            {
+                nint memory = GetClipboardData(Win32.RegisterClipboardFormat(format)), data = memory == 0 ? 0 : Win32.GlobalLock(memory);
+                if (data == 0) return null;
+                var bytes = new byte[(int)Win32.GlobalSize(memory)];
+                Marshal.Copy(data, bytes, 0, bytes.Length);
+                Win32.GlobalUnlock(memory);
+                return bytes;
+            }
+            finally { CloseClipboard(); }
+        }
+
+        public static bool TryWrite(nint owner, IReadOnlyDictionary<string, byte[]> formats, out uint sequence)
+        {
+            sequence = 0;
+            if (!OperatingSystem.IsWindows() || !OpenClipboard(owner)) return false;
+            try
+            {
+                EmptyClipboard();
+                foreach (var (format, bytes) in formats)
+                {
+                    nint memory = Win32.GlobalAlloc(Win32.GMEM_MOVEABLE, (nuint)bytes.Length);
+                    Marshal.Copy(bytes, 0, Win32.GlobalLock(memory), bytes.Length);
+                    Win32.GlobalUnlock(memory);
+                    if (SetClipboardData(Win32.RegisterClipboardFormat(format), memory) == 0) return false;
+                }
+            }
+            finally { CloseClipboard(); }
+            sequence = GetClipboardSequenceNumber();
+            return true;
+        }
     }
 
     /// <summary>The console's own log lines, into the snap-in trace.</summary>
