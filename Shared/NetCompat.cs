@@ -45,6 +45,30 @@ internal static class RendarenNetCompat
         public static nint Zero => 0;
     }
 
+    extension(nint value)
+    {
+        public long ToInt64() => value;
+    }
+
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+
+    extension(ProcessStartInfo info)
+    {
+        // net48 writes a child's stdin in Console.InputEncoding, which the child reads it in; the setting adds nothing there.
+        public System.Text.Encoding? StandardInputEncoding { get => null; set { } }
+    }
+
+#if FeatureMemory
+    extension(Interlocked)
+    {
+        public static ulong Exchange(ref ulong location, ulong value) =>
+            (ulong)Interlocked.Exchange(ref System.Runtime.CompilerServices.Unsafe.As<ulong, long>(ref location), (long)value);
+    }
+#endif
+
 #if FeatureMemory
     extension(Guid guid)
     {

@@ -212,9 +212,7 @@ public partial class MainForm
         ApplyGridPalette(view.Content, palette);
         if (view is IRendarenCloseRequestedView closing)
             closing.CloseRequested += (_, _) => { if (!page.IsDisposed) { tabs.SelectedTab = page; CloseTab(); } };
-#if !NO_HOSTING
         if (view is Hosting.ServerManagerView serverManager) serverManager.ToolRequested += OpenServerManagerTool;
-#endif
         tabs.SelectedTab = page;
         if (path is not null && view is IRendarenDiagnosticView diagnostic) diagnostic.LoadDiagnostic(path, source ?? "");
         ModuleOpenMeasured?.Invoke(route.Item1.Descriptor.Id, tool.Id, started.Elapsed.TotalMilliseconds);

@@ -3,9 +3,7 @@ using RENDAREN.Core;
 using RENDAREN.MMC;
 using RENDAREN.MMC.Hosting;
 using RENDAREN.Theming;
-#if !NO_HOSTING
 using RENDAREN.App.Hosting;
-#endif
 
 namespace RENDAREN.App;
 
@@ -57,9 +55,7 @@ internal sealed partial class MmcModule : IRendarenModule
 
     public void Initialize(ModuleContext context)
     {
-#if !NO_HOSTING
         DsacCompatibility.Register();
-#endif
         this.context = context;
         ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
     }
@@ -68,10 +64,12 @@ internal sealed partial class MmcModule : IRendarenModule
     {
         palette = next;
         EmbeddedConsole.SetSuitePalette(next);
-#if !NO_HOSTING
-        DsacSession.Current?.ApplyTheme(next);
-#endif
+        if (OperatingSystem.IsWindows()) ThemeAdCenter(next);
     }
+
+    // DsacSession holds WPF types: Mono cannot compile a method that touches it.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void ThemeAdCenter(ThemePalette next) => DsacSession.Current?.ApplyTheme(next);
 
     public IRendarenView CreateView(string toolId)
     {
@@ -86,7 +84,6 @@ internal sealed partial class MmcModule : IRendarenModule
         }
 
         ToolEntry tool = entries[toolId];
-#if !NO_HOSTING
         if (tool.Id == "ad-center")
         {
             return new AdCenterView(new DsacView(palette));
@@ -99,7 +96,6 @@ internal sealed partial class MmcModule : IRendarenModule
         {
             return new IisManagerView(palette);
         }
-#endif
         string path = ToolAvailability.ResolvePath(tool);
         return new MmcView(
             EmbeddedConsole.Create(path, null, tool.Arguments));
@@ -135,7 +131,6 @@ internal sealed partial class MmcModule : IRendarenModule
         context = null;
     }
 
-#if !NO_HOSTING
     /// <summary>
     /// Adapts the Ad Center view to its suite tool.
     /// </summary>
@@ -184,7 +179,6 @@ internal sealed partial class MmcModule : IRendarenModule
         }
     }
 
-#endif
     /// <summary>
     /// Hosts an embedded console form in the hub.
     /// </summary>

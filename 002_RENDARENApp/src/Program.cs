@@ -53,10 +53,12 @@ internal static class Program
             if (restore is not null) form.RestoreRestartState(restore);
         };
         RendarenApplication.Run(form);
-#if !NO_HOSTING
-        if (OperatingSystem.IsWindows()) { Hosting.DsacSession.Shutdown(); Hosting.ServerManagerSession.Shutdown(); }
-#endif
+        if (OperatingSystem.IsWindows()) ShutdownHosts();
     }
+
+    // DsacSession holds WPF types: Mono cannot compile a method that touches it.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void ShutdownHosts() { Hosting.DsacSession.Shutdown(); Hosting.ServerManagerSession.Shutdown(); }
 
     /// <summary>The elevated half of an RSAT install (started by <see cref="RsatInstaller.StartInfo"/>): a Windows
     /// client adds the capability with DISM, a server the feature; the result is printed as ComponentInstallResult JSON.</summary>

@@ -63,7 +63,11 @@ internal static class Strings
     internal static string CustomTool_RemoveTitle => Get();
     internal static string DomainUsers_Description => Get();
     internal static string DomainUsers_Name => Get();
+    internal static string Dsac_ApplicationConflict => Get();
     internal static string Dsac_Details => Get();
+    internal static string Dsac_DomainRequired => Get();
+    internal static string Dsac_Loading => Get();
+    internal static string Dsac_SettingsUnreadable => Get();
     internal static string Error_ModuleRegistered => Get();
     internal static string Error_ToolIds => Get();
     internal static string Filter_AllPurposes => Get();

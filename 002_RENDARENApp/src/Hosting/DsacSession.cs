@@ -98,11 +98,11 @@ sealed class DsacSession
         if (Thread.CurrentThread.GetApartmentState() != ApartmentState.STA)
             throw new InvalidOperationException("ADAC requires the UI STA thread.");
         if (Environment.UserDomainName.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException(DesktopManager.Strings.Dsac_DomainRequired);
+            throw new InvalidOperationException(Strings.Dsac_DomainRequired);
         assembly = DsacCompatibility.Assembly;
         appType = assembly.GetType("Microsoft.ActiveDirectory.UI.App", true)!;
         if (WpfApplication.Current is not null)
-            throw new InvalidOperationException(DesktopManager.Strings.Dsac_ApplicationConflict);
+            throw new InvalidOperationException(Strings.Dsac_ApplicationConflict);
         assembly.GetType("Microsoft.ActiveDirectory.UI.Common.Utility", true)!
             .GetProperty("ApplicationDispatcher", Static)!.SetValue(null, Dispatcher.CurrentDispatcher);
         app = (WpfApplication)Activator.CreateInstance(appType)!;

@@ -16,6 +16,18 @@ using System.Windows.Threading;
 using RENDAREN.UI.WinForms;
 using RENDAREN.UI.Wpf;
 using RENDAREN.Theming;
+// WPF names that the App's global WinForms and Drawing usings also hold.
+using Application = System.Windows.Application;
+using Brush = System.Windows.Media.Brush;
+using ButtonBase = System.Windows.Controls.Primitives.ButtonBase;
+using ContextMenu = System.Windows.Controls.ContextMenu;
+using Control = System.Windows.Controls.Control;
+using MenuItem = System.Windows.Controls.MenuItem;
+using Panel = System.Windows.Controls.Panel;
+using Rectangle = System.Windows.Shapes.Rectangle;
+using SystemColors = System.Windows.SystemColors;
+using TextBoxBase = System.Windows.Controls.Primitives.TextBoxBase;
+using ToolTip = System.Windows.Controls.ToolTip;
 using Color = System.Windows.Media.Color;
 using DrawingColor = System.Drawing.Color;
 

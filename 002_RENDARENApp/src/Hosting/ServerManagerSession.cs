@@ -65,6 +65,7 @@ internal sealed partial class ServerManagerSession
             {
                 string helper = Path.Combine(AppContext.BaseDirectory,
                     "ManagementHost", "RENDAREN.ServerManager.Host.exe");
+                if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException(Strings.Availability_WindowsOnly);
                 if (!File.Exists(helper)) throw new FileNotFoundException(Strings.ServerManager_HelperMissing, helper);
                 ProcessStartInfo startInfo = new(helper)
                 {
@@ -143,7 +144,7 @@ internal sealed partial class ServerManagerSession
                 ui.Post(_ =>
                 {
                     if (Process != process || stopping) return;
-                    if (message.Handle != 0) Child = new(message.Handle);
+                    if (message.Handle != 0) Child = (nint)message.Handle;
                     switch (message.State)
                     {
                         case "Ready": Ready = true; break;

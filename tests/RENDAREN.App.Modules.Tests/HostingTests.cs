@@ -1,0 +1,39 @@
+using System.Drawing;
+using RENDAREN.App.Hosting;
+using RENDAREN.Core;
+using RENDAREN.Theming;
+using Xunit;
+
+namespace RENDAREN.App.Modules.Tests;
+
+public sealed class HostingTests
+{
+    [Fact]
+    public void Ad_center_and_iis_cards_open_their_views_with_the_answer_that_they_need_windows() => Ui.Run(() =>
+    {
+        using var form = Ui.Start();
+        var tabs = Ui.Find<TabControl>(form, "tabs");
+
+        form.OpenTool(ToolCatalog.All.Single(tool => tool.Id == "ad-center"));
+        var adCenter = Assert.IsType<DsacView>(tabs.SelectedTab.Controls[0]);
+        Assert.Equal(Strings.Availability_WindowsOnly, Ui.Find<Label>(adCenter, "status").Text);
+        Assert.True(adCenter.CanClose());
+
+        form.OpenTool(ToolCatalog.All.Single(tool => tool.Id == "iis"));
+        var iis = Assert.IsType<IisManagerView>(tabs.SelectedTab.Controls[0]);
+        Ui.Until(() => iis.StartupError is not null);
+        Assert.Contains(Strings.Availability_WindowsOnly, iis.StartupError);
+        Assert.Contains(Ui.All<Label>(iis), label => label.Visible && label.Text == Strings.IisManager_LoadFailed);
+        Assert.Null(iis.HelperProcess);
+    });
+
+    [Fact]
+    public void Native_pages_of_ad_center_take_grey_text_from_the_palette_and_keep_coloured_text()
+    {
+        var palette = ThemePalette.Dark;
+        int grey = ColorTranslator.ToWin32(Color.FromArgb(0x80, 0x84, 0x80)), red = ColorTranslator.ToWin32(Color.Red);
+        Assert.Equal(ColorTranslator.ToWin32(palette.Text), DsacNativeTheme.TextColor(grey, true, palette));
+        Assert.Equal(ColorTranslator.ToWin32(palette.Muted), DsacNativeTheme.TextColor(grey, false, palette));
+        Assert.Equal(red, DsacNativeTheme.TextColor(red, true, palette));
+    }
+}
