@@ -38,7 +38,7 @@ public static partial class RendarenMessageBox
 		form.Choices = [.. choices];
 		var label = new Label
 		{
-			Text = text, AutoSize = true, MaximumSize = new Size(440, 0), Margin = new Padding(0, 4, 0, 16), UseMnemonic = false,
+			Text = text, Dock = DockStyle.Fill, Margin = new Padding(0, 4, 0, 16), UseMnemonic = false,
 			TextAlign = (options & MessageBoxOptions.RightAlign) != 0 ? ContentAlignment.TopRight : ContentAlignment.TopLeft,
 		};
 		var picture = new PictureBox { Size = new Size(32, 32), Margin = new Padding(0, 0, 16, 0), Visible = icon != MessageBoxIcon.None };
@@ -68,9 +68,10 @@ public static partial class RendarenMessageBox
 		form.Controls.Add(layout);
 		var measured = TextRenderer.MeasureText(text, form.Font, new Size(440, 0), TextFormatFlags.WordBreak);
 		var buttonsWidth = choices.Sum(button => Math.Max(88, button.PreferredSize.Width) + 8);
-		form.ClientSize = new Size(
-			Math.Max(buttonsWidth, measured.Width + (icon == MessageBoxIcon.None ? 0 : 48)) + 40,
-			Math.Max(measured.Height, icon == MessageBoxIcon.None ? 0 : 32) + 30 + 52);
+		var textHeight = Math.Max(measured.Height, icon == MessageBoxIcon.None ? 0 : 32) + 52;
+		form.ClientSize = new Size(Math.Max(buttonsWidth, measured.Width + (icon == MessageBoxIcon.None ? 0 : 48)) + 40, textHeight + 30);
+		// The themed buttons can end up taller than 30: the text keeps its measured height.
+		row.SizeChanged += (_, _) => { if (form.IsHandleCreated) form.BeginInvoke(() => form.ClientSize = new Size(form.ClientSize.Width, textHeight + row.Height)); };
 		var index = Math.Min((int)defaultButton >> 8, results.Length - 1);
 		form.AcceptButton = form.Choices[index];
 		form.ActiveControl = form.Choices[index];

@@ -30,7 +30,7 @@ public sealed class UiTests
     }
 
     // Answers the first modal dialog that opens by clicking the button with the given caption (or closing it).
-    private static void AnswerNextDialog(string? caption)
+    private static void AnswerNextDialog(string? caption, Action<Form>? inspect = null)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 200 };
         timer.Tick += (_, _) =>
@@ -38,6 +38,7 @@ public sealed class UiTests
             var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Modal);
             if (dialog is null) return;
             timer.Dispose();
+            inspect?.Invoke(dialog);
             var button = Descendants(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == caption);
             if (button != null) button.PerformClick();
             else dialog.Close();
@@ -80,12 +81,19 @@ public sealed class UiTests
     [Fact]
     public void MessageBoxAsksOnTheDesktopAndReturnsTheAnswer()
     {
+        var text = "Replace the file?\r\n\r\n" + string.Join(" ", Enumerable.Repeat("A newer copy of this file stands in the folder.", 6));
+        (int Shown, int Needed) label = default;
         var answer = OnSta(() =>
         {
-            AnswerNextDialog("No");
-            return RendarenMessageBox.Show(null, "Replace the file?", "RENDAREN", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+            AnswerNextDialog("No", dialog =>
+            {
+                var message = Descendants(dialog).OfType<Label>().Single(l => l.Text == text);
+                label = (message.Height, TextRenderer.MeasureText(text, message.Font, new Size(message.Width, 0), TextFormatFlags.WordBreak).Height);
+            });
+            return RendarenMessageBox.Show(null, text, "RENDAREN", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
         });
         Assert.Equal(DialogResult.No, answer);
+        Assert.True(label.Shown >= label.Needed, $"the whole message shows ({label.Shown} of {label.Needed} pixels)");
     }
 
     [Fact]
