@@ -1,4 +1,6 @@
 using RENDAREN.Theming;
+using System.Drawing;
+using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
