@@ -102,7 +102,8 @@ public sealed class ImageTests : IDisposable
         var zlib = new MemoryStream();
         zlib.Write([0x78, 0x9C], 0, 2);
         using (var deflate = new System.IO.Compression.DeflateStream(zlib, System.IO.Compression.CompressionMode.Compress, true)) deflate.Write(pfs, 0, pfs.Length);
-        var report = Analyze(Pe([.. new byte[7], .. zlib.ToArray()]), "dell.exe");
+        // A stray zlib header over bad deflate data comes first: it is skipped.
+        var report = Analyze(Pe([0, 0x78, 0xDA, 0xFF, 0xFF, 0, 0, .. zlib.ToArray()]), "dell.exe");
 
         var section = Assert.Single(report.PeOverlay!.DellPfsSections);
         var pfsEntry = Assert.Single(section.Entries);

@@ -290,6 +290,7 @@ public static class FirmwareImageEvidence
                 deflate.CopyTo(output);
                 return output.ToArray();
             }
+            catch (IOException) { return null; } // Mono reports corrupt deflate data as IOException
             catch (InvalidDataException) { return null; }
         }
 
