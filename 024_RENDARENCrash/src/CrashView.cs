@@ -220,6 +220,9 @@ public class CrashView : UserControl, IPaletteAware
                 // The detailed diagnostic belongs in its dedicated dialog and
                 // evidence tab; the standard dialog keeps expected failures
                 // concise instead of popping the raw exception message twice.
+                // While it pumps messages, no progress or heartbeat of this run may overwrite the status.
+                heartbeat.Stop();
+                operation = null;
                 RendarenErrorDialog.Show(this, FindForm()?.Text ?? "RENDAREN.Crash", Strings.Status_Failed, exception);
             }
         }

@@ -34,7 +34,7 @@ public sealed class CrashTests : IDisposable
         view.AddDump(Dump("MDMP"));
         Assert.Equal(string.Format(Strings.Status_Dumps, 1), Find<Label>(view, "status").Text);
 
-        using var closer = new System.Windows.Forms.Timer { Interval = 100 };
+        using var closer = new System.Windows.Forms.Timer { Interval = 1500 };
         closer.Tick += (_, _) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Modal).ToArray()) f.Close(); };
         closer.Start();
         var analysis = view.AnalyzeSelectedAsync();

@@ -168,9 +168,16 @@ public sealed class DisplayTests
         Assert.True(DisplayWorker.TryRun(["--display-guard", "bad"], out var exit));
         Assert.Equal(64, exit);
         Assert.False(DisplayWorker.TryRun(["--export", "x"], out _));
-        // One guarded preview per session: a second worker leaves at once.
+        // One guarded preview per session: a second worker leaves at once. It runs on its own thread,
+        // because a pool thread may be the one that owns the mutex here, and a mutex lets its owner in again.
         using (new Mutex(true, @"Local\RENDAREN.Display.Preview-" + System.Diagnostics.Process.GetCurrentProcess().SessionId))
-            Assert.Equal(75, await Task.Run(() => DisplayWorker.TryRun(["--display-guard", "rendaren-display-x"], out var busy) ? busy : 0));
+        {
+            var busy = 0;
+            var second = new Thread(() => DisplayWorker.TryRun(["--display-guard", "rendaren-display-x"], out busy));
+            second.Start();
+            second.Join();
+            Assert.Equal(75, busy);
+        }
 
         // The owner side: a profile is previewed, kept, and committed by the worker.
         var display = new FakeDisplay();

@@ -205,7 +205,12 @@ public class TrustTests
             $"s_server -accept 127.0.0.1:{port} -cert {folder}/c.pem -key {folder}/k.pem -www -quiet") { UseShellExecute = false, RedirectStandardInput = true })!;
         try
         {
-            await Task.Delay(500);
+            // Wait until the server listens (a loaded machine takes longer than a fixed pause).
+            for (var deadline = DateTime.UtcNow.AddSeconds(20); ; await Task.Delay(100))
+            {
+                try { using var client = new System.Net.Sockets.TcpClient(); await client.ConnectAsync(IPAddress.Loopback, port); break; }
+                catch (System.Net.Sockets.SocketException) when (DateTime.UtcNow < deadline) { }
+            }
             var pin = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(
                 new System.Security.Cryptography.X509Certificates.X509Certificate2($"{folder}/c.pem").GetRawCertData())).Replace("-", "");
             var access = new NetworkAccess("m", AccessKind.MikroTik, $"https://127.0.0.1:{port}", "admin", "pw", Method: "rest");
