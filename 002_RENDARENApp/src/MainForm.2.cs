@@ -1,21 +1,13 @@
-#if !NO_BLUETOOTH
 using RENDAREN.Bluetooth;
-#endif
-#if !NO_BOOT
 using RENDAREN.Boot;
-#endif
 using RENDAREN.Contracts;
 using RENDAREN.Core;
 using RENDAREN.ExternalTools;
 using RENDAREN.Licensing;
 using RENDAREN.Management;
-#if !NO_NETWORK
 using RENDAREN.Network;
-#endif
 using RENDAREN.Theming;
-#if !NO_USB
 using RENDAREN.Usb;
-#endif
 using RENDAREN.UI.WinForms;
 
 namespace RENDAREN.App;
@@ -37,9 +29,6 @@ public partial class MainForm : RendarenChromeForm
 
     ToolEntry? RegisterConsoleFile(string path)
     {
-#if NO_MMC
-        ShowModules(); return null;
-#else
         var module = modules.OfType<MmcModule>().FirstOrDefault();
         if (module is null) { ShowModules(); return null; }
         if (!IsConsoleFile(path))
@@ -54,7 +43,6 @@ public partial class MainForm : RendarenChromeForm
         settings.CustomTools.Add(entry);
         SaveSettings();
         return entry;
-#endif
     }
 
     internal void AddSavedConsole(string path)
@@ -69,9 +57,6 @@ public partial class MainForm : RendarenChromeForm
 
     private void OpenConsole(string path, string arguments, string? targetServer)
     {
-#if NO_MMC
-        ShowModules();
-#else
         var module = modules.OfType<MmcModule>().FirstOrDefault();
         if (module is null) { ShowModules(); return; }
         var file = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
@@ -89,7 +74,6 @@ public partial class MainForm : RendarenChromeForm
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
         Activate();
         OpenTool(entry);
-#endif
     }
 
     void OpenServerManagerTool(string path, string arguments, string server)
@@ -226,21 +210,11 @@ public partial class MainForm : RendarenChromeForm
         switch (toolId)
         {
             case "support-package": SupportPackage.Load(path); break;
-#if !NO_NETWORK
             case "diagnostics": NetworkDiagnostics.Load(path); break;
-#endif
-#if !NO_USB
             case "usb": UsbDiagnostics.Load(path); break;
-#endif
-#if !NO_BLUETOOTH
             case "bluetooth-devices": BluetoothDiagnostics.Load(path); break;
-#endif
-#if !NO_STORAGE
             case "storage": RENDAREN.Storage.StorageDiagnostics.Load(path); break;
-#endif
-#if !NO_BOOT
             case "boot-editor": BcdSnapshot.Load(path); break;
-#endif
             default: return false;
         }
         var entry = Tools.FirstOrDefault(t => t.Id == toolId);

@@ -237,17 +237,13 @@ public partial class MainForm
                 images.Images.Add(moduleCategory.Id, SuiteIcons.Get(moduleCategory.Id, TabIconSize));
             }
         }
-#if !NO_ADMIN
         if (module is AdminModule admin) moduleTools.AddRange(admin.DiscoveredTools);
-#endif
-#if !NO_MMC
         if (module is MmcModule console)
             foreach (var saved in settings.CustomTools.Where(t => t.Kind == ToolKind.Mmc))
             {
                 console.AddConsole(saved);
                 providers[saved.Id] = (module, saved.Id);
             }
-#endif
         moduleTools.AddRange(module.Tools.Where(tool => !ToolCatalog.All.Any(catalogTool => catalogTool.Id == tool.Id) && !moduleTools.Any(existing => existing.Id == tool.Id)).Select(tool => new ToolEntry(tool.Id, tool.Name, ToolCategories.Key(tool.Category), tool.Description, tool.Glyph, ToolKind.Diagnostic, tool.Id, "", "", "", "")));
         RefreshThemeOptions();
         RefreshTopicFilter();
@@ -329,9 +325,7 @@ public partial class MainForm
         settings.Favorites.Remove(tool.Id);
         settings.PinnedRecent.Remove(tool.Id);
         settings.Recent.Remove(tool.Id);
-#if !NO_MMC
         modules.OfType<MmcModule>().FirstOrDefault()?.RemoveConsole(tool.Id);
-#endif
         providers.Remove(tool.Id);
         SaveSettings();
         RefreshCatalog();

@@ -87,67 +87,27 @@ internal static class Program
     /// <summary>Every built-in module whose part is in the build; a tool part joins with its line here.</summary>
     internal static void Register(MainForm form)
     {
-#if !NO_FINDINGS
         form.RegisterModule(new FindingsModule(form.CaptureFindings, form.OpenSupport));
-#endif
-#if !NO_INSPECTOR
         form.RegisterModule(new InspectorModule(form.ObjectProviders, form.OpenSupport));
-#endif
-#if !NO_SUPPORTPACKAGE
         form.RegisterModule(new SupportPackageModule());
-#endif
-#if !NO_MANAGEMENTCONSOLE
         form.RegisterModule(new ManagementConsoleModule());
-#endif
-#if !NO_VENDORHOST
         var vendor = new VendorHostModule();
         form.RegisterModule(vendor);
-#endif
-#if !NO_USB
         var usb = new UsbModule();
-#if !NO_VENDORHOST
         usb.VendorConfiguration = (vid, pid) => vendor.ConfigurationLabel(vid, pid) is { } label ? (label, VendorHostModule.ToolId) : null;
-#endif
         form.RegisterModule(usb);
-#endif
-#if !NO_MMC
         form.RegisterModule(new MmcModule());
-#endif
-#if !NO_ADMIN
         form.RegisterModule(new AdminModule());
-#endif
-#if !NO_BLUETOOTH
         form.RegisterModule(new BluetoothModule());
-#endif
-#if !NO_BOOT
         form.RegisterModule(new BootModule());
-#endif
-#if !NO_CRASH
         form.RegisterModule(new CrashModule());
-#endif
-#if !NO_DISPLAY
         form.RegisterModule(new DisplayModule());
-#endif
-#if !NO_FIRMWARE
         form.RegisterModule(new FirmwareModule());
-#endif
-#if !NO_MSINFO
         form.RegisterModule(new MSInfoModule());
-#endif
-#if !NO_NETWORK
         form.RegisterModule(new NetworkModule());
-#endif
-#if !NO_STORAGE
         form.RegisterModule(new StorageModule());
-#endif
-#if !NO_WINGET
         form.RegisterModule(new WinGetModule());
-#endif
-#if !NO_WINDOWS
         form.RegisterModule(new WindowsModule());
-#endif
-#if !NO_WINDOWSUPDATE
         form.RegisterModule(new WindowsUpdateModule());
-#endif
     }
 }
