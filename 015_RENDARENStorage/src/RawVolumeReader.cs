@@ -195,14 +195,138 @@ internal static class VolumeImage
 }
 
 /// <summary>
-/// ReFS is read through Windows file-id APIs, which this code does not hold; both callers take
-/// their fallback (folder walk, bitmap only) on NotSupportedException.
+/// ReFS is read through Windows file-id APIs: each folder is listed with its entries' 128-bit file ids
+/// (FILE_ID_EXTD_DIR_INFO) and opened by id; CollectOwners adds each file's clusters (FSCTL_GET_RETRIEVAL_POINTERS).
+/// Where the folder can't be opened so, both callers take their fallback (folder walk, bitmap only);
+/// a folder or file that can't be read is counted as skipped.
 /// </summary>
 internal static class RefsSpaceIndex
 {
+    const uint ListFolder = 0x100081, ReadAttributes = 0x100080, ShareAll = 7, OpenExisting = 3, BackupSemantics = 0x02000000;
+    const uint RetrievalPointers = 0x90073;
+    const int ExtdDirectoryInfo = 19, ExtdDirectoryRestartInfo = 20, NoMoreFiles = 18, HandleEof = 38, MoreData = 234;
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    static extern SafeFileHandle CreateFile(string name, uint access, uint share, nint security, uint creation, uint flags, nint template);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    static extern SafeFileHandle OpenFileById(SafeFileHandle volumeHint, byte[] descriptor, uint access, uint share, nint security, uint flags);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    static extern bool GetFileInformationByHandleEx(SafeFileHandle file, int infoClass, byte[] buffer, int size);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    static extern bool DeviceIoControl(SafeFileHandle file, uint code, byte[] input, int inputSize, byte[] output, int outputSize, out int returned, nint overlapped);
+
+    internal readonly record struct Entry(string Name, RefsFileId Id, bool Directory, bool Reparse, long Length);
+
     internal static SpaceScanResult Scan(string path, IProgress<SpaceScanProgress>? progress, CancellationToken token, int? limit, Stopwatch elapsed) =>
-        throw new NotSupportedException("ReFS volumes are scanned folder by folder.");
+        Walk(path, progress, token, limit, elapsed, null);
 
     internal static void CollectOwners(string root, ClusterMapBuilder builder, IProgress<SpaceScanProgress>? progress, CancellationToken token) =>
-        throw new NotSupportedException("ReFS volumes show their allocation bitmap only.");
+        Walk(root, progress, token, null, Stopwatch.StartNew(), builder);
+
+    static SpaceScanResult Walk(string path, IProgress<SpaceScanProgress>? progress, CancellationToken token, int? limit, Stopwatch elapsed, ClusterMapBuilder? owners)
+    {
+        using var top = CreateFile(path, ListFolder, ShareAll, 0, OpenExisting, BackupSemantics, 0);
+        if (top.IsInvalid) throw new Win32Exception();
+        var root = new SpaceNode(path, true);
+        ulong key = 1;
+        owners?.DescribeRoot(key, path);
+        var pending = new Stack<(SpaceNode Node, RefsFileId? Id, ulong Key)>();
+        pending.Push((root, null, key));
+        int entries = 0, skipped = 0; bool limited = false; var report = Stopwatch.StartNew();
+        while (!limited && pending.TryPop(out var item))
+        {
+            token.ThrowIfCancellationRequested();
+            try
+            {
+                using var folder = item.Id is { } id ? Open(top, id, ListFolder) : null;
+                foreach (var entry in List(folder ?? top))
+                {
+                    token.ThrowIfCancellationRequested();
+                    if (limit is { } most && entries >= most) { limited = true; break; }
+                    entries++;
+                    if (entry.Reparse) { skipped++; continue; }
+                    var child = new SpaceNode(Path.Combine(item.Node.Path, entry.Name), entry.Directory, entry.Directory ? 0 : entry.Length) { Parent = item.Node };
+                    item.Node.children.Add(child);
+                    var childKey = ++key;
+                    owners?.Describe(childKey, item.Key, entry.Name, entry.Directory);
+                    if (entry.Directory) pending.Push((child, entry.Id, childKey));
+                    else if (owners is not null && entry.Length > 0)
+                        try { using var file = Open(top, entry.Id, ReadAttributes); AddFile(file, childKey, owners); }
+                        catch (Win32Exception) { owners.Skipped++; }
+                    if (report.ElapsedMilliseconds >= 200) { progress?.Report(new SpaceScanProgress(entries, "refs")); report.Restart(); }
+                }
+            }
+            catch (Win32Exception) { skipped++; }
+        }
+        SpaceScan.Sum(root, token);
+        return new SpaceScanResult(root, "refs", entries, skipped, limited, elapsed.Elapsed);
+    }
+
+    static SafeFileHandle Open(SafeFileHandle volumeHint, RefsFileId id, uint access)
+    {
+        // FILE_ID_DESCRIPTOR: size 24, ExtendedFileIdType (2), FILE_ID_128.
+        var descriptor = new byte[24];
+        (descriptor[0], descriptor[4]) = (24, 2);
+        BitConverter.GetBytes(id.Low).CopyTo(descriptor, 8);
+        BitConverter.GetBytes(id.High).CopyTo(descriptor, 16);
+        var handle = OpenFileById(volumeHint, descriptor, access, ShareAll, 0, BackupSemantics);
+        if (handle.IsInvalid) throw new Win32Exception();
+        return handle;
+    }
+
+    static IEnumerable<Entry> List(SafeFileHandle folder)
+    {
+        var buffer = new byte[64 << 10];
+        for (int info = ExtdDirectoryRestartInfo; GetFileInformationByHandleEx(folder, info, buffer, buffer.Length); info = ExtdDirectoryInfo)
+            foreach (var entry in Entries(buffer)) yield return entry;
+        if (Marshal.GetLastWin32Error() is var error and not NoMoreFiles) throw new Win32Exception(error);
+    }
+
+    /// <summary>The entries of a buffer of FILE_ID_EXTD_DIR_INFO records, without "." and "..".</summary>
+    internal static List<Entry> Entries(byte[] buffer)
+    {
+        var entries = new List<Entry>();
+        for (int at = 0, next = 1; next != 0; at += next)
+        {
+            next = (int)NtfsRecord.U32(buffer, at);
+            var name = System.Text.Encoding.Unicode.GetString(buffer, at + 88, (int)NtfsRecord.U32(buffer, at + 60));
+            var attributes = (FileAttributes)NtfsRecord.U32(buffer, at + 56);
+            if (name is not "." and not "..")
+                entries.Add(new Entry(name, new RefsFileId(NtfsRecord.U64(buffer, at + 72), NtfsRecord.U64(buffer, at + 80)),
+                    (attributes & FileAttributes.Directory) != 0, (attributes & FileAttributes.ReparsePoint) != 0, NtfsRecord.I64(buffer, at + 40)));
+        }
+        return entries;
+    }
+
+    static void AddFile(SafeFileHandle file, ulong key, ClusterMapBuilder owners)
+    {
+        var input = new byte[8];
+        var output = new byte[16 + (16 << 10)];
+        for (long vcn = 0; ; )
+        {
+            BitConverter.GetBytes(vcn).CopyTo(input, 0);
+            bool done = DeviceIoControl(file, RetrievalPointers, input, input.Length, output, output.Length, out _, 0);
+            int error = done ? 0 : Marshal.GetLastWin32Error();
+            if (error == HandleEof) return; // no clusters of its own
+            if (!done && error != MoreData) throw new Win32Exception(error);
+            vcn = AddExtents(output, key, owners);
+            if (done) return;
+        }
+    }
+
+    /// <summary>Adds the runs of a RETRIEVAL_POINTERS_BUFFER to <paramref name="owners"/>; returns the VCN after them.</summary>
+    internal static long AddExtents(byte[] buffer, ulong key, ClusterMapBuilder owners)
+    {
+        long vcn = NtfsRecord.I64(buffer, 8);
+        for (int i = 0; i < NtfsRecord.U32(buffer, 0); i++)
+        {
+            long next = NtfsRecord.I64(buffer, 16 + 16 * i), lcn = NtfsRecord.I64(buffer, 24 + 16 * i);
+            if (lcn >= 0) owners.Add(key, ClusterUse.Data, lcn, next - vcn, vcn); // LCN -1: a sparse run
+            vcn = next;
+        }
+        return vcn;
+    }
 }
