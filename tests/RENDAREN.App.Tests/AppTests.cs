@@ -84,6 +84,15 @@ public sealed class AppTests : IDisposable
     });
 
     [Fact]
+    public void AModuleShowsItsOwnCategoryOnTheHomePage() => OnSta(() =>
+    {
+        using var form = Start(new LabModule());
+        var card = Assert.Single(Cards(form), card => card.ThemeTileId == "lab");
+        Assert.Equal("Lab", card.Title);
+        Assert.Equal("Tools of the lab", card.Description);
+    });
+
+    [Fact]
     public void FavouritesRecentAndPinsAreKeptInTheSettings() => OnSta(() =>
     {
         using (var form = Start(new TestModule()))
@@ -194,6 +203,16 @@ public sealed class AppTests : IDisposable
     }
 
     private static void Gate() => AppDomain.CurrentDomain.SetData("gate", Program.LicenceGate());
+
+    private sealed class LabModule : IRendarenModule
+    {
+        public ModuleDescriptor Descriptor { get; } = new("lab.module", "Lab module", new Version(1, 0));
+        public IReadOnlyList<ModuleTool> Tools { get; } = [new("lab-tool", "Lab tool", "lab", "A tool of the lab", "⚙")];
+        public IReadOnlyList<ModuleCategory> Categories { get; } = [new("Lab", null, "Tools of the lab") { Id = "lab" }];
+        public void Initialize(ModuleContext context) { }
+        public IRendarenView CreateView(string toolId) => throw new NotSupportedException();
+        public void Dispose() { }
+    }
 
     private sealed class TestModule : IRendarenModule
     {
