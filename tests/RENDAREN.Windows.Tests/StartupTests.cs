@@ -66,6 +66,38 @@ public sealed class StartupTests : IDisposable
         Assert.Equal(4, entries.Count);
     }
 
+    // As under Mono, whose registry has no 32-bit view: the machine's Run32 key is its Run key.
+    [Fact]
+    public void AMachineEntryIsListedOnceWhereNoViewSeparatesRun32()
+    {
+        var oneView = new StartupLocations
+        {
+            UserHive = Registry.CurrentUser, MachineHive = Registry.CurrentUser, MachineHive32 = Registry.CurrentUser,
+            UserPrefix = root + @"\user\", MachinePrefix = root + @"\machine\", Machine32Prefix = root + @"\machine\",
+            UserFolder = locations.UserFolder, MachineFolder = locations.MachineFolder,
+        };
+        Set(root + @"\machine\", Run, "Tray", app);
+        var entries = StartupInventory.Read(oneView, false);
+        Assert.Equal(["machine.run|Tray"], entries.Select(e => e.Key));
+        Assert.Empty(StartupAnalysis.Analyze(entries)["machine.run|Tray"]);
+    }
+
+    [Fact]
+    public void ACommandGivenByNameIsFoundOnThePath()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        var bin = Directory.CreateDirectory(Path.Combine(dir, "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "rendaren-tray"), "");
+        Set(root + @"\user\", Run, "Tray", "rendaren-tray --tray");
+        Environment.SetEnvironmentVariable("PATH", path + Path.PathSeparator + bin);
+        try
+        {
+            var tray = Entry("user.run|Tray");
+            Assert.Equal((Path.Combine(bin, "rendaren-tray"), true), (tray.TargetPath, tray.TargetExists));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
     [Fact]
     public void FindsMissingFilesOrphansDuplicatesAndChangesSinceTheLastLook()
     {

@@ -38,7 +38,7 @@ public static partial class StartupCommand
         var bases = Path.IsPathFullyQualified(candidate)
             ? [candidate]
             : new[] { Environment.SystemDirectory, Environment.GetFolderPath(Environment.SpecialFolder.Windows) }
-                .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).Select(static directory => directory.Trim()))
+                .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries).Select(static directory => directory.Trim()))
                 .Select(directory => Path.Combine(directory, candidate));
         foreach (var basePath in bases)
         {

@@ -18,7 +18,9 @@ public static class StartupInventory
 
 		foreach (var source in StartupSource.All)
 		{
-			if (source.Kind == StartupSourceKind.Run32 && !Environment.Is64BitOperatingSystem)
+			// No 32-bit view (a 32-bit system, or Mono's registry): Run32 would read the Run key again.
+			if (source.Kind == StartupSourceKind.Run32 && (!Environment.Is64BitOperatingSystem
+				|| locations.RunKey(source) == locations.RunKey(new StartupSource(source.Scope, StartupSourceKind.Run))))
 			{
 				continue;
 			}
