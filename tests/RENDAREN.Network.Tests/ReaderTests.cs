@@ -128,6 +128,40 @@ public class ReaderTests
         Assert.All(device.Requests, r => Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:pw")), r.Authorization));
     }
 
+    // The connection that passed the local-address check carries the request: one connection a request.
+    [Fact]
+    public async Task EachRequestGoesOverTheCheckedConnection()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int connections = 0, requests = 0;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                Interlocked.Increment(ref connections);
+                var stream = client.GetStream();
+                var head = "";
+                for (var buffer = new byte[4096]; !head.Contains("\r\n\r\n");)
+                    if (await stream.ReadAsync(buffer, 0, buffer.Length) is var read and > 0) head += Encoding.ASCII.GetString(buffer, 0, read);
+                    else break;
+                if (head.Length == 0) continue;
+                Interlocked.Increment(ref requests);
+                var answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 16\r\nConnection: close\r\n\r\n{\"name\":\"gw-mt\"}");
+                await stream.WriteAsync(answer, 0, answer.Length);
+            }
+        });
+        try
+        {
+            var result = await Read(new NetworkAccess("m", AccessKind.MikroTik, $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}", "admin", "pw", Method: "rest"));
+
+            Assert.True(result.Answered, result.Error);
+            Assert.Equal(requests, connections);
+        }
+        finally { listener.Stop(); }
+    }
+
     [Fact]
     public async Task MikroTikRefusalIsReportedAsDenied()
     {
