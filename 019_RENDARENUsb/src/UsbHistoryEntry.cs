@@ -60,7 +60,7 @@ public sealed partial record UsbHistoryEntry()
     var nodes = controllers.SelectMany(c => c.DescendantsAndSelf()).ToList();
     foreach (var n in nodes) n.PreviousDevices.Clear();
     var byParentPort = nodes
-      .Where(n => n.Kind == UsbNodeKind.PhysicalPort || n.Kind == UsbNodeKind.Hub)
+      .Where(n => n.Kind is UsbNodeKind.PhysicalPort or UsbNodeKind.Hub or UsbNodeKind.RootHub)
       .Where(n => n.LocationPath != null)
       .GroupBy(n => n.LocationPath!, System.StringComparer.OrdinalIgnoreCase)
       .ToDictionary(g => g.Key, g => g.First(), System.StringComparer.OrdinalIgnoreCase);

@@ -260,7 +260,7 @@ public sealed class UsbNode
     {
         Parent = parent;
         if (parent?.Kind is UsbNodeKind.Hub or UsbNodeKind.MultiTransDevice &&
-            Kind is UsbNodeKind.Controller or UsbNodeKind.Hub)
+            Kind is UsbNodeKind.Controller)
         {
             Kind = Status is null or UsbConnectionStatus.ErrorNotConnected
                 ? UsbNodeKind.FreePort : UsbNodeKind.Device;

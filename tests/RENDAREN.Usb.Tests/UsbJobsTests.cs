@@ -105,6 +105,26 @@ public sealed class UsbJobsTests : IDisposable
         Assert.Null(UsbPortRecovery.Identify(root.Children[2]));
     }
 
+    [Fact]
+    public void AHubOnAHubStaysAHubAndADeviceSeenOnARootPortFindsThatPort()
+    {
+        var controller = new UsbNode { Kind = UsbNodeKind.Controller, Name = "xHCI", InstanceId = @"PCI\VEN_8086&DEV_7AE0\3&11" };
+        var root = new UsbNode { Kind = UsbNodeKind.RootHub, Name = "USB Root Hub", InstanceId = @"USB\ROOT_HUB30\4&1", PortCount = 2, LocationPath = "PCIROOT(0)#USBROOT(0)" };
+        var hub = new UsbNode { Kind = UsbNodeKind.Hub, Name = "Hub", InstanceId = @"USB\VID_05E3&PID_0610\5&2", Port = 1, Status = UsbConnectionStatus.Connected, PortCount = 1 };
+        hub.Add(new UsbNode { Kind = UsbNodeKind.Hub, Name = "Inner hub", InstanceId = @"USB\VID_05E3&PID_0610\6&3", Port = 1, Status = UsbConnectionStatus.Connected, PortCount = 1 });
+        root.Add(hub);
+        root.Add(new UsbNode { Kind = UsbNodeKind.FreePort, Port = 2, Status = UsbConnectionStatus.NoDevice });
+        controller.Add(root);
+        var history = new UsbHistoryEntry { InstanceId = @"USB\VID_046D&PID_C52B\6&1", Name = "USB Receiver", LocationPath = "PCIROOT(0)#USBROOT(0)#USB(2)" };
+        var path = Path.Combine(folder, "nested" + UsbDiagnostics.Extension);
+        UsbDiagnostics.Capture(new UsbSnapshot([controller], []) { History = [history] }).Save(path);
+
+        var loaded = UsbDiagnostics.Load(path);
+        var loadedRoot = loaded.Controllers[0].Children[0];
+        Assert.Equal(UsbNodeKind.Hub, loadedRoot.Children[0].Children[0].Kind);
+        Assert.Same(loadedRoot.Children[1], loaded.History![0].Port);
+    }
+
     sealed class Hub(bool admin, UsbConnectionStatus status, uint error) : IUsbPortRecoveryBackend, IUsbPortRecoverySession
     {
         public List<int> Cycled { get; } = [];
