@@ -1,8 +1,11 @@
+using CefSharp;
+using CefSharp.WinForms;
 using RENDAREN.MMC.Forms;
 using RENDAREN.MMC.Hosting;
 using RENDAREN.MMC.Theming;
 using RENDAREN.Theming;
 using RENDAREN.UI.WinForms;
+using RENDAREN.UI.WinForms.Cef;
 
 namespace RENDAREN.MMC;
 
@@ -16,7 +19,7 @@ internal sealed class MainForm : Form
     private readonly ListView _list = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
     private readonly ActionPane _actions = new() { Dock = DockStyle.Right, Width = 200 };
     private readonly Splitter _treeSplitter = new() { Dock = DockStyle.Left }, _actionsSplitter = new() { Dock = DockStyle.Right };
-    private readonly LinkLabel _link = new() { Dock = DockStyle.Fill, Visible = false, Padding = new Padding(12) };
+    private readonly LinkLabel _link = new() { Dock = DockStyle.Top, Visible = false, AutoSize = true };
     private readonly StatusStrip _status = new();
     private readonly ToolStripStatusLabel _statusText = new();
     private readonly MenuStrip _menu = new();
@@ -24,6 +27,7 @@ internal sealed class MainForm : Form
     private MmcConsole _console = new();
     private ScopeNode? _cut;
     private GenericAxHost? _ocx;
+    private ChromiumWebBrowser? _page;
 
     public MainForm(string? path)
     {
@@ -161,6 +165,7 @@ internal sealed class MainForm : Form
         _link.Visible = url != null && WebAddress.IsSafe(url);
         _list.Visible = !_link.Visible;
         _link.Text = url ?? "";
+        ShowPage(_link.Visible ? url : null);
         ShowControl(scope, url);
         _list.BeginUpdate();
         _list.Items.Clear();
@@ -186,6 +191,22 @@ internal sealed class MainForm : Form
             catch (System.Runtime.InteropServices.COMException e) { _statusText.Text = Strings.MainForm_CouldNotCreateTheContextMenu + " " + e.Message; }
         }
         _actions.SetSections([new ActionPaneSection(selected?.Text ?? Strings.MainForm_ConsoleRoot, items)]);
+    }
+
+    /// <summary>A web address result view: the page fills the result pane below its address.</summary>
+    private void ShowPage(string? url)
+    {
+        if (_page != null) { Controls.Remove(_page); _page.Dispose(); _page = null; }
+        if (url == null) return;
+        _page = new ChromiumWebBrowser(url) { Dock = DockStyle.Fill };
+        RendarenBrowser.Attach(_page, () => AppTheme.SuitePalette, link => EventCrashRouting.OpenLink(link));
+        _page.LoadError += (_, e) =>
+        {
+            if (e.Frame.IsMain && e.ErrorCode != CefErrorCode.Aborted)
+                BeginInvoke(new Action(() => _statusText.Text = string.Format(Strings.MainForm_CouldNotLoad, e.FailedUrl, e.ErrorText)));
+        };
+        Controls.Add(_page);
+        _page.BringToFront();
     }
 
     /// <summary>An ActiveX result view (the view type is a CLSID): the control fills the result pane and is handed to the view (MMCN_INITOCX).</summary>

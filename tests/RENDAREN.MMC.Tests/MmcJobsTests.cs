@@ -135,6 +135,25 @@ public sealed class MmcJobsTests : IDisposable
     }
 
     [Fact]
+    public void LinkNodeShowsItsPageThroughTheBrowser() => Ui.Run(() =>
+    {
+        string path = Path.Combine(folder, "tools.msc");
+        using (var console = CreateConsole()) console.Save(path);
+        using var form = new MainForm(path);
+        form.Show();
+        var tree = Controls(form).OfType<TreeView>().Single();
+        tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes[0];
+        Application.DoEvents();
+        var page = Controls(form).OfType<CefSharp.WinForms.ChromiumWebBrowser>().Single();
+        Assert.Equal("http://localhost/docs", page.Address);
+        Assert.True(page.Visible);
+        // No browser engine here: the load fails and the status bar says why.
+        Assert.Contains(CefSharp.WinForms.ChromiumWebBrowser.UnavailableText, Controls(form).OfType<StatusStrip>().Single().Items[0].Text);
+        tree.SelectedNode = tree.Nodes[0];
+        Assert.Empty(Controls(form).OfType<CefSharp.WinForms.ChromiumWebBrowser>());
+    });
+
+    [Fact]
     public void ConsoleNamingAnUnknownSnapInReportsItAndKeepsItsState()
     {
         string path = Path.Combine(folder, "native.msc");
