@@ -135,6 +135,33 @@ public sealed class MmcJobsTests : IDisposable
     }
 
     [Fact]
+    public void PackedMountIsReadFromThePackageAndAMissingOneIsLost()
+    {
+        using (var console = CreateConsole()) console.Save(Path.Combine(folder, "main.msc"));
+        using (var other = new MmcConsole())
+        {
+            other.Add(SnapInSession.Create(other, Info(BuiltInSnapIns.FolderClsid), Stream(other, BuiltInSnapIns.FolderClsid, "Extra", null)), null);
+            other.Save(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "mounted")).FullName, "extra.msc"));
+        }
+        XNamespace ns = MmcxDocument.Ns;
+        XElement Mount(string source, string? part) => new(ns + "Mount", new XAttribute("Source", source), part == null ? null : new XAttribute("Part", part),
+            new XAttribute("ParentPath", "/Console Root/Tools"), new XElement(ns + "Parent", new XElement(ns + "Item")));
+        new XDocument(new XElement(ns + "MMCX", new XElement(ns + "Console", new XAttribute("Part", "main.msc")),
+            Mount("mounted/extra.msc", "mounted/extra.msc"), Mount("gone.msc", null))).Save(Path.Combine(folder, "content.mxl"));
+        // The package is copied alone: nothing of the console is beside it.
+        string package = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "alone")).FullName, "tools.mmcx");
+        MmcxDocument.Pack(Path.Combine(folder, "content.mxl"), package);
+
+        using var opened = MmcConsole.Open(package);
+        Assert.Equal("Tools=(Docs=http://localhost/docs();Extra=())", Describe(opened.Roots));
+        Assert.Equal("gone.msc", Assert.Single(opened.LostMounts).Source);
+        // Saved back, the mounted console is written beside the package, as every mount is.
+        opened.Save(package);
+        using var reopened = MmcConsole.Open(package);
+        Assert.Equal(Describe(opened.Roots), Describe(reopened.Roots));
+    }
+
+    [Fact]
     public void LinkNodeShowsItsPageThroughTheBrowser() => Ui.Run(() =>
     {
         string path = Path.Combine(folder, "tools.msc");

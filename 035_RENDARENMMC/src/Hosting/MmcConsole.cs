@@ -18,7 +18,7 @@ internal sealed class MmcConsole : IDisposable
     public string? FilePath { get; private set; }
     /// <summary>Snap-ins that could not be loaded, with the reason.</summary>
     public List<string> Problems { get; } = [];
-    /// <summary>Mounts whose parent node no longer exists.</summary>
+    /// <summary>Mounts whose parent node or console file no longer exists.</summary>
     public List<MmcxMount> LostMounts { get; } = [];
     private readonly Dictionary<MmcxMount, MscConsoleFile> _mountFiles = [];
 
@@ -38,7 +38,7 @@ internal sealed class MmcConsole : IDisposable
             if (ext == ".mmcx") (console.Content, parts) = MmcxDocument.ReadPackage(path);
             else console.Content = MmcxDocument.FromXml(XDocument.Load(path));
             console.Load(console.ReadMain(console.Content, parts, Path.GetDirectoryName(console.FilePath)!));
-            foreach (var mount in console.Content.Mounts) console.Mount(mount, Path.GetDirectoryName(console.FilePath)!);
+            foreach (var mount in console.Content.Mounts) console.Mount(mount, Path.GetDirectoryName(console.FilePath)!, parts);
         }
         else console.Load(MscFileReader.Read(path));
         return console;
@@ -46,15 +46,18 @@ internal sealed class MmcConsole : IDisposable
 
     private MscConsoleFile ReadMain(MmcxDocument content, Dictionary<string, byte[]> parts, string directory)
     {
-        if (content.ConsolePart is { } part && parts.TryGetValue(part.TrimStart('/'), out var bytes))
-        {
-            string temp = Path.Combine(Path.GetTempPath(), "rendaren-mmcx-" + Guid.NewGuid().ToString("N") + ".msc");
-            System.IO.File.WriteAllBytes(temp, bytes);
-            try { return MscFileReader.Read(temp); } finally { System.IO.File.Delete(temp); }
-        }
+        if (content.ConsolePart is { } part && parts.TryGetValue(part.TrimStart('/'), out var bytes)) return ReadPart(bytes);
         string? source = content.ConsolePart ?? content.ConsoleSource;
         if (source == null) throw new InvalidDataException(Strings.MainForm_ConsoleHasNeitherAPartInThePackageNorASource);
         return MscFileReader.Read(Path.Combine(directory, source));
+    }
+
+    /// <summary>A console file that the package holds as a part.</summary>
+    private static MscConsoleFile ReadPart(byte[] bytes)
+    {
+        string temp = Path.Combine(Path.GetTempPath(), "rendaren-mmcx-" + Guid.NewGuid().ToString("N") + ".msc");
+        System.IO.File.WriteAllBytes(temp, bytes);
+        try { return MscFileReader.Read(temp); } finally { System.IO.File.Delete(temp); }
     }
 
     private void Load(MscConsoleFile file)
@@ -81,8 +84,11 @@ internal sealed class MmcConsole : IDisposable
         return node;
     }
 
-    /// <summary>Adds a console's snap-ins under the node its mount names; a mount whose node is gone is listed in <see cref="LostMounts"/>.</summary>
-    private void Mount(MmcxMount mount, string directory)
+    /// <summary>
+    /// Adds a console's snap-ins, from the package part or else the file its mount names, under the node the mount names;
+    /// a mount whose node or file is gone is listed in <see cref="LostMounts"/>.
+    /// </summary>
+    private void Mount(MmcxMount mount, string directory, Dictionary<string, byte[]> parts)
     {
         List<ScopeNode> siblings = Roots;
         ScopeNode? parent = null;
@@ -92,7 +98,10 @@ internal sealed class MmcConsole : IDisposable
             if (parent == null) { LostMounts.Add(mount); return; }
             siblings = parent.Children;
         }
-        var file = _mountFiles[mount] = MscFileReader.Read(Path.Combine(directory, mount.Source));
+        MscConsoleFile file;
+        try { file = mount.Part is { } part && parts.TryGetValue(part.TrimStart('/'), out var bytes) ? ReadPart(bytes) : MscFileReader.Read(Path.Combine(directory, mount.Source)); }
+        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { LostMounts.Add(mount); return; }
+        _mountFiles[mount] = file;
         foreach (var entry in file.SnapIns) siblings.Add(CreateNode(entry, parent, file.StringTable, mount));
     }
 
@@ -148,7 +157,11 @@ internal sealed class MmcConsole : IDisposable
             else content.ToXml().Save(path);
         }
         foreach (var (mount, mounted) in _mountFiles)
+        {
+            // A mount read from the package is written beside it, like every mount: its folder may not exist there yet.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(directory, mount.Source))!);
             MscFileWriter.Write(Path.Combine(directory, mount.Source), mounted with { SnapIns = All(Roots).Where(n => n.Mount == mount).Select(Entry).ToList() });
+        }
         File = file; Content = content; FilePath = Path.GetFullPath(path);
     }
 

@@ -159,7 +159,7 @@ internal sealed class MmcxDocument
                 Context: (string?)m.Attribute("Context") ?? MmcxMount.ContextExplicit,
                 ParentNodeId: (int?)parent?.Attribute("NodeId") ?? 0,
                 ParentRootName: names.FirstOrDefault() ?? string.Empty,
-                ParentItems: items));
+                ParentItems: items) { Part = (string?)m.Attribute("Part") });
         }
 
         return new MmcxDocument

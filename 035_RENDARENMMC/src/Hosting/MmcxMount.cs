@@ -31,6 +31,9 @@ internal sealed record MmcxMount(
     /// <summary>Remainder re-rooted at a new folder: "flatten the root".</summary>
     public const string RootModeFlatten = "Flatten";
 
+    /// <summary>The package part that holds the mounted console, when the mount is packed.</summary>
+    public string? Part { get; init; }
+
     /// <summary>Source console's own launch context preference.</summary>
     public const string ContextExplicit = "Explicit";
 
