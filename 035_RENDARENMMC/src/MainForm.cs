@@ -99,6 +99,7 @@ internal sealed class MainForm : Form
             _console = console;
             Text = Path.GetFileNameWithoutExtension(path) + " - " + Strings.MainForm_MmcSnapInHost;
             FillTree();
+            ApplyView(console.File);
             _statusText.Text = string.Format(Strings.MainForm_WasLoaded, Path.GetFileName(path));
             var problems = console.Problems.Concat(console.LostMounts.Select(m => Strings.MainForm_TheseMountedConsolesWereNotLoadedBecauseTheirNodeNoLongerExists + " " + m.Source)).ToList();
             if (problems.Count > 0 && Visible)
@@ -133,10 +134,36 @@ internal sealed class MainForm : Form
     internal void SaveTo(string path, bool embed = true)
     {
         if (ConsoleSaveTargets.IsInWindowsDirectory(path)) { RendarenMessageBox.Show(this, Strings.MainForm_SaveIntoWindowsRefused, Text); return; }
-        try { _console.Save(path, embed); _statusText.Text = string.Format(Strings.MainForm_WasSaved, Path.GetFileName(path)); }
+        try { _console.Save(path, embed, CurrentView(), TopLevel ? CurrentFrame() : null); _statusText.Text = string.Format(Strings.MainForm_WasSaved, Path.GetFileName(path)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
         { RendarenMessageBox.Show(this, string.Format(Strings.MainForm_CouldNotWrite, path, e.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
+
+    /// <summary>The file's saved window frame, panes, view mode and selected node.</summary>
+    private void ApplyView(MscConsoleFile? file)
+    {
+        if (file?.Frame is { } frame)
+        {
+            if (TopLevel && !frame.NormalBounds.IsEmpty) { StartPosition = FormStartPosition.Manual; Bounds = frame.NormalBounds; }
+            if (TopLevel) WindowState = frame.Maximized ? FormWindowState.Maximized : FormWindowState.Normal;
+            _status.Visible = frame.ShowStatusBar;
+        }
+        if (file?.View is not { } view) return;
+        _list.View = view.ViewMode != "Report" && Enum.TryParse(view.ViewMode, out View mode) ? mode : View.Details;
+        if (view.ScopePaneWidth > 0) _tree.Width = view.ScopePaneWidth;
+        if (view.ActionsPaneWidth > 0) _actions.Width = view.ActionsPaneWidth;
+        _tree.Visible = _treeSplitter.Visible = view.ScopePaneVisible;
+        _actions.Visible = _actionsSplitter.Visible = view.ActionsPaneVisible;
+        TreeNode? Find(TreeNodeCollection nodes, ScopeNode node) => nodes.Cast<TreeNode>().Select(n => n.Tag == node ? n : Find(n.Nodes, node)).FirstOrDefault(n => n != null);
+        if (view.SelectedNode is { } bookmark && _console.FindNode(bookmark.NodeId) is { } selected) _tree.SelectedNode = Find(_tree.Nodes, selected);
+    }
+
+    /// <summary>The view the console file saves: the selected node, the panes and the result view mode.</summary>
+    private MscViewState CurrentView() =>
+        new(_console.BookmarkFor(_tree.SelectedNode?.Tag as ScopeNode), _tree.Width, _tree.Visible, _list.View == View.Details ? "Report" : _list.View.ToString(), _console.File?.View?.DescriptionBarVisible == true)
+        { ActionsPaneVisible = _actions.Visible, ActionsPaneWidth = _actions.Width };
+
+    private MscFrameState CurrentFrame() => new(WindowState == FormWindowState.Maximized, WindowState == FormWindowState.Normal ? Bounds : RestoreBounds, _status.Visible);
 
     private void FillTree()
     {

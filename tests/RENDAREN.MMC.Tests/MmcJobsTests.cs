@@ -181,6 +181,31 @@ public sealed class MmcJobsTests : IDisposable
     });
 
     [Fact]
+    public void SavedViewSettingsAreAppliedOnOpenAndWrittenOnSave() => Ui.Run(() =>
+    {
+        string path = Path.Combine(folder, "view.msc"), saved = Path.Combine(folder, "saved.msc");
+        using (var console = CreateConsole())
+            console.Save(path, true, new MscViewState(console.BookmarkFor(console.Roots[0].Children[0]), 180, true, "List", false) { ActionsPaneVisible = false },
+                new MscFrameState(false, new Rectangle(200, 100, 700, 500), true));
+        using var form = new MainForm(path);
+        form.Show();
+        Application.DoEvents();
+        var tree = Controls(form).OfType<TreeView>().Single();
+        var list = Controls(form).OfType<ListView>().Single();
+        Assert.Equal((View.List, "Docs", 180), (list.View, tree.SelectedNode.Text, tree.Width));
+        Assert.Equal(new Rectangle(200, 100, 700, 500), form.Bounds);
+        Assert.False(Controls(form).OfType<RENDAREN.MMC.Forms.ActionPane>().Single().Visible);
+
+        form.MenuItems.OfType<ToolStripMenuItem>().Single(m => m.Text == Strings.MainForm_View).DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == Strings.MainForm_SmallIcons).PerformClick();
+        tree.SelectedNode = tree.Nodes[0].Nodes[0];
+        form.Bounds = new Rectangle(150, 120, 640, 480);
+        form.SaveTo(saved);
+        var file = MscFileReader.Read(saved);
+        Assert.Equal(("SmallIcon", "Tools", false), (file.View!.ViewMode, file.SnapIns.Single(s => s.NodeId == file.View.SelectedNode!.NodeId).Name, file.View.ActionsPaneVisible));
+        Assert.Equal(new Rectangle(150, 120, 640, 480), file.Frame!.NormalBounds);
+    });
+
+    [Fact]
     public void ConsoleNamingAnUnknownSnapInReportsItAndKeepsItsState()
     {
         string path = Path.Combine(folder, "native.msc");

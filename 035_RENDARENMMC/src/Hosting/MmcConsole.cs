@@ -79,7 +79,7 @@ internal sealed class MmcConsole : IDisposable
             session = SnapInSession.Create(this, new SnapInInfo { Clsid = Guid.Empty, Name = info.Name }, null, entry);
         }
         if (session.UnavailableReason != null) Problems.Add(session.UnavailableReason);
-        var node = new ScopeNode(session, parent) { Mount = mount };
+        var node = new ScopeNode(session, parent) { Mount = mount, NodeId = entry.NodeId };
         foreach (var child in entry.Children) node.Children.Add(CreateNode(child, node, table));
         return node;
     }
@@ -107,7 +107,7 @@ internal sealed class MmcConsole : IDisposable
 
     public ScopeNode Add(SnapInSession session, ScopeNode? parent)
     {
-        var node = new ScopeNode(session, parent);
+        var node = new ScopeNode(session, parent) { NodeId = All(Roots).Select(n => n.NodeId ?? 0).Append(File?.RootNodeId ?? 0).Max() + 1 };
         (parent?.Children ?? Roots).Add(node);
         return node;
     }
@@ -119,27 +119,35 @@ internal sealed class MmcConsole : IDisposable
         Destroy(node);
     }
 
+    /// <summary>The console file's own node with this id; a mounted console's nodes are numbered in their own file.</summary>
+    public ScopeNode? FindNode(int id) => Own(Roots).FirstOrDefault(n => n.NodeId == id);
+
+    private static IEnumerable<ScopeNode> Own(IEnumerable<ScopeNode> nodes) => nodes.Where(n => n.Mount == null).SelectMany(n => Own(n.Children).Prepend(n));
+
+    /// <summary>The bookmark the console file saves for a selected node; null for the console root.</summary>
+    public MscBookmark? BookmarkFor(ScopeNode? node) => node?.NodeId is { } id && FindNode(id) == node ? new MscBookmark(id, []) : null;
+
     /// <summary>The console as a console file: every node saves its own state through its snap-in.</summary>
-    public MscConsoleFile ToFile(MscViewState? view = null)
+    public MscConsoleFile ToFile(MscViewState? view = null, MscFrameState? frame = null)
     {
         var entries = Roots.Where(n => n.Mount == null).Select(Entry).ToList();
         return File is { } file
-            ? file with { SnapIns = entries, StringTable = StringTable, RootName = RootName, View = view ?? file.View }
-            : new MscConsoleFile(entries) { StringTable = StringTable, RootName = RootName, View = view };
+            ? file with { SnapIns = entries, StringTable = StringTable, RootName = RootName, View = view ?? file.View, Frame = frame ?? file.Frame }
+            : new MscConsoleFile(entries) { StringTable = StringTable, RootName = RootName, View = view, Frame = frame };
     }
 
     /// <summary>A node as the console file saves it; mounted consoles below it are saved in their own files.</summary>
     private static MscSnapInEntry Entry(ScopeNode node) => new(node.Session.Info.Clsid, node.DisplayName, node.Session.Save(), node.Session.Info.IsFx,
             true, node.Children.Where(c => c.Mount == null).Select(Entry).ToList())
-        { NodeId = node.Session.Saved?.NodeId, SavedState = node.Session.Saved?.SavedState.Clone() ?? new SnapInSavedState() };
+        { NodeId = node.NodeId, SavedState = node.Session.Saved?.SavedState.Clone() ?? new SnapInSavedState() };
 
     private IEnumerable<ScopeNode> All(IEnumerable<ScopeNode> nodes) => nodes.SelectMany(n => All(n.Children).Prepend(n));
 
     /// <summary>Saves as .msc, or as .mmcx/.mxl: <paramref name="embed"/> puts the console into the package, otherwise it is written to its source .msc.</summary>
-    public void Save(string path, bool embed = true, MscViewState? view = null)
+    public void Save(string path, bool embed = true, MscViewState? view = null, MscFrameState? frame = null)
     {
         string ext = Path.GetExtension(path).ToLowerInvariant();
-        var file = ToFile(view);
+        var file = ToFile(view, frame);
         if (ext is not (".mmcx" or ".mxl")) { MscFileWriter.Write(path, file); File = file; FilePath = Path.GetFullPath(path); return; }
         string directory = Path.GetDirectoryName(Path.GetFullPath(path))!;
         string source = Content?.ConsoleSource ?? Path.GetFileNameWithoutExtension(path) + ".msc";

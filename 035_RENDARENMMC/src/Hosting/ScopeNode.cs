@@ -9,4 +9,6 @@ internal sealed class ScopeNode(SnapInSession session, ScopeNode? parent)
     public string DisplayName => Session.DisplayName;
     /// <summary>The mount this node came in with, for the top node of a mounted console.</summary>
     public MmcxMount? Mount { get; init; }
+    /// <summary>The node's id in its console file (a bookmark names the selected node by it).</summary>
+    public int? NodeId { get; set; }
 }
