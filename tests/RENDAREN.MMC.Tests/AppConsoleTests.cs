@@ -30,8 +30,12 @@ public sealed class AppConsoleTests : IDisposable
             _ = form.Handle;
             RENDAREN.App.Program.Register(form);
             form.Show();
-            form.OpenConsole(path, "");
+            // The arguments after the file are applied as the console's own command line applies them: --trace writes the trace log.
+            string log = Path.Combine(Path.GetTempPath(), "RENDAREN.MMC.trace.log");
+            File.Delete(log);
+            form.OpenConsole(path, "--trace");
             Application.DoEvents();
+            Assert.Contains($"EmbeddedConsole.Create('{path}'", File.ReadAllText(log));
             var tabs = (TabControl)form.Controls.Find("tabs", true).Single();
             var console = tabs.SelectedTab.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>().Prepend(c)).OfType<RENDAREN.MMC.MainForm>().Single();
             Assert.Equal("Folder", Assert.Single(console.Console.Roots).DisplayName);

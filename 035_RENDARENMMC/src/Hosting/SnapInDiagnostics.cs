@@ -19,10 +19,10 @@ internal static class SnapInDiagnostics
         lock (Gate) { try { File.AppendAllText(_file, line + Environment.NewLine); } catch (IOException) { } }
     }
 
-    /// <summary><c>--trace</c> on the command line writes the log beside the temp folder.</summary>
-    public static void EnableInteractiveTracingIfRequested()
+    /// <summary><c>--trace</c> on the command line (or in the <paramref name="arguments"/> a host forwards) writes the log into the temp folder.</summary>
+    public static void EnableInteractiveTracingIfRequested(IEnumerable<string>? arguments = null)
     {
-        if (_file == null && Environment.GetCommandLineArgs().Contains("--trace"))
+        if (_file == null && (arguments ?? Environment.GetCommandLineArgs()).Contains("--trace"))
             _file = Path.Combine(Path.GetTempPath(), "RENDAREN.MMC.trace.log");
     }
 
