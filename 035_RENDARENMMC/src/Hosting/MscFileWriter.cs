@@ -276,7 +276,7 @@ internal static class MscFileWriter
         "Favorites" => new XElement("Favorites",
             new XElement("Favorite", new XAttribute("TYPE", "Group"),
                 new XElement("String", new XAttribute("Name", "Name"),
-                    new XAttribute("ID", internString("Favoriten"))),
+                    new XAttribute("ID", internString("Favorites"))),
                 new XElement("Favorites"))),
         _ => new XElement(name),
     };
