@@ -64,21 +64,6 @@ public sealed class ComHostingTests : IDisposable
     }
 
     [Fact]
-    public void TrustedExtensionFilesReadOnlyPlainSmallFilesOfTheFolder()
-    {
-        string scripts = Directory.CreateDirectory(Path.Combine(folder, "Extensions")).FullName;
-        File.WriteAllText(Path.Combine(scripts, "ok.ps1"), "'ok'");
-        File.WriteAllText(Path.Combine(folder, "outside.ps1"), "'outside'");
-        File.WriteAllText(Path.Combine(scripts, "big.ps1"), new string('x', 1024 * 1024 + 1));
-        Process.Start("ln", $"-s \"{Path.Combine(folder, "outside.ps1")}\" \"{Path.Combine(scripts, "link.ps1")}\"")!.WaitForExit();
-        using var trusted = new TrustedExtensionFiles(scripts);
-        Assert.Equal("'ok'", trusted.Read(Path.Combine(scripts, "ok.ps1")));
-        Assert.Throws<UnauthorizedAccessException>(() => trusted.Read(Path.Combine(folder, "outside.ps1")));
-        Assert.Throws<UnauthorizedAccessException>(() => trusted.Read(Path.Combine(scripts, "link.ps1")));
-        Assert.Throws<InvalidDataException>(() => trusted.Read(Path.Combine(scripts, "big.ps1")));
-    }
-
-    [Fact]
     public void ControlScriptRunsOnlyTheApprovedTextOfThatConsole()
     {
         ControlScript.ConsentFile = Path.Combine(folder, "consent.txt");

@@ -240,33 +240,17 @@ public sealed class ExtensionScriptTests : IDisposable
 
     public void Dispose() => Directory.Delete(folder, recursive: true);
 
+    /// <summary>Owners and ACLs can be read only on Windows: elsewhere the folder is refused, as 031 refuses its check files.</summary>
     [Fact]
-    public void ExtensionScriptRunsAndShowsItsOutput() => Ui.Run(() =>
+    public void ExtensionScriptsAreRefusedWhereTheirFolderCannotBeChecked()
     {
-        string pwsh = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".rendaren", "pwsh");
-        Environment.SetEnvironmentVariable("PATH", pwsh + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         File.WriteAllText(Path.Combine(folder, "hello.ps1"),
             "# rendaren.id: hello\n# rendaren.snapin: Folder\n# rendaren.title: Say hello\n# rendaren.confirm: false\n'Hello from ' + $RendarenContext.Node.Name\n");
         var catalog = new ExtensionCatalog(folder);
         catalog.Reload();
-        Assert.Empty(catalog.Problems);
-        using var form = new MainForm(null);
-        using var console = new MmcConsole();
-        var node = console.Add(SnapInSession.Create(console, SnapInRegistry.BuiltIns[0], null), null);
-        var context = form.ContextFor(node);
-        var script = Assert.Single(catalog.Scripts, s => s.Matches(context));
-
-        using var dialog = new RENDAREN.MMC.Forms.ExtensionScriptDialog(catalog, script, context);
-        dialog.Show();
-        Descendants(dialog).OfType<Button>().Single(b => b.Text == Strings.Extensions_Run).PerformClick();
-        var output = Descendants(dialog).OfType<TextBox>().Single(t => t.Multiline);
-        var deadline = DateTime.UtcNow.AddSeconds(120);
-        while (!dialog.WasExecuted || output.Text == Strings.Extensions_Running) { Application.DoEvents(); Thread.Sleep(20); Assert.True(DateTime.UtcNow < deadline, output.Text); }
-        Assert.True(dialog.Succeeded, output.Text);
-        Assert.Contains("Hello from Folder", output.Text);
-    });
-
-    static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
+        Assert.Empty(catalog.Scripts);
+        Assert.Equal(new System.ComponentModel.Win32Exception(50).Message, Assert.Single(catalog.Problems));
+    }
 }
 
 // Mono's WinForms posts async continuations to the thread that first made its synchronization context:

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
@@ -5,8 +6,8 @@ namespace RENDAREN.MMC.Hosting;
 
 /// <summary>
 /// Reads extension scripts only from the extensions folder itself: a local folder, no links out of it, no oversized
-/// files, and (on Windows, where owners and ACLs can be read) folder chain and file owned and writable only by
-/// SYSTEM, Administrators or TrustedInstaller.
+/// files, and folder chain and file owned and writable only by SYSTEM, Administrators or TrustedInstaller. Owners and
+/// ACLs can be read only on Windows: elsewhere every folder is refused, as 031's TrustedCheckFiles does.
 /// </summary>
 internal sealed class TrustedExtensionFiles : IDisposable
 {
@@ -19,6 +20,7 @@ internal sealed class TrustedExtensionFiles : IDisposable
 
     public TrustedExtensionFiles(string folder)
     {
+        if (!OperatingSystem.IsWindows()) throw new Win32Exception(50);
         _folder = Path.GetFullPath(folder);
         if (_folder.StartsWith(@"\\", StringComparison.Ordinal) || OperatingSystem.IsWindows() && new DriveInfo(Path.GetPathRoot(_folder)!).DriveType == DriveType.Network)
             throw new UnauthorizedAccessException(Strings.Extensions_Trust_LocalOnly);
