@@ -1,8 +1,11 @@
+using CefSharp;
+using CefSharp.WinForms;
 using RENDAREN.MMC.Forms;
 using RENDAREN.MMC.Hosting;
 using RENDAREN.MMC.Theming;
 using RENDAREN.Theming;
 using RENDAREN.UI.WinForms;
+using RENDAREN.UI.WinForms.Cef;
 
 namespace RENDAREN.MMC;
 
@@ -16,7 +19,7 @@ internal sealed class MainForm : Form
     private readonly ListView _list = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
     private readonly ActionPane _actions = new() { Dock = DockStyle.Right, Width = 200 };
     private readonly Splitter _treeSplitter = new() { Dock = DockStyle.Left }, _actionsSplitter = new() { Dock = DockStyle.Right };
-    private readonly LinkLabel _link = new() { Dock = DockStyle.Fill, Visible = false, Padding = new Padding(12) };
+    private readonly LinkLabel _link = new() { Dock = DockStyle.Top, Visible = false, AutoSize = true };
     private readonly StatusStrip _status = new();
     private readonly ToolStripStatusLabel _statusText = new();
     private readonly MenuStrip _menu = new();
@@ -24,6 +27,7 @@ internal sealed class MainForm : Form
     private MmcConsole _console = new();
     private ScopeNode? _cut;
     private GenericAxHost? _ocx;
+    private ChromiumWebBrowser? _page;
 
     public MainForm(string? path)
     {
@@ -95,6 +99,7 @@ internal sealed class MainForm : Form
             _console = console;
             Text = Path.GetFileNameWithoutExtension(path) + " - " + Strings.MainForm_MmcSnapInHost;
             FillTree();
+            ApplyView(console.File);
             _statusText.Text = string.Format(Strings.MainForm_WasLoaded, Path.GetFileName(path));
             var problems = console.Problems.Concat(console.LostMounts.Select(m => Strings.MainForm_TheseMountedConsolesWereNotLoadedBecauseTheirNodeNoLongerExists + " " + m.Source)).ToList();
             if (problems.Count > 0 && Visible)
@@ -129,10 +134,36 @@ internal sealed class MainForm : Form
     internal void SaveTo(string path, bool embed = true)
     {
         if (ConsoleSaveTargets.IsInWindowsDirectory(path)) { RendarenMessageBox.Show(this, Strings.MainForm_SaveIntoWindowsRefused, Text); return; }
-        try { _console.Save(path, embed); _statusText.Text = string.Format(Strings.MainForm_WasSaved, Path.GetFileName(path)); }
+        try { _console.Save(path, embed, CurrentView(), TopLevel ? CurrentFrame() : null); _statusText.Text = string.Format(Strings.MainForm_WasSaved, Path.GetFileName(path)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
         { RendarenMessageBox.Show(this, string.Format(Strings.MainForm_CouldNotWrite, path, e.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
+
+    /// <summary>The file's saved window frame, panes, view mode and selected node.</summary>
+    private void ApplyView(MscConsoleFile? file)
+    {
+        if (file?.Frame is { } frame)
+        {
+            if (TopLevel && !frame.NormalBounds.IsEmpty) { StartPosition = FormStartPosition.Manual; Bounds = frame.NormalBounds; }
+            if (TopLevel) WindowState = frame.Maximized ? FormWindowState.Maximized : FormWindowState.Normal;
+            _status.Visible = frame.ShowStatusBar;
+        }
+        if (file?.View is not { } view) return;
+        _list.View = view.ViewMode != "Report" && Enum.TryParse(view.ViewMode, out View mode) ? mode : View.Details;
+        if (view.ScopePaneWidth > 0) _tree.Width = view.ScopePaneWidth;
+        if (view.ActionsPaneWidth > 0) _actions.Width = view.ActionsPaneWidth;
+        _tree.Visible = _treeSplitter.Visible = view.ScopePaneVisible;
+        _actions.Visible = _actionsSplitter.Visible = view.ActionsPaneVisible;
+        TreeNode? Find(TreeNodeCollection nodes, ScopeNode node) => nodes.Cast<TreeNode>().Select(n => n.Tag == node ? n : Find(n.Nodes, node)).FirstOrDefault(n => n != null);
+        if (view.SelectedNode is { } bookmark && _console.FindNode(bookmark.NodeId) is { } selected) _tree.SelectedNode = Find(_tree.Nodes, selected);
+    }
+
+    /// <summary>The view the console file saves: the selected node, the panes and the result view mode.</summary>
+    private MscViewState CurrentView() =>
+        new(_console.BookmarkFor(_tree.SelectedNode?.Tag as ScopeNode), _tree.Width, _tree.Visible, _list.View == View.Details ? "Report" : _list.View.ToString(), _console.File?.View?.DescriptionBarVisible == true)
+        { ActionsPaneVisible = _actions.Visible, ActionsPaneWidth = _actions.Width };
+
+    private MscFrameState CurrentFrame() => new(WindowState == FormWindowState.Maximized, WindowState == FormWindowState.Normal ? Bounds : RestoreBounds, _status.Visible);
 
     private void FillTree()
     {
@@ -161,6 +192,7 @@ internal sealed class MainForm : Form
         _link.Visible = url != null && WebAddress.IsSafe(url);
         _list.Visible = !_link.Visible;
         _link.Text = url ?? "";
+        ShowPage(_link.Visible ? url : null);
         ShowControl(scope, url);
         _list.BeginUpdate();
         _list.Items.Clear();
@@ -186,6 +218,22 @@ internal sealed class MainForm : Form
             catch (System.Runtime.InteropServices.COMException e) { _statusText.Text = Strings.MainForm_CouldNotCreateTheContextMenu + " " + e.Message; }
         }
         _actions.SetSections([new ActionPaneSection(selected?.Text ?? Strings.MainForm_ConsoleRoot, items)]);
+    }
+
+    /// <summary>A web address result view: the page fills the result pane below its address.</summary>
+    private void ShowPage(string? url)
+    {
+        if (_page != null) { Controls.Remove(_page); _page.Dispose(); _page = null; }
+        if (url == null) return;
+        _page = new ChromiumWebBrowser(url) { Dock = DockStyle.Fill };
+        RendarenBrowser.Attach(_page, () => AppTheme.SuitePalette, link => EventCrashRouting.OpenLink(link));
+        _page.LoadError += (_, e) =>
+        {
+            if (e.Frame.IsMain && e.ErrorCode != CefErrorCode.Aborted)
+                BeginInvoke(new Action(() => _statusText.Text = string.Format(Strings.MainForm_CouldNotLoad, e.FailedUrl, e.ErrorText)));
+        };
+        Controls.Add(_page);
+        _page.BringToFront();
     }
 
     /// <summary>An ActiveX result view (the view type is a CLSID): the control fills the result pane and is handed to the view (MMCN_INITOCX).</summary>

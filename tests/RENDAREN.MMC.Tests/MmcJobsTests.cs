@@ -135,6 +135,77 @@ public sealed class MmcJobsTests : IDisposable
     }
 
     [Fact]
+    public void PackedMountIsReadFromThePackageAndAMissingOneIsLost()
+    {
+        using (var console = CreateConsole()) console.Save(Path.Combine(folder, "main.msc"));
+        using (var other = new MmcConsole())
+        {
+            other.Add(SnapInSession.Create(other, Info(BuiltInSnapIns.FolderClsid), Stream(other, BuiltInSnapIns.FolderClsid, "Extra", null)), null);
+            other.Save(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "mounted")).FullName, "extra.msc"));
+        }
+        XNamespace ns = MmcxDocument.Ns;
+        XElement Mount(string source, string? part) => new(ns + "Mount", new XAttribute("Source", source), part == null ? null : new XAttribute("Part", part),
+            new XAttribute("ParentPath", "/Console Root/Tools"), new XElement(ns + "Parent", new XElement(ns + "Item")));
+        new XDocument(new XElement(ns + "MMCX", new XElement(ns + "Console", new XAttribute("Part", "main.msc")),
+            Mount("mounted/extra.msc", "mounted/extra.msc"), Mount("gone.msc", null))).Save(Path.Combine(folder, "content.mxl"));
+        // The package is copied alone: nothing of the console is beside it.
+        string package = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "alone")).FullName, "tools.mmcx");
+        MmcxDocument.Pack(Path.Combine(folder, "content.mxl"), package);
+
+        using var opened = MmcConsole.Open(package);
+        Assert.Equal("Tools=(Docs=http://localhost/docs();Extra=())", Describe(opened.Roots));
+        Assert.Equal("gone.msc", Assert.Single(opened.LostMounts).Source);
+        // Saved back, the mounted console is written beside the package, as every mount is.
+        opened.Save(package);
+        using var reopened = MmcConsole.Open(package);
+        Assert.Equal(Describe(opened.Roots), Describe(reopened.Roots));
+    }
+
+    [Fact]
+    public void LinkNodeShowsItsPageThroughTheBrowser() => Ui.Run(() =>
+    {
+        string path = Path.Combine(folder, "tools.msc");
+        using (var console = CreateConsole()) console.Save(path);
+        using var form = new MainForm(path);
+        form.Show();
+        var tree = Controls(form).OfType<TreeView>().Single();
+        tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes[0];
+        Application.DoEvents();
+        var page = Controls(form).OfType<CefSharp.WinForms.ChromiumWebBrowser>().Single();
+        Assert.Equal("http://localhost/docs", page.Address);
+        Assert.True(page.Visible);
+        // No browser engine here: the load fails and the status bar says why.
+        Assert.Contains(CefSharp.WinForms.ChromiumWebBrowser.UnavailableText, Controls(form).OfType<StatusStrip>().Single().Items[0].Text);
+        tree.SelectedNode = tree.Nodes[0];
+        Assert.Empty(Controls(form).OfType<CefSharp.WinForms.ChromiumWebBrowser>());
+    });
+
+    [Fact]
+    public void SavedViewSettingsAreAppliedOnOpenAndWrittenOnSave() => Ui.Run(() =>
+    {
+        string path = Path.Combine(folder, "view.msc"), saved = Path.Combine(folder, "saved.msc");
+        using (var console = CreateConsole())
+            console.Save(path, true, new MscViewState(console.BookmarkFor(console.Roots[0].Children[0]), 180, true, "List", false) { ActionsPaneVisible = false },
+                new MscFrameState(false, new Rectangle(200, 100, 700, 500), true));
+        using var form = new MainForm(path);
+        form.Show();
+        Application.DoEvents();
+        var tree = Controls(form).OfType<TreeView>().Single();
+        var list = Controls(form).OfType<ListView>().Single();
+        Assert.Equal((View.List, "Docs", 180), (list.View, tree.SelectedNode.Text, tree.Width));
+        Assert.Equal(new Rectangle(200, 100, 700, 500), form.Bounds);
+        Assert.False(Controls(form).OfType<RENDAREN.MMC.Forms.ActionPane>().Single().Visible);
+
+        form.MenuItems.OfType<ToolStripMenuItem>().Single(m => m.Text == Strings.MainForm_View).DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == Strings.MainForm_SmallIcons).PerformClick();
+        tree.SelectedNode = tree.Nodes[0].Nodes[0];
+        form.Bounds = new Rectangle(150, 120, 640, 480);
+        form.SaveTo(saved);
+        var file = MscFileReader.Read(saved);
+        Assert.Equal(("SmallIcon", "Tools", false), (file.View!.ViewMode, file.SnapIns.Single(s => s.NodeId == file.View.SelectedNode!.NodeId).Name, file.View.ActionsPaneVisible));
+        Assert.Equal(new Rectangle(150, 120, 640, 480), file.Frame!.NormalBounds);
+    });
+
+    [Fact]
     public void ConsoleNamingAnUnknownSnapInReportsItAndKeepsItsState()
     {
         string path = Path.Combine(folder, "native.msc");
@@ -169,33 +240,17 @@ public sealed class ExtensionScriptTests : IDisposable
 
     public void Dispose() => Directory.Delete(folder, recursive: true);
 
+    /// <summary>Owners and ACLs can be read only on Windows: elsewhere the folder is refused, as 031 refuses its check files.</summary>
     [Fact]
-    public void ExtensionScriptRunsAndShowsItsOutput() => Ui.Run(() =>
+    public void ExtensionScriptsAreRefusedWhereTheirFolderCannotBeChecked()
     {
-        string pwsh = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".rendaren", "pwsh");
-        Environment.SetEnvironmentVariable("PATH", pwsh + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         File.WriteAllText(Path.Combine(folder, "hello.ps1"),
             "# rendaren.id: hello\n# rendaren.snapin: Folder\n# rendaren.title: Say hello\n# rendaren.confirm: false\n'Hello from ' + $RendarenContext.Node.Name\n");
         var catalog = new ExtensionCatalog(folder);
         catalog.Reload();
-        Assert.Empty(catalog.Problems);
-        using var form = new MainForm(null);
-        using var console = new MmcConsole();
-        var node = console.Add(SnapInSession.Create(console, SnapInRegistry.BuiltIns[0], null), null);
-        var context = form.ContextFor(node);
-        var script = Assert.Single(catalog.Scripts, s => s.Matches(context));
-
-        using var dialog = new RENDAREN.MMC.Forms.ExtensionScriptDialog(catalog, script, context);
-        dialog.Show();
-        Descendants(dialog).OfType<Button>().Single(b => b.Text == Strings.Extensions_Run).PerformClick();
-        var output = Descendants(dialog).OfType<TextBox>().Single(t => t.Multiline);
-        var deadline = DateTime.UtcNow.AddSeconds(120);
-        while (!dialog.WasExecuted || output.Text == Strings.Extensions_Running) { Application.DoEvents(); Thread.Sleep(20); Assert.True(DateTime.UtcNow < deadline, output.Text); }
-        Assert.True(dialog.Succeeded, output.Text);
-        Assert.Contains("Hello from Folder", output.Text);
-    });
-
-    static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
+        Assert.Empty(catalog.Scripts);
+        Assert.Equal(new System.ComponentModel.Win32Exception(50).Message, Assert.Single(catalog.Problems));
+    }
 }
 
 // Mono's WinForms posts async continuations to the thread that first made its synchronization context:
