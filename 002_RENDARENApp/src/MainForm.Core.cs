@@ -140,9 +140,10 @@ public partial class MainForm
     private static bool ServedByModule(ToolKind kind) => kind is not (ToolKind.Mmc or ToolKind.Shell or ToolKind.Applet
         or ToolKind.Executable or ToolKind.Settings or ToolKind.ManagedApplication or ToolKind.Folder);
 
+    /// <summary>A module's tools are there, except a console whose file is not: ToolAvailability says what it needs.</summary>
     private ToolAvailability Availability(ToolEntry tool)
     {
-        if (providers.ContainsKey(tool.Id)) return new(true, "");
+        if (providers.ContainsKey(tool.Id) && (tool.Kind != ToolKind.Mmc || File.Exists(ToolAvailability.ResolvePath(tool)))) return new(true, "");
         if (!availability.TryGetValue(tool.Id, out var result)) availability[tool.Id] = result = ToolAvailability.Inspect(tool);
         return result;
     }
@@ -168,15 +169,15 @@ public partial class MainForm
             MarkUsed(tool);
             return;
         }
+        var state = Availability(tool);
+        if (!state.Installed)
+        {
+            if (RsatInstaller.ComponentFor(tool.Id) is not null) InstallMissingRsat(tool);
+            else RendarenMessageBox.Show(this, state.Detail, tool.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
         if (!providers.TryGetValue(tool.Id, out var route))
         {
-            var state = Availability(tool);
-            if (!state.Installed)
-            {
-                if (RsatInstaller.ComponentFor(tool.Id) is not null) InstallMissingRsat(tool);
-                else RendarenMessageBox.Show(this, state.Detail, tool.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
             try
             {
                 using var process = Process.Start(LaunchInfo(tool));

@@ -1,5 +1,6 @@
 using System.Drawing;
 using RENDAREN.App.Hosting;
+using RENDAREN.Cli;
 using RENDAREN.Core;
 using RENDAREN.Theming;
 using Xunit;
@@ -25,6 +26,20 @@ public sealed class HostingTests
         Assert.Contains(Strings.Availability_WindowsOnly, iis.StartupError);
         Assert.Contains(Ui.All<Label>(iis), label => label.Visible && label.Text == Strings.IisManager_LoadFailed);
         Assert.Null(iis.HelperProcess);
+    });
+
+    [Fact]
+    public void A_console_card_whose_console_is_not_there_says_so_and_opens_no_tab() => Ui.Run(() =>
+    {
+        var answers = new Answers();
+        using var scope = RendarenExecution.Use(answers);
+        using var form = Ui.Start();
+        Ui.Find<TextBox>(form, "search").Text = "eventvwr";
+        var card = Ui.All<ToolCard>(form).Single(card => card.ThemeTileId == "events");
+        Assert.Equal(Strings.Availability_WindowsOnly, card.Badge);
+        card.PerformClick();
+        Assert.Equal([Strings.Availability_WindowsOnly], answers.Told);
+        Assert.Equal("home", Ui.Find<TabControl>(form, "tabs").SelectedTab.Name);
     });
 
     [Fact]

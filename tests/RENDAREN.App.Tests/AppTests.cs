@@ -51,7 +51,7 @@ public sealed class AppTests : IDisposable
     {
         using var form = Start();
         Assert.Equal("home", Find<TabControl>(form, "tabs").SelectedTab.Name);
-        Assert.Equal(ToolCategories.BuiltIn, Cards(form).Select(card => card.ThemeTileId).Where(ToolCategories.BuiltIn.Contains));
+        Assert.Equal(ToolCategories.BuiltIn, Cards(form).Where(card => card.Tag as string != "quick").Select(card => card.ThemeTileId).Where(ToolCategories.BuiltIn.Contains));
         Assert.NotEqual("", Find<Label>(form, "greeting").Text);
     });
 
