@@ -67,9 +67,8 @@ internal static class RsatInstaller
 
     private static RsatComponent Ad => new("Rsat.ActiveDirectory.DS-LDS.Tools~~~~0.0.1.0", "RSAT-ADDS-Tools");
 
-    /// <summary>RSAT exists on Windows only; elsewhere no tool has a component to install.</summary>
     internal static RsatComponent? ComponentFor(string toolId)
-        => OperatingSystem.IsWindows() && Components.TryGetValue(toolId, out var component) ? component : null;
+        => Components.TryGetValue(toolId, out var component) ? component : null;
 
     internal static string BadgeFor(string toolId) => Strings.Rsat_Install;
 

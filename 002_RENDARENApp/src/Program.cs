@@ -64,7 +64,8 @@ internal static class Program
     /// client adds the capability with DISM, a server the feature; the result is printed as ComponentInstallResult JSON.</summary>
     private static int InstallComponent(string toolId)
     {
-        if (RsatInstaller.ComponentFor(toolId) is not { } component) return 50;
+        // RSAT exists on Windows only; elsewhere the component is unsupported.
+        if (!OperatingSystem.IsWindows() || RsatInstaller.ComponentFor(toolId) is not { } component) return 50;
         var server = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\ProductOptions", "ProductType", null) as string is not (null or "WinNT");
         var id = component.Identifier(server);
         var info = server

@@ -43,6 +43,26 @@ public sealed class HostingTests
     });
 
     [Fact]
+    public void A_missing_rsat_console_offers_its_component_and_a_declined_offer_installs_nothing() => Ui.Run(() =>
+    {
+        using var scope = RendarenExecution.Use(new Answers());
+        using var form = Ui.Start();
+        Ui.Find<TextBox>(form, "search").Text = "dnsmgmt";
+        var card = Ui.All<ToolCard>(form).Single(card => card.ThemeTileId == "dns");
+        Assert.Equal(RsatInstaller.BadgeFor("dns"), card.Badge);
+        string? offer = null;
+        Ui.OnForm<RsatInstallationDialog>(dialog =>
+        {
+            offer = string.Join("\n", Ui.All<Label>(dialog).Select(label => label.Text));
+            dialog.Close();
+        });
+        card.PerformClick();
+        Assert.Contains(string.Format(Strings.Rsat_Offer, card.Title), offer);
+        Assert.NotEqual(Strings.Rsat_Installing, Ui.Find<Control>(form, "status").Text);
+        Assert.Equal("home", Ui.Find<TabControl>(form, "tabs").SelectedTab.Name);
+    });
+
+    [Fact]
     public void Native_pages_of_ad_center_take_grey_text_from_the_palette_and_keep_coloured_text()
     {
         var palette = ThemePalette.Dark;
