@@ -1,6 +1,6 @@
 /*
  * Owns a ControlPanelNavigation for its lifetime. Construction requires OLE on the calling thread,
- * CreateView returns a borderless child form filling its parent, and Dispose releases the
+ * CreateView returns a shown borderless child form filling its parent, and Dispose releases the
  * navigation.
  */
 using RENDAREN.Windows.Interop;
@@ -18,14 +18,19 @@ public sealed class EmbeddedControlPanel : IDisposable
         navigation = OperatingSystem.IsWindows() ? new() : null;
     }
 
-    public MainForm CreateView(string? address = null) => new()
+    public MainForm CreateView(string? address = null)
     {
-        TopLevel = false,
-        FormBorderStyle = FormBorderStyle.None,
-        Dock = DockStyle.Fill,
-        InitialAddress = address,
-        DeveloperTools = false,
-    };
+        var form = new MainForm
+        {
+            TopLevel = false,
+            FormBorderStyle = FormBorderStyle.None,
+            Dock = DockStyle.Fill,
+            InitialAddress = address,
+            DeveloperTools = false,
+        };
+        form.Show();
+        return form;
+    }
 
     public void Dispose() => navigation?.Dispose();
 }

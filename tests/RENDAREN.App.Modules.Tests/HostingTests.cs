@@ -63,6 +63,19 @@ public sealed class HostingTests
     });
 
     [Fact]
+    public void A_control_panel_card_shows_in_its_tab_what_the_control_panel_window_shows() => Ui.Run(() =>
+    {
+        var power = ToolCatalog.All.Single(tool => tool.Id == "power");
+        using var window = new RENDAREN.Windows.MainForm { InitialAddress = "shell:" + power.Target };
+        window.Show();
+        using var form = Ui.Start();
+        form.OpenTool(power);
+        var tab = Assert.IsType<RENDAREN.Windows.MainForm>(Ui.Find<TabControl>(form, "tabs").SelectedTab.Controls[0]);
+        Assert.True(tab.Visible);
+        Assert.Equal(Ui.Find<Label>(window, "status").Text, Ui.Find<Label>(tab, "status").Text);
+    });
+
+    [Fact]
     public void Native_pages_of_ad_center_take_grey_text_from_the_palette_and_keep_coloured_text()
     {
         var palette = ThemePalette.Dark;
