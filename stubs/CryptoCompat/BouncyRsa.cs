@@ -1,5 +1,6 @@
 // Stands in for RSA-PSS signature checks, which net48's RSACryptoServiceProvider (and Mono's) refuses.
 // Holds a public key and verifies with BouncyCastle. CryptoCompat.Register makes RSA.Create() return it.
+using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
@@ -27,7 +28,9 @@ public sealed class BouncyRsa : RSA
         var signer = PssSigner.CreateRawSigner(new RsaEngine(), DigestUtilities.GetDigest(hashAlgorithm.Name));
         signer.Init(false, new RsaKeyParameters(false, new BigInteger(1, key.Modulus), new BigInteger(1, key.Exponent)));
         signer.BlockUpdate(hash, 0, hash.Length);
-        return signer.VerifySignature(signature);
+        // .NET's verifier answers false for a signature that does not fit the key; BouncyCastle throws.
+        try { return signer.VerifySignature(signature); }
+        catch (DataLengthException) { return false; }
     }
 
     protected override byte[] HashData(byte[] data, int offset, int count, HashAlgorithmName hashAlgorithm) =>

@@ -6,6 +6,7 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using RENDAREN.Cli;
 using RENDAREN.Management;
 using Xunit;
 
@@ -30,6 +31,23 @@ public sealed class ManagementConsoleTests : IDisposable
         Assert.NotEmpty(stored.SigningKey);
         Assert.Contains(Ui.All<Label>(host), label => label.Text == Strings.ManagementConsole_NoCertificate);
         Assert.False(Button(host, Strings.ManagementConsole_AddCustomer).Enabled);
+    });
+
+    [Fact]
+    public void Console_refuses_a_certificate_whose_signature_is_too_short() => Ui.Run(() =>
+    {
+        string path = Path.Combine(directory, "issuer.dat"), file = Path.Combine(directory, "bad.cpscertificate");
+        ManagementIssuer.Save(path, ManagementIssuer.WithNewSigningKey(new IssuerData()));
+        File.WriteAllText(file, JsonSerializer.Serialize(new
+        {
+            Schema = 1, KeyId = ManagementTrust.VendorKeys.Keys.First(), Algorithm = "RSA-PSS-SHA256", Payload = "e30=", Signature = "AAAA",
+        }));
+        var answers = new Answers();
+        using var scope = RendarenExecution.Use(answers);
+        using var host = Ui.Host(new ManagementConsoleView(path));
+        Ui.AnswerFileDialog(file, host);
+        Button(host, Strings.ManagementConsole_ImportCertificate).PerformClick();
+        Assert.Equal([Strings.ManagementConsole_CertificateRefused], answers.Told);
     });
 
     [Fact]
