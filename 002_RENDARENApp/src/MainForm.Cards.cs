@@ -45,7 +45,7 @@ public partial class MainForm
     }
 
     private static string ProviderLabel(ToolEntry t) => t.Kind switch
-    { ToolKind.Mmc => Strings.Provider_Mmc, ToolKind.Shell => Strings.Provider_Shell, ToolKind.Applet => Strings.Provider_Applet, ToolKind.Settings => Strings.Provider_Settings, ToolKind.Module or ToolKind.RendarenControl or ToolKind.Wizard or ToolKind.InterfaceDialect or ToolKind.DeviceWorkspace or ToolKind.ModuleSnapIn or ToolKind.Diagnostic => Strings.Provider_Module, ToolKind.Application => Strings.Provider_ManagedApplication, _ => Strings.Provider_External };
+    { ToolKind.Mmc => Strings.Provider_Mmc, ToolKind.Shell => Strings.Provider_Shell, ToolKind.Applet => Strings.Provider_Applet, ToolKind.Settings => Strings.Provider_Settings, ToolKind.Module or ToolKind.RendarenControl or ToolKind.Wizard or ToolKind.InterfaceDialect or ToolKind.DeviceWorkspace or ToolKind.ModuleSnapIn or ToolKind.Diagnostic or ToolKind.Admin or ToolKind.Network or ToolKind.SystemInformation or ToolKind.Crash or ToolKind.WindowsUpdate or ToolKind.WinGet => Strings.Provider_Module, ToolKind.Application => Strings.Provider_ManagedApplication, _ => Strings.Provider_External };
 
     private static ToolCard MakeCard(string title, string description, string symbol, Action action)
     {
