@@ -1,5 +1,6 @@
 using System.Drawing;
 using RENDAREN.App.Hosting;
+using RENDAREN.Cli;
 using RENDAREN.Core;
 using RENDAREN.Theming;
 using Xunit;
@@ -25,6 +26,53 @@ public sealed class HostingTests
         Assert.Contains(Strings.Availability_WindowsOnly, iis.StartupError);
         Assert.Contains(Ui.All<Label>(iis), label => label.Visible && label.Text == Strings.IisManager_LoadFailed);
         Assert.Null(iis.HelperProcess);
+    });
+
+    [Fact]
+    public void A_console_card_whose_console_is_not_there_says_so_and_opens_no_tab() => Ui.Run(() =>
+    {
+        var answers = new Answers();
+        using var scope = RendarenExecution.Use(answers);
+        using var form = Ui.Start();
+        Ui.Find<TextBox>(form, "search").Text = "eventvwr";
+        var card = Ui.All<ToolCard>(form).Single(card => card.ThemeTileId == "events");
+        Assert.Equal(Strings.Availability_WindowsOnly, card.Badge);
+        card.PerformClick();
+        Assert.Equal([Strings.Availability_WindowsOnly], answers.Told);
+        Assert.Equal("home", Ui.Find<TabControl>(form, "tabs").SelectedTab.Name);
+    });
+
+    [Fact]
+    public void A_missing_rsat_console_offers_its_component_and_a_declined_offer_installs_nothing() => Ui.Run(() =>
+    {
+        using var scope = RendarenExecution.Use(new Answers());
+        using var form = Ui.Start();
+        Ui.Find<TextBox>(form, "search").Text = "dnsmgmt";
+        var card = Ui.All<ToolCard>(form).Single(card => card.ThemeTileId == "dns");
+        Assert.Equal(RsatInstaller.BadgeFor("dns"), card.Badge);
+        string? offer = null;
+        Ui.OnForm<RsatInstallationDialog>(dialog =>
+        {
+            offer = string.Join("\n", Ui.All<Label>(dialog).Select(label => label.Text));
+            dialog.Close();
+        });
+        card.PerformClick();
+        Assert.Contains(string.Format(Strings.Rsat_Offer, card.Title), offer);
+        Assert.NotEqual(Strings.Rsat_Installing, Ui.Find<Control>(form, "status").Text);
+        Assert.Equal("home", Ui.Find<TabControl>(form, "tabs").SelectedTab.Name);
+    });
+
+    [Fact]
+    public void A_control_panel_card_shows_in_its_tab_what_the_control_panel_window_shows() => Ui.Run(() =>
+    {
+        var power = ToolCatalog.All.Single(tool => tool.Id == "power");
+        using var window = new RENDAREN.Windows.MainForm { InitialAddress = "shell:" + power.Target };
+        window.Show();
+        using var form = Ui.Start();
+        form.OpenTool(power);
+        var tab = Assert.IsType<RENDAREN.Windows.MainForm>(Ui.Find<TabControl>(form, "tabs").SelectedTab.Controls[0]);
+        Assert.True(tab.Visible);
+        Assert.Equal(Ui.Find<Label>(window, "status").Text, Ui.Find<Label>(tab, "status").Text);
     });
 
     [Fact]
