@@ -41,7 +41,7 @@ internal static class MsInfoCli
         => Task.FromResult(new CliOutcome
         {
             Data = SystemInformationCollector.Categories
-                .Select(c => (c.Id, name: c.Name))
+                .Select(c => new { c.Id, c.Name })
                 .ToArray(),
             Text = output =>
             {

@@ -205,6 +205,11 @@ public sealed class MsInfoTests : IDisposable
         var categories = Run("--cli", "categories");
         Assert.Contains("summary", categories);
         Assert.Contains(Strings.Category_Services, categories);
+        using (var list = JsonDocument.Parse(Run("--cli", "categories", "--format", "json")))
+        {
+            var first = list.RootElement.GetProperty("data")[0];
+            Assert.Equal(("summary", Strings.Category_Summary), (first.GetProperty("id").GetString(), first.GetProperty("name").GetString()));
+        }
 
         var text = Run("--cli", "snapshot", "--category", "os");
         Assert.Contains("[os]", text);
