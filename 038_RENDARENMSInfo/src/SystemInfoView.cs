@@ -292,6 +292,10 @@ public partial class SystemInfoView : UserControl, IPaletteAware
     string requestedCategory = selectedId;
     await RunAsync(async token =>
     {
+      DataTable table = new();
+      table.Columns.Add(Strings.Category);
+      table.Columns.Add(Strings.Item);
+      table.Columns.Add(Strings.Value);
       foreach (InformationCategory category in SystemInformationCollector.Categories)
       {
         InformationResult data = cache.TryGetValue(category.Id, out InformationResult? cached) ? cached : await SystemInformationCollector.CollectAsync(category.Id, token);
@@ -303,12 +307,11 @@ public partial class SystemInfoView : UserControl, IPaletteAware
             term.Length != 0 && data.Rows.All(r => r.Object.StartsWith(Strings.InstalledProduct, StringComparison.Ordinal)))
           continue;
         foreach (InformationRow row in data.Rows.Where(r => Matches(r, term)))
-        {
-          ListViewItem item = new(category.Name) { Tag = category.Id };
-          item.SubItems.Add(row.Property);
-          item.SubItems.Add(row.Value);
-        }
+          table.Rows.Add(category.Name, row.Property, row.Value);
       }
+      overview.Visible = false;
+      values.DataSource = table;
+      status.Text = string.Format(Strings.RowsAsOf, table.Rows.Count, DateTimeOffset.Now);
     });
     if (!IsDisposed && !busy && requestedCategory != selectedId)
       await LoadSelectedAsync();

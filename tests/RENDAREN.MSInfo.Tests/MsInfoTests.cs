@@ -116,6 +116,13 @@ public sealed class MsInfoTests : IDisposable
         Assert.Equal("sshd", grid.Rows[0].Cells[0].Value);
         Find<TextBox>(view, "search").Text = "";
         Until(() => grid.Rows.Count == 2);
+
+        // Searching all categories from another one lists the matches with their category.
+        view.ShowCategory("summary");
+        Find<CheckBox>(view, "allCategories").Checked = true;
+        Find<TextBox>(view, "search").Text = "sshd";
+        Until(() => grid.Columns[0].HeaderText == Strings.Category);
+        Assert.Equal(Strings.Category_Services, grid.Rows.Cast<DataGridViewRow>().Single().Cells[0].Value);
     });
 
     [Fact]
