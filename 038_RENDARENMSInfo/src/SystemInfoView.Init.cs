@@ -26,7 +26,7 @@ public partial class SystemInfoView
         refreshButton.Click += RefreshButton_Click;
         cancelButton.Click += CancelButton_Click;
         openButton.Click += OpenButton_Click;
-        saveButton.Click += SaveButton_Click;
+        saveButton.Click += OnSave;
         exportButton.Click += ExportButton_Click;
         copyButton.Click += CopyButton_Click;
         printButton.Click += PrintButton_Click;

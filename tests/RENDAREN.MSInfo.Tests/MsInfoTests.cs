@@ -125,6 +125,48 @@ public sealed class MsInfoTests : IDisposable
         Assert.Equal(Strings.Category_Services, grid.Rows.Cast<DataGridViewRow>().Single().Cells[0].Value);
     });
 
+    /// <summary>Answers the next file dialog with <paramref name="path"/>.</summary>
+    private static void AnswerFileDialog(string path, Form owner)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != owner && form.Visible && form.AcceptButton is not null) is not { } dialog) return;
+            timer.Dispose();
+            Flatten(dialog).OfType<ComboBox>().First(box => box.GetType() == typeof(ComboBox) && box.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            ((Button)dialog.AcceptButton!).PerformClick();
+        };
+        timer.Start();
+    }
+
+    private static IEnumerable<Control> Flatten(Control control) => control.Controls.Cast<Control>().SelectMany(c => Flatten(c).Prepend(c));
+
+    [Fact]
+    public void SaveWritesTheOpenedReportAndALiveOneWithTheAppsSnapshots() => OnSta(() =>
+    {
+        using var form = new Form { Width = 1100, Height = 700 };
+        var view = new SystemInfoView { Dock = DockStyle.Fill, SnapshotProviders = new MSInfoModule().SnapshotProviders() };
+        form.Controls.Add(view);
+        form.Show();
+        view.LoadReport(WriteReport());
+        InformationReport Save(string name)
+        {
+            var path = Path.Combine(dir, name);
+            AnswerFileDialog(path, form);
+            Find<Button>(view, "saveButton").PerformClick();
+            Until(() => File.Exists(path) && Find<Button>(view, "saveButton").Enabled);
+            return InformationReport.Load(path);
+        }
+
+        var opened = Save("opened.cpsinfo");
+        Assert.Equal("box", opened.Computer);
+        Assert.Contains(opened.Categories.Single(c => c.Category == "summary").Rows, r => r.Value == "Debian GNU/Linux 12");
+
+        Find<Button>(view, "refreshButton").PerformClick();
+        Until(() => Find<Button>(view, "saveButton").Enabled);
+        Assert.True(Save("live.cpsinfo").Snapshots.Single(s => s.Id == "inventory").Captured);
+    });
+
     [Fact]
     public async Task ExportsAReportAsNfoAndTextAndReopensIt()
     {
