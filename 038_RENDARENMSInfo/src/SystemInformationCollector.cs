@@ -61,6 +61,14 @@ public static class SystemInformationCollector
                 DirectXDiagnostics.Collect(rows, errors, token);
                 return new InformationResult(id, DateTimeOffset.Now, rows, errors);
             }, token);
+        if (id == "sensors")
+            return Task.Run(() =>
+            {
+                // The hardware provider's sensors, one row a reading; with no hardware its own report says why.
+                using var monitor = new Hardware.LibreHardwareMonitorProvider();
+                var rows = Sensors(monitor.Capture().Devices).ToArray();
+                return new InformationResult(id, DateTimeOffset.Now, rows, rows.Length == 0 ? [monitor.GetProviderReport().Trim()] : []);
+            }, token);
         if (spec.Wmi is null || !OperatingSystem.IsWindows())
             return Task.FromResult(new InformationResult(id, DateTimeOffset.Now, [], [Strings.NotAvailable]));
         return Task.Run(() =>
@@ -70,6 +78,9 @@ public static class SystemInformationCollector
             { return new InformationResult(id, DateTimeOffset.Now, [], [string.Format(Strings.NativeQueryFailed, exception.Message)]); }
         }, token);
     }
+
+    static IEnumerable<InformationRow> Sensors(IEnumerable<Hardware.HardwareDevice> devices) => devices.SelectMany(d => d.Sensors
+        .Select(s => new InformationRow(d.Name, $"{s.Name} ({s.Type})", s.Value?.ToString("0.##") ?? Strings.NotAvailable)).Concat(Sensors(d.Children)));
 
     static InformationRow[] QueryWmi(string wmiClass, CancellationToken token)
     {

@@ -216,6 +216,14 @@ public sealed class MsInfoTests : IDisposable
     }
 
     [Fact]
+    public async Task TheSensorsCategoryReadsTheHardwareProvider()
+    {
+        var sensors = await SystemInformationCollector.CollectAsync("sensors");
+        using var monitor = new RENDAREN.Hardware.LibreHardwareMonitorProvider();
+        Assert.Equal([monitor.GetProviderReport().Trim()], sensors.Errors);
+    }
+
+    [Fact]
     public async Task HistoryStoreRecordsDiffsAndMergesActivity()
     {
         var store = new SystemHistoryStore(dir);
