@@ -17,7 +17,26 @@ public sealed class StorageDiagnostics
     public const string Extension = ".cpsstorage";
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true, PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate };
 
-    public static StorageDiagnostics Capture() { var s = StorageInventory.Capture(); return new StorageDiagnostics { Snapshot = s, History = HealthHistory.Of(s.Drives, new HealthHistory(HealthHistory.DefaultPath), new HealthHistory(HealthHistory.MachinePath)) }; }
+    public static StorageDiagnostics Capture() => Of(StorageInventory.Capture(), DateTime.UtcNow);
+
+    /// <summary>
+    /// A captured inventory with its drives' histories. Each capture adds its reading to the user history; the machine
+    /// history, whose folder only the system and administrators may change, takes a reading a day from a process running as the system.
+    /// </summary>
+    internal static StorageDiagnostics Of(StorageSnapshot s, DateTime nowUtc)
+    {
+        var user = new HealthHistory(HealthHistory.DefaultPath);
+        user.Record(s.Drives, nowUtc);
+        if (RunsAsSystem() && MachineHealthHistory.SampleDue(nowUtc)) MachineHealthHistory.Record(s.Drives, nowUtc);
+        return new StorageDiagnostics { Snapshot = s, History = HealthHistory.Of(s.Drives, user, new HealthHistory(HealthHistory.MachinePath)) };
+    }
+
+    private static bool RunsAsSystem()
+    {
+        if (!OperatingSystem.IsWindows()) return false;
+        using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+        return identity.IsSystem;
+    }
     public void Save(string path) => File.WriteAllText(path, JsonSerializer.Serialize(this, Options));
     public static StorageDiagnostics Load(string path) => LoadJson(File.ReadAllText(path));
 

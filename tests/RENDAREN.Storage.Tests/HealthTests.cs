@@ -107,6 +107,22 @@ public sealed class HealthTests : IDisposable
     }
 
     [Fact]
+    public void A_captured_inventory_adds_its_reading_to_the_user_history()
+    {
+        var saved = Path.Combine(folder, "saved" + StorageDiagnostics.Extension);
+        new StorageDiagnostics { Snapshot = new StorageSnapshot { Drives = [Drive(wear: 10)] } }.Save(saved);
+        Environment.SetEnvironmentVariable("RENDAREN_STORAGE_HISTORY_PATH", Path.Combine(folder, "user.json"));
+        try
+        {
+            var captured = StorageDiagnostics.Of(StorageDiagnostics.Load(saved).Snapshot, Day0);
+
+            Assert.Equal(10, Assert.Single(captured.History["Disk|S1"]).WearPercent);
+            Assert.Equal(10, Assert.Single(new HealthHistory(HealthHistory.DefaultPath).For(Drive())).WearPercent);
+        }
+        finally { Environment.SetEnvironmentVariable("RENDAREN_STORAGE_HISTORY_PATH", null); }
+    }
+
+    [Fact]
     public void Windows_sources_report_not_available_elsewhere()
     {
         Assert.Throws<PlatformNotSupportedException>(() => StorageDiagnostics.Capture());
