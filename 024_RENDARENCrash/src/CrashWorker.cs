@@ -23,7 +23,7 @@ internal static class CrashWorker
         var signature = Encoding.ASCII.GetString(head);
         var kernel = signature is "PAGEDU64" or "PAGEDUMP";
         if (!kernel && !signature.StartsWith("MDMP", StringComparison.Ordinal)) throw new InvalidDataException(Strings.Engine_NotADump);
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException(string.Format(Strings.Engine_Failed, Strings.Operation_OpenEngine, Strings.NotAvailable));
+        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException(string.Format(Strings.Worker_Failed, Strings.NotAvailable));
         if (!Environment.Is64BitOperatingSystem) throw new PlatformNotSupportedException(Strings.Engine_Needs64Bit);
         var cdb = new[] { Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.ProgramFiles }
             .Select(folder => Path.Combine(Environment.GetFolderPath(folder), "Windows Kits", "10", "Debuggers", "x64", "cdb.exe"))

@@ -41,7 +41,7 @@ public sealed class CrashTests : IDisposable
         Until(() => analysis.IsCompleted);
 
         Assert.Equal(Strings.Status_Failed, Find<Label>(view, "status").Text);
-        Assert.Contains(string.Format(Strings.Engine_Failed, Strings.Operation_OpenEngine, Strings.NotAvailable), Find<TextBox>(view, "evidence").Text);
+        Assert.Contains(string.Format(Strings.Worker_Failed, Strings.NotAvailable), Find<TextBox>(view, "evidence").Text);
         Assert.True(Find<Button>(view, "analyze").Enabled);
     });
 

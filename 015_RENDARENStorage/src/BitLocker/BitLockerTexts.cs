@@ -13,6 +13,7 @@ internal static class BitLockerTexts
     public static string NeedsAdministrator => Texts.Get("NeedsAdministrator");
     public static string NoVolumes => Texts.Get("NoVolumes");
     public static string NotEncryptable => Texts.Get("NotEncryptable");
+    public static string Unavailable => Texts.Get("Unavailable");
 
     public static string ColumnVolume => "Volume";
     public static string ColumnEncryption => Texts.Get("ColumnEncryption");
