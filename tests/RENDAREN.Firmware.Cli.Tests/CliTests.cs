@@ -100,6 +100,8 @@ public sealed class CliTests : IDisposable
 
         Ok(Cli("compare-parsers", "image.bin", "--uefiextract=/usr/bin/UEFIExtract", "--output=differential.json", "--work-dir=differential"),
             "rendarenOnly=0; externalOnly=0");
+        // Both parsers key the AMI setup-data section (freeform, subtype GUID) by its type, so the section found by both matches.
+        Ok(Cli("compare-parsers", "ami.bin", "--uefiextract=/usr/bin/UEFIExtract", "--work-dir=ami-differential"), "rendarenOnly=0; externalOnly=0");
     }
 
     [Fact]

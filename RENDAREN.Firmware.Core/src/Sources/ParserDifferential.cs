@@ -81,7 +81,7 @@ public static class UefiExtractReport
             var depth = cells[5].Length - name.Length;
             name = name.Trim();
             var key = cells[0] == "Section"
-                ? Guid.TryParse(name, out var guid) ? guid.ToString().ToUpperInvariant() : SectionNames.GetValueOrDefault(cells[1], cells[1])
+                ? cells[1] == "GUID defined" && Guid.TryParse(name, out var guid) ? guid.ToString().ToUpperInvariant() : SectionNames.GetValueOrDefault(cells[1], cells[1])
                 : cells[0] == "File" && cells[1] == "Pad" ? "Pad" : Guid.TryParse(name, out guid) ? guid.ToString().ToUpperInvariant() : name;
             long? offset = long.TryParse(cells[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var at) ? at : null;
             nodes.Add(new ParserNode(cells[0], key, size, depth, offset));
