@@ -62,7 +62,7 @@ internal sealed partial class SetupNavigation
 
     public void MoveTab(int delta)
     {
-        var pages = _model.Tabs;
+        var pages = Tabs;
         if (pages.Count == 0 || delta == 0) return;
 
         var index = pages.ToList().IndexOf(Page);

@@ -61,6 +61,29 @@ public sealed class FirmwareTests : IDisposable
     }
 
     [Fact]
+    public void Product_setup_shows_a_submenu_holding_a_setting_and_tabs_walk_the_shown_pages() => Sta(() =>
+    {
+        // Main holds only a REF to "Advanced Form", which holds Fast Boot (captured beside the export); the boot variables hold a timeout.
+        byte[] forms = [.. Op(0x0E, true, FormSetGuid, 1, 2, (byte)0), .. Op(0x24, false, SetupGuid, 1, 16, "Setup"),
+            .. Op(0x01, true, 1, 3), .. Op(0x0F, false, Q(14, 0x17, 0, 0), 2), .. End,
+            .. Op(0x01, true, 2, 15), .. Op(0x06, false, Q(9, 0x11, 1, 1), (byte)0), .. End, .. End];
+        UefiHiiExportWriter.WriteFile(In("hii-export.bin"), [new UefiHiiPackageList(Guid.NewGuid(), [.. Package(0x04, Strings()), .. Package(0x02, forms), .. Package(0xDF, [])])]);
+        static byte[] Global(string name, byte[] data) =>
+            Bytes(new Guid("8BE4DF61-93CA-11D2-AA0D-00E098032B8C"), 7u, (uint)(name.Length * 2), (uint)data.Length, System.Text.Encoding.Unicode.GetBytes(name), data);
+        File.WriteAllBytes(In("hii-efivars.bin"), Bytes("RDNEFIV1"u8.ToArray(), 2u, Global("BootOrder", [1, 0]), Global("Timeout", [5, 0])));
+        using var form = new Form { Size = new Size(1200, 800) };
+        var view = new RetroSetupView(null, false, false, diagnosticsMode: false) { Dock = DockStyle.Fill };
+        form.Controls.Add(view);
+        form.Show();
+        view.LoadSource(In("hii-export.bin"));
+        var screen = Screen(view);
+        Assert.Contains("Main    Boot    Save & Exit", screen);
+        Assert.Matches(@"► Advanced\s", screen);
+        Key(view, Keys.Right);
+        Assert.Matches(@"Boot timeout\s+\[5\]", Screen(view));
+    });
+
+    [Fact]
     public void Explorer_lists_the_forms_and_questions_of_the_export() => Sta(() =>
     {
         using var form = new MainForm(In("hii-export.bin"));

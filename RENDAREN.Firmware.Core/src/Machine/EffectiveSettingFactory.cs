@@ -49,6 +49,7 @@ public static class EffectiveSettingFactory
             Capabilities(formSet, question, store, current, access))
         {
             Storage = storage,
+            CanonicalId = storage?.Describe(),
             Current = current,
             Snapshot = captured,
             Live = !stored ? null

@@ -83,7 +83,7 @@ public static class UefiGlobalSettings
             Storage = new SettingStorage(SettingStorageKind.BufferStorage, name, GlobalVariable, 0, 0, 2, null, null, null, 2),
             Current = current,
         };
-        return setting with { DisplayValue = SettingFormatter.Format(setting, value) };
+        return setting with { DisplayValue = SettingFormatter.Format(setting, value), CanonicalId = setting.Storage.Describe() };
     }
 }
 
