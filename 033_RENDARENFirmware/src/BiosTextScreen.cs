@@ -43,8 +43,15 @@ internal sealed class BiosTextScreen
 }
 
 /// <summary>The focusable, double-buffered surface the setup screen paints on.</summary>
-internal sealed class AmiCanvas : Control
+internal sealed class AmiCanvas : Control, TextForms.ITextFormsContent
 {
+    /// <summary>The grid this surface shows; a terminal session draws its glyphs as text.</summary>
+    public Func<BiosTextScreen>? Screen { get; set; }
+
+    public string TerminalText => Screen?.Invoke() is { } screen
+        ? string.Join("\n", Enumerable.Range(0, screen.Height).Select(y => new string([.. Enumerable.Range(0, screen.Width).Select(x => screen[x, y].Glyph)])))
+        : "";
+
     public AmiCanvas()
     {
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint

@@ -140,7 +140,7 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
         _font = _fontFace.CreateFont(_fontGroup.Preview.PixelHeight,
             FontStyle.Regular, GraphicsUnit.Pixel);
         _fontSize = _font.SizeInPoints;
-        _canvas = new AmiCanvas { Dock = DockStyle.Fill, TabStop = true };
+        _canvas = new AmiCanvas { Dock = DockStyle.Fill, TabStop = true, Screen = BuildTextScreen };
         _canvas.Paint += PaintSetup;
         _canvas.Invalidated += delegate
         {
@@ -267,7 +267,8 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
         }
 
         _loaded = true;
-        BeginInvoke(new Action(() =>
+        // Through the UI thread's context: a terminal session creates no window handle to BeginInvoke on.
+        (SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext()).Post(_ =>
         {
             if (IsDisposed)
             {
@@ -285,7 +286,7 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
             // used when the caller explicitly asked for a source.
             LoadSnapshot(_initialSource, quiet: _initialSource is null);
             _canvas.Focus();
-        }));
+        }, null);
     }
 
     // Snapshot -> UI, and on a bad file the owner sees a dialog rather than an exception thrown into WinForms.
