@@ -114,8 +114,16 @@ public sealed class PendingServerConnection
         finally { CryptographicOperations.ZeroMemory(plain); }
     }
 
-    private FileStream Lock() => new(Path.Combine(directory, "configuration.lock"), FileMode.OpenOrCreate,
-        FileAccess.ReadWrite, FileShare.None);
+    /// <summary>The App and the service's report loop take the lock in turn: a caller that finds it held
+    /// (a sharing violation) waits a little and tries again.</summary>
+    private FileStream Lock()
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try { return new(Path.Combine(directory, "configuration.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException error) when (error.HResult == unchecked((int)0x80070020) && attempt < 100) { Thread.Sleep(50); }
+        }
+    }
     private bool Trusted(SecurityIdentifier sid) => sid == testOwner || sid.IsWellKnown(WellKnownSidType.LocalSystemSid) ||
         sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid);
 

@@ -164,6 +164,27 @@ public sealed class CollectorTests : IDisposable
         stop.Cancel();
     }
 
+    [Fact]
+    public void A_request_to_the_service_waits_its_turn_for_the_saved_enrolment()
+    {
+        var worker = new ServerConnectionWorker(NullLogger<ServerConnectionWorker>.Instance, state, new Collection(new Little()));
+        var folder = Directory.CreateDirectory(Path.Combine(state.Directory, "connection")).FullName;
+        var send = new ServerConnectionRequest(ServerConnection.Version, "send");
+        Assert.Null(worker.HandleAsync(send, default).Result.Error);
+        ServerConnectionResponse? answer = null;
+        var asking = new Thread(() => answer = worker.HandleAsync(send, default).Result);
+
+        // The report loop holds the lock while the App's request arrives; it lets go once the request waits.
+        using (new FileStream(Path.Combine(folder, "configuration.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        {
+            asking.Start();
+            while (asking.IsAlive && (asking.ThreadState & ThreadState.WaitSleepJoin) == 0) Thread.Yield();
+        }
+        asking.Join();
+
+        Assert.Null(answer!.Error);
+    }
+
     /// <summary>The App's request. Under Mono a client that connects while the service replaces its pipe
     /// instance lands on the old one and is cut off; it asks again, as the App's next poll would.</summary>
     static async Task<ServerConnectionResponse> Ask(string operation, string? code)
