@@ -217,7 +217,7 @@ public partial class MainForm : RendarenChromeForm
             case "boot-editor": BcdSnapshot.Load(path); break;
             default: return false;
         }
-        var entry = Tools.FirstOrDefault(t => t.Id == toolId);
+        var entry = AllTools.FirstOrDefault(t => t.Id == toolId);
         if (entry is null || !providers.ContainsKey(toolId)) return false;
         var before = tabs.SelectedTab;
         OpenTool(entry, path, source);

@@ -95,7 +95,7 @@ public partial class MainForm
 
     private bool OpenToolById(string id)
     {
-        if (Tools.FirstOrDefault(t => t.Id == id) is not { } tool) return false;
+        if (AllTools.FirstOrDefault(t => t.Id == id) is not { } tool) return false;
         OpenTool(tool);
         return true;
     }
@@ -139,7 +139,7 @@ public partial class MainForm
 
     private string? ToolNameById(string id)
     {
-        if (Tools.FirstOrDefault(t => t.Id == id) is not { } tool) return null;
+        if (AllTools.FirstOrDefault(t => t.Id == id) is not { } tool) return null;
         if (!availability.TryGetValue(tool.Id, out var result)) availability[tool.Id] = result = ToolAvailability.Inspect(tool);
         return result.Installed ? tool.Name : null;
     }
@@ -147,7 +147,7 @@ public partial class MainForm
     internal RendarenNavigationResult Navigate(RendarenNavigationRequest request)
     {
         if (ToolNameById(request.ToolId) is null) return new(RendarenNavigationStatus.ToolNotFound);
-        if (Tools.FirstOrDefault(t => t.Id == request.ToolId) is not { } tool) return new(RendarenNavigationStatus.ToolNotFound);
+        if (AllTools.FirstOrDefault(t => t.Id == request.ToolId) is not { } tool) return new(RendarenNavigationStatus.ToolNotFound);
         OpenTool(tool);
         var hasLocation = request.Route != null || request.Target != null;
         var result = tool.Kind is ToolKind.Settings or ToolKind.External

@@ -121,20 +121,21 @@ public partial class MainForm
     /// <summary>The catalog as the current search shows it: the built-in catalog adapted to this
     /// machine, the modules' own tools and the saved consoles. Tools a module serves appear only
     /// while that module is registered.</summary>
-    private IEnumerable<ToolEntry> Tools
+    private IEnumerable<ToolEntry> Tools => Catalog(search.Text.Trim());
+
+    /// <summary>The whole catalog, whatever the search shows: what opens or names a tool by its id looks there.</summary>
+    private IEnumerable<ToolEntry> AllTools => Catalog("");
+
+    private IEnumerable<ToolEntry> Catalog(string query)
     {
-        get
-        {
-            var query = search.Text.Trim();
-            var tools = ToolCatalog.All.Select(SystemAdaptation.Adapt)
-                .Select(tool => ToolCatalog.InView(tool, settings.SimpleMode))
-                .Concat(moduleTools)
-                .Concat(settings.CustomTools)
-                .Where(tool => providers.ContainsKey(tool.Id) || !ServedByModule(tool.Kind))
-                .Where(tool => query.Length == 0 || ToolCatalog.Matches(tool, query))
-                .GroupBy(tool => tool.Id, StringComparer.OrdinalIgnoreCase).Select(group => group.First());
-            return ToolCatalog.WithoutNativeDuplicates(tools);
-        }
+        var tools = ToolCatalog.All.Select(SystemAdaptation.Adapt)
+            .Select(tool => ToolCatalog.InView(tool, settings.SimpleMode))
+            .Concat(moduleTools)
+            .Concat(settings.CustomTools)
+            .Where(tool => providers.ContainsKey(tool.Id) || !ServedByModule(tool.Kind))
+            .Where(tool => query.Length == 0 || ToolCatalog.Matches(tool, query))
+            .GroupBy(tool => tool.Id, StringComparer.OrdinalIgnoreCase).Select(group => group.First());
+        return ToolCatalog.WithoutNativeDuplicates(tools);
     }
 
     private static bool ServedByModule(ToolKind kind) => kind is not (ToolKind.Mmc or ToolKind.Shell or ToolKind.Applet

@@ -40,6 +40,10 @@ public sealed record NetworkDiagnostics(
     IReadOnlyList<UpnpDevice>? Upnp,
     IReadOnlyList<SourceStatus> Sources)
 {
+    /// <summary>What a report (038) checks a saved diagnosis by; named as written, the map's names being camel case.</summary>
+    [System.Text.Json.Serialization.JsonPropertyName("Format")]
+    public string Format { get; init; } = "RENDAREN.Network";
+
     public void Save(string path) => File.WriteAllText(path, JsonSerializer.Serialize(this, NetworkMap.Json));
 
     public static NetworkDiagnostics Load(string path) =>

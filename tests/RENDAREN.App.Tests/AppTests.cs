@@ -157,6 +157,23 @@ public sealed class AppTests : IDisposable
     });
 
     [Fact]
+    public void ANetworkDiagnosisSavedInAReportOpensInItsToolWhateverTheSearch() => OnSta(() =>
+    {
+        var file = Path.Combine(dir, "pc.cpsnetwork");
+        new RENDAREN.Network.NetworkDiagnostics(DateTimeOffset.UtcNow, "pc", false, [], [], 0, [], new(false, 0, 0, null, []), [], [], null, null, []).Save(file);
+        var data = System.Text.Json.JsonDocument.Parse(File.ReadAllText(file)).RootElement.Clone();
+        new RENDAREN.MSInfo.InformationReport("pc", DateTimeOffset.UtcNow, [])
+        {
+            Snapshots = [new("network", "Network", ".cpsnetwork", "diagnostics", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, data, null)]
+        }.Save(Path.Combine(dir, "pc.cpsinfo"));
+        RENDAREN.MSInfo.InformationReport.Load(Path.Combine(dir, "pc.cpsinfo")).Snapshots.Single().Export(file);
+
+        using var form = Start();
+        Find<TextBox>(form, "search").Text = "printer default";
+        Assert.True(form.OpenDiagnostic("diagnostics", file, "RENDARENInfo · pc"));
+    });
+
+    [Fact]
     public void ServerConnectionDialogSaysWhenNoServiceAnswers() => OnSta(() =>
     {
         using var dialog = new ServerConnectionDialog(false);
