@@ -220,6 +220,7 @@ public static class SnmpMap
         var rest2 = peers.Where(p => p.Current && p.Mac is not null
                         && !placed.Contains(NetworkTopology.FormatMac(p.Mac))
                         && !all.Any(d => d.Polled?.Address is { } a && p.Addresses.Contains(a))
+                        && !devices.Any(d => !d.Answered && p.Addresses.Contains(d.Address))
                         && !all.Any(d => d.Polled?.OwnMacs.Contains(NetworkTopology.FormatMac(p.Mac)) == true)
         ).ToArray();
         if (rest2.Length > 0)

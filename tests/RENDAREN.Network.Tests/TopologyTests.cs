@@ -53,6 +53,17 @@ public class TopologyTests
         Assert.Null(NetworkMap.FromJson(JsonNode("{\"schema\":2}")));
     }
 
+    [Fact]
+    public void ADeviceThatDidNotAnswerSnmpIsOneNodeOfTheMap()
+    {
+        var snapshot = Snapshot();
+        SnmpDevice Asked(string address, string? error) => new(address, address, null, null, null, null, [], [], [], [], error);
+        var roots = NetworkMap.Build(snapshot with { Snmp = [Asked("192.168.1.1", null), Asked("192.168.1.50", "timeout")] }, "pc");
+
+        Assert.Single(roots.SelectMany(r => r.DescendantsAndSelf()),
+            n => n.Source is SnmpDevice { Address: "192.168.1.50" } || n.Source is NetworkPeer p && p.Addresses.Contains("192.168.1.50"));
+    }
+
     private static System.Text.Json.Nodes.JsonNode JsonNode(string text) => System.Text.Json.Nodes.JsonNode.Parse(text)!;
 }
 
