@@ -25,7 +25,7 @@ static class ConsoleForwarding {
     }
 
     internal static bool IsForwardableConsole(string path, string arguments)
-        => !string.IsNullOrWhiteSpace(path) && path.Length <= 2048 && path[0] is not ('/' or '\\') &&
+        => !string.IsNullOrWhiteSpace(path) && path.Length <= 2048 && (path[0] is not ('/' or '\\') || !OperatingSystem.IsWindows()) &&
            Path.IsPathFullyQualified(path) &&
            (path.EndsWith(".msc", StringComparison.OrdinalIgnoreCase) ||
             path.EndsWith(".mmcx", StringComparison.OrdinalIgnoreCase)) &&
@@ -180,14 +180,14 @@ static class DevelopmentServerConnection {
     private static Process? worker;
 
     internal static bool IsBuildOutput
-        => File.Exists(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "RENDAREN.App.csproj")));
+        => File.Exists(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "RENDAREN.App.csproj")));
 
     /// <summary>Asks RENDAREN.Service; a build output starts the service's worker from the build tree once, since no service is installed there.</summary>
     internal static async Task<RENDAREN.Core.ServerConnectionResponse> AskAsync(string operation, string? code, CancellationToken stop) {
         if (IsBuildOutput) {
             await startupGate.WaitAsync(stop);
             try {
-                var exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "027_RENDARENService", "bin", "Debug", "net48", "RENDAREN.Service.exe"));
+                var exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "027_RENDARENService", "bin", "Debug", "net48", "RENDAREN.Service.exe"));
                 if ((worker is null || worker.HasExited) && File.Exists(exe)) worker = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true });
             } finally { startupGate.Release(); }
         }
