@@ -2,7 +2,8 @@
 // An HTTP listener on 127.0.0.1 speaking 028's protocol: it checks the join token and the agents'
 // request signatures, records enrolments, reports and task outcomes under its data directory, and
 // hands out the tasks it finds in <data>/tasks/*.json (AgentTask JSON) to every agent that has not
-// returned an outcome for them. It asks for no active discovery, so agents stay off the LAN.
+// returned an outcome for them. Every agent gets the policy in <data>/policy.json (AgentPolicy JSON) as the
+// operator wrote it; without that file it asks for no active discovery, so agents stay off the LAN.
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -17,7 +18,7 @@ public sealed class StandInServer : IDisposable
 {
     sealed record Agent(string AgentId, string PublicKey, HostFacts Host, DateTimeOffset EnrolledAt);
 
-    static readonly AgentPolicy Policy = new(IntervalSeconds: 900, ActiveDiscovery: false);
+    AgentPolicy Policy => Read<AgentPolicy>(PolicyFile) ?? new(IntervalSeconds: 900, ActiveDiscovery: false);
     readonly HttpListener listener = new();
     readonly string data;
     readonly byte[] token;
@@ -35,6 +36,7 @@ public sealed class StandInServer : IDisposable
     public string Url { get; }
     public string JoinCode { get; }
     public string TaskDirectory => Path.Combine(data, "tasks");
+    public string PolicyFile => Path.Combine(data, "policy.json");
     public string ReportDirectory(string agentId) => Path.Combine(data, "reports", agentId);
     public string OutcomeDirectory(string agentId) => Path.Combine(data, "outcomes", agentId);
 
