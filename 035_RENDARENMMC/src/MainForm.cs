@@ -10,7 +10,7 @@ namespace RENDAREN.MMC;
 /// The console window: the console tree, the result pane (the selected node's children, or the link it shows),
 /// the actions pane, and the File / Action / View / Help menus.
 /// </summary>
-internal sealed class MainForm : Form
+internal sealed partial class MainForm : Form
 {
     private readonly TreeView _tree = new() { Dock = DockStyle.Left, Width = 240, HideSelection = false, LabelEdit = true };
     private readonly ListView _list = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
@@ -39,6 +39,7 @@ internal sealed class MainForm : Form
         _tree.AfterSelect += (_, _) => ShowSelection();
         _tree.AfterLabelEdit += (_, e) => { if (e.Label is { Length: > 0 } name) Rename(e.Node, name); else e.CancelEdit = true; };
         _list.DoubleClick += (_, _) => { if (_list.SelectedItems.Count == 1 && _list.SelectedItems[0].Tag is TreeNode n) _tree.SelectedNode = n; };
+        JoinSnapInConsole();
         _actions.ActionInvoked += (_, _) => ShowSelection();
         if (path != null) Load += (_, _) => OpenConsole(path);
         else FillTree();
@@ -67,8 +68,8 @@ internal sealed class MainForm : Form
         var action = new ToolStripMenuItem(Strings.MainForm_Action);
         action.DropDownItems.Add(Strings.MainForm_Rename, null, (_, _) => _tree.SelectedNode?.BeginEdit());
         action.DropDownItems.Add(Strings.MainForm_Delete, null, (_, _) => DeleteSelected());
-        action.DropDownItems.Add(Strings.MainForm_Refresh, null, (_, _) => ShowSelection());
-        action.DropDownItems.Add(Strings.MainForm_CuT, null, (_, _) => _cut = _tree.SelectedNode?.Tag as ScopeNode);
+        action.DropDownItems.Add(Strings.MainForm_Refresh, null, (_, _) => RefreshSelection());
+        action.DropDownItems.Add(Strings.MainForm_CuT, null, (_, _) => _cut = _tree.SelectedNode?.Tag is ScopeNode { Inserted: false } cut ? cut : null);
         action.DropDownItems.Add(Strings.MainForm_Copy, null, (_, _) => { if (_tree.SelectedNode is { } n) Clipboard.SetText(n.Text); });
         action.DropDownItems.Add(Strings.MainForm_Paste, null, (_, _) => Paste());
         action.DropDownItems.Add(Strings.MainForm_Properties, null, (_, _) => ShowProperties());
@@ -83,6 +84,7 @@ internal sealed class MainForm : Form
         view.DropDownItems.Add(Strings.MainForm_ShowHideActionsPane, null, (_, _) => _actions.Visible = _actionsSplitter.Visible = !_actions.Visible);
         var help = new ToolStripMenuItem(Strings.MainForm_Help);
         help.DropDownItems.Add(Strings.MainForm_HelpForSelection, null, (_, _) => ShowHelp());
+        help.DropDownItems.Add(Strings.MainForm_AboutSnapIn, null, (_, _) => ShowAbout());
         _menu.Items.AddRange([file, action, view, help]);
     }
 
@@ -134,20 +136,15 @@ internal sealed class MainForm : Form
         { RendarenMessageBox.Show(this, string.Format(Strings.MainForm_CouldNotWrite, path, e.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
 
-    private void FillTree()
+    internal void FillTree()
     {
         _tree.BeginUpdate();
         _tree.Nodes.Clear();
+        JoinConsoleWindow();
         var root = _tree.Nodes.Add(_console.RootName);
-        void Add(TreeNodeCollection into, ScopeNode node)
-        {
-            var item = into.Add(node.DisplayName);
-            item.Tag = node;
-            if (node.Session.UnavailableReason != null) item.ForeColor = SystemColors.GrayText;
-            node.Children.ForEach(c => Add(item.Nodes, c));
-        }
-        _console.Roots.ForEach(n => Add(root.Nodes, n));
-        root.ExpandAll();
+        AddNodes(root.Nodes, _console.Roots);
+        void Open(TreeNode item) { item.Expand(); foreach (TreeNode child in item.Nodes) if (child.Tag is ScopeNode { Inserted: false }) Open(child); }
+        Open(root);
         _tree.EndUpdate();
         _tree.SelectedNode = root;
         ShowSelection();
@@ -157,21 +154,18 @@ internal sealed class MainForm : Form
     {
         var selected = _tree.SelectedNode;
         var scope = selected?.Tag as ScopeNode;
-        string? url = scope?.Session.ResultViewType;
+        if (scope is { Expanded: false }) { scope.Session.Expand(scope); Refill(selected!); }
+        string? url = scope == null ? null : scope.Session.ResultViewTypeOf(scope.Cookie);
         _link.Visible = url != null && WebAddress.IsSafe(url);
         _list.Visible = !_link.Visible;
         _link.Text = url ?? "";
         ShowControl(scope, url);
-        _list.BeginUpdate();
-        _list.Items.Clear();
-        foreach (TreeNode child in selected?.Nodes ?? new TreeNode().Nodes)
-            _list.Items.Add(new ListViewItem([child.Text, (child.Tag as ScopeNode)?.Session.UnavailableReason ?? (child.Tag as ScopeNode)?.Session.Info.Name ?? ""]) { Tag = child });
-        _list.EndUpdate();
+        ShowResults(scope);
         if (scope?.Session.UnavailableReason is { } reason) _statusText.Text = reason;
         var items = new List<ToolStripItem>
         {
             new ToolStripMenuItem(Strings.MainForm_AddRemoveSnapIn, null, (_, _) => AddRemoveSnapIns()),
-            new ToolStripMenuItem(Strings.MainForm_Refresh, null, (_, _) => ShowSelection()),
+            new ToolStripMenuItem(Strings.MainForm_Refresh, null, (_, _) => RefreshSelection()),
             new ToolStripMenuItem(Strings.MainForm_ExportList, null, (_, _) => ExportList()),
         };
         if (scope != null)
@@ -184,8 +178,9 @@ internal sealed class MainForm : Form
                     { ToolTipText = m.Item.strStatusBarText, Enabled = (m.Item.fFlags & Interop.MmcConsts.MF_GRAYED) == 0 }));
             }
             catch (System.Runtime.InteropServices.COMException e) { _statusText.Text = Strings.MainForm_CouldNotCreateTheContextMenu + " " + e.Message; }
+            items.AddRange(FxActions(scope));
         }
-        _actions.SetSections([new ActionPaneSection(selected?.Text ?? Strings.MainForm_ConsoleRoot, items)]);
+        _actions.SetSections(_nodeActions = [new ActionPaneSection(selected?.Text ?? Strings.MainForm_ConsoleRoot, items)]);
     }
 
     /// <summary>An ActiveX result view (the view type is a CLSID): the control fills the result pane and is handed to the view (MMCN_INITOCX).</summary>
@@ -212,7 +207,7 @@ internal sealed class MainForm : Form
 
     private void Rename(TreeNode node, string name)
     {
-        if (node.Tag is ScopeNode scope) scope.Session.Rename(name);
+        if (node.Tag is ScopeNode scope) scope.Session.Rename(name, scope);
         else _console.RootName = name;
         BeginInvoke(new Action(() => { node.Text = (node.Tag as ScopeNode)?.DisplayName ?? name; ShowSelection(); }));
     }
@@ -220,6 +215,7 @@ internal sealed class MainForm : Form
     private void DeleteSelected()
     {
         if (_tree.SelectedNode?.Tag is not ScopeNode scope) return;
+        if (scope.Inserted) { scope.Session.RunVerb(scope, Interop.MMC_CONSOLE_VERB.MMC_VERB_DELETE); return; }
         _console.Remove(scope);
         FillTree();
     }
@@ -227,7 +223,7 @@ internal sealed class MainForm : Form
     /// <summary>Runs the Add/Remove Snap-in dialog and applies what it added and removed.</summary>
     internal SnapInPickerDialog CreateSnapInPicker()
     {
-        ConsoleSnapInEntry Entry(ScopeNode node) => new(node, node.DisplayName, null, true, true, node.Children.Select(Entry).ToList());
+        ConsoleSnapInEntry Entry(ScopeNode node) => new(node, node.DisplayName, null, true, true, node.Children.Where(c => !c.Inserted).Select(Entry).ToList());
         return new SnapInPickerDialog(SnapInRegistry.All(), _console.Roots.Select(Entry).ToList(), _console.RootName, null, Prepare);
     }
 
@@ -268,7 +264,7 @@ internal sealed class MainForm : Form
         if (_cut is not { } cut) return;
         var target = _tree.SelectedNode?.Tag as ScopeNode;
         for (var p = target; p != null; p = p.Parent)
-            if (p == cut) { RendarenMessageBox.Show(this, Strings.MainForm_TheItemCannotBePastedHere, Text); return; }
+            if (p == cut || p.Inserted) { RendarenMessageBox.Show(this, Strings.MainForm_TheItemCannotBePastedHere, Text); return; }
         (cut.Parent?.Children ?? _console.Roots).Remove(cut);
         cut.Parent = target;
         (target?.Children ?? _console.Roots).Add(cut);
@@ -294,6 +290,7 @@ internal sealed class MainForm : Form
 
     private void ShowHelp()
     {
+        if (_tree.SelectedNode?.Tag is ScopeNode scope && scope.Session.ShowHelp(scope)) return;
         string? name = (_tree.SelectedNode?.Tag as ScopeNode)?.DisplayName;
         RendarenMessageBox.Show(this, name == null ? Strings.MainForm_NoHelpAvailableNoSnapInSelected : Strings.MainForm_NoHelpIsAvailableFor + " " + name, Text);
     }
@@ -318,13 +315,15 @@ internal sealed class MainForm : Form
 
     internal ExtensionContext ContextFor(ScopeNode scope)
     {
-        var item = new ExtensionItem(scope.DisplayName, scope.DisplayName, null, new Dictionary<string, string>());
-        return new ExtensionContext(new ExtensionSnapIn(scope.Session.Info.Clsid, scope.Session.Info.Name), item, [item], "node",
+        var item = new ExtensionItem(scope.DisplayName, scope.DisplayName, NodeType(scope), new Dictionary<string, string>());
+        var results = SelectedResults(scope);
+        return new ExtensionContext(new ExtensionSnapIn(scope.Session.Info.Clsid, scope.Session.Info.Name), item, results.Length > 0 ? results : [item], results.Length > 0 ? "result" : "node",
             new ExtensionConsole(_console.FilePath ?? "", _console.RootName), Environment.MachineName);
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
+        LeaveSnapInConsole();
         _console.Dispose();
         base.OnFormClosed(e);
     }

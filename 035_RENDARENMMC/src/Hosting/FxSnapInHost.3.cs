@@ -683,6 +683,7 @@ internal static partial class FxSnapInHost
                 GetPatchedManagementConsole();
                 Assembly module = TryLoadFromApplicationBase(context, info, info.ModuleName, new AssemblyName(info.AssemblyName))
                     ?? throw new FileNotFoundException(info.ModuleName);
+                if (module.GetReferencedAssemblies().Any(a => a.Name == "MIGUIControls")) GetPatchedMiguiControls();
                 object instance = Activator.CreateInstance(module.GetType(info.TypeName.Split(',')[0].Trim(), throwOnError: true), nonPublic: true);
                 object root = instance.GetType().GetProperty("RootNode").GetValue(instance) ?? throw new InvalidOperationException(info.TypeName + ".RootNode");
                 return new FxLoadedSnapIn(instance, root, worker, context, resolving) { Info = info };

@@ -86,6 +86,22 @@ internal static partial class FxSnapInHost
         }
     }
 
+    /// <summary>The result pane's context menu of an FX view: the active view's global and View actions, run on the view's worker when clicked.</summary>
+    internal static void ShowContextMenu(FxLoadedSnapIn snapIn, System.Drawing.Point screen)
+    {
+        snapIn.WorkerThread.Post(() =>
+        {
+            var state = ActionMenuStates.GetOrCreateValue(snapIn.Instance);
+            if (state.ActiveView == null) return;
+            var closure = new ContextMenuClosure { menu = new ContextMenuStrip(), state = state, menuView = state.ActiveView, menuViewInstanceId = state.ActiveViewInstanceId, onResultItem = false, owner = snapIn };
+            var (top, grouped) = GroupMenuActions(ExtractMenuActions(state.ActiveViewActions, new[] { 1, 2 }));
+            foreach (var (id, name) in top.Concat(grouped))
+                closure.menu.Items.Add(name == null ? new ToolStripSeparator() : closure.CreateMenuItem(id, name));
+            closure.menu.Closed += closure.OnMenuClosed;
+            closure.menu.Show(screen);
+        });
+    }
+
     private static (int, IReadOnlyList<(int, string)>) ReadScopeMenuActions(FxLoadedSnapIn snapIn)
     {
         try

@@ -6,7 +6,7 @@ namespace RENDAREN.MMC.Hosting;
 /// An open console: its tree of snap-in sessions, the file's string table, view and column settings, and the
 /// .mmcx/.mxl content it came from. Reads and writes .msc, .mmcx and .mxl.
 /// </summary>
-internal sealed class MmcConsole : IDisposable
+internal sealed partial class MmcConsole : IDisposable
 {
     private readonly SynchronizationContext? _ui = SynchronizationContext.Current;
 
@@ -121,7 +121,7 @@ internal sealed class MmcConsole : IDisposable
 
     /// <summary>A node as the console file saves it; mounted consoles below it are saved in their own files.</summary>
     private static MscSnapInEntry Entry(ScopeNode node) => new(node.Session.Info.Clsid, node.DisplayName, node.Session.Save(), node.Session.Info.IsFx,
-            true, node.Children.Where(c => c.Mount == null).Select(Entry).ToList())
+            true, node.Children.Where(c => c.Mount == null && !c.Inserted).Select(Entry).ToList())
         { NodeId = node.Session.Saved?.NodeId, SavedState = node.Session.Saved?.SavedState.Clone() ?? new SnapInSavedState() };
 
     private IEnumerable<ScopeNode> All(IEnumerable<ScopeNode> nodes) => nodes.SelectMany(n => All(n.Children).Prepend(n));

@@ -9,7 +9,7 @@ namespace RENDAREN.MMC.Hosting;
 /// managed objects; the session is the console they are initialized with and serves them its string table.
 /// Native snap-ins need COM activation, which only Windows has: elsewhere the session stays "not available".
 /// </summary>
-internal sealed class SnapInSession : IStringTable
+internal sealed partial class SnapInSession : IStringTable
 {
     private readonly MmcConsole _console;
     private IComponent? _component;
@@ -47,8 +47,15 @@ internal sealed class SnapInSession : IStringTable
                 reason ??= data == null ? string.Format(Strings.SnapInSession_DoesNotImplementIcomponentdata, info.Name) : null;
             }
         }
-        var session = new SnapInSession(console, info, data, reason) { Saved = saved, _table = table, Fx = fx?.SnapIn };
-        if (data == null) return session;
+        return data == null ? new SnapInSession(console, info, null, reason) { Saved = saved, _table = table, Fx = fx?.SnapIn }
+            : Start(console, info, data, state, saved, table);
+    }
+
+    /// <summary>Starts a session on a snap-in object, as the console does once the object exists: the console is handed
+    /// to it (IComponentData.Initialize) and its saved state is loaded.</summary>
+    internal static SnapInSession Start(MmcConsole console, SnapInInfo info, IComponentData data, byte[]? state, MscSnapInEntry? saved = null, ConsoleStringTable? table = null)
+    {
+        var session = new SnapInSession(console, info, data, null) { Saved = saved, _table = table };
         data.Initialize(session);
         if (state is not { Length: > 0 }) return session;
         if (data is IPersistStreamImplementation persist) persist.Load(new ManagedStream(new MemoryStream(state)));
@@ -56,15 +63,16 @@ internal sealed class SnapInSession : IStringTable
         return session;
     }
 
-    public string DisplayName
+    public MmcConsole Console => _console;
+
+    public string DisplayName => ComponentData == null ? Fx != null ? FxSnapInHost.GetDisplayName(Fx.RootNode) : Saved?.Name ?? Info.Name : DisplayNameOf(0);
+
+    /// <summary>The name the snap-in gives the scope item of <paramref name="cookie"/> (IComponentData.GetDisplayInfo).</summary>
+    public string DisplayNameOf(nint cookie)
     {
-        get
-        {
-            if (ComponentData == null) return Fx != null ? FxSnapInHost.GetDisplayName(Fx.RootNode) : Saved?.Name ?? Info.Name;
-            var item = new SCOPEDATAITEM { mask = MmcConsts.SDI_STR };
-            ComponentData.GetDisplayInfo(ref item);
-            return item.displayname != IntPtr.Zero ? Marshal.PtrToStringUni(item.displayname) ?? Info.Name : Info.Name;
-        }
+        var item = new SCOPEDATAITEM { mask = MmcConsts.SDI_STR, lParam = cookie };
+        ComponentData?.GetDisplayInfo(ref item);
+        return item.displayname != IntPtr.Zero ? Marshal.PtrToStringUni(item.displayname) ?? Info.Name : Info.Name;
     }
 
     public IComponent? Component
@@ -76,25 +84,26 @@ internal sealed class SnapInSession : IStringTable
                 ComponentData.CreateComponent(out object component);
                 _component = (IComponent)component;
                 _component.Initialize(this);
+                if (_component is IExtendControlbar controlbar) WithPointer<IControlbar>(this, controlbar.SetControlbar);
             }
             return _component;
         }
     }
 
     /// <summary>The result view the snap-in asks for (a URL for a link), or null for none.</summary>
-    public string? ResultViewType
+    public string? ResultViewType => ResultViewTypeOf(0);
+
+    /// <summary>The result view the snap-in asks for the scope item of <paramref name="cookie"/>, or null for its list.</summary>
+    public string? ResultViewTypeOf(nint cookie)
     {
-        get
-        {
-            if (Component is not { } component || component.GetResultViewType(IntPtr.Zero, out IntPtr type, out _) != 0 || type == IntPtr.Zero) return null;
-            try { return Marshal.PtrToStringUni(type); } finally { Marshal.FreeCoTaskMem(type); }
-        }
+        if (Component is not { } component || component.GetResultViewType(cookie, out IntPtr type, out _) != 0 || type == IntPtr.Zero) return null;
+        try { return Marshal.PtrToStringUni(type); } finally { Marshal.FreeCoTaskMem(type); }
     }
 
-    public void Rename(string name)
+    public void Rename(string name, ScopeNode? node = null)
     {
         IntPtr text = Marshal.StringToCoTaskMemUni(name);
-        try { ComponentData?.Notify(null!, MMC_NOTIFY_TYPE.MMCN_RENAME, IntPtr.Zero, text); }
+        try { ComponentData?.Notify(node == null ? null! : TryGetScopeDataObject(node)!, MMC_NOTIFY_TYPE.MMCN_RENAME, IntPtr.Zero, text); }
         finally { Marshal.FreeCoTaskMem(text); }
     }
 
@@ -111,7 +120,7 @@ internal sealed class SnapInSession : IStringTable
     public IDataObject? TryGetScopeDataObject(ScopeNode node)
     {
         if (ComponentData == null) return null;
-        ComponentData.QueryDataObject(IntPtr.Zero, DATA_OBJECT_TYPES.CCT_SCOPE, out var data);
+        ComponentData.QueryDataObject(node.Cookie, DATA_OBJECT_TYPES.CCT_SCOPE, out var data);
         return data;
     }
 
@@ -134,27 +143,29 @@ internal sealed class SnapInSession : IStringTable
 
     public void RunCommand(ScopeNode node, SnapInContextMenuItem item) => item.Extend.Command(item.Item.lCommandID, TryGetScopeDataObject(node)!);
 
-    /// <summary>Shows the snap-in's property pages for its node in a system property sheet; false when it offers none.</summary>
+    /// <summary>Shows the snap-in's property pages for its node in a system property sheet, through the console's
+    /// IPropertySheetProvider as MMC does; false when it offers none.</summary>
     public bool ShowPropertySheet(ScopeNode node, IntPtr owner)
     {
         if (!OperatingSystem.IsWindows() || ComponentData is not IExtendPropertySheet sheet || TryGetScopeDataObject(node) is not { } data || sheet.QueryPagesFor(data) != 0) return false;
-        var callback = new PropertySheetCallback();
-        List<IntPtr> handles = [];
+        CreatePropertySheet(node.DisplayName, true, node.Cookie, data, 0);
+        AddPrimaryPages(ComponentData, true, owner, true);
+        if (_sheet!.Pages.Pages.Count == 0) { PropertyChangeNotifications.ReleaseHandles(_sheet.Handles); _sheet = null; return false; }
+        Show(owner, 0);
+        return true;
+    }
+
+    private static void ShowSheet(PendingSheet sheet, IntPtr owner, int page)
+    {
+        var pages = GCHandle.Alloc(sheet.Pages.Pages.ToArray(), GCHandleType.Pinned);
         try
         {
-            sheet.CreatePropertyPages(callback, PropertyChangeNotifications.CreateHandle(_console, this, ComponentData, true, handles), data);
-            if (callback.Pages.Count == 0) return false;
-            var pages = GCHandle.Alloc(callback.Pages.ToArray(), GCHandleType.Pinned);
-            try
-            {
-                var header = new PROPSHEETHEADER { dwFlags = 0x1 /* PSH_PROPTITLE */, hwndParent = owner, pszCaption = DisplayName, nPages = callback.Pages.Count, phpage = pages.AddrOfPinnedObject() };
-                header.dwSize = Marshal.SizeOf(header);
-                PropertySheet(ref header);
-            }
-            finally { pages.Free(); }
-            return true;
+            var header = new PROPSHEETHEADER { dwFlags = sheet.Wizard ? 0x20 /* PSH_WIZARD */ : 0x1 /* PSH_PROPTITLE */, hwndParent = owner, pszCaption = sheet.Title,
+                nPages = sheet.Pages.Pages.Count, nStartPage = (IntPtr)page, phpage = pages.AddrOfPinnedObject() };
+            header.dwSize = Marshal.SizeOf(header);
+            PropertySheet(ref header);
         }
-        finally { PropertyChangeNotifications.ReleaseHandles(handles); }
+        finally { pages.Free(); }
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -174,6 +185,7 @@ internal sealed class SnapInSession : IStringTable
     {
         if (IsDestroyed) return;
         IsDestroyed = true;
+        _extensions.ForEach(e => e.Destroy());
         _component?.Destroy(IntPtr.Zero);
         ComponentData?.Destroy();
         if (Fx != null) FxSnapInHost.Shutdown(Fx);

@@ -121,6 +121,59 @@ namespace RENDAREN.MMC.Interop
         void SetStatusText([MarshalAs(UnmanagedType.LPWStr)] string pszStatusText);
     }
 
+    [ComImport, Guid("31DA5FA0-E0EB-11CF-9F21-00AA003CA9F6"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IResultData
+    {
+        void InsertItem(ref RESULTDATAITEM item);
+        void DeleteItem(nint itemID, int nCol);
+        [PreserveSig] int FindItemByLParam(nint lParam, out nint pItemID);
+        void DeleteAllRsltItems();
+        void SetItem(ref RESULTDATAITEM item);
+        void GetItem(ref RESULTDATAITEM item);
+        void GetNextItem(ref RESULTDATAITEM item);
+        void ModifyItemState(int nIndex, nint itemID, uint uAdd, uint uRemove);
+        void ModifyViewStyle(int add, int remove);
+        void SetViewMode(int lViewMode);
+        void GetViewMode(out int lViewMode);
+        void UpdateItem(nint itemID);
+        void Sort(int nColumn, uint dwSortOptions, nint lUserParam);
+        void SetDescBarText([MarshalAs(UnmanagedType.LPWStr)] string DescText);
+        void SetItemCount(int nItemCount, uint dwOptions);
+    }
+
+    [ComImport, Guid("43136EB3-D36C-11CF-ADBC-00AA00A80033"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IHeaderCtrl
+    {
+        void InsertColumn(int nCol, [MarshalAs(UnmanagedType.LPWStr)] string title, int nFormat, int nWidth);
+        void DeleteColumn(int nCol);
+        void SetColumnText(int nCol, [MarshalAs(UnmanagedType.LPWStr)] string title);
+        void GetColumnText(int nCol, [MarshalAs(UnmanagedType.LPWStr)] out string pText);
+        void SetColumnWidth(int nCol, int nWidth);
+        void GetColumnWidth(int nCol, out int pWidth);
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct MMCBUTTON
+    {
+        public int nBitmap;
+        public int idCommand;
+        public byte fsState;
+        public byte fsType;
+        public nint lpButtonText;
+        public nint lpTooltipText;
+    }
+
+    [ComImport, Guid("43136EB9-D36C-11CF-ADBC-00AA00A80033"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IToolbar
+    {
+        void AddBitmap(int nImages, nint hbmp, int cxSize, int cySize, int crMask);
+        void AddButtons(int nButtons, [In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] MMCBUTTON[] lpButtons);
+        void InsertButton(int nIndex, ref MMCBUTTON lpButton);
+        void DeleteButton(int nIndex);
+        void GetButtonState(int idCommand, MMC_BUTTON_STATE nState, [MarshalAs(UnmanagedType.Bool)] out bool pState);
+        void SetButtonState(int idCommand, MMC_BUTTON_STATE nState, [MarshalAs(UnmanagedType.Bool)] bool bState);
+    }
+
     [ComImport, Guid("DE40B7A4-0F65-11D2-8E25-00C04F8ECD78"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     internal interface IStringTable
     {
