@@ -11,6 +11,7 @@ namespace RENDAREN.MMC.Hosting;
 /// (IConsoleNameSpace2), the result list (IResultData, IHeaderCtrl), verbs, image lists, toolbars, property sheets
 /// and help. What it inserts becomes <see cref="ScopeNode"/>s and <see cref="ResultRow"/>s that the console window shows.
 /// </summary>
+[ComVisible(true)]
 internal sealed partial class SnapInSession : IConsole3, IConsoleNameSpace2, IResultData, IHeaderCtrl, IConsoleVerb, IControlbar, IPropertySheetProvider, IDisplayHelp
 {
     private const int E_FAIL = unchecked((int)0x80004005), E_NOTIMPL = unchecked((int)0x80004001), LVIS_SELECTED = 0x2, RSI_DESCENDING = 0x1;
@@ -374,6 +375,7 @@ internal sealed partial class SnapInSession : IConsole3, IConsoleNameSpace2, IRe
 }
 
 /// <summary>A snap-in's toolbar (IControlbar.Create): its buttons in a strip the console window shows while it is attached.</summary>
+[ComVisible(true)]
 internal sealed class SnapInToolbar(IExtendControlbar owner, SnapInSession session) : IToolbar
 {
     private const byte TBSTATE_CHECKED = 0x1, TBSTATE_ENABLED = 0x4, TBSTATE_HIDDEN = 0x8, TBSTYLE_SEP = 0x1;
