@@ -128,6 +128,8 @@ public sealed class MsInfoTests : IDisposable
     /// <summary>Answers the next file dialog with <paramref name="path"/>.</summary>
     private static void AnswerFileDialog(string path, Form owner)
     {
+        // Mono's dialog starts in the folder it remembers, or on a Desktop folder that may not exist: start it in the answer's folder.
+        typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig")!.GetMethod("SetValue")!.Invoke(null, ["FileDialog", "LastFolder", Path.GetDirectoryName(path)]);
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
