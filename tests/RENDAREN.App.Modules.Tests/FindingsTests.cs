@@ -49,7 +49,7 @@ public sealed class FindingsTests : IDisposable
             liveObject = fields.Rows.Cast<DataGridViewRow>().Select(row => (string)row.Cells[2].Value).FirstOrDefault(key => key.StartsWith("object.properties."));
             Row("finding.title").Cells[0].Value = true;
             Ui.Find<CheckBox>(dialog, "supportConsent").Checked = true;
-            Ui.AnswerFileDialog(path, dialog);
+            FileDialogAnswer.Next(path, dialog);
             Ui.Find<Button>(dialog, "supportSave").PerformClick();
         });
         Ui.Find<Button>(form, "findingSupportPackage").PerformClick();
@@ -59,7 +59,7 @@ public sealed class FindingsTests : IDisposable
 
         Assert.True(form.Navigate(new("support-package")).Succeeded);
         var view = Ui.All<SupportPackageView>(form).Single();
-        Ui.AnswerFileDialog(path, form);
+        FileDialogAnswer.Next(path, form);
         Ui.Find<Button>(view, "supportOpen").PerformClick();
         string text = Ui.Find<TextBox>(view, "supportOfflineContent").Text;
         Assert.Contains("Slow start", text);

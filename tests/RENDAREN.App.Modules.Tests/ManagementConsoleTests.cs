@@ -45,7 +45,7 @@ public sealed class ManagementConsoleTests : IDisposable
         var answers = new Answers();
         using var scope = RendarenExecution.Use(answers);
         using var host = Ui.Host(new ManagementConsoleView(path));
-        Ui.AnswerFileDialog(file, host);
+        FileDialogAnswer.Next(file, host);
         Button(host, Strings.ManagementConsole_ImportCertificate).PerformClick();
         Assert.Equal([Strings.ManagementConsole_CertificateRefused], answers.Told);
     });
@@ -66,7 +66,7 @@ public sealed class ManagementConsoleTests : IDisposable
 
         using var host = Ui.Host(new ManagementConsoleView(path));
         Ui.All<ListView>(host).Single().Items[0].Selected = true;
-        Ui.AnswerFileDialog(file, host);
+        FileDialogAnswer.Next(file, host);
         Button(host, Strings.ManagementConsole_Issue).PerformClick();
 
         Assert.Equal(ManagementFileError.None, ManagementFile.Verify(File.ReadAllBytes(file), vendorKeys, DateTimeOffset.UtcNow, out var verified));

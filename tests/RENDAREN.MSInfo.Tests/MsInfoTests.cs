@@ -125,24 +125,6 @@ public sealed class MsInfoTests : IDisposable
         Assert.Equal(Strings.Category_Services, grid.Rows.Cast<DataGridViewRow>().Single().Cells[0].Value);
     });
 
-    /// <summary>Answers the next file dialog with <paramref name="path"/>.</summary>
-    private static void AnswerFileDialog(string path, Form owner)
-    {
-        // Mono's dialog starts in the folder it remembers, or on a Desktop folder that may not exist: start it in the answer's folder.
-        typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig")!.GetMethod("SetValue")!.Invoke(null, ["FileDialog", "LastFolder", Path.GetDirectoryName(path)]);
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != owner && form.Visible && form.AcceptButton is not null) is not { } dialog) return;
-            timer.Dispose();
-            Flatten(dialog).OfType<ComboBox>().First(box => box.GetType() == typeof(ComboBox) && box.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-            ((Button)dialog.AcceptButton!).PerformClick();
-        };
-        timer.Start();
-    }
-
-    private static IEnumerable<Control> Flatten(Control control) => control.Controls.Cast<Control>().SelectMany(c => Flatten(c).Prepend(c));
-
     [Fact]
     public void SaveWritesTheOpenedReportAndALiveOneWithTheAppsSnapshots() => OnSta(() =>
     {
@@ -154,7 +136,7 @@ public sealed class MsInfoTests : IDisposable
         InformationReport Save(string name)
         {
             var path = Path.Combine(dir, name);
-            AnswerFileDialog(path, form);
+            FileDialogAnswer.Next(path, form);
             Find<Button>(view, "saveButton").PerformClick();
             Until(() => File.Exists(path) && Find<Button>(view, "saveButton").Enabled);
             return InformationReport.Load(path);
