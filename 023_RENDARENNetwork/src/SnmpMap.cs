@@ -213,6 +213,12 @@ public static class SnmpMap
                 Subtitle = d.Address + " · " + DiscoveryStrings.Snmp_NoAnswerShort + " (" + d.Error + ")",
             };
             node.Raise(TopologyLevel.Notice, string.Format(DiscoveryStrings.Snmp_DeviceSilent, d.Address, d.Error));
+            // what is known of the peer stays on its one node (not again under Not placed)
+            if (peers.FirstOrDefault(p => p.Current && p.Mac is not null && p.Addresses.Contains(d.Address)) is { } known)
+            {
+                node.Facts.Add(new(DiscoveryStrings.Fact_Address, string.Join(", ", known.Addresses)));
+                node.Facts.Add(new(DiscoveryStrings.Fact_Mac, NetworkTopology.FormatMac(known.Mac)));
+            }
             node.Uplink = new TopologyLink(null, 0, false, null, null, TopologyLevel.Normal, null, true);
             root.Node.Children.Add(node);
         }

@@ -64,6 +64,20 @@ public class TopologyTests
             n => n.Source is SnmpDevice { Address: "192.168.1.50" } || n.Source is NetworkPeer p && p.Addresses.Contains("192.168.1.50"));
     }
 
+    [Fact]
+    public void ADeviceThatDidNotAnswerSnmpKeepsItsAddressMacAndMaker()
+    {
+        var snapshot = Snapshot();
+        var now = DateTimeOffset.UtcNow;
+        var nas = new NetworkPeer("peer/5", "eth0", "eth0", ["192.168.1.5"], "00:11:32:00:00:05", null, NeighborState.Reachable, now, now, true, "arp", []);
+        SnmpDevice Asked(string address, string? error) => new(address, address, null, null, null, null, [], [], [], [], error);
+        var roots = NetworkMap.Build(snapshot with { Peers = [.. snapshot.Peers, nas], Snmp = [Asked("192.168.1.1", null), Asked("192.168.1.5", "timeout")] }, "pc");
+
+        var node = Assert.Single(roots.SelectMany(r => r.DescendantsAndSelf()), n => n.Facts.Any(f => f.Label == DiscoveryStrings.Fact_Mac && f.Value == "00:11:32:00:00:05"));
+        Assert.Contains(node.Facts, f => f.Label == DiscoveryStrings.Fact_Address && f.Value == "192.168.1.5");
+        Assert.Contains(node.Facts, f => f.Label == DiscoveryStrings.Fact_Manufacturer && f.Value.StartsWith("Synology"));
+    }
+
     private static System.Text.Json.Nodes.JsonNode JsonNode(string text) => System.Text.Json.Nodes.JsonNode.Parse(text)!;
 }
 
