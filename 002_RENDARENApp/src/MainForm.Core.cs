@@ -141,10 +141,12 @@ public partial class MainForm
     private static bool ServedByModule(ToolKind kind) => kind is not (ToolKind.Mmc or ToolKind.Shell or ToolKind.Applet
         or ToolKind.Executable or ToolKind.Settings or ToolKind.ManagedApplication or ToolKind.Folder);
 
-    /// <summary>A module's tools are there, except a console whose file is not: ToolAvailability says what it needs.</summary>
+    /// <summary>A module's tools are there, except a catalog console whose file is not: ToolAvailability says what it needs.
+    /// A console file the user names goes to the console, which says when it cannot load it.</summary>
     private ToolAvailability Availability(ToolEntry tool)
     {
-        if (providers.ContainsKey(tool.Id) && (tool.Kind != ToolKind.Mmc || File.Exists(ToolAvailability.ResolvePath(tool)))) return new(true, "");
+        if (providers.ContainsKey(tool.Id) && (tool.Kind != ToolKind.Mmc || !ToolCatalog.All.Any(entry => entry.Id == tool.Id)
+            || File.Exists(ToolAvailability.ResolvePath(tool)))) return new(true, "");
         if (!availability.TryGetValue(tool.Id, out var result)) availability[tool.Id] = result = ToolAvailability.Inspect(tool);
         return result;
     }

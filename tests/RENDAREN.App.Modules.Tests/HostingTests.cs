@@ -43,6 +43,18 @@ public sealed class HostingTests
     });
 
     [Fact]
+    public void A_console_file_the_user_names_that_is_not_there_reaches_the_console_which_says_it_could_not_load_it() => Ui.Run(() =>
+    {
+        var answers = new Answers();
+        using var scope = RendarenExecution.Use(answers);
+        using var form = Ui.Start();
+        var missing = Path.Combine(Path.GetTempPath(), "rendaren-" + Guid.NewGuid().ToString("N") + ".msc");
+        form.OpenConsole(missing, "");
+        Assert.StartsWith("Could not load " + missing, Assert.Single(answers.Told));
+        Assert.Equal(Path.GetFileNameWithoutExtension(missing), Ui.Find<TabControl>(form, "tabs").SelectedTab.Text);
+    });
+
+    [Fact]
     public void A_missing_rsat_console_offers_its_component_and_a_declined_offer_installs_nothing() => Ui.Run(() =>
     {
         using var scope = RendarenExecution.Use(new Answers());
