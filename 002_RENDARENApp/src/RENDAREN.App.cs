@@ -19,7 +19,9 @@ static class ConsoleForwarding {
              !args[0].EndsWith(".mmcx", StringComparison.OrdinalIgnoreCase)))
             return false;
         path = args[0];
-        var rest = SkipToken(SkipToken(Environment.CommandLine));
+        // The console's arguments follow its file, wherever it stands (after --gui, say).
+        var rest = Environment.CommandLine;
+        for (var skip = Array.IndexOf(Environment.GetCommandLineArgs(), path); skip >= 0; skip--) rest = SkipToken(rest);
         arguments = rest.Trim();
         return true;
     }

@@ -204,6 +204,22 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
+    public void AConsoleFileStartedAfterGuiForwardsTheArgumentsThatFollowTheFile() => OnSta(() =>
+    {
+        var console = Path.Combine(dir, "view.msc");
+        File.WriteAllText(console, "");
+        using var form = Start();
+        string? forwarded = null;
+        ConsoleForwarding.Listen(form, (_, arguments) => forwarded = arguments);
+        var exe = Path.Combine(AppContext.BaseDirectory, "RENDAREN.App.exe");
+        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" --gui \"{console}\" --trace") { UseShellExecute = false })!;
+        Until(() => process.HasExited);
+        if (!process.HasExited) process.Kill();
+        Until(() => forwarded is not null);
+        Assert.Equal("--trace", forwarded);
+    });
+
+    [Fact]
     public void LicenceGateBlocksARequiredDistribution()
     {
         var copy = Directory.CreateDirectory(Path.Combine(dir, "app")).FullName;
