@@ -19,7 +19,7 @@ internal sealed partial class MainForm : Form
     private readonly ListView _list = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
     private readonly ActionPane _actions = new() { Dock = DockStyle.Right, Width = 200 };
     private readonly Splitter _treeSplitter = new() { Dock = DockStyle.Left }, _actionsSplitter = new() { Dock = DockStyle.Right };
-    private readonly LinkLabel _link = new() { Dock = DockStyle.Top, Visible = false, AutoSize = true };
+    private readonly LinkLabel _link = new() { Dock = DockStyle.Top, Visible = false, AutoEllipsis = true, UseMnemonic = false };
     private readonly StatusStrip _status = new();
     private readonly ToolStripStatusLabel _statusText = new();
     private readonly MenuStrip _menu = new();
@@ -225,7 +225,7 @@ internal sealed partial class MainForm : Form
         _page.LoadError += (_, e) =>
         {
             if (e.Frame.IsMain && e.ErrorCode != CefErrorCode.Aborted)
-                BeginInvoke(new Action(() => _statusText.Text = string.Format(Strings.MainForm_CouldNotLoad, e.FailedUrl, e.ErrorText)));
+                BeginInvoke(new Action(() => _statusText.Text = string.Format(Strings.MainForm_CouldNotLoad, e.FailedUrl, e.ErrorText).Replace("&", "&&")));
         };
         Controls.Add(_page);
         _page.BringToFront();

@@ -162,6 +162,28 @@ public sealed class MmcJobsTests : IDisposable
     }
 
     [Fact]
+    public void PackingAConsoleMountedTwiceWritesItOnceAndBothMountsOpenFromThePackage()
+    {
+        using (var console = CreateConsole()) console.Save(Path.Combine(folder, "main.msc"));
+        using (var other = new MmcConsole())
+        {
+            other.Add(SnapInSession.Create(other, Info(BuiltInSnapIns.FolderClsid), Stream(other, BuiltInSnapIns.FolderClsid, "Extra", null)), null);
+            other.Save(Path.Combine(folder, "extra.msc"));
+        }
+        XNamespace ns = MmcxDocument.Ns;
+        XElement Mount(string path, params XElement[] items) => new(ns + "Mount", new XAttribute("Source", "extra.msc"), new XAttribute("Part", "extra.msc"),
+            new XAttribute("ParentPath", path), new XElement(ns + "Parent", items));
+        new XDocument(new XElement(ns + "MMCX", new XElement(ns + "Console", new XAttribute("Part", "main.msc")),
+            Mount("/Console Root/Tools", new XElement(ns + "Item")), Mount("/Console Root"))).Save(Path.Combine(folder, "content.mxl"));
+        string package = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "alone")).FullName, "tools.mmcx");
+        MmcxDocument.Pack(Path.Combine(folder, "content.mxl"), package);
+
+        using var opened = MmcConsole.Open(package);
+        Assert.Equal("Tools=(Docs=http://localhost/docs();Extra=());Extra=()", Describe(opened.Roots));
+        Assert.Empty(opened.LostMounts);
+    }
+
+    [Fact]
     public void LinkNodeShowsItsPageThroughTheBrowser() => Ui.Run(() =>
     {
         string path = Path.Combine(folder, "tools.msc");
@@ -178,6 +200,27 @@ public sealed class MmcJobsTests : IDisposable
         Assert.Contains(CefSharp.WinForms.ChromiumWebBrowser.UnavailableText, Controls(form).OfType<StatusStrip>().Single().Items[0].Text);
         tree.SelectedNode = tree.Nodes[0];
         Assert.Empty(Controls(form).OfType<CefSharp.WinForms.ChromiumWebBrowser>());
+    });
+
+    [Fact]
+    public void LinkAddressShowsAsItIsWithinTheResultPane() => Ui.Run(() =>
+    {
+        string url = "http://localhost/admin?section=admin&tab=2&filter=" + new string('x', 90), path = Path.Combine(folder, "admin.msc");
+        using (var console = new MmcConsole())
+        {
+            console.Add(SnapInSession.Create(console, Info(BuiltInSnapIns.LinkClsid), Stream(console, BuiltInSnapIns.LinkClsid, "Admin", url)), null);
+            console.Save(path);
+        }
+        using var form = new MainForm(path);
+        form.Show();
+        var tree = Controls(form).OfType<TreeView>().Single();
+        tree.SelectedNode = tree.Nodes[0].Nodes[0];
+        Application.DoEvents();
+        var link = Controls(form).OfType<LinkLabel>().Single();
+        Assert.False(link.UseMnemonic);
+        Assert.InRange(link.Right, 0, Controls(form).OfType<RENDAREN.MMC.Forms.ActionPane>().Single().Left);
+        // A status item takes "&&" for one "&" (it has no UseMnemonic).
+        Assert.Contains(url.Replace("&", "&&"), Controls(form).OfType<StatusStrip>().Single().Items[0].Text);
     });
 
     [Fact]

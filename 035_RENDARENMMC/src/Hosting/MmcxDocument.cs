@@ -245,9 +245,8 @@ internal sealed class MmcxDocument
         using var package = Package.Open(packagePath, FileMode.Create, FileAccess.ReadWrite);
 
         // Every referenced part is a file relative to content.mxl's folder.
-        foreach (var attr in xml.Descendants().Attributes("Part"))
+        foreach (var partName in xml.Descendants().Attributes("Part").Select(a => NormalizePartPath(a.Value)).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var partName = NormalizePartPath(attr.Value);
             var file = ResolveContainedPath(dir, partName);
             var contentType = partName.EndsWith(".msc", StringComparison.OrdinalIgnoreCase)
                 ? ConsoleContentType
