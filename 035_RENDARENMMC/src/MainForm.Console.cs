@@ -20,6 +20,8 @@ internal sealed partial class MainForm
     private int _sortColumn = -1;
     private bool _sortDescending;
     private ActionPaneSection[] _nodeActions = [];
+    /// <summary>The shown list's console and column set (its snap-in and node type), under which the console file keeps its columns' widths and order.</summary>
+    private (MmcConsole Console, Guid Snapin, byte[] Id)? _columnSet;
 
     private void JoinSnapInConsole()
     {
@@ -142,10 +144,12 @@ internal sealed partial class MainForm
 
     /// <summary>
     /// Fills the result list: the selected node's scope children, then the items its snap-in inserted (or its FX view's
-    /// rows), under the snap-in's columns, or under Name and Description when it inserted none.
+    /// rows), under the snap-in's columns, or under Name and Description when it inserted none; at the widths and in the order
+    /// the console keeps for the node's column set.
     /// </summary>
     private void FillResults()
     {
+        RememberColumns();
         var selected = _tree.SelectedNode;
         var session = (selected?.Tag as ScopeNode)?.Session;
         List<(string Title, int Format, int Width)>? columns = session?.Columns is { Count: > 0 } own ? own
@@ -170,6 +174,18 @@ internal sealed partial class MainForm
         if (_fxView?.Message is { } body) _list.Items.Add(body.BodyText);
         _list.EndUpdate();
         for (int i = 0; i < shown.Count; i++) MmcColumnWidth.Apply(_list.Columns[i], shown[i].Width);
+        _columnSet = selected?.Tag is ScopeNode scope && ((scope.Session.ComponentData as BuiltInSnapIn)?.NodeType ?? NodeType(scope)) is { } type ? (_console, scope.Session.Info.Clsid, type.ToByteArray()) : null;
+        if (_columnSet is { } set && _console.Columns.TryGetValue(MscColumnSettings.KeyOf(set.Snapin, set.Id), out var saved) && saved.Columns.Select(c => c.Index).OrderBy(i => i).SequenceEqual(Enumerable.Range(0, shown.Count)))
+            for (int p = 0; p < saved.Columns.Count; p++) { var header = _list.Columns[saved.Columns[p].Index]; header.Width = saved.Columns[p].Width; header.DisplayIndex = p; }
+    }
+
+    /// <summary>Keeps the shown list's column widths and display order in the console that showed it, for its file.</summary>
+    private void RememberColumns()
+    {
+        if (_columnSet is not { } set) return;
+        var columns = _list.Columns.Cast<ColumnHeader>().OrderBy(c => c.DisplayIndex).Select(c => new MscColumn(c.Index, c.Width, c.TextAlign.ToString())).ToList();
+        string key = MscColumnSettings.KeyOf(set.Snapin, set.Id);
+        set.Console.Columns[key] = set.Console.Columns.TryGetValue(key, out var saved) ? saved with { Columns = columns } : new(set.Snapin, set.Id, 0, columns, null, false);
     }
 
     /// <summary>An FX node's own result view, created on the snap-in's worker: a hosted control fills the result pane, a list or message fills the list.</summary>

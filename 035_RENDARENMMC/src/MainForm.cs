@@ -136,6 +136,7 @@ internal sealed partial class MainForm : Form
     internal void SaveTo(string path, bool embed = true)
     {
         if (ConsoleSaveTargets.IsInWindowsDirectory(path)) { RendarenMessageBox.Show(this, Strings.MainForm_SaveIntoWindowsRefused, Text); return; }
+        RememberColumns();
         try { _console.Save(path, embed, CurrentView(), TopLevel ? CurrentFrame() : null); _statusText.Text = string.Format(Strings.MainForm_WasSaved, Path.GetFileName(path)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
         { RendarenMessageBox.Show(this, string.Format(Strings.MainForm_CouldNotWrite, path, e.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }

@@ -206,6 +206,31 @@ public sealed class MmcJobsTests : IDisposable
     });
 
     [Fact]
+    public void SavedColumnsAreAppliedOnOpenAndADraggedWidthIsSaved() => Ui.Run(() =>
+    {
+        string path = Path.Combine(folder, "columns.msc"), saved = Path.Combine(folder, "saved.msc");
+        using (var console = CreateConsole())
+        {
+            // The Folder list's column set: Description first at 150, then Name at 90.
+            var columns = new MscColumnSettings(BuiltInSnapIns.FolderClsid, ((BuiltInSnapIn)console.Roots[0].Session.ComponentData!).NodeType.ToByteArray(), 0, [new MscColumn(1, 150, "Left"), new MscColumn(0, 90, "Left")], null, false);
+            MscFileWriter.Write(path, console.ToFile(new MscViewState(console.BookmarkFor(console.Roots[0]), 180, true, "Report", false)) with { Columns = [columns] });
+        }
+        (int, int)[] Shown(MainForm form) => Controls(form).OfType<ListView>().Single().Columns.Cast<ColumnHeader>().Select(c => (c.DisplayIndex, c.Width)).ToArray();
+        using (var form = new MainForm(path))
+        {
+            form.Show();
+            Application.DoEvents();
+            Assert.Equal([(1, 90), (0, 150)], Shown(form));
+            Controls(form).OfType<ListView>().Single().Columns[0].Width = 210;   // the user drags Name wider
+            form.SaveTo(saved);
+        }
+        using var reopened = new MainForm(saved);
+        reopened.Show();
+        Application.DoEvents();
+        Assert.Equal([(1, 210), (0, 150)], Shown(reopened));
+    });
+
+    [Fact]
     public void ConsoleNamingAnUnknownSnapInReportsItAndKeepsItsState()
     {
         string path = Path.Combine(folder, "native.msc");

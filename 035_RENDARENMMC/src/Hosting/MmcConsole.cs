@@ -14,6 +14,8 @@ internal sealed partial class MmcConsole : IDisposable
     public string RootName { get; set; } = Strings.MainForm_ConsoleRoot;
     public ConsoleStringTable StringTable { get; private set; } = new();
     public MscConsoleFile? File { get; private set; }
+    /// <summary>The result lists' column widths and order by <see cref="MscColumnSettings.Key"/>: the file's, then those the window shows.</summary>
+    public Dictionary<string, MscColumnSettings> Columns { get; } = [];
     public MmcxDocument? Content { get; private set; }
     public string? FilePath { get; private set; }
     /// <summary>Snap-ins that could not be loaded, with the reason.</summary>
@@ -65,6 +67,7 @@ internal sealed partial class MmcConsole : IDisposable
         File = file;
         StringTable = file.StringTable ?? new ConsoleStringTable();
         RootName = file.RootName;
+        foreach (var columns in file.Columns) Columns[columns.Key] = columns;
         foreach (var entry in file.SnapIns) Roots.Add(CreateNode(entry, null));
     }
 
@@ -132,8 +135,8 @@ internal sealed partial class MmcConsole : IDisposable
     {
         var entries = Roots.Where(n => n.Mount == null).Select(Entry).ToList();
         return File is { } file
-            ? file with { SnapIns = entries, StringTable = StringTable, RootName = RootName, View = view ?? file.View, Frame = frame ?? file.Frame }
-            : new MscConsoleFile(entries) { StringTable = StringTable, RootName = RootName, View = view, Frame = frame };
+            ? file with { SnapIns = entries, StringTable = StringTable, RootName = RootName, View = view ?? file.View, Frame = frame ?? file.Frame, Columns = [.. Columns.Values] }
+            : new MscConsoleFile(entries) { StringTable = StringTable, RootName = RootName, View = view, Frame = frame, Columns = [.. Columns.Values] };
     }
 
     /// <summary>A node as the console file saves it; mounted consoles below it are saved in their own files.</summary>
