@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Reflection;
 using RENDAREN.MMC.Hosting;
 using Xunit;
@@ -83,5 +84,44 @@ public sealed class FxHostingTests : IDisposable
         status.Status.ProcessResponse("done");
         Assert.False(status.Status.IsCancelSignaled);
         Assert.Equal("done", stub.GetType().GetField("_IRequestStatus_ProcessResponse_arg0", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(stub));
+    }
+
+    public sealed class FxNode(string name)
+    {
+        public string DisplayName => name;
+        internal int Id => name.Length;
+        public ObservableCollection<FxNode> Children { get; } = [];
+    }
+
+    public sealed class FxListView
+    {
+        public List<object> Columns { get; } = [];
+        public ObservableCollection<FxNode> ResultNodes { get; } = [];
+    }
+
+    [Fact]
+    public void NodesASnapInAddsAfterTheHostReadItsCollectionsReachTheWindowsEvents()
+    {
+        var root = new FxNode("Root");
+        var view = new FxListView();
+        var changed = new List<object>();
+        Action<object> seen = changed.Add;
+        FxSnapInHost.ScopeNodeChildrenChanged += seen;
+        FxSnapInHost.ResultNodesChanged += seen;
+        try
+        {
+            Assert.Empty(FxSnapInHost.GetChildren(root));
+            Assert.Empty(FxSnapInHost.ExtractListViewData(view).Rows);
+
+            root.Children.Add(new FxNode("Logs"));
+            Assert.Same(root, Assert.Single(changed.Distinct()));
+            view.ResultNodes.Add(new FxNode("Entry"));
+            Assert.Equal(new object[] { root, view }, changed.Distinct());
+        }
+        finally
+        {
+            FxSnapInHost.ScopeNodeChildrenChanged -= seen;
+            FxSnapInHost.ResultNodesChanged -= seen;
+        }
     }
 }

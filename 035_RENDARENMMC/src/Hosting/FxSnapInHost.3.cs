@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -38,7 +39,7 @@ internal static partial class FxSnapInHost
     /// <see cref="HorizontalAlignment.Left"/>, width to <c>-1</c>.
     /// </summary>
     /// <remarks>Must be called on the snap-in's own worker thread.</remarks>
-    private static FxListViewData ExtractListViewData(object view)
+    internal static FxListViewData ExtractListViewData(object view)
     {
         PropertyInfo columnsProperty = view.GetType().GetProperty("Columns");
         PropertyInfo resultNodesProperty = view.GetType().GetProperty("ResultNodes");
@@ -47,6 +48,7 @@ internal static partial class FxSnapInHost
         {
             return null;
         }
+        WatchCollection(resultNodes, () => ResultNodesChanged?.Invoke(view));
 
         List<FxListViewColumn> columns = [];
         foreach (object rawColumn in rawColumns)
@@ -394,6 +396,7 @@ internal static partial class FxSnapInHost
     public static IReadOnlyList<object> GetChildren(object scopeNode)
     {
         object collection = scopeNode.GetType().GetProperty("Children").GetValue(scopeNode);
+        WatchCollection(collection, () => ScopeNodeChildrenChanged?.Invoke(scopeNode));
         var children = new List<object>();
         foreach (object child in (System.Collections.IEnumerable)collection)
         {
@@ -402,6 +405,22 @@ internal static partial class FxSnapInHost
 
         return children;
     }
+
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, Action> WatchedCollections = new();
+
+    /// <summary>
+    /// Runs <paramref name="changed"/> whenever the snap-in's <paramref name="collection"/> raises one of its events (its
+    /// change notices), once per collection, so nodes added or removed after the host read them reach the window.
+    /// </summary>
+    private static void WatchCollection(object collection, Action changed) => WatchedCollections.GetValue(collection, c =>
+    {
+        foreach (EventInfo e in c.GetType().GetEvents(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+        {
+            var parameters = e.EventHandlerType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
+            e.GetAddMethod(nonPublic: true).Invoke(c, [Expression.Lambda(e.EventHandlerType, Expression.Invoke(Expression.Constant(changed)), parameters).Compile()]);
+        }
+        return changed;
+    });
 
     /// <summary>
     /// The node's own raw <c>ImageIndex</c>, an index into the snap-in's own image strips (see
