@@ -34,6 +34,7 @@ internal sealed partial class MainForm
             session.Sort(e.Column, _sortDescending ? 1u : 0u, 0);
         };
         _list.SelectedIndexChanged += (_, _) => ShowResultActions();
+        _list.ItemActivate += (_, _) => { if (_list.SelectedItems.Count == 1 && _list.SelectedItems[0].Tag is ResultRow row) row.Session.RunDefaultVerb(row); };
         _list.MouseUp += (_, e) => { if (e.Button == MouseButtons.Right && _fxOwner != null && _fxView != null && _list.GetItemAt(e.X, e.Y) == null) FxSnapInHost.ShowContextMenu(_fxOwner, Cursor.Position); };
         LocationChanged += (_, _) => FxWorkerThread.HostWindowBounds = Bounds;
         SizeChanged += (_, _) => FxWorkerThread.HostWindowBounds = Bounds;
@@ -117,6 +118,11 @@ internal sealed partial class MainForm
     internal bool IsSelected(ResultRow row) => _list.SelectedItems.Cast<ListViewItem>().Any(i => i.Tag == row);
     internal void SelectRow(ResultRow row, bool selected) { foreach (ListViewItem item in _list.Items) if (item.Tag == row) item.Selected = selected; }
     internal View ResultView { get => _list.View; set => _list.View = value; }
+    internal MMC_RESULT_VIEW_STYLE ResultStyle
+    {
+        get => (_list.MultiSelect ? 0 : MMC_RESULT_VIEW_STYLE.MMC_SINGLESEL) | (_list.HideSelection ? 0 : MMC_RESULT_VIEW_STYLE.MMC_SHOWSELALWAYS) | (_list.HeaderStyle == ColumnHeaderStyle.Clickable ? 0 : MMC_RESULT_VIEW_STYLE.MMC_NOSORTHEADER);
+        set { _list.MultiSelect = (value & MMC_RESULT_VIEW_STYLE.MMC_SINGLESEL) == 0; _list.HideSelection = (value & MMC_RESULT_VIEW_STYLE.MMC_SHOWSELALWAYS) == 0; _list.HeaderStyle = (value & MMC_RESULT_VIEW_STYLE.MMC_NOSORTHEADER) == 0 ? ColumnHeaderStyle.Clickable : ColumnHeaderStyle.Nonclickable; }
+    }
 
     internal void ShowToolbar(ToolStrip strip, bool show)
     {
@@ -131,6 +137,7 @@ internal sealed partial class MainForm
     {
         if (_shown != null && _shown != scope?.Session) _shown.ShowResults(null);
         _shown = scope?.Session;
+        ResultStyle = 0;   // each node's view sets its own style (IResultData.ModifyViewStyle)
         CloseFxView();
         if (scope?.Session is { UnavailableReason: null } session)
         {

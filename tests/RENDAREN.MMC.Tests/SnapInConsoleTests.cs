@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.InteropServices;
 using RENDAREN.MMC.Hosting;
 using RENDAREN.MMC.Interop;
@@ -113,6 +114,39 @@ public sealed class SnapInConsoleTests
         Assert.Equal((MMC_NOTIFY_TYPE.MMCN_SHOW, false), snapIn.View.Events[0]);
         Assert.Equal(["Name", "Description"], list.Columns.Cast<ColumnHeader>().Select(c => c.Text));
         Assert.Equal("", Rows());
+    });
+
+    /// <summary>The console window on the test snap-in, with Alpha's result items shown.</summary>
+    static (TestSnapIn, ListView) ShowAlpha(MainForm form)
+    {
+        var snapIn = new TestSnapIn();
+        form.Console.Add(SnapInSession.Start(form.Console, new SnapInInfo { Clsid = Guid.NewGuid(), Name = "Test" }, snapIn, null), null);
+        form.FillTree();
+        form.Show();
+        var tree = Descendants(form).OfType<TreeView>().Single();
+        tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes[0];
+        return (snapIn, Descendants(form).OfType<ListView>().Single());
+    }
+
+    [Fact]
+    public void TheViewStyleASnapInSetsReachesTheResultList() => Ui.Run(() =>
+    {
+        using var form = new MainForm(null);
+        var (snapIn, list) = ShowAlpha(form);
+        snapIn.View.Results.ModifyViewStyle(MMC_RESULT_VIEW_STYLE.MMC_SINGLESEL | MMC_RESULT_VIEW_STYLE.MMC_NOSORTHEADER, 0);
+        Assert.False(list.MultiSelect);
+        Assert.Equal(ColumnHeaderStyle.Nonclickable, list.HeaderStyle);
+    });
+
+    [Fact]
+    public void ActivatingAResultItemRunsTheDefaultVerb() => Ui.Run(() =>
+    {
+        using var form = new MainForm(null);
+        var (snapIn, list) = ShowAlpha(form);
+        ((IConsoleVerb)snapIn.View.Results).SetDefaultVerb(MMC_CONSOLE_VERB.MMC_VERB_DELETE);
+        list.Items.Cast<ListViewItem>().Single(i => i.Text == "file10.txt").Selected = true;
+        typeof(ListView).GetMethod("OnItemActivate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(list, [EventArgs.Empty]);   // double-click or Enter
+        Assert.Equal((MMC_NOTIFY_TYPE.MMCN_DELETE, false), snapIn.View.Events.Last());
     });
 
     static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));

@@ -82,7 +82,7 @@ internal sealed partial class SnapInSession : IConsole3, IConsoleNameSpace2, IRe
     public void ShowResults(ScopeNode? node)
     {
         if (Shown is { } last) { Notify(true, last, MMC_NOTIFY_TYPE.MMCN_SHOW, 0, last.Id); SelectForToolbars(last, false); }
-        Rows.Clear(); Columns.Clear(); _verbs.Clear();
+        Rows.Clear(); Columns.Clear(); _verbs.Clear(); _defaultVerb = MMC_CONSOLE_VERB.MMC_VERB_NONE;
         Shown = node;
         if (node == null || Component == null) return;
         WithPointer<IImageList>(ResultImages, images => Notify(true, node, MMC_NOTIFY_TYPE.MMCN_ADD_IMAGES, images, node.Id));
@@ -110,6 +110,16 @@ internal sealed partial class SnapInSession : IConsole3, IConsoleNameSpace2, IRe
     {
         if (verb == MMC_CONSOLE_VERB.MMC_VERB_REFRESH && Fx != null && node.FxNode is { } fxNode) FxSnapInHost.RefreshScopeNode(Fx, fxNode);
         else if (VerbEnabled(verb)) Notify(true, node, verb == MMC_CONSOLE_VERB.MMC_VERB_DELETE ? MMC_NOTIFY_TYPE.MMCN_DELETE : MMC_NOTIFY_TYPE.MMCN_REFRESH, 0, 0);
+    }
+
+    /// <summary>Double-click or Enter on a result item: the view gets the default verb's notification (MMCN_DELETE, MMCN_REFRESH), else MMCN_DBLCLICK, with the item's data object.</summary>
+    public void RunDefaultVerb(ResultRow row)
+    {
+        if (Component is not { } component) return;
+        component.QueryDataObject(row.Cookie, DATA_OBJECT_TYPES.CCT_RESULT, out var data);
+        var @event = _defaultVerb switch { MMC_CONSOLE_VERB.MMC_VERB_DELETE => MMC_NOTIFY_TYPE.MMCN_DELETE, MMC_CONSOLE_VERB.MMC_VERB_REFRESH => MMC_NOTIFY_TYPE.MMCN_REFRESH, _ => MMC_NOTIFY_TYPE.MMCN_DBLCLICK };
+        try { component.Notify(data, @event, IntPtr.Zero, IntPtr.Zero); }
+        catch (COMException e) { SnapInDiagnostics.Trace($"SnapInSession: {@event} to '{Info.Name}' failed: {e.Message}"); }
     }
 
     /// <summary>Asks the view for help on the node (MMCN_CONTEXTHELP); true when the snap-in showed a topic (IDisplayHelp).</summary>
@@ -295,7 +305,7 @@ internal sealed partial class SnapInSession : IConsole3, IConsoleNameSpace2, IRe
         if (((uAdd | uRemove) & LVIS_SELECTED) != 0) _console.Window?.SelectRow(itemID == 0 ? Rows[nIndex] : Row(itemID), (uAdd & LVIS_SELECTED) != 0);
     }
 
-    public void ModifyViewStyle(int add, int remove) { }   // the result list keeps the console's style
+    public void ModifyViewStyle(MMC_RESULT_VIEW_STYLE add, MMC_RESULT_VIEW_STYLE remove) { if (_console.Window != null) _console.Window.ResultStyle = _console.Window.ResultStyle & ~remove | add; }
     public void SetViewMode(int lViewMode) { if (_console.Window != null) _console.Window.ResultView = lViewMode is >= 0 and <= 3 ? (View)lViewMode : View.Details; }
     public void GetViewMode(out int lViewMode) => lViewMode = (int)(_console.Window?.ResultView ?? View.Details);
     public void UpdateItem(nint itemID) { Row(itemID); ResultsChanged(); }

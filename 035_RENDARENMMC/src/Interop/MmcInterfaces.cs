@@ -33,6 +33,9 @@ namespace RENDAREN.MMC.Interop
         MMC_VIEW_OPTIONS_USEFONTLINKING = 0x20, MMC_VIEW_OPTIONS_EXCLUDE_SCOPE_ITEMS_FROM_LIST = 0x40, MMC_VIEW_OPTIONS_LEXICAL_SORT = 0x80,
     }
 
+    [Flags]
+    internal enum MMC_RESULT_VIEW_STYLE { MMC_SINGLESEL = 0x1, MMC_SHOWSELALWAYS = 0x2, MMC_NOSORTHEADER = 0x4, MMC_ENSUREFOCUSVISIBLE = 0x8 }
+
     [StructLayout(LayoutKind.Sequential)]
     internal struct SCOPEDATAITEM
     {
@@ -132,7 +135,7 @@ namespace RENDAREN.MMC.Interop
         void GetItem(ref RESULTDATAITEM item);
         void GetNextItem(ref RESULTDATAITEM item);
         void ModifyItemState(int nIndex, nint itemID, uint uAdd, uint uRemove);
-        void ModifyViewStyle(int add, int remove);
+        void ModifyViewStyle(MMC_RESULT_VIEW_STYLE add, MMC_RESULT_VIEW_STYLE remove);
         void SetViewMode(int lViewMode);
         void GetViewMode(out int lViewMode);
         void UpdateItem(nint itemID);
