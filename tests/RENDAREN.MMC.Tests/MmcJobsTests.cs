@@ -34,6 +34,15 @@ public sealed class MmcJobsTests : IDisposable
         return console;
     }
 
+    /// <summary>main.msc (<see cref="CreateConsole"/>) in the folder, and a console of one Folder node, Extra, at <paramref name="extra"/>, to mount.</summary>
+    void SaveMainAndExtra(string extra)
+    {
+        using (var console = CreateConsole()) console.Save(Path.Combine(folder, "main.msc"));
+        using var other = new MmcConsole();
+        other.Add(SnapInSession.Create(other, Info(BuiltInSnapIns.FolderClsid), Stream(other, BuiltInSnapIns.FolderClsid, "Extra", null)), null);
+        other.Save(extra);
+    }
+
     static string Describe(IEnumerable<ScopeNode> nodes) =>
         string.Join(";", nodes.Select(n => n.DisplayName + "=" + n.Session.ResultViewType + "(" + Describe(n.Children) + ")"));
 
@@ -113,12 +122,7 @@ public sealed class MmcJobsTests : IDisposable
     [Fact]
     public void MountedConsolesJoinUnderTheirParentNode()
     {
-        using (var console = CreateConsole()) console.Save(Path.Combine(folder, "main.msc"));
-        using (var other = new MmcConsole())
-        {
-            other.Add(SnapInSession.Create(other, Info(BuiltInSnapIns.FolderClsid), Stream(other, BuiltInSnapIns.FolderClsid, "Extra", null)), null);
-            other.Save(Path.Combine(folder, "other.msc"));
-        }
+        SaveMainAndExtra(Path.Combine(folder, "other.msc"));
         XNamespace ns = MmcxDocument.Ns;
         XElement Mount(string path) => new(ns + "Mount", new XAttribute("Source", "other.msc"), new XAttribute("ParentPath", path), new XElement(ns + "Parent", new XElement(ns + "Item")));
         new XDocument(new XElement(ns + "MMCX", new XElement(ns + "Console", new XAttribute("Source", "main.msc")),
@@ -137,12 +141,7 @@ public sealed class MmcJobsTests : IDisposable
     [Fact]
     public void PackedMountIsReadFromThePackageAndAMissingOneIsLost()
     {
-        using (var console = CreateConsole()) console.Save(Path.Combine(folder, "main.msc"));
-        using (var other = new MmcConsole())
-        {
-            other.Add(SnapInSession.Create(other, Info(BuiltInSnapIns.FolderClsid), Stream(other, BuiltInSnapIns.FolderClsid, "Extra", null)), null);
-            other.Save(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "mounted")).FullName, "extra.msc"));
-        }
+        SaveMainAndExtra(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "mounted")).FullName, "extra.msc"));
         XNamespace ns = MmcxDocument.Ns;
         XElement Mount(string source, string? part) => new(ns + "Mount", new XAttribute("Source", source), part == null ? null : new XAttribute("Part", part),
             new XAttribute("ParentPath", "/Console Root/Tools"), new XElement(ns + "Parent", new XElement(ns + "Item")));
@@ -164,12 +163,7 @@ public sealed class MmcJobsTests : IDisposable
     [Fact]
     public void PackingAConsoleMountedTwiceWritesItOnceAndBothMountsOpenFromThePackage()
     {
-        using (var console = CreateConsole()) console.Save(Path.Combine(folder, "main.msc"));
-        using (var other = new MmcConsole())
-        {
-            other.Add(SnapInSession.Create(other, Info(BuiltInSnapIns.FolderClsid), Stream(other, BuiltInSnapIns.FolderClsid, "Extra", null)), null);
-            other.Save(Path.Combine(folder, "extra.msc"));
-        }
+        SaveMainAndExtra(Path.Combine(folder, "extra.msc"));
         XNamespace ns = MmcxDocument.Ns;
         XElement Mount(string path, params XElement[] items) => new(ns + "Mount", new XAttribute("Source", "extra.msc"), new XAttribute("Part", "extra.msc"),
             new XAttribute("ParentPath", path), new XElement(ns + "Parent", items));
