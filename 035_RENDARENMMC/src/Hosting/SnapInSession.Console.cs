@@ -112,13 +112,12 @@ internal sealed partial class SnapInSession : IConsole3, IConsoleNameSpace2, IRe
         else if (VerbEnabled(verb)) Notify(true, node, verb == MMC_CONSOLE_VERB.MMC_VERB_DELETE ? MMC_NOTIFY_TYPE.MMCN_DELETE : MMC_NOTIFY_TYPE.MMCN_REFRESH, 0, 0);
     }
 
-    /// <summary>Double-click or Enter on a result item: the view gets the default verb's notification (MMCN_DELETE, MMCN_REFRESH), else MMCN_DBLCLICK, with the item's data object.</summary>
+    /// <summary>Double-click or Enter on a result item: the view gets the default verb's notification (MMCN_DELETE, MMCN_REFRESH), else MMCN_DBLCLICK, with the item's data object; a COM error is traced.</summary>
     public void RunDefaultVerb(ResultRow row)
     {
         if (Component is not { } component) return;
-        component.QueryDataObject(row.Cookie, DATA_OBJECT_TYPES.CCT_RESULT, out var data);
         var @event = _defaultVerb switch { MMC_CONSOLE_VERB.MMC_VERB_DELETE => MMC_NOTIFY_TYPE.MMCN_DELETE, MMC_CONSOLE_VERB.MMC_VERB_REFRESH => MMC_NOTIFY_TYPE.MMCN_REFRESH, _ => MMC_NOTIFY_TYPE.MMCN_DBLCLICK };
-        try { component.Notify(data, @event, IntPtr.Zero, IntPtr.Zero); }
+        try { component.QueryDataObject(row.Cookie, DATA_OBJECT_TYPES.CCT_RESULT, out var data); component.Notify(data, @event, IntPtr.Zero, IntPtr.Zero); }
         catch (COMException e) { SnapInDiagnostics.Trace($"SnapInSession: {@event} to '{Info.Name}' failed: {e.Message}"); }
     }
 
