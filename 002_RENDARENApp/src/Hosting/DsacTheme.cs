@@ -100,6 +100,7 @@ internal sealed class DsacTheme : IDisposable
         lock (root.secondaryThemes)
         {
             if (root.disposed) return;
+            seed = root.palette;
             theme = new DsacTheme(root.application, window, seed, secondary: true);
             root.secondaryThemes.Add(theme);
         }
@@ -774,6 +775,8 @@ internal sealed class DsacTheme : IDisposable
         {
             disposed = true;
             descriptor.RemoveValueChanged(element, Changed);
+            if (applied is not null && ReferenceEquals(element.GetValue(Property), applied))
+                element.SetCurrentValue(Property, Original);
         }
     }
 }
