@@ -280,6 +280,7 @@ internal sealed partial class ServerManagerSession
                 if (!process.HasExited) process.Kill();
         }
         catch (Exception exception) when (exception is IOException or InvalidOperationException) { }
+        process.Dispose();
         Process = null;
         Child = 0;
         Ready = false;
