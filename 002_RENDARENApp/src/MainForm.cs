@@ -151,7 +151,11 @@ public partial class MainForm : RendarenChromeForm
         try
         {
             foreach (Control existing in cards.Controls.Cast<Control>().ToArray())
+            {
+                var headingFont = existing.Tag as string == "heading" ? existing.Font : null;
                 existing.Dispose();
+                headingFont?.Dispose();
+            }
             var filtered = Tools;
             if (topicFilter.SelectedItem is Choice topic && !string.IsNullOrEmpty(topic.Key))
                 filtered = filtered.Where(t => string.Equals(TopicOf(t), topic.Key, StringComparison.CurrentCultureIgnoreCase));
@@ -286,6 +290,7 @@ public partial class MainForm : RendarenChromeForm
                     tileMenu.Items.Add(Strings.Menu_RemoveCustomTool, null, (_, _) => RemoveCustomTool(tool, true));
                 RendarenMenuLayout.Apply(tileMenu, SuitePalette.For(dark));
                 card.ContextMenuStrip = tileMenu;
+                card.Disposed += (_, _) => tileMenu.Dispose();
                 cards.Controls.Add(card);
             }
             if (cards.Controls.Count == 0)
