@@ -49,7 +49,9 @@ public partial class MainForm
 
     private static ToolCard MakeCard(string title, string description, string symbol, Action action)
     {
-        var card = new ToolCard { Title = title, Description = description, Symbol = symbol, Font = new Font("Segoe UI", 10f) };
+        var font = new Font("Segoe UI", 10f);
+        var card = new ToolCard { Title = title, Description = description, Symbol = symbol, Font = font };
+        card.Disposed += (_, _) => font.Dispose();
         card.Click += (_, _) => action();
         return card;
     }
