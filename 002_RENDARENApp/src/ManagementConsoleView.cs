@@ -297,6 +297,7 @@ sealed class ManagementConsoleView : UserControl
         {
             RendarenErrorDialog.Show(FindForm(), Strings.ManagementConsole_Name,
                 Strings.ManagementConsole_StoreUnreadable, exception);
+            createKey.Enabled = false;
         }
         ShowOrganisation();
         ShowCustomers();
@@ -456,7 +457,16 @@ sealed class ManagementConsoleView : UserControl
         };
         if (dialog.ShowDialog(FindForm()) is not DialogResult.OK)
             return;
-        File.WriteAllText(dialog.FileName, data.PublicKey);
+        try
+        {
+            File.WriteAllText(dialog.FileName, data.PublicKey);
+        }
+        catch (Exception exception) when (exception is IOException
+            or UnauthorizedAccessException)
+        {
+            RendarenErrorDialog.Show(FindForm(), savePublicKey.Text,
+                Strings.ManagementConsole_StoreUnwritable, exception);
+        }
     }
 
     /// <summary>Installs the certificate the vendor's toolkit minted. It names
@@ -593,8 +603,18 @@ sealed class ManagementConsoleView : UserControl
             Filter = Strings.ManagementConsole_BackupFilter
                 + " (*.cpsissuer)|*.cpsissuer"
         };
-        if (dialog.ShowDialog(FindForm()) is DialogResult.OK)
+        if (dialog.ShowDialog(FindForm()) is not DialogResult.OK)
+            return;
+        try
+        {
             File.WriteAllBytes(dialog.FileName, ManagementIssuer.Backup(data, password));
+        }
+        catch (Exception exception) when (exception is IOException
+            or UnauthorizedAccessException)
+        {
+            RendarenErrorDialog.Show(FindForm(), backup.Text,
+                Strings.ManagementConsole_StoreUnwritable, exception);
+        }
     }
 
     /// <summary>Replaces the organisation, customers and all, with what the

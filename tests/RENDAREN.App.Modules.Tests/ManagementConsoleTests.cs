@@ -34,6 +34,19 @@ public sealed class ManagementConsoleTests : IDisposable
     });
 
     [Fact]
+    public void Console_does_not_save_over_a_store_it_cannot_read() => Ui.Run(() =>
+    {
+        string path = Path.Combine(directory, "issuer.dat");
+        File.WriteAllText(path, "not an issuer store");
+        var answers = new Answers();
+        using var scope = RendarenExecution.Use(answers);
+        using var host = Ui.Host(new ManagementConsoleView(path));
+        Button(host, Strings.ManagementConsole_CreateKey).PerformClick();
+        Assert.Equal("not an issuer store", File.ReadAllText(path));
+        Assert.True(Button(host, Strings.ManagementConsole_Restore).Enabled);
+    });
+
+    [Fact]
     public void Console_refuses_a_certificate_whose_signature_is_too_short() => Ui.Run(() =>
     {
         string path = Path.Combine(directory, "issuer.dat"), file = Path.Combine(directory, "bad.cpscertificate");
