@@ -33,7 +33,7 @@ internal sealed class SupportDraft(SupportRequest request){
         IRendarenObjectProvider? provider=providers.FirstOrDefault(p=>p.TypeId.Equals(request.Target.Type,StringComparison.OrdinalIgnoreCase));
         string version=snapshot is not null?VersionOf(typeof(RendarenObjectSnapshot)):provider is null?"unknown":VersionOf(provider.GetType());
         if(snapshot is null && !request.Imported){
-            if(!string.Equals(request.Finding?.Computer,Environment.MachineName,StringComparison.OrdinalIgnoreCase))reason="local-target-not-confirmed";
+            if(!string.Equals(request.Finding?.Computer??request.Target.Source,Environment.MachineName,StringComparison.OrdinalIgnoreCase))reason="local-target-not-confirmed";
             else if(provider is null)reason="provider-not-available";
             else try{snapshot=await Task.Run(()=>provider.Inspect(request.Target),token).WaitAsync(TimeSpan.FromSeconds(20),token).ConfigureAwait(false);capturedAt=DateTimeOffset.UtcNow;if(snapshot is null)reason="object-not-available";}
             catch(OperationCanceledException){throw;}catch(Exception ex) when(ex is not OutOfMemoryException){reason=ex is TimeoutException?"provider-timeout":"provider-failed";}
