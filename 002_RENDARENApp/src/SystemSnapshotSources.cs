@@ -113,6 +113,7 @@ internal static class SystemSnapshotSources
         foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
             foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
             {
+                if (hive == RegistryHive.CurrentUser && view == RegistryView.Registry32) continue;
                 try
                 {
                     using var baseKey = RegistryKey.OpenBaseKey(hive, view);
