@@ -37,6 +37,8 @@ internal sealed class ThreadObjectProvider : IRendarenObjectProvider
         if (reference.Type != TypeId || parts.Length != 2
             || !int.TryParse(parts[0], out var pid) || !int.TryParse(parts[1], out var tid))
             return null;
+        try
+        {
         using var process = Process.GetProcessById(pid);
         foreach (ProcessThread thread in process.Threads)
         {
@@ -61,6 +63,12 @@ internal sealed class ThreadObjectProvider : IRendarenObjectProvider
                         process.ProcessName, Environment.MachineName))
                 });
             }
+        }
+        }
+        catch (Exception error) when (error is ArgumentException or InvalidOperationException
+            or Win32Exception)
+        {
+            return null;
         }
         return null;
     }

@@ -44,6 +44,16 @@ public sealed class InspectorTests
         Assert.Contains("broken", Ui.Find<RendarenResultTable>(inspector, "inspectorResults").Notice);
     });
 
+    [Fact]
+    public void A_thread_whose_process_is_gone_is_reported_as_not_available() => Ui.Run(() =>
+    {
+        var inspector = new ObjectInspectorView(() => [new ThreadObjectProvider()], _ => { });
+        using var host = Ui.Host(inspector);
+        inspector.Inspect(new("thread", int.MaxValue + "/1", "gone", Environment.MachineName));
+        Assert.Null(inspector.Current);
+        Assert.Equal(Strings.Inspector_NotAvailable, Ui.Find<RendarenResultTable>(inspector, "inspectorObject").Notice);
+    });
+
     sealed class FailingProvider : IRendarenObjectProvider
     {
         public string TypeId => "broken";
