@@ -377,6 +377,7 @@ namespace RENDAREN.VendorHost.Legacy
                     bridge.SendNavigation(options.ProbeNavigation, selected);
                 }
 
+                window.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { }));
                 var probeSucceeded = handle != IntPtr.Zero && surface.Content.IsLoaded;
                 Console.WriteLine(probeSucceeded
                     ? "RENDAREN_VENDORHOST_LEGACY_PROBE=SUCCESS"
