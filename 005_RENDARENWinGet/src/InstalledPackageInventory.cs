@@ -50,6 +50,7 @@ internal sealed partial class InstalledPackageInventory
                      : new[] { RegistryView.Registry32 })
         {
             token.ThrowIfCancellationRequested();
+            if (hive == RegistryHive.CurrentUser && view == RegistryView.Registry32 && Environment.Is64BitOperatingSystem) continue;
             try
             {
                 using var root = RegistryKey.OpenBaseKey(hive, view);

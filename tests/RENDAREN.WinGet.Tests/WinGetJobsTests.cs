@@ -148,6 +148,9 @@ public sealed class WinGetJobsTests : IDisposable
             Assert.Equal((1536L * 1024, new DateTime(2025, 1, 2), folder, "User"),
                 (enriched.LocalFacts!.EstimatedBytes, enriched.LocalFacts.ReportedDate!.Value.Date, enriched.LocalFacts.Location, enriched.LocalFacts.Scope));
             Assert.Null(InstalledPackageInventory.Read(CancellationToken.None).Enrich(Package("Vendor.App", "App")).LocalFacts);
+            var byProductCode = InstalledPackageInventory.Read(CancellationToken.None).Enrich(
+                Package("Vendor.App", "App", update: true) with { InstalledId = code });
+            Assert.Equal((1536L * 1024, "User"), (byProductCode.LocalFacts!.EstimatedBytes!.Value, byProductCode.LocalFacts.Scope));
         }
         finally { Registry.CurrentUser.DeleteSubKeyTree(uninstall + "\\" + code); }
 
