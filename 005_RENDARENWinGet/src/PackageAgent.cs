@@ -71,7 +71,7 @@ public static class PackageAgent
     {
         WinGetPlatform.DemandSupported();
         lock (SessionLock)
-            return session ??= new Session();
+            return sessionLeases > 0 ? (session ??= new Session()) : (session ?? new Session());
     }
 
     /// <summary>True when the COM SDK is currently connected to a RENDAREN session instead of using a short-lived one.</summary>
