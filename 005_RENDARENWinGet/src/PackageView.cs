@@ -243,7 +243,7 @@ public partial class PackageView : UserControl, IPaletteAware
     public async Task LoadInstalledAsync(bool selectUpdates = false)
     {
         if (running != null || IsDisposed) return;
-        CancellationTokenSource cts = new(TimeSpan.FromMinutes(2));
+        using CancellationTokenSource cts = new(TimeSpan.FromMinutes(2));
         running = cts; SetBusy(true);
         summary.Text = Strings.Summary_Loading;
         try
