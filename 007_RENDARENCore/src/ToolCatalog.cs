@@ -159,7 +159,7 @@ public static class ToolCatalog
                 "users" => "accounts-access",
                 "devices" => "hardware-printing",
                 "programs" or "winget" => "apps-programs",
-                _ => "windows-maintenance",
+                _ => string.IsNullOrEmpty(tool.Group) ? "windows-maintenance" : tool.Group,
             },
             Keywords = tool.Id == "ad" ? "AD LDAP domain users computers" :
                 tool.Id == "network" ? "adapter NIC IP" : tool.Keywords,

@@ -21,6 +21,15 @@ public class ToolCatalogTests
     }
 
     [Fact]
+    public void Base_tools_keep_the_group_they_were_given()
+    {
+        string Group(string id) => ToolCatalog.All.Single(t => t.Id == id).Group;
+        Assert.Equal(("hardware-printing", "diagnostics", "troubleshooting", "troubleshooting"),
+            (Group("display"), Group("system-history"), Group("health"), Group("check-storage")));
+        Assert.Equal(("windows-maintenance", "diagnostics"), (Group("power"), Group("services")));
+    }
+
+    [Fact]
     public void Search_needs_every_word_across_texts_and_keywords()
     {
         var dhcp = ToolCatalog.All.Single(t => t.Id == "dhcp");
