@@ -23,6 +23,7 @@ public sealed class UserSettings
         {
             if (!File.Exists(FilePath)) return CreateDistributionDefault();
             UserSettings s = JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(FilePath)) ?? CreateDistributionDefault();
+            s.Theme ??= CreateDistributionDefault().Theme;
             if (s.Theme.Equals("com.oem.rendaren.hardware.rog", StringComparison.OrdinalIgnoreCase)
                 || s.Theme.Equals("com.example.rendaren.json-dark", StringComparison.OrdinalIgnoreCase))
                 s.Theme = "System";

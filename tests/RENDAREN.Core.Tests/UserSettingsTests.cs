@@ -30,6 +30,10 @@ public class UserSettingsTests
             Assert.Empty(UserSettings.Load().Favorites);
             File.WriteAllText(path, "{\"Theme\":\"com.example.rendaren.json-dark\"}");
             Assert.Equal("System", UserSettings.Load().Theme);
+            File.WriteAllText(path, "{\"Theme\":null,\"Favorites\":[\"dhcp\"]}");
+            var withoutTheme = UserSettings.Load();
+            Assert.Equal("System", withoutTheme.Theme);
+            Assert.Equal(["dhcp"], withoutTheme.Favorites);
         }
         finally
         {
