@@ -63,7 +63,7 @@ public partial class DisplayView : UserControl, IPaletteAware
         rotation.Items.AddRange([T("Landscape"),T("Portrait"),T("LandscapeFlipped"),T("PortraitFlipped")]);
         refresh.Click+=async(_,_)=>{if(ConfirmDiscard())await ReloadAsync();};
         identify.Click+=(_,_)=>{try{Identify();}catch(Exception ex){ShowError(ex);}};
-        discard.Click+=(_,_)=>SetState(state);
+        discard.Click+=async(_,_)=>{if(stale)await ReloadAsync();else SetState(state);};
         apply.Click+=async(_,_)=>await ApplyAsync();
         arrangeMenu.Items.Add(T("Extend"),null,async(_,_)=>await ApplyAsync("extend"));
         arrangeMenu.Items.Add(T("Clone"),null,async(_,_)=>await ApplyAsync("clone"));

@@ -65,6 +65,29 @@ public sealed class DisplayTests
         window.Dispose();
     });
 
+    [Fact]
+    public void DiscardAfterTheDisplaysChangedShowsTheNewLayout() => Ui(() =>
+    {
+        var display = new FakeDisplay();
+        var (window, view) = Open(new DisplayView(display, new DisplayPreviewClient(display)));
+        var diagram = Find<RendarenMonitorLayout>(view, "monitorArrangement");
+        var message = Find<Label>(view, "displayMessage");
+        var x = Find<RendarenNumericUpDown>(view, "positionX");
+        PumpUntil(() => diagram.SelectedMonitorId == "A" && x.Enabled);
+        diagram.SelectedMonitorId = "B";
+        x.Value = 1000;
+        // The displays change while the edit is pending: B now sits left of A.
+        display.State = display.State with { Monitors = display.State.Monitors.Select(m => m.Id == "B" ? m with { X = -1280 } : m).ToArray() };
+        ((System.Windows.Forms.Timer)typeof(DisplayView).GetField("refreshTimer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(view)!).Start();
+        PumpUntil(() => message.Text == DisplayTexts.Get("Error_Stale"));
+        Find<RendarenToolbarButton>(view, "discardDisplay").PerformClick();
+        PumpUntil(() => message.Text != DisplayTexts.Get("Error_Stale") && x.Enabled);
+        diagram.SelectedMonitorId = "B";
+        Assert.Equal(-1280, x.Value);
+        Assert.False(view.HasChanges);
+        window.Dispose();
+    });
+
     static IEnumerable<Button> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c)).OfType<Button>();
 
     [Fact]
