@@ -61,9 +61,9 @@ public sealed class BleAdvertisement
 	public List<String> Protocols { get; } = new();
 
 	// Bit 0x01 means limited discoverable and 0x02 means general discoverable.
-	public Boolean LeLimitedDiscoverable => (this.Flags & 0x01) != 0;
+	public Boolean LeLimitedDiscoverable => ((this.Flags ?? 0) & 0x01) != 0;
 
-	public Boolean LeGeneralDiscoverable => (this.Flags & 0x02) != 0;
+	public Boolean LeGeneralDiscoverable => ((this.Flags ?? 0) & 0x02) != 0;
 
 	public Boolean ClassicSupported => ((Byte?)this.Flags & 0x04) == 0;
 
