@@ -332,20 +332,20 @@ public static class BluetoothInventory
 
                 // The version fields are only taken when the buffer's manufacturer and subversion
                 // match the radio information.
-                const int HeaderSize = 292;
+                const int HeaderSize = 293;
                 if (returned < HeaderSize)
                 {
                     return;
                 }
-                if (BitConverter.ToUInt16(local, 287) != radioInfo.manufacturer ||
-                    BitConverter.ToUInt16(local, 289) != radioInfo.lmpSubversion)
+                if (BitConverter.ToUInt16(local, 288) != radioInfo.manufacturer ||
+                    BitConverter.ToUInt16(local, 290) != radioInfo.lmpSubversion)
                 {
                     return;
                 }
 
                 info.HciRevision = BitConverter.ToUInt16(local, 276);
                 info.HciVersion = local[278];
-                info.LmpVersion = local[291];
+                info.LmpVersion = local[292];
             }
             finally
             {
@@ -481,7 +481,7 @@ public static class BluetoothInventory
             var mode = le.ConnectionStatus == BluetoothConnectionStatus.Connected
                 ? BluetoothCacheMode.Uncached
                 : BluetoothCacheMode.Cached;
-            var services = await le.GetGattServicesAsync(BluetoothCacheMode.Cached);
+            var services = await le.GetGattServicesAsync(mode);
             if (services.Status != GattCommunicationStatus.Success)
             {
                 return;
