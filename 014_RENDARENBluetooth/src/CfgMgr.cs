@@ -32,7 +32,7 @@ internal static class CfgMgr
     private const uint DEVPROP_TYPE_FILETIME = 0x10;
     private const uint DEVPROP_TYPE_BOOLEAN = 0x11;
     private const uint DEVPROP_TYPE_STRING = 0x12;
-    private const uint DEVPROP_TYPE_STRING_LIST = 0x1002;
+    private const uint DEVPROP_TYPE_STRING_LIST = 0x2012;
 
     [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)]
     private static extern int CM_Locate_DevNodeW(out uint devInst, string deviceId, uint flags);
