@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using RENDAREN.Cli;
 using RENDAREN.Licensing;
@@ -55,7 +56,14 @@ internal static class Program
             Width = 1200,
             Height = 780,
         };
-        form.Icon = Icon.FromHandle(BluetoothIcons.CreateIcon(32).GetHicon());
+        using var iconImage = BluetoothIcons.CreateIcon(32);
+        var iconHandle = iconImage.GetHicon();
+        using (var borrowedIcon = Icon.FromHandle(iconHandle))
+        {
+            form.Icon = (Icon)borrowedIcon.Clone();
+        }
+        if (OperatingSystem.IsWindows()) DestroyIcon(iconHandle);
+        using var formIcon = form.Icon;
         var view = new BluetoothView
         {
             Dock = DockStyle.Fill,
@@ -81,6 +89,9 @@ internal static class Program
         RendarenApplication.Run(form);
         return 0;
     }
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr hIcon);
 
     private static int Export(string path, int scanSeconds)
     {
