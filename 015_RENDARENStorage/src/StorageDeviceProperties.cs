@@ -27,7 +27,7 @@ internal static class StorageDeviceProperties
             using var device = CreateFile(@"\\.\PhysicalDrive" + number, GenericRead, ShareRead | ShareWrite,
                                           IntPtr.Zero, OpenExisting, 0, IntPtr.Zero);
             if (device.IsInvalid) return (null, null);
-            return (QueryBoolDescriptor(device, 8), QueryBoolDescriptor(device, 7));
+            return (QueryBoolDescriptor(device, 7), QueryBoolDescriptor(device, 8));
         }
         catch { return (null, null); }
     }
