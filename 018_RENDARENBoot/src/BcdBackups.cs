@@ -26,7 +26,12 @@ public static class BcdBackups
     {
         System.IO.Directory.CreateDirectory(Folder);
         var patch = store is MemoryBcdStore ? ".json" : ".bcd";
-        var file = System.IO.Path.Combine(Folder, $"bcd-{DateTime.Now:yyyyMMdd-HHmmss}{patch}");
+        var stamp = $"bcd-{DateTime.Now:yyyyMMdd-HHmmss}";
+        var file = System.IO.Path.Combine(Folder, $"{stamp}{patch}");
+        for (var n = 1; System.IO.File.Exists(file); n++)
+        {
+            file = System.IO.Path.Combine(Folder, $"{stamp}_{n}{patch}");
+        }
         store.Export(file);
 
         foreach (var extra in new System.IO.DirectoryInfo(Folder)

@@ -106,6 +106,27 @@ public sealed class BootJobsTests : IDisposable
     }
 
     [Fact]
+    public void Backups_TakenInTheSameSecondAreBothKept()
+    {
+        var previous = Environment.GetEnvironmentVariable("RENDAREN_BOOT_BACKUP_PATH");
+        Environment.SetEnvironmentVariable("RENDAREN_BOOT_BACKUP_PATH", Path.Combine(folder, "backups"));
+        try
+        {
+            var store = new MemoryBcdStore(Sample());
+            var first = BcdBackups.Create(store);
+            store.SetElement(BcdIds.BootMgr, BcdElements.Timeout, new BcdInteger(5));
+            var second = BcdBackups.Create(store);
+            Assert.NotEqual(first, second);
+            Assert.Equal(30UL, BcdSnapshot.Load(first).Timeout);
+            Assert.Equal(5UL, BcdSnapshot.Load(second).Timeout);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RENDAREN_BOOT_BACKUP_PATH", previous);
+        }
+    }
+
+    [Fact]
     public void Session_ProtectsRunningAndSystemEntriesAndMovesTheDefault()
     {
         var session = new BcdSession(Sample());
