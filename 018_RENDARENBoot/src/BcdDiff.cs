@@ -179,7 +179,7 @@ public sealed class BcdDiff
                 if (BcdValue.Same(mine, theirs))
                     continue;
 
-                DiffKind kind = mine is null ? DiffKind.ElementAdded : theirs is null ? DiffKind.ElementRemoved : DiffKind.ElementChanged;
+                DiffKind kind = mine is null ? DiffKind.ElementRemoved : theirs is null ? DiffKind.ElementAdded : DiffKind.ElementChanged;
                 // The displayed archive text is formatted from the unmapped value against the
                 // archive snapshot, so any references it contains resolve in the store they came
                 // from.
