@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace RENDAREN.Boot;
 
@@ -117,5 +118,6 @@ public static class BcdFormat
     };
 
     /// <summary>A value as a bcdedit command line takes it — quoted because it stays one argument.</summary>
-    public static string Quote(string text) => "\"" + text.Replace("\"", "\\\"") + "\"";
+    public static string Quote(string text) =>
+        "\"" + Regex.Replace(Regex.Replace(text, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\"";
 }
