@@ -20,6 +20,7 @@ namespace RENDAREN.Boot
     /// alias shown in place of its id; a copy of a pending copy records the earlier copy's source.
     /// </summary>
     readonly Dictionary<string, (string Source, string Alias)> copies = new(System.StringComparer.OrdinalIgnoreCase);
+    int copyNumber;
     /// <summary>
     /// Ids of objects built from scratch in this session; Changes diffs them against an empty
     /// entry, so every element they hold becomes a set change.
@@ -142,9 +143,9 @@ namespace RENDAREN.Boot
       // against the earlier copy's own source.
       var root   = copies.TryGetValue(sourceId, out var c) ? c.Source : sourceId;
       var id     = BcdIds.NewId();
-      // Count is read before the new key is stored, so the first copy gets number 1 in its
-      // placeholder.
-      copies[id] = (root, "{" + string.Format(Strings.Copy_Placeholder, copies.Count + 1) + "}");
+      // The number only grows, so the first copy gets number 1 in its placeholder and no two
+      // copies share one.
+      copies[id] = (root, "{" + string.Format(Strings.Copy_Placeholder, ++copyNumber) + "}");
       // The clone carries the source's current elements; because Changes diffs the copy against
       // the source's original form, edits made to the source in this session reappear as set
       // changes on the copy.
@@ -285,10 +286,11 @@ namespace RENDAREN.Boot
       foreach (var entry in Working.Entries.Where(e => copies.ContainsKey(e.Id)))
         changes.Add(new CopyEntryChange(entry.Id, copies[entry.Id].Source));
       foreach (var entry in Working.Entries) {
-        // A created entry is compared with an empty entry of its type, a copy with its source's
-        // original form, and any other entry with its original self.
-        var baseline = created.Contains(entry.Id) ? new BcdEntry { Id = entry.Id, Type = entry.Type }
-                                                   : Original.Find(copies.TryGetValue(entry.Id, out var s) ? s.Source : entry.Id);
+        // A created entry, or a copy of one, is compared with an empty entry of its type, any other
+        // copy with its source's original form, and any other entry with its original self.
+        var source   = copies.TryGetValue(entry.Id, out var s) ? s.Source : entry.Id;
+        var baseline = created.Contains(source) ? new BcdEntry { Id = entry.Id, Type = entry.Type }
+                                                 : Original.Find(source);
         // An entry with no baseline yields no element changes.
         if (baseline == null) continue;
         // Keys from both sides are merged, so an element present on one side only is still seen,

@@ -106,6 +106,24 @@ public sealed class BootJobsTests : IDisposable
     }
 
     [Fact]
+    public void Copies_KeepTheirOwnPlaceholdersAndACopyOfANewEntryIsWrittenWhole()
+    {
+        var store = new MemoryBcdStore(Sample());
+        var session = new BcdSession(store.Read());
+        var first = session.Copy(Win10, "First copy");
+        var second = session.Copy(Win10, "Second copy");
+        session.Delete(first);
+        var third = session.Copy(Win10, "Third copy");
+        Assert.NotEqual(session.Alias(second), session.Alias(third));
+
+        var windows = session.CreateWindows("New Windows", new BcdDevice(2) { Path = @"\Device\HarddiskVolume3" });
+        session.Copy(windows, "New Windows copy");
+        session.Apply(store);
+        var copy = Assert.Single(store.Read().Entries, e => e.Description == "New Windows copy");
+        Assert.Equal(new BcdString(@"\Windows\system32\winload.efi"), copy[BcdElements.ApplicationPath]);
+    }
+
+    [Fact]
     public void Backups_TakenInTheSameSecondAreBothKept()
     {
         var previous = Environment.GetEnvironmentVariable("RENDAREN_BOOT_BACKUP_PATH");
