@@ -158,7 +158,7 @@ sealed class RepairsDialog : RendarenDialog {
             pick.Visible = item is { Repair.Item2.Repair.Options: not null } && choose != null;
         }
         pick.Click += (_, _) => {
-            if (commands.SelectedItem is Item { Repair.Item2.Repair: { Options: not null } repair } && choose != null)
+            if ((commands.SelectedItem ?? changes.SelectedItem) is Item { Repair.Item2.Repair: { Options: not null } repair } && choose != null)
                 choose(repair);
         };
         changes.SelectedIndexChanged += (_, _) => {
