@@ -16,6 +16,9 @@ static class Program
     [DllImport("kernel32.dll")]
     static extern bool AttachConsole(int processId);
 
+    [DllImport("user32.dll")]
+    static extern bool DestroyIcon(IntPtr icon);
+
     [STAThread]
     static int Main(string[] args)
     {
@@ -58,12 +61,15 @@ static class Program
         }
 
         using var icon = BootView.CreateIcon(32);
+        var iconHandle = icon.GetHicon();
+        using var windowIcon = (System.Drawing.Icon)System.Drawing.Icon.FromHandle(iconHandle).Clone();
+        if (OperatingSystem.IsWindows()) DestroyIcon(iconHandle);
         using var form = new RendarenStandaloneForm
         {
             Text = $"RENDAREN.Boot – {Strings.Tool_Name}",
             Width = 1280,
             Height = 800,
-            Icon = System.Drawing.Icon.FromHandle(icon.GetHicon())
+            Icon = windowIcon
         };
 
         var view = new BootView { Dock = System.Windows.Forms.DockStyle.Fill };
