@@ -52,7 +52,9 @@ internal static class Program
         // ein Server und wartete auf eine Anmeldung, die er nicht zeigen kann.
         if (args is [var a2, ..] && a2 == "--export" && !RendarenPermissions.IsAllowed(RENDAREN.Management.RendarenPermission.Module("rendaren.usb")))
         {
-            // The process ends here with no output and no window.
+            // The process ends here with a message on stderr, a nonzero exit code and no window.
+            Console.Error.WriteLine("Module rendaren.usb is not permitted; export skipped.");
+            Environment.ExitCode = 78; // EX_CONFIG, as for a blocked licence
             return;
         }
 
