@@ -73,7 +73,8 @@ public static class UsbIds
   {
     lock (Gate)
     {
-      var (v, ver) = Parse(() => File.OpenRead(path), path);
+      var (v, ver) = Parse(() => File.OpenRead(path), path, quiet: false);
+      if (v.Count == 0) throw new InvalidDataException($"{path} holds no usb.ids vendor records.");
       (vendors, version) = (v, ver);
     }
   }
@@ -91,15 +92,18 @@ public static class UsbIds
       lock (Gate)
       {
         if (vendors is not null) return vendors;
-        if (Locations.FirstOrDefault(File.Exists) is not { } path)
+        if (Locations.FirstOrDefault(File.Exists) is { } path)
         {
-          //Fall back to the copy embedded in the assembly
-          var (v, ver) = Parse(() => typeof(UsbIds).Assembly.GetManifestResourceStream(BundledResource) ?? throw new FileNotFoundException(BundledResource), BundledResource);
-          (vendors, version) = (v, ver);
-          return vendors;
+          var (bySrc, versionSrc) = Parse(() => File.OpenRead(path), path);
+          if (bySrc.Count > 0)
+          {
+            (vendors, version) = (bySrc, versionSrc);
+            return vendors;
+          }
         }
-        var (bySrc, versionSrc) = Parse(() => File.OpenRead(path), path);
-        (vendors, version) = (bySrc, versionSrc);
+        //Fall back to the copy embedded in the assembly
+        var (v, ver) = Parse(() => typeof(UsbIds).Assembly.GetManifestResourceStream(BundledResource) ?? throw new FileNotFoundException(BundledResource), BundledResource);
+        (vendors, version) = (v, ver);
         return vendors;
       }
     }
@@ -108,7 +112,7 @@ public static class UsbIds
   //The format: `xxxx  Vendor` lines at the left margin, each followed by its `\txxxx  Product` lines; deeper-indented
   //lines and `#` comments are skipped, and reading stops at the first `C ` class record.  A `.gz` name is
   //decompressed on the way in.
-  private static (Dictionary<ushort, (string Name, Dictionary<ushort, string> Products)>, string?) Parse(Func<Stream> open, string name)
+  private static (Dictionary<ushort, (string Name, Dictionary<ushort, string> Products)>, string?) Parse(Func<Stream> open, string name, bool quiet = true)
   {
     var vendorsInFile = new Dictionary<ushort, (string, Dictionary<ushort, string>)>();
     string? fileVersion = null;
@@ -134,7 +138,7 @@ public static class UsbIds
         }
       }
     }
-    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) { }
+    catch (Exception ex) when (quiet && ex is IOException or UnauthorizedAccessException or InvalidDataException) { }
     return (vendorsInFile, vendorsInFile.Count > 0 ? fileVersion : null);
   }
 
