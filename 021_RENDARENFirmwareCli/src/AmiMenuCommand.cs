@@ -25,37 +25,46 @@ internal static class AmiMenuCommand
             return 2;
         }
 
-        var workDir = Path.GetFullPath(Option(args, "--work-dir") ??
+        var explicitWorkDir = Option(args, "--work-dir");
+        var workDir = Path.GetFullPath(explicitWorkDir ??
                                        Path.Combine(Path.GetTempPath(), "rendaren-ami-menu-" + Guid.NewGuid().ToString("N")));
         var outputPath = Path.GetFullPath(Option(args, "--output") ?? "ami-menu.json");
-        FirmwareImageEvidence.Analyze(imagePath, workDir);
-        var extracted = AmiMenuExtraction.Analyze(Path.Combine(workDir, "segments"));
-        var imageSha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(imagePath)));
-        Write(outputPath, new
+        try
         {
-            image = imagePath,
-            image_sha256 = imageSha256,
-            status = extracted.Status,
-            setup_data = extracted.SetupData is null
-                ? null
-                : new { path = extracted.SetupData.Value.Path, sha256 = extracted.SetupData.Value.Sha256 },
-            menu_sources = extracted.MenuSources
-                .Select(x => new { path = x.Path, sha256 = x.Sha256 }),
-            coincidental = extracted.Coincidental,
-            rejected = extracted.Rejected,
-            report = extracted.Report
-        });
-        if (extracted.Report is null)
-        {
-            Console.WriteLine("setupdata status: " + extracted.Status + "; no association report. " + outputPath);
-            return extracted.Status is "NotObserved" ? 3 : 4;
-        }
+            FirmwareImageEvidence.Analyze(imagePath, workDir);
+            var extracted = AmiMenuExtraction.Analyze(Path.Combine(workDir, "segments"));
+            var imageSha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(imagePath)));
+            Write(outputPath, new
+            {
+                image = imagePath,
+                image_sha256 = imageSha256,
+                status = extracted.Status,
+                setup_data = extracted.SetupData is null
+                    ? null
+                    : new { path = extracted.SetupData.Value.Path, sha256 = extracted.SetupData.Value.Sha256 },
+                menu_sources = extracted.MenuSources
+                    .Select(x => new { path = x.Path, sha256 = x.Sha256 }),
+                coincidental = extracted.Coincidental,
+                rejected = extracted.Rejected,
+                report = extracted.Report
+            });
+            if (extracted.Report is null)
+            {
+                Console.WriteLine("setupdata status: " + extracted.Status + "; no association report. " + outputPath);
+                return extracted.Status is "NotObserved" ? 3 : 4;
+            }
 
-        foreach (var tab in extracted.Report.TopLevelMenu)
-            Console.WriteLine($"{tab.Association,-11} 0x{tab.FormId:X4} {tab.Title} ({tab.Detail})");
-        Console.WriteLine(string.Join("; ", extracted.Report.Counts.Select(x => $"{x.Key}={x.Value}")));
-        Console.WriteLine("AMI menu association report: " + outputPath);
-        return 0;
+            foreach (var tab in extracted.Report.TopLevelMenu)
+                Console.WriteLine($"{tab.Association,-11} 0x{tab.FormId:X4} {tab.Title} ({tab.Detail})");
+            Console.WriteLine(string.Join("; ", extracted.Report.Counts.Select(x => $"{x.Key}={x.Value}")));
+            Console.WriteLine("AMI menu association report: " + outputPath);
+            return 0;
+        }
+        finally
+        {
+            if (explicitWorkDir is null && Directory.Exists(workDir))
+                Directory.Delete(workDir, true);
+        }
     }
 
     private static void Write(string path, object value)

@@ -105,6 +105,23 @@ public sealed class CliTests : IDisposable
     }
 
     [Fact]
+    public void Ami_menu_without_a_work_dir_leaves_no_temporary_folder_behind()
+    {
+        var temp = Directory.CreateDirectory(In("tmp")).FullName;
+        var previous = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", temp);
+        try
+        {
+            Assert.Equal(3, Cli("ami-menu", "image.bin", "--output=plain.json").Code);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", previous);
+        }
+        Assert.Empty(Directory.GetDirectories(temp, "rendaren-ami-menu-*"));
+    }
+
+    [Fact]
     public void Firmware_hii_export_unpacks_the_update_and_takes_the_setup_ffs()
     {
         // The FFS named "Setup" wins over one with more questions; the update is a zip holding the image.
