@@ -38,6 +38,7 @@ internal static class ParserDifferentialCommand
             Console.WriteLine(string.Join("; ", comparison.Counts.Select(x => $"{x.Key}={x.Value}")));
             Console.WriteLine("Parser differential: " + destination);
         }
+        if (Option(args, "--work-dir") is null) Directory.Delete(work, true);
         return status;
     }
 
