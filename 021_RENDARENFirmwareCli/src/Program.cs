@@ -727,7 +727,7 @@ internal partial class Program
                 },
                 completedAt = DateTimeOffset.UtcNow,
             }).ConfigureAwait(false);
-            if (restored)
+            if (verified && restored)
             {
                 File.Delete(statePath);
                 if (File.Exists(journalPath))
@@ -807,9 +807,9 @@ internal partial class Program
                     operation,
                     name,
                     guid = variableGuid,
-                    dataSize = existing.NativeError == 203,
+                    Success = existing.NativeError == 203,
                     existing.NativeError,
-                    attributes = true,
+                    attributes = (string?)null,
                 }));
                 return existing.NativeError == 203 ? 0 : 6;
             }
