@@ -30,7 +30,7 @@ internal sealed class BlockMapPresenter : MapPresenter
 		var maximumRows = Math.Max(0, (size.Height - 2) / 3);
 		for (var i = 0; i < map.Kinds.Count && y < maximumRows; i++)
 		{
-			if (map.KindTotals[i] is 0 && map.Kinds[i].Prominent)
+			if (map.KindTotals[i] is 0 && !map.Kinds[i].Prominent)
 				continue;
 			var label = map.Kinds[i].Label;
 			var width = Math.Min(size.Width, label.Length + 4);
