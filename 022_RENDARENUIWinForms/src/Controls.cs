@@ -173,7 +173,10 @@ public sealed class RendarenResultTable : UserControl, IPaletteAware
         }
         var first = grid.FirstDisplayedScrollingRowIndex;
         var sort = current?.TableName == table.TableName ? current.DefaultView.Sort : "";
-        source = table; source.CaseSensitive = false; source.DefaultView.Sort = sort; grid.DataSource = table.DefaultView;
+        source = table; source.CaseSensitive = false;
+        try { source.DefaultView.Sort = sort; }
+        catch (Exception e) when (e is IndexOutOfRangeException or ArgumentException) { source.DefaultView.Sort = ""; }
+        grid.DataSource = table.DefaultView;
         technical.Text = technicalDetails.Length > 120_000 ? technicalDetails[..120_000] : technicalDetails;
         tabs.SelectedIndex = 0; Filter(); if (first >= 0 && first < grid.Rows.Count) grid.FirstDisplayedScrollingRowIndex = first;
         if (!ReferenceEquals(current, table)) current?.Dispose();

@@ -234,6 +234,30 @@ public sealed class UiTests
     }
 
     [Fact]
+    public void ResultTableShowsANewTableAfterSortingByAColumnItLacks()
+    {
+        var counts = OnSta(() =>
+        {
+            using var results = new RendarenResultTable();
+            var services = new System.Data.DataTable();
+            services.Columns.Add("Name", typeof(string));
+            services.Rows.Add("spooler");
+            results.SetRecords(services);
+            results.RestoreViewState(("", "Name DESC", -1)); // the user sorted by Name
+            var disks = new System.Data.DataTable();
+            disks.Columns.Add("Disk", typeof(string));
+            disks.Rows.Add("sda");
+            disks.Rows.Add("sdb");
+            results.SetRecords(disks);
+            var shown = (results.VisibleRecordCount, results.TotalRecordCount);
+            results.RestoreViewState(("", "Disk ASC", -1));
+            results.ClearRecords();
+            return (shown, results.TotalRecordCount);
+        });
+        Assert.Equal(((2, 2), 0), counts);
+    }
+
+    [Fact]
     public void TreemapTilesCoverTheAreaInProportionToWeight()
     {
         var items = new[] { new RendarenTreemapItem("a", 6, ""), new RendarenTreemapItem("b", 3, ""), new RendarenTreemapItem("c", 1, ""),
