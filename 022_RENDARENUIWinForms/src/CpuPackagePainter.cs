@@ -52,7 +52,7 @@ internal static class CpuPackagePainter
                 var board = new RectangleF(left + (cell - width) / 2f, caption + (available - height) / 2f, width, height);
                 Caption(side == 0 ? UiStrings.Cpu_Front : UiStrings.Cpu_Back, left, 0, palette.Text);
                 DrawPackage(g, board, cpu, c, palette.Surface, side == 1);
-                var style = cpu.ContactStyle switch { CpuContactStyle.LandGrid => "LGA", CpuContactStyle.PinGrid => "PGA", CpuContactStyle.BallGrid => "BGA", CpuContactStyle.EdgeConnector => "Slot", _ => UiStrings.Cpu_UnknownPackage };
+                var style = cpu.ContactStyle switch { CpuContactStyle.LandGrid => "LGA", CpuContactStyle.PinGrid => "PGA", CpuContactStyle.BallGrid or CpuContactStyle.MobileBall => "BGA", CpuContactStyle.EdgeConnector => "Slot", _ => UiStrings.Cpu_UnknownPackage };
                 var modelText = cpu.ModelReference ? UiStrings.Cpu_ModelReference : cpu.Socket;
                 var caption2 = side == 0
                     ? modelText
