@@ -276,8 +276,7 @@ public static class DpiLayout
                 break;
             case TabControl tabs:
                 if (tabs.SizeMode == TabSizeMode.Fixed) tabs.ItemSize = S(tabs.ItemSize, factor);
-                if (tabs.Padding != DefaultTabPadding)
-                    tabs.Padding = new(S(tabs.Padding.X, factor), S(tabs.Padding.Y, factor));
+                tabs.Padding = new(S(tabs.Padding.X, factor), S(tabs.Padding.Y, factor));
                 break;
             case ToolStrip toolStrip:
                 toolStrip.ImageScalingSize = S(toolStrip.ImageScalingSize, factor);
@@ -327,7 +326,7 @@ public static class DpiLayout
                 list.ItemHeight = Row(list.ItemHeight, list.Font, factor);
                 break;
             case TabControl tabs:
-                if (tabs.Padding == DefaultTabPadding)
+                if (!layout && tabs.Padding == DefaultTabPadding)
                     tabs.Padding = new(S(DefaultTabPadding.X, factor), S(DefaultTabPadding.Y, factor));
                 if (GetStyle?.Invoke(tabs, [ControlStyles.UserPaint]) is true)
                     SyncTabFont(tabs);
