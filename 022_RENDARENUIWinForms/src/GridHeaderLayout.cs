@@ -40,7 +40,7 @@ internal static class GridHeaderLayout {
         grid.ColumnAdded += (_, _) => Refit();
         grid.CellStyleContentChanged += (_, e) => {
             if ((e.CellStyleScope & (DataGridViewCellStyleScopes.DataGridView
-                | DataGridViewCellStyleScopes.RowHeaders)) != 0)
+                | DataGridViewCellStyleScopes.ColumnHeaders)) != 0)
                 Refit();
             else if ((e.CellStyleScope & DataGridViewCellStyleScopes.Cell) != 0)
                 foreach (DataGridViewColumn column in grid.Columns)
