@@ -160,9 +160,10 @@ namespace RENDAREN.UI.WinForms
             {
                 if (disposed) return;
                 disposed = true;
-                // List.Remove drops the first equal delegate, so a provider attached twice leaves
+                // The last equal delegate is removed, so a provider attached twice leaves
                 // the stack only after both leases are disposed.
-                scope.Palettes.Remove(palette);
+                var index = scope.Palettes.LastIndexOf(palette);
+                if (index >= 0) scope.Palettes.RemoveAt(index);
                 if (scope.Palettes.Count != 0) return;
                 scope.Dispose();
                 // Clears the thread slot only if it still holds this scope, so an older lease
