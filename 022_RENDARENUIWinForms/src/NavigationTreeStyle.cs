@@ -115,7 +115,7 @@ namespace RENDAREN.UI.WinForms
             // sits 3 pixels to its left.
             var iconLeft = node.Bounds.Left;
             var imageStart = iconLeft;
-            var image = ImageOf(tree, node, selected);
+            using var image = ImageOf(tree, node, selected);
             if (image is not null)
             {
                 var size = tree.ImageList!.ImageSize;
