@@ -19,6 +19,7 @@ internal static class RendarenActionIcons
     (["delete","remove","uninstall","löschen","entfernen","deinstallieren"], LineIcon.Delete),
     (["add","create","hinzufügen","erstellen"], LineIcon.Add),
     (["install","bundle","package","paket"], LineIcon.Package),
+    (["restart"], LineIcon.Power),
     (["start","run","capture","ausführen","erfassen"], LineIcon.Play),
     (["settings","options","advanced","einstellungen","erweitert"], LineIcon.Settings),
     (["properties","details","review","eigenschaften"], LineIcon.Info),
