@@ -137,6 +137,11 @@ public static class RendarenIcons
         return Vectors[key] = frames.FirstOrDefault(IsSvg) is { } svg ? LoadSvg(svg) : null;
     }
 
+    private static bool IsVector(string key)
+    {
+        lock (Gate) return Vector(key) != null;
+    }
+
     /// <summary>
     /// The best native frame: the largest. Vector sources rasterize at 128px rather than an
     /// arbitrary frame size. Bitmaps scale at draw time, like any other resource.
@@ -276,7 +281,7 @@ public static class RendarenIcons
 
     /// <summary>
     /// Draws an icon centered and letterboxed into the given bounds, without stretching. When
-    /// <c>tint</c> is given and <see cref="TintMonochrome"/> is on, the icon is painted in it by
+    /// <c>tint</c> is given and <see cref="TintMonochrome"/> is on, a bitmap icon is painted in it by
     /// masking (pixels become the color, keeping their shape and their alpha); otherwise it is
     /// shown as-is. Returns <c>false</c> when the icon is unavailable.
     /// </summary>
@@ -296,7 +301,7 @@ public static class RendarenIcons
         {
             graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-            if (tint is { } color && TintMonochrome)
+            if (tint is { } color && TintMonochrome && !IsVector(key))
             {
                 var recolor = new ImageAttributes();
                 try
