@@ -24,8 +24,13 @@ public static class RendarenRowAlignment
         private readonly Dictionary<Button, Metrics> metrics = new();
         private bool queued, updating;
 
-        // The button's original minimum height, fixed height and maximum width, in logical pixels.
-        private sealed record Metrics(float MinimumHeight, float FixedHeight, float MaximumWidth);
+        // The button's original minimum height, fixed height, maximum width and vertical margins,
+        // in logical pixels.
+        private sealed record Metrics(float MinimumHeight, float FixedHeight, float MaximumWidth)
+        {
+            public float MarginTop { get; init; }
+            public float MarginBottom { get; init; }
+        }
 
         internal State(FlowLayoutPanel row)
         {
@@ -86,7 +91,11 @@ public static class RendarenRowAlignment
                             metrics.Add(button, original = new Metrics(
                                 button.MinimumSize.Height / scale,
                                 button.AutoSize ? 0 : button.Height / scale,
-                                button.MaximumSize.Width / scale));
+                                button.MaximumSize.Width / scale)
+                            {
+                                MarginTop = button.Margin.Top / scale,
+                                MarginBottom = button.Margin.Bottom / scale
+                            });
                         }
 
                         int columnWidth = Math.Max(
@@ -147,6 +156,22 @@ public static class RendarenRowAlignment
                             if (button.MaximumSize.Width != natural)
                                 button.MaximumSize = new Size(
                                     natural, button.MaximumSize.Height);
+                            int minimum = button.LogicalToDeviceUnits(
+                                (int)Math.Ceiling(original.MinimumHeight));
+                            if (button.MinimumSize.Height != minimum)
+                                button.MinimumSize = new Size(button.MinimumSize.Width, minimum);
+                            if (original.FixedHeight > 0)
+                            {
+                                int fixedHeight = button.LogicalToDeviceUnits(
+                                    (int)Math.Ceiling(original.FixedHeight));
+                                if (button.Height != fixedHeight) button.Height = fixedHeight;
+                            }
+                            var margin = new Padding(
+                                button.Margin.Left,
+                                button.LogicalToDeviceUnits((int)Math.Round(original.MarginTop)),
+                                button.Margin.Right,
+                                button.LogicalToDeviceUnits((int)Math.Round(original.MarginBottom)));
+                            if (button.Margin != margin) button.Margin = margin;
                         }
                 }
 
