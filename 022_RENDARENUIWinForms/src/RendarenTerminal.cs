@@ -834,6 +834,7 @@ public class RendarenTerminal : Control, IPaletteAware
         if (barHot && !barDragging)
         {
             barHot = false;
+            Cursor = Cursors.IBeam;
             Invalidate();
         }
     }
