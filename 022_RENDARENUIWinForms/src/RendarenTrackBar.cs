@@ -145,7 +145,7 @@ public class RendarenTrackBar : TrackBar,IPaletteAware
         using(var path=ThemePainter.RoundedPath(rail,trackSize/2))
             graphics.FillPath(brush,path);
         RectangleF progress=vertical
-            ? RectangleF.FromLTRB(rail.Left,rail.Top,rail.Right,Math.Max(rail.Top+trackSize,center.Y))
+            ? RectangleF.FromLTRB(rail.Left,Math.Min(rail.Bottom-trackSize,center.Y),rail.Right,rail.Bottom)
             : RectangleF.FromLTRB(rail.Left,rail.Top,Math.Max(rail.Left+trackSize,center.X),rail.Bottom);
 
         if(Enabled)
