@@ -18,7 +18,7 @@ public class RendarenTreemap : Control, IPaletteAware
     public event EventHandler? SelectionChanged,ItemActivated;internal void ActivateItem(){if(selected is not null)ItemActivated?.Invoke(this,EventArgs.Empty);}
     /// <summary>Items whose two-dimensional size encodes their weight.</summary>
     [Browsable(false),DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    public IReadOnlyList<RendarenTreemapItem> Items{get=>items;set{items=value??Array.Empty<RendarenTreemapItem>();selected=null;hot=null;tooltip.SetToolTip(this,null);Rebuild();}}
+    public IReadOnlyList<RendarenTreemapItem> Items{get=>items;set{items=value??Array.Empty<RendarenTreemapItem>();SelectedItem=null;hot=null;tooltip.SetToolTip(this,null);Rebuild();}}
     /// <summary>The selected item; labels are not required to identify it.</summary>
     [Browsable(false),DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public RendarenTreemapItem? SelectedItem{get=>selected;set{if(ReferenceEquals(selected,value))return;selected=value;AccessibleDescription=value?.Description;Invalidate();SelectionChanged?.Invoke(this,EventArgs.Empty);}}
@@ -42,7 +42,7 @@ public class RendarenTreemap : Control, IPaletteAware
     protected override void OnMouseDown(MouseEventArgs e){base.OnMouseDown(e);if(e.Button!=MouseButtons.Left)return;Focus();SelectedItem=tiles.FirstOrDefault(t=>t.Bounds.Contains(e.Location))?.Item;}
     protected override void OnMouseDoubleClick(MouseEventArgs e){base.OnMouseDoubleClick(e);if(e.Button==MouseButtons.Left&&selected is not null)ItemActivated?.Invoke(this,EventArgs.Empty);}
     protected override bool IsInputKey(Keys keyData){var key=keyData&Keys.KeyCode;return key is Keys.Left or Keys.Right or Keys.Up or Keys.Down||base.IsInputKey(keyData);}    
-    protected override void OnKeyDown(KeyEventArgs e){base.OnKeyDown(e);if(e.KeyCode==Keys.Enter){ItemActivated?.Invoke(this,EventArgs.Empty);e.Handled=true;}if(e.KeyCode is Keys.Left or Keys.Right or Keys.Up or Keys.Down&&tiles.Count>0){int current=tiles.ToList().FindIndex(t=>ReferenceEquals(t.Item,selected));int delta=e.KeyCode is Keys.Left or Keys.Up?-1:1;SelectedItem=tiles[Math.Clamp(current+delta,0,tiles.Count-1)].Item;e.Handled=true;}}
+    protected override void OnKeyDown(KeyEventArgs e){base.OnKeyDown(e);if(e.KeyCode==Keys.Enter){ActivateItem();e.Handled=true;}if(e.KeyCode is Keys.Left or Keys.Right or Keys.Up or Keys.Down&&tiles.Count>0){int current=tiles.ToList().FindIndex(t=>ReferenceEquals(t.Item,selected));int delta=e.KeyCode is Keys.Left or Keys.Up?-1:1;SelectedItem=tiles[Math.Clamp(current+delta,0,tiles.Count-1)].Item;e.Handled=true;}}
     protected override void OnGotFocus(EventArgs e){base.OnGotFocus(e);Invalidate();}
     protected override void OnLostFocus(EventArgs e){base.OnLostFocus(e);Invalidate();}
     protected override void Dispose(bool disposing){if(disposing)tooltip.Dispose();base.Dispose(disposing);}

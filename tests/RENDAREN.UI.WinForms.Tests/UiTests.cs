@@ -258,6 +258,26 @@ public sealed class UiTests
     }
 
     [Fact]
+    public void TreemapTellsOfAClearedSelectionAndActivatesOnlyASelectedItem()
+    {
+        var (changes, activations) = OnSta(() =>
+        {
+            using var map = new RendarenTreemap();
+            var disk = new RendarenTreemapItem("Windows", 6, "Windows: 60 GB");
+            map.Items = [disk, new RendarenTreemapItem("Users", 3, "Users: 30 GB")];
+            map.SelectedItem = disk;
+            int changes = 0, activations = 0;
+            map.SelectionChanged += (_, _) => changes++;
+            map.ItemActivated += (_, _) => activations++;
+            map.Items = [new RendarenTreemapItem("Temp", 1, "Temp: 10 GB")];
+            var keyDown = typeof(RendarenTreemap).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            keyDown.Invoke(map, [new KeyEventArgs(Keys.Enter)]);
+            return (changes, activations);
+        });
+        Assert.Equal((1, 0), (changes, activations));
+    }
+
+    [Fact]
     public void TreemapTilesCoverTheAreaInProportionToWeight()
     {
         var items = new[] { new RendarenTreemapItem("a", 6, ""), new RendarenTreemapItem("b", 3, ""), new RendarenTreemapItem("c", 1, ""),
