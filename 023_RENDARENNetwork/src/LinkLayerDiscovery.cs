@@ -206,7 +206,7 @@ public static partial class LinkLayerDiscovery
                     software = $"{value[12]}.{value[13]}.{value[14]}.{value[15]}";
                     break;
                 case 5 when value.Length >= 12:
-                    vlans.Add(new LinkVlan(BinaryPrimitives.ReadUInt16BigEndian(value[4..]), Text(value[12..])));
+                    vlans.Add(new LinkVlan(BinaryPrimitives.ReadUInt16BigEndian(value[2..]), Text(value[12..])));
                     if ((value[0] & 0x80) != 0 && value.Slice(8, 4).ContainsAnyExcept((byte)0))
                     {
                         agents.Add(new IPAddress(value.Slice(8, 4).ToArray()).ToString());
