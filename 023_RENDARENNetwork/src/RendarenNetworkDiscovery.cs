@@ -70,7 +70,7 @@ internal sealed class AccessSession : IDisposable
         // scheme's default port, such as 443, even when none was written.
         var hasPort = raw.Substring(raw.IndexOf("://", StringComparison.Ordinal) + 3)
             .Split('/', '?')[0].EndsWith(":" + parsed.Port, StringComparison.Ordinal);
-        return new UriBuilder(parsed.Scheme, parsed.Host, hasScheme || hasPort ? parsed.Port : port).Uri;
+        return new UriBuilder(parsed.Scheme, parsed.Host, hasPort || parsed.Scheme != scheme ? parsed.Port : port).Uri;
     }
 
     public async Task<Socket> ConnectAsync(string host, int port, CancellationToken token)

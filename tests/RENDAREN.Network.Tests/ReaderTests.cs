@@ -162,6 +162,17 @@ public class ReaderTests
         finally { listener.Stop(); }
     }
 
+    // A written scheme without a port: the device's own port where the scheme is the one asked for, else the scheme's.
+    [Fact]
+    public void AnAddressWithASchemeButNoPortKeepsTheDevicesPort()
+    {
+        using var api = new AccessSession(new NetworkAccess("m", AccessKind.MikroTik, "http://192.168.88.1", "admin", "pw", Method: "api"), new AccessContext([]));
+        using var web = new AccessSession(new NetworkAccess("o", AccessKind.OpnSense, "http://192.168.1.1"), new AccessContext([]));
+
+        Assert.Equal(8728, api.Base(8728, null, "http").Port);
+        Assert.Equal(80, web.Base(443).Port);
+    }
+
     [Fact]
     public async Task MikroTikRefusalIsReportedAsDenied()
     {
