@@ -549,7 +549,7 @@ public static class SnmpMap
 
         TopologyNode Group(TopologyNode ap)
         {
-            if (groups.TryGetValue(ap, out var g)) return g;
+            if (groups.TryGetValue(ap, out var g)) { if (!parent.ContainsKey(g)) Attach(ap, g); return g; }
             var box = new TopologyNode("seg/wifi/" + ap.Id, TopologyKind.Segment, DiscoveryStrings.Wlan_Segment)
             {
                 Uplink = new TopologyLink(null, 0, true),

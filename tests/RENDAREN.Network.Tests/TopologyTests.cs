@@ -65,6 +65,18 @@ public class TopologyTests
     }
 
     [Fact]
+    public void AStationReportedTwiceForItsAccessPointStaysOnTheMap()
+    {
+        var station = new SnmpStation("AA:BB:CC:00:00:09", -60, null, "test") { ApMac = "F0:9F:C2:00:00:02", ApName = "ap-1" };
+        var controller = new SnmpDevice("192.168.1.1", "controller", null, null, null, null, [], [], [], [], Stations: [station, station]);
+
+        var roots = NetworkMap.Build(Snapshot() with { Snmp = [controller] }, "pc");
+
+        var node = Assert.Single(roots.SelectMany(r => r.DescendantsAndSelf()), n => n.Id == "mac/AA:BB:CC:00:00:09");
+        Assert.Contains(roots.SelectMany(r => r.DescendantsAndSelf()), n => n.Name == "ap-1" && n.DescendantsAndSelf().Contains(node));
+    }
+
+    [Fact]
     public void ADeviceThatDidNotAnswerSnmpKeepsItsAddressMacAndMaker()
     {
         var snapshot = Snapshot();
