@@ -113,8 +113,8 @@ public static class PackagedStartup
                     var decoded = key?.GetValue("State") switch
                     {
                         null => declaration.Enabled ? StartupState.DefaultEnabled : StartupState.DefaultDisabled,
-                        0 or 2 => StartupState.Disabled,
-                        1 => StartupState.Enabled,
+                        0 or 1 => StartupState.Disabled,
+                        2 => StartupState.Enabled,
                         3 => StartupState.PolicyDisabled,
                         4 => StartupState.PolicyEnabled,
                         _ => StartupState.Unknown,
