@@ -152,6 +152,37 @@ public sealed class StartupTests : IDisposable
         Assert.Empty(approvals!.GetValueNames());
     }
 
+    // Windows keeps a packaged task's state as 0 disabled, 1 disabled by the user, 2 enabled.
+    [Fact]
+    public void PackagedTaskStateIsReadAndWrittenInWindowsValues()
+    {
+        var manifest = Path.Combine(dir, "AppxManifest.xml");
+        File.WriteAllText(manifest, """
+            <Package xmlns="http://schemas.microsoft.com/appx/manifest/foundation/windows10" xmlns:uap5="http://schemas.microsoft.com/appx/manifest/uap/windows10/5">
+              <Applications><Application Id="App" Executable="my app.exe"><Extensions>
+                <uap5:Extension Category="windows.startupTask"><uap5:StartupTask TaskId="Tray" Enabled="false" DisplayName="Tray" /></uap5:Extension>
+              </Extensions></Application></Applications>
+            </Package>
+            """);
+        var packaged = new StartupLocations
+        {
+            UserHive = Registry.CurrentUser, MachineHive = Registry.CurrentUser, MachineHive32 = Registry.CurrentUser,
+            UserPrefix = root + @"\user\", MachinePrefix = root + @"\machine\", Machine32Prefix = root + @"\machine32\",
+            UserFolder = locations.UserFolder, MachineFolder = locations.MachineFolder,
+            Packages = _ => [new StartupPackage("Fabrikam.Tray_1", "Tray", "Fabrikam", manifest, dir)],
+        };
+        var task = root + @"\user\Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\SystemAppData\Fabrikam.Tray_1\Tray";
+        Set(task, "", "State", 2);
+        StartupEntry Task() => StartupInventory.Read(packaged, false).Single(e => e.Source.Kind == StartupSourceKind.PackagedTask);
+        int Stored() { using var key = Registry.CurrentUser.OpenSubKey(task)!; return (int)key.GetValue("State")!; }
+        Assert.Equal(StartupState.Enabled, Task().State);
+
+        StartupChanges.Apply(Task(), StartupChange.Disable, packaged);
+        Assert.Equal((StartupState.Disabled, 1), (Task().State, Stored()));
+        StartupChanges.Apply(Task(), StartupChange.Enable, packaged);
+        Assert.Equal((StartupState.Enabled, 2), (Task().State, Stored()));
+    }
+
     [Fact]
     public void HistoryRecordsChangesWithTheirOriginAndKeepsThemAcrossRuns()
     {

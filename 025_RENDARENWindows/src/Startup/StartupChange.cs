@@ -85,7 +85,7 @@ public static class StartupChanges
             if (current?.State is not (StartupState.Enabled or StartupState.Disabled))
                 throw new InvalidOperationException(Strings.Startup_PackageLocked);
             using var key = locations.UserHive.CreateSubKey(locations.PackageTaskRoot + "\\" + entry.Name, true)!;
-            key.SetValue("State", change == StartupChange.Enable ? 1 : 2, Microsoft.Win32.RegistryValueKind.DWord);
+            key.SetValue("State", change == StartupChange.Enable ? 2 : 1, Microsoft.Win32.RegistryValueKind.DWord);
             if (change == StartupChange.Enable)
                 key.SetValue("UserEnabledStartupOnce", 1, Microsoft.Win32.RegistryValueKind.DWord);
         }
