@@ -210,6 +210,26 @@ public sealed class StartupTests : IDisposable
         Assert.NotNull(new StartupHistory(path).Error);
     }
 
+    // Held open by another program for the moment, the history is kept as it is rather than started anew.
+    [Fact]
+    public void AHistoryThatCannotBeReadNowIsNotOverwritten()
+    {
+        var path = Path.Combine(dir, "history.json");
+        Set(root + @"\user\", Run, "A", app);
+        new StartupHistory(path).Observe(StartupInventory.Read(locations, false));
+        Set(root + @"\user\", Run, "B", app);
+        new StartupHistory(path).Observe(StartupInventory.Read(locations, false));
+
+        StartupHistory blocked;
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            blocked = new StartupHistory(path);
+        Assert.NotNull(blocked.Error);
+        blocked.Observe(StartupInventory.Read(locations, false));
+
+        var kept = Assert.Single(new StartupHistory(path).Observations);
+        Assert.Equal(("user.run|B", StartupObservationKind.Added), (kept.Key, kept.Kind));
+    }
+
     [Fact]
     public void ParsesAutorunscXml()
     {

@@ -9,6 +9,9 @@ public sealed class StartupHistory
 {
 	private readonly string? path;
 
+	// Set when an existing history could not be read, so it is not replaced by an empty one.
+	private readonly bool readBlocked;
+
 	public sealed record Document(int Version, bool HasBaseline, DateTime? LastObservedAtUtc,
 		List<StartupSnapshot> Snapshot, List<StartupObservation> Observations);
 
@@ -43,6 +46,7 @@ public sealed class StartupHistory
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
 		{
 			Error = Strings.Startup_HistoryReadFailed;
+			readBlocked = ex is not JsonException;
 		}
 	}
 
@@ -114,7 +118,7 @@ public sealed class StartupHistory
 
 	private void Save()
 	{
-		if (path == null)
+		if (path == null || readBlocked)
 		{
 			return;
 		}
