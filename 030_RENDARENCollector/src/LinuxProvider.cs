@@ -696,7 +696,7 @@ public sealed class LinuxProvider : IPlatformProvider, IReportsProgress
             waiting = lines.Select(l => l.Split(' ')[1]).ToArray();
             security = lines.Where(l => l.Contains("-security", StringComparison.OrdinalIgnoreCase) || l.Contains("Security", StringComparison.Ordinal)).Select(l => l.Split(' ')[1]).ToArray();
         }
-        else if (await runner.RunAsync("dnf", ["-C", "-q", "check-update"], Limit, stop) is { ExitCode: 100 } dnf)
+        else if (await runner.RunAsync("dnf", ["-C", "-q", "check-update"], Limit, stop) is { ExitCode: 0 or 100 } dnf)
         {
             waiting = dnf.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Where(p => p.Length >= 3 && p[0].Contains('.')).Select(p => p[0]).ToArray();
         }

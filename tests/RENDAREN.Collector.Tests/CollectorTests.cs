@@ -57,6 +57,25 @@ public sealed class CollectorTests : IDisposable
         }
     }
 
+    /// <summary>Answers the named tools with a fixed result; every other tool is absent.</summary>
+    sealed class Answers(Dictionary<string, CommandResult> results) : ICommandRunner
+    {
+        public Task<CommandResult> RunAsync(string file, IReadOnlyList<string> arguments, TimeSpan limit, CancellationToken stop) =>
+            Task.FromResult(results.TryGetValue(file, out var result) ? result : null!);
+    }
+
+    [Fact]
+    public async Task A_dnf_host_with_every_package_current_reports_no_waiting_updates()
+    {
+        var runner = new Answers(new() { ["dnf"] = new CommandResult(0, "", false) });
+        var into = new Collected();
+
+        await new LinuxProvider(runner, root, new UnixDiscovery(runner)).CollectAsync(into, new AgentPolicy(ActiveDiscovery: false), default);
+
+        Assert.Contains(into.Capabilities, c => c.Id == "updates" && c.State == CapabilityState.Ok);
+        Assert.Empty(into.Inventory["updates"]!["waiting"]!.AsArray());
+    }
+
     [Fact]
     public async Task Enrols_with_the_join_code_and_refuses_a_wrong_token()
     {
