@@ -958,7 +958,7 @@ public sealed class MacProvider : IPlatformProvider, IReportsProgress
                 }
 
                 local.Neighbor(row[2], row[0].Split('%', 2)[0], mac,
-                    row[4] switch { "R" => NeighborState.Reachable, "D" => NeighborState.Failed, "P" => NeighborState.Delay, _ => NeighborState.Stale }, "ndp");
+                    row[4] switch { "R" => NeighborState.Reachable, "D" => NeighborState.Delay, "P" => NeighborState.Probe, _ => NeighborState.Stale }, "ndp");
             }
         }
 
