@@ -168,19 +168,20 @@ public sealed class UnixDiscovery(ICommandRunner runner)
                     .OfType<string>().ToArray();
 
                 var capabilities = LinkCapabilities.None;
+                var enabled = LinkCapabilities.None;
                 var capability = chassis?["capability"] as JsonArray ?? [];
                 foreach (var c in capability.OfType<JsonObject>())
                 {
-                    if (c["enabled"]?.GetValue<bool>() != true)
-                    {
-                        continue;
-                    }
                     // lldpd names this type `Wlan`, not `WlanAccessPoint`.
                     if (Enum.TryParse<LinkCapabilities>(
                             Unix.Text(c["type"])?.Replace("Wlan", "WlanAccessPoint"),
                             ignoreCase: true, out var bit))
                     {
                         capabilities |= bit;
+                        if (c["enabled"]?.GetValue<bool>() == true)
+                        {
+                            enabled |= bit;
+                        }
                     }
                 }
 
@@ -197,7 +198,7 @@ public sealed class UnixDiscovery(ICommandRunner runner)
                     SystemName: Text(chassis, "name"),
                     SystemDescription: Text(chassis, "descr"),
                     Capabilities: capabilities,
-                    EnabledCapabilities: capabilities,
+                    EnabledCapabilities: enabled,
                     ManagementAddresses: managements,
                     TimeToLive: 120,
                     PortVlan: int.TryParse(Unix.Text(pvid?["vlan-id"]), out var id) ? id : null,

@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using RENDAREN.Collector;
 using RENDAREN.Core;
+using RENDAREN.Network;
 using RENDAREN.Server.Protocol;
 using RENDAREN.Server.StandIn;
 using RENDAREN.Service;
@@ -74,6 +75,23 @@ public sealed class CollectorTests : IDisposable
 
         Assert.Contains(into.Capabilities, c => c.Id == "updates" && c.State == CapabilityState.Ok);
         Assert.Empty(into.Inventory["updates"]!["waiting"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task An_lldpd_neighbor_keeps_the_capabilities_it_supports_but_has_not_enabled()
+    {
+        var runner = new Answers(new()
+        {
+            ["lldpctl"] = new CommandResult(0, """
+                {"lldp":[{"interface":[{"name":"eth0","via":"LLDP","chassis":[{"id":[{"type":"mac","value":"00:11:22:33:44:55"}],"name":[{"value":"switch"}],
+                "capability":[{"type":"Bridge","enabled":true},{"type":"Router","enabled":false}]}],"port":[{"id":[{"type":"ifname","value":"gi1"}]}]}]}]}
+                """, false),
+        });
+
+        var neighbor = Assert.Single(await new UnixDiscovery(runner).NeighborsAsync(new Collected(), [], true, default));
+
+        Assert.Equal(LinkCapabilities.Bridge | LinkCapabilities.Router, neighbor.Capabilities);
+        Assert.Equal(LinkCapabilities.Bridge, neighbor.EnabledCapabilities);
     }
 
     [Fact]
