@@ -292,7 +292,7 @@ public partial class AdminView : UserControl, IPaletteAware
                 results.Count(r => FindingStates.Key(r.State) == "Warning"),
                 results.Count(r => FindingStates.Key(r.State) == "NotChecked")))
         : string.Format(Strings.Summary_Findings, view.Count, results.Count,
-            results.Count(r => r.OccurredAt is not null), results.Count(r => r.State == "Warning"), results.Count(r => r.State == "NotChecked"));
+            results.Count(r => r.OccurredAt is not null), results.Count(r => FindingStates.Key(r.State) == "Warning"), results.Count(r => FindingStates.Key(r.State) == "NotChecked"));
     ShowFinding();
     if (results.Count > 0 && view.Count == 0 && terms.Length == 0 && filter?.Problems == true)
       evidence.Text = Strings.Evidence_NoProblems;
