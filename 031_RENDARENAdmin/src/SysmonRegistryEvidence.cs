@@ -56,7 +56,7 @@ internal static class SysmonRegistryEvidence
             .Replace("HKEY_USERS", "HKU", StringComparison.OrdinalIgnoreCase);
         if (value.StartsWith(@"HKLM:\", StringComparison.OrdinalIgnoreCase)
             || value.StartsWith(@"HKU:\", StringComparison.OrdinalIgnoreCase))
-            value = value[..4] + value[5..];
+            value = value.Remove(value.IndexOf(':'), 1);
         return value.TrimEnd('\\');
     }
 

@@ -53,6 +53,17 @@ public class ViewTests
         });
     }
 
+    [Fact]
+    public void ARegistryFindingInTheUsersHiveOffersSysmonEvidence()
+    {
+        var finding = new Finding("Command Processor AutoRun", "Warning", "set", "check", new()
+        {
+            ["RegistryPath"] = @"HKU:\S-1-5-21-1000\Software\Microsoft\Command Processor", ["ValueName"] = "AutoRun", ["Category"] = "CommandAutoRun",
+        }, RecipeId: "registry-integrity");
+
+        Assert.Contains(SysinternalsFindingEvidence.Plans(finding), p => p.ToolId == "sysmon");
+    }
+
     internal static IEnumerable<Control> Controls(Control parent)
         => parent.Controls.Cast<Control>().SelectMany(c => Controls(c).Prepend(c));
 }
