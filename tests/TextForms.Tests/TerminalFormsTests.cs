@@ -136,7 +136,7 @@ public class TerminalFormsTests
         dialog.AcceptButton = ok;
         using var session = Start(terminal);
         session.Show(owner);
-        terminal.Press(ConsoleKey.Enter);
+        terminal.Press(ConsoleKey.Spacebar);
 
         Assert.Equal(DialogResult.OK, dialog.ShowDialog(owner));
         Assert.Same(owner, session.ActiveForm);
@@ -188,6 +188,20 @@ public class TerminalFormsTests
 
         Assert.Equal(["First Unknown", "Second ByKeyboard"], picked);
         Assert.Same(tree.Nodes[1], tree.SelectedNode);
+    }
+
+    [Fact]
+    public void FocusedEditableComboNarrowerThanItsTextPaints()
+    {
+        var terminal = new ScriptedTerminal();
+        using var form = new Form { ClientSize = new Size(400, 200) };
+        var combo = new ComboBox { Bounds = new Rectangle(14, 10, 21, 25), DropDownStyle = ComboBoxStyle.DropDown, Text = "typed" };
+        form.Controls.Add(combo);
+        using var session = Start(terminal);
+        session.Show(form);
+        Assert.Same(combo, session.FocusedControl);
+
+        session.Render();
     }
 
     [Fact]

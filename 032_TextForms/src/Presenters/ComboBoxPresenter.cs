@@ -39,7 +39,7 @@ internal sealed class ComboBoxPresenter : ControlPresenter
         var textStyle = context.IsFocused(combo) && !editable
             ? style with { Foreground = context.Theme.SelectionText, Background = context.Theme.SelectionBackground }
             : style;
-        var start = editable && context.IsFocused(combo) ? Math.Max(0, text.Length - limit + 1) : 0; // Keep the caret in view
+        var start = editable && context.IsFocused(combo) ? Math.Max(0, text.Length - Math.Max(1, limit) + 1) : 0; // Keep the caret in view
         canvas.DrawText(1, line, text.AsSpan(start, Math.Min(text.Length - start, limit)), textStyle);
         if (context.IsFocused(combo))
             context.SetCursor(canvas, new Point(editable ? 1 + Math.Min(text.Length - start, Math.Max(0, limit - 1)) : width - 2, line));
