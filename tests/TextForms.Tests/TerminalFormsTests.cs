@@ -205,6 +205,27 @@ public class TerminalFormsTests
     }
 
     [Fact]
+    public void CheckBoxCellWithOwnTrueAndFalseValuesToggles()
+    {
+        var terminal = new ScriptedTerminal();
+        using var form = new Form { ClientSize = new Size(400, 200) };
+        var grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false };
+        grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "On", TrueValue = 1, FalseValue = 0 });
+        grid.Rows.Add((object)1);
+        form.Controls.Add(grid);
+        using var session = Start(terminal);
+        session.Show(form);
+        session.Render();
+        var box = Find(session.Screen, "[X]");
+
+        terminal.Click(box.X + 1, box.Y);
+        session.ProcessPendingInput();
+        Assert.Equal(0, grid.Rows[0].Cells[0].Value);
+        session.Render();
+        Assert.Equal(box, Find(session.Screen, "[ ]"));
+    }
+
+    [Fact]
     public void AwaitResumesOnTheSessionAfterControlsAreCreated()
     {
         var terminal = new ScriptedTerminal();

@@ -156,7 +156,7 @@ namespace TextForms.Presenters
 								sizeMode, context.ImageCellAspectRatio, context.Metrics.CellWidth, attr.Background);
 					}
 					string value2 = image is not null ? "" : formatted?.ToString() ?? "";
-					if (cell is DataGridViewCheckBoxCell) value2 = cell.Value is true || (cell.Value is CheckState st && st == CheckState.Checked) ? "[X]" : cell.Value is null || (cell.Value is CheckState unknown && unknown == CheckState.Indeterminate) ? "[-]" : "[ ]";
+					if (cell is DataGridViewCheckBoxCell checkBox) value2 = cell.Value is true || (cell.Value is CheckState st && st == CheckState.Checked) || (checkBox.TrueValue is not null && Equals(cell.Value, checkBox.TrueValue)) ? "[X]" : cell.Value is null || (cell.Value is CheckState unknown && unknown == CheckState.Indeterminate) ? "[-]" : "[ ]";
 					else if (cell is DataGridViewButtonCell) value2 = $"[{value2}]";
 					else if (cell is DataGridViewComboBoxCell) value2 += " v";
 					int valueWidth = Math.Min(value2.Length, Math.Max(0, width - 1));
@@ -200,7 +200,7 @@ namespace TextForms.Presenters
 		{
 			if (grid.CurrentCell is not DataGridViewCheckBoxCell { ReadOnly: false } cell || grid.ReadOnly) return;
 			if (grid.IsCurrentCellInEditMode) { grid.EndEdit(); return; }
-			cell.Value = cell.Value is true or CheckState.Checked ? (cell.FalseValue ?? false) : (cell.TrueValue ?? true);
+			cell.Value = cell.Value is true or CheckState.Checked || (cell.TrueValue is not null && Equals(cell.Value, cell.TrueValue)) ? (cell.FalseValue ?? false) : (cell.TrueValue ?? true);
 			ControlAccess.OnCellContentClick(grid, new DataGridViewCellEventArgs(cell.ColumnIndex, cell.RowIndex));
 		}
 
