@@ -83,6 +83,7 @@ internal sealed class PopupList
     /// is selected.</summary>
     public void MovePage(int direction)
     {
+        if (Items.Count == 0) return;
         int target = Math.Clamp((Selected < 0 ? 0 : Selected) + (direction * Math.Max(1, _rows - 1)), 0, Items.Count - 1);
         int index = FindEnabled(target, direction);
         if (index < 0) index = FindEnabled(target, -direction);
