@@ -205,6 +205,24 @@ public class TerminalFormsTests
     }
 
     [Fact]
+    public void ScrollBarMovesWithTheArrowKeys()
+    {
+        var terminal = new ScriptedTerminal();
+        using var form = new Form { ClientSize = new Size(400, 200) };
+        var bar = new HScrollBar { Bounds = new Rectangle(10, 10, 200, 20), TabStop = true };
+        form.Controls.Add(bar);
+        using var session = Start(terminal);
+        session.Show(form);
+        session.Render();
+        Assert.DoesNotContain(nameof(HScrollBar), Text(session.Screen));
+
+        terminal.Press(ConsoleKey.RightArrow);
+        session.ProcessPendingInput();
+
+        Assert.Equal(bar.SmallChange, bar.Value);
+    }
+
+    [Fact]
     public void CheckBoxCellWithOwnTrueAndFalseValuesToggles()
     {
         var terminal = new ScriptedTerminal();

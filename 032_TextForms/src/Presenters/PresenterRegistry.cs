@@ -41,7 +41,7 @@ internal sealed class PresenterRegistry : IDisposable
         [typeof(ComboBox)] = new ComboBoxPresenter(),
         [typeof(ProgressBar)] = new ProgressBarPresenter(),
         [typeof(TrackBar)] = new TrackBarPresenter(),
-        [typeof(ScrollBar)] = new ScrollBarPresenter(),
+        [typeof(System.Windows.Forms.ScrollBar)] = new ScrollBarPresenter(),
         [typeof(TabControl)] = new TabControlPresenter(),
         [typeof(MenuStrip)] = new MenuStripPresenter(),
         [typeof(ToolStrip)] = new ToolStripPresenter(),
