@@ -18,6 +18,7 @@ internal sealed class MainForm : RendarenStandaloneForm
     private readonly Label _formSetValue;
     private readonly Label _valueBlockValue;
     private readonly Label _efiVariableValue;
+    private readonly Dictionary<(float Size, FontStyle Style), Font> _detailFonts = new();
 
     private ThemePalette _palette = ThemeResolver.LoadActive();
     private SetupSnapshot? _snapshot;
@@ -227,6 +228,7 @@ internal sealed class MainForm : RendarenStandaloneForm
             DetectUrls = false,
             Padding = new Padding(12)
         };
+        _details.Disposed += (_, _) => { foreach (Font font in _detailFonts.Values) font.Dispose(); };
         Label detailHeader = new()
         {
             Dock = DockStyle.Top,
@@ -270,9 +272,10 @@ internal sealed class MainForm : RendarenStandaloneForm
             mainSplit.Panel1MinSize = 240;
             mainSplit.Panel2MinSize = 600;
             mainSplit.SplitterDistance = Math.Clamp(300, mainSplit.Panel1MinSize, Math.Max(mainSplit.Panel1MinSize, mainSplit.ClientSize.Width - mainSplit.Panel2MinSize));
-            contentSplit.Panel1MinSize = 500;
+            int contentHeight = contentSplit.ClientSize.Height;
+            contentSplit.Panel1MinSize = Math.Min(500, Math.Max(0, contentHeight - 280 - contentSplit.SplitterWidth));
             contentSplit.Panel2MinSize = 280;
-            contentSplit.SplitterDistance = Math.Clamp(760, contentSplit.Panel1MinSize, Math.Max(contentSplit.Panel1MinSize, contentSplit.ClientSize.Width - contentSplit.Panel2MinSize));
+            contentSplit.SplitterDistance = Math.Clamp(760, contentSplit.Panel1MinSize, Math.Max(contentSplit.Panel1MinSize, contentHeight - contentSplit.Panel2MinSize - contentSplit.SplitterWidth));
             InitialLoad();
         };
     }
@@ -303,7 +306,7 @@ internal sealed class MainForm : RendarenStandaloneForm
     {
         try
         {
-            LoadSnapshot(_initialSource);
+            LoadSnapshot(SetupSnapshotLoader.ResolveExportPath(_initialSource));
         }
         catch (FileNotFoundException)
         {
@@ -517,7 +520,9 @@ internal sealed class MainForm : RendarenStandaloneForm
         int start = _details.TextLength;
         _details.AppendText(text);
         _details.Select(start, text.Length);
-        _details.SelectionFont = new Font("Segoe UI", size, style);
+        if (!_detailFonts.TryGetValue((size, style), out Font? font))
+            _detailFonts.Add((size, style), font = new Font("Segoe UI", size, style));
+        _details.SelectionFont = font;
         _details.SelectionColor = color;
         _details.Select(_details.TextLength, 0);
     }
