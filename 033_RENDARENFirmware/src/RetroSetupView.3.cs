@@ -75,7 +75,7 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
         if (setting.Kind == SettingKind.Value)
         {
             var value = setting.Capabilities;
-            parts.Add(string.Format(Strings.RetroSetupForm_Value, setting.Current is null ? setting.MissingValueText ?? Strings.RetroSetupForm_NotRead : SettingFormatter.Describe(setting.Current.Method)) +
+            parts.Add(string.Format(Strings.RetroSetupForm_Value, setting.Current is null ? setting.MissingValueText ?? Strings.RetroSetupForm_NotRead : SettingFormatter.Format(setting, setting.Current.Raw)) +
                 (setting.Snapshot is { } snapshot && snapshot.Raw != setting.Current?.Raw ? string.Format(Strings.RetroSetupForm_Snapshot, SettingFormatter.Format(setting, snapshot.Raw)) : "") +
                 string.Format(Strings.RetroSetupForm_Write, value.CanApply ? Strings.RetroSetupForm_Applicable_65 : value.CanWrite ? Strings.RetroSetupForm_PossibleNotApplied : Strings.RetroSetupForm_NotAvailable) + string.Format(Strings.RetroSetupForm_Via, SettingFormatter.Describe(value.WriteMethod), SettingFormatter.Describe(value.Activation)));
             if (setting.StandardDefault?.Value is { } standardDefault)
