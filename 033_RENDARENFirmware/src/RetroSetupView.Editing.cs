@@ -93,6 +93,7 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
                             case 2:
                                 _changes.Clear();
                                 _textChanges.Clear();
+                                _orderedListChanges.Clear();
                                 InvalidatePreparedPrebootPlan();
                                 RequestExit();
                                 break;
