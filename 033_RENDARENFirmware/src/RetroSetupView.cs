@@ -204,7 +204,11 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
         AddCrtToggle(Strings.RetroSetupView_CrtCurvature, o => o.EnableCurvature,
             (o, on) => o.EnableCurvature = on);
         menu.Items.Add(crtMenu);
-        menu.Closed += (_, _) => _canvas.Focus();
+        menu.Closed += (_, _) =>
+        {
+            _canvas.Focus();
+            BeginInvoke(new Action(menu.Dispose));
+        };
         menu.Show(_canvas, location);
 
         void AddCrtItem(string text, CrtMode? mode)
@@ -417,16 +421,19 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
                     string.IsNullOrWhiteSpace(capture.Status) ? "unknown" : capture.Status);
                 _collectorReturnMessage = LoadError;
                 _canvas.Invalidate();
-                return true;
+                return false;
             }
 
             CollectorReturnStateClearer();
             _collectorReturnState = null;
             _collectorReturnMessage = null;
-            LoadSnapshot(capture.ExportPath, quiet: true);
-            _popup = Message(Strings.RetroSetupView_LiveDiscoveryImported,
-                string.Format(Strings.RetroSetupView_LiveDiscoveryImportedDetail,
-                    capture.OutputDirectory));
+            LoadSnapshot(capture.ExportPath);
+            if (LoadError is null)
+            {
+                _popup = Message(Strings.RetroSetupView_LiveDiscoveryImported,
+                    string.Format(Strings.RetroSetupView_LiveDiscoveryImportedDetail,
+                        capture.OutputDirectory));
+            }
             _canvas.Invalidate();
             return true;
         }
