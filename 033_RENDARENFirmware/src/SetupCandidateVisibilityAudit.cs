@@ -29,6 +29,7 @@ internal static class SetupCandidateVisibilityAudit
         ArgumentNullException.ThrowIfNull(manifest);
         ArgumentNullException.ThrowIfNull(evidence);
         var observations = new Dictionary<SetupFormSetView, Dictionary<ushort, ulong>>(ReferenceEqualityComparer.Instance);
+        var conflicts = new Dictionary<SetupFormSetView, HashSet<ushort>>(ReferenceEqualityComparer.Instance);
         foreach (var observed in evidence.Entries.Where(e => e.Success && e.QuestionId.HasValue && e.Raw.HasValue))
         {
             var candidates = model.Forms.Where(f => f.FormSet?.DefinitionSource == HiiDefinitionSource.CurrentImage && string.Equals(f.Title.Trim(), observed.Menu.Trim(), StringComparison.OrdinalIgnoreCase)).SelectMany(f => f.Entries.Select(e => (Form: f, Entry: e))).Where(x => x.Entry.Entry.Question?.QuestionId == observed.QuestionId && string.Equals(x.Entry.Setting.Prompt.Trim(), observed.Prompt.Trim(), StringComparison.OrdinalIgnoreCase) && x.Entry.Setting.Storage is { } storage && string.Equals(storage.Name, observed.VariableName, StringComparison.Ordinal) && storage.Guid == observed.VariableGuid && storage.Offset == observed.Offset).ToArray();
@@ -38,7 +39,9 @@ internal static class SetupCandidateVisibilityAudit
             if (formSet.FormSet.Forms.Sum(f => f.Questions.Count(q => q.QuestionId == id)) != 1) continue;
             if (!observations.TryGetValue(formSet, out var values)) observations.Add(formSet, values = new Dictionary<ushort, ulong>());
             ulong raw = observed.Raw.GetValueOrDefault();
-            if (values.TryGetValue(id, out var previous) && previous != raw) values.Remove(id); else values.TryAdd(id, raw);
+            if (!conflicts.TryGetValue(formSet, out var conflicted)) conflicts.Add(formSet, conflicted = new HashSet<ushort>());
+            if (conflicted.Contains(id)) continue;
+            if (values.TryGetValue(id, out var previous) && previous != raw) { values.Remove(id); conflicted.Add(id); } else values.TryAdd(id, raw);
         }
         var withEvidence = new Dictionary<SetupPresentationEntry, FirmwareSetupQuestionState>(ReferenceEqualityComparer.Instance);
         int unknown = 0, reducedUnknown = 0, possiblyVisible = 0, possiblySuppressed = 0, possiblyInactive = 0;
