@@ -16,10 +16,16 @@ public static partial class UpdateAgent
             await job.Completed;
         }
 
-        cancellationToken.ThrowIfCancellationRequested();
-        dynamic results = searcher.EndSearch(async);
-        async.CleanUp();
-        return results;
+        try
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            dynamic results = searcher.EndSearch(async);
+            return results;
+        }
+        finally
+        {
+            async.CleanUp();
+        }
     }
 
     static async System.Threading.Tasks.Task<Dictionary<string, dynamic>> FindAsync(dynamic sessionObject, IReadOnlyList<string> ids, System.Threading.CancellationToken cancellationToken = default)
