@@ -101,6 +101,10 @@ internal sealed class UpdateScheduleDialog:RendarenChromeForm
         {
             if(!IsDisposed)RendarenMessageBox.Show(this,ex.Message,Strings.Plan_Title,MessageBoxButtons.OK,MessageBoxIcon.Warning);
         }
+        finally
+        {
+            if(!IsDisposed)delete.Enabled=plans.SelectedItem is PlanItem { Plan.State: "Pending" }&&UpdateAgent.IsElevated;
+        }
     }
 
     sealed record PlanItem(UpdateServiceJob Plan)
