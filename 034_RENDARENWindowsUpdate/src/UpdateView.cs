@@ -146,6 +146,10 @@ public class UpdateView : UserControl, IPaletteAware
 			var data = await Task.Run(() => WindowsDiagnosticData.PendingFileOperations(), operation.Token);
 			if (IsDisposed || operation.IsCancellationRequested)
 			{
+				if (!IsDisposed)
+				{
+					summary.Text = description;
+				}
 				return;
 			}
 			if (data is null)
@@ -245,7 +249,10 @@ public class UpdateView : UserControl, IPaletteAware
 		}
 		finally
 		{
-			running = null;
+			if (ReferenceEquals(running, operation))
+			{
+				running = null;
+			}
 		}
 		if (IsDisposed)
 		{
