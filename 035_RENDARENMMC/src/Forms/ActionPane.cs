@@ -146,18 +146,28 @@ public partial class ActionPane : UserControl, IPaletteAware
     private int RowHeight(int logical, Font font) => Math.Max(P(logical), font.Height + P(6));
 
     /// <summary>Abschnittsüberschrift: fett, in den Farben der Abschnittsüberschriften.</summary>
-    private Control CreateHeader(string text) => new Label
+    private Control CreateHeader(string text)
     {
-        Text = text,
-        AutoSize = false,
-        Height = RowHeight(SectionHeaderHeight, SectionHeaderFont ?? Font),
-        Padding = new Padding(P(6), 0, P(4), 0),
-        TextAlign = ContentAlignment.MiddleLeft,
-        AutoEllipsis = true,
-        Font = SectionHeaderFont ?? new Font(Font, FontStyle.Bold),
-        BackColor = SectionHeaderBackColor,
-        ForeColor = SectionHeaderForeColor
-    };
+        Font? boldFont = SectionHeaderFont is null ? new Font(Font, FontStyle.Bold) : null;
+        var header = new Label
+        {
+            Text = text,
+            AutoSize = false,
+            Height = RowHeight(SectionHeaderHeight, SectionHeaderFont ?? Font),
+            Padding = new Padding(P(6), 0, P(4), 0),
+            TextAlign = ContentAlignment.MiddleLeft,
+            AutoEllipsis = true,
+            Font = SectionHeaderFont ?? boldFont!,
+            BackColor = SectionHeaderBackColor,
+            ForeColor = SectionHeaderForeColor
+        };
+        if (boldFont is not null)
+        {
+            header.Disposed += (_, _) => boldFont.Dispose();
+        }
+
+        return header;
+    }
 
     /// <summary>Wandelt die Befehle einer Gruppe in Einträge; Trennlinien schließen Gruppen ab.</summary>
     private List<Control> CreateEntries(IEnumerable<ToolStripItem> items)
