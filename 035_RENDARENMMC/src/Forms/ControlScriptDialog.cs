@@ -23,7 +23,7 @@ internal sealed class ControlScriptDialog : RendarenDialog
   /// </summary>
   public ControlScriptDialog(string nodeName, string? script, string? consoleFilePath, Func<object?> getControl)
   {
-    _editor = new TextBox { Dock = DockStyle.Fill, Multiline = true, AcceptsTab = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font("Cascadia Mono", 10F, FontStyle.Regular, GraphicsUnit.Point) };
+    _editor = new TextBox { Dock = DockStyle.Fill, Multiline = true, AcceptsReturn = true, AcceptsTab = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font("Cascadia Mono", 10F, FontStyle.Regular, GraphicsUnit.Point) };
     _output = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, BackColor = AppTheme.Window, Font = new Font("Cascadia Mono", 10F, FontStyle.Regular, GraphicsUnit.Point) };
     _getControl = getControl;
     _consoleFilePath = consoleFilePath;
