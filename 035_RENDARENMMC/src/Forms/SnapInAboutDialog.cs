@@ -65,9 +65,9 @@ internal sealed class SnapInAboutDialog : RendarenDialog
         ((ISupportInitialize)_iconBox).BeginInit();
         SuspendLayout();
         // _iconBox
-        _iconBox.Location = new Point(346, 155);
+        _iconBox.Location = new Point(16, 16);
         _iconBox.Name = "_iconBox";
-        _iconBox.Size = new Size(128, 128);
+        _iconBox.Size = new Size(32, 32);
         _iconBox.SizeMode = PictureBoxSizeMode.Zoom;
         _iconBox.TabIndex = 0;
         _iconBox.TabStop = false;
