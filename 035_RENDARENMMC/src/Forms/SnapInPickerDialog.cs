@@ -317,7 +317,8 @@ namespace RENDAREN.MMC.Forms
 
         private void AddButton_Click(object? sender, EventArgs e)
         {
-            if (_availableList.SelectedItems.Count == 0 || _availableList.SelectedItems[0].Tag is not SnapInInfo info)
+            if (_availableList.SelectedItems.Count == 0 || _availableList.SelectedItems[0].Tag is not SnapInInfo info
+                || BitnessMismatch(info) != null)
                 return;
             var parent = (_parentBox.SelectedItem as ParentChoice)?.Node ?? _root;
 
