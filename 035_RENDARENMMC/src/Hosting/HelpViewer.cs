@@ -43,7 +43,7 @@ internal static class HelpViewer
                 Arguments = $"\"{target}\"",
                 UseShellExecute = true
             };
-            Process.Start(info);
+            Process.Start(info)?.Dispose();
             return true;
         }
         catch (Exception ex)
