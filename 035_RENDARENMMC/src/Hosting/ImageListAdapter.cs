@@ -198,7 +198,13 @@ namespace RENDAREN.MMC.Hosting
                     image.MakeTransparent(key);
                 }
 
-                SetImage(target, nStartLoc + i, image.Size == target.ImageSize ? image : FitToSize(image, target.ImageSize));
+                var fitted = image.Size == target.ImageSize ? image : FitToSize(image, target.ImageSize);
+                if (!ReferenceEquals(fitted, image))
+                {
+                    image.Dispose();
+                }
+
+                SetImage(target, nStartLoc + i, fitted);
             }
         }
 
@@ -232,7 +238,7 @@ namespace RENDAREN.MMC.Hosting
             {
                 if (_largeTarget is not null)
                 {
-                    var image = TryExtractRealArgbBitmap(hBitmap)
+                    using var image = TryExtractRealArgbBitmap(hBitmap)
                         ?? ColorKeyedFallback(hBitmap, transparentColorRef);
                     SetImage(_largeTarget, nLoc, FitToSize(image, _largeTarget.ImageSize));
                 }
@@ -374,7 +380,8 @@ namespace RENDAREN.MMC.Hosting
                 // also replaces the standard one at the same position.
                 if (_target.ImageSize.Width > 16)
                 {
-                    PutPhysical(_target, index, FitToSize(new Bitmap(image), _target.ImageSize));
+                    using var copy = new Bitmap(image);
+                    PutPhysical(_target, index, FitToSize(copy, _target.ImageSize));
                 }
             }
             else
@@ -398,9 +405,10 @@ namespace RENDAREN.MMC.Hosting
                 ? largeImage
                 : image;
 
-            PutPhysical(_target, index, standard.Size == _target.ImageSize
+            using var standardCopy = standard.Size == _target.ImageSize ? null : new Bitmap(standard);
+            PutPhysical(_target, index, standardCopy is null
                 ? standard
-                : FitToSize(new Bitmap(standard), _target.ImageSize));
+                : FitToSize(standardCopy, _target.ImageSize));
 
             if (_largeTarget is null)
             {
@@ -409,12 +417,14 @@ namespace RENDAREN.MMC.Hosting
 
             if (largeImage is not null)
             {
-                PutPhysical(_largeTarget, index, FitToSize(new Bitmap(largeImage), _largeTarget.ImageSize));
+                using var largeCopy = new Bitmap(largeImage);
+                PutPhysical(_largeTarget, index, FitToSize(largeCopy, _largeTarget.ImageSize));
                 _realLargeIndices.Add(index);
             }
             else if (!_realLargeIndices.Contains(index))
             {
-                PutPhysical(_largeTarget, index, FitToSize(new Bitmap(image), _largeTarget.ImageSize));
+                using var copy = new Bitmap(image);
+                PutPhysical(_largeTarget, index, FitToSize(copy, _largeTarget.ImageSize));
             }
         }
 
