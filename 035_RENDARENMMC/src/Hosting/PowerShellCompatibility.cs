@@ -120,7 +120,7 @@ static class PowerShellCompatibility
     // ImportModuleFunction.
     internal static void Patch(string source, string target)
     {
-        var resolver = new DefaultAssemblyResolver();
+        using var resolver = new DefaultAssemblyResolver();
         resolver.AddSearchDirectory(AppContext.BaseDirectory);
         resolver.AddSearchDirectory(Path.GetDirectoryName(source));
         resolver.AddSearchDirectory(Path.GetDirectoryName(typeof(object).Assembly.Location));
