@@ -118,7 +118,7 @@ namespace RENDAREN.MMC
             ThemeResolver.ApplyLanguage();
             using var session = RendarenApplication.Start();
             ApplicationConfiguration.Initialize();
-            if( !RendarenPermissions.DemandModule( null, "rendaren.mmc", "RENDAREN.MMC" ) ) return;
+            if( !RendarenPermissions.DemandModule( null, "rendaren.mmc", "RENDAREN.MMC" ) ) { if( Cef.IsInitialized == true ) Cef.Shutdown(); return; }
 
             AppTheme.InstallRenderer();
 
