@@ -103,7 +103,7 @@ internal static class AppTheme
     /// </summary>
     public static Color Window => Context.Current.Surface;
     public static Color WindowText => Context.Current.Text;
-    public static Color Control => Context.Current.Surface;
+    public static Color Control => Context.Current.Canvas;
     public static Color ControlText => Context.Current.Text;
 
     public static Color GrayText => Context.Current.Muted;
