@@ -143,7 +143,7 @@ namespace RENDAREN.Storage.BitLocker
                     return true;
                 }
             }
-            pendingVolume = null;
+            if (volumes.Items.Count > 0) pendingVolume = null;
             return false;
         }
 
@@ -188,16 +188,18 @@ namespace RENDAREN.Storage.BitLocker
             }
             actions.Visible = true;
 
+            var failed = false;
             try { all = backend.Read(); }
             catch (Exception ex) when (ex is BitLockerException or ManagementException or UnauthorizedAccessException)
             {
                 // WMI can also fail for an administrator (namespace not available, COM error) - keep the page usable, only empty.
                 note.Text = ex.Message;
+                failed = true;
                 all = [];
             }
             // Only the volumes shown by this page.
             var shown = all.Where(v => v.DriveLetter is not null && letters.Contains(v.DriveLetter.ToUpperInvariant())).OrderBy(v => v.DriveLetter).ToList();
-            note.Text = shown.Count == 0 ? (letters.Count == 0 ? BitLockerTexts.NoVolumes : BitLockerTexts.NotEncryptable) : "";
+            if (!failed) note.Text = shown.Count == 0 ? (letters.Count == 0 ? BitLockerTexts.NoVolumes : BitLockerTexts.NotEncryptable) : "";
 
             foreach (var v in shown)
             {
