@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using RENDAREN.App;
 using RENDAREN.Core;
+using RENDAREN.Storage.BitLocker;
 using Xunit;
 
 namespace RENDAREN.Storage.App.Tests;
@@ -132,6 +133,38 @@ public sealed class StorageViewTests : IDisposable
         static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
         Assert.DoesNotContain(All(view.BitLocker), c => c is Button { Visible: true });
         Assert.False(string.IsNullOrWhiteSpace(view.BitLocker.NoteText));
+    });
+
+    // A clipboard that another process holds open the first time it is read.
+    sealed class ClipboardLockedOnce : BitLockerPrompts
+    {
+        public string? Text;
+        bool locked = true;
+        public override void SetClipboard(string text) => Text = text;
+        public override string? GetClipboard()
+        {
+            if (locked) { locked = false; throw new System.Runtime.InteropServices.ExternalException("The clipboard is open in another process."); }
+            return Text;
+        }
+        public override void ClearClipboard() => Text = null;
+    }
+
+    [Fact]
+    public void ACopiedRecoveryPasswordIsClearedOnceTheClipboardIsFreeAgain() => OnSta(() =>
+    {
+        var delay = ClipboardGuard.Delay;
+        ClipboardGuard.Delay = TimeSpan.FromMilliseconds(20);
+        try
+        {
+            var clipboard = new ClipboardLockedOnce();
+            ClipboardGuard.Copy(clipboard, "123456-654321-111111-222222-333333-444444-555555-666666");
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (clipboard.Text is not null && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(20); }
+
+            Assert.Null(clipboard.Text);
+            Assert.False(ClipboardGuard.Pending);
+        }
+        finally { ClipboardGuard.Delay = delay; }
     });
 
     [Fact]

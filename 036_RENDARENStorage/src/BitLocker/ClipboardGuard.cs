@@ -45,7 +45,9 @@ internal static class ClipboardGuard
         }
         catch (System.Runtime.InteropServices.ExternalException)
         {
-            // Another process had locked it; nothing to clear.
+            // Another process had locked it; try again on the next tick.
+            timer?.Start();
+            return;
         }
         copied = null;
         owner = null;
