@@ -122,6 +122,7 @@ public sealed class RecoveryDialog : RendarenDialog
         }
         if (ids.Items.Count > 0)
         {
+            status.Text = string.Empty;
             ids.SelectedIndex = 0;
         }
         else
