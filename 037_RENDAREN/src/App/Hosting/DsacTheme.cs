@@ -638,6 +638,8 @@ internal sealed class DsacTheme:IDisposable
         {
             disposed=true;
             descriptor.RemoveValueChanged(element,Changed);
+            if(!ReferenceEquals(applied,original)&&ReferenceEquals(element.GetValue(Property),applied))
+                element.SetCurrentValue(Property,original);
         }
     }
 }
