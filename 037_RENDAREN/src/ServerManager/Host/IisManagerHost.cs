@@ -33,7 +33,7 @@ internal static class IisManagerHost {
   [DllImport("user32.dll")] static extern IntPtr GetParent(IntPtr child);
   [DllImport("user32.dll")] static extern IntPtr GetWindowLongPtr(IntPtr window, int index);
   [DllImport("user32.dll")] static extern IntPtr SetWindowLongPtr(IntPtr window, int index, IntPtr value);
-  [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr window, IntPtr after, int x, int y, int width, int height, uint flags);
+  [DllImport("user32.dll", SetLastError = true)] static extern bool SetWindowPos(IntPtr window, IntPtr after, int x, int y, int width, int height, uint flags);
   [DllImport("user32.dll")] static extern IntPtr SetFocus(IntPtr window);
 
   [DllImport("user32.dll")] static extern uint GetDpiForWindow(IntPtr window);
