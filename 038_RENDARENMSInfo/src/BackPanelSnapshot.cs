@@ -134,7 +134,7 @@ public sealed record BackPanelSnapshot(
             61 => BackPanelPortKind.Ps2,
             >= 66 and <= 70 => BackPanelPortKind.Parallel,
             39 => BackPanelPortKind.Ethernet,
-            88 or 97 => BackPanelPortKind.Audio,
+            97 => BackPanelPortKind.Audio,
             _ => BackPanelPortKind.Unknown
         }).Where(kind => kind != BackPanelPortKind.Unknown).Distinct().ToArray();
         if (kinds.Length > 1 || (kinds.Length == 1 && !Compatible(portType, kinds[0])))
