@@ -74,7 +74,7 @@ public class CpuInfoForm : RendarenDialog, IPaletteAware
             result = await SystemInformationCollector.CollectAsync("cpu");
             caches = CpuCache.From(result);
         }
-        catch (Exception ex) { return; }
+        catch (Exception ex) { statusLabel.Text = ex.Message; return; }
 
         var cpu = new CpuInfoModel(result, caches);
         CpuPackagePresentation.Apply(cpuPackage, result.Rows, cpu.Name, cpu.Vendor);
@@ -90,7 +90,7 @@ public class CpuInfoForm : RendarenDialog, IPaletteAware
         identityFlow.SuspendLayout();
         try
         {
-            identityFlow.Controls.Clear();
+            ClearAndDispose(identityFlow);
             AddFact(identityFlow, Strings.DeviceType, cpu.ProcessorType,
                 "CPU, GPU, DSP, VPU, or other processing class");
             AddFact(identityFlow, Strings.Model, cpu.Model, "Host-reported processor model");
@@ -110,7 +110,7 @@ public class CpuInfoForm : RendarenDialog, IPaletteAware
         cacheFlow.SuspendLayout();
         try
         {
-            cacheFlow.Controls.Clear();
+            ClearAndDispose(cacheFlow);
             var levelOne = caches.FirstOrDefault(c => c.Level == 1 && c.Type == CacheType.Data)
                 ?? caches.MinBy(c => c.Level);
             AddFact(cacheFlow, Strings.Name_L1, levelOne is null ? "–" : FormatCache(levelOne.SizeKib),
@@ -128,7 +128,7 @@ public class CpuInfoForm : RendarenDialog, IPaletteAware
         featuresFlow.SuspendLayout();
         try
         {
-            featuresFlow.Controls.Clear();
+            ClearAndDispose(featuresFlow);
             if (result.Rows.All(r => !string.Equals(r.Property, "flag", StringComparison.OrdinalIgnoreCase)))
                 AddFeature(Strings.NotAvailable, false);
             else
@@ -249,6 +249,17 @@ public class CpuInfoForm : RendarenDialog, IPaletteAware
             BackColor = supported ? Palette.Selection : Color.Transparent,
         };
         featuresFlow.Controls.Add(label);
+    }
+
+    private static void ClearAndDispose(FlowLayoutPanel flow)
+    {
+        var removed = flow.Controls.Cast<Control>().Select(c => (Control: c, Font: c.Font)).ToArray();
+        flow.Controls.Clear();
+        foreach (var (control, font) in removed)
+        {
+            control.Dispose();
+            if (control is Label && !ReferenceEquals(font, flow.Font)) font.Dispose();
+        }
     }
 
     private static string FormatCache(string? kib)
