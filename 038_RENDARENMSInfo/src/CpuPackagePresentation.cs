@@ -146,6 +146,9 @@ internal sealed record CpuSocketDefinition(
 		CpuContactStyle.LandGrid => "LGA",
 		CpuContactStyle.PinGrid => "PGA",
 		CpuContactStyle.Ball => "BGA",
+		CpuContactStyle.SurfaceContacts => "LGA",
+		CpuContactStyle.PinRows => "PGA",
+		CpuContactStyle.Soldered => "BGA",
 		CpuContactStyle.SlotOne => "Slot",
 		_ => "",
 	};

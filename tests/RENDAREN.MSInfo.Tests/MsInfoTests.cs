@@ -316,6 +316,15 @@ public sealed class MsInfoTests : IDisposable
     }
 
     [Fact]
+    public void TheCpuPackageShowsTheSocketAndItsContacts()
+    {
+        using var package = new RENDAREN.UI.WinForms.RendarenCpuPackage();
+        CpuPackagePresentation.Apply(package, [Row("CPU0", Strings.Socket, "AM4 (PGA 1331)")], "AMD Ryzen 7 5800X", "AuthenticAMD");
+        Assert.Equal("AM4", package.Socket);
+        Assert.Equal("AM4 / PGA1331", package.PackageDetail);
+    }
+
+    [Fact]
     public void TheAppsInfoCardsOpenTheirViews() => OnSta(() =>
     {
         var settings = Path.Combine(dir, "settings.json");
