@@ -423,13 +423,14 @@ public partial class SystemInfoView : UserControl, IPaletteAware
     string path = dialog.FileName;
     await RunAsync(async token =>
     {
+      Dictionary<string, InformationResult> collected = openedReport is null ? cache : new(StringComparer.OrdinalIgnoreCase);
       foreach (InformationCategory category in SystemInformationCollector.Categories)
       {
         if (token.IsCancellationRequested)
-          break;
-        cache[category.Id] = await SystemInformationCollector.CollectAsync(category.Id, token);
+          throw new OperationCanceledException(token);
+        collected[category.Id] = await SystemInformationCollector.CollectAsync(category.Id, token);
       }
-      await InformationReport.CreateCurrent(cache.Values).SaveAsync(path);
+      await InformationReport.CreateCurrent(collected.Values).SaveAsync(path);
       status.Text = Strings.ReportSaved;
     });
   }
