@@ -178,8 +178,8 @@ public sealed class HpHiiNameValueBackend : WmiHiiNameValueBackend, IHiiNameValu
                     managementObject.Properties["AttributeName"]?.Value as string;
                 if (!string.Equals(name?.Trim(), target.Key, StringComparison.Ordinal))
                     continue;
-                string? providerValue = FirstString(managementObject.Properties["CurrentValue"]?.Value) ??
-                    FirstString(managementObject.Properties["Value"]?.Value);
+                string? providerValue = FirstString(PropertyValue(managementObject, "CurrentValue")) ??
+                    FirstString(PropertyValue(managementObject, "Value"));
                 if (string.Equals(target.QuestionType, "String", StringComparison.Ordinal))
                     return new(true, Detail: $"{target.Key}={providerValue}") { TextValue = providerValue ?? string.Empty };
                 if (string.Equals(target.QuestionType, "OrderedList", StringComparison.Ordinal))
@@ -265,6 +265,10 @@ public sealed class HpHiiNameValueBackend : WmiHiiNameValueBackend, IHiiNameValu
             return new(false, Detail(exception));
         }
     }
+
+    private static object? PropertyValue(ManagementBaseObject managementObject, string name) =>
+        managementObject.Properties.Cast<PropertyData>()
+            .FirstOrDefault(property => string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase))?.Value;
 
     private static object? GetResult(ManagementBaseObject? output)
     {
