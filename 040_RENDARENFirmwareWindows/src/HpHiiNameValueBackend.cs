@@ -38,7 +38,7 @@ public static class HpBootOrderCodec
         for (int i = 0; i < tokens.Length; i++)
         {
             HiiNameValueOption[] matches = target.Options
-                .Where(option => string.Equals(option.Text, tokens[i], StringComparison.Ordinal))
+                .Where(option => string.Equals(option.Text?.Trim(), tokens[i], StringComparison.Ordinal))
                 .ToArray();
             if (matches.Length != 1 || matches[0].Value is 0 or > byte.MaxValue)
             {
