@@ -36,7 +36,7 @@ public static class VendorOrderedListCodec
         for (var i = 0; i < tokens.Length; i++)
         {
             var options = target.Options
-                .Where(x => string.Equals(x.Text, tokens[i], StringComparison.Ordinal))
+                .Where(x => string.Equals(x.Text?.Trim(), tokens[i], StringComparison.Ordinal))
                 .ToArray();
             if (options.Length != 1 || options[0].Value is 0 or > byte.MaxValue)
             {

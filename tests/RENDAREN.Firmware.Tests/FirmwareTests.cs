@@ -42,7 +42,10 @@ public sealed class FirmwareTests : IDisposable
             Assert.Matches(@"Fast Boot\s+\[Disabled\]", screen);
             Assert.DoesNotContain("Timeout", screen);                       // suppressed while Boot Mode is On
             for (var i = 0; i < 5; i++) Key(view, Keys.Down);
-            Assert.Contains("Boot help", Screen(view));
+            // The help pane, its wrapped lines joined: the current value, then the question's help.
+            var help = string.Join(" ", Screen(view).Split('\n').Select(line => line.Split('│')).Where(cells => cells.Length > 2).Select(cells => cells[2].Trim()));
+            Assert.Contains("Value: On Write:", help);
+            Assert.Contains("Boot help", help);
             Key(view, Keys.Down);
             Key(view, Keys.Enter);
             Assert.Contains("Enter stages the change (dry run).", Screen(view));
@@ -160,6 +163,20 @@ public sealed class FirmwareTests : IDisposable
         var number = mode with { Options = [] };
         Assert.True(RENDAREN.Firmware.Windows.VendorValueCodec.TryDecode(number, "0xFF", out value) && value == 255);
         Assert.False(RENDAREN.Firmware.Windows.VendorValueCodec.TryDecode(number, "256", out _)); // wider than the 1-byte question
+    }
+
+    [Fact]
+    public void Vendor_ordered_lists_read_back_the_labels_they_wrote()
+    {
+        // Firmware labels with surrounding spaces: the providers return the trimmed labels the codecs wrote.
+        var order = new HiiNameValueTarget(Guid.Empty, Guid.Empty, 1, 1, "Boot Order", 1, "Boot Order", "OrderedList", 1,
+            [new(1, " Disk "), new(2, "Usb ")]) { MaxContainers = 3, OrderedListFlags = 1 };
+        Assert.True(RENDAREN.Firmware.Windows.VendorOrderedListCodec.TryEncode(order, [2, 1, 0], out var text, out _));
+        Assert.True(RENDAREN.Firmware.Windows.VendorOrderedListCodec.TryDecode(order, text, out var list, out _));
+        Assert.Equal([2, 1, 0], list.ToArray());
+        Assert.True(RENDAREN.Firmware.Windows.HpBootOrderCodec.TryEncode(order, [2, 1, 0], out text, out _));
+        Assert.True(RENDAREN.Firmware.Windows.HpBootOrderCodec.TryDecode(order, text, out list, out _));
+        Assert.Equal([2, 1, 0], list.ToArray());
     }
 
     [Fact]
