@@ -156,9 +156,10 @@ namespace RENDAREN.UI.WinForms
             {
                 if (disposed) { return; }
                 disposed = true;
-                // List.Remove drops the first equal delegate, so a source attached twice needs two
+                // The last equal delegate is removed, so a source attached twice needs two
                 // leases disposed before it is gone.
-                scope.Palettes.Remove(palette);
+                var index = scope.Palettes.LastIndexOf(palette);
+                if (index >= 0) { scope.Palettes.RemoveAt(index); }
                 // The hook and the wrapped dialogs survive while any other lease on the scope is
                 // still alive.
                 if (scope.Palettes.Count != 0) { return; }
