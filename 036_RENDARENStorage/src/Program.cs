@@ -23,7 +23,7 @@ internal static class Program
         // any module permission.
         if (RENDAREN.Cli.CliApplication.IsRequested(args)) { Environment.ExitCode = StorageCli.Run(args); return; }
         // Export is a headless path, not a second unrestricted surface.
-        if (args is ["--export", ..] && !RendarenPermissions.IsAllowed(RendarenPermission.Module("rendaren.storage"))) return;
+        if (args is ["--export", ..] && !RendarenPermissions.IsAllowed(RendarenPermission.Module("rendaren.storage"))) { Environment.ExitCode = 78; return; }
         // Export needs exactly two arguments. With any other count after --export, execution falls
         // through to the windowed mode.
         if (args is [_, _] && args[0] == "--export")
