@@ -7,8 +7,6 @@ using System.Runtime.InteropServices;
 using RENDAREN.MMC.Interop;
 using RENDAREN.MMC.Native;
 
-using MarshalC = System.Runtime.InteropServices.Marshal;
-
 namespace RENDAREN.MMC.Hosting;
 
 /// <summary>
@@ -153,13 +151,13 @@ internal static class SnapInPersistence
         }
         finally
         {
-            MarshalC.Release(streamPtr);
+            Marshal.Release(streamPtr);
         }
     }
 
     private static void SeekToStart(nint streamPtr)
     {
-        System.Runtime.InteropServices.ComTypes.IStream stream = (System.Runtime.InteropServices.ComTypes.IStream)MarshalC.GetObjectForIUnknown(streamPtr);
+        System.Runtime.InteropServices.ComTypes.IStream stream = (System.Runtime.InteropServices.ComTypes.IStream)Marshal.GetObjectForIUnknown(streamPtr);
 
         stream.Seek(0, (int)System.IO.SeekOrigin.Begin, IntPtr.Zero);
     }
@@ -197,14 +195,14 @@ internal static class SnapInPersistence
                 return null;
             }
 
-            System.Runtime.InteropServices.ComTypes.IStream stream = (System.Runtime.InteropServices.ComTypes.IStream)MarshalC.GetObjectForIUnknown(streamPtr);
+            System.Runtime.InteropServices.ComTypes.IStream stream = (System.Runtime.InteropServices.ComTypes.IStream)Marshal.GetObjectForIUnknown(streamPtr);
 
             stream.Seek(0, (int)System.IO.SeekOrigin.Begin, IntPtr.Zero);
 
             using MemoryStream destination = new();
 
             byte[] chunk = new byte[8192];
-            nint countPtr = MarshalC.AllocHGlobal(sizeof(int));
+            nint countPtr = Marshal.AllocHGlobal(sizeof(int));
 
             try
             {
@@ -212,7 +210,7 @@ internal static class SnapInPersistence
                 {
                     stream.Read(chunk, chunk.Length, countPtr);
 
-                    int read = MarshalC.ReadInt32(countPtr);
+                    int read = Marshal.ReadInt32(countPtr);
 
                     if (read <= 0)
                     {
@@ -229,14 +227,14 @@ internal static class SnapInPersistence
             }
             finally
             {
-                MarshalC.FreeHGlobal(countPtr);
+                Marshal.FreeHGlobal(countPtr);
             }
 
             return destination.ToArray();
         }
         finally
         {
-            MarshalC.Release(streamPtr);
+            Marshal.Release(streamPtr);
         }
     }
 
@@ -249,13 +247,13 @@ internal static class SnapInPersistence
     /// </summary>
     private static bool RawSave(object target, Guid iid, nint streamPtr, string snapInName)
     {
-        nint unknown = MarshalC.GetIUnknownForObject(target);
+        nint unknown = Marshal.GetIUnknownForObject(target);
 
         try
         {
             Guid localIid = iid;
 
-            int qi = MarshalC.QueryInterface(unknown, ref localIid, out nint itf);
+            int qi = Marshal.QueryInterface(unknown, ref localIid, out nint itf);
 
             if (qi < 0)
             {
@@ -269,17 +267,17 @@ internal static class SnapInPersistence
                 // violation that would take the console process with it.
                 NativePointerGuard.EnsureReadable(itf, $"{iid:B} interface pointer");
 
-                nint vtable = MarshalC.ReadIntPtr(itf, 0);
+                nint vtable = Marshal.ReadIntPtr(itf, 0);
 
                 NativePointerGuard.EnsureReadable(vtable, $"{iid:B} vtable");
 
                 // Slot 6 is Save for both IPersistStream and
                 // IPersistStreamInit (IUnknown, GetClassID, IsDirty, Load).
-                nint savePtr = MarshalC.ReadIntPtr(vtable, 6 * IntPtr.Size);
+                nint savePtr = Marshal.ReadIntPtr(vtable, 6 * IntPtr.Size);
 
                 NativePointerGuard.EnsureExecutable(savePtr, $"{iid:B} vtable slot 6 (Save)");
 
-                PersistSaveNative save = MarshalC.GetDelegateForFunctionPointer<PersistSaveNative>(savePtr);
+                PersistSaveNative save = Marshal.GetDelegateForFunctionPointer<PersistSaveNative>(savePtr);
 
                 SnapInDiagnostics.Trace($"SnapInPersistence: calling {iid:B}.Save for '{snapInName}'");
 
@@ -296,12 +294,12 @@ internal static class SnapInPersistence
             }
             finally
             {
-                MarshalC.Release(itf);
+                Marshal.Release(itf);
             }
         }
         finally
         {
-            MarshalC.Release(unknown);
+            Marshal.Release(unknown);
         }
     }
 
@@ -313,13 +311,13 @@ internal static class SnapInPersistence
     /// </summary>
     private static RawLoadResult RawLoad(object target, Guid iid, nint streamPtr, string snapInName, out int hresult)
     {
-        nint unknown = MarshalC.GetIUnknownForObject(target);
+        nint unknown = Marshal.GetIUnknownForObject(target);
 
         try
         {
             Guid localIid = iid;
 
-            int qi = MarshalC.QueryInterface(unknown, ref localIid, out nint itf);
+            int qi = Marshal.QueryInterface(unknown, ref localIid, out nint itf);
 
             if (qi < 0)
             {
@@ -332,15 +330,15 @@ internal static class SnapInPersistence
             {
                 NativePointerGuard.EnsureReadable(itf, $"{iid:B} interface pointer");
 
-                nint vtable = MarshalC.ReadIntPtr(itf, 0);
+                nint vtable = Marshal.ReadIntPtr(itf, 0);
 
                 NativePointerGuard.EnsureReadable(vtable, $"{iid:B} vtable");
 
-                nint loadPtr = MarshalC.ReadIntPtr(vtable, 5 * IntPtr.Size);
+                nint loadPtr = Marshal.ReadIntPtr(vtable, 5 * IntPtr.Size);
 
                 NativePointerGuard.EnsureExecutable(loadPtr, $"{iid:B} vtable slot 5 (Load)");
 
-                PersistLoadNative load = MarshalC.GetDelegateForFunctionPointer<PersistLoadNative>(loadPtr);
+                PersistLoadNative load = Marshal.GetDelegateForFunctionPointer<PersistLoadNative>(loadPtr);
 
                 SnapInDiagnostics.Trace($"SnapInPersistence: calling {iid:B}.Load for '{snapInName}'");
 
@@ -354,19 +352,19 @@ internal static class SnapInPersistence
             }
             finally
             {
-                MarshalC.Release(itf);
+                Marshal.Release(itf);
             }
         }
         finally
         {
-            MarshalC.Release(unknown);
+            Marshal.Release(unknown);
         }
     }
 
     /// <summary>The delegate for vtable slot <paramref name="slot"/> of the interface pointer <paramref name="itf"/>.</summary>
     private static T Slot<T>(nint itf, int slot) where T : Delegate
     {
-        return MarshalC.GetDelegateForFunctionPointer<T>(MarshalC.ReadIntPtr(MarshalC.ReadIntPtr(itf, 0), slot * IntPtr.Size));
+        return Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(itf, 0), slot * IntPtr.Size));
     }
 
     /// <summary>
@@ -389,8 +387,8 @@ internal static class SnapInPersistence
         {
             // The compound file lives on an HGLOBAL; after Commit its
             // bytes are the blob.
-            MarshalC.ThrowExceptionForHR(CreateILockBytesOnHGlobal(nint.Zero, true, out lockBytes));
-            MarshalC.ThrowExceptionForHR(StgCreateDocfileOnILockBytes(lockBytes, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, out storage));
+            Marshal.ThrowExceptionForHR(CreateILockBytesOnHGlobal(nint.Zero, true, out lockBytes));
+            Marshal.ThrowExceptionForHR(StgCreateDocfileOnILockBytes(lockBytes, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, out storage));
 
             SnapInDiagnostics.Trace($"SnapInPersistence: calling IPersistStorage.Save for '{snapInName}'");
 
@@ -410,14 +408,14 @@ internal static class SnapInPersistence
 
             Slot<StatNative>(lockBytes, SlotStat).Invoke(lockBytes, out status, STATFLAG_NONAME);
 
-            MarshalC.ThrowExceptionForHR(GetHGlobalFromILockBytes(lockBytes, out nint global));
+            Marshal.ThrowExceptionForHR(GetHGlobalFromILockBytes(lockBytes, out nint global));
 
             byte[] blob = new byte[status.cbSize];
             nint pointer = GlobalLock(global);
 
             try
             {
-                MarshalC.Copy(pointer, blob, 0, blob.Length);
+                Marshal.Copy(pointer, blob, 0, blob.Length);
             }
             finally
             {
@@ -436,12 +434,12 @@ internal static class SnapInPersistence
         {
             if (storage != nint.Zero)
             {
-                MarshalC.Release(storage);
+                Marshal.Release(storage);
             }
 
             if (lockBytes != nint.Zero)
             {
-                MarshalC.Release(lockBytes);
+                Marshal.Release(lockBytes);
             }
         }
     }
@@ -473,16 +471,16 @@ internal static class SnapInPersistence
 
             nint pointer = GlobalLock(global);
 
-            MarshalC.Copy(data, 0, pointer, data.Length);
+            Marshal.Copy(data, 0, pointer, data.Length);
             GlobalUnlock(global);
 
-            MarshalC.ThrowExceptionForHR(CreateILockBytesOnHGlobal(global, true, out lockBytes));
+            Marshal.ThrowExceptionForHR(CreateILockBytesOnHGlobal(global, true, out lockBytes));
 
             // The ILockBytes owns the HGLOBAL from here (fDeleteOnRelease)
             // - a second owner would free it underneath the compound file.
             global = nint.Zero;
 
-            MarshalC.ThrowExceptionForHR(StgOpenStorageOnILockBytes(lockBytes, nint.Zero, STGM_READ | STGM_READWRITE | STGM_SHARE_EXCLUSIVE, nint.Zero, 0, out storage));
+            Marshal.ThrowExceptionForHR(StgOpenStorageOnILockBytes(lockBytes, nint.Zero, STGM_READ | STGM_READWRITE | STGM_SHARE_EXCLUSIVE, nint.Zero, 0, out storage));
 
             SnapInDiagnostics.Trace($"SnapInPersistence: calling IPersistStorage.Load for '{snapInName}'");
 
@@ -498,12 +496,12 @@ internal static class SnapInPersistence
         {
             if (storage != nint.Zero)
             {
-                MarshalC.Release(storage);
+                Marshal.Release(storage);
             }
 
             if (lockBytes != nint.Zero)
             {
-                MarshalC.Release(lockBytes);
+                Marshal.Release(lockBytes);
             }
 
             if (global != nint.Zero)
@@ -525,23 +523,23 @@ internal static class SnapInPersistence
 
         try
         {
-            MarshalC.ThrowExceptionForHR(CreateILockBytesOnHGlobal(nint.Zero, true, out lockBytes));
-            MarshalC.ThrowExceptionForHR(StgCreateDocfileOnILockBytes(lockBytes, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, out destination));
-            MarshalC.ThrowExceptionForHR(Slot<CopyToNative>(source, SlotStorageCopyTo).Invoke(source, 0, nint.Zero, nint.Zero, destination));
-            MarshalC.ThrowExceptionForHR(Slot<CommitNative>(destination, SlotCommit).Invoke(destination, 0));
+            Marshal.ThrowExceptionForHR(CreateILockBytesOnHGlobal(nint.Zero, true, out lockBytes));
+            Marshal.ThrowExceptionForHR(StgCreateDocfileOnILockBytes(lockBytes, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, out destination));
+            Marshal.ThrowExceptionForHR(Slot<CopyToNative>(source, SlotStorageCopyTo).Invoke(source, 0, nint.Zero, nint.Zero, destination));
+            Marshal.ThrowExceptionForHR(Slot<CommitNative>(destination, SlotCommit).Invoke(destination, 0));
 
             System.Runtime.InteropServices.ComTypes.STATSTG status;
 
             Slot<StatNative>(lockBytes, SlotStat).Invoke(lockBytes, out status, STATFLAG_NONAME);
 
-            MarshalC.ThrowExceptionForHR(GetHGlobalFromILockBytes(lockBytes, out nint global));
+            Marshal.ThrowExceptionForHR(GetHGlobalFromILockBytes(lockBytes, out nint global));
 
             byte[] blob = new byte[status.cbSize];
             nint pointer = GlobalLock(global);
 
             try
             {
-                MarshalC.Copy(pointer, blob, 0, blob.Length);
+                Marshal.Copy(pointer, blob, 0, blob.Length);
             }
             finally
             {
@@ -554,12 +552,12 @@ internal static class SnapInPersistence
         {
             if (destination != nint.Zero)
             {
-                MarshalC.Release(destination);
+                Marshal.Release(destination);
             }
 
             if (lockBytes != nint.Zero)
             {
-                MarshalC.Release(lockBytes);
+                Marshal.Release(lockBytes);
             }
         }
     }
@@ -581,26 +579,26 @@ internal static class SnapInPersistence
 
             nint pointer = GlobalLock(global);
 
-            MarshalC.Copy(data, 0, pointer, data.Length);
+            Marshal.Copy(data, 0, pointer, data.Length);
             GlobalUnlock(global);
 
-            MarshalC.ThrowExceptionForHR(CreateILockBytesOnHGlobal(global, true, out lockBytes));
+            Marshal.ThrowExceptionForHR(CreateILockBytesOnHGlobal(global, true, out lockBytes));
 
             global = nint.Zero;
 
-            MarshalC.ThrowExceptionForHR(StgOpenStorageOnILockBytes(lockBytes, nint.Zero, STGM_READ | STGM_READWRITE | STGM_SHARE_EXCLUSIVE, nint.Zero, 0, out source));
-            MarshalC.ThrowExceptionForHR(Slot<CopyToNative>(source, SlotStorageCopyTo).Invoke(source, 0, nint.Zero, nint.Zero, destination));
+            Marshal.ThrowExceptionForHR(StgOpenStorageOnILockBytes(lockBytes, nint.Zero, STGM_READ | STGM_READWRITE | STGM_SHARE_EXCLUSIVE, nint.Zero, 0, out source));
+            Marshal.ThrowExceptionForHR(Slot<CopyToNative>(source, SlotStorageCopyTo).Invoke(source, 0, nint.Zero, nint.Zero, destination));
         }
         finally
         {
             if (source != nint.Zero)
             {
-                MarshalC.Release(source);
+                Marshal.Release(source);
             }
 
             if (lockBytes != nint.Zero)
             {
-                MarshalC.Release(lockBytes);
+                Marshal.Release(lockBytes);
             }
 
             if (global != nint.Zero)
@@ -624,14 +622,14 @@ internal static class SnapInPersistence
 
         try
         {
-            MarshalC.ThrowExceptionForHR(CreateILockBytesOnHGlobal(nint.Zero, true, out lockBytes));
-            MarshalC.ThrowExceptionForHR(StgCreateDocfileOnILockBytes(lockBytes, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, out storage));
+            Marshal.ThrowExceptionForHR(CreateILockBytesOnHGlobal(nint.Zero, true, out lockBytes));
+            Marshal.ThrowExceptionForHR(StgCreateDocfileOnILockBytes(lockBytes, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, out storage));
 
             int hResult;
 
             if (control is IPersistStreamInitMethods || control is IPersistStreamMethods)
             {
-                MarshalC.ThrowExceptionForHR(Slot<CreateStreamNative>(storage, SlotStorageCreateStream).Invoke(storage, ControlStateStream, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, 0, out stream));
+                Marshal.ThrowExceptionForHR(Slot<CreateStreamNative>(storage, SlotStorageCreateStream).Invoke(storage, ControlStateStream, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, 0, out stream));
 
                 hResult = control is IPersistStreamInitMethods init
                     ? init.Save(stream, false)
@@ -659,12 +657,12 @@ internal static class SnapInPersistence
 
             if (stream != nint.Zero)
             {
-                MarshalC.Release(stream);
+                Marshal.Release(stream);
                 stream = nint.Zero;
             }
 
-            MarshalC.ThrowExceptionForHR(Slot<CommitNative>(storage, SlotCommit).Invoke(storage, 0));
-            MarshalC.Release(storage);
+            Marshal.ThrowExceptionForHR(Slot<CommitNative>(storage, SlotCommit).Invoke(storage, 0));
+            Marshal.Release(storage);
             storage = nint.Zero;
 
             return ReadLockBytes(lockBytes);
@@ -681,17 +679,17 @@ internal static class SnapInPersistence
         {
             if (stream != nint.Zero)
             {
-                MarshalC.Release(stream);
+                Marshal.Release(stream);
             }
 
             if (storage != nint.Zero)
             {
-                MarshalC.Release(storage);
+                Marshal.Release(storage);
             }
 
             if (lockBytes != nint.Zero)
             {
-                MarshalC.Release(lockBytes);
+                Marshal.Release(lockBytes);
             }
         }
     }
@@ -715,14 +713,14 @@ internal static class SnapInPersistence
 
             nint pointer = GlobalLock(global);
 
-            MarshalC.Copy(data, 0, pointer, data.Length);
+            Marshal.Copy(data, 0, pointer, data.Length);
             GlobalUnlock(global);
 
-            MarshalC.ThrowExceptionForHR(CreateILockBytesOnHGlobal(global, true, out lockBytes));
+            Marshal.ThrowExceptionForHR(CreateILockBytesOnHGlobal(global, true, out lockBytes));
 
             global = nint.Zero;
 
-            MarshalC.ThrowExceptionForHR(StgOpenStorageOnILockBytes(lockBytes, nint.Zero, STGM_READ | STGM_READWRITE | STGM_SHARE_EXCLUSIVE, nint.Zero, 0, out storage));
+            Marshal.ThrowExceptionForHR(StgOpenStorageOnILockBytes(lockBytes, nint.Zero, STGM_READ | STGM_READWRITE | STGM_SHARE_EXCLUSIVE, nint.Zero, 0, out storage));
 
             int hResult = Slot<OpenStreamNative>(storage, SlotStorageOpenStream).Invoke(storage, ControlStateStream, nint.Zero, STGM_SHARE_EXCLUSIVE, 0, out stream);
 
@@ -757,17 +755,17 @@ internal static class SnapInPersistence
         {
             if (stream != nint.Zero)
             {
-                MarshalC.Release(stream);
+                Marshal.Release(stream);
             }
 
             if (storage != nint.Zero)
             {
-                MarshalC.Release(storage);
+                Marshal.Release(storage);
             }
 
             if (lockBytes != nint.Zero)
             {
-                MarshalC.Release(lockBytes);
+                Marshal.Release(lockBytes);
             }
 
             if (global != nint.Zero)
@@ -800,8 +798,8 @@ internal static class SnapInPersistence
 
         try
         {
-            MarshalC.ThrowExceptionForHR(CreateILockBytesOnHGlobal(nint.Zero, true, out lockBytes));
-            MarshalC.ThrowExceptionForHR(StgCreateDocfileOnILockBytes(lockBytes, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, out storage));
+            Marshal.ThrowExceptionForHR(CreateILockBytesOnHGlobal(nint.Zero, true, out lockBytes));
+            Marshal.ThrowExceptionForHR(StgCreateDocfileOnILockBytes(lockBytes, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, out storage));
 
             foreach ((string name, byte[] data) in streams)
             {
@@ -809,9 +807,9 @@ internal static class SnapInPersistence
 
                 try
                 {
-                    MarshalC.ThrowExceptionForHR(Slot<CreateStreamNative>(storage, SlotStorageCreateStream).Invoke(storage, name, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, 0, out stream));
+                    Marshal.ThrowExceptionForHR(Slot<CreateStreamNative>(storage, SlotStorageCreateStream).Invoke(storage, name, STGM_READWRITE | STGM_SHARE_EXCLUSIVE | STGM_CREATE, 0, 0, out stream));
 
-                    System.Runtime.InteropServices.ComTypes.IStream io = (System.Runtime.InteropServices.ComTypes.IStream)MarshalC.GetObjectForIUnknown(stream);
+                    System.Runtime.InteropServices.ComTypes.IStream io = (System.Runtime.InteropServices.ComTypes.IStream)Marshal.GetObjectForIUnknown(stream);
 
                     io.Write(data, data.Length, IntPtr.Zero);
                 }
@@ -819,13 +817,13 @@ internal static class SnapInPersistence
                 {
                     if (stream != nint.Zero)
                     {
-                        MarshalC.Release(stream);
+                        Marshal.Release(stream);
                     }
                 }
             }
 
-            MarshalC.ThrowExceptionForHR(Slot<CommitNative>(storage, SlotCommit).Invoke(storage, 0));
-            MarshalC.Release(storage);
+            Marshal.ThrowExceptionForHR(Slot<CommitNative>(storage, SlotCommit).Invoke(storage, 0));
+            Marshal.Release(storage);
             storage = nint.Zero;
 
             return ReadLockBytes(lockBytes);
@@ -834,12 +832,12 @@ internal static class SnapInPersistence
         {
             if (storage != nint.Zero)
             {
-                MarshalC.Release(storage);
+                Marshal.Release(storage);
             }
 
             if (lockBytes != nint.Zero)
             {
-                MarshalC.Release(lockBytes);
+                Marshal.Release(lockBytes);
             }
         }
     }
@@ -866,26 +864,26 @@ internal static class SnapInPersistence
 
             nint pointer = GlobalLock(global);
 
-            MarshalC.Copy(data, 0, pointer, data.Length);
+            Marshal.Copy(data, 0, pointer, data.Length);
             GlobalUnlock(global);
 
-            MarshalC.ThrowExceptionForHR(CreateILockBytesOnHGlobal(global, true, out lockBytes));
+            Marshal.ThrowExceptionForHR(CreateILockBytesOnHGlobal(global, true, out lockBytes));
 
             global = nint.Zero;
 
-            MarshalC.ThrowExceptionForHR(StgOpenStorageOnILockBytes(lockBytes, nint.Zero, STGM_READ | STGM_READWRITE | STGM_SHARE_EXCLUSIVE, nint.Zero, 0, out storage));
+            Marshal.ThrowExceptionForHR(StgOpenStorageOnILockBytes(lockBytes, nint.Zero, STGM_READ | STGM_READWRITE | STGM_SHARE_EXCLUSIVE, nint.Zero, 0, out storage));
 
             if (Slot<OpenStreamNative>(storage, SlotStorageOpenStream).Invoke(storage, name, nint.Zero, STGM_SHARE_EXCLUSIVE, 0, out stream) < 0 || stream == nint.Zero)
             {
                 return null;
             }
 
-            System.Runtime.InteropServices.ComTypes.IStream io = (System.Runtime.InteropServices.ComTypes.IStream)MarshalC.GetObjectForIUnknown(stream);
+            System.Runtime.InteropServices.ComTypes.IStream io = (System.Runtime.InteropServices.ComTypes.IStream)Marshal.GetObjectForIUnknown(stream);
 
             using MemoryStream destination = new();
 
             byte[] chunk = new byte[8192];
-            nint countPtr = MarshalC.AllocHGlobal(sizeof(int));
+            nint countPtr = Marshal.AllocHGlobal(sizeof(int));
 
             try
             {
@@ -893,7 +891,7 @@ internal static class SnapInPersistence
                 {
                     io.Read(chunk, chunk.Length, countPtr);
 
-                    int read = MarshalC.ReadInt32(countPtr);
+                    int read = Marshal.ReadInt32(countPtr);
 
                     if (read <= 0)
                     {
@@ -910,7 +908,7 @@ internal static class SnapInPersistence
             }
             finally
             {
-                MarshalC.FreeHGlobal(countPtr);
+                Marshal.FreeHGlobal(countPtr);
             }
 
             return destination.ToArray();
@@ -925,17 +923,17 @@ internal static class SnapInPersistence
         {
             if (stream != nint.Zero)
             {
-                MarshalC.Release(stream);
+                Marshal.Release(stream);
             }
 
             if (storage != nint.Zero)
             {
-                MarshalC.Release(storage);
+                Marshal.Release(storage);
             }
 
             if (lockBytes != nint.Zero)
             {
-                MarshalC.Release(lockBytes);
+                Marshal.Release(lockBytes);
             }
 
             if (global != nint.Zero)
@@ -952,14 +950,14 @@ internal static class SnapInPersistence
 
         Slot<StatNative>(lockBytes, SlotStat).Invoke(lockBytes, out status, STATFLAG_NONAME);
 
-        MarshalC.ThrowExceptionForHR(GetHGlobalFromILockBytes(lockBytes, out nint global));
+        Marshal.ThrowExceptionForHR(GetHGlobalFromILockBytes(lockBytes, out nint global));
 
         byte[] blob = new byte[status.cbSize];
         nint pointer = GlobalLock(global);
 
         try
         {
-            MarshalC.Copy(pointer, blob, 0, blob.Length);
+            Marshal.Copy(pointer, blob, 0, blob.Length);
         }
         finally
         {
