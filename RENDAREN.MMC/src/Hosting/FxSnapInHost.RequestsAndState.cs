@@ -185,6 +185,6 @@ internal static partial class FxSnapInHost
     {
         object property = selectionData.GetType().GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public)!.GetValue(selectionData)!;
 
-        AppendLiveItems((Array)property.GetType().GetMethod("ToArray")!.Invoke((object?)property, null)!, null, entries);
+        AppendLiveItems((Array)property.GetType().GetMethod("ToArray")!.Invoke(property, null)!, null, entries);
     }
 }
