@@ -44,7 +44,7 @@ public static class VendorOrderedListCodec
                 return false;
             }
             var raw = (byte)options[0].Value;
-            if ((target.OrderedListFlags.GetValueOrDefault() & 0x01) != 0 && !seen.Add(raw))
+            if ((target.OrderedListFlags.GetValueOrDefault() & EfiHiiOrderedListFlags.UniqueSet) != 0 && !seen.Add(raw))
             {
                 detail = $"provider entry '{tokens[i]}' violates the firmware unique-set requirement.";
                 return false;
@@ -95,7 +95,7 @@ public static class VendorOrderedListCodec
                 detail = $"raw ordered-list value {raw} does not uniquely map to an IFR/provider option.";
                 return false;
             }
-            if ((target.OrderedListFlags.GetValueOrDefault() & 0x01) != 0 && !seen.Add(raw))
+            if ((target.OrderedListFlags.GetValueOrDefault() & EfiHiiOrderedListFlags.UniqueSet) != 0 && !seen.Add(raw))
             {
                 detail = $"raw ordered-list value {raw} violates the firmware unique-set requirement.";
                 return false;
