@@ -9,10 +9,10 @@ public sealed class DellHiiNameValueBackend:WmiHiiNameValueBackend,IHiiNameValue
     protected override string NamespacePath=>@"root\dcim\sysman";
     public override HiiNameValueBackendReadResult Read(HiiNameValueTarget target){
         if(string.Equals(target.QuestionType,"OrderedList",System.StringComparison.Ordinal))return ReadBootOrder(target);
-        foreach(string c in new[]{"DCIM_BIOSEnumeration","DCIM_BIOSString"}){var result=ReadClass(target,c);if(result.Available)return result;if(!result.Detail.Contains("not exposed",System.StringComparison.OrdinalIgnoreCase)&&!result.Detail.Contains("Invalid class",System.StringComparison.OrdinalIgnoreCase))return result;}
+        foreach(string className in new[]{"DCIM_BIOSEnumeration","DCIM_BIOSString"}){var result=ReadClass(target,className);if(result.Available)return result;if(!result.Detail.Contains("not exposed",System.StringComparison.OrdinalIgnoreCase)&&!result.Detail.Contains("Invalid class",System.StringComparison.OrdinalIgnoreCase))return result;}
         return new HiiNameValueBackendReadResult(false,null,target.Key+": not exposed by Dell BIOS WMI classes.");}
     private HiiNameValueBackendReadResult ReadClass(HiiNameValueTarget target,string className){
-        try{using var s=new ManagementObjectSearcher(CreateScope(),new ObjectQuery("SELECT * FROM "+className));using var items=s.Get();
+        try{using var searcher=new ManagementObjectSearcher(CreateScope(),new ObjectQuery("SELECT * FROM "+className));using var items=searcher.Get();
             foreach(ManagementObject item in items){using(item){if((item["AttributeName"] as string)?.Trim()!=target.Key)continue;var code=DellAttributeCodes.Describe(FirstString(item["CurrentValue"]),Strings(item,"PossibleValues"),Strings(item,"PossibleValuesDescription"));if(string.Equals(target.QuestionType,"String",System.StringComparison.Ordinal))return new HiiNameValueBackendReadResult(true,null,target.Key+"="+code){TextValue=code??string.Empty};
                     if(!VendorValueCodec.TryDecode(target,code,out var numeric))return new HiiNameValueBackendReadResult(false,null,target.Key+": Dell exposes '"+(code??"<null>")+"', which does not exactly map to the IFR value set.");
                     return new HiiNameValueBackendReadResult(true,numeric,target.Key+"="+code);}}
