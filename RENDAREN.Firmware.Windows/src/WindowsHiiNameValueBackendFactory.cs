@@ -10,7 +10,7 @@ public static class WindowsHiiNameValueBackendFactory
 
     public static IHiiNameValueBackend CreateForManufacturer(string? manufacturer)
     {
-        var ordered = manufacturer switch
+        return manufacturer switch
         {
             { } value when value.Contains("LENOVO", StringComparison.OrdinalIgnoreCase) =>
                 new HiiNameValueBackendChain(new LenovoHiiNameValueBackend(), new DellHiiNameValueBackend(), new HpHiiNameValueBackend()),
@@ -20,7 +20,6 @@ public static class WindowsHiiNameValueBackendFactory
                 new HiiNameValueBackendChain(new HpHiiNameValueBackend(), new LenovoHiiNameValueBackend(), new DellHiiNameValueBackend()),
             _ => new HiiNameValueBackendChain(new LenovoHiiNameValueBackend(), new DellHiiNameValueBackend(), new HpHiiNameValueBackend())
         };
-        return ordered;
     }
 
     private static string ReadManufacturer()
