@@ -28,11 +28,11 @@ internal static class SysmonRegistryEvidence
     {
         if (finding?.RecipeId != "registry-integrity"
             || FindingStates.Key(finding.State) is not ("Notice" or "Warning" or "Critical" or "Error")) return null;
-        var f = finding.Facts; if (f is null
-            || !f.TryGetValue("RegistryPath", out var path)
-            || !f.TryGetValue("ValueName", out var name)
+        var facts = finding.Facts; if (facts is null
+            || !facts.TryGetValue("RegistryPath", out var path)
+            || !facts.TryGetValue("ValueName", out var name)
             || string.IsNullOrWhiteSpace(path)
-            || !f.TryGetValue("Category", out var cat)
+            || !facts.TryGetValue("Category", out var cat)
             || cat is not ("IfeoDebugger" or "WinlogonShell" or "WinlogonUserinit"
                 or "CommandAutoRun" or "EnableLUA" or "SafeDllSearchMode"
                 or "ConsentPromptBehaviorAdmin")

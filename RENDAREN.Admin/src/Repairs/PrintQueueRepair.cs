@@ -47,8 +47,8 @@ public sealed class PrintQueueRepair : IRepairOperation
 
     public string Capture()
     {
-        using var c = new ServiceController("Spooler");
-        return JsonSerializer.Serialize(new State(c.Status.ToString(),
+        using var spooler = new ServiceController("Spooler");
+        return JsonSerializer.Serialize(new State(spooler.Status.ToString(),
             [.. Operations().Select(o => o.Capture())]));
     }
 
