@@ -18,20 +18,20 @@ internal sealed record CpuCache(int Level, CacheType Type, string? SizeKib)
 /// <summary>The CPU dialog's facts, read from the "cpu" category rows; "–" where a row is absent.</summary>
 internal sealed class CpuInfoModel(InformationResult result, IReadOnlyList<CpuCache> caches)
 {
-    string V(string property) => result.Rows.FirstOrDefault(r => r.Property == property)?.Value is { Length: > 0 } value ? value : "–";
+    string ValueOf(string property) => result.Rows.FirstOrDefault(r => r.Property == property)?.Value is { Length: > 0 } value ? value : "–";
 
-    public string Name => V(Strings.Name);
-    public string Vendor => V(Strings.Manufacturer);
-    public string Manufacturer => V(Strings.Manufacturer);
-    public string Architecture => V(Strings.Architecture);
-    public string Cores => V(Strings.Cores) + " / " + V(Strings.LogicalProcessors);
-    public string MaxClock => V(Strings.MaximumClockMHz) is "–" ? "–" : V(Strings.MaximumClockMHz) + " MHz";
+    public string Name => ValueOf(Strings.Name);
+    public string Vendor => ValueOf(Strings.Manufacturer);
+    public string Manufacturer => ValueOf(Strings.Manufacturer);
+    public string Architecture => ValueOf(Strings.Architecture);
+    public string Cores => ValueOf(Strings.Cores) + " / " + ValueOf(Strings.LogicalProcessors);
+    public string MaxClock => ValueOf(Strings.MaximumClockMHz) is "–" ? "–" : ValueOf(Strings.MaximumClockMHz) + " MHz";
     public string Cache => caches.Count == 0 ? "–" : string.Join(" · ", caches.Select(c => "L" + c.Level + " " + c.SizeKib + " KiB"));
     public string VoltageSummary => CpuInfoForm.FormatVoltages(result.Rows.Where(r => r.Property == Strings.CoreVoltage).Select(r => r.Value));
-    public string ProcessorType => V(Strings.Description);
-    public string Model => V(Strings.CpuFamily);
-    public string Physical => V(Strings.Socket);
-    public string Interface => V(Strings.SocketType);
+    public string ProcessorType => ValueOf(Strings.Description);
+    public string Model => ValueOf(Strings.CpuFamily);
+    public string Physical => ValueOf(Strings.Socket);
+    public string Interface => ValueOf(Strings.SocketType);
 }
 
 internal static class Cpu
