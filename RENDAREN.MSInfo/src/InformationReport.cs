@@ -207,11 +207,11 @@ public sealed record InformationReport(string Computer, DateTimeOffset CreatedAt
             if (category.Parent == xml.Root && category != rootCategory) id = (string?)category.Attribute("rendarenId") ?? name;
             var baseId = id; int n = 1; while (list.Any(c => c.Category == id)) id = baseId + " #" + (++n);
             var rows = new List<InformationRow>();
-            int object0 = 0;
+            int objectNumber = 0;
             var errors = category.Elements("RendarenError").Select(static e => e.Value).ToList();
             foreach (var data in category.Elements("Data"))
             {
-                string? obj = data.Element("Objekt")?.Value ?? name + " " + (++object0);
+                string? obj = data.Element("Objekt")?.Value ?? name + " " + (++objectNumber);
                 var item = data.Element("Element") ?? data.Element("Item");
                 if (item is not null && (data.Element("Wert") ?? data.Element("Value")) is { } value)
                 {
