@@ -117,7 +117,7 @@ public partial class SystemInfoView : UserControl, IPaletteAware
                 Add("Intel attached mux type", intel.AttachedMuxType.ToString());
                 Add("Intel protocol converter output", intel.ProtocolConverterOutput.ToString());
                 Add("Intel Arc Sync support", Availability(intel.ArcSyncSupported));
-                Add(Strings.DisplayConnections_DriverVrrRange, intel.MinimumRefreshHz is { } min2 && intel.MaximumRefreshHz is { } max2 ? $"{min2:N1}–{max2:N1} Hz" : null);
+                Add(Strings.DisplayConnections_DriverVrrRange, intel.MinimumRefreshHz is { } intelMin && intel.MaximumRefreshHz is { } intelMax ? $"{intelMin:N1}–{intelMax:N1} Hz" : null);
                 Add("Intel DPCD link configuration", intel.DpcdLinkConfiguration is null ? null : Convert.ToHexString(intel.DpcdLinkConfiguration));
                 Add("Intel link query", intel.LinkQueryStatus);
                 Add("Intel source", intel.Source);
