@@ -9,7 +9,7 @@ internal static class DisplayVendorCapture
 	{
 		foreach (var (vendor, capture) in new (ushort Vendor, Func<DisplaySnapshot, CancellationToken, DisplaySnapshot> Capture)[]
 		{
-			(0x10DE, DisplayVendorInfo.Enrich),
+			(0x10DE, DisplayNvidiaInfo.Enrich),
 			(0x1002, DisplayAmdInfo.Enrich),
 			(0x8086, DisplayIntelInfo.Enrich)
 		}) snapshot = EnrichVendor(snapshot, vendor, capture, token);
@@ -51,7 +51,7 @@ internal static class DisplayVendorCapture
 	}
 }
 
-internal static partial class DisplayVendorInfo
+internal static partial class DisplayNvidiaInfo
 {
 	private const int MaximumDisplays = 128;
 

@@ -91,11 +91,11 @@ public sealed class DisplayCaptureTests
     {
         var target = new DisplayTarget("00000000:00001234:4352", "00000000:00001234", 4352) { SourceDeviceName = @"\\.\DISPLAY1", Active = true };
 
-        var nvidia = DisplayVendorInfo.ApplyNvidiaFacts(target, "00000000:00001234", 4352, 0x80061082, 0x3, 20, 4, true);
+        var nvidia = DisplayNvidiaInfo.ApplyNvidiaFacts(target, "00000000:00001234", 4352, 0x80061082, 0x3, 20, 4, true);
         Assert.Equal((5400d, 4u, "DisplayPort HBR2", 21_600_000_000d), (nvidia.LinkRateMbps!.Value, nvidia.LaneCount!.Value, nvidia.LinkStandard, nvidia.LinkBandwidthBitsPerSecond!.Value));
         Assert.Equal((true, true), (nvidia.VrrEnabled!.Value, nvidia.VrrSupported!.Value));
-        Assert.Same(target, DisplayVendorInfo.ApplyNvidiaFacts(target, "00000000:00001234", 4353, 0x80061082, 1, 20, 4, true));
-        Assert.Null(DisplayVendorInfo.ApplyNvidiaFacts(target, "00000000:00001234", 4352, 0x80061082, null, 20, 3, true).LinkRateMbps);
+        Assert.Same(target, DisplayNvidiaInfo.ApplyNvidiaFacts(target, "00000000:00001234", 4353, 0x80061082, 1, 20, 4, true));
+        Assert.Null(DisplayNvidiaInfo.ApplyNvidiaFacts(target, "00000000:00001234", 4352, 0x80061082, null, 20, 3, true).LinkRateMbps);
 
         const string pnp = @"PCI\VEN_1002&DEV_73BF&SUBSYS_0E3A1002&REV_C1\6&1A2B3C&0&00000019";
         var amd = DisplayAmdInfo.ApplyAmdFacts(target, pnp, new DisplayAmdFacts(pnp, @"\\.\DISPLAY1", 0, 0) { DpLinkRateCode = 10, ActiveLaneCount = 4, ConnectorType = 18 });
