@@ -36,7 +36,7 @@ public static partial class UpdateAgent
         var session = CreateSession();
         var found = await FindAsync(session, wanted.Select(u => u.Id).ToList(), stop);
 
-        if (((dynamic)session).CreateUpdateInstaller().IsBusy)
+        if (session.CreateUpdateInstaller().IsBusy)
         {
             // The service serialises installs per machine. Refusing to queue is the
             // honest answer: a second concurrent install would otherwise fail with an
@@ -88,7 +88,7 @@ public static partial class UpdateAgent
                 {
                     progress?.Report(new InstallProgress(item.Id, index, wanted.Count, "Download", 0));
 
-                    var downloader = ((dynamic)session).CreateUpdateDownloader();
+                    var downloader = session.CreateUpdateDownloader();
                     downloader.Updates = one;
 
                     var started = new WuaJob(percent =>
@@ -122,7 +122,7 @@ public static partial class UpdateAgent
 
                 progress?.Report(new InstallProgress(item.Id, index, wanted.Count, "Installation", 0));
 
-                var installer = ((dynamic)session).CreateUpdateInstaller();
+                var installer = session.CreateUpdateInstaller();
                 installer.AllowSourcePrompts = false;
                 installer.Updates = one;
 

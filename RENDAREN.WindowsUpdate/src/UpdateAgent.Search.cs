@@ -6,9 +6,8 @@ namespace RENDAREN.WindowsUpdate;
 
 public static partial class UpdateAgent
 {
-    static async System.Threading.Tasks.Task<dynamic> RunSearchAsync(dynamic searcherObject, string criteria, System.Threading.CancellationToken cancellationToken)
+    static async System.Threading.Tasks.Task<dynamic> RunSearchAsync(dynamic searcher, string criteria, System.Threading.CancellationToken cancellationToken)
     {
-        dynamic searcher = searcherObject;
         var job = new WuaJob(null);
         var async = searcher.BeginSearch(criteria, job, null);
         using (cancellationToken.Register(() => Abort(async)))
@@ -19,8 +18,7 @@ public static partial class UpdateAgent
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            dynamic results = searcher.EndSearch(async);
-            return results;
+            return searcher.EndSearch(async);
         }
         finally
         {
@@ -28,9 +26,8 @@ public static partial class UpdateAgent
         }
     }
 
-    static async System.Threading.Tasks.Task<Dictionary<string, dynamic>> FindAsync(dynamic sessionObject, IReadOnlyList<string> ids, System.Threading.CancellationToken cancellationToken = default)
+    static async System.Threading.Tasks.Task<Dictionary<string, dynamic>> FindAsync(dynamic session, IReadOnlyList<string> ids, System.Threading.CancellationToken cancellationToken = default)
     {
-        dynamic session = sessionObject;
         var found = new Dictionary<string, dynamic>(StringComparer.OrdinalIgnoreCase);
         if (ids.Count == 0)
         {
