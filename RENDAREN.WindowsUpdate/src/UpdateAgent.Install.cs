@@ -91,19 +91,19 @@ public static partial class UpdateAgent
                     var downloader = session.CreateUpdateDownloader();
                     downloader.Updates = one;
 
-                    var started = new WuaJob(percent =>
+                    var downloadCallback = new WuaJob(percent =>
                         progress?.Report(new InstallProgress(item.Id, index, wanted.Count, "Download", percent)));
 
-                    dynamic download = downloader.BeginDownload(started, started, null);
+                    dynamic download = downloader.BeginDownload(downloadCallback, downloadCallback, null);
                     using (stop.Register(() => Abort(download)))
                     {
-                        await started.Completed;
+                        await downloadCallback.Completed;
                     }
 
-                    var job = downloader.EndDownload(download);
+                    var downloadResult = downloader.EndDownload(download);
                     download.CleanUp();
 
-                    var code = (int)job.ResultCode;
+                    var code = (int)downloadResult.ResultCode;
                     if (code == (int)WuaResult.Aborted)
                     {
                         cancelled = true;
@@ -115,7 +115,7 @@ public static partial class UpdateAgent
                     {
                         results.Add(new InstallOutcome(item.Id, item.Title,
                             string.Format(Strings.Result_Download, ResultText(code).ToLowerInvariant()),
-                            Hex((int)job.GetUpdateResult(0).HResult), false, false));
+                            Hex((int)downloadResult.GetUpdateResult(0).HResult), false, false));
                         continue;
                     }
                 }
@@ -126,11 +126,11 @@ public static partial class UpdateAgent
                 installer.AllowSourcePrompts = false;
                 installer.Updates = one;
 
-                var progressed = new WuaJob(percent =>
+                var installCallback = new WuaJob(percent =>
                     progress?.Report(new InstallProgress(item.Id, index, wanted.Count, "Installation", percent)));
 
-                dynamic installation = installer.BeginInstall(progressed, progressed, null);
-                await progressed.Completed;
+                dynamic installation = installer.BeginInstall(installCallback, installCallback, null);
+                await installCallback.Completed;
 
                 var result = installer.EndInstall(installation).GetUpdateResult(0);
                 installation.CleanUp();
