@@ -26,7 +26,7 @@ public class RendarenTreemap : Control, IPaletteAware
     protected override void OnSizeChanged(EventArgs e){base.OnSizeChanged(e);Rebuild();}
     private void Rebuild(){tiles=LayoutItems(items,ClientRectangle);Invalidate();}
     /// <summary>Exact-area layout that splits the weight-ordered items into balanced halves.</summary>
-    public static IReadOnlyList<RendarenTreemapTile> LayoutItems(IEnumerable<RendarenTreemapItem> source,RectangleF bounds){var ordered=source.Where(i=>i.Weight>0&&double.IsFinite(i.Weight)).OrderByDescending(i=>i.Weight).ToArray();var result=new List<RendarenTreemapTile>();if(bounds.Width<=0||bounds.Height<=0||ordered.Length==0)return result;double total=ordered[0].Weight;
+    public static IReadOnlyList<RendarenTreemapTile> LayoutItems(IEnumerable<RendarenTreemapItem> source,RectangleF bounds){var ordered=source.Where(i=>i.Weight>0&&double.IsFinite(i.Weight)).OrderByDescending(i=>i.Weight).ToArray();var result=new List<RendarenTreemapTile>();if(bounds.Width<=0||bounds.Height<=0||ordered.Length==0)return result;double largest=ordered[0].Weight;
         var prefix=new double[ordered.Length+1];
         void Split(int first,int end,RectangleF area){
             if(end-first==1){result.Add(new(ordered[first],area));return;}double sum=prefix[end]-prefix[first];int k=first+1;while(k<end-1&&prefix[k]-prefix[first]<sum/2)k++;
@@ -34,7 +34,7 @@ public class RendarenTreemap : Control, IPaletteAware
             float f=sum>0?(float)((prefix[k]-prefix[first])/sum):.5f;
             if(area.Width>=area.Height){float width=area.Width*f;Split(first,k,new(area.X,area.Y,width,area.Height));Split(k,end,new(area.X+width,area.Y,area.Width-width,area.Height));}else{float height=area.Height*f;Split(first,k,new(area.X,area.Y,area.Width,height));Split(k,end,new(area.X,area.Y+height,area.Width,area.Height-height));}
         }
-        for(int i=0;i<ordered.Length;i++)prefix[i+1]=prefix[i]+ordered[i].Weight/total;Split(0,ordered.Length,bounds);return result;
+        for(int i=0;i<ordered.Length;i++)prefix[i+1]=prefix[i]+ordered[i].Weight/largest;Split(0,ordered.Length,bounds);return result;
     }
     protected override void OnPaint(PaintEventArgs e){e.Graphics.Clear(palette.Surface);int count=0;foreach(var tile in tiles){var r=Rectangle.Round(tile.Bounds);if(r.Width<2||r.Height<2)continue;r.Inflate(-1,-1);float weight=.25f+(count++%5)*.12f;Color c=Blend(palette.Raised,palette.Accent,weight);using var b=new SolidBrush(c);e.Graphics.FillRectangle(b,r);if(ReferenceEquals(tile.Item,selected)){using var pen=new Pen(palette.Text,2);e.Graphics.DrawRectangle(pen,r.X+1,r.Y+1,Math.Max(0,r.Width-2),Math.Max(0,r.Height-2));}if(r.Width>45&&r.Height>Font.Height+8){r.Inflate(-5,-4);TextRenderer.DrawText(e.Graphics,tile.Item.Label,Font,r,RendarenButton.ContrastText(c),TextFormatFlags.EndEllipsis|TextFormatFlags.NoPrefix);}}if(Focused)ControlPaint.DrawFocusRectangle(e.Graphics,Rectangle.Inflate(ClientRectangle,-2,-2),palette.Text,palette.Surface);}
     private static Color Blend(Color a,Color b,float weight)=>Color.FromArgb((int)(a.R+(b.R-a.R)*weight),(int)(a.G+(b.G-a.G)*weight),(int)(a.B+(b.B-a.B)*weight));
