@@ -3,7 +3,7 @@ using RENDAREN.UI.WinForms;
 
 namespace RENDAREN.WindowsUpdate;
 
-// RendarenDateTimePicker (022) lacks the ApplyPalette that UpdateScheduleDialog calls.
+// RendarenDateTimePicker (RENDAREN.UI.WinForms) lacks the ApplyPalette that UpdateScheduleDialog calls.
 internal static class DateTimePickerPalette
 {
     public static void ApplyPalette(this RendarenDateTimePicker picker, ThemePalette palette)

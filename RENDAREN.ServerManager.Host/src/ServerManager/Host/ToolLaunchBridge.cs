@@ -5,7 +5,7 @@ using System.IO;
 namespace RENDAREN.ServerManager.Host
 {
     /// <summary>
-    /// Server Manager's tool launches, redirected here by 002's patch of GeneralHelper.LaunchProcess:
+    /// Server Manager's tool launches, redirected here by RENDAREN.App's patch of GeneralHelper.LaunchProcess:
     /// consoles and programs in the system folder open in RENDAREN (Program.ForwardTool), the rest start as before.
     /// </summary>
     public static class ToolLaunchBridge
