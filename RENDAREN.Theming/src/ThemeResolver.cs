@@ -153,15 +153,15 @@ public static class ThemeResolver
         var palette = baseTheme is null ? fallback : inheritsDark ? ThemePalette.Dark : ThemePalette.Light;
         var colors = Property(root, "colors");
         if (colors.ValueKind != JsonValueKind.Object) colors = Property(root, "palette");
-        var setup = Property(root, "appearance");
-        var focus = Property(setup, "focus");
-        var radius = Number(setup, "cornerRadius", Number(root, "borderRadius", palette.CornerRadius));
+        var appearance = Property(root, "appearance");
+        var focus = Property(appearance, "focus");
+        var radius = Number(appearance, "cornerRadius", Number(root, "borderRadius", palette.CornerRadius));
         Color C(string key, Color def) => ParseColor(Property(colors, key), def);
         var components = Property(root, "components");
-        var inputButton = Property(components, "button");
-        var buttonHover = Property(inputButton, "hover");
-        var buttonPressed = Property(inputButton, "pressed");
-        var buttonDisabled = Property(inputButton, "disabled");
+        var button = Property(components, "button");
+        var buttonHover = Property(button, "hover");
+        var buttonPressed = Property(button, "pressed");
+        var buttonDisabled = Property(button, "disabled");
         var hover = Property(buttonHover, "background");
         var pressed = Property(buttonPressed, "background");
         var disabled = Property(buttonDisabled, "background");
@@ -217,10 +217,10 @@ public static class ThemeResolver
             Info = C("info", palette.Info), Chart = chart, CornerRadius = (int)Math.Clamp(radius, 0, 64),
             Focus = new(Fill(Property(focus, "background")), Math.Clamp(Number(focus, "opacity", .22f), 0, 1),
                 Fill(Property(focus, "color")), Math.Max(0, Number(focus, "width", 0))),
-            Glow = Glow(Property(setup, "glow")),
-            Button = inputButton.ValueKind != JsonValueKind.Object ? null : new(
-                (int)Math.Clamp(Number(inputButton, "cornerRadius", radius), 0, 64),
-                Fill(Property(inputButton, "background")), Fill(hover), Fill(pressed), Fill(disabled), hoverGlow),
+            Glow = Glow(Property(appearance, "glow")),
+            Button = button.ValueKind != JsonValueKind.Object ? null : new(
+                (int)Math.Clamp(Number(button, "cornerRadius", radius), 0, 64),
+                Fill(Property(button, "background")), Fill(hover), Fill(pressed), Fill(disabled), hoverGlow),
             DevicePanel = DeviceStyle(),
             IsDark = baseTheme is null ? palette.IsDark : inheritsDark,
             ClassicRendering = Boolean(root, "classicRendering", false),
