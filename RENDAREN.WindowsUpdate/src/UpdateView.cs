@@ -133,7 +133,7 @@ public class UpdateView : UserControl, IPaletteAware
 		using var operation = new CancellationTokenSource();
 		running = operation;
 		SetBusy(true, true);
-		var description = summary.Text;
+		var previousSummary = summary.Text;
 		summary.Text = Strings.PendingMoves_Running;
 		detailTabs.SelectedTab = pendingPage;
 		try
@@ -148,7 +148,7 @@ public class UpdateView : UserControl, IPaletteAware
 			{
 				if (!IsDisposed)
 				{
-					summary.Text = description;
+					summary.Text = previousSummary;
 				}
 				return;
 			}
@@ -160,14 +160,14 @@ public class UpdateView : UserControl, IPaletteAware
 			PresentPendingFileOperations(data);
 			if (!IsDisposed)
 			{
-				summary.Text = description;
+				summary.Text = previousSummary;
 			}
 		}
 		catch (OperationCanceledException)
 		{
 			if (!IsDisposed)
 			{
-				summary.Text = description;
+				summary.Text = previousSummary;
 			}
 		}
 		catch (Exception exception) when (exception is IOException or InvalidDataException or ArgumentException or InvalidOperationException or NotSupportedException or UnauthorizedAccessException or Win32Exception or System.Net.Http.HttpRequestException or System.Security.Cryptography.CryptographicException)
