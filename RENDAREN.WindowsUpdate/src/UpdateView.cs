@@ -533,7 +533,7 @@ public class UpdateView : UserControl, IPaletteAware
 
 		surface = palette.Surface;
 		text = palette.Text;
-		var accent = palette.Selection;
+		var selection = palette.Selection;
 		var border = palette.Border;
 		var header = palette.Header;
 		Apply(this);
@@ -544,14 +544,14 @@ public class UpdateView : UserControl, IPaletteAware
 			grid.GridColor = border;
 			grid.DefaultCellStyle.BackColor = surface;
 			grid.DefaultCellStyle.ForeColor = text;
-			grid.DefaultCellStyle.SelectionBackColor = accent;
+			grid.DefaultCellStyle.SelectionBackColor = selection;
 			grid.DefaultCellStyle.SelectionForeColor = text;
 			grid.ColumnHeadersDefaultCellStyle.BackColor = header;
 			grid.ColumnHeadersDefaultCellStyle.ForeColor = text;
 			grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = header;
 			grid.ColumnHeadersDefaultCellStyle.SelectionForeColor = text;
 		}
-		rebootPanel.BackColor = rebootText.BackColor = accent;
+		rebootPanel.BackColor = rebootText.BackColor = selection;
 		rebootText.ForeColor = text;
 		foreach (var button in new[] { search, installSelected, installAll, prepareRestart, planUpdates, cancel, restart, pendingMoves })
 		{
