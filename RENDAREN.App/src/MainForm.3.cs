@@ -1,7 +1,0 @@
-using RENDAREN.UI.WinForms;
-
-namespace RENDAREN.App;
-
-public partial class MainForm : RendarenChromeForm
-{
-}
