@@ -98,7 +98,7 @@ public sealed partial class CliApplication
                     new { Tool, Version, Schema = 1 },
                     CliJson.Options)
                 : $"{Tool} {Version}");
-            return 0;
+            return CliExitCode.Success;
         }
 
         var command = options.Command is { } asked
@@ -108,13 +108,13 @@ public sealed partial class CliApplication
         if (options.Help)
         {
             streams.Out.Write(Help(command));
-            return 0;
+            return CliExitCode.Success;
         }
 
         if (options.Command is null)
         {
             streams.Error.Write(Help(null));
-            return 2;                             // No command: usage.
+            return CliExitCode.Usage;             // No command: usage.
         }
 
         return Execute(options, command!, streams, started);
@@ -200,11 +200,11 @@ public sealed partial class CliApplication
         }
         catch (OperationCanceledException)
         {
-            return Fail(new CliException(6, "cancelled", Strings.Run_Cancelled));
+            return Fail(new CliException(CliExitCode.Cancelled, "cancelled", Strings.Run_Cancelled));
         }
         catch (TimeoutException)
         {
-            return Fail(new CliException(5, "timed-out", Strings.Run_TimedOut));
+            return Fail(new CliException(CliExitCode.TimedOut, "timed-out", Strings.Run_TimedOut));
         }
         catch (UnauthorizedAccessException e)
         {
@@ -268,7 +268,7 @@ public sealed partial class CliApplication
         CliOutcome? outcome, CliException? failure, ConsoleInteraction? interaction = null)
     {
         var sources = outcome?.Sources ?? [];
-        var exitCode = failure?.ExitCode ?? outcome?.ExitCode ?? 1;
+        var exitCode = failure?.ExitCode ?? outcome?.ExitCode ?? CliExitCode.Failed;
         var clean = sources.All(s => s.State is CliEvidence.Verified or CliEvidence.Present or CliEvidence.Skipped);
         return new CliEnvelope
         {
@@ -277,7 +277,7 @@ public sealed partial class CliApplication
             Command = options?.Command,
             StartedAt = started,
             FinishedAt = DateTimeOffset.UtcNow,
-            Status = exitCode != 0 ? "failed" : clean ? "ok" : "partial",
+            Status = exitCode != CliExitCode.Success ? "failed" : clean ? "ok" : "partial",
             ExitCode = exitCode,
             Sources = sources,
             Findings = outcome?.Findings ?? [],
@@ -332,7 +332,7 @@ public sealed partial class CliApplication
                 new UserPrompt(string.Format(Strings.Output_Exists, destination),
                     Buttons: PromptButtons.YesNo)) != PromptAnswer.Yes)
         {
-            throw new CliException(6, "cancelled", Strings.Run_Cancelled);
+            throw new CliException(CliExitCode.Cancelled, "cancelled", Strings.Run_Cancelled);
         }
     }
 

@@ -11,21 +11,21 @@ public class CliException(int exitCode, string code, string message, Exception? 
 
     public string Code { get; } = code;
 
-    public static CliException Usage(string message) => new(2, "usage", message);
+    public static CliException Usage(string message) => new(CliExitCode.Usage, "usage", message);
 
-    public static CliException Unavailable(string message) => new(4, "unavailable", message);
+    public static CliException Unavailable(string message) => new(CliExitCode.Unavailable, "unavailable", message);
 
     public static CliException PermissionDenied(string message, Exception? inner = null) =>
-        new(78, "permission-denied", message, inner);
+        new(CliExitCode.Denied, "permission-denied", message, inner);
 
     public static CliException Unlicensed(string message) => new(78, "unlicensed", message);
 
-    public static CliException Locked(string message) => new(78, "locked", message);
+    public static CliException Locked(string message) => new(CliExitCode.Denied, "locked", message);
 
     // A prompt had no answer: nothing was assumed.
     public static CliException InteractionRequired(string message) =>
-        new(3, "interaction-required", message);
+        new(CliExitCode.InteractionRequired, "interaction-required", message);
 
     public static CliException Failed(string message, Exception? inner = null) =>
-        new(1, "failed", message, inner);
+        new(CliExitCode.Failed, "failed", message, inner);
 }
