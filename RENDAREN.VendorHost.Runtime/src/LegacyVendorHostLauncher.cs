@@ -5,7 +5,7 @@ using RENDAREN.Devices;
 
 namespace RENDAREN.VendorHost.Runtime;
 
-/// <summary>Starts the vendor helper (003) for one device and waits for its READY line.</summary>
+/// <summary>Starts the vendor helper (RENDAREN.VendorHost.Legacy) for one device and waits for its READY line.</summary>
 public sealed class LegacyVendorHostLauncher(string executable)
 {
     public async Task<VendorHostSession> LaunchAsync(string vendor, DeviceIdentity device, nint parent, int width, int height, CancellationToken cancellationToken)

@@ -13,7 +13,7 @@ public sealed class VendorHostTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    // Plays the helper (003): a script that prints the protocol, keeps its arguments and stays alive.
+    // Plays the helper (RENDAREN.VendorHost.Legacy): a script that prints the protocol, keeps its arguments and stays alive.
     private string Helper(string body)
     {
         var path = Path.Combine(dir, "helper.sh");

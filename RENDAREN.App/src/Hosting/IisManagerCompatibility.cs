@@ -2,7 +2,7 @@ using Mono.Cecil;
 
 namespace RENDAREN.App.Hosting;
 
-/// <summary>The IIS Manager library the host (037) loads: a copy of inetsrv's Microsoft.Web.Management.dll in the
+/// <summary>The IIS Manager library the host (RENDAREN.ServerManager.Host) loads: a copy of inetsrv's Microsoft.Web.Management.dll in the
 /// RENDAREN cache, with a version of its own so that no other copy is bound in its place.</summary>
 internal static class IisManagerCompatibility
 {

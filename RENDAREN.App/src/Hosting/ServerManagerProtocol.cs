@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace RENDAREN.App.Hosting;
 
-/// <summary>One JSON line of the Server Manager / IIS host (037): <c>{"State":…,"Handle":…,"Text":…}</c>.</summary>
+/// <summary>One JSON line of the Server Manager / IIS host (RENDAREN.ServerManager.Host): <c>{"State":…,"Handle":…,"Text":…}</c>.</summary>
 internal sealed record WindowsServerManagerMessage(string State, long Handle, string? Text);
 
 internal static class ServerManagerProtocol
