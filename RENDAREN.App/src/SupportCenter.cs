@@ -45,7 +45,7 @@ internal sealed class SupportDraft(SupportRequest request){
         }
         token.ThrowIfCancellationRequested();return d;
     }
-    private void Add(string key,string value,bool identity=false,bool safe=false){if(string.IsNullOrEmpty(value))return;if(Fields.Count>=4096 || value.Length>32768)throw new InvalidDataException(Strings.Support_TooLarge);var kind=SupportPrivacy.Classify(key,value,identity);Fields.Add(new SupportField(key,kind==SupportFieldKind.Credential?Strings.Support_CredentialOmitted:value,kind,safe&&kind==SupportFieldKind.Technical));}
+    private void Add(string key,string value,bool identity=false,bool safe=false){if(string.IsNullOrEmpty(value))return;if(Fields.Count>=SupportPackage.MaximumFields || value.Length>SupportPackage.MaximumFieldLength)throw new InvalidDataException(Strings.Support_TooLarge);var kind=SupportPrivacy.Classify(key,value,identity);Fields.Add(new SupportField(key,kind==SupportFieldKind.Credential?Strings.Support_CredentialOmitted:value,kind,safe&&kind==SupportFieldKind.Technical));}
     internal SupportDocument Select(IEnumerable<string> includedKeys){
         HashSet<string> selection=includedKeys.ToHashSet(StringComparer.Ordinal);
         Dictionary<string,string> selected=Fields.Where(f=>selection.Contains(f.Key) && f.Kind!=SupportFieldKind.Credential).ToDictionary(f=>f.Key,f=>f.Value,StringComparer.Ordinal);
