@@ -58,8 +58,8 @@ internal static class ConsoleFiles
 				return metadata is not null && NodeClassIds(metadata) is { Length: 1 } ? NodeClassIds(metadata).Select(id => id + "\t" + t.Description) : [];
 			}).ToArray();
 		HashSet<string> ids = new(NodeClassIds(root), StringComparer.OrdinalIgnoreCase);
-		string known0 = string.Join(" · ", known.Select(static s => s.Split('\t', 2)).Where(pair => ids.Contains(pair[0])).Select(pair => pair[1]).Distinct());
-		return known0.Length > 0 ? known0 : path;
+		string knownDescriptions = string.Join(" · ", known.Select(static s => s.Split('\t', 2)).Where(pair => ids.Contains(pair[0])).Select(pair => pair[1]).Distinct());
+		return knownDescriptions.Length > 0 ? knownDescriptions : path;
 	}
 
 	internal static string[] NodeClassIds(XElement element)
