@@ -97,8 +97,7 @@ public static class SnmpInventory
         {
             try
             {
-                var values = await client.WalkAsync(address, table, token);
-                return values;
+                return await client.WalkAsync(address, table, token);
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !token.IsCancellationRequested)
             {
