@@ -309,10 +309,10 @@ internal static class DiscoveredDevices
             if (segment.Subtitle == string.Format(DiscoveryStrings.Topo_SegmentCount, count)) segment.Subtitle = string.Format(DiscoveryStrings.Topo_SegmentCount, now);
             else if (segment.Subtitle == string.Format(DiscoveryStrings.Snmp_Learned, count)) segment.Subtitle = string.Format(DiscoveryStrings.Snmp_Learned, now);
             else if (segment.Subtitle is null || segment.Id.StartsWith("seg/found/", StringComparison.Ordinal) || segment.Id.StartsWith("seg/wifi/", StringComparison.Ordinal)) segment.Subtitle = string.Format(DiscoveryStrings.Found_Count, now);
-            if (now > 48)
+            if (now > NetworkTopology.SegmentLimit)
             {
-                segment.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, now - 48));
-                segment.Children.RemoveRange(48, now - 48);
+                segment.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, now - NetworkTopology.SegmentLimit));
+                segment.Children.RemoveRange(NetworkTopology.SegmentLimit, now - NetworkTopology.SegmentLimit);
             }
         }
         return result;

@@ -33,7 +33,7 @@ internal static class MdnsTopology {
           };
           top.Children.Add(segment);
         }
-        if (segment.Children.Count >= 48) {
+        if (segment.Children.Count >= NetworkTopology.SegmentLimit) {
           omitted[segment] = omitted.GetValueOrDefault(segment) + 1;
           continue;
         }

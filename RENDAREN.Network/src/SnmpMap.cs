@@ -237,7 +237,7 @@ public static class SnmpMap
                 Uplink = new TopologyLink(null, 0, false, null, null, TopologyLevel.Normal, null, true),
             };
             seg.Facts.Add(new(DiscoveryStrings.Fact_Source, DiscoveryStrings.Snmp_UnplacedNote));
-            foreach (var peer in rest2.Take(48))
+            foreach (var peer in rest2.Take(NetworkTopology.SegmentLimit))
             {
                 var u = peer.Addresses.Select(a => upnpNames.GetValueOrDefault(a)).FirstOrDefault(x => x != null);
                 var node = new TopologyNode("peer/" + peer.Id, TopologyKind.Device,
@@ -252,7 +252,7 @@ public static class SnmpMap
                 seg.Children.Add(node);
             }
 
-            if (rest2.Length > 48) seg.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, rest2.Length - 48));
+            if (rest2.Length > NetworkTopology.SegmentLimit) seg.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, rest2.Length - NetworkTopology.SegmentLimit));
             root.Node.Children.Add(seg);
         }
 
@@ -402,8 +402,8 @@ public static class SnmpMap
                     Uplink = new TopologyLink(shared.Key.Item2),
                 };
                 seg.Facts.Add(new(DiscoveryStrings.Fact_Source, DiscoveryStrings.Snmp_SharedPortNote));
-                seg.Children.AddRange(shared.Value.Take(48));
-                if (shared.Value.Count > 48) seg.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, shared.Value.Count - 48));
+                seg.Children.AddRange(shared.Value.Take(NetworkTopology.SegmentLimit));
+                if (shared.Value.Count > NetworkTopology.SegmentLimit) seg.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, shared.Value.Count - NetworkTopology.SegmentLimit));
                 device.Node.Children.Add(seg);
             }
 
@@ -417,8 +417,8 @@ public static class SnmpMap
                 Uplink = new TopologyLink(),
             };
             nd.Facts.Add(new(DiscoveryStrings.Fact_Source, DiscoveryStrings.Snmp_FdbSource));
-            nd.Children.AddRange(rest.OrderBy(n => n.Subtitle, StringComparer.OrdinalIgnoreCase).Take(48));
-            if (rest.Count > 48) nd.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, rest.Count - 48));
+            nd.Children.AddRange(rest.OrderBy(n => n.Subtitle, StringComparer.OrdinalIgnoreCase).Take(NetworkTopology.SegmentLimit));
+            if (rest.Count > NetworkTopology.SegmentLimit) nd.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, rest.Count - NetworkTopology.SegmentLimit));
             device.Node.Children.Add(nd);
         }
 
@@ -636,10 +636,10 @@ public static class SnmpMap
         {
             box.Subtitle = string.Format(DiscoveryStrings.Snmp_Learned, box.Children.Count);
             if (box.Children.Count == 0) Detach(box);
-            else if (box.Children.Count > 48)
+            else if (box.Children.Count > NetworkTopology.SegmentLimit)
             {
-                box.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, box.Children.Count - 48));
-                box.Children.RemoveRange(48, box.Children.Count - 48);
+                box.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, box.Children.Count - NetworkTopology.SegmentLimit));
+                box.Children.RemoveRange(NetworkTopology.SegmentLimit, box.Children.Count - NetworkTopology.SegmentLimit);
             }
         }
     }
