@@ -10,8 +10,7 @@ public interface ITaskRunner
         IReadOnlySet<string> allowed, CancellationToken stop);
 
     /// <summary>Carries the task out — or refuses it, still with an
-    /// outcome, because an ignored task leaves its fact open forever
-    /// (hre-agent-10-003, class fix).</summary>
+    /// outcome, because an ignored task leaves its fact open forever.</summary>
     Task<TaskOutcome> RunAsync(AgentTask task,
         IReadOnlySet<string> allowed, CancellationToken stop);
 }
