@@ -40,7 +40,7 @@ public sealed record NetworkDiagnostics(
     IReadOnlyList<UpnpDevice>? Upnp,
     IReadOnlyList<SourceStatus> Sources)
 {
-    /// <summary>What a report (038) checks a saved diagnosis by; named as written, the map's names being camel case.</summary>
+    /// <summary>What a report (RENDAREN.MSInfo) checks a saved diagnosis by; named as written, the map's names being camel case.</summary>
     [System.Text.Json.Serialization.JsonPropertyName("Format")]
     public string Format { get; init; } = "RENDAREN.Network";
 

@@ -16,7 +16,7 @@ internal static class Program
             .RunAsync();
 }
 
-/// <summary>Answers the management pipe (026) for the signed-in sessions. Windows only: the pipe's caller
+/// <summary>Answers the management pipe (RENDAREN.Management) for the signed-in sessions. Windows only: the pipe's caller
 /// and session come from Windows.</summary>
 internal sealed class ManagementWorker : BackgroundService
 {

@@ -1,5 +1,5 @@
 // Stand-in for the RENDAREN server, which is not in this code (the real one commands other machines).
-// An HTTP listener on 127.0.0.1 speaking 028's protocol: it checks the join token and the agents'
+// An HTTP listener on 127.0.0.1 speaking RENDAREN.Server.Protocol's protocol: it checks the join token and the agents'
 // request signatures, records enrolments, reports and task outcomes under its data directory, and
 // hands out the tasks it finds in <data>/tasks/*.json (AgentTask JSON) to every agent that has not
 // returned an outcome for them. Every agent gets the policy in <data>/policy.json (AgentPolicy JSON) as the
