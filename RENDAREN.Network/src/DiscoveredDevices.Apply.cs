@@ -194,20 +194,20 @@ internal static class DiscoveredDevices
             }
 
             int? quality = up.SignalDbm is { } signal ? SnmpStation.Quality(signal) : null;
-            string? note = string.Join(" · ", new[] { up.Detail, up.Wireless ? up.SignalDbm is { } dbm ? dbm + " dBm" : null : null, up.Ssid }.Where(s => !string.IsNullOrEmpty(s)));
-            if (string.IsNullOrEmpty(note)) note = null;
+            string? detail = string.Join(" · ", new[] { up.Detail, up.Wireless ? up.SignalDbm is { } dbm ? dbm + " dBm" : null : null, up.Ssid }.Where(s => !string.IsNullOrEmpty(s)));
+            if (string.IsNullOrEmpty(detail)) detail = null;
             // Weak client radio under -80 dBm in infrastructure mode is below the comfortable retry
             // threshold for voice/video - notice, not warning, because the link still works.
             TopologyLevel level = up.Wireless && up.SignalDbm is { } rssi && rssi < -80 ? TopologyLevel.Notice : TopologyLevel.Normal;
-            string? note2 = level == TopologyLevel.Notice ? string.Format(DiscoveryStrings.Wlan_WeakClient, up.SignalDbm) : null;
+            string? note = level == TopologyLevel.Notice ? string.Format(DiscoveryStrings.Wlan_WeakClient, up.SignalDbm) : null;
             if (Under(node, parent))
             {
                 if (up.Confirmed && ReferenceEquals(Placed(parent), node) && (parent.Uplink?.Inferred ?? true)) // a confirmed link replaces the parent's inferred uplink
-                    parent.Uplink = new(up.RemotePort, up.SpeedMbps, up.Wireless, quality ?? parent.Uplink?.Signal, note, level, note2, false, up.Port);
+                    parent.Uplink = new(up.RemotePort, up.SpeedMbps, up.Wireless, quality ?? parent.Uplink?.Signal, detail, level, note, false, up.Port);
                 return;
             }
 
-            TopologyLink link = new(up.Port, up.SpeedMbps, up.Wireless, quality, note, level, note2, Inferred: !up.Confirmed, up.RemotePort);
+            TopologyLink link = new(up.Port, up.SpeedMbps, up.Wireless, quality, detail, level, note, Inferred: !up.Confirmed, up.RemotePort);
             TopologyNode? found = Placed(node);
             bool onMap = parentOf.ContainsKey(node) || result.Contains(node);
             if (onMap && ReferenceEquals(found, parent))
@@ -235,7 +235,7 @@ internal static class DiscoveredDevices
                 Connect(Branch(parent, node, up.Wireless, d.Source), node);
                 node.Uplink = link;
             }
-            if (note2 is not null) node.Raise(level, note2);
+            if (note is not null) node.Raise(level, note);
             // A wireless device is listed among its parent's stations, with its signal and SSID.
             if (up.Wireless && Mac(d.Mac) is { } mac)
             {
