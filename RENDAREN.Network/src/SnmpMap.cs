@@ -223,21 +223,21 @@ public static class SnmpMap
             root.Node.Children.Add(node);
         }
 
-        var rest2 = peers.Where(p => p.Current && p.Mac is not null
+        var unplaced = peers.Where(p => p.Current && p.Mac is not null
                         && !placed.Contains(NetworkTopology.FormatMac(p.Mac))
                         && !all.Any(d => d.Polled?.Address is { } a && p.Addresses.Contains(a))
                         && !devices.Any(d => !d.Answered && p.Addresses.Contains(d.Address))
                         && !all.Any(d => d.Polled?.OwnMacs.Contains(NetworkTopology.FormatMac(p.Mac)) == true)
         ).ToArray();
-        if (rest2.Length > 0)
+        if (unplaced.Length > 0)
         {
             var seg = new TopologyNode("seg/unplaced", TopologyKind.Segment, DiscoveryStrings.Snmp_Unplaced)
             {
-                Subtitle = string.Format(DiscoveryStrings.Topo_SegmentCount, rest2.Length),
+                Subtitle = string.Format(DiscoveryStrings.Topo_SegmentCount, unplaced.Length),
                 Uplink = new TopologyLink(null, 0, false, null, null, TopologyLevel.Normal, null, true),
             };
             seg.Facts.Add(new(DiscoveryStrings.Fact_Source, DiscoveryStrings.Snmp_UnplacedNote));
-            foreach (var peer in rest2.Take(NetworkTopology.SegmentLimit))
+            foreach (var peer in unplaced.Take(NetworkTopology.SegmentLimit))
             {
                 var u = peer.Addresses.Select(a => upnpNames.GetValueOrDefault(a)).FirstOrDefault(x => x != null);
                 var node = new TopologyNode("peer/" + peer.Id, TopologyKind.Device,
@@ -252,7 +252,7 @@ public static class SnmpMap
                 seg.Children.Add(node);
             }
 
-            if (rest2.Length > NetworkTopology.SegmentLimit) seg.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, rest2.Length - NetworkTopology.SegmentLimit));
+            if (unplaced.Length > NetworkTopology.SegmentLimit) seg.Notes.Add(string.Format(DiscoveryStrings.Topo_SegmentMore, unplaced.Length - NetworkTopology.SegmentLimit));
             root.Node.Children.Add(seg);
         }
 
