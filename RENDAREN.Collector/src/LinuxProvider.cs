@@ -185,9 +185,9 @@ public sealed class LinuxProvider : IPlatformProvider, IReportsProgress
         {
             into.Inventory["processor"] = Unix.Object(cpu.OfType<JsonObject>().Where(f => Unix.Text(f["data"]) is not null).Select(f => KeyValuePair.Create(Unix.Text(f["field"])!.TrimEnd(':'), Unix.Text(f["data"]))));
         }
-        if (await Output("lspci", stop, "-mm") is { } devices2)
+        if (await Output("lspci", stop, "-mm") is { } pci)
         {
-            into.Inventory["pci"] = new JsonArray(devices2.Split('\n').Select(l => (Slot: l.Split(' ')[0], Fields: Regex.Matches(l, "\"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToArray())).Where(d => d.Fields.Length >= 3).Select(d => (JsonNode)new JsonObject { ["slot"] = d.Slot, ["class"] = d.Fields[0], ["vendor"] = d.Fields[1], ["device"] = d.Fields[2] }).ToArray());
+            into.Inventory["pci"] = new JsonArray(pci.Split('\n').Select(l => (Slot: l.Split(' ')[0], Fields: Regex.Matches(l, "\"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToArray())).Where(d => d.Fields.Length >= 3).Select(d => (JsonNode)new JsonObject { ["slot"] = d.Slot, ["class"] = d.Fields[0], ["vendor"] = d.Fields[1], ["device"] = d.Fields[2] }).ToArray());
         }
         if (await Output("lsusb", stop) is { } usb)
         {
