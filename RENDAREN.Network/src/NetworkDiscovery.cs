@@ -28,11 +28,11 @@ public sealed class NetworkDiscovery
         return adapter.Addresses.Any(a =>
         {
             if (!IPAddress.TryParse(a.Address, out var local) || local.AddressFamily != target.AddressFamily || IPAddress.IsLoopback(target) || target.IsIPv6Multicast) return false;
-            var local8 = local.GetAddressBytes();
+            var localBytes = local.GetAddressBytes();
             var remote = target.GetAddressBytes();
-            if (a.PrefixLength <= 0 || a.PrefixLength > local8.Length * 8) return false;
+            if (a.PrefixLength <= 0 || a.PrefixLength > localBytes.Length * 8) return false;
             for (var bit = 0; bit < a.PrefixLength; bit++)
-                if ((local8[bit / 8] & (1 << (7 - bit % 8))) != (remote[bit / 8] & (1 << (7 - bit % 8)))) return false;
+                if ((localBytes[bit / 8] & (1 << (7 - bit % 8))) != (remote[bit / 8] & (1 << (7 - bit % 8)))) return false;
             if (local.Equals(target)) return false;
             if (target.AddressFamily == AddressFamily.InterNetwork)
             {
