@@ -126,8 +126,8 @@ public static class StartupChanges
                 if (File.Exists(shortcut))
                     File.Delete(shortcut);
             }
-            using var key2 = hive.OpenSubKey(subkey, true);
-            key2?.DeleteValue(name, throwOnMissingValue: false);
+            using var approval = hive.OpenSubKey(subkey, true);
+            approval?.DeleteValue(name, throwOnMissingValue: false);
         }
         else
         {

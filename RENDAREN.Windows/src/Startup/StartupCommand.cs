@@ -28,7 +28,7 @@ public static partial class StartupCommand
         for (var i = trimmed.IndexOf(' '); i > 0; i = trimmed.IndexOf(' ', i + 1))
             if (Resolve(trimmed[..i]) is { } found)
                 return found;
-        return Resolve(trimmed) ?? trimmed[..(trimmed.IndexOf(' ') is > 0 and var i2 ? i2 : trimmed.Length)];
+        return Resolve(trimmed) ?? trimmed[..(trimmed.IndexOf(' ') is > 0 and var space ? space : trimmed.Length)];
     }
 
     private static string? Resolve(string candidate)
