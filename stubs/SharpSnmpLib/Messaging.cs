@@ -115,8 +115,8 @@ public class SnmpMessage : ISnmpMessage
             return new SnmpMessage(version, 0, new OctetString(parts[1].Content), OctetString.Empty, Messaging.Pdu.Decode(parts[2].Tag, parts[2].Content), null, 0, null);
         }
         var header = Ber.Children(parts[1].Content);
-        int position2 = 0;
-        var security = Ber.Children(Ber.Read(parts[2].Content, ref position2).Content);
+        int securityPosition = 0;
+        var security = Ber.Children(Ber.Read(parts[2].Content, ref securityPosition).Content);
         EngineParameters engine = new(security[0].Content, (int)Ber.Long(security[1].Content), (int)Ber.Long(security[2].Content));
         byte[] scoped = parts[3].Content;
         if ((header[2].Content[0] & 0x02) != 0 && parts[3].Tag == (byte)SnmpType.OctetString)
