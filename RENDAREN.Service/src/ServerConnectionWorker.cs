@@ -27,14 +27,14 @@ internal sealed class ServerConnectionWorker : BackgroundService
     public ServerConnectionWorker(Microsoft.Extensions.Logging.ILogger<ServerConnectionWorker> log) : this(log, new AgentState(AgentState.DefaultDirectory), new Collection(OperatingSystem.IsWindows() ? new WindowsProvider(new SystemCommandRunner(), ToolDirectory()) : new LinuxProvider(new SystemCommandRunner())), null, new PendingServerConnection(), AgentTasks.ForThisPlatform())
     {
     }
-    internal ServerConnectionWorker(Microsoft.Extensions.Logging.ILogger<ServerConnectionWorker> log, AgentState state, Collection collection, SecurityIdentifier? testOwner = null, PendingServerConnection? configuration = null, ITaskRunner? tasks = null)
+    internal ServerConnectionWorker(Microsoft.Extensions.Logging.ILogger<ServerConnectionWorker> log, AgentState state, Collection collection, SecurityIdentifier? testOwner = null, PendingServerConnection? pending = null, ITaskRunner? tasks = null)
     {
         this.log = log;
         this.state = state;
         this.collection = collection;
         this.testOwner = testOwner;
         this.tasks = tasks;
-        pending = configuration ?? new(Path.Combine(state.Directory, "connection"), testOwner);
+        this.pending = pending ?? new(Path.Combine(state.Directory, "connection"), testOwner);
         collection.Progress = (detail, current, total) => Volatile.Write(ref transfer, new("collecting", detail, current, total));
     }
     void Phase(string phase) => Volatile.Write(ref transfer, new(phase, null, 0, 0));
