@@ -397,8 +397,8 @@ namespace RENDAREN.Network
             node.Facts.Add(new(DiscoveryStrings.Fact_Port, n.PortId + (n.PortDescription is { Length: > 0 } d && d != n.PortId ? " (" + d + ")" : "")));
             if (n.SpeedMbps is { } sp)
                 node.Facts.Add(new(DiscoveryStrings.Fact_PortSpeed, SpeedText(sp) + (n.ReportedFullDuplex is { } rd ? " · " + (rd ? DiscoveryStrings.Value_Full : DiscoveryStrings.Value_Half) + "-Duplex" : "")));
-            else if (n.ReportedFullDuplex is { } rd2)
-                node.Facts.Add(new(DiscoveryStrings.Fact_Duplex, rd2 ? DiscoveryStrings.Value_Full : DiscoveryStrings.Value_Half));
+            else if (n.ReportedFullDuplex is { } fullDuplex)
+                node.Facts.Add(new(DiscoveryStrings.Fact_Duplex, fullDuplex ? DiscoveryStrings.Value_Full : DiscoveryStrings.Value_Half));
             if (n.AutoNegotiation is { } an) node.Facts.Add(new(DiscoveryStrings.Fact_Autoneg, an ? DiscoveryStrings.Value_On : DiscoveryStrings.Value_Off));
             if (n.PortVlan is { } v) node.Facts.Add(new(DiscoveryStrings.Fact_Vlan, v.ToString(CultureInfo.InvariantCulture)));
             if (n.VoiceVlan is { } vv) node.Facts.Add(new(DiscoveryStrings.Fact_VoiceVlan, vv.ToString(CultureInfo.InvariantCulture)));
