@@ -1,7 +1,0 @@
-using RENDAREN.UI.WinForms;
-
-namespace RENDAREN.Firmware;
-
-public sealed partial class RetroSetupView : UserControl, IPaletteAware
-{
-}
