@@ -217,11 +217,11 @@ namespace RENDAREN.Firmware
                             }
                             else
                             {
-                                var breakout = max > 192 ? 85 : 0;
-                                var isBrownLevel = breakout == 0 && red > 128 && green > 128 && blue <= 128;
-                                blue = (byte)((blue > 128 ? 170 : 0) + breakout);
-                                green = (byte)((green > 128 ? (isBrownLevel ? 85 : 170) : 0) + breakout);
-                                red = (byte)((red > 128 ? 170 : 0) + breakout);
+                                var highIntensity = max > 192 ? 85 : 0;
+                                var isBrownLevel = highIntensity == 0 && red > 128 && green > 128 && blue <= 128;
+                                blue = (byte)((blue > 128 ? 170 : 0) + highIntensity);
+                                green = (byte)((green > 128 ? (isBrownLevel ? 85 : 170) : 0) + highIntensity);
+                                red = (byte)((red > 128 ? 170 : 0) + highIntensity);
                             }
                             break;
                         }

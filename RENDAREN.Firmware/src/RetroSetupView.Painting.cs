@@ -164,14 +164,14 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
         if (_navigation is null)
         {
             screen.Write(2, 2, Strings.RetroSetupForm_NoSetupSnapshotAvailable, _colors.Item, _colors.Panel);
-            int setupDataRow = 4;
+            int messageRow = 4;
             foreach (string message in new[] { LoadError, _collectorReturnMessage, Strings.RetroSetupView_NoSnapshotHint }.OfType<string>())
             {
                 foreach (string line in RetroText.Wrap(message, 94))
-                    if (setupDataRow < 23) screen.Write(2, setupDataRow++, line, _colors.Text, _colors.Panel);
+                    if (messageRow < 23) screen.Write(2, messageRow++, line, _colors.Text, _colors.Panel);
             }
             // Keep the action rows below the paragraph.
-            int actionRow = Math.Max(setupDataRow + 1, 25);
+            int actionRow = Math.Max(messageRow + 1, 25);
             screen.Box(2, actionRow, 96, 5, _colors.Item, _colors.Panel);
             if (_collectorReturnState is not null)
             {

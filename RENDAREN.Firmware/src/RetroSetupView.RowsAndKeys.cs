@@ -205,12 +205,12 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
 
     private void DrawLogo(Graphics g)
     {
-        var logoCometFences = new[]
+        var logoOutline = new[]
         {
             new Point(54, 64), new Point(104, 12), new Point(154, 64)
         };
         using var logoPen = new Pen(_colors.Logo, 4);
-        g.DrawPolygon(logoPen, logoCometFences);
+        g.DrawPolygon(logoPen, logoOutline);
         for (var y = 24; y < 62; y += 9)
         {
             var inset = (y - 12) / 2;

@@ -91,8 +91,8 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
             .Concat(textPlans.SelectMany(x => x.Describe()))
             .Concat(orderedPlans.SelectMany(x => x.Describe()))
             .ToList();
-        int setSetCount = (_changes.Count > 0 ? 1 : 0) + (_textChanges.Count > 0 ? 1 : 0) + (_orderedListChanges.Count > 0 ? 1 : 0);
-        if (setSetCount > 1)
+        int pendingKindCount = (_changes.Count > 0 ? 1 : 0) + (_textChanges.Count > 0 ? 1 : 0) + (_orderedListChanges.Count > 0 ? 1 : 0);
+        if (pendingKindCount > 1)
         {
             lines.Add("");
             lines.Add(Strings.RetroSetupView_BlockedMixedPendingKinds);
@@ -128,7 +128,7 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
             ? Strings.RetroSetupView_FooterTestbedHandOff
             : !writesEnabled
             ? Strings.RetroSetupForm_DryRunNothingIsWrittenStartWithEnableWritesToApply
-            : setSetCount > 1
+            : pendingKindCount > 1
                 ? Strings.RetroSetupView_FooterMixedPendingSets
                 : blockedCount > 0
                     ? string.Format(Strings.RetroSetupView_FooterBlockedChanges, blockedCount)
