@@ -223,11 +223,11 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
             WritePlan plan = pending is not null && planBySetting.TryGetValue(row.Setting.Id, out WritePlan planValue) ? planValue : null;
             TextWritePlan textPlan = textPending is not null && textPlanBySetting.TryGetValue(row.Setting.Id, out TextWritePlan textPlanValue) ? textPlanValue : null;
             OrderedListWritePlan orderedListPlan = orderedListPending is not null && orderedListPlanBySetting.TryGetValue(row.Setting.Id, out OrderedListWritePlan orderedListPlanValue) ? orderedListPlanValue : null;
-            DrawRow(screen, 6 + i - first, 68, row, i == _navigation.SelectedIndex && _navigation.Selected is not null, pending, plan, textPending, textPlan, orderedListPending, orderedListPlan);
+            DrawRow(screen, ListTop + i - first, 68, row, i == _navigation.SelectedIndex && _navigation.Selected is not null, pending, plan, textPending, textPlan, orderedListPending, orderedListPlan);
         }
-        if (first > 0) screen.Put(66, 6, '▲', _colors.Item, _colors.Panel);
+        if (first > 0) screen.Put(66, ListTop, '▲', _colors.Item, _colors.Panel);
         if (last < entries.Count) screen.Put(66, 22, '▼', _colors.Item, _colors.Panel);
-        if (entries.Count == 0) screen.Write(3, 6, Strings.RetroSetupForm_NoVisibleEntriesInThisForm, _colors.Item, _colors.Panel);
+        if (entries.Count == 0) screen.Write(3, ListTop, Strings.RetroSetupForm_NoVisibleEntriesInThisForm, _colors.Item, _colors.Panel);
         screen.Write(70, 3, Strings.RetroSetupForm_ItemSpecificHelp, _colors.Item, _colors.Panel);
         int helpY = 5;
         foreach (string line in RetroText.Wrap(HelpText(_navigation.Selected), 27))

@@ -154,7 +154,7 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
                 {
                     var cell = screen[cellColumn, y];
                     if (cell.Glyph != ' ')
-                        g.DrawImageUnscaled(Glyph(cell, cellWidth, cellHeight, g.DpiX, g.DpiY), x0 + cellColumn * cellWidth - 4, y0 + y * cellHeight - 4);
+                        g.DrawImageUnscaled(Glyph(cell, cellWidth, cellHeight, g.DpiX, g.DpiY), x0 + cellColumn * cellWidth - GlyphPadding, y0 + y * cellHeight - GlyphPadding);
                 }
                 x = next;
             }
@@ -180,7 +180,7 @@ public sealed partial class RetroSetupView : UserControl, IPaletteAware
             {
                 glyphGraphics.Clear(opaqueBackground);
                 glyphGraphics.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
-                TextRenderer.DrawText(glyphGraphics, text, _font, new Point(4, 4), cell.Foreground,
+                TextRenderer.DrawText(glyphGraphics, text, _font, new Point(GlyphPadding, GlyphPadding), cell.Foreground,
                     TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
             } // Release the Graphics target before clearing alpha.
             for (var py = 0; py < bitmap.Height; py++)
