@@ -157,7 +157,7 @@ public static class HiiExportComparison
                 string sha = Convert.ToHexString(SHA256.HashData(package.Data));
                 try
                 {
-                    string currentSet = ""; ushort currentForm = 0; int packageQ = 0; int packageO = 0;
+                    string currentSet = ""; ushort currentForm = 0; int packageQuestions = 0; int packageOneOfOptions = 0;
                     foreach (IfrElement element in IfrSemanticDecoder.Decode(IfrParser.Parse(package.Data)))
                     {
                         if (element is IfrFormSet set)
@@ -167,13 +167,13 @@ public static class HiiExportComparison
                             continue;
                         }
                         if (element is IfrForm form) { currentForm = form.FormId; continue; }
-                        if (element is IfrOneOfOption) { packageO++; continue; }
+                        if (element is IfrOneOfOption) { packageOneOfOptions++; continue; }
                         var fields = QuestionFields(element); if (fields is null) continue;
-                        packageQ++;
+                        packageQuestions++;
                         if (currentSet.Length != 0)
                             questions.Add($"{currentSet}|form:{currentForm:X4}|id:{fields.Value.QuestionId:X4}|kind:{element.Type}|store:{fields.Value.VarStoreId:X4}|info:{fields.Value.VarStoreInfo:X4}|flags:{fields.Value.Flags:X2}");
                     }
-                    formsContent.Add(new FormsContent(sha, packageQ, packageO));
+                    formsContent.Add(new FormsContent(sha, packageQuestions, packageOneOfOptions));
                 }
                 catch (Exception ex) when (ex is InvalidDataException or ArgumentException or NotSupportedException)
                 { errors.Add($"Forms package at offset 0x{package.Offset:X}: {ex.Message}"); }

@@ -434,14 +434,14 @@ internal partial class Program
                 return 1;
             }
 
-            var path2 = Path.GetFullPath(args[1]);
-            if (!File.Exists(path2))
+            var filePath = Path.GetFullPath(args[1]);
+            if (!File.Exists(filePath))
             {
-                Console.Error.WriteLine(string.Format(RENDAREN.Firmware.Cli.Strings.Program_FileNotFound, path2));
+                Console.Error.WriteLine(string.Format(RENDAREN.Firmware.Cli.Strings.Program_FileNotFound, filePath));
                 return 2;
             }
 
-            var bytes = await File.ReadAllBytesAsync(path2);
+            var bytes = await File.ReadAllBytesAsync(filePath);
             switch (mode)
             {
                 case "hii":
@@ -454,33 +454,33 @@ internal partial class Program
                     PrintFirmwareSetup(bytes);
                     break;
                 case "machine-model":
-                    PrintMachineModel(path2, args.Skip(2)
+                    PrintMachineModel(filePath, args.Skip(2)
                         .FirstOrDefault(x => !x.StartsWith("--", StringComparison.Ordinal)));
                     break;
                 case "evidence":
-                    PrintMachineEvidence(path2, args.Skip(2)
+                    PrintMachineEvidence(filePath, args.Skip(2)
                         .FirstOrDefault(x => x.StartsWith("--offline=", StringComparison.OrdinalIgnoreCase))?
                         .Split('=', 2)[1],
                         args.Skip(2).FirstOrDefault(x => x.StartsWith("--output=", StringComparison.OrdinalIgnoreCase))?.Split('=', 2)[1],
                         args.Contains("--no-wmi"));
                     break;
                 case "live-coverage":
-                    PrintLiveCoverage(path2, args.Contains("--no-wmi"));
+                    PrintLiveCoverage(filePath, args.Contains("--no-wmi"));
                     break;
                 case "backend-gaps":
-                    PrintBackendGaps(path2, args.Skip(2)
+                    PrintBackendGaps(filePath, args.Skip(2)
                         .FirstOrDefault(x => x.StartsWith("--output=", StringComparison.OrdinalIgnoreCase))?.Split('=', 2)[1]);
                     break;
                 case "mapping-skeletons":
-                    PrintMappingSkeletons(path2, args.Skip(2)
+                    PrintMappingSkeletons(filePath, args.Skip(2)
                         .FirstOrDefault(x => x.StartsWith("--output=", StringComparison.OrdinalIgnoreCase))?.Split('=', 2)[1]);
                     break;
                 case "mapping-candidates":
-                    await PrintMappingCandidatesAsync(path2, args.Skip(2)
+                    await PrintMappingCandidatesAsync(filePath, args.Skip(2)
                         .FirstOrDefault(x => x.StartsWith("--output=", StringComparison.OrdinalIgnoreCase))?.Split('=', 2)[1]);
                     break;
                 case "onboard":
-                    await RunHardwareOnboardingAsync(path2, args.Skip(2)
+                    await RunHardwareOnboardingAsync(filePath, args.Skip(2)
                         .FirstOrDefault(x => x.StartsWith("--output-dir=", StringComparison.OrdinalIgnoreCase))?.Split('=', 2)[1]);
                     break;
                 case "inspect-setup":
