@@ -106,7 +106,7 @@ public sealed class BcdDiff
 
         // Only string values count. A missing or non-string element leaves an empty segment, so an
         // entry with neither yields a key ending in two bars.
-        string? loader = (entry[0x12000002u] as BcdString)?.Value;
+        string? loader = (entry[BcdElements.ApplicationPath] as BcdString)?.Value;
         string? resume = (entry[0x22000002u] as BcdString)?.Value;
         // Lowercasing makes the two paths compare without regard to case. The kind and description
         // remain case-sensitive, because the grouping and the dictionary use the default comparer.

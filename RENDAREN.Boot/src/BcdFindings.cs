@@ -268,14 +268,14 @@ public static class BcdFindings
         if (entry[BcdElements.OsDevice] is BcdDevice image && BcdFormat.FileOn(image) is { } imagePath
             && snapshot.PathExists.TryGetValue(imagePath, out var imageOk) && !imageOk)
         {
-            var subject = image.DeviceType is 7 or 8 && image.Parent is { DeviceType: 3 } ? image.Parent : image;
+            var subject = image.DeviceType is BcdDeviceType.Locate or BcdDeviceType.LocateEx && image.Parent is { DeviceType: BcdDeviceType.File } ? image.Parent : image;
             findings.Add(new BootFinding(FindingLevel.Problem, string.Format(Strings.Finding_ImageMissing, subject.Path, BcdFormat.VolumeInWords(snapshot, subject.Parent!.Path)),
                 source(BcdElements.OsDevice)) { Cause = "file:" + imagePath, Repair = winpe ? RecoveryCommand(snapshot) : null });
         }
-        if (entry[BcdElements.OsDevice] is BcdDevice det && det.DeviceType == 4 && det.AdditionalOptions == null)
+        if (entry[BcdElements.OsDevice] is BcdDevice det && det.DeviceType == BcdDeviceType.Ramdisk && det.AdditionalOptions == null)
             findings.Add(new BootFinding(FindingLevel.Problem, Strings.Finding_RamdiskNoOptions, source(BcdElements.OsDevice))
                 { Repair = RecoveryCommand(snapshot) });
-        string? optionsId = entry[BcdElements.OsDevice] is BcdDevice dd && dd.DeviceType is 3 or 4 ? dd.AdditionalOptions : null;
+        string? optionsId = entry[BcdElements.OsDevice] is BcdDevice dd && dd.DeviceType is BcdDeviceType.File or BcdDeviceType.Ramdisk ? dd.AdditionalOptions : null;
         if (optionsId != null)
         {
             if (snapshot.Find(optionsId) is not { } options)
@@ -300,7 +300,7 @@ public static class BcdFindings
         var current = snapshot.Find(snapshot.IsFile ? snapshot.DefaultId : snapshot.CurrentId);
         if (current is not { Kind: BcdObjectKind.OsLoader }
             || BcdFormat.PartitionOf(current[BcdElements.OsDevice] as BcdDevice) is not { } partition
-            || (current[BcdElements.OsDevice] as BcdDevice)?.DeviceType != 2
+            || (current[BcdElements.OsDevice] as BcdDevice)?.DeviceType != BcdDeviceType.Partition
             || !snapshot.Volumes.TryGetValue(partition, out var letter))
             return null;
         var windows = letter + ((current[BcdElements.SystemRoot] as BcdString)?.Value ?? @"\Windows");
@@ -353,7 +353,7 @@ public static class BcdFindings
     /// <summary>An entry's application file, as partition-relative path (device + path folded).</summary>
     public static string? FilePath(BcdEntry entry)
     {
-        if (entry[BcdElements.ApplicationDevice] is not BcdDevice { DeviceType: 2 } device || device.Path == null
+        if (entry[BcdElements.ApplicationDevice] is not BcdDevice { DeviceType: BcdDeviceType.Partition } device || device.Path == null
             || entry[BcdElements.ApplicationPath] is not BcdString { Value.Length: > 0 } p)
             return null;
         return device.Path.TrimEnd('\\') + "\\" + p.Value.TrimStart('\\');

@@ -90,9 +90,9 @@ public static class BcdFormat
         BcdString { Value: var v } => v,
         BcdBoolean { Value: var v } => v ? Strings.Yes : Strings.No,
         BcdInteger i when BcdElementCatalog.Find(owner.Type, type)?.Values?.TryGetValue(i.Value, out var label) == true => label,
-        BcdInteger size when type == 0x25000004u && BcdTypes.ScopeOf(owner.Type) == BcdElementScope.BootManager
+        BcdInteger size when type == BcdElements.Timeout && BcdTypes.ScopeOf(owner.Type) == BcdElementScope.BootManager
             => string.Format(Strings.Value_Seconds, size.Value),
-        BcdInteger size when type == 0x15000007u => $"0x{size.Value:x} ({size.Value / 1024 / 1024} MB)",
+        BcdInteger size when type == BcdElements.TruncatePhysicalMemory => $"0x{size.Value:x} ({size.Value / 1024 / 1024} MB)",
         BcdInteger i => i.Value.ToString(CultureInfo.CurrentCulture),
         BcdObjectRef r => EntryName(snapshot, r.Id),
         BcdObjectList { Ids.Count: 0 } => Strings.Value_Empty,

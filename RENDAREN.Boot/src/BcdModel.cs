@@ -42,7 +42,7 @@ public sealed class BcdEntry
 
     public string? Description => (this[BcdElements.Description] as BcdString)?.Value;
 
-    public BcdObjectKind Kind => Type == 0x10100002u && !BcdIds.Equal(Id, BcdIds.BootMgr)
+    public BcdObjectKind Kind => Type == BcdTypes.BootManagerType && !BcdIds.Equal(Id, BcdIds.BootMgr)
         ? BcdObjectKind.EfiApplication
         : BcdTypes.KindOf(Type);
 }

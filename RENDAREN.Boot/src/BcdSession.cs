@@ -202,16 +202,16 @@ namespace RENDAREN.Boot
       entry.Elements[BcdElements.Description] = new BcdString(description);
       // Element 0x12000005 comes from the current entry, or from the default when the current one
       // is missing, and is copied only when it is a string.
-      var locale = (Working.Find(Working.CurrentId) ?? Working.Find(Working.DefaultId))?[0x12000005u];
-      if (locale is BcdString localeText) entry.Elements[0x12000005u] = localeText;
+      var locale = (Working.Find(Working.CurrentId) ?? Working.Find(Working.DefaultId))?[BcdElements.PreferredLocale];
+      if (locale is BcdString localeText) entry.Elements[BcdElements.PreferredLocale] = localeText;
       // Inheritance is added only when the boot loader settings object exists, so the new entry
       // never lists a missing id.
       if (Working.Find(BcdIds.BootLoaderSettings) != null)
         entry.Elements[BcdElements.InheritedObjects] = new BcdObjectList(new[] { BcdIds.BootLoaderSettings });
       entry.Elements[BcdElements.OsDevice]    = device;
       entry.Elements[BcdElements.SystemRoot]  = new BcdString(@"\Windows");
-      entry.Elements[0x25000020u]                = new BcdInteger(0);
-      entry.Elements[0x250000C2u]                = new BcdInteger(1);
+      entry.Elements[BcdElements.NxPolicy]                = new BcdInteger(0);
+      entry.Elements[BcdElements.BootMenuPolicy]                = new BcdInteger(1);
       // Marked as created, so Changes emits a create followed by one set for each element above.
       created.Add(id);
       Working.Entries.Add(entry);

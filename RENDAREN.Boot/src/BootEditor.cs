@@ -231,7 +231,7 @@ internal sealed class BootEditor : Panel, RENDAREN.UI.WinForms.IPaletteAware {
 		bool Differs(uint type) =>
 			before is null || !BcdValue.Same(before[type], target[type]);
 		return Differs(setting.Type)
-			|| (setting.Kind == SettingKind.SafeMode && Differs(0x26000081u));
+			|| (setting.Kind == SettingKind.SafeMode && Differs(BcdElements.SafeBootAlternateShell));
 	}
 
 	private void Fill(ComboBox combo, BootSetting setting, BcdEntry target, BcdValue value) {
@@ -264,7 +264,7 @@ internal sealed class BootEditor : Panel, RENDAREN.UI.WinForms.IPaletteAware {
 			var mode = value as BcdInteger;
 			current = mode is null
 				? SafeOff
-				: mode.Value == 0 && session!.Working.Effective(target, 0x26000081u) is BcdBoolean flag && flag.Value
+				: mode.Value == 0 && session!.Working.Effective(target, BcdElements.SafeBootAlternateShell) is BcdBoolean flag && flag.Value
 					? SafeShell
 					: (int)mode.Value;
 			break;
@@ -329,10 +329,10 @@ internal sealed class BootEditor : Panel, RENDAREN.UI.WinForms.IPaletteAware {
 			break;
 		case SettingKind.SafeMode: {
 				var mode = ((ComboBox)input).SelectedItem is Option { Value: int value } ? value : SafeOff;
-				session.Set(id, 0x25000080u, mode == SafeOff
+				session.Set(id, BcdElements.SafeBoot, mode == SafeOff
 					? null
 					: new BcdInteger((ulong)(mode == SafeShell ? SafeMinimal : mode)));
-				SetBoolean(target, 0x26000081u, mode == SafeShell, false);
+				SetBoolean(target, BcdElements.SafeBootAlternateShell, mode == SafeShell, false);
 				break;
 			}
 		}

@@ -147,11 +147,11 @@ public sealed record BootPath(
         if (loader.Kind != BcdObjectKind.OsLoader) return Make(steps, branches, nextStart, hasOneTime);
 
         // The recovery environment the loader falls back to.
-        if (loader[0x14000008u] is BcdObjectList sequence
+        if (loader[BcdElements.RecoverySequence] is BcdObjectList sequence
             && sequence.Ids is { Count: >= 1 } sequenceIds)
         {
             var id = sequenceIds[0];
-            var enabled = s.Effective(loader, 0x16000009u) is not BcdBoolean { Value: false };
+            var enabled = s.Effective(loader, BcdElements.AutoRecoveryEnabled) is not BcdBoolean { Value: false };
             var edge = new PathEdge(enabled ? Strings.Path_RecoveryEdge : Strings.Path_RecoveryOff,
                 alias + " recoverysequence" + (enabled ? "" : " · recoveryenabled"), enabled ? null : FindingLevel.Notice);
             branches.Add(new PathBranch(loaderIndex, Recovery(s, id, edge)));
@@ -187,7 +187,7 @@ public sealed record BootPath(
         // The kernel runs from the osdevice volume.
         var deviceText = inImage
             ? "X:" + systemRoot
-            : device2 is { DeviceType: 2, Vhd: false } && device2.Path is { } id && s.Volumes.TryGetValue(id, out var vol)
+            : device2 is { DeviceType: BcdDeviceType.Partition, Vhd: false } && device2.Path is { } id && s.Volumes.TryGetValue(id, out var vol)
                 ? vol + systemRoot : device2 is null ? systemRoot : BcdFormat.Device(s, device2) + " " + systemRoot;
         var kernel = string.Format(Strings.Path_Kernel, deviceText);
         yield return new PathStep(
@@ -207,13 +207,13 @@ public sealed record BootPath(
         var alias = BcdIds.Alias(e.Id, s.CurrentId);
         steps.Add(new PathStep(edge, new PathNode(PathNodeKind.Recovery, BcdTypes.Title(e),
             new[] { BcdTypes.KindName(e.Kind) + " · " + alias }, e.Id, BcdFindings.Worst(s, e))));
-        if (e[BcdElements.OsDevice] is not BcdDevice device || device.DeviceType is not (3 or 4)
+        if (e[BcdElements.OsDevice] is not BcdDevice device || device.DeviceType is not (BcdDeviceType.File or BcdDeviceType.Ramdisk)
             || device.Parent is null)
         {
             steps.AddRange(Loader(s, e));
             return steps;
         }
-        if (device.DeviceType == 4 && device.AdditionalOptions is null)
+        if (device.DeviceType == BcdDeviceType.Ramdisk && device.AdditionalOptions is null)
         {
             steps.Add(new PathStep(new PathEdge(Strings.Path_RamdiskOptions, alias + " device", FindingLevel.Problem),
                 new PathNode(PathNodeKind.Missing, Strings.Path_NoRamdiskOptions,

@@ -6,8 +6,8 @@ namespace RENDAREN.Boot;
 /// <summary>The settings offered for an entry, by the kind of object it is.</summary>
 public static class BootSettings
 {
-    static readonly BootSetting Description = new(0x12000004u, Strings.Setting_Description, SettingKind.Text);
-    static readonly BootSetting MenuStyle = new(0x250000C2u, Strings.Setting_MenuStyle, SettingKind.Choice, Strings.Hint_MenuStyle)
+    static readonly BootSetting Description = new(BcdElements.Description, Strings.Setting_Description, SettingKind.Text);
+    static readonly BootSetting MenuStyle = new(BcdElements.BootMenuPolicy, Strings.Setting_MenuStyle, SettingKind.Choice, Strings.Hint_MenuStyle)
     {
         Choices = new[] {
             ((ulong?)null, Strings.Choice_WindowsDefault),
@@ -18,31 +18,31 @@ public static class BootSettings
 
     static readonly BootSetting[] BootManager =
     {
-        new(0x23000003u, Strings.Setting_Default, SettingKind.Entry),
-        new(0x25000004u, Strings.Setting_Timeout, SettingKind.Number, Strings.Hint_Timeout) { Unit = Strings.Unit_Seconds },
-        new(0x26000020u, Strings.Setting_DisplayBootMenu, SettingKind.Boolean, Strings.Hint_DisplayBootMenu),
+        new(BcdElements.DefaultObject, Strings.Setting_Default, SettingKind.Entry),
+        new(BcdElements.Timeout, Strings.Setting_Timeout, SettingKind.Number, Strings.Hint_Timeout) { Unit = Strings.Unit_Seconds },
+        new(BcdElements.DisplayBootMenu, Strings.Setting_DisplayBootMenu, SettingKind.Boolean, Strings.Hint_DisplayBootMenu),
         MenuStyle with { OnDefault = true, Label = Strings.Setting_MenuStyleDefault },
-        new(0x24000002u, Strings.Setting_BootSequence, SettingKind.Once, Strings.Hint_BootSequence)
+        new(BcdElements.BootSequence, Strings.Setting_BootSequence, SettingKind.Once, Strings.Hint_BootSequence)
     };
 
     /// <summary>The firmware offers only its one-boot sequence.</summary>
     static readonly BootSetting[] FirmwareBootManager =
     {
-        new(0x24000002u, Strings.Setting_FirmwareBootSequence, SettingKind.Once, Strings.Hint_FirmwareBootSequence)
+        new(BcdElements.BootSequence, Strings.Setting_FirmwareBootSequence, SettingKind.Once, Strings.Hint_FirmwareBootSequence)
     };
 
     static readonly BootSetting[] OsLoader =
     {
         Description,
-        new(0x25000080u, Strings.Setting_SafeBoot, SettingKind.SafeMode, Strings.Hint_SafeBoot) { Risky = true },
+        new(BcdElements.SafeBoot, Strings.Setting_SafeBoot, SettingKind.SafeMode, Strings.Hint_SafeBoot) { Risky = true },
         MenuStyle,
-        new(0x16000040u, Strings.Setting_AdvancedOptions, SettingKind.Boolean, Strings.Hint_AdvancedOptions),
+        new(BcdElements.DisplayAdvancedOptions, Strings.Setting_AdvancedOptions, SettingKind.Boolean, Strings.Hint_AdvancedOptions),
         new(0x26000041u, Strings.Setting_QuietBoot, SettingKind.Boolean),
-        new(0x26000090u, Strings.Setting_BootLog, SettingKind.Boolean, Strings.Hint_BootLog),
-        new(0x26000091u, Strings.Setting_Sos, SettingKind.Boolean),
-        new(0x250000F0u, Strings.Setting_Hypervisor, SettingKind.Choice, Strings.Hint_Hypervisor) { Choices = new[] { ((ulong?)null, Strings.Choice_WindowsDefault), (1UL, Strings.Choice_HypervisorAuto), (0UL, Strings.Choice_HypervisorOff) } },
-        new(0x25000020u, Strings.Setting_Nx, SettingKind.Choice, Strings.Hint_Nx) { Choices = new[] { ((ulong?)null, Strings.Choice_WindowsDefault), (0UL, Strings.Choice_NxOptIn), (1UL, Strings.Choice_NxOptOut), (3UL, Strings.Choice_NxAlwaysOn), (2UL, Strings.Choice_NxAlwaysOff) }, Risky = true },
-        new(0x250000E0u, Strings.Setting_BootStatus, SettingKind.Choice, Strings.Hint_BootStatus)
+        new(BcdElements.BootLog, Strings.Setting_BootLog, SettingKind.Boolean, Strings.Hint_BootLog),
+        new(BcdElements.Sos, Strings.Setting_Sos, SettingKind.Boolean),
+        new(BcdElements.HypervisorLaunchType, Strings.Setting_Hypervisor, SettingKind.Choice, Strings.Hint_Hypervisor) { Choices = new[] { ((ulong?)null, Strings.Choice_WindowsDefault), (1UL, Strings.Choice_HypervisorAuto), (0UL, Strings.Choice_HypervisorOff) } },
+        new(BcdElements.NxPolicy, Strings.Setting_Nx, SettingKind.Choice, Strings.Hint_Nx) { Choices = new[] { ((ulong?)null, Strings.Choice_WindowsDefault), (0UL, Strings.Choice_NxOptIn), (1UL, Strings.Choice_NxOptOut), (3UL, Strings.Choice_NxAlwaysOn), (2UL, Strings.Choice_NxAlwaysOff) }, Risky = true },
+        new(BcdElements.BootStatusPolicy, Strings.Setting_BootStatus, SettingKind.Choice, Strings.Hint_BootStatus)
         {
             Choices = new[] {
                 ((ulong?)null, Strings.Choice_WindowsDefault),
@@ -52,12 +52,12 @@ public static class BootSettings
                 (3UL, Strings.Choice_IgnoreBootFailures)
             }
         },
-        new(0x16000009u, Strings.Setting_Recovery, SettingKind.Boolean, Strings.Hint_Recovery),
-        new(0x25000061u, Strings.Setting_NumProc, SettingKind.Number, Strings.Hint_NumProc) { Maximum = 2048, Unit = Strings.Unit_NoLimit, ZeroRemoves = true, Risky = true },
-        new(0x15000007u, Strings.Setting_MaxMemory, SettingKind.Number, Strings.Hint_MaxMemory) { Maximum = 16777216, Scale = 1048576, Unit = Strings.Unit_MegabytesNoLimit, ZeroRemoves = true, Risky = true },
-        new(0x16000049u, Strings.Setting_TestSigning, SettingKind.Boolean, Strings.Hint_TestSigning) { Risky = true },
-        new(0x16000048u, Strings.Setting_NoIntegrityChecks, SettingKind.Boolean, Strings.Hint_NoIntegrityChecks) { Risky = true },
-        new(0x260000A0u, Strings.Setting_Debug, SettingKind.Boolean, Strings.Hint_Debug) { Risky = true }
+        new(BcdElements.AutoRecoveryEnabled, Strings.Setting_Recovery, SettingKind.Boolean, Strings.Hint_Recovery),
+        new(BcdElements.NumberOfProcessors, Strings.Setting_NumProc, SettingKind.Number, Strings.Hint_NumProc) { Maximum = 2048, Unit = Strings.Unit_NoLimit, ZeroRemoves = true, Risky = true },
+        new(BcdElements.TruncatePhysicalMemory, Strings.Setting_MaxMemory, SettingKind.Number, Strings.Hint_MaxMemory) { Maximum = 16777216, Scale = 1048576, Unit = Strings.Unit_MegabytesNoLimit, ZeroRemoves = true, Risky = true },
+        new(BcdElements.AllowPrereleaseSignatures, Strings.Setting_TestSigning, SettingKind.Boolean, Strings.Hint_TestSigning) { Risky = true },
+        new(BcdElements.DisableIntegrityChecks, Strings.Setting_NoIntegrityChecks, SettingKind.Boolean, Strings.Hint_NoIntegrityChecks) { Risky = true },
+        new(BcdElements.KernelDebugger, Strings.Setting_Debug, SettingKind.Boolean, Strings.Hint_Debug) { Risky = true }
     };
 
     /// <summary>The settings the page offers for an entry.</summary>
@@ -70,7 +70,7 @@ public static class BootSettings
         BcdObjectKind.EfiApplication => new[]
         {
             Description,
-            new BootSetting(0x12000002u, Strings.Setting_EfiPath, SettingKind.Text, Strings.Hint_EfiPath) { Risky = true }
+            new BootSetting(BcdElements.ApplicationPath, Strings.Setting_EfiPath, SettingKind.Text, Strings.Hint_EfiPath) { Risky = true }
         },
         _ => new[] { Description }
     };
@@ -88,14 +88,14 @@ public static class BootSettings
             return setting.Label;
 
         // An alternate shell on an OS loader gets its own label.
-        if (type == 0x26000081u && owner.Kind == BcdObjectKind.OsLoader)
+        if (type == BcdElements.SafeBootAlternateShell && owner.Kind == BcdObjectKind.OsLoader)
             return Strings.Setting_SafeBootShell;
 
         // On the boot manager and the firmware's, the order elements get their own
         // labels; the firmware's display order is the firmware order.
-        if (owner.Kind is BcdObjectKind.BootManager or BcdObjectKind.FirmwareBootManager && type == 0x24000001u)
+        if (owner.Kind is BcdObjectKind.BootManager or BcdObjectKind.FirmwareBootManager && type == BcdElements.DisplayOrder)
             return owner.Kind == BcdObjectKind.FirmwareBootManager ? Strings.Setting_FirmwareOrder : Strings.Setting_DisplayOrder;
-        if (owner.Kind is BcdObjectKind.BootManager or BcdObjectKind.FirmwareBootManager && type == 0x24000010u)
+        if (owner.Kind is BcdObjectKind.BootManager or BcdObjectKind.FirmwareBootManager && type == BcdElements.ToolsDisplayOrder)
             return Strings.Setting_ToolsOrder;
 
         return BcdElementCatalog.Name(owner.Type, type);

@@ -21,10 +21,10 @@ internal static class BootTargets
 				string? version = FileVersion(root + @"\Windows\System32\ntoskrnl.exe");
 				BcdEntry? existing = snapshot.Entries.FirstOrDefault(e =>
 					e.Kind == BcdObjectKind.OsLoader
-					&& snapshot.Effective(e, 0x26000022u) is not BcdBoolean { Value: true }
-					&& BcdFormat.PartitionOf(e[0x21000001u] as BcdDevice) is { } partition
+					&& snapshot.Effective(e, BcdElements.WinPe) is not BcdBoolean { Value: true }
+					&& BcdFormat.PartitionOf(e[BcdElements.OsDevice] as BcdDevice) is { } partition
 					&& string.Equals(partition, device, StringComparison.OrdinalIgnoreCase)
-					&& e[0x21000001u] is BcdDevice { DeviceType: 2, Vhd: false });
+					&& e[BcdElements.OsDevice] is BcdDevice { DeviceType: BcdDeviceType.Partition, Vhd: false });
 
 				found.Add(new WindowsVolume(device, root, version, existing is null ? null : BcdTypes.Title(existing)));
 			}

@@ -63,7 +63,7 @@ internal sealed class NewEntryDialog : RendarenDialog
 
 		// --- EFI ---
 		Stack(efiPanel, Caption(Strings.NewEntry_EfiFile), efiPath);
-		efi.Enabled = snapshot.Uefi && snapshot.BootManager?[0x11000001u] is BcdDevice { DeviceType: 2 };
+		efi.Enabled = snapshot.Uefi && snapshot.BootManager?[BcdElements.ApplicationDevice] is BcdDevice { DeviceType: BcdDeviceType.Partition };
 
 		// --- Footer ---
 		var buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Width = 470, Margin = new Padding(0, 10, 0, 0) };
@@ -171,7 +171,7 @@ internal sealed class NewEntryDialog : RendarenDialog
 		{
 			case NewEntryKind.WindowsPartition:
 				if (volumeList.SelectedItem is not Option { Volume: var volume }) return Fail(Strings.NewEntry_NoVolumes);
-				return new NewEntryRequest(Kind, title, new BcdDevice(2) { Path = volume.Device }, null, makeDefault.Checked);
+				return new NewEntryRequest(Kind, title, new BcdDevice(BcdDeviceType.Partition) { Path = volume.Device }, null, makeDefault.Checked);
 
 			case NewEntryKind.WindowsVhd:
 			{
@@ -184,7 +184,7 @@ internal sealed class NewEntryDialog : RendarenDialog
 					return Fail(Strings.NewEntry_InvalidVhd);
 
 				return new NewEntryRequest(Kind, title,
-					new BcdDevice(3) { Vhd = true, Path = file[2..], Parent = new BcdDevice(2) { Path = mounted.Device } },
+					new BcdDevice(BcdDeviceType.File) { Vhd = true, Path = file[2..], Parent = new BcdDevice(BcdDeviceType.Partition) { Path = mounted.Device } },
 					null, makeDefault.Checked);
 			}
 

@@ -107,7 +107,7 @@ static partial class SelfTest
     static void NewEntries(BcdSnapshot live, BcdSnapshot snapshot, WmiBcdStore copy, string file, Action<bool, string> check, System.Text.StringBuilder log)
     {
         // The device the running Windows is on.
-        var partition = BcdFormat.PartitionOf(live.Find(live.CurrentId)?[0x21000001u] as BcdDevice);
+        var partition = BcdFormat.PartitionOf(live.Find(live.CurrentId)?[BcdElements.OsDevice] as BcdDevice);
         if (partition is null)
         {
             check(false, "partition of the running Windows");
@@ -116,8 +116,8 @@ static partial class SelfTest
 
         // The entries, as RENDAREN.Boot writes them:
         var session = new BcdSession(snapshot);
-        var id = session.CreateWindows("RENDAREN.Boot selftest windows", new BcdDevice(2) { Path = partition });
-        var vhd = session.CreateWindows("RENDAREN.Boot selftest vhd", new BcdDevice(3) { Vhd = true, Path = @"\rendaren-boot-selftest.vhdx", Parent = new BcdDevice(2) { Path = partition } });
+        var id = session.CreateWindows("RENDAREN.Boot selftest windows", new BcdDevice(BcdDeviceType.Partition) { Path = partition });
+        var vhd = session.CreateWindows("RENDAREN.Boot selftest vhd", new BcdDevice(BcdDeviceType.File) { Vhd = true, Path = @"\rendaren-boot-selftest.vhdx", Parent = new BcdDevice(BcdDeviceType.Partition) { Path = partition } });
         if (live.Uefi)
         {
             session.CreateEfiApplication("RENDAREN.Boot selftest efi", @"\EFI\Microsoft\Boot\bootmgfw.efi");
@@ -132,21 +132,21 @@ static partial class SelfTest
         // The entries are back with what was written: Windows on the device requested, and every part of a vhd device.
         var written = copy.Read();
         var entry = written.Find(id);
-        check(entry?[0x21000001u] is BcdDevice { DeviceType: 2 } od && string.Equals(od.Path, partition, StringComparison.OrdinalIgnoreCase) && entry[0x11000001u] is BcdDevice { DeviceType: 2 }, $"Windows entry on {partition} created with its partition devices");
+        check(entry?[BcdElements.OsDevice] is BcdDevice { DeviceType: BcdDeviceType.Partition } od && string.Equals(od.Path, partition, StringComparison.OrdinalIgnoreCase) && entry[BcdElements.ApplicationDevice] is BcdDevice { DeviceType: BcdDeviceType.Partition }, $"Windows entry on {partition} created with its partition devices");
         var listed = Bcdedit($"/store \"{file}\" /enum {id} /v");
         check(listed.Split('\n').Where(l => l.TrimStart().StartsWith("osdevice", StringComparison.OrdinalIgnoreCase) && l.Contains("partition=")).Any(), $"bcdedit shows osdevice partition=");
 
         var device = written.Find(vhd);
-        log.AppendLine($"     vhd device as read: {device?[0x21000001u]}");
+        log.AppendLine($"     vhd device as read: {device?[BcdElements.OsDevice]}");
         var listedVhd = Bcdedit($"/store \"{file}\" /enum {vhd} /v");
         log.AppendLine(string.Join(Environment.NewLine, listedVhd.Split('\n').Where(l => l.Contains("device", StringComparison.OrdinalIgnoreCase)).Select(l => "     bcdedit: " + l.TrimEnd())));
         check(listedVhd.Contains("vhd=", StringComparison.OrdinalIgnoreCase), $"bcdedit shows the VHD entry's devices as vhd=");
-        check(device?[0x21000001u] is BcdDevice vd && BcdFormat.Device(written, vd).StartsWith("vhd=", StringComparison.Ordinal) && BcdFormat.FileOn(vd) is { } vname && vname.EndsWith(@"\rendaren-boot-selftest.vhdx", StringComparison.OrdinalIgnoreCase), "the VHD device as read back is shown as vhd= with its file");
+        check(device?[BcdElements.OsDevice] is BcdDevice vd && BcdFormat.Device(written, vd).StartsWith("vhd=", StringComparison.Ordinal) && BcdFormat.FileOn(vd) is { } vname && vname.EndsWith(@"\rendaren-boot-selftest.vhdx", StringComparison.OrdinalIgnoreCase), "the VHD device as read back is shown as vhd= with its file");
 
         var efi = written.Entries.FirstOrDefault(e => e.Description == "RENDAREN.Boot selftest efi");
         if (live.Uefi)
         {
-            check(efi is { Kind: BcdObjectKind.EfiApplication } && efi[0x24000001u] is null && efi[0x12000002u] is BcdString { Value: @"\EFI\Microsoft\Boot\bootmgfw.efi" } && written.DisplayOrder.Any(i => BcdIds.Equal(i, efi.Id)), "EFI program: copy of {bootmgr} with its path, in the menu");
+            check(efi is { Kind: BcdObjectKind.EfiApplication } && efi[BcdElements.DisplayOrder] is null && efi[BcdElements.ApplicationPath] is BcdString { Value: @"\EFI\Microsoft\Boot\bootmgfw.efi" } && written.DisplayOrder.Any(i => BcdIds.Equal(i, efi.Id)), "EFI program: copy of {bootmgr} with its path, in the menu");
         }
 
         // Copying the VHD entry.
@@ -154,7 +154,7 @@ static partial class SelfTest
         {
             var destination = copy.CopyObject(vhd);
             var clone = copy.Read().Find(destination);
-            check(clone?[0x21000001u] is BcdDevice cd && device?[0x21000001u] is BcdDevice sd && BcdValue.Same(cd, sd), $"VHD entry copied element by element with the same device");
+            check(clone?[BcdElements.OsDevice] is BcdDevice cd && device?[BcdElements.OsDevice] is BcdDevice sd && BcdValue.Same(cd, sd), $"VHD entry copied element by element with the same device");
             copy.DeleteObject(destination);
         }
         catch (Exception exception) when (exception is BcdStoreException or NotSupportedException or System.Management.ManagementException)
@@ -176,22 +176,22 @@ static partial class SelfTest
 
     static void Devices(BcdSnapshot live, WmiBcdStore copy, Action<bool, string> check, System.Text.StringBuilder log)
     {
-        var partition = BcdFormat.PartitionOf(live.Find(live.CurrentId)?[0x21000001u] as BcdDevice);
+        var partition = BcdFormat.PartitionOf(live.Find(live.CurrentId)?[BcdElements.OsDevice] as BcdDevice);
         if (partition is null) return;
         var id = BcdIds.NewId();
         var winre = BcdIds.NewId();
-        copy.CreateObject(id, 0x10200003u);
+        copy.CreateObject(id, BcdTypes.OsLoaderType);
         try
         {
             // Each kind of device, written and read back:
             foreach (var (element, device) in new (string name, BcdDevice value)[] {
-                ("boot", new BcdDevice(1)),
-                ("partition", new BcdDevice(2) { Path = partition }),
-                ("file", new BcdDevice(3) { Path = @"\rendaren-boot-selftest\file.efi", Parent = new BcdDevice(2) { Path = partition } }),
-                ("ramdisk", new BcdDevice(4) { Path = @"\rendaren-boot-selftest\winre.wim", AdditionalOptions = winre, Parent = new BcdDevice(2) { Path = partition } })})
+                ("boot", new BcdDevice(BcdDeviceType.Boot)),
+                ("partition", new BcdDevice(BcdDeviceType.Partition) { Path = partition }),
+                ("file", new BcdDevice(BcdDeviceType.File) { Path = @"\rendaren-boot-selftest\file.efi", Parent = new BcdDevice(BcdDeviceType.Partition) { Path = partition } }),
+                ("ramdisk", new BcdDevice(BcdDeviceType.Ramdisk) { Path = @"\rendaren-boot-selftest\winre.wim", AdditionalOptions = winre, Parent = new BcdDevice(BcdDeviceType.Partition) { Path = partition } })})
             {
-                copy.SetElement(id, 0x11000001u, device);
-                var read = copy.Read().Find(id)?[0x11000001u] as BcdDevice;
+                copy.SetElement(id, BcdElements.ApplicationDevice, device);
+                var read = copy.Read().Find(id)?[BcdElements.ApplicationDevice] as BcdDevice;
                 log.AppendLine($"     {element} device as read: {read}");
                 check(read is BcdDevice d && d.DeviceType == device.DeviceType && d.Path == device.Path && BcdIds.Equal(d.AdditionalOptions, device.AdditionalOptions) && d.Parent?.Path == device.Parent?.Path, $"{element} device written and read back");
                 if (read is not null) check(WmiBcdStore.CanWrite(read), $"{element} device as read back can be written again");
@@ -212,14 +212,14 @@ static partial class SelfTest
                 {
                     try
                     {
-                        var device = new BcdDevice(6) { DiskSignature = signature, PartitionIdentifier = identifier, PartitionStyle = style };
-                        copy.SetElement(id, 0x21000001u, device);
-                        var read = copy.Read().Find(id)?[0x21000001u] as BcdDevice;
+                        var device = new BcdDevice(BcdDeviceType.QualifiedPartition) { DiskSignature = signature, PartitionIdentifier = identifier, PartitionStyle = style };
+                        copy.SetElement(id, BcdElements.OsDevice, device);
+                        var read = copy.Read().Find(id)?[BcdElements.OsDevice] as BcdDevice;
                         log.AppendLine($"     qualified partition, style {style}: read back as {read}");
                         if (style == 1)
                         {
                             check(WmiBcdStore.CanWrite(device), $"a GPT qualified partition counts as writable");
-                            check(read is BcdDevice { DeviceType: 6 } dq && BcdIds.Equal(dq.DiskSignature, signature) && BcdIds.Equal(dq.PartitionIdentifier, identifier) || read is BcdDevice { DeviceType: 2 } dp && string.Equals(dp.Path, letter, StringComparison.OrdinalIgnoreCase), $"GPT qualified partition written and read back as the same partition");
+                            check(read is BcdDevice { DeviceType: BcdDeviceType.QualifiedPartition } dq && BcdIds.Equal(dq.DiskSignature, signature) && BcdIds.Equal(dq.PartitionIdentifier, identifier) || read is BcdDevice { DeviceType: BcdDeviceType.Partition } dp && string.Equals(dp.Path, letter, StringComparison.OrdinalIgnoreCase), $"GPT qualified partition written and read back as the same partition");
                         }
                     }
                     catch (Exception exception) when (exception is BcdStoreException or System.Management.ManagementException)
@@ -277,11 +277,11 @@ static partial class SelfTest
         // Changing the store: the timeout, a new entry, and one entry renamed.
         var before = copy.Read();
         var session = new BcdSession(before);
-        session.Set("{9dea862c-5cdd-4e70-acc1-f32b344d4795}", 0x25000004u, new BcdInteger(((before.Timeout ?? 30) + 3) % 999));
-        var id = session.CreateWindows("RENDAREN.Boot selftest restore", before.Find(before.DefaultId)?[0x21000001u] as BcdDevice ?? new BcdDevice(1));
+        session.Set(BcdIds.BootMgr, BcdElements.Timeout, new BcdInteger(((before.Timeout ?? 30) + 3) % 999));
+        var id = session.CreateWindows("RENDAREN.Boot selftest restore", before.Find(before.DefaultId)?[BcdElements.OsDevice] as BcdDevice ?? new BcdDevice(BcdDeviceType.Boot));
         if (before.Entries.FirstOrDefault(e => e.Kind == BcdObjectKind.MemoryDiagnostics) is { } renamed)
         {
-            session.Set(renamed.Id, 0x12000004u, new BcdString("RENDAREN.Boot selftest renamed"));
+            session.Set(renamed.Id, BcdElements.Description, new BcdString("RENDAREN.Boot selftest renamed"));
         }
         session.Apply(copy);
         check(BcdDiff.Compare(copy.Read(), before).Differences.Count > 0, "changed before the restore");
