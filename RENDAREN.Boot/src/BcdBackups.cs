@@ -25,12 +25,12 @@ public static class BcdBackups
     public static string Create(IBcdStore store)
     {
         System.IO.Directory.CreateDirectory(Folder);
-        var patch = store is MemoryBcdStore ? ".json" : ".bcd";
+        var extension = store is MemoryBcdStore ? ".json" : ".bcd";
         var stamp = $"bcd-{DateTime.Now:yyyyMMdd-HHmmss}";
-        var file = System.IO.Path.Combine(Folder, $"{stamp}{patch}");
+        var file = System.IO.Path.Combine(Folder, $"{stamp}{extension}");
         for (var n = 1; System.IO.File.Exists(file); n++)
         {
-            file = System.IO.Path.Combine(Folder, $"{stamp}_{n}{patch}");
+            file = System.IO.Path.Combine(Folder, $"{stamp}_{n}{extension}");
         }
         store.Export(file);
 

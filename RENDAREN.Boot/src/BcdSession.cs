@@ -122,10 +122,10 @@ namespace RENDAREN.Boot
       if (BcdIds.Equal(entry.Id, Working.CurrentId)) return Strings.Delete_Current;
       // Boot manager, device and device-option kinds, and any id with a bcdedit alias, count as
       // system objects.
-      var owners = entry.Kind is BcdObjectKind.BootManager or BcdObjectKind.FirmwareBootManager
+      var system = entry.Kind is BcdObjectKind.BootManager or BcdObjectKind.FirmwareBootManager
                                  or BcdObjectKind.DeviceOptions
                    || BcdIds.IsWellKnown(entry.Id);
-      return owners ? Strings.Delete_System : null;
+      return system ? Strings.Delete_System : null;
     }
 
     /// <summary>bcdedit will not copy a device object or one of the system alias objects.</summary>
@@ -265,8 +265,8 @@ namespace RENDAREN.Boot
             // The boot manager's default moves to the first other display-order entry instead of
             // being dropped; every other reference to the id is removed.
             if (owner.Kind == BcdObjectKind.BootManager && type == BcdElements.DefaultObject) {
-              var order = Working.DisplayOrder.FirstOrDefault(i => !BcdIds.Equal(i, id));
-              if (order != null) owner.Elements[type] = new BcdObjectRef(order);
+              var first = Working.DisplayOrder.FirstOrDefault(i => !BcdIds.Equal(i, id));
+              if (first != null) owner.Elements[type] = new BcdObjectRef(first);
               else               owner.Elements.Remove(type);
             } else
               owner.Elements.Remove(type);
@@ -296,11 +296,11 @@ namespace RENDAREN.Boot
         // Keys from both sides are merged, so an element present on one side only is still seen,
         // and sorting keeps the output order stable.
         foreach (var type in entry.Elements.Keys.Union(baseline.Elements.Keys).Order()) {
-          var old = entry[type];
-          var value = baseline[type];
-          if (!BcdValue.Same(old, value))
-            changes.Add(old == null ? (BcdChange)new RemoveElementChange(entry.Id, type, value)
-                                    : new SetElementChange(entry.Id, type, old, value));
+          var current = entry[type];
+          var original = baseline[type];
+          if (!BcdValue.Same(current, original))
+            changes.Add(current == null ? (BcdChange)new RemoveElementChange(entry.Id, type, original)
+                                        : new SetElementChange(entry.Id, type, current, original));
         }
       }
       // Original entries missing from Working become deletes, titled from the original since the

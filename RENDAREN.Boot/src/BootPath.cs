@@ -32,7 +32,7 @@ public sealed record BootPath(
         if (s.Uefi && s.FirmwareBootManager is { } fw)
         {
             var order = s.FirmwareOrder;
-            var displayed = order.ToList().FindIndex(id => BcdIds.Equal(id, BcdIds.BootMgr));
+            var managerPosition = order.ToList().FindIndex(id => BcdIds.Equal(id, BcdIds.BootMgr));
             var fwAlias = Alias(s, BcdIds.FwBootMgr);
             steps.Add(new PathStep(null, new PathNode(PathNodeKind.Firmware, Strings.Path_Uefi,
                 new[] { Strings.Path_UefiDetail }, BcdIds.FwBootMgr, Worst(s, fw),
@@ -48,14 +48,14 @@ public sealed record BootPath(
                     FirmwareEntry(s, firmwareOnce)));
                 return Make(steps, branches, nextStart, hasOneTime);
             }
-            if (firmwareOnce is null && displayed != 0)
+            if (firmwareOnce is null && managerPosition != 0)
             {
-                foreach (var (id, i) in order.Take(displayed < 0 ? order.Count : displayed).Select((id, i) => (id, i)))
+                foreach (var (id, i) in order.Take(managerPosition < 0 ? order.Count : managerPosition).Select((id, i) => (id, i)))
                     branches.Add(new PathBranch(0, new[] { new PathStep(
                         new PathEdge(string.Format(Strings.Path_TriedFirst, i + 1), fwAlias + " displayorder", FindingLevel.Notice),
                         FirmwareEntry(s, id, Strings.Path_TriedFirstDetail)) }));
             }
-            if (firmwareOnce is null && displayed < 0)
+            if (firmwareOnce is null && managerPosition < 0)
             {
                 // BOOTMGR is missing from the firmware's list; where the
                 // manager comes in the order is not derivable from the store.
@@ -66,9 +66,9 @@ public sealed record BootPath(
                 return Make(steps, branches, nextStart, hasOneTime);
             }
             var edge = firmwareOnce is not null ? new PathEdge(Strings.Path_FirmwareOnce, fwAlias + " bootsequence")
-                : displayed == 0 ? new PathEdge(Strings.Path_FirmwareFirst, fwAlias + " displayorder")
-                : new PathEdge(string.Format(Strings.Path_FirmwareNth, displayed + 1,
-                        string.Join(", ", order.Take(displayed).Select(id => Name(s, id)))), fwAlias + " displayorder", FindingLevel.Notice);
+                : managerPosition == 0 ? new PathEdge(Strings.Path_FirmwareFirst, fwAlias + " displayorder")
+                : new PathEdge(string.Format(Strings.Path_FirmwareNth, managerPosition + 1,
+                        string.Join(", ", order.Take(managerPosition).Select(id => Name(s, id)))), fwAlias + " displayorder", FindingLevel.Notice);
             steps.Add(new PathStep(edge, BootFile(s, bootMgr)));
         }
         else if (s.Uefi && s.IsFile)
@@ -113,21 +113,21 @@ public sealed record BootPath(
         var menuIndex = steps.Count - 1;
 
         var waitsInMenu = displayOrder.Count > 1 || (bootMgr[BcdElements.DisplayBootMenu] as BcdBoolean)?.Value == true;
-        var device = Alias(s, BcdIds.BootMgr);
+        var managerAlias = Alias(s, BcdIds.BootMgr);
         var decision = once is not null
-            ? new PathEdge(string.Format(Strings.Path_Once, Name(s, once)), device + " bootsequence", FindingLevel.Notice)
-            : s.DefaultId is null ? new PathEdge(Strings.Path_NoDefault, device + " default", FindingLevel.Notice)
-            : s.Find(s.DefaultId) is null ? new PathEdge(string.Format(Strings.Path_DefaultMissing, Alias(s, s.DefaultId!)), device + " default", FindingLevel.Problem)
+            ? new PathEdge(string.Format(Strings.Path_Once, Name(s, once)), managerAlias + " bootsequence", FindingLevel.Notice)
+            : s.DefaultId is null ? new PathEdge(Strings.Path_NoDefault, managerAlias + " default", FindingLevel.Notice)
+            : s.Find(s.DefaultId) is null ? new PathEdge(string.Format(Strings.Path_DefaultMissing, Alias(s, s.DefaultId!)), managerAlias + " default", FindingLevel.Problem)
             : waitsInMenu && s.Timeout is > 0
-                ? new PathEdge(string.Format(Strings.Path_MenuThenDefault, displayOrder.Count, s.Timeout, Name(s, s.DefaultId)), device + " displayorder · timeout · default")
-            : !waitsInMenu ? new PathEdge(string.Format(Strings.Path_Single, Name(s, s.DefaultId)), device + " default")
-            : new PathEdge(string.Format(Strings.Path_NoWait, Name(s, s.DefaultId)), device + " timeout · default", FindingLevel.Notice);
+                ? new PathEdge(string.Format(Strings.Path_MenuThenDefault, displayOrder.Count, s.Timeout, Name(s, s.DefaultId)), managerAlias + " displayorder · timeout · default")
+            : !waitsInMenu ? new PathEdge(string.Format(Strings.Path_Single, Name(s, s.DefaultId)), managerAlias + " default")
+            : new PathEdge(string.Format(Strings.Path_NoWait, Name(s, s.DefaultId)), managerAlias + " timeout · default", FindingLevel.Notice);
 
         if (bootMgr[BcdElements.ResumeObject] is BcdObjectRef resume)
         {
             var e = s.Find(resume.Id);
             branches.Add(new PathBranch(menuIndex, new[] { new PathStep(
-                new PathEdge(Strings.Path_ResumeEdge, device + " resumeobject"),
+                new PathEdge(Strings.Path_ResumeEdge, managerAlias + " resumeobject"),
                 e is null ? Missing(resume.Id) : new PathNode(PathNodeKind.Resume, BcdTypes.Title(e),
                     new[] { Strings.Path_ResumeDetail }, e.Id, Worst(s, e))) }));
         }
@@ -180,19 +180,19 @@ public sealed record BootPath(
                 inImage ? new[] { program, Strings.Path_InImage } : new[] { program, device is null ? Strings.Value_NotSet : BcdFormat.Device(s, device) }, e.Id,
                 !inImage && (Missing(s, BcdFindings.FilePath(e)) || Missing(s, BcdFormat.PartitionOf(device))) ? FindingLevel.Problem : null));
         if (e.Kind != BcdObjectKind.OsLoader) yield break;
-        var device2 = e[BcdElements.OsDevice] as BcdDevice;
+        var osDevice = e[BcdElements.OsDevice] as BcdDevice;
         var systemRoot = (e[BcdElements.SystemRoot] as BcdString)?.Value ?? @"\Windows";
-        var loaded = s.Effective(e, BcdElements.WinPe) is BcdBoolean { Value: true };
+        var winPe = s.Effective(e, BcdElements.WinPe) is BcdBoolean { Value: true };
         var findings = BcdFindings.For(s, e).Where(f => f.Level == FindingLevel.Notice).Select(f => f.Text).ToList();
         // The kernel runs from the osdevice volume.
         var deviceText = inImage
             ? "X:" + systemRoot
-            : device2 is { DeviceType: BcdDeviceType.Partition, Vhd: false } && device2.Path is { } id && s.Volumes.TryGetValue(id, out var vol)
-                ? vol + systemRoot : device2 is null ? systemRoot : BcdFormat.Device(s, device2) + " " + systemRoot;
+            : osDevice is { DeviceType: BcdDeviceType.Partition, Vhd: false } && osDevice.Path is { } partition && s.Volumes.TryGetValue(partition, out var vol)
+                ? vol + systemRoot : osDevice is null ? systemRoot : BcdFormat.Device(s, osDevice) + " " + systemRoot;
         var kernel = string.Format(Strings.Path_Kernel, deviceText);
         yield return new PathStep(
             new PathEdge(kernel, alias + " osdevice · systemroot", findings.Count > 0 ? FindingLevel.Notice : null),
-            new PathNode(PathNodeKind.Windows, loaded ? inImage ? "Windows RE" : "Windows PE" : "Windows", [deviceText, .. findings], e.Id, findings.Count > 0 ? FindingLevel.Notice : null));
+            new PathNode(PathNodeKind.Windows, winPe ? inImage ? "Windows RE" : "Windows PE" : "Windows", [deviceText, .. findings], e.Id, findings.Count > 0 ? FindingLevel.Notice : null));
     }
 
     /// The recovery environment, with everything it requires.

@@ -38,7 +38,7 @@ internal static class BootTargets
 	/// </summary>
 	public static IReadOnlyList<StoreLocation> FindStores(string? systemPartition)
 	{
-		var volumes = WmiBcdStore.DosVolumes().ToDictionary(v => v.Item1, v => (string?)v.Item2, StringComparer.OrdinalIgnoreCase);
+		var volumes = WmiBcdStore.DosVolumes().ToDictionary(v => v.DevicePath, v => (string?)v.DriveLetter, StringComparer.OrdinalIgnoreCase);
 		var stores = new List<StoreLocation>();
 
 		foreach (var (device, root) in WmiBcdStore.VolumeRoots())
@@ -68,9 +68,9 @@ internal static class BootTargets
 		int at = file.AsSpan().IndexOf(new byte[] { 0xBD, 0x04, 0xEF, 0xFE });
 		if (at < 0 || at + 16 > file.Length) return null;
 
-		uint product = BitConverter.ToUInt32(file, at + 8);
-		uint revision = BitConverter.ToUInt32(file, at + 12);
-		return $"{product >> 16}.{product & 0xFFFF}.{revision >> 16}";
+		uint versionHigh = BitConverter.ToUInt32(file, at + 8);
+		uint versionLow = BitConverter.ToUInt32(file, at + 12);
+		return $"{versionHigh >> 16}.{versionHigh & 0xFFFF}.{versionLow >> 16}";
 	}
 
 	/// <summary>Other loaders already on the EFI partition, for when they are the thing being chainloaded.</summary>

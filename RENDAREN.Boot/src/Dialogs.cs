@@ -132,7 +132,7 @@ sealed class RepairsDialog : RendarenDialog {
             MinimumSize = new Size(140, 30), Enabled = false,
         };
         copy.Click += (_, _) => {
-            if (commands.SelectedItem is Item { Repair.Item2.Repair.Command: { } command })
+            if (commands.SelectedItem is Item { Repair.Finding.Repair.Command: { } command })
                 try { Clipboard.SetText(command); }
                 catch (System.Runtime.InteropServices.ExternalException) { }
         };
@@ -149,16 +149,16 @@ sealed class RepairsDialog : RendarenDialog {
         {
             explanation.Text = item is null
                 ? ""
-                : item.Repair.Item2.Text + Environment.NewLine + Environment.NewLine
-                  + item.Repair.Item2.Repair.Explanation
-                  + (item.Repair.Item2.Repair.Command is { } command
+                : item.Repair.Finding.Text + Environment.NewLine + Environment.NewLine
+                  + item.Repair.Finding.Repair.Explanation
+                  + (item.Repair.Finding.Repair.Command is { } command
                      ? Environment.NewLine + Environment.NewLine + command
                      : "");
-            copy.Enabled = item is { Repair.Item2.Repair.Command: not null };
-            pick.Visible = item is { Repair.Item2.Repair.Options: not null } && choose != null;
+            copy.Enabled = item is { Repair.Finding.Repair.Command: not null };
+            pick.Visible = item is { Repair.Finding.Repair.Options: not null } && choose != null;
         }
         pick.Click += (_, _) => {
-            if ((commands.SelectedItem ?? changes.SelectedItem) is Item { Repair.Item2.Repair: { Options: not null } repair } && choose != null)
+            if ((commands.SelectedItem ?? changes.SelectedItem) is Item { Repair.Finding.Repair: { Options: not null } repair } && choose != null)
                 choose(repair);
         };
         changes.SelectedIndexChanged += (_, _) => {
@@ -204,7 +204,7 @@ sealed class RepairsDialog : RendarenDialog {
     internal void Tick(Func<BootFinding, bool> which)
     {
         for (int i = 0; i < changes.Items.Count; i++)
-            changes.SetItemChecked(i, which(((Item)changes.Items[i]).Repair.Item2));
+            changes.SetItemChecked(i, which(((Item)changes.Items[i]).Repair.Finding));
     }
 
     sealed record Item((BcdEntry Entry, BootFinding Finding) Repair)

@@ -18,10 +18,10 @@ public sealed class MemoryBcdStore : IBcdStore
 
     public string CopyObject(string sourceId)
     {
-        var src = Get(sourceId).Clone();
-        src.Id = BcdIds.NewId();
-        Snapshot.Entries.Add(src);
-        return src.Id;
+        var copy = Get(sourceId).Clone();
+        copy.Id = BcdIds.NewId();
+        Snapshot.Entries.Add(copy);
+        return copy.Id;
     }
 
     public void DeleteObject(string id) => Snapshot.Entries.Remove(Get(id));

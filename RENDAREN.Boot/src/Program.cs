@@ -136,12 +136,12 @@ static partial class SelfTest
         var listed = Bcdedit($"/store \"{file}\" /enum {id} /v");
         check(listed.Split('\n').Where(l => l.TrimStart().StartsWith("osdevice", StringComparison.OrdinalIgnoreCase) && l.Contains("partition=")).Any(), $"bcdedit shows osdevice partition=");
 
-        var device = written.Find(vhd);
-        log.AppendLine($"     vhd device as read: {device?[BcdElements.OsDevice]}");
+        var vhdEntry = written.Find(vhd);
+        log.AppendLine($"     vhd device as read: {vhdEntry?[BcdElements.OsDevice]}");
         var listedVhd = Bcdedit($"/store \"{file}\" /enum {vhd} /v");
         log.AppendLine(string.Join(Environment.NewLine, listedVhd.Split('\n').Where(l => l.Contains("device", StringComparison.OrdinalIgnoreCase)).Select(l => "     bcdedit: " + l.TrimEnd())));
         check(listedVhd.Contains("vhd=", StringComparison.OrdinalIgnoreCase), $"bcdedit shows the VHD entry's devices as vhd=");
-        check(device?[BcdElements.OsDevice] is BcdDevice vd && BcdFormat.Device(written, vd).StartsWith("vhd=", StringComparison.Ordinal) && BcdFormat.FileOn(vd) is { } vname && vname.EndsWith(@"\rendaren-boot-selftest.vhdx", StringComparison.OrdinalIgnoreCase), "the VHD device as read back is shown as vhd= with its file");
+        check(vhdEntry?[BcdElements.OsDevice] is BcdDevice vd && BcdFormat.Device(written, vd).StartsWith("vhd=", StringComparison.Ordinal) && BcdFormat.FileOn(vd) is { } vname && vname.EndsWith(@"\rendaren-boot-selftest.vhdx", StringComparison.OrdinalIgnoreCase), "the VHD device as read back is shown as vhd= with its file");
 
         var efi = written.Entries.FirstOrDefault(e => e.Description == "RENDAREN.Boot selftest efi");
         if (live.Uefi)
@@ -154,7 +154,7 @@ static partial class SelfTest
         {
             var destination = copy.CopyObject(vhd);
             var clone = copy.Read().Find(destination);
-            check(clone?[BcdElements.OsDevice] is BcdDevice cd && device?[BcdElements.OsDevice] is BcdDevice sd && BcdValue.Same(cd, sd), $"VHD entry copied element by element with the same device");
+            check(clone?[BcdElements.OsDevice] is BcdDevice cd && vhdEntry?[BcdElements.OsDevice] is BcdDevice sd && BcdValue.Same(cd, sd), $"VHD entry copied element by element with the same device");
             copy.DeleteObject(destination);
         }
         catch (Exception exception) when (exception is BcdStoreException or NotSupportedException or System.Management.ManagementException)
@@ -165,9 +165,9 @@ static partial class SelfTest
         // … and removed again, leaving the store as it was.
         written = copy.Read();
         session = new BcdSession(written);
-        foreach (var cloned in new[] { id, vhd, efi?.Id }.OfType<string>())
+        foreach (var created in new[] { id, vhd, efi?.Id }.OfType<string>())
         {
-            session.Delete(cloned);
+            session.Delete(created);
         }
         session.Apply(copy);
         var after = copy.Read();
@@ -184,7 +184,7 @@ static partial class SelfTest
         try
         {
             // Each kind of device, written and read back:
-            foreach (var (element, device) in new (string name, BcdDevice value)[] {
+            foreach (var (kind, device) in new (string name, BcdDevice value)[] {
                 ("boot", new BcdDevice(BcdDeviceType.Boot)),
                 ("partition", new BcdDevice(BcdDeviceType.Partition) { Path = partition }),
                 ("file", new BcdDevice(BcdDeviceType.File) { Path = @"\rendaren-boot-selftest\file.efi", Parent = new BcdDevice(BcdDeviceType.Partition) { Path = partition } }),
@@ -192,9 +192,9 @@ static partial class SelfTest
             {
                 copy.SetElement(id, BcdElements.ApplicationDevice, device);
                 var read = copy.Read().Find(id)?[BcdElements.ApplicationDevice] as BcdDevice;
-                log.AppendLine($"     {element} device as read: {read}");
-                check(read is BcdDevice d && d.DeviceType == device.DeviceType && d.Path == device.Path && BcdIds.Equal(d.AdditionalOptions, device.AdditionalOptions) && d.Parent?.Path == device.Parent?.Path, $"{element} device written and read back");
-                if (read is not null) check(WmiBcdStore.CanWrite(read), $"{element} device as read back can be written again");
+                log.AppendLine($"     {kind} device as read: {read}");
+                check(read is BcdDevice d && d.DeviceType == device.DeviceType && d.Path == device.Path && BcdIds.Equal(d.AdditionalOptions, device.AdditionalOptions) && d.Parent?.Path == device.Parent?.Path, $"{kind} device written and read back");
+                if (read is not null) check(WmiBcdStore.CanWrite(read), $"{kind} device as read back can be written again");
             }
         }
         catch (Exception exception) when (exception is BcdStoreException or NotSupportedException or System.Management.ManagementException)
@@ -205,7 +205,7 @@ static partial class SelfTest
         // Qualifying a partition by its disk and partition ids rather than its path, on both MBR and GPT:
         try
         {
-            var letter = WmiBcdStore.DosVolumes().FirstOrDefault(v => v.DriveLetter == "C:").DevicePath;
+            var devicePath = WmiBcdStore.DosVolumes().FirstOrDefault(v => v.DriveLetter == "C:").DevicePath;
             if (QualifiedIds('C') is var (signature, identifier))
             {
                 foreach (var style in new[] { 0, 1 })
@@ -219,7 +219,7 @@ static partial class SelfTest
                         if (style == 1)
                         {
                             check(WmiBcdStore.CanWrite(device), $"a GPT qualified partition counts as writable");
-                            check(read is BcdDevice { DeviceType: BcdDeviceType.QualifiedPartition } dq && BcdIds.Equal(dq.DiskSignature, signature) && BcdIds.Equal(dq.PartitionIdentifier, identifier) || read is BcdDevice { DeviceType: BcdDeviceType.Partition } dp && string.Equals(dp.Path, letter, StringComparison.OrdinalIgnoreCase), $"GPT qualified partition written and read back as the same partition");
+                            check(read is BcdDevice { DeviceType: BcdDeviceType.QualifiedPartition } dq && BcdIds.Equal(dq.DiskSignature, signature) && BcdIds.Equal(dq.PartitionIdentifier, identifier) || read is BcdDevice { DeviceType: BcdDeviceType.Partition } dp && string.Equals(dp.Path, devicePath, StringComparison.OrdinalIgnoreCase), $"GPT qualified partition written and read back as the same partition");
                         }
                     }
                     catch (Exception exception) when (exception is BcdStoreException or System.Management.ManagementException)
