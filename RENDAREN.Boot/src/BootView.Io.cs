@@ -15,7 +15,7 @@ public sealed partial class BootView
         openMenu.BackColor = surface;
         openMenu.ForeColor = text;
         var privileged = WmiBcdStore.IsElevated;
-        var usingLive = loadedFrom is null && store == (IBcdStore?)liveStore;
+        var usingLive = loadedFrom is null && store == liveStore;
         openMenu.Items.Add(new ToolStripMenuItem(Strings.Open_System, null, async (_, _) => await OpenStoreAsync(null)) { Enabled = liveStore is not null && !usingLive, Checked = usingLive });
         // Other stores can be opened only with administrator rights.
         openMenu.Items.Add(new ToolStripMenuItem(Strings.Open_File, null, async (_, _) => await OpenStoreFileAsync()) { Enabled = privileged });
