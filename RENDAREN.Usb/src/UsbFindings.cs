@@ -194,7 +194,7 @@ namespace RENDAREN.Usb
             // The badge reads the tag; the detail line that follows names the mode.
             foreach (UsbAltMode mode in caps?.AltModes ?? [])
             {
-                string tag = mode.Svid switch { 0x8087 => "TB", 0xFF01 => "DP", _ => mode.Name };
+                string tag = mode.Svid switch { UsbAltMode.Thunderbolt => "TB", UsbAltMode.DisplayPort => "DP", _ => mode.Name };
                 badges.Add(new UsbBadge(tag, string.Format(Strings.Badge_AltMode, mode.Name, mode.StateText),
                     mode.State is AltModeState.Error or AltModeState.Failed));
             }
