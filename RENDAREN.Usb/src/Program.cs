@@ -60,11 +60,11 @@ internal static class Program
 
         // Export needs exactly two arguments. --export with no path, or with extra arguments,
         // falls through to the windowed path.
-        if (args is [var a1, var importPath] && a1 == "--export")
+        if (args is [var a1, var exportPath] && a1 == "--export")
         {
             // Takes a fresh topology snapshot, captures it as diagnostics and writes it to the
             // given path. Failures are not caught here.
-            UsbDiagnostics.Capture(UsbTopology.ReadSnapshot()).Save(importPath);
+            UsbDiagnostics.Capture(UsbTopology.ReadSnapshot()).Save(exportPath);
             return;
         }
 

@@ -207,13 +207,13 @@ namespace RENDAREN.Usb
                 .Select(p => p!.Controller!)
                 .FirstOrDefault(c => c?.ThunderboltHost != null);
             bool usbC = node.TypeC == true || node.Companion?.TypeC == true;
-            if (bus?.ThunderboltHost is { } host2
+            if (bus?.ThunderboltHost is { } busHost
                 && !badges.Any(b => b.Text is "TB" or "USB4")
                 && (!bus.TunnelIntegrated || usbC))
             {
                 badges.Add(bus.TunnelBadge == "USB4"
-                    ? new UsbBadge("USB4", string.Format(Strings.Badge_Usb4Socket, host2))
-                    : new UsbBadge("TB", string.Format(Strings.Badge_ThunderboltSocket, host2)));
+                    ? new UsbBadge("USB4", string.Format(Strings.Badge_Usb4Socket, busHost))
+                    : new UsbBadge("TB", string.Format(Strings.Badge_ThunderboltSocket, busHost)));
             }
 
             return badges;
