@@ -65,7 +65,7 @@ public sealed class BleAdvertisement
 
 	public Boolean LeGeneralDiscoverable => ((this.Flags ?? 0) & 0x02) != 0;
 
-	public Boolean ClassicSupported => ((Byte?)this.Flags & 0x04) == 0;
+	public Boolean ClassicSupported => (this.Flags & 0x04) == 0;
 
 	private const UInt16 Apple = 0x004C;
 
