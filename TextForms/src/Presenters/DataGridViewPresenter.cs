@@ -144,7 +144,7 @@ namespace TextForms.Presenters
 					var image = formatted as Image ?? (cell.Value is Image value && Equals(formatted, value.ToString()) ? value : null);
 					if (image is not null && width > 1)
 					{
-						var layout = cell is DataGridViewImageCell image2 ? image2.ImageLayout : DataGridViewImageCellLayout.Zoom;
+						var layout = cell is DataGridViewImageCell imageCell ? imageCell.ImageLayout : DataGridViewImageCellLayout.Zoom;
 						var sizeMode = layout switch { DataGridViewImageCellLayout.Stretch => PictureBoxSizeMode.StretchImage, DataGridViewImageCellLayout.Normal => PictureBoxSizeMode.CenterImage, _ => PictureBoxSizeMode.Zoom };
 						var padding = cellStyle.Padding;
 						int pad = context.Metrics.ToColumns(padding.Left), padTop = context.Metrics.ToRows(padding.Top);
@@ -155,15 +155,15 @@ namespace TextForms.Presenters
 							PictureBoxPresenter.PaintImage(cell, grid, image, view.Slice(imageBounds),
 								sizeMode, context.ImageCellAspectRatio, context.Metrics.CellWidth, attr.Background);
 					}
-					string value2 = image is not null ? "" : formatted?.ToString() ?? "";
-					if (cell is DataGridViewCheckBoxCell checkBox) value2 = cell.Value is true || (cell.Value is CheckState st && st == CheckState.Checked) || (checkBox.TrueValue is not null && Equals(cell.Value, checkBox.TrueValue)) ? "[X]" : cell.Value is null || (cell.Value is CheckState unknown && unknown == CheckState.Indeterminate) ? "[-]" : "[ ]";
-					else if (cell is DataGridViewButtonCell) value2 = $"[{value2}]";
-					else if (cell is DataGridViewComboBoxCell) value2 += " v";
-					int valueWidth = Math.Min(value2.Length, Math.Max(0, width - 1));
+					string cellText = image is not null ? "" : formatted?.ToString() ?? "";
+					if (cell is DataGridViewCheckBoxCell checkBox) cellText = cell.Value is true || (cell.Value is CheckState st && st == CheckState.Checked) || (checkBox.TrueValue is not null && Equals(cell.Value, checkBox.TrueValue)) ? "[X]" : cell.Value is null || (cell.Value is CheckState unknown && unknown == CheckState.Indeterminate) ? "[-]" : "[ ]";
+					else if (cell is DataGridViewButtonCell) cellText = $"[{cellText}]";
+					else if (cell is DataGridViewComboBoxCell) cellText += " v";
+					int valueWidth = Math.Min(cellText.Length, Math.Max(0, width - 1));
 					bool right = cellStyle.Alignment is DataGridViewContentAlignment.TopRight or DataGridViewContentAlignment.MiddleRight or DataGridViewContentAlignment.BottomRight;
 					int textX = right ? Math.Max(0, width - 1 - valueWidth) : 0;
 					int textY = cellStyle.Alignment is DataGridViewContentAlignment.BottomLeft or DataGridViewContentAlignment.BottomCenter or DataGridViewContentAlignment.BottomRight ? height - 1 : cellStyle.Alignment is DataGridViewContentAlignment.MiddleLeft or DataGridViewContentAlignment.MiddleCenter or DataGridViewContentAlignment.MiddleRight ? height / 2 : 0;
-					view.DrawText(left + textX, y + textY, value2.AsSpan(0, valueWidth), attr);
+					view.DrawText(left + textX, y + textY, cellText.AsSpan(0, valueWidth), attr);
 					for (int line = 0; line < height; line++) view.Set(left + width - 1, y + line, '│', attr);
 				}
 			}

@@ -70,8 +70,8 @@ internal sealed class PictureBoxPresenter(bool placeholders, Func<float> aspect)
                 var upper = Pixel(column + 0.5f, (row * 2 + 0.5f) * halfHeight);
                 var lower = Pixel(column + 0.5f, (row * 2 + 1.5f) * halfHeight);
                 if (upper is null && lower is null) continue;
-                cells[row * size.Width + column] = upper is { } top2
-                    ? new('▀', new(top2, lower ?? background))
+                cells[row * size.Width + column] = upper is { } upperColor
+                    ? new('▀', new(upperColor, lower ?? background))
                     : new('▄', new(lower!.Value, background));
             }
         return cells;

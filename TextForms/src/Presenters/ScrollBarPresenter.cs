@@ -48,14 +48,14 @@ internal sealed class ScrollBarPresenter : ControlPresenter
     private static (int Size, int Length, int Origin, int Travel) Geometry(System.Windows.Forms.ScrollBar bar, Size size)
     {
         int extent = Horizontal(bar) ? size.Width : size.Height;
-        int size2 = Math.Max(0, extent - 2);
+        int trackSize = Math.Max(0, extent - 2);
         long range = (long)bar.Maximum - bar.Minimum + 1;
-        int length = size2 == 0 ? 0 : Math.Clamp((int)((long)size2 * Math.Max(1, bar.LargeChange) / range), 1, size2);
-        int travel = size2 - length;
+        int length = trackSize == 0 ? 0 : Math.Clamp((int)((long)trackSize * Math.Max(1, bar.LargeChange) / range), 1, trackSize);
+        int travel = trackSize - length;
         long span = (long)Limit(bar) - bar.Minimum;
         int relative = span <= 0 ? 0 : (int)((Math.Clamp((long)bar.Value, bar.Minimum, Limit(bar)) - bar.Minimum) * travel / span);
         if (Reversed(bar)) relative = travel - relative;
-        return (size2, length, 1 + relative, travel);
+        return (trackSize, length, 1 + relative, travel);
     }
 
     // A Scroll handler may change the new value or dispose the bar; both are respected.
