@@ -371,21 +371,21 @@ internal static class UdfSpaceIndex
             }
             if (cursor != table + mapTableLength || maps.Count == 0)
                 throw new IOException("Invalid UDF map table.");
-            foreach (var descriptor2 in metadata)
+            foreach (var metadataMap in metadata)
             {
-                if (!sequence.Partitions.TryGetValue(descriptor2.Partition, out var physical))
+                if (!sequence.Partitions.TryGetValue(metadataMap.Partition, out var physical))
                     throw new IOException("Missing UDF metadata backing partition.");
                 var mapIndex = maps.FindIndex(m => m?.Physical == physical && m.Metadata is null);
                 if (mapIndex < 0) { mapIndex = maps.Count; maps.Add(new(physical)); }
                 if (mapIndex > ushort.MaxValue) throw new NotSupportedException("Too many UDF partition maps.");
                 FileRecord record;
-                try { record = ReadMetadataFile(new((ushort)mapIndex, descriptor2.Location)); }
-                catch (IOException) when (descriptor2.Mirror != uint.MaxValue)
-                { record = ReadMetadataFile(new((ushort)mapIndex, descriptor2.Mirror)); }
+                try { record = ReadMetadataFile(new((ushort)mapIndex, metadataMap.Location)); }
+                catch (IOException) when (metadataMap.Mirror != uint.MaxValue)
+                { record = ReadMetadataFile(new((ushort)mapIndex, metadataMap.Mirror)); }
                 if (record.Inline is not null || record.Length == 0
                     || record.Extents.Sum(e => e.Length) < record.Length)
                     throw new IOException("Invalid UDF metadata partition allocation.");
-                maps[descriptor2.Map] = new(physical, record.Extents);
+                maps[metadataMap.Map] = new(physical, record.Extents);
             }
         }
 
