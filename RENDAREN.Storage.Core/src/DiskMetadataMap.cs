@@ -312,8 +312,7 @@ namespace RENDAREN.Storage
             }
             token.ThrowIfCancellationRequested();
             progress?.Report(new SpaceScanProgress(0, "classify"));
-            var map = builder!.Build(root, format, method, reason, clock.Elapsed, token);
-            return map;
+            return builder!.Build(root, format, method, reason, clock.Elapsed, token);
         }
     }
 }
