@@ -7,7 +7,7 @@ using static RENDAREN.Firmware.Core.Tests.HiiInput;
 
 namespace RENDAREN.Firmware.Tests;
 
-/// <summary>The jobs of RENDAREN.Firmware (033) and RENDAREN.Firmware.Windows (040) on an HII export written here.</summary>
+/// <summary>The jobs of RENDAREN.Firmware and RENDAREN.Firmware.Windows on an HII export written here.</summary>
 public sealed class FirmwareTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rendaren-fw-" + Guid.NewGuid().ToString("N"))).FullName;

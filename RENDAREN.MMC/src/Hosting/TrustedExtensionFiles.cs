@@ -7,7 +7,7 @@ namespace RENDAREN.MMC.Hosting;
 /// <summary>
 /// Reads extension scripts only from the extensions folder itself: a local folder, no links out of it, no oversized
 /// files, and folder chain and file owned and writable only by SYSTEM, Administrators or TrustedInstaller. Owners and
-/// ACLs can be read only on Windows: elsewhere every folder is refused, as 031's TrustedCheckFiles does.
+/// ACLs can be read only on Windows: elsewhere every folder is refused, as RENDAREN.Admin's TrustedCheckFiles does.
 /// </summary>
 internal sealed class TrustedExtensionFiles : IDisposable
 {
