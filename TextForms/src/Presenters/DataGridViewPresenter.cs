@@ -156,7 +156,7 @@ namespace TextForms.Presenters
 								sizeMode, context.ImageCellAspectRatio, context.Metrics.CellWidth, attr.Background);
 					}
 					string cellText = image is not null ? "" : formatted?.ToString() ?? "";
-					if (cell is DataGridViewCheckBoxCell checkBox) cellText = cell.Value is true || (cell.Value is CheckState st && st == CheckState.Checked) || (checkBox.TrueValue is not null && Equals(cell.Value, checkBox.TrueValue)) ? "[X]" : cell.Value is null || (cell.Value is CheckState unknown && unknown == CheckState.Indeterminate) ? "[-]" : "[ ]";
+					if (cell is DataGridViewCheckBoxCell checkBox) cellText = IsChecked(checkBox) ? "[X]" : cell.Value is null || (cell.Value is CheckState unknown && unknown == CheckState.Indeterminate) ? "[-]" : "[ ]";
 					else if (cell is DataGridViewButtonCell) cellText = $"[{cellText}]";
 					else if (cell is DataGridViewComboBoxCell) cellText += " v";
 					int valueWidth = Math.Min(cellText.Length, Math.Max(0, width - 1));
@@ -196,11 +196,15 @@ namespace TextForms.Presenters
 			return true;
 		}
 
+		/// <summary>True for a checked value, including the column's own TrueValue.</summary>
+		private static bool IsChecked(DataGridViewCheckBoxCell cell) =>
+			cell.Value is true or CheckState.Checked || (cell.TrueValue is not null && Equals(cell.Value, cell.TrueValue));
+
 		private static void Toggle(DataGridView grid)
 		{
 			if (grid.CurrentCell is not DataGridViewCheckBoxCell { ReadOnly: false } cell || grid.ReadOnly) return;
 			if (grid.IsCurrentCellInEditMode) { grid.EndEdit(); return; }
-			cell.Value = cell.Value is true or CheckState.Checked || (cell.TrueValue is not null && Equals(cell.Value, cell.TrueValue)) ? (cell.FalseValue ?? false) : (cell.TrueValue ?? true);
+			cell.Value = IsChecked(cell) ? (cell.FalseValue ?? false) : (cell.TrueValue ?? true);
 			ControlAccess.OnCellContentClick(grid, new DataGridViewCellEventArgs(cell.ColumnIndex, cell.RowIndex));
 		}
 
