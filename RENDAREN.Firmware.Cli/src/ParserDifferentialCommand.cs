@@ -17,7 +17,8 @@ internal static class ParserDifferentialCommand
         if (image is null || (uefiExtract is null && python is null)) { Console.Error.WriteLine(Usage); return 1; }
         var imagePath = Path.GetFullPath(image);
         if (!File.Exists(imagePath)) { Console.Error.WriteLine("Missing input: " + imagePath); return 2; }
-        var work = Path.GetFullPath(Option(args, "--work-dir") ?? Path.Combine(Path.GetTempPath(), "rendaren-parser-differential-" + Guid.NewGuid().ToString("N")));
+        var explicitWorkDir = Option(args, "--work-dir");
+        var work = Path.GetFullPath(explicitWorkDir ?? Path.Combine(Path.GetTempPath(), "rendaren-parser-differential-" + Guid.NewGuid().ToString("N")));
         var output = Path.GetFullPath(Option(args, "--output") ?? "parser-differential.json");
         Directory.CreateDirectory(work);
         var sha = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(imagePath)));
@@ -38,7 +39,7 @@ internal static class ParserDifferentialCommand
             Console.WriteLine(string.Join("; ", comparison.Counts.Select(x => $"{x.Key}={x.Value}")));
             Console.WriteLine("Parser differential: " + destination);
         }
-        if (Option(args, "--work-dir") is null) Directory.Delete(work, true);
+        if (explicitWorkDir is null) Directory.Delete(work, true);
         return status;
     }
 
