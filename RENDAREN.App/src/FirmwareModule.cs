@@ -58,16 +58,16 @@ internal sealed partial class FirmwareModule : IRendarenModule
             var source = Path.GetFullPath(dialog.FileName);
             var cacheRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "RENDAREN", "Firmware", "offline");
-            string fingerprint;
-            using (var stream = File.OpenRead(source))
-                fingerprint = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream)).Substring(0, 16);
-            var safeName = string.Concat(Path.GetFileNameWithoutExtension(source).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-            var outputDir = Path.Combine(cacheRoot, safeName + "-" + fingerprint);
-            var output = Path.Combine(outputDir, "hii-export.bin");
-            var work = Path.Combine(outputDir, "work");
-            Directory.CreateDirectory(outputDir);
             try
             {
+                string fingerprint;
+                using (var stream = File.OpenRead(source))
+                    fingerprint = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream)).Substring(0, 16);
+                var safeName = string.Concat(Path.GetFileNameWithoutExtension(source).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+                var outputDir = Path.Combine(cacheRoot, safeName + "-" + fingerprint);
+                var output = Path.Combine(outputDir, "hii-export.bin");
+                var work = Path.Combine(outputDir, "work");
+                Directory.CreateDirectory(outputDir);
                 view.Cursor = Cursors.WaitCursor;
                 var exit = await Task.Run(() => RENDAREN.Firmware.Cli.ManufacturerFirmwareHiiExporter.Run(source, output, work));
                 if (exit != 0 || !File.Exists(output))
