@@ -21,7 +21,7 @@ internal static class DiscoveredDevices
 
     private static HashSet<string> Labels(params string[] keys) =>
         keys.SelectMany(k => Languages.Select(c => DiscoveryStrings.ResourceManager.GetString(k, c)))
-            .OfType<string>().Append("Serial").ToHashSet(StringComparer.OrdinalIgnoreCase);
+            .OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
     /// <summary>An IP, or null - so the address line lists each address once, whatever spelling the router used.</summary>
     internal static string? Ip(string? value) =>
         value is not null && IPAddress.TryParse(value.Split('/')[0].Trim(), out IPAddress? ip) ? (ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip).ToString() : null;
@@ -71,7 +71,7 @@ internal static class DiscoveredDevices
 
     private static readonly HashSet<string> MacLabels = Labels("Fact_Mac", "Fact_Chassis");
     private static readonly HashSet<string> ModelLabels = Labels("Fact_Model");
-    private static readonly HashSet<string> SerialLabels = Labels("Fact_Serial");
+    private static readonly HashSet<string> SerialLabels = new(Labels("Fact_Serial").Append("Serial"), StringComparer.OrdinalIgnoreCase);
     private static readonly HashSet<string> MakerLabels = Labels("Fact_Manufacturer");
     /// <summary>Where a device belongs by its nature - a router first, then switches, access points, any other kind, and last a device of unknown kind.</summary>
     private static int Rank(TopologyKind? kind) => kind switch

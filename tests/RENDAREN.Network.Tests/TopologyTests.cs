@@ -90,6 +90,21 @@ public class TopologyTests
         Assert.Contains(node.Facts, f => f.Label == DiscoveryStrings.Fact_Manufacturer && f.Value.StartsWith("Synology"));
     }
 
+    [Fact]
+    public void ANodeWithASerialFactTakesTheModelAndMakerOfItsReport()
+    {
+        var nas = new TopologyNode("found/nas", TopologyKind.Device, "nas");
+        nas.Facts.Add(new(DiscoveryStrings.Fact_Address, "192.168.1.5"));
+        nas.Facts.Add(new("Serial", "2040QWR8HJ7"));
+
+        var roots = DiscoveredDevices.Apply([nas], [new DiscoveredDevice("test", "192.168.1.5", "nas", Model: "DS220+", Serial: "2040QWR8HJ7", Manufacturer: "Synology")]);
+
+        var node = Assert.Single(roots.SelectMany(r => r.DescendantsAndSelf()), n => n.Id == "found/nas");
+        Assert.Contains(node.Facts, f => f.Label == DiscoveryStrings.Fact_Model && f.Value == "DS220+");
+        Assert.Contains(node.Facts, f => f.Label == DiscoveryStrings.Fact_Manufacturer && f.Value == "Synology");
+        Assert.DoesNotContain(node.Facts, f => f.Label == DiscoveryStrings.Fact_Serial);
+    }
+
     private static System.Text.Json.Nodes.JsonNode JsonNode(string text) => System.Text.Json.Nodes.JsonNode.Parse(text)!;
 }
 
