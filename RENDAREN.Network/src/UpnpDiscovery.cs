@@ -121,7 +121,7 @@ public static class UpnpDiscovery
                         devices.Add(device);
                 }
                 catch (Exception ex) when (ex is HttpRequestException or TimeoutException
-                    or TaskCanceledException or XmlException or OperationCanceledException)
+                    or TaskCanceledException or XmlException or OperationCanceledException or ArgumentException)
                 {
                     // No description: still a topology entry, just a nameless one.
                     lock (devices)

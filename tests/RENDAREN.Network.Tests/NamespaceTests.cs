@@ -19,6 +19,7 @@ public class NamespaceTests
         nsdp = bytes([1, 2]) + bytes(12) + bytes.fromhex('a0040000000a') + bytes(4) + b'NSDP' + bytes(4) + tlv2(1, b'GS108Ev3') + tlv2(3, b'ng-peer') + tlv2(6, bytes([10, 77, 0, 6])) + b'\xff\xff\0\0'
         probe = '<Envelope><Header><RelatesTo>%s</RelatesTo></Header><Body><ProbeMatches><ProbeMatch><EndpointReference><Address>urn:uuid:cam</Address></EndpointReference><Types>dn:NetworkVideoTransmitter</Types><Scopes>onvif://www.onvif.org/name/cam-peer onvif://www.onvif.org/hardware/IPC-4</Scopes></ProbeMatch></ProbeMatches></Body></Envelope>'
         ssdp = b'HTTP/1.1 200 OK\r\nLOCATION: http://10.77.0.5:8080/d.xml\r\nSERVER: Linux UPnP/1.0\r\nST: upnp:rootdevice\r\n\r\n'
+        ssdp_ftp = b'HTTP/1.1 200 OK\r\nLOCATION: ftp://10.77.0.7/d.xml\r\nSERVER: NAS UPnP/1.0\r\nST: upnp:rootdevice\r\n\r\n'
         class H(http.server.BaseHTTPRequestHandler):
             def do_GET(self): self.send_response(200); self.end_headers(); self.wfile.write(b'<root><device><friendlyName>igd-peer</friendlyName><modelName>IGD-9</modelName></device></root>')
         def bind(address, port, group=None):
@@ -28,7 +29,7 @@ public class NamespaceTests
         server = http.server.HTTPServer(('10.77.0.5', 8080), H)
         threading.Thread(target=server.serve_forever, daemon=True).start()
         socks = {bind('0.0.0.0', p, g): p for p, g in [(5678, None), (10001, None), (63322, None), (63324, None), (3702, '239.255.255.250'), (1900, '239.255.255.250')]}
-        router, camera, igd, netgear = bind('10.77.0.3', 5678), bind('10.77.0.4', 0), bind('10.77.0.5', 0), bind('10.77.0.6', 0)  # each answers from its own address
+        router, camera, igd, netgear, nas = bind('10.77.0.3', 5678), bind('10.77.0.4', 0), bind('10.77.0.5', 0), bind('10.77.0.6', 0), bind('10.77.0.7', 0)  # each answers from its own address
         while True:
             for s in select.select(list(socks), [], [])[0]:
                 data, peer = s.recvfrom(4096)
@@ -36,7 +37,7 @@ public class NamespaceTests
                 if socks[s] == 10001 and data == b'\1\0\0\0': s.sendto(ubnt, peer)
                 if socks[s] in (63322, 63324) and data[:2] == b'\1\1': netgear.sendto(nsdp, peer)
                 if socks[s] == 3702 and b'<wsa:MessageID>' in data: camera.sendto((probe % data.split(b'<wsa:MessageID>')[1].split(b'<')[0].decode()).encode(), peer)
-                if socks[s] == 1900 and data.startswith(b'M-SEARCH'): igd.sendto(ssdp, peer)
+                if socks[s] == 1900 and data.startswith(b'M-SEARCH'): igd.sendto(ssdp, peer); nas.sendto(ssdp_ftp, peer)
         """;
 
     private const string Search = """
@@ -57,7 +58,7 @@ public class NamespaceTests
         mount -t sysfs sysfs /sys
         ip link set lo up
         ip link add rv0 type veth peer name rv1
-        unshare -n sh -c 'while ! ip link show rv1 >/dev/null 2>&1; do sleep 0.05; done; ip link set lo up; ip addr add 10.77.0.2/24 dev rv1; ip addr add 10.77.0.3/24 dev rv1; for i in 4 5 6; do ip addr add 10.77.0.$i/24 dev rv1; done; ip link set rv1 up; exec python3 responder.py' &
+        unshare -n sh -c 'while ! ip link show rv1 >/dev/null 2>&1; do sleep 0.05; done; ip link set lo up; ip addr add 10.77.0.2/24 dev rv1; ip addr add 10.77.0.3/24 dev rv1; for i in 4 5 6 7; do ip addr add 10.77.0.$i/24 dev rv1; done; ip link set rv1 up; exec python3 responder.py' &
         PEER=$!
         trap 'kill $PEER' EXIT
         until [ "$(readlink /proc/$PEER/ns/net)" != "$(readlink /proc/$$/ns/net)" ]; do sleep 0.05; done
@@ -89,6 +90,7 @@ public class NamespaceTests
             Assert.Contains("device|ng-peer|10.77.0.6|GS108Ev3|Switch", lines);
             Assert.Contains("device|cam-peer|10.77.0.4|IPC-4|Camera", lines);
             Assert.Contains("upnp|igd-peer|10.77.0.5|IGD-9", lines);
+            Assert.Contains("upnp||10.77.0.7|", lines); // a LOCATION that is not http: listed without a name, the search goes on
             Assert.All(new[] { "mt-peer", "usw-peer", "ng-peer", "cam-peer", "igd-peer" }, name => Assert.Contains("node|" + name, lines));
         }
         finally
