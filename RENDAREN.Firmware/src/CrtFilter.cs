@@ -173,11 +173,11 @@ namespace RENDAREN.Firmware
                             if (red > green * 1.5f && red > blue * 1.5f)
                             { red = 184; green = 80; blue = 72; } // Red / Brown
                             else if (lum < 48)
-                            { red = 140; green = 140; blue = 255; } // Periwinkle
+                            { red = 40; green = 32; blue = 128; } // Dark Blue
                             else if (lum < 112)
                             { red = 92; green = 67; blue = 158; } // Medium Blue
                             else
-                            { red = 40; green = 32; blue = 128; } // Dark Blue
+                            { red = 140; green = 140; blue = 255; } // Periwinkle
                             break;
                         }
                         case CrtMode.GameBoy: // Nintendo GameBoy 4-shade quantization

@@ -87,6 +87,20 @@ public sealed class FirmwareTests : IDisposable
     });
 
     [Fact]
+    public void C64_colours_keep_dark_areas_darker_than_bright_ones()
+    {
+        // The frame as the setup view paints it: a black half and a white half, then the filter in place.
+        using var frame = new Bitmap(16, 4, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using (var g = Graphics.FromImage(frame))
+        {
+            g.Clear(Color.Black);
+            g.FillRectangle(Brushes.White, 8, 0, 8, 4);
+        }
+        CrtFilter.ApplyInPlace(frame, new CrtFilterOptions().WithMode(CrtMode.C64Color));
+        Assert.True(frame.GetPixel(1, 1).GetBrightness() < frame.GetPixel(14, 1).GetBrightness());
+    }
+
+    [Fact]
     public void Explorer_lists_the_forms_and_questions_of_the_export() => Sta(() =>
     {
         using var form = new MainForm(In("hii-export.bin"));
