@@ -35,8 +35,7 @@ internal static class ProductSetupFilter {
 		foreach (var e in form.Entries) {
 			if (e.State.Suppressed)
 				continue;
-			if (e.Setting.Kind == SettingKind.Option && e.Setting.CanonicalId != null
-				&& e.Setting.Current != default)
+			if (e.Setting.Kind != SettingKind.Folder && IsVisible(e))
 				return true;
 			if (e.Setting.Kind == SettingKind.Folder && e.Target != null
 				&& ContainsProductSetting(e.Target, visited))

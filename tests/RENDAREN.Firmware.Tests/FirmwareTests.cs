@@ -87,6 +87,27 @@ public sealed class FirmwareTests : IDisposable
     });
 
     [Fact]
+    public void Product_setup_shows_a_submenu_whose_only_setting_was_not_captured() => Sta(() =>
+    {
+        // Main holds only a REF to "Advanced Form", whose Timeout lies past the captured Setup bytes.
+        byte[] forms = [.. Op(0x0E, true, FormSetGuid, 1, 2, (byte)0), .. Op(0x24, false, SetupGuid, 1, 16, "Setup"),
+            .. Op(0x01, true, 1, 3), .. Op(0x0F, false, Q(14, 0x17, 0, 0), 2), .. End,
+            .. Op(0x01, true, 2, 15), .. Op(0x07, false, Q(10, 0x12, 1, 8), (byte)0x01, 1, 100, 1), .. End, .. End];
+        UefiHiiExportWriter.WriteFile(In("hii-export.bin"), [new UefiHiiPackageList(Guid.NewGuid(), [.. Package(0x04, Strings()), .. Package(0x02, forms), .. Package(0xDF, [])])]);
+        using var form = new Form { Size = new Size(1200, 800) };
+        var view = new RetroSetupView(null, false, false, diagnosticsMode: false) { Dock = DockStyle.Fill };
+        form.Controls.Add(view);
+        form.Show();
+        view.LoadSource(In("hii-export.bin"));
+        Assert.Matches(@"► Advanced\s", Screen(view));
+        Key(view, Keys.End);
+        Key(view, Keys.Enter);
+        var screen = Screen(view);
+        Assert.Contains("Main ► Advanced Form", screen);
+        Assert.Contains("Value: Not captured", screen);
+    });
+
+    [Fact]
     public void C64_colours_keep_dark_areas_darker_than_bright_ones()
     {
         // The frame as the setup view paints it: a black half and a white half, then the filter in place.
