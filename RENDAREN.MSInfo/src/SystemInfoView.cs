@@ -298,6 +298,8 @@ public partial class SystemInfoView : UserControl, IPaletteAware
       table.Columns.Add(Strings.Value);
       foreach (InformationCategory category in SystemInformationCollector.Categories)
       {
+        if (openedReport is not null && !cache.ContainsKey(category.Id))
+          continue;
         InformationResult data = cache.TryGetValue(category.Id, out InformationResult? cached) ? cached : await SystemInformationCollector.CollectAsync(category.Id, token);
         cache[category.Id] = data;
         if (category.Service == "Snapshot" && openedReport is not null)
