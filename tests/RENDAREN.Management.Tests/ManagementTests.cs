@@ -188,6 +188,25 @@ public sealed class ManagementTests(Issuer issuer) : IClassFixture<Issuer>, IDis
         Assert.False(ManagementClient.IsAllowed(RendarenPermission.Module("rendaren.boot")));
     }
 
+    [Fact]
+    public void Client_announces_a_file_imported_or_released_through_the_service()
+    {
+        var host = Host();
+        ManagementClient.Exchange = request => host.Handle(request, new(1, 100), "admin", true);
+        var announced = 0;
+        EventHandler count = (_, _) => announced++;
+        ManagementClient.Changed += count;
+        try
+        {
+            var (file, customer) = ManagementIssuer.NextFile(issuer.Data, issuer.Customer, now);
+            Assert.Equal(ImportOutcome.Imported, ManagementClient.Import(file, issuer.Customer.ActivationPassword).Outcome);
+            Assert.Equal(1, announced);
+            Assert.Equal(ImportOutcome.Released, ManagementClient.Import(ManagementIssuer.NextFile(issuer.Data, customer, now, release: true).File, null).Outcome);
+            Assert.Equal(2, announced);
+        }
+        finally { ManagementClient.Changed -= count; }
+    }
+
     static byte[] Tampered(byte[] file)
     {
         var envelope = JsonNode.Parse(file)!;
